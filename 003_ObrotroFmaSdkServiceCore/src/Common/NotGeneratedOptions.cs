@@ -1,0 +1,13 @@
+namespace Obrotro.Fma.Sdk.ServiceCore.Common {
+    using System;
+
+    /// <summary>
+    /// Bit flags; options combine with bitwise OR.
+    /// </summary>
+    [Flags]
+    public enum NotGeneratedOptions {
+        None = 0,
+
+        OmitDatabase = 1
+    }
+}

@@ -1,0 +1,63 @@
+namespace Obrotro.Fma.Sdk.ServiceCore {
+    using System.ComponentModel;
+
+    /// <summary>
+    /// Description text is kept as given and not read here.
+    /// </summary>
+    [Description("thumbprint=tiNzqqofx1FMsxk3vW4oCRjNbvVRPrFvWTyWfPu2Oos=")]
+    public enum ReturnCode {
+        /// <summary>
+        /// Success must stay "Success": Matches treats that name as success for any enum.
+        /// </summary>
+        Success = 0,
+        /// <summary>
+        /// Records store member names, not numbers, so renaming a member changes how existing
+        /// records match.
+        /// </summary>
+        NoOp,
+        ExceptionThrown,
+        InvalidPortNumber,
+        InvalidAdminServer,
+        NoDatabaseUpgradeAvailable,
+        NoDBConnections,
+        DatabaseError,
+        DataStoreException,
+        DatabaseNotConfigured,
+        GetSchemasFailed,
+        InvalidDBConnectionString,
+        DatabaseConnectionDetailsAlreadyConfigured,
+        InvalidWorkflow,
+        InvalidWorkflowState,
+        NoSuitableServiceInstance,
+        IncompatibleServiceGroupUid,
+        InvalidPurgeAndAsynchronous,
+        JobPurgeFailed,
+        InvalidWorkflowHost,
+        OperationCanceled,
+        UnknownObject,
+        PartialData,
+        ActiveDirectoryAccountResolutionFailed,
+        CouldNotQueryDatabase,
+        CommunicationError,
+        InvalidParameterCombination,
+        InvalidFilter,
+        PermissionDenied,
+        AuthorizationError,
+        ScopeNotFound,
+        ConfigurationLoggingError,
+        DuplicateObject,
+        UnknownDataStore,
+        ObjectNotFound,
+        ControllerNameLookupFailed,
+        PartialDataDetail,
+        PartialDataReturned,
+        FeatureNotEnabled,
+        ServiceStatusNotRunning,
+        InvalidBearerToken,
+
+        /// <summary>
+        /// Sentinel after the last real code; new codes go above it.
+        /// </summary>
+        LargestReturnCode
+    }
+}

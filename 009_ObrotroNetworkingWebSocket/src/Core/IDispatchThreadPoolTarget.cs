@@ -1,0 +1,7 @@
+namespace Obrotro.Networking.WebSocket.Core
+{
+    public interface IDispatchThreadPoolTarget
+    {
+        void Dispatch();
+    }
+}

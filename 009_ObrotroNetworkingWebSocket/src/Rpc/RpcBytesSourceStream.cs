@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+
+namespace Obrotro.Networking.WebSocket.Rpc
+{
+    internal sealed class RpcBytesSourceStream : RpcBytesStream, IRpcBytesSourceStream, IRpcBytesStream
+    {
+        public RpcBytesSourceStream(RpcConnection connection, byte id, Stream stream) : base(connection, id, stream)
+        {
+        }
+
+        /// <summary>
+        /// The task is completed only by whichever caller removes the stream from its connection,
+        /// so two concurrent completions never both succeed.
+        /// </summary>
+        public bool TrySetResult(object result = null)
+        {
+            bool flag = this.m_connection.TryRemoveSourceStream(this.m_id) != null;
+            return (flag==false) ? false : this.m_tcs.TrySetResult(result);
+        }
+
+        public bool TrySetCanceled()
+        {
+            bool flag = this.m_connection.TryRemoveSourceStream(this.m_id) != null;
+            return (flag == false) ? false : this.m_tcs.TrySetCanceled();
+        }
+
+        /// <summary>
+        /// Returns false without touching the task if the stream was already removed, even when the
+        /// exceptions differ.
+        /// </summary>
+        public bool TrySetException(params Exception[] exceptions)
+        {
+            bool flag = this.m_connection.TryRemoveSourceStream(this.m_id) != null;
+            return (flag == false) ? false : this.m_tcs.TrySetException(exceptions);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System.ServiceProcess;
+
+namespace Obrotro.Service
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        static void Main()
+        {
+            ServiceBase.Run(new ServiceBase[]
+            {
+                new MiteTo()
+            });
+        }
+    }
+}

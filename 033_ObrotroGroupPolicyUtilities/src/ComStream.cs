@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
+
+namespace Obrotro.GroupPolicy.Utilities
+{
+    /// <summary>
+    /// Exposes a .NET stream to COM callers as IStream; only read, write, seek, copy, resize and
+    /// stat are supported.
+    /// </summary>
+    public class ComStream : IStream, IDisposable
+    {
+        private readonly Stream _stream;
+
+        public ComStream(Stream stream)
+        {
+            // A null stream is rejected up front so later members can use _stream without checks.
+            if (stream == null)
+            {
+                Log.Tracer.TraceError("ComStream.cs-23");
+                throw new ArgumentNullException(nameof(stream));
+            }
+
+            _stream = stream;
+        }
+
+        #region Implements IStream       
+
+        public void Read(byte[] pv, int cb, IntPtr pcbRead)
+        {
+            Log.Tracer.TraceEntry($"ComStream.cs-31 {cb}");
+            // Reports the count actually read, which can be less than cb near the end of the
+            // stream.
+            Marshal.WriteInt32(pcbRead, _stream.Read(pv, 0, cb));
+        }
+
+        public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition)
+        {
+            Log.Tracer.TraceEntry($"ComStream.cs-37 {dlibMove} {dwOrigin}");
+            // dwOrigin is cast straight to SeekOrigin, so the COM values 0, 1 and 2 map to Begin,
+            // Current and End.
+            Marshal.WriteIntPtr(plibNewPosition, new IntPtr(_stream.Seek(dlibMove, (SeekOrigin)dwOrigin)));
+        }
+
+        public void CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)
+        {
+            // Allocates the whole requested count at once and copies it in a single read, so cb
+            // must fit in an int.
+            var buffer = new byte[cb];
+            var numOfBytesRead = _stream.Read(buffer, 0, (int)cb);
+            Marshal.WriteInt32(pcbRead, numOfBytesRead);
+            // Passes only the bytes actually read, so a short read writes a short block to the
+            // target.
+            pstm.Write(buffer, numOfBytesRead, pcbWritten);
+            Log.Tracer.TraceExit($"ComStream.cs-47 {cb}");
+        }
+
+        public void Write(byte[] pv, int cb, IntPtr pcbWritten)
+        {
+            // The written count is taken from the position change rather than from cb.
+            var originalPosition = _stream.Position;
+            _stream.Write(pv, 0, cb);
+            Marshal.WriteIntPtr(pcbWritten, new IntPtr(_stream.Position - originalPosition));
+            Log.Tracer.TraceExit($"ComStream.cs-55 {cb}");
+        }
+
+        public void SetSize(long libNewSize)
+        {
+            _stream.SetLength(libNewSize);
+            Log.Tracer.TraceExit($"ComStream.cs-61 {libNewSize}");
+        }
+
+        public void Stat(out System.Runtime.InteropServices.ComTypes.STATSTG pstatstg, int grfStatFlag)
+        {
+            Log.Tracer.TraceEntry($"ComStream.cs-66 {grfStatFlag} {_stream.Length}");
+            // Only type, size and access mode are filled; every other STATSTG field stays at its
+            // default.
+            pstatstg = new System.Runtime.InteropServices.ComTypes.STATSTG
+            {
+                type = 2,
+                cbSize = _stream.Length,
+                grfMode = _stream.CanWrite ? 2 : 0
+            };
+        }
+
+        public void Clone(out IStream ppstm)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Commit(int grfCommitFlags)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void LockRegion(long libOffset, long cb, int dwLockType)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UnlockRegion(long libOffset, long cb, int dwLockType)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Revert()
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+
+        #region Implements IDisposable
+
+        /// <summary>
+        /// Disposing this wrapper also disposes the wrapped stream, so the caller must not use it
+        /// afterwards.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _stream.Dispose();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.Eventing.Reader;
+using System.Linq;
+using Obrotro.Monitor.InterService;
+using Obrotro.Monitor.Pipeline.BaseClasses;
+
+namespace Obrotro.Monitor.Pipeline.Payloads
+{
+    /// <summary>
+    /// BrokerHardRegistrationPayload defines the BrokerHardRegistration payload
+    /// </summary>
+    public class BrokerHardRegistrationPayload : EventPayload
+    {
+        #region Properties
+        /// <summary>
+        /// Machine Sid
+        /// </summary>
+        public string MachineSid { get; set; }
+        #endregion
+
+        #region Methods
+        /// <summary>
+        /// Create a BrokerHardRegistrationPayload from an event
+        /// </summary>
+        /// <param name="obj">event object</param>
+        /// <param name="virtualSiteFeatureCheck"></param>
+        /// <returns>BrokerHardRegistrationPayload</returns>
+        public static BrokerHardRegistrationPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
+        {
+            // The event argument must be an EventRecordWrittenEventArgs. No feature check applies,
+            // so a payload is always built.
+            IList<EventProperty> eventProperties = ((EventRecordWrittenEventArgs)obj).EventRecord.Properties;
+            // Property 0 holds the time, converted to UTC, and property 1 holds the machine SID
+            // string. A null SID passes through unchanged.
+            return new BrokerHardRegistrationPayload
+            {
+                EventTime = ((DateTime)eventProperties[0].Value).ToUniversalTime(),
+                MachineSid = (string)eventProperties[1].Value
+            };
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.Eventing.Reader;
+using Obrotro.Fma.Monitor.BrokerCodes;
+using Obrotro.Monitor.InterService;
+using Obrotro.Monitor.Pipeline.BaseClasses;
+
+namespace Obrotro.Monitor.Pipeline.Payloads
+{
+	/// <summary>
+	/// Typed form of a session disconnect, keyed by session GUID rather than machine SID.
+	/// </summary>
+	public class BrokerSessionDisconnectedPayload : EventPayload
+	{
+		public Guid SessionKey { get; set; }
+		public SessionDisconnectCode DisconnectReason { get; set; }
+
+		/// <summary>
+		/// Index 1 must be a Guid and index 2 a value that unboxes to the disconnect code's
+		/// underlying type.
+		/// </summary>
+		public static BrokerSessionDisconnectedPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
+		{
+			var eventArgs = (EventRecordWrittenEventArgs)obj;
+			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var payload = new BrokerSessionDisconnectedPayload
+			{
+				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),
+				SessionKey = (Guid)properties[1].Value,
+				DisconnectReason = (SessionDisconnectCode)properties[2].Value,
+			};
+
+			return payload;
+		}
+	}
+}

@@ -1,0 +1,12 @@
+namespace Obrotro.Monitor.Model.Enums
+{
+    public enum FailureCategory
+    {
+        /// <summary>
+        /// Unknown is 0 and the default.
+        /// </summary>
+        Unknown,
+        Connection,
+        Machine
+    }
+}

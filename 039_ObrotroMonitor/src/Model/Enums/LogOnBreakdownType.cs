@@ -1,0 +1,14 @@
+namespace Obrotro.Monitor.Model.Enums
+{
+    // User object logon breakdown types.
+    public enum LogOnBreakdownType
+    {
+        /// <summary>
+        /// None is 0 and the default.
+        /// </summary>
+        None,
+        UsersLastSession,
+        UsersSessionAverage,
+        DesktopGroupAverage
+    }
+}

@@ -1,0 +1,23 @@
+namespace Obrotro.Monitor.Model.Enums
+{
+    /// <summary>
+    /// Machine role indicates if a machine is VDA role or DDC role or both.
+    /// </summary>
+    public enum MachineRole
+    {
+        /// <summary>
+        /// Machine is an VDA.
+        /// </summary>
+        Vda,
+
+        /// <summary>
+        /// Machine is a DDC.
+        /// </summary>
+        Ddc,
+
+        /// <summary>
+        /// Machine if both VDA and DDC.
+        /// </summary>
+        Both
+    }
+}

@@ -1,0 +1,74 @@
+namespace Obrotro.Monitor.Model
+{
+    using System;
+    using Enums;
+
+    /// <summary>
+    /// An instance of this class is a summary of a failure log
+    /// for a specific failure category and a failure reason on a specific day.
+    /// </summary>
+    public class FailureLogSummary : EntityBase
+    {
+        /// <summary>
+        /// Holds the category behind the int FailureCategory property; values outside the enum are
+        /// kept as-is when cast.
+        /// </summary>
+        private FailureCategory failureCategory;
+        /// <summary>
+        /// Rows are keyed by day, desktop group, category and code, with FailureCount adding up the
+        /// matches.
+        /// </summary>
+        public FailureLogSummary()
+        {
+            // Zero marks the row as new; a stored row carries its database key here instead.
+            this.Id = 0;
+        }
+
+        /// <summary>
+        /// Gets or sets FailureLogSummary Id field.
+        /// </summary>
+        public long Id { get; set; }
+
+        /// <summary>
+        /// Gets or sets the date of the summary.
+        /// </summary>
+        public DateTime SummaryDate { get; set; }
+
+        /// <summary>
+        /// Gets or sets the Desktop Group Id field to which 
+        /// the machine associated with the failure belongs.
+        /// </summary>
+        public Guid DesktopGroupId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the Desktop Group object which is associated
+        /// with the Failure Log Summary object.
+        /// </summary>
+        public virtual DesktopGroup DesktopGroup { get; set; }
+
+        /// <summary>
+        ///  Gets or sets the FailureCategory Id field.
+        ///  Possible values are.
+        ///  MachineFailure = 1,
+        ///  SessionPreparationFailure = 2,
+        ///  RuntimeFailure = 3
+        /// </summary>
+        public int FailureCategory { get { return (int)failureCategory; } set { failureCategory = (FailureCategory)value; } }
+
+        /// <summary>
+        /// Gets or sets the database value of the failure reason.
+        /// </summary>
+        public int FailureCode { get; set; }
+
+        /// <summary>
+        /// Gets or sets Failure Count which represent the number of failures that occurred
+        /// for the particular failure category and failure code for a desktop group.
+        /// </summary>
+        public int FailureCount { get; set; }
+
+        /// <summary>
+        /// Holds the summary granularity as a plain integer; this code gives it no unit.
+        /// </summary>
+        public int Granularity { get; set; }
+    }
+}

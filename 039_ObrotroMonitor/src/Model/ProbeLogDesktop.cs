@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+
+namespace Obrotro.Monitor.Model
+{
+    /// <summary>
+    /// One probe run against a desktop; the stage outcomes of that run are in ProbeResultDesktops.
+    /// </summary>
+    [TableInfo(Name = "ProbeLogDesktop")]
+    public class ProbeLogDesktop
+    {
+        public ProbeLogDesktop()
+        {
+        }
+
+        #region Public Properties
+
+        public long Id { get; set; }
+
+        public string UserName { get; set; }
+
+        public DateTime ProbeStartTime { get; set; }
+
+        public virtual ProbeEndPoint ProbeEndPoint { get; set; }
+
+        public int EndPointId { get; set; }
+
+        /// <summary>
+        /// Nullable, so a run can be logged without a rule.
+        /// </summary>
+        public int? RuleId { get; set; }
+
+        public Guid DesktopId { get; set; }
+
+        public bool ProbeLogResult { get; set; }
+
+        /// <summary>
+        /// SessionKey stays null until the run has been matched to a session.
+        /// </summary>
+        public bool PendingSessionMapping { get; set; }
+
+        public Guid? SessionKey { get; set; }
+
+        public DateTime CreatedDate { get; set; }
+
+        public virtual ProbeRule ProbeRule { get; set; }
+
+        public virtual Session Session { get; set; }
+
+        public virtual ProbeDesktop Desktop { get; set; }
+
+        public virtual IList<ProbeResultDesktop> ProbeResultDesktops { get; set; }
+
+        #endregion Public Properties
+    }
+}

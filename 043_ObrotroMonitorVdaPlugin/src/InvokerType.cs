@@ -1,0 +1,9 @@
+namespace Obrotro.Monitor.VdaPlugin
+{
+    public enum InvokerType
+    {
+        Timer,
+        Event,
+        DataSender
+    }
+}

@@ -1,0 +1,28 @@
+namespace Obrotro.Cam.ImageAnalysis.Data
+{
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// Defines a Obrotro product capability property.
+    /// </summary>
+    [DataContract(Namespace = "", Name = "Property")]
+    public sealed class CapabilityProperty : ICapability
+    {
+        /// <summary>
+        /// Gets or sets the name.
+        /// </summary>
+        [DataMember]
+        public string Name { get; set; }
+
+        /// <summary>
+        /// Gets or sets the value.
+        /// </summary>
+        [DataMember]
+        public string Value { get; set; }
+
+        /// <summary>
+        /// Gets the key. The key is case and culture sensitive.
+        /// </summary>
+        public string Key { get { return Name; } }
+    }
+}

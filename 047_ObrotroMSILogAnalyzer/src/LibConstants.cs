@@ -1,0 +1,11 @@
+namespace Obrotro.MSILogAnalyzer
+{
+    public class LibConstants
+    {
+        public class VersionCheckXml
+        {
+            public const string VersionElement = "version";
+            public const string UpdateUrlElement = "updateUrl";
+        }
+    }
+}

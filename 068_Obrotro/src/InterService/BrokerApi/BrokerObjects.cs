@@ -1,0 +1,49 @@
+namespace Obrotro.InterService.BrokerApi
+{
+    using System.CodeDom.Compiler;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Runtime.Serialization;
+
+    [DebuggerStepThroughAttribute()]
+    [GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [DataContractAttribute(Name="BrokerObjects", Namespace="http://schemas.datacontract.org/2004/07/Obrotro.Broker.Admin")]
+    public class BrokerObjects : object, System.Runtime.Serialization.IExtensibleDataObject
+    {
+        
+        private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
+        
+        private System.Collections.Generic.Dictionary<string, object>[] ObjectsField;
+        
+        private int TotalAvailableResultCountField;
+        
+        public System.Runtime.Serialization.ExtensionDataObject ExtensionData {
+            get {
+                return this.extensionDataField;
+            }
+            set {
+                this.extensionDataField = value;
+            }
+        }
+        
+        [DataMemberAttribute()]
+        public System.Collections.Generic.Dictionary<string, object>[] Objects {
+            get {
+                return this.ObjectsField;
+            }
+            set {
+                this.ObjectsField = value;
+            }
+        }
+        
+        [DataMemberAttribute()]
+        public int TotalAvailableResultCount {
+            get {
+                return this.TotalAvailableResultCountField;
+            }
+            set {
+                this.TotalAvailableResultCountField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Obrotro.Monitor.InterService
+{
+    using Obrotro.Monitor.Configuration;
+    /// <summary>
+    /// Interface to determine whether registration site configuration done or not.
+    /// </summary>
+    public interface IRegistrationStateCheck
+    {        
+        /// <summary>
+        /// Returns whether registration state management site configuration is done or not.
+        /// </summary>
+        bool IsRegistrationStateSiteConfigured { get; }
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Data.Services.Common;
+
+namespace Obrotro.Monitor.Repository
+{
+    /// <summary>
+    /// The key is the construction time, so result rows built in the same clock tick can share a
+    /// key.
+    /// </summary>
+    [DataServiceKey("Id")]
+    public class DesktopUsage
+    {
+        public DesktopUsage ()
+        {
+            Id = DateTime.Now;
+        }
+
+        public DateTime Id { get; set; }
+
+        public Guid DeliveryGroupId { get; set; }
+
+        public string DeliveryGroupName { get; set; }
+
+        public int PeakConcurrentDesktopInstances { get; set; }
+
+        public int TotalDesktopInstances { get; set; }
+
+        public int TotalDesktopLaunches { get; set; }
+
+        public double DesktopUsageDurationInHours { get; set; }
+
+        public double AverageDesktopUsageInHours { get; set;}
+        /// <summary>
+        /// This is nullable so that a row can leave the distinct user count unset.
+        /// </summary>
+        public int? DistinctUsers { get; set; }
+    }
+}

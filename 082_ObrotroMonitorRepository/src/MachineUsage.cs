@@ -1,0 +1,38 @@
+using System;
+using System.Data.Services.Common;
+
+namespace Obrotro.Monitor.Repository
+{
+    /// <summary>
+    /// The key is the construction time, so rows built in the same tick can share a key.
+    /// </summary>
+    [DataServiceKey("Id")]
+    public class MachineUsage
+    {
+        public MachineUsage ()
+        {
+            Id = DateTime.Now;
+        }
+
+        public DateTime Id { get; set; }
+
+        public Guid MachineId { get; set; }
+
+        public string MachineName { get; set; }
+
+        public int PeakConcurrentDesktopInstances { get; set; }
+
+        public int TotalDesktopInstances { get; set; }
+
+        public int TotalDesktopLaunches { get; set; }
+
+        public double DesktopUsageDurationInHours { get; set; }
+
+        public double AverageDesktopUsageInHours { get; set; }
+
+        /// <summary>
+        /// This is nullable so a row can omit the distinct user count.
+        /// </summary>
+        public int? DistinctUsers { get; set; }
+    }
+}

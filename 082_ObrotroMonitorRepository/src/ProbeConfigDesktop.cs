@@ -1,0 +1,24 @@
+using System;
+using System.Data.Services.Common;
+
+namespace Obrotro.Monitor.Repository
+{
+    /// <summary>
+    /// The key names DesktopId, while the type has DesktopBrokerId.
+    /// </summary>
+    [DataServiceKey("DesktopId")]
+    public class ProbeConfigDesktop
+    {
+        public ProbeConfigDesktop()
+        {
+        }
+
+        public string DesktopBrokerId { get; set; }
+
+        public string DesktopName { get; set; }
+
+        public Guid DesktopGroupUuid { get; set; }
+
+        public string DesktopGroupName { get; set; }
+    }
+}

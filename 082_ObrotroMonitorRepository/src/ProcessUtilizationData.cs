@@ -1,0 +1,37 @@
+using System;
+using System.Data.Services.Common;
+
+namespace Obrotro.Monitor.Repository
+{
+	[DataServiceKey("Id")]
+    public class ProcessUtilizationData
+    {
+        public ProcessUtilizationData()
+        {
+            // The key is the local creation time; rows for several processes can share it.
+            Id = DateTime.Now;
+        }
+		
+		public DateTime Id { get; set; }
+		
+		public Guid MachineId { get; set; }
+		
+		public long ProcessKey { get; set; }
+		
+		public string ProcessName { get; set; }
+		
+		public Guid SessionId { get; set; }
+		
+		public string UserName { get; set; }
+		
+		public string ApplicationName { get; set; }
+		
+		public int AverageProcessorLoad { get; set; }
+		
+		public int ProcessorLoadPeak { get; set; }
+		
+		public long AverageMemoryUtilization { get; set; }
+		
+		public long MemoryUtilizationPeak { get; set; }
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Data.Services.Common;
+
+namespace Obrotro.Monitor.Repository.V2
+{
+    /// <summary>
+    /// Keyed by the desktop group's Id.
+    /// </summary>
+    [DataServiceKey("Id")]
+    public class SessionSummary
+    {
+        public SessionSummary()
+        {
+            this.AverageSessionCount = 0.0;
+        }
+
+        public DesktopGroupDataTransfer DesktopGroup
+        {
+            get;
+            set;
+        }
+
+        public double AverageSessionCount
+        {
+            get;
+            set;
+        }
+
+        public double AverageUserCount
+        {
+            get;
+            set;
+        }
+
+        public int PeakUserCount
+        {
+            get;
+            set;
+        }
+
+        public int UniqueUserCount
+        {
+            get;
+            set;
+        }
+
+        public double AverageHoursPerDay
+        {
+            get;
+            set;
+        }
+
+        public Guid Id
+        {
+            // Throws NullReferenceException when DesktopGroup has not been set.
+            get { return DesktopGroup.Id; }
+        }
+    }
+}
