@@ -70,7 +70,7 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
         /// <summary>
         /// Values fall into bands of hundreds: agent-side reasons start at 0, registration
         /// rejections at 100, broker-side events at 200, errors at 300, hypervisor reasons at 400,
-        /// and registration states at 1000. Unknown is 1002 rather than 0, so a default value reads
+        /// the monitor's own undefined internal error at 500, and registration states at 1000. Unknown is 1002 rather than 0, so a default value reads
         /// as AgentShutdown.
         /// </summary>
         AgentShutdown = 0,
@@ -100,14 +100,27 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
         SessionPrepareFailure = 206,
         ContactLost = 207,
         SettingsCreationFailure = 208,
+        MachineDeletedFromSite = 209,
         UnknownError = 300,
         BrokerRegistrationLimitReached = 301,
         None = 400,
         HypervisorReportedFailure = 401,
         HypervisorRateLimitExceeded = 402,
+        InternalError500Undefined = 500,
         HardRegistrationPending = 1000,
         SoftRegistered = 1001,
-        Unknown = 1002
+        Unknown = 1002,
+        RegistrationNeverAttempted = 1003,
+        TemporaryUnregistration = 1004
+    }
+
+    /// <summary>
+    /// Kind of a failure log entry.
+    /// </summary>
+    public enum FailureType
+    {
+        Unknown = 0,
+        Connection = 1
     }
 
     public enum FunctionalLevelCode
@@ -156,6 +169,10 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
 
     public enum MachineFaultStateCode
     {
+        /// <summary>
+        /// -1 asks for every fault state code in the failure queries.
+        /// </summary>
+        NotSet = -1,
         Unknown = 0,
         None = 1,
         FailedToStart = 2,

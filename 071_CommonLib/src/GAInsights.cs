@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -25,8 +26,10 @@ namespace CommonLib
             Timing
         }
 
-        private static readonly string gaAddress = @"https://www.google-analytics.com/collect";
-        private static readonly string gaBatchAddress = @"https://www.google-analytics.com/batch";
+        // appSettings "GAServer" points the hits at another collector; the public one is the default.
+        private static readonly string gaServer = ConfigurationManager.AppSettings["GAServer"] ?? @"https://www.google-analytics.com";
+        private static readonly string gaAddress = gaServer + "/collect";
+        private static readonly string gaBatchAddress = gaServer + "/batch";
 
         private static readonly int MAX_SIZE_OF_SINGLE_PAYLOAD = 8192;
         private static readonly int MAX_SIZE_OF_ALL_PAYLOAD = 16384;
