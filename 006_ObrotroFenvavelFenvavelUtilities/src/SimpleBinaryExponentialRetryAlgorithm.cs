@@ -1,4 +1,5 @@
 using System;
+using Obrotro.Fma.Sdk.Utilities;
 
 namespace Obrotro.Fenvavel.FenvavelUtilities
 {

@@ -1,4 +1,5 @@
 using System;
+using Obrotro.Fma.Sdk.Utilities;
 using System.Threading;
 
 namespace Obrotro.Fenvavel.FenvavelUtilities

@@ -1,4 +1,5 @@
 using System;
+using Obrotro.Fma.Sdk.Utilities;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Channels;

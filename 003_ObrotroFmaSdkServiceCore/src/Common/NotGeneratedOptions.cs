@@ -8,6 +8,10 @@ namespace Obrotro.Fma.Sdk.ServiceCore.Common {
     public enum NotGeneratedOptions {
         None = 0,
 
-        OmitDatabase = 1
+        OmitDatabase = 1,
+
+        Cmdlet = 2,
+
+        ReturnsResults = 4
     }
 }
