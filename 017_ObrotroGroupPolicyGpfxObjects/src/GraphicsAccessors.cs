@@ -365,6 +365,7 @@ namespace Obrotro.GroupPolicy.GpfxObjects
     public enum EnumVisualQuality
     {
         AlwaysLossless = 0,
+        Lossless = AlwaysLossless,
         BuildToLossless = 1,
         High = 2,
         Medium = 3,
