@@ -662,11 +662,11 @@ namespace Obrotro.Ica
         }
         
         [Obrotro.GroupPolicy.Accessors.PolicySettingsBase.PolicySetting(Phase = PolicySettingsBase.Phase.LoadTime, Path = @"", Value = "CtxSessionKey", BasePath = @"Software\Obrotro\Ica\Session", Default = "")]
-		public string CtxSessionKey
+		public string GalretiaSessionKey
         {
             get
             {
-                return this.FindSetting<string>("CtxSessionKey");
+                return this.FindSetting<string>("GalretiaSessionKey");
             }
         }
         

@@ -19,7 +19,10 @@ namespace Obrotro.GroupPolicy.Accessors
     /// - else the session's user policy Software\Policies\Obrotro\&lt;session&gt;\User\Path, then the
     ///   machine policy Software\Policies\Obrotro\Path.
     /// The registry value is the attribute's Value, else the property's name; an absent value gives
-    /// the attribute's Default.
+    /// the attribute's Default. A property without the attribute reads the value of its own name
+    /// at the policy root. Paths are read as written (043's Config\_LoopIndex_ subkeys are
+    /// enumerated by 043 itself). The session is ExplicitSession, or the number stored for
+    /// ExplicitSessionKey under Software\Obrotro\Ica\Session\CtxSessions.
     /// </summary>
     public abstract class PolicySettingsBase
     {
