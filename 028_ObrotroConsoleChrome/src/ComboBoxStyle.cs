@@ -1,0 +1,7 @@
+namespace Obrotro.Console.Chrome
+{
+    public enum ComboBoxStyle
+    {
+        Light,
+    }
+}

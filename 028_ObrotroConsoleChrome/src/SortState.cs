@@ -1,0 +1,7 @@
+namespace Obrotro.Console.Chrome
+{
+    public enum SortState
+    {
+        Unsorted,
+    }
+}
