@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Linq;
 using Obrotro;
-using Obrotro.Diagnostics.CodeAnalysis;
 using Obrotro.Ica.Tools.IcaConfiguration.Logging;
 using Obrotro.Ica.Tools.IcaConfiguration.Utils;
 using Obrotro.Ica.Tools.IcaConfiguration;
 using Obrotro.Ica.Tools;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace IcaConfigurationConsole
 {

@@ -3,7 +3,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Obrotro;
-using Obrotro.Diagnostics.CodeAnalysis;
 using Obrotro.Ica.Tools.IcaConfiguration.Logging;
 
 namespace IcaConfigurationConsole

@@ -1,0 +1,9 @@
+namespace Obrotro.Ica.Tools
+{
+    public enum CommandlineResult
+    {
+        Successful,
+        InvalidParameters,
+        UnmatchedParameters,
+    }
+}

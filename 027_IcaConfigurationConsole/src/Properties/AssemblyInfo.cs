@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The tests drive Program and CommandLine, which are internal.
+[assembly: InternalsVisibleTo("Obrotro.Tests")]
