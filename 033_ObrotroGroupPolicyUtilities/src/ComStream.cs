@@ -40,7 +40,7 @@ namespace Obrotro.GroupPolicy.Utilities
             Log.Tracer.TraceEntry($"ComStream.cs-37 {dlibMove} {dwOrigin}");
             // dwOrigin is cast straight to SeekOrigin, so the COM values 0, 1 and 2 map to Begin,
             // Current and End.
-            Marshal.WriteIntPtr(plibNewPosition, new IntPtr(_stream.Seek(dlibMove, (SeekOrigin)dwOrigin)));
+            Marshal.WriteInt64(plibNewPosition, _stream.Seek(dlibMove, (SeekOrigin)dwOrigin));
         }
 
         public void CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)
@@ -61,7 +61,7 @@ namespace Obrotro.GroupPolicy.Utilities
             // The written count is taken from the position change rather than from cb.
             var originalPosition = _stream.Position;
             _stream.Write(pv, 0, cb);
-            Marshal.WriteIntPtr(pcbWritten, new IntPtr(_stream.Position - originalPosition));
+            Marshal.WriteInt32(pcbWritten, (int)(_stream.Position - originalPosition));
             Log.Tracer.TraceExit($"ComStream.cs-55 {cb}");
         }
 
