@@ -71,7 +71,7 @@ namespace Obrotro.Console.Common
     }
     public interface IUsesUnityContainer
     {
-        Microsoft.Practices.Unity.IUnityContainer Container { get; }
+        Unity.IUnityContainer Container { get; }
     }
     public interface IZonableItem : IZonableItemIdentifier, System.ICloneable
     {

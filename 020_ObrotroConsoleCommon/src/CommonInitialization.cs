@@ -1,6 +1,6 @@
 using System;
 using Obrotro.Console.Common.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrotro.Console.Common
 {

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Net;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrotro.Console.Common
 {

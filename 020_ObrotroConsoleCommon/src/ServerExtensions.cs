@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Windows;
 using Obrotro.Console.Common.Properties;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Obrotro.Console.Common

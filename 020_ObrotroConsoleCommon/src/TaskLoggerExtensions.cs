@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Globalization;
 using Obrotro.Console.Common.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrotro.Console.Common
 {

@@ -1,0 +1,6 @@
+namespace Obrotro.Console.Common.Services
+{
+    public class CredentialsService : ICredentialsService
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrotro.Console.Common
+{
+    public enum ZonableItemType
+    {
+        User,
+    }
+}
