@@ -1,0 +1,105 @@
+// Stand-in for System.Management.ManagementEventWatcher with WMI's registry event provider:
+// RegistryValueChangeEvent (Hive, KeyPath, ValueName) and RegistryKeyChangeEvent (Hive, KeyPath), raised
+// when Mono's registry changes, found by polling it. Other event classes are not served ("Invalid class").
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+
+namespace System.Management
+{
+    public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
+
+    public class EventArrivedEventArgs : EventArgs
+    {
+        internal EventArrivedEventArgs(ManagementBaseObject newEvent)
+        {
+            NewEvent = newEvent;
+        }
+
+        public ManagementBaseObject NewEvent { get; }
+    }
+
+    public class ManagementEventWatcher : IDisposable
+    {
+        internal static int PollMilliseconds = 500;
+        Timer timer;
+        string last;
+
+        public ManagementEventWatcher() : this(new ManagementScope(), new EventQuery())
+        {
+        }
+
+        public ManagementEventWatcher(string query) : this(new ManagementScope(), new EventQuery(query))
+        {
+        }
+
+        public ManagementEventWatcher(EventQuery query) : this(new ManagementScope(), query)
+        {
+        }
+
+        public ManagementEventWatcher(ManagementScope scope, EventQuery query)
+        {
+            Scope = scope;
+            Query = query;
+        }
+
+        public ManagementScope Scope { get; set; }
+
+        public EventQuery Query { get; set; }
+
+        public event EventArrivedEventHandler EventArrived;
+
+        public void Start()
+        {
+            Scope.Connect();
+            var q = WqlSelect.Parse(Query.QueryString);
+            bool valueEvent = q.ClassName.Equals("RegistryValueChangeEvent", StringComparison.OrdinalIgnoreCase);
+            if (!valueEvent && !q.ClassName.Equals("RegistryKeyChangeEvent", StringComparison.OrdinalIgnoreCase))
+                throw new ManagementException(ManagementStatus.InvalidClass);
+            string hiveName = q.Condition("Hive"), keyPath = q.Condition("KeyPath"), valueName = q.Condition("ValueName");
+            RegistryKey hive = hiveName == "HKEY_LOCAL_MACHINE" ? Registry.LocalMachine : hiveName == "HKEY_USERS" ? Registry.Users : null;
+            if (hive == null || keyPath == null || (valueEvent && valueName == null))
+                throw new ManagementException(ManagementStatus.InvalidQuery);
+            Stop();
+            Func<string> read = () =>
+            {
+                using (var key = hive.OpenSubKey(keyPath))
+                {
+                    if (key == null)
+                        return null;
+                    var names = valueEvent ? new[] { valueName } : key.GetValueNames().OrderBy(n => n).ToArray();
+                    return string.Join("\n", names.Select(n => n + "=" + Text(key.GetValue(n, null, RegistryValueOptions.DoNotExpandEnvironmentNames))));
+                }
+            };
+            last = read();
+            timer = new Timer(_ =>
+            {
+                var now = read();
+                if (now == last)
+                    return;
+                last = now;
+                var e = new ManagementBaseObject(valueEvent ? "RegistryValueChangeEvent" : "RegistryKeyChangeEvent", Scope.Path.NamespacePath);
+                e.properties.Add("Hive", hiveName);
+                e.properties.Add("KeyPath", keyPath);
+                if (valueEvent)
+                    e.properties.Add("ValueName", valueName);
+                e.properties.Add("TIME_CREATED", (ulong)DateTime.UtcNow.ToFileTimeUtc());
+                EventArrived?.Invoke(this, new EventArrivedEventArgs(e));
+            }, null, PollMilliseconds, PollMilliseconds);
+        }
+
+        static string Text(object value) =>
+            value is Array a ? string.Join(",", a.Cast<object>()) : value == null ? "\0" : value.GetType().Name + ":" + value;
+
+        public void Stop()
+        {
+            timer?.Dispose();
+            timer = null;
+        }
+
+        public void Dispose()
+        {
+            Stop();
+        }
+    }
+}
