@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.ComponentModel;
 using Obrotro.Diagnostics;
+using Trace = Obrotro.Diagnostics.Trace;
 
 namespace Obrotro.UPM.Wmi
 {

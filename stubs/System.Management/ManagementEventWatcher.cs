@@ -2,6 +2,7 @@
 // RegistryValueChangeEvent (Hive, KeyPath, ValueName) and RegistryKeyChangeEvent (Hive, KeyPath), raised
 // when Mono's registry changes, found by polling it. Other event classes are not served ("Invalid class").
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -52,10 +53,11 @@ namespace System.Management
         public void Start()
         {
             Scope.Connect();
-            var q = WqlSelect.Parse(Query.QueryString);
-            bool valueEvent = q.ClassName.Equals("RegistryValueChangeEvent", StringComparison.OrdinalIgnoreCase);
-            if (!valueEvent && !q.ClassName.Equals("RegistryKeyChangeEvent", StringComparison.OrdinalIgnoreCase))
+            var eventClass = Regex.Match(Query.QueryString ?? "", @"\bfrom\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
+            bool valueEvent = eventClass.Equals("RegistryValueChangeEvent", StringComparison.OrdinalIgnoreCase);
+            if (!valueEvent && !eventClass.Equals("RegistryKeyChangeEvent", StringComparison.OrdinalIgnoreCase))
                 throw new ManagementException(ManagementStatus.InvalidClass);
+            var q = WqlSelect.Parse(Query.QueryString);
             string hiveName = q.Condition("Hive"), keyPath = q.Condition("KeyPath"), valueName = q.Condition("ValueName");
             RegistryKey hive = hiveName == "HKEY_LOCAL_MACHINE" ? Registry.LocalMachine : hiveName == "HKEY_USERS" ? Registry.Users : null;
             if (hive == null || keyPath == null || (valueEvent && valueName == null))
