@@ -1,0 +1,10 @@
+namespace Obrotro.HdxWebProxy
+{
+    public enum CdfMsgType
+    {
+        ENTRY,
+        EXIT,
+        MESSAGE,
+        ERROR
+    }
+}

@@ -1,0 +1,6 @@
+namespace Obrotro.HdxWebProxy
+{
+    public class EventProxyDisconnect : IStateMachineEvent
+    {
+    }
+}
