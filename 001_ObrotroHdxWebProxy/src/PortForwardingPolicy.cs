@@ -131,9 +131,10 @@ namespace Obrotro.HdxWebProxy
         {
 
             DebugLogger.instance.Emit(Guid.Empty, "Registry override has changed", CdfMsgType.MESSAGE);
-            // Clearing the cache flag makes initializeRegistryKey close the cached key and reopen
-            // it, so a key created or deleted since the last read is picked up.
+            // Clearing the cached key forces initializeRegistryKey to reopen it, so a key created
+            // or deleted since the last read is picked up.
             o_isInitializeRegKey = false;
+            o_hKeyWebBrowserRedirection = null;
             updateInstance();
             notifyObservers();
         }

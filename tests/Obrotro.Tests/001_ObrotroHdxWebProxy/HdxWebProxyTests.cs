@@ -37,9 +37,10 @@ namespace Obrotro.Tests.Part001
 
         public void Dispose()
         {
-            if (m_proxy != null) { m_proxy.Kill(); m_proxy.WaitForExit(); }
-            m_socks.Kill();
-            m_socks.WaitForExit();
+            foreach (var p in new[] { m_socks, m_proxy })
+            {
+                if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(); }
+            }
             m_web.Stop();
             using (var key = Registry.LocalMachine.CreateSubKey(PolicyKey))
             {
