@@ -22,7 +22,7 @@ namespace AppDiskDNA
     /// EnumerateRegistryValues read the snapshot files each time they are called, in the old format
     /// unless ProtocolVersion is 2.
     /// </summary>
-    public sealed class AppDisk
+    public sealed class AppDisk : IDisposable
     {
         private const string APPDISKMETADATAXMLPATH = @"\AppDiskMetadata.xml";
         /// <summary>
@@ -86,13 +86,19 @@ namespace AppDiskDNA
         private AppDiskInventoryContext AppDiskInvContext;
 
         /// <summary>
+        /// Set by Open(Guid): an attached volume keeps its LayerDef folder in the MetaData folder
+        /// given as the layer path, where a mounted disk has it under ObrotroPvD.
+        /// </summary>
+        private bool VolumeLayout;
+
+        /// <summary>
         /// Must run before EnumerateNodes so that records are decoded as files, and so that files
         /// from an earlier call are not kept.
         /// </summary>
         private void SetFSContext(String invPath)
         {
             AppDiskInvContext.InvType = 0;
-            AppDiskInvContext.InvPath = invPath;
+            AppDiskInvContext.InvPath = VolumeLayout ? invPath.Replace(@"\ObrotroPvD", "") : invPath;
 
             AppDiskFiles.Clear();
         }
@@ -104,7 +110,7 @@ namespace AppDiskDNA
         private void SetRegContext(String invPath)
         {
             AppDiskInvContext.InvType = (int)InventoryTypes.INV_REG;
-            AppDiskInvContext.InvPath = invPath;
+            AppDiskInvContext.InvPath = VolumeLayout ? invPath.Replace(@"\ObrotroPvD", "") : invPath;
 
             AppDiskCurrentHiveValues.Clear();
         }
@@ -623,6 +629,25 @@ namespace AppDiskDNA
             return obj;
         }
 
+        /// <summary>
+        /// Opens the volume attached under %ProgramData%\Obrotro\AppDisks\Volumes\{guid}, whose
+        /// metadata and LayerDef folder lie in its MetaData folder.
+        /// </summary>
+        public static AppDisk Open(Guid volumeGuid)
+        {
+            AppDisk obj = Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro", "AppDisks", "Volumes", volumeGuid.ToString("B"), "MetaData"));
+            if (obj != null)
+                obj.VolumeLayout = true;
+            return obj;
+        }
+
+        /// <summary>
+        /// Each read opens and closes its own file, so nothing is held between calls.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+
         public AppDiskMetadata QueryMetadata()
         {
             return AppDiskMetadataInfo;
@@ -800,6 +825,11 @@ namespace AppDiskDNA
             }
 
             return registryValueinfo;
+        }
+
+        public List<AppDiskRegistryValueInfo> EnumerateRegistryValues(AppDiskRegistryValueInfo.AppDiskRegistryHive hive)
+        {
+            return EnumerateRegistryValues((int)hive);
         }
     }
 }

@@ -426,11 +426,19 @@ namespace AppDiskDNA
 
     public class AppDiskFileInfo
     {
+        /// <summary>
+        /// The file's state as the inventory stores it (FileStates).
+        /// </summary>
+        public enum AppDiskFileState
+        {
+            Ignore = (int)FileStates.FILE_STATE_IGNORE
+        }
+
         public string Name;
         public string Path;
         public string FullName;
         public long Size;
-        public int State;
+        public AppDiskFileState State;
 
         public AppDiskFileInfo(string name, string path, string fullName, long size, int state)
         {
@@ -438,15 +446,42 @@ namespace AppDiskDNA
             Path = path;
             FullName = fullName;
             Size = size;
-            State = state;
+            State = (AppDiskFileState)state;
         }
     }
 
     public class AppDiskRegistryValueInfo
     {
+        /// <summary>
+        /// One hive each, as a bit of the EnumerateRegistryValues mask.
+        /// </summary>
+        public enum AppDiskRegistryHive
+        {
+            Software = AppDiskRegistryHives.SOFTWARE_HIVE,
+            Security = AppDiskRegistryHives.SECURITY_HIVE,
+            SAM = AppDiskRegistryHives.SAM_HIVE,
+            System = AppDiskRegistryHives.SYSTEM_CCS_HIVE,
+            NtdllDefault = AppDiskRegistryHives.ALL_USERS_HIVE,
+            NtuserLocalService = AppDiskRegistryHives.S1519_HIVE,
+            NtuserNetworkService = AppDiskRegistryHives.S1520_HIVE
+        }
+
+        /// <summary>
+        /// The value's type as the inventory stores it (RegistryValueType).
+        /// </summary>
+        public enum AppDiskRegistryValueType
+        {
+            RegSz = (int)RegistryValueType.REG_SZ,
+            RegExpandSz = (int)RegistryValueType.REG_EXPAND_SZ,
+            RegBinary = (int)RegistryValueType.REG_BINARY,
+            RegDword = (int)RegistryValueType.REG_DWORD,
+            RegMultiSz = (int)RegistryValueType.REG_MULTI_SZ,
+            RegQword = (int)RegistryValueType.REG_QWORD
+        }
+
         public string Key;
         public string Name;
-        public int ValueType;
+        public AppDiskRegistryValueType ValueType;
         public int ValueSize;
         public int ValueState;
         public object Value;
@@ -455,7 +490,7 @@ namespace AppDiskDNA
         {
             Key = key;
             Name = name;
-            ValueType = valType;
+            ValueType = (AppDiskRegistryValueType)valType;
             ValueSize = valSize;
             ValueState = valueState;
             Value = val;

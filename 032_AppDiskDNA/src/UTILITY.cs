@@ -24,6 +24,22 @@ namespace AppDiskDNA
         DATA_REGVALUE = 5
     }
     
+    /// <summary>
+    /// Bits of the hives mask that EnumerateRegistryValues reads, one for each hive file.
+    /// </summary>
+    internal enum hiveType
+    {
+        HT_REG_USER = AppDiskRegistryHives.SOFTWARE_HIVE,
+        HT_REG_SECURITY = AppDiskRegistryHives.SECURITY_HIVE,
+        HT_REG_SAM = AppDiskRegistryHives.SAM_HIVE,
+        HT_REG_SYSTEM = AppDiskRegistryHives.SYSTEM_CCS_HIVE,
+        HT_REG_SCHEMA = AppDiskRegistryHives.SCHEMA_HIVE,
+        HT_REG_COMPONENTS = AppDiskRegistryHives.COMPONENTS_HIVE,
+        HT_REG_DEFAULT = AppDiskRegistryHives.ALL_USERS_HIVE,
+        HT_REG_S19 = AppDiskRegistryHives.S1519_HIVE,
+        HT_REG_S20 = AppDiskRegistryHives.S1520_HIVE
+    }
+
     internal enum FileStates
     {
         FILE_STATE_IGNORE = 0,

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using Mono.Cecil;
-using BriveTor.ASM.Tools.Utilities;
 using System.Runtime.InteropServices;
 
 namespace BriveTor.ASM.Tools.PEDotNumper

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BriveTor.ASM.Tools.PEDotNumper.MethodParams;
-using BriveTor.ASM.Tools.Utilities;
 using Mono.Cecil;
 
 namespace BriveTor.ASM.Tools.PEDotNumper

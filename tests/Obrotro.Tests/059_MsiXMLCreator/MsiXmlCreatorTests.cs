@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml.Linq;
+using Obrotro.Tests.Part032;
+using Xunit;
+
+namespace Obrotro.Tests.Part059
+{
+    [Collection("AppDisk programs")]
+    public class MsiXmlCreatorTests
+    {
+        static int Main(params string[] args)
+        {
+            return (int)typeof(MsiXMLCreator.MSISchemaDefinition).Assembly.EntryPoint.Invoke(null, new object[] { args });
+        }
+
+        [Fact]
+        public void WritesTheMsiTablesFileDetailsAndPeDetailsOfAnAppDisk()
+        {
+            var dir = AppDiskSample.NewDir();
+            var root = Path.Combine(dir, "E:");
+            var output = Path.Combine(dir, "out");
+            AppDiskSample.Lay("v1", root);
+            // The listed files, as the program joins them onto the root; lib.dll is a real PE.
+            File.WriteAllText(Path.Combine(root, @"\Program Files\Demo\demo.txt"), "hello\n");
+            File.Copy(typeof(AppDiskDNA.AppDisk).Assembly.Location, Path.Combine(root, @"\Program Files\Demo\lib.dll"));
+
+            // PEDumper.exe is started from the program's own folder, which the runner shadow-copies.
+            var tool = Path.Combine(Path.GetDirectoryName(typeof(MsiXMLCreator.MSISchemaDefinition).Assembly.Location), "PEDumper.exe");
+            if (!File.Exists(tool))
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PEDumper.exe"), tool);
+
+            Assert.Equal(0, Main(root, output));
+
+            foreach (var name in new[] { "MSITables.xml", "MSIUnknown.xml", "PEDetails.xml" })
+                using (var gz = new GZipStream(File.OpenRead(Path.Combine(output, name + ".gz")), CompressionMode.Decompress))
+                    Assert.Equal(File.ReadAllText(Path.Combine(output, name)), new StreamReader(gz).ReadToEnd());
+
+            var tables = XDocument.Load(Path.Combine(output, "MSITables.xml")).Root;
+            Assert.Equal(new[] { "Demo", "7", "#x010203" }, tables.Elements("Registry").Select(r => (string)r.Element("Value")));
+            Assert.Equal(@"SOFTWARE\\Obrotro\AppDiskDemo", (string)tables.Element("Registry").Element("Key"));
+            Assert.Equal(new[] { @"\Program Files\Demo\demo.txt", @"\Program Files\Demo\lib.dll" }.Select(Path.GetFileName), tables.Elements("File").Select(r => (string)r.Element("FileName")));
+
+            var details = XDocument.Load(Path.Combine(output, "FileDetails.xml")).Descendants("File");
+            Assert.Equal("b1946ac92492d2347c6235b4d2611184", (string)details.First().Attribute("hash"));
+
+            var lib = XDocument.Load(Path.Combine(output, "PEDetails.xml")).Descendants("File").Single(f => ((string)f.Attribute("name")).EndsWith("lib.dll"));
+            Assert.Equal("_CorDllMain", (string)lib.Descendants("SourceFile").Single(s => (string)s.Attribute("name") == "mscoree.dll").Element("Import").Attribute("name"));
+        }
+
+        [Fact]
+        public void NoArgumentsPrintTheUsageAndReturnOne()
+        {
+            var console = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            try { Assert.Equal(1, Main()); }
+            finally { Console.SetOut(console); }
+            Assert.Contains("source [destination]", text.ToString());
+        }
+    }
+}
