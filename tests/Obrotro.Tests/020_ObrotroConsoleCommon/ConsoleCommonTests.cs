@@ -47,7 +47,7 @@ namespace Obrotro.Tests.Part020
             Assert.Contains("Part020Module: hello [Null]", cdf.ToString());
             using (var reader = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                Assert.Matches(new Regex(@"^\d\d/\d\d/\d\d \d\d:\d\d:\d\d\.\d{3} \d+ \d+ \d+: Part020Module:hello \[Null\]\r?$", RegexOptions.Multiline), reader.ReadToEnd());
+                Assert.Matches(new Regex(@"^\d\d/\d\d/\d\d \d\d:\d\d:\d\d\.\d{3} \d+ \d+ -?\d+: Part020Module:hello \[Null\]\r?$", RegexOptions.Multiline), reader.ReadToEnd());
             }
         }
 

@@ -53,11 +53,11 @@ namespace Obrotro.Tests.Part059
         [Fact]
         public void NoArgumentsPrintTheUsageAndReturnOne()
         {
-            var console = Console.Out;
+            var console = System.Console.Out;
             var text = new StringWriter();
-            Console.SetOut(text);
+            System.Console.SetOut(text);
             try { Assert.Equal(1, Main()); }
-            finally { Console.SetOut(console); }
+            finally { System.Console.SetOut(console); }
             Assert.Contains("source [destination]", text.ToString());
         }
     }
