@@ -39,7 +39,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     // The index used here is the monitor ID that the enumerators store, so this
                     // only lines up when monitor IDs equal list positions. For example, IDs 0 and
@@ -61,7 +61,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     return _thinwire.Component.SessionInfo.Monitors[((int)_monitorId)].IsPrimary;
                 }
@@ -80,7 +80,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     return _thinwire.Component.SessionInfo.Monitors[((int)_monitorId)].left;
                 }
@@ -99,7 +99,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     return _thinwire.Component.SessionInfo.Monitors[((int)_monitorId)].right;
                 }
@@ -118,7 +118,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     return _thinwire.Component.SessionInfo.Monitors[((int)_monitorId)].top;
                 }
@@ -137,7 +137,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     return _thinwire.Component.SessionInfo.Monitors[((int)_monitorId)].bottom;
                 }
@@ -158,7 +158,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     return _thinwire.Component.SessionInfo.Monitors[((int)_monitorId)].HardwareEncodeInUse;
                 }
@@ -176,7 +176,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     return _thinwire.Component.SessionInfo.Monitors[((int)_monitorId)].HardwareEncodeCurrent;
                 }
@@ -198,7 +198,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     return _thinwire.Component.SessionInfo.Monitors[((int)_monitorId)].CaptureMethod.ToString();
                 }
@@ -216,7 +216,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     // Returns null rather than an empty string when the monitor cannot be
                     // resolved, so clients can tell "unknown" apart from a blank vendor.
@@ -238,7 +238,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     // The same monitor supplies both the configured codec and the current codec;
                     // the string argument picks which of the two CodecIdString formats.
@@ -258,7 +258,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     _thinwire.Component.SessionInfo != null &&
                     _thinwire.Component.SessionInfo.Monitors != null &&
                     _thinwire.Component.SessionInfo.Monitors.Count > 0 &&
-                    (((ulong)(_monitorId)) < _thinwire.Component.SessionInfo.Monitors.Count))
+                    (((ulong)(_monitorId)) < (ulong)_thinwire.Component.SessionInfo.Monitors.Count))
                 {
                     return _thinwire.Component.SessionInfo.Monitors[((int)_monitorId)].CodecIdString("VideoCodecTypeCurrent");
                 }

@@ -7,7 +7,6 @@ namespace Obrotro.HDX.WMI.Provider.VC
     using System;
     using System.Management;
     using System.Reflection;
-    using Obrotro.Gpfx;
 
     /// <summary>
     /// Common Drive Manager

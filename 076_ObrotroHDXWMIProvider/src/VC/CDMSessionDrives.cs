@@ -1,4 +1,3 @@
-using Obrotro.GroupPolicy.WDsettings;
 using Obrotro.Ica;
 using System;
 using System.Collections.Generic;

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
-using Obrotro.Multimedia;
 using Obrotro.Utils.Diagnostics;
 using Microsoft.Win32;
 using Obrotro.Common;
-using Obrotro.Utils.Logger;
 using System.Reflection;
 
 namespace Obrotro.HDX.WMI.Provider.VC

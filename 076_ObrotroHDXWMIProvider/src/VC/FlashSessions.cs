@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
-using Obrotro.Utils.Structs;
 
 namespace Obrotro.HDX.WMI.Provider.VC
 {

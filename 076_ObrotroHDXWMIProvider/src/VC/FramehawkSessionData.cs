@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Obrotro.Utils.Kernel32;
 using Obrotro.HDX.WMI.Provider.VC;
-using Obrotro.GroupPolicy.WDsettings;
 using Obrotro.Ica;
 using System.Collections.Generic;
 

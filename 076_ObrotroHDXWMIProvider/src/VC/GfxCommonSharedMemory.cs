@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using Obrotro.Utils.Kernel32;
 using Obrotro.HDX.WMI.Provider.VC;
-using Obrotro.GroupPolicy.WDsettings;
 using Obrotro.Ica;
 using Obrotro.GroupPolicy;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obrotro.Multimedia;
 using Obrotro.Utils.Diagnostics;
 using Microsoft.Win32;
 using Obrotro.Common;

@@ -1,5 +1,5 @@
-using Obrotro.GroupPolicy.PrintingPolicies;
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace Obrotro.HDX.WMI.Provider.VC
@@ -94,6 +94,29 @@ namespace Obrotro.HDX.WMI.Provider.VC
         /// <summary>
         /// Close handle
         /// </summary>
+        /// <summary>
+        /// The session records after the header, each with its printers' names.
+        /// </summary>
+        public PrinterSessionInfo[] GetData()
+        {
+            CTXSHAREDMEM_HEADER header = (CTXSHAREDMEM_HEADER)Marshal.PtrToStructure(pBuffer, typeof(CTXSHAREDMEM_HEADER));
+            PrinterSessionInfo[] sessions = new PrinterSessionInfo[header.nEntries];
+            int recordSize = Marshal.SizeOf(typeof(SESSION_PRINTERS_PROPERTIES));
+            int printersOffset = Marshal.OffsetOf(typeof(SESSION_PRINTERS_PROPERTIES), "printer0").ToInt32();
+            for (int i = 0; i < sessions.Length; i++)
+            {
+                IntPtr record = new IntPtr(pBuffer.ToInt64() + Marshal.SizeOf(header) + (long)i * recordSize);
+                SESSION_PRINTERS_PROPERTIES data = (SESSION_PRINTERS_PROPERTIES)Marshal.PtrToStructure(record, typeof(SESSION_PRINTERS_PROPERTIES));
+                sessions[i] = new PrinterSessionInfo { SessionID = data.SessionId, InUse = data.bInUse == 1, SequenceNumber = data.SequenceNumber, Count = data.count, Printers = new List<PrinterDeviceInfo>() };
+                for (uint p = 0; p < data.count && p < MAX_PRINTERS; p++)
+                {
+                    IntPtr name = new IntPtr(record.ToInt64() + printersOffset + p * Marshal.SizeOf(typeof(PrinterInfo)));
+                    sessions[i].Printers.Add(new PrinterDeviceInfo { PrinterID = p, PrinterName = Marshal.PtrToStringUni(name) });
+                }
+            }
+            return sessions;
+        }
+
         public void Detach()
         {
             if (IntPtr.Zero != pBuffer)

@@ -96,6 +96,50 @@ namespace Obrotro.HDX.WMI.Provider.VC
         /// <summary>
         /// <see cref="SharedMemory.Detach" />
         /// </summary>
+        /// <summary>
+        /// The session records after the header, each with its readers.
+        /// </summary>
+        public SmartCardSessionInfo[] GetData()
+        {
+            CTXSHAREDMEM_HEADER header = (CTXSHAREDMEM_HEADER)Marshal.PtrToStructure(pBuffer, typeof(CTXSHAREDMEM_HEADER));
+            SmartCardSessionInfo[] sessions = new SmartCardSessionInfo[header.nEntries];
+            int recordSize = Marshal.SizeOf(typeof(SCardInstSessionProperties));
+            int readerSize = Marshal.SizeOf(typeof(SCardInstReader));
+            int readersOffset = Marshal.OffsetOf(typeof(SCardInstSessionProperties), "reader0").ToInt32();
+            for (int i = 0; i < sessions.Length; i++)
+            {
+                IntPtr record = new IntPtr(pBuffer.ToInt64() + Marshal.SizeOf(header) + (long)i * recordSize);
+                SCardInstSessionProperties data = (SCardInstSessionProperties)Marshal.PtrToStructure(record, typeof(SCardInstSessionProperties));
+                SmartCardDeviceInfo[] readers = new SmartCardDeviceInfo[Math.Max(0, Math.Min(data.numReaders, SCardInstMaxReaders))];
+                for (int r = 0; r < readers.Length; r++)
+                {
+                    IntPtr reader = new IntPtr(record.ToInt64() + readersOffset + (long)r * readerSize);
+                    SCardInstReader info = (SCardInstReader)Marshal.PtrToStructure(reader, typeof(SCardInstReader));
+                    byte[] atr = new byte[Math.Min(info.atrSize, (uint)SCardInstMaxAtrSize)];
+                    Marshal.Copy(new IntPtr(reader.ToInt64() + Marshal.OffsetOf(typeof(SCardInstReader), "atr").ToInt64()), atr, 0, atr.Length);
+                    readers[r] = new SmartCardDeviceInfo
+                    {
+                        UpdateSeqNumber = info.updateSeqNumber,
+                        ReaderName = Marshal.PtrToStringUni(new IntPtr(reader.ToInt64() + Marshal.OffsetOf(typeof(SCardInstReader), "readerName").ToInt64())),
+                        StateBitMask = (Obrotro.HDX.WMI.Provider.Interop.SmartCardState)info.stateBitMask,
+                        Atr = atr,
+                    };
+                }
+                sessions[i] = new SmartCardSessionInfo
+                {
+                    Readers = readers,
+                    SessionID = data.SessionId,
+                    InUse = data.bInUse == 1,
+                    SequenceNumber = data.SequenceNumber,
+                    NumExecutedSCardCalls = data.numExecutedSCardCalls,
+                    NumPendingGetStatusChanges = data.numPendingGetStatusChanges,
+                    NumPendingTransactions = data.numPendingTransactions,
+                    NumPendingResourceManagerQueryRunnings = data.numPendingResourceManagerQueryRunnings,
+                };
+            }
+            return sessions;
+        }
+
         public void Detach()
         {
             // Unmap the view before closing the section handle. Resetting both fields lets Attach

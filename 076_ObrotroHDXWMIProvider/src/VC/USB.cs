@@ -9,7 +9,6 @@ using Obrotro.Utils.Kernel32;
 using Obrotro.GroupPolicy.GpfxObjects;
 using Obrotro.GroupPolicy;
 using GpAccessors;
-using GpOperations;
 using Obrotro.HDX.WMI.Provider.Interop;
 
 namespace Obrotro.HDX.WMI.Provider.VC

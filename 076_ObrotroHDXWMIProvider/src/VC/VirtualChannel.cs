@@ -10,7 +10,6 @@ using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
 using Obrotro.GroupPolicy.GpfxObjects;
 using Obrotro.ICA;
-using GpOperations;
 using GpAccessors;
 using Obrotro.HDX.WMI.Provider.Interop;
 #endregion
@@ -104,6 +103,14 @@ namespace Obrotro.HDX.WMI.Provider.VC
         }
         #endregion      
         #region protected functions
+        /// <summary>
+        /// Init of a vc with no service behind it
+        /// </summary>
+        protected void Init(string virtualChannelName, string vcInternalName, UInt32 sessionId)
+        {
+            Init(virtualChannelName, vcInternalName, null, sessionId);
+        }
+
         /// <summary>
         /// Reads the service status, the policy and the component state of the vc
         /// </summary>

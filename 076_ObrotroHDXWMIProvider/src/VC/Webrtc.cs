@@ -7,7 +7,6 @@ using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
 using Obrotro.GroupPolicy.GpfxObjects;
 using Obrotro.ICA;
-using GpOperations;
 #endregion
 namespace Obrotro.HDX.WMI.Provider.VC
 {
