@@ -11,7 +11,7 @@ namespace GfxStatusIndicator
     *
     * Wrapper class for CCtxExceptionHandlerLibrary.
     *************************************************************************/
-    public class CCtxExceptionHandlerLibrary : CCtxExceptionHandlerInterface
+    public class CCtxExceptionHandlerLibrary : CGalretiaExceptionHandlerInterface
     {
         /// <summary>
         /// The key is read from HKEY_LOCAL_MACHINE, so the DLL location is set per machine rather

@@ -125,7 +125,7 @@ namespace GfxStatusIndicator
             try
             {
                 Obrotro.Diagnostics.Trace trace = GfxStatusIndicatorTracer.Cdf;
-                trace.TraceMsg("String content from CTX_PICA_STOP is %s", disconnectSessionEventName);
+                trace.TraceMsg("String content from CTX_PICA_STOP is {0}", disconnectSessionEventName);
                 // OpenExisting throws when the event has not been created yet. That failure is
                 // only logged.
                 disconnectSessionEvent = EventWaitHandle.OpenExisting(disconnectSessionEventName);

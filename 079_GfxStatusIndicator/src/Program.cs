@@ -13,7 +13,7 @@ namespace GfxStatusIndicator
     static class Program
     {
         public static Int32 sessionID = 0;
-        private static CGalretiaExceptionHandlerLibrary galretiaEHLib = null;
+        private static CCtxExceptionHandlerLibrary galretiaEHLib = null;
         public static Process ctxgfxProcess;
 
         [STAThread]
@@ -28,7 +28,7 @@ namespace GfxStatusIndicator
                ctxgfxProcess = Process.GetProcessById(ctxgfxPID);
                sessionID = ctxgfxProcess.SessionId;
                 // Enable exception handler
-                galretiaEHLib = new CGalretiaExceptionHandlerLibrary();
+                galretiaEHLib = new CCtxExceptionHandlerLibrary();
                 // Session 0 is the services session and has no desktop for a tray icon.
                 if (sessionID == 0)
                 {
@@ -78,12 +78,10 @@ namespace GfxStatusIndicator
         {
             // logic for stopping tool from loading even when ICA is about to disconnect
             EventWaitHandle myEvent = null;
-            string eventName = string.Format(@"Global\GALRETIA_PICA_STOP_LLINDICATOR_{0}", sessionID);
+            string eventName = string.Format(@"Global\CTX_PICA_STOP_LLINDICATOR_{0}", sessionID);
             try
             {
-                // The format uses %s, not {0}, so the event name may not be substituted into the
-                // message.
-                GfxStatusIndicatorTracer.Cdf.TraceMsg("String content from GALRETIA_PICA_STOP is %s", eventName);
+                GfxStatusIndicatorTracer.Cdf.TraceMsg("String content from CTX_PICA_STOP is {0}", eventName);
                 myEvent = EventWaitHandle.OpenExisting(eventName);
                 myEvent.Close();
             }
