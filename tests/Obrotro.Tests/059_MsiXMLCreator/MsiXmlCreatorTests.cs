@@ -27,11 +27,6 @@ namespace Obrotro.Tests.Part059
             File.WriteAllText(Path.Combine(root, @"\Program Files\Demo\demo.txt"), "hello\n");
             File.Copy(typeof(AppDiskDNA.AppDisk).Assembly.Location, Path.Combine(root, @"\Program Files\Demo\lib.dll"));
 
-            // PEDumper.exe is started from the program's own folder, which the runner shadow-copies.
-            var tool = Path.Combine(Path.GetDirectoryName(typeof(MsiXMLCreator.MSISchemaDefinition).Assembly.Location), "PEDumper.exe");
-            if (!File.Exists(tool))
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PEDumper.exe"), tool);
-
             Assert.Equal(0, Main(root, output));
 
             foreach (var name in new[] { "MSITables.xml", "MSIUnknown.xml", "PEDetails.xml" })

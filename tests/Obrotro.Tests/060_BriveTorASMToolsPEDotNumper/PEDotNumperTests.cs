@@ -28,10 +28,6 @@ namespace Obrotro.Tests.Part060
                     new XElement("Imports", new XElement("SourceFile", new XAttribute("name", "mscoree.dll"), new XElement("Import", new XAttribute("name", "_CorExeMain")))),
                     new XElement("Exports")))).Save(xml);
 
-            // The kernel32 stand-in is looked up beside the program, which the runner shadow-copies.
-            var standIn = Path.Combine(Path.GetDirectoryName(typeof(BriveTor.ASM.Tools.PEDotNumper.ExclusionFilter).Assembly.Location), "libpedotnumper_kernel32.so");
-            if (!File.Exists(standIn))
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpedotnumper_kernel32.so"), standIn);
             var cwd = Directory.GetCurrentDirectory();
             object code;
             // The output value as a separate argument, the form the VDA plug-in passes.
