@@ -260,7 +260,7 @@ namespace Obrotro.HdxWebProxy
                 // Records that proxy authentication is enabled for this session, grouped by client
                 // type.
                 SessionParametersAccessors sp = new SessionParametersAccessors(Program.sessionID);
-                string galretiaSessionKey = sp.GalretiaSessionKey;
+                string galretiaSessionKey = sp.CtxSessionKey;
                 int clientProductId = sp.ClientProductId;
 
                 GalretiaCeipProv m_CeipProv = new GalretiaCeipProv();

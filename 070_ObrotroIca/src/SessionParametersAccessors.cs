@@ -662,11 +662,11 @@ namespace Obrotro.Ica
         }
         
         [Obrotro.GroupPolicy.Accessors.PolicySettingsBase.PolicySetting(Phase = PolicySettingsBase.Phase.LoadTime, Path = @"", Value = "CtxSessionKey", BasePath = @"Software\Obrotro\Ica\Session", Default = "")]
-		public string GalretiaSessionKey
+		public string CtxSessionKey
         {
             get
             {
-                return this.FindSetting<string>("GalretiaSessionKey");
+                return this.FindSetting<string>("CtxSessionKey");
             }
         }
         

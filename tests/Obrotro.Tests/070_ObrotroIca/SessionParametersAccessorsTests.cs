@@ -21,7 +21,7 @@ namespace Obrotro.Tests.Part070
             {
                 var settings = new SessionParametersAccessors(key);
                 Assert.Equal("S-1-5-21-1", settings.UserSid);
-                Assert.Equal("abc", settings.GalretiaSessionKey);
+                Assert.Equal("abc", settings.CtxSessionKey);
                 Assert.True(settings.InternetClient);
                 Assert.Equal(0, new SessionParametersAccessors(PolicyValues.Session).ClientProductId);
             }
