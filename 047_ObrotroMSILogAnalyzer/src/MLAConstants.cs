@@ -12,7 +12,7 @@ namespace Obrotro.MSILogAnalyzer
 
         //MLA Cloud Urls
         public const string UploadServiceAddress = "https://cis-staging.vendor.example/";
-        public static Uri MLASecureUpdateUrl = new Uri("https://updates.vendor.example/supportabilitytools/msiloganalyzer/msiloganalyzerversion.xml");
+        public static Uri MLASecureUpdateUrl = new Uri(System.Configuration.ConfigurationManager.AppSettings["MLASecureUpdateUrl"] ?? "https://updates.vendor.example/supportabilitytools/msiloganalyzer/msiloganalyzerversion.xml");
         public static Uri UploadServiceBTSUrl = new Uri("https://cis-daily.vendor-internal.example");
         public static Uri UploadServiceRttfUrl = new Uri("https://rttf-daily.vendor-internal.example");
 

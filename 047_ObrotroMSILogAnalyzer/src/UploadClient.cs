@@ -25,6 +25,12 @@ namespace Obrotro.MSILogAnalyzer
                 // The host is resolved once and cached in _hostname. The order is the
                 // DefaultRttfHost app setting, then DefaultUriHost if that setting is empty or
                 // cannot be read.
+                // An UploadUri app setting names the whole address instead.
+                string configuredUri = System.Configuration.ConfigurationManager.AppSettings["UploadUri"];
+                if (!string.IsNullOrEmpty(configuredUri))
+                {
+                    return new Uri(configuredUri);
+                }
                 if (string.IsNullOrEmpty(_hostname))
                 {
                     try

@@ -10,8 +10,8 @@ namespace ConfigRemoteMgmt
     class Firewall
     {
         /// <summary>
-        /// CLSID of the firewall manager object; GetFirewallManager activates it by CLSID while the
-        /// other objects are created from ProgIDs.
+        /// CLSID and ProgIDs of the firewall objects; the code builds them through their coclass
+        /// interfaces (new NetFwMgr() and so on).
         /// </summary>
         const string CLSID_FIREWALL_MANAGER = "{304CE942-6E39-40D8-943A-B913C40C9CD4}";
         const string PROGID_AUTHORIZED_APPLICATION = "HNetCfg.FwAuthorizedApplication";
@@ -20,8 +20,7 @@ namespace ConfigRemoteMgmt
 
         static INetFwMgr GetFirewallManager()
         {
-            Type objectType = Type.GetTypeFromCLSID(new Guid(CLSID_FIREWALL_MANAGER));
-            return Activator.CreateInstance(objectType) as INetFwMgr;
+            return new NetFwMgr();
         }
 
 
@@ -42,8 +41,7 @@ namespace ConfigRemoteMgmt
         /// </summary>
         public bool AuthorizeApplication(string title, string applicationPath, NET_FW_SCOPE_ scope, NET_FW_IP_VERSION_ ipVersion)
         {
-            Type objectType = Type.GetTypeFromProgID(PROGID_AUTHORIZED_APPLICATION);
-            INetFwAuthorizedApplication auth = Activator.CreateInstance(objectType) as INetFwAuthorizedApplication;
+            INetFwAuthorizedApplication auth = new NetFwAuthorizedApplication();
             INetFwMgr mgr = GetFirewallManager();
 
             try
@@ -71,8 +69,7 @@ namespace ConfigRemoteMgmt
         /// </summary>
         public bool GloballyOpenPort(string title, int portNo, NET_FW_SCOPE_ scope, NET_FW_IP_PROTOCOL_ protocol, NET_FW_IP_VERSION_ ipVersion)
         {
-            Type objectType = Type.GetTypeFromProgID(PROGID_OPEN_PORT);
-            INetFwOpenPort objectPort = Activator.CreateInstance(objectType) as INetFwOpenPort;
+            INetFwOpenPort objectPort = new NetFwOpenPort();
             INetFwMgr mgr = GetFirewallManager();
 
             try
@@ -102,8 +99,7 @@ namespace ConfigRemoteMgmt
         public void EnableRules(string ruleName)
         {
             INetFwMgr m = GetFirewallManager();
-            Type objectType = Type.GetTypeFromProgID(PROGID_POLICY2);
-            INetFwPolicy2 _netFwPolicy2 = Activator.CreateInstance(objectType) as INetFwPolicy2;
+            INetFwPolicy2 _netFwPolicy2 = new NetFwPolicy2();
 
             INetFwRules _rules = _netFwPolicy2.Rules;
 
@@ -119,8 +115,7 @@ namespace ConfigRemoteMgmt
 
         public bool EnableGroupRules(string groupName)
         {
-            Type objectType = Type.GetTypeFromProgID(PROGID_POLICY2);
-            INetFwPolicy2 _netFwPolicy2 = Activator.CreateInstance(objectType) as INetFwPolicy2;
+            INetFwPolicy2 _netFwPolicy2 = new NetFwPolicy2();
 
             try
             {

@@ -10,7 +10,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
-using Interop.NetFwTypeLib;
+using NetFwTypeLib;
 using Microsoft.Win32;
 
 namespace ConfigRemoteMgmt

@@ -1,0 +1,7 @@
+namespace Obrotro.MSILogAnalyzer
+{
+    public interface ICommandLine
+    {
+        void Process(string[] args);
+    }
+}

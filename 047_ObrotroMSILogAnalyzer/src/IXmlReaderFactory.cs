@@ -1,0 +1,9 @@
+using System.Xml;
+
+namespace Obrotro.MSILogAnalyzer
+{
+    public interface IXmlReaderFactory
+    {
+        XmlReader Create();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Obrotro.MSILogAnalyzer
+{
+    public enum InstallType
+    {
+        Install,
+        Remove,
+        Upgrade
+    }
+}

@@ -1,0 +1,91 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Security.AccessControl;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Obrotro.Tests.Part077
+{
+    /// <summary>
+    /// ConfigRemoteMgmt's Main on the machine registry (Mono's). Main runs in this process, so the
+    /// registry reads see its writes; its switch flags are cleared before each run, as in a new process.
+    /// </summary>
+    [Collection("Machine registry")]
+    public class ConfigRemoteMgmtTests
+    {
+        private const string AppId = @"HKEY_CLASSES_ROOT\AppID\{F8FD03A6-DDD9-4C1B-84EE-58159476A0D7}";
+        private const string RemoteAssistance = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Remote Assistance";
+        private const string Policies = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
+
+        private static int Main(params string[] args)
+        {
+            Type program = Assembly.Load("ConfigRemoteMgmt").GetType("ConfigRemoteMgmt.Program");
+            program.GetField("actions", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0);
+            program.GetField("UserOrGroupName", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            return (int)program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { args });
+        }
+
+        private static CommonAce FirstAce(string permission)
+        {
+            return (CommonAce)new RawSecurityDescriptor((byte[])Registry.GetValue(AppId, permission, null), 0).DiscretionaryAcl[0];
+        }
+
+        [Fact]
+        public void ConfigRa_SetsPoliciesAndGivesAdministratorsDcomRights()
+        {
+            var system = new RawSecurityDescriptor("O:BAG:BAD:(A;;0x1f;;;SY)");
+            var binary = new byte[system.BinaryLength];
+            system.GetBinaryForm(binary, 0);
+            Registry.SetValue(AppId, "LaunchPermission", binary);
+            Registry.SetValue(AppId, "AccessPermission", binary);
+            Registry.SetValue(RemoteAssistance, "fAllowToGetHelp", 0);
+
+            Main("/configra");
+
+            Assert.Equal(1, Registry.GetValue(RemoteAssistance, "fAllowToGetHelp", null));
+            Assert.Equal(0, Registry.GetValue(RemoteAssistance, "fUseMailto", null));
+            Assert.Equal("S-1-5-32-544", FirstAce("LaunchPermission").SecurityIdentifier.Value);
+            Assert.Equal(21, FirstAce("LaunchPermission").AccessMask);
+            Assert.Equal(5, FirstAce("AccessPermission").AccessMask);
+        }
+
+        // Each run here stops at a step that fails: the Remote Assistance DCOM AppID value is missing,
+        // the WinRM service can't be stopped, the account can't be looked up. The token filter policy
+        // that the WinRM steps raise for the run is put back.
+        [Theory]
+        [InlineData("/configra")]
+        [InlineData("/configwinrm")]
+        [InlineData("/configwinrmuser", "bob", "/all")]
+        [InlineData("/removewinrmuser", "bob")]
+        public void FailingStep_Returns1(params string[] args)
+        {
+            using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"AppID\{F8FD03A6-DDD9-4C1B-84EE-58159476A0D7}"))
+            {
+                key.DeleteValue("LaunchPermission", false);
+            }
+            Registry.SetValue(Policies, "LocalAccountTokenFilterPolicy", 0);
+
+            Assert.Equal(1, Main(args));
+            Assert.Equal(0, Registry.GetValue(Policies, "LocalAccountTokenFilterPolicy", null));
+        }
+
+        [Fact]
+        public void UnknownSwitch_ShowsHelpAndReturns1()
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConfigRemoteMgmt.exe") + "\" /bogus")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true
+            };
+            using (var p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+
+                Assert.Contains("Usage: ConfigRemoteMgmt.exe", output);
+                Assert.Equal(1, p.ExitCode);
+            }
+        }
+    }
+}
