@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 
-namespace Obrotro.MetaInstaller
+namespace Obrotro.Fma.Sdk.Utilities.Config
 {       
     /// <summary>
     /// Wraps the Windows HTTP Server API URL reservation (URL ACL) configuration. Each public call
     /// re-reads the system's reservations, so no list is cached between calls. Dispose ends the API
     /// session.
     /// </summary>
-    public class HttpApi : IDisposable
+    public partial class HttpApi : IDisposable
     {
         private bool initialized;
 
@@ -206,7 +206,7 @@ namespace Obrotro.MetaInstaller
         }
 
         // Get the next url reservation or null if there are none left
-        private static string GetNextUrl(uint token)
+        private static string GetNextUrl(uint token, IDictionary<string, string> sddls = null)
         {
             NativeMethods.HTTP_SERVICE_CONFIG_URLACL_QUERY inputQueryConfig = new NativeMethods.HTTP_SERVICE_CONFIG_URLACL_QUERY();
             inputQueryConfig.QueryDesc = NativeMethods.HTTP_SERVICE_CONFIG_QUERY_TYPE.HttpServiceConfigQueryNext;
@@ -258,6 +258,7 @@ namespace Obrotro.MetaInstaller
                     NativeMethods.HTTP_SERVICE_CONFIG_URLACL_SET outputConfig = (NativeMethods.HTTP_SERVICE_CONFIG_URLACL_SET)Marshal.PtrToStructure(pOutputConfigInfo, typeof(NativeMethods.HTTP_SERVICE_CONFIG_URLACL_SET));
                     // UrlPrefix is copied into a managed string here, before the finally block
                     // frees the native buffer it points into.
+                    if (sddls != null) sddls[outputConfig.KeyDesc.UrlPrefix] = outputConfig.ParamDesc.StringSecurityDescriptor;
                     return outputConfig.KeyDesc.UrlPrefix;
                 }
                 else if (result == NativeMethods.ERROR_NO_MORE_ITEMS)

@@ -50,6 +50,7 @@ namespace NetFwTypeLib
     public interface INetFwAuthorizedApplications : IEnumerable
     {
         void Add(INetFwAuthorizedApplication app);
+        void Remove(string imageFileName);
     }
 
     public interface INetFwOpenPort
@@ -64,6 +65,7 @@ namespace NetFwTypeLib
     public interface INetFwOpenPorts : IEnumerable
     {
         void Add(INetFwOpenPort port);
+        void Remove(int portNumber, NET_FW_IP_PROTOCOL_ ipProtocol);
     }
 
     public interface INetFwService
@@ -128,8 +130,17 @@ namespace NetFwTypeLib
         public IEnumerator GetEnumerator() { return list.ToList().GetEnumerator(); }
     }
 
-    internal class Applications : Items<INetFwAuthorizedApplication>, INetFwAuthorizedApplications { internal Applications() : base(Store.Applications) { } }
-    internal class Ports : Items<INetFwOpenPort>, INetFwOpenPorts { internal Ports() : base(Store.Ports) { } }
+    internal class Applications : Items<INetFwAuthorizedApplication>, INetFwAuthorizedApplications
+    {
+        internal Applications() : base(Store.Applications) { }
+        public void Remove(string imageFileName) { Store.Applications.RemoveAll(a => string.Equals(a.ProcessImageFileName, imageFileName, System.StringComparison.OrdinalIgnoreCase)); }
+    }
+
+    internal class Ports : Items<INetFwOpenPort>, INetFwOpenPorts
+    {
+        internal Ports() : base(Store.Ports) { }
+        public void Remove(int portNumber, NET_FW_IP_PROTOCOL_ ipProtocol) { Store.Ports.RemoveAll(p => p.Port == portNumber && p.Protocol == ipProtocol); }
+    }
     internal class Services : Items<INetFwService>, INetFwServices { internal Services() : base(Store.Services) { } }
     internal class Rules : Items<INetFwRule>, INetFwRules { internal Rules() : base(Store.Rules) { } }
 
