@@ -2,11 +2,14 @@
 // HNetCfg.FwAuthorizedApplication, HNetCfg.FWOpenPort). Under Mono there is no COM, so each coclass
 // interface names a managed class: `new NetFwMgr()` builds it. All objects share one in-process
 // firewall (Store) that keeps the rules, open ports, applications and services, and answers the
-// checks from them. Only the members the callers use are here.
+// checks from them. Only the members the callers use are here. The firewall's service, MpsSvc, is entered in
+// Mono's registry by Store.RegisterService, which the service-manager stand-in (stubs/System.ServiceProcess)
+// calls when it starts, so that the firewall counts as installed and running there.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Microsoft.Win32;
 
 namespace NetFwTypeLib
 {
@@ -118,6 +121,16 @@ namespace NetFwTypeLib
         public static readonly List<INetFwOpenPort> Ports = new List<INetFwOpenPort>();
         public static readonly List<INetFwService> Services = new List<INetFwService>();
         public static readonly List<INetFwRule> Rules = new List<INetFwRule>();
+
+        /// <summary>Enters the firewall's service under the services key, automatic start (2), if absent (no Start value).</summary>
+        public static void RegisterService()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\MpsSvc"))
+            {
+                if (key.GetValue("Start") == null)
+                    key.SetValue("Start", 2);
+            }
+        }
     }
 
     internal class Items<T> : IEnumerable

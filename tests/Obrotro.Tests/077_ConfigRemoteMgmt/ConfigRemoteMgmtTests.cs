@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Security.AccessControl;
 using Microsoft.Win32;
+using NetFwTypeLib;
 using Xunit;
 
 namespace Obrotro.Tests.Part077
@@ -11,10 +12,21 @@ namespace Obrotro.Tests.Part077
     /// <summary>
     /// ConfigRemoteMgmt's Main on the machine registry (Mono's). Main runs in this process, so the
     /// registry reads see its writes; its switch flags are cleared before each run, as in a new process.
+    /// Its service checks go to the service-manager stand-in, where the firewall stand-in's MpsSvc runs and
+    /// WinRM is not installed. The keys and values written are removed after each test.
     /// </summary>
     [Collection("Machine registry")]
-    public class ConfigRemoteMgmtTests
+    public class ConfigRemoteMgmtTests : IDisposable
     {
+        private class Rule : INetFwRule
+        {
+            public string Name { get; set; }
+            public string Grouping { get; set; }
+            public bool Enabled { get; set; }
+        }
+
+        private readonly Rule raRule = new Rule { Name = "Remote Assistance (DCOM-In)", Grouping = "@FirewallAPI.dll,-33002" };
+
         private const string AppId = @"HKEY_CLASSES_ROOT\AppID\{F8FD03A6-DDD9-4C1B-84EE-58159476A0D7}";
         private const string RemoteAssistance = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Remote Assistance";
         private const string Policies = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
@@ -27,14 +39,26 @@ namespace Obrotro.Tests.Part077
             return (int)program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { args });
         }
 
+        public void Dispose()
+        {
+            Store.Rules.Remove(raRule);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\Remote Assistance", false);
+            Registry.ClassesRoot.DeleteSubKeyTree(@"AppID\{F8FD03A6-DDD9-4C1B-84EE-58159476A0D7}", false);
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", true))
+            {
+                key?.DeleteValue("LocalAccountTokenFilterPolicy", false);
+            }
+        }
+
         private static CommonAce FirstAce(string permission)
         {
             return (CommonAce)new RawSecurityDescriptor((byte[])Registry.GetValue(AppId, permission, null), 0).DiscretionaryAcl[0];
         }
 
         [Fact]
-        public void ConfigRa_SetsPoliciesAndGivesAdministratorsDcomRights()
+        public void ConfigRa_SetsPoliciesGivesAdministratorsDcomRightsAndOpensTheFirewallGroup()
         {
+            Store.Rules.Add(raRule);
             var system = new RawSecurityDescriptor("O:BAG:BAD:(A;;0x1f;;;SY)");
             var binary = new byte[system.BinaryLength];
             system.GetBinaryForm(binary, 0);
@@ -42,8 +66,9 @@ namespace Obrotro.Tests.Part077
             Registry.SetValue(AppId, "AccessPermission", binary);
             Registry.SetValue(RemoteAssistance, "fAllowToGetHelp", 0);
 
-            Main("/configra");
+            Assert.Equal(0, Main("/configra"));
 
+            Assert.True(raRule.Enabled);
             Assert.Equal(1, Registry.GetValue(RemoteAssistance, "fAllowToGetHelp", null));
             Assert.Equal(0, Registry.GetValue(RemoteAssistance, "fUseMailto", null));
             Assert.Equal("S-1-5-32-544", FirstAce("LaunchPermission").SecurityIdentifier.Value);
@@ -52,7 +77,7 @@ namespace Obrotro.Tests.Part077
         }
 
         // Each run here stops at a step that fails: the Remote Assistance DCOM AppID value is missing,
-        // the WinRM service can't be stopped, the account can't be looked up. The token filter policy
+        // the WinRM service is not installed, the account can't be looked up. The token filter policy
         // that the WinRM steps raise for the run is put back.
         [Theory]
         [InlineData("/configra")]
