@@ -92,9 +92,6 @@ namespace Obrotro.HDX.WMI.Provider.VC
         }
 
         /// <summary>
-        /// Close handle
-        /// </summary>
-        /// <summary>
         /// The session records after the header, each with its printers' names.
         /// </summary>
         public PrinterSessionInfo[] GetData()
@@ -117,6 +114,9 @@ namespace Obrotro.HDX.WMI.Provider.VC
             return sessions;
         }
 
+        /// <summary>
+        /// Close handle
+        /// </summary>
         public void Detach()
         {
             if (IntPtr.Zero != pBuffer)
