@@ -180,7 +180,13 @@ namespace Obrotro.Service
                         brokerAgentRunspace.Open();
                         CommonAdminFunctions powerShell = new CommonAdminFunctions(ref brokerAgentRunspace);
 
-                        var ps = new PipeSecurity();
+                        // Mono has no pipe ACLs, no message mode and no Windows accounts: there the pipe is a byte-mode
+                        // pipe without PipeSecurity (StreamString frames each message by its length either way).
+                        var onMono = Type.GetType("Mono.Runtime") != null;
+                        PipeSecurity ps = null;
+                        if (!onMono)
+                        {
+                        ps = new PipeSecurity();
                         ps.AddAccessRule(new PipeAccessRule(
                             WindowsIdentity.GetCurrent().User,
                             PipeAccessRights.ReadWrite, AccessControlType.Allow)
@@ -189,12 +195,13 @@ namespace Obrotro.Service
                             @"NT Service\BrokerAgent",
                             PipeAccessRights.ReadWrite, AccessControlType.Allow)
                         );
+                        }
 
                         pipeServerStream = new NamedPipeServerStream(
                             "galretiaAppVSeviceBrokerAgentPipe",
                             PipeDirection.InOut,
                             1,
-                            PipeTransmissionMode.Message,
+                            onMono ? PipeTransmissionMode.Byte : PipeTransmissionMode.Message,
                             PipeOptions.WriteThrough,
                             1024,
                             1024,
@@ -211,7 +218,7 @@ namespace Obrotro.Service
                         var receiveMessage = ss.ReadString();
                         var incomingRequest = ServiceBrokerProtocolHelper.Deserialize<Request>(receiveMessage);
 
-                        var sendMessage = new Response { MessageBody = string.Empty, ResponseCode = ResponseCode.Success };
+                        var sendMessage = new Response { MessageBody = string.Empty, ResponseCode = ResponseCode.None };
                         var response = sendMessage;
                         Logger.LogMessage($"Received new message from Broker Agent Plugin. Type={incomingRequest.RequestTask} MessageBody={incomingRequest.MessageBody}");
                         try
@@ -330,7 +337,13 @@ namespace Obrotro.Service
                         userRunspace.Open();
                         CommonAdminFunctions powerShell = new CommonAdminFunctions(ref userRunspace);
 
-                        var ps = new PipeSecurity();
+                        // Mono has no pipe ACLs, no message mode and no Windows accounts: there the pipe is a byte-mode
+                        // pipe without PipeSecurity (StreamString frames each message by its length either way).
+                        var onMono = Type.GetType("Mono.Runtime") != null;
+                        PipeSecurity ps = null;
+                        if (!onMono)
+                        {
+                        ps = new PipeSecurity();
                         ps.AddAccessRule(new PipeAccessRule(
                             WindowsIdentity.GetCurrent().User,
                             PipeAccessRights.ReadWrite, AccessControlType.Allow)
@@ -339,12 +352,13 @@ namespace Obrotro.Service
                             new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
                             PipeAccessRights.ReadWrite, AccessControlType.Allow)
                         );
+                        }
 
                         pipeServerStream = new NamedPipeServerStream(
                             "galretiaAppVSeviceUserPipe",
                             PipeDirection.InOut,
                             1,
-                            PipeTransmissionMode.Message,
+                            onMono ? PipeTransmissionMode.Byte : PipeTransmissionMode.Message,
                             PipeOptions.WriteThrough,
                             1024,
                             1024,
@@ -361,7 +375,7 @@ namespace Obrotro.Service
                         var receiveMessage = ss.ReadString();
                         var incomingRequest = ServiceBrokerProtocolHelper.Deserialize<Request>(receiveMessage);
 
-                        var sendMessage = new Response { MessageBody = string.Empty, ResponseCode = ResponseCode.Success };
+                        var sendMessage = new Response { MessageBody = string.Empty, ResponseCode = ResponseCode.None };
                         var response = sendMessage;
                         Logger.LogMessage($"Received new message from user. Type={incomingRequest.RequestTask} MessageBody={incomingRequest.MessageBody}");
                         try

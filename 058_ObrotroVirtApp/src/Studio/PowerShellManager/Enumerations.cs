@@ -8,8 +8,6 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using Obrotro.AppLibrary.ObjectModel;
-using Obrotro.AppLibrary.ObjectModel.Application;
 using Microsoft.Win32;
 using String = System.String;
 

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Security;
 using System.Text;
 using System.Xml;
-using Obrotro.ContentManager;
-using FMAUtils;
 
 namespace Obrotro.VirtApp.Studio.PowerShellManager
 {

@@ -16,7 +16,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         internal static void LogEntry([CallerMemberName] string method = "")
         {
             var message = string.Format(CultureInfo.InvariantCulture, "FUNCTION: {0} >> Entered method", method);
-            AppVCommonLogSource.Logger.TraceMsg(message);
+            AppVCommonLog.Logger.TraceMsg(message);
             // Every entry is written twice, to the central log source and to the local file under
             // Globals.ModuleName.
             FileLogger.TraceMsg(message, Globals.ModuleName);
@@ -25,7 +25,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         internal static void LogExit([CallerMemberName] string method = "")
         {
             var message = string.Format(CultureInfo.InvariantCulture, "FUNCTION: {0} << Exit method", method);
-            AppVCommonLogSource.Logger.TraceMsg(message);
+            AppVCommonLog.Logger.TraceMsg(message);
             FileLogger.TraceMsg(message, Globals.ModuleName);
         }
 
@@ -37,13 +37,13 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 // The properties are only attached on the Splunk path; with toSplunk false the
                 // dictionary is ignored.
                 if (dictionary != null)
-                AppVCommonLogSource.Logger.ToSplunk().WithProperties(dictionary).TraceMsg(finalmessage);
+                AppVCommonLog.Logger.ToSplunk().WithProperties(dictionary).TraceMsg(finalmessage);
                 else
-                    AppVCommonLogSource.Logger.ToSplunk().TraceMsg(finalmessage);
+                    AppVCommonLog.Logger.ToSplunk().TraceMsg(finalmessage);
             }
             else
             {
-                AppVCommonLogSource.Logger.TraceMsg(finalmessage);
+                AppVCommonLog.Logger.TraceMsg(finalmessage);
             }
 
             FileLogger.TraceMsg(finalmessage, Globals.ModuleName);
@@ -71,9 +71,9 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
             // Errors always go to Splunk, unlike LogMessage, which sends there only when toSplunk
             // is true.
             if (dictionary != null)
-            AppVCommonLogSource.Logger.ToSplunk().WithProperties(dictionary).TraceErr(finalMessage);
+            AppVCommonLog.Logger.ToSplunk().WithProperties(dictionary).TraceErr(finalMessage);
             else
-                AppVCommonLogSource.Logger.ToSplunk().TraceErr(finalMessage);
+                AppVCommonLog.Logger.ToSplunk().TraceErr(finalMessage);
             // The local file gets errors through TraceMsg, the same call used for plain messages.
             FileLogger.TraceMsg(finalMessage, Globals.ModuleName);
         }

@@ -12,10 +12,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Security;
 
-using Obrotro.FMA;
-using Obrotro.FMA.Exceptions;
-using Obrotro.FMA.Log;
-using FMAUtilsWrapper;
 
 namespace Obrotro.VirtApp.Studio.PowerShellManager
 {

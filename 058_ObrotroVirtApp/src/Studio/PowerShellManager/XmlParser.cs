@@ -286,42 +286,42 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                     && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_PROGRAM_FILESX86));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_PROGRAM_FILESX86));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if ((match.Groups[2].Value.Equals("ProgramFiles", StringComparison.OrdinalIgnoreCase) || match.Groups[2].Value.Equals("ProgramFilesX64", StringComparison.OrdinalIgnoreCase))
                         && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_PROGRAM_FILES));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_PROGRAM_FILES));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if (match.Groups[2].Value.Equals("System", StringComparison.OrdinalIgnoreCase)
                         && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_SYSTEM));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_SYSTEM));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if (match.Groups[2].Value.Equals("SystemX86", StringComparison.OrdinalIgnoreCase)
                         && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_SYSTEMX86));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_SYSTEMX86));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if ((match.Groups[2].Value.Equals("ProgramFilesCommon", StringComparison.OrdinalIgnoreCase) ||
                             match.Groups[2].Value.Equals("ProgramFilesCommonX64", StringComparison.OrdinalIgnoreCase)) && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_PROGRAM_FILES_COMMON));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_PROGRAM_FILES_COMMON));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if (match.Groups[2].Value.Equals("ProgramFilesCommonX86", StringComparison.OrdinalIgnoreCase)
                    && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_PROGRAM_FILES_COMMONX86));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_PROGRAM_FILES_COMMONX86));
                     appvOutput.Append(match.Groups[3].Value);
                 }
 
@@ -333,7 +333,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                    && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_APPDATA));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_APPDATA));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if (!match.Groups[2].Value.Equals("AppVPackageRoot", StringComparison.OrdinalIgnoreCase) & targetInPackage)

@@ -97,7 +97,7 @@ namespace Obrotro.VirtApp.Vda.Common
         /// <summary>
         /// Initializes a new instance of the <see cref="AppVApplication"/> class.
         /// </summary>
-        public AppVApplication(String packageGuid, String versionGuid, String applicationName, string sourcePath)
+        public AppVApplication(String packageGuid, String versionGuid, String applicationName = null, string sourcePath = null)
         {
             PackageGuid = packageGuid;
             VersionGuid = versionGuid;

@@ -1,5 +1,8 @@
+using System;
+using System.IO;
 using System.IO.Pipes;
 using System.Security.Principal;
+using System.Threading;
 using Obrotro.VirtApp.Studio.PowerShellManager;
 
 namespace Obrotro.VirtApp.Vda.Common
@@ -21,14 +24,9 @@ namespace Obrotro.VirtApp.Vda.Common
                 Logger.LogMessage("Sending Broker Agent message to service...", "SendBrokerAgentPipeMessage");
                 // Impersonation level allows the service to act as the calling identity. The pipe
                 // name must match the server side exactly.
-                var pipeStream = new NamedPipeClientStream(".", "galretiaAppVSeviceBrokerAgentPipe", PipeDirection.InOut, PipeOptions.WriteThrough, TokenImpersonationLevel.Impersonation);
-                Logger.LogMessage("Waiting to connect to service...", "SendBrokerAgentPipeMessage");
                 // Connect with no timeout blocks until the service is listening, and because the
                 // lock is held, other callers on this pipe wait as well.
-                pipeStream.Connect();
-                Logger.LogMessage("Connected to service.", "SendBrokerAgentPipeMessage");
-                // The stream is handed to the protocol helper and is not disposed here.
-                return ServiceBrokerProtocolHelper.SendRequest(request, pipeStream);
+                return Send("galretiaAppVSeviceBrokerAgentPipe", request, "SendBrokerAgentPipeMessage");
             }
         }
 
@@ -38,11 +36,29 @@ namespace Obrotro.VirtApp.Vda.Common
             lock (UserPipeThreadLock)
             {
                 Logger.LogMessage("Sending User message to service...", "SendUserPipeMessage");
-                var pipeStream = new NamedPipeClientStream(".", "galretiaAppVSeviceUserPipe", PipeDirection.InOut, PipeOptions.WriteThrough, TokenImpersonationLevel.Impersonation);
-                Logger.LogMessage("Waiting to connect to service...", "SendUserPipeMessage");
+                return Send("galretiaAppVSeviceUserPipe", request, "SendUserPipeMessage");
+            }
+        }
+
+        private static Response Send(string pipeName, Request request, string caller)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                var pipeStream = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.WriteThrough, TokenImpersonationLevel.Impersonation);
+                Logger.LogMessage("Waiting to connect to service...", caller);
                 pipeStream.Connect();
-                Logger.LogMessage("Connected to service.", "SendUserPipeMessage");
-                return ServiceBrokerProtocolHelper.SendRequest(request, pipeStream);
+                Logger.LogMessage("Connected to service.", caller);
+                try
+                {
+                    // The stream is handed to the protocol helper and is not disposed here.
+                    return ServiceBrokerProtocolHelper.SendRequest(request, pipeStream);
+                }
+                catch (IOException) when (attempt < 5 && Type.GetType("Mono.Runtime") != null)
+                {
+                    // Under Mono a pipe is a socket that takes a connection before the service waits for one: a
+                    // connection made while the service closes its previous one is dropped unread, and is made again.
+                    Thread.Sleep(100);
+                }
             }
         }
 
@@ -53,7 +69,7 @@ namespace Obrotro.VirtApp.Vda.Common
             try
             {
                 // Sent through the broker agent pipe, not the user pipe.
-                return SendBrokerAgentPipeMessage(new Request { RequestTask = RequestTask.UpdateIsolationGroups });
+                return SendBrokerAgentPipeMessage(new Request { RequestTask = RequestTask.UpdateIsolationGroupsRequest });
             }
             finally
             {
@@ -67,7 +83,7 @@ namespace Obrotro.VirtApp.Vda.Common
             Logger.LogEntry("CleanUpAppVCache");
             try
             {
-                return SendBrokerAgentPipeMessage(new Request { RequestTask = RequestTask.CleanupCache });
+                return SendBrokerAgentPipeMessage(new Request { RequestTask = RequestTask.CleanupCacheRequest });
             }
             finally
             {
@@ -83,7 +99,7 @@ namespace Obrotro.VirtApp.Vda.Common
             {
                 // Uses the broker agent pipe. AddClientPackageFromUser sends the same task through
                 // the user pipe.
-                return SendBrokerAgentPipeMessage(new Request { RequestTask = RequestTask.AddClientPackage, MessageBody = applicationStartDetails });
+                return SendBrokerAgentPipeMessage(new Request { RequestTask = RequestTask.AddPackageWithUpdatedDynamicDeploymentFile, MessageBody = applicationStartDetails });
             }
             finally
             {
@@ -97,7 +113,7 @@ namespace Obrotro.VirtApp.Vda.Common
             Logger.LogEntry("AddClientPackageFromUser");
             try
             {
-                return SendUserPipeMessage(new Request { RequestTask = RequestTask.AddClientPackage, MessageBody = applicationStartDetails });
+                return SendUserPipeMessage(new Request { RequestTask = RequestTask.AddPackageWithUpdatedDynamicDeploymentFile, MessageBody = applicationStartDetails });
             }
             finally
             {

@@ -7,7 +7,7 @@ namespace Obrotro.VirtApp.Vda.Common {
     /// <summary>
     /// An enum that holds values for appv version control for VDA
     /// </summary>
-    public enum AppVFeature { DynamicUserConfigurationFileSupport, DynamicDeploymentConfigurationFileSupport, ShortcutEnumerationSupport, RedundantPackageCleanup, BypassAppVPackageCheck }
+    public enum AppVFeature { DynamicUserConfigurationFileSupport, DynamicDeploymentConfigurationFileSupport, ShortcutEnumerationSupport, RedundantPackageCleanup, BypassAppVPackageCheck, OptimizedPackageDetection, PackageRemoval }
 
     /// <summary>
     /// An enumeration used to indicate the order of tokens when making an application start detail string.

@@ -3,9 +3,7 @@ using System.Management.Automation;
 using System.Security;
 using System.Security.Principal;
 using System.ServiceProcess;
-using ObrotroIconUtilities;
 using Microsoft.Win32;
-using Application = Obrotro.AppLibrary.ObjectModel.Application;
 
 namespace Obrotro.VirtApp.Vda.Common {
     /// <summary>
@@ -20,7 +18,7 @@ namespace Obrotro.VirtApp.Vda.Common {
     /// A command sent to the App-V management service. We can send instructions for the service to perform a task. The other parameter sent is the value that was passed by 
     /// the controller to be included as the parameter for the task
     /// </summary>
-    public enum RequestTask { AddClientPackage, AddPublishingServer, UpdateIsolationGroups, RemoveAllPublishingServers, CleanupCache, StopNamedPipeServer }
+    public enum RequestTask { AddPackageWithUpdatedDynamicDeploymentFile, AddPublishingServerRequest, UpdateIsolationGroupsRequest, RemoveAllPublishingServersRequest, CleanupCacheRequest, ShutdownPipeServerRequest }
 
     /// <summary>
     /// This enumerator is used by application usage info to determine the type of dynami config file being updated.

@@ -66,11 +66,11 @@ namespace Obrotro.VirtApp.Vda.Common {
                 // list is checked after the call.
                 RunScript.Invoke(powerShellScript, out pipelineErrorsEncountered);
                 if (pipelineErrorsEncountered.Any()) {
-                    PowerShellManager.Logger.LogMessage(AsError(string.Format(CultureInfo.InvariantCulture, "Failed to remove package '{0}'", package.ApplicationName)), latestMessageInfo: true, additionalData: additionalDataAppVLogger, caller: "RemovePackage");
+                    PowerShellManager.Logger.LogMessage(AsError(string.Format(CultureInfo.InvariantCulture, "Failed to remove package '{0}'", package.ApplicationName)), true, additionalDataAppVLogger, "RemovePackage");
                     PrintPipeLineErrors(pipelineErrorsEncountered, package);
                     return false;
                 }
-                PowerShellManager.Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Successfully removed package, '{0}' from app-v virtual file system ", package.ApplicationName), latestMessageInfo: true, additionalData: additionalDataAppVLogger, caller: "RemovePackage");
+                PowerShellManager.Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Successfully removed package, '{0}' from app-v virtual file system ", package.ApplicationName), true, additionalDataAppVLogger, "RemovePackage");
             } catch (Exception ex) {
                 PowerShellManager.Logger.LogError(AsError(string.Format(CultureInfo.InvariantCulture, "Failed to remove package '{0}'", package.ApplicationName)), ex, null, additionalDataAppVLogger);
                 PrintPipeLineErrors(pipelineErrorsEncountered, package);
@@ -87,7 +87,7 @@ namespace Obrotro.VirtApp.Vda.Common {
         private static void PrintPipeLineErrors(IEnumerable<string> pipelineErrorsEncountered, AppVApplication package) {
             foreach (var error in pipelineErrorsEncountered) {
                 PowerShellManager.Logger.LogError((AsError(string.Format(CultureInfo.InvariantCulture, "Error for package '{0}' - {1}", package.ApplicationName, error))),
-                    traceCaller: "PrintPipeLineErrors");
+                    method: "PrintPipeLineErrors");
             }
         }
         /// <summary>

@@ -163,7 +163,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 // Each registry application entry is mapped to an application, and the entries are
                 // grouped by "PackageGuid:VersionGuid". Several published applications from one
                 // package version are then processed once, using the first entry of the group.
-                foreach (var applicationsForPackage in PowershellHelper.GetRegistryBinaryObjectStrings(BlobType.App)
+                foreach (var applicationsForPackage in PowershellHelper.GetRegistryBinaryObjectStrings(BlobType.ApplicationStartDetails)
                     .Select(o => SingleAdminHelper.MakeAppVApplication(o))
                     .GroupBy(a => string.Format(CultureInfo.CurrentCulture, "{0}:{1}", a.PackageGuid, a.VersionGuid)))
                 {
@@ -197,7 +197,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         {
             var candidateFilePath = DynamicConfigurationFileHelper.GetDynamicConfigFilePathOrDefault(
                 appVApplication,
-                DynamicConfigurationFileType.Package);
+                DynamicConfigurationFileType.DeploymentConfiguration);
             // A missing or empty candidate path yields a null FileInfo, which ConfigNeedsUpdating
             // receives as the absence of a new file.
             var candidateFileInfo = string.IsNullOrEmpty(candidateFilePath) ? null : new FileInfo(candidateFilePath);
@@ -444,7 +444,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 // The isolation groups and start details are read once, before either stage, and
                 // are used as the in-use reference for every package checked below.
                 var currentIsolationGroups = currentIsolationGroupUpdater.GetExistingConnectionGroupsOnMachine();
-                var startDetails = PowershellHelper.GetRegistryBinaryObjectStrings(BlobType.App);
+                var startDetails = PowershellHelper.GetRegistryBinaryObjectStrings(BlobType.ApplicationStartDetails);
 
                 Logger.LogMessage(
                     string.Format(CultureInfo.InvariantCulture, "Checking for legacy cache folder: {0}", legacyCacheFolder),
@@ -579,7 +579,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 // When application groups or a publishing server exist, packages may have been
                 // added outside the start details list. Removing packages missing from that list
                 // could then delete packages that are still in use, so cleanup stops here.
-                if (PowershellHelper.GetRegistryBinaryObjectStrings(BlobType.AppGroup).Any()
+                if (PowershellHelper.GetRegistryBinaryObjectStrings(BlobType.IsolationGroup).Any()
                     || psProber.HasAppVPublishingServerConfigured())
                 {
                     Logger.LogMessage(
