@@ -52,12 +52,12 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager {
     /// <summary>
     /// An enum that indicates the versioning criteria wrt the required appv version for certain powershell versions/cmdlets.
     /// </summary>
-    public enum AppVVersionCheckCriteria { OnlyMajor, Exact, LesserThan, GreaterThan }
+    public enum AppVVersionCheckCriteria { OnlyMajor, Exact, LesserThan, GreaterThan, AtLeastSP1, MinVersionOnly }
 
     [Flags]
     public enum ProfileValues { NoInterface = 0x0001 }
 
-    public enum HashType { SHA1 = 20, SHA2 = 32, None = 0 }
+    public enum HashType { SHA1 = 20, SHA2 = 32, None = 0, md5_trunc16 = 16 }
 
     public enum HashEncodingType { UNICODE = 0, BASE64 = 1 }
 

@@ -143,10 +143,9 @@ namespace Obrotro.VirtApp.Vda.Launcher
                 //get the package information using policy
                 string[] item = GetAppVLibraryPolicyForIdentifier(Identifier);
                 // Populates the wrapper's own properties from the policy entry, so reading this
-                // property has side effects on PackageGuid, VersionGuid and the others. Both
-                // PackageGuid and VersionGuid take the entry's VersionGuid.
+                // property has side effects on PackageGuid, VersionGuid and the others.
                 _application = SingleAdminHelper.MakeAppVApplication(item);
-                PackageGuid = _application.VersionGuid;
+                PackageGuid = _application.PackageGuid;
                 VersionGuid = _application.VersionGuid;
                 ApplicationName = _application.ApplicationName;
                 ApplicationStartDetail = _application.ApplicationStartDetail;

@@ -635,7 +635,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                     string userConfigFile =
                         DynamicConfigurationFileHelper.GetDynamicConfigFilePathOrDefault(
                             appVApplication,
-                            DynamicConfigurationFileType.User);
+                            DynamicConfigurationFileType.UserConfiguration);
                     FileInfo userConfigurationFile = null;
 
                     if (!string.IsNullOrEmpty(userConfigFile) && File.Exists(userConfigFile))
@@ -1266,7 +1266,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
             // This code is only useful during a debugging session (when a console is hooked up)
             if (results == null)
             {
-                Console.WriteLine("Powershell script returned NULL result");
+                System.Console.WriteLine("Powershell script returned NULL result");
             }
 
             // Any record in the error stream turns the whole call into a
@@ -1833,7 +1833,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                 }
                 else
                 {
-                    Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "The file {0} does not exist or unable to access it.", configPath.ToString()).AsError(), true);
+                    Logger.LogMessage(SingleAdminHelper.AsError(string.Format(CultureInfo.InvariantCulture, "The file {0} does not exist or unable to access it.", configPath.ToString())), true);
                 }
             }
             catch (InvalidConfigFileException)
@@ -1860,7 +1860,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                     }
                     else
                     {
-                        Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "The file {0} does not exist or unable to access it.", configPath.ToString()).AsError(), true);
+                        Logger.LogMessage(SingleAdminHelper.AsError(string.Format(CultureInfo.InvariantCulture, "The file {0} does not exist or unable to access it.", configPath.ToString())), true);
                     }
                 }
                 catch (InvalidConfigFileException)
@@ -2669,7 +2669,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                     return IsolationGroupHelper.TryEnableConnectionGroup(isolationGroup.GroupId, isolationGroup.VersionId);
                 }
 
-                Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, " Connection group '{0}' does not exist on the VDA! Not enabling it.", isolationGroup.Name).AsError());
+                Logger.LogMessage(SingleAdminHelper.AsError(string.Format(CultureInfo.InvariantCulture, " Connection group '{0}' does not exist on the VDA! Not enabling it.", isolationGroup.Name)));
                 return false;
             }
             catch (Exception ex)
