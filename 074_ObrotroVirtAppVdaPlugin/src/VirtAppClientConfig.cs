@@ -85,7 +85,7 @@ namespace Obrotro.VirtApp.Vda.Plugin
                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, @"Calling AddPublishingServer on the AppVService: cmdlet {0}", publishingServer), MethodBase.GetCurrentMethod().Name);
                 Request request = new Request()
                 {
-                    RequestTask = RequestTask.AddPublishingServer,
+                    RequestTask = RequestTask.AddPublishingServerRequest,
                     MessageBody = publishingServer
                 };
 
@@ -247,7 +247,7 @@ namespace Obrotro.VirtApp.Vda.Plugin
                 Logger.LogMessage(@"Calling RemoveAllPublishingServers in the AppVService", MethodBase.GetCurrentMethod().Name);
                 Request request = new Request()
                 {
-                    RequestTask = RequestTask.RemoveAllPublishingServers
+                    RequestTask = RequestTask.RemoveAllPublishingServersRequest
                 };
 
                 AppVService.SendBrokerAgentPipeMessage(request);
@@ -321,7 +321,7 @@ namespace Obrotro.VirtApp.Vda.Plugin
                 // The whole unsplit string is sent; the split above is used only for logging.
                 Response response = AppVService.AddClientPackageFromBrokerAgent(applicationStartDetails);
 
-                if (response.ResponseCode == ResponseCode.Failed)
+                if (response.ResponseCode == ResponseCode.Error)
                 {
                     throw new AddClientPackageException(@"The package could not be added to the client. See exception messages from galretiaAppVSericefor dtails");
                 }
