@@ -16,7 +16,7 @@ namespace Obrotro.Fenvavel.CommandQueueInterface
         /// SendMessageToBroker needs this assigned, and skips sending while its queue or event is
         /// null.
         /// </summary>
-        internal static PluginToBrokerCommandQueue m_PluginToBrokerCommandQueue;
+        internal static PluginToBrokerCommandQueue m_PluginToBrokerCommandQueue = new PluginToBrokerCommandQueue();
 
         /// <summary>
         /// Keys ignore case, so "MyPlugin" and "myplugin" name the same plugin.
