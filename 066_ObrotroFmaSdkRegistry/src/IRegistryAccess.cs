@@ -11,7 +11,7 @@ namespace Obrotro.Fma.Sdk.Registry
         /// <summary>
         /// We want to read the value only once.  This kind of access is not premitted for writing.
         /// </summary>
-        ReadOnce,
+        Once,
         
         /// <summary>
         /// Let the RegistryAccess object choose how often to read.  Not
@@ -24,6 +24,11 @@ namespace Obrotro.Fma.Sdk.Registry
         /// actually go to the registry.
         /// </summary>
         AlwaysRead,
+
+        /// <summary>
+        /// Kept in the same cache as Automatic reads; starts no watcher of its own.
+        /// </summary>
+        OneMinuteCache,
     }
 
     /// <summary>
