@@ -60,7 +60,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
         [SchemaLoader]
         public static IEnumerable<ComponentSchema> LoadSdkSchema(DatabaseType databaseType, ICollection<string> features)
         {
-            if (databaseType != DatabaseType.Sql)
+            if (databaseType != DatabaseType.SqlServer)
             {
                 throw new ArgumentException($"Unsupported database: {databaseType}");
             }

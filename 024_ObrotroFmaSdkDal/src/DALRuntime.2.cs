@@ -1,6 +1,4 @@
 using System.Data.Common;
-using Obrotro.Fma.Sdk.Config;
-using Obrotro.Fma.Sdk.Utilities.Concurrency;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 
 namespace Obrotro.Fma.Sdk.Dal
@@ -28,7 +26,10 @@ namespace Obrotro.Fma.Sdk.Dal
         OK,
         Rejected,  // temporary last-resort state during "cool-down" period
         PendingFailure,
-        Failed
+        Failed,
+        None,
+        RetryConnect,
+        RetryUpgradeOrDowngrade
     }
 
     public delegate void FenvavelTxAction(FenvavelTx fenvavelTx);

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Security;
 using System.Security.Principal;
 using Microsoft.SqlServer.Server;
+using Obrotro.Fma.Sdk.Utilities.Logging;
 
 namespace Obrotro.Fma.Sdk.Dal
 {
@@ -28,6 +29,15 @@ namespace Obrotro.Fma.Sdk.Dal
         private readonly string _connectionString;
         private readonly string _connectionStringReadOnly;
         private readonly SqlCredential _sqlCredentials;
+
+        public SqlTxProvider(DALConnection conn, string spNamePrefix, DalContext dalContext, IFmaLog log)
+            : base("SqlClient", ValidateConnectionString(conn, out var connectionString, out var connectionStringReadOnly, out var sqlCredentials),
+                   spNamePrefix, "@{0}", dalContext, log)
+        {
+            _connectionString = connectionString;
+            _connectionStringReadOnly = connectionStringReadOnly;
+            _sqlCredentials = sqlCredentials;
+        }
 
         private protected override void Open(DbConnection conn, bool readOnly)
         {

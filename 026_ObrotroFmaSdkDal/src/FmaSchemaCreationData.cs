@@ -4,7 +4,7 @@ using System.Reflection;
 namespace Obrotro.Fma.Sdk.Dal
 {
     /// <summary>
-    /// Holds the two values that CreateSchema accepts through arg.
+    /// Holds the two values that CreateDatabase accepts through arg.
     /// </summary>
     public class FmaSchemaCreationData
     {

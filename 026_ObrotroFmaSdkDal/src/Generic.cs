@@ -3,23 +3,24 @@ namespace Obrotro.Fma.Sdk.Dal
 	public enum DatabaseType
 	{
 		SqlServer,
+		Unknown,
 	}
 
     /// <summary>
-    /// Mixed includes the steps of both SysAdmin and DbOwner.
+    /// app (mixed) includes the steps of both sysadmin and dbowner.
     /// </summary>
     public enum DatabaseRight
     {
-        Mixed,
-        SysAdmin,
-        DbOwner,
+        app,
+        sysadmin,
+        dbowner,
     }
 
 	public enum DatabaseScriptAction
 	{
-        CreateSchema,
-		AddController,
-		RemoveController,
-		MirrorController,
+        CreateDatabase,
+		CreateInstanceAuthentication,
+		EvictInstanceFailover,
+		AuthenticateDatabase,
 	}
 }

@@ -36,7 +36,7 @@ namespace Obrotro.Fma.Sdk.Dal
 
 		/// <summary>
 		/// Returns the full script for one action. serviceScript is required for every action
-		/// except MirrorController, where it must be null; arg is required only for CreateSchema.
+		/// except AuthenticateDatabase, where it must be null; arg is required only for CreateDatabase.
 		/// </summary>
 		public static string GetDatabaseScript(
             string serviceName,
@@ -71,7 +71,7 @@ namespace Obrotro.Fma.Sdk.Dal
 			// from a FQDN which may no longer exist on the current network.            
             string controllerName = "<unknown>";
             // Translation can fail when the SID's domain is unreachable. This is tolerated only
-            // for RemoveController, which then uses "<unknown>" as the name.
+            // for EvictInstanceFailover, which then uses "<unknown>" as the name.
             try
             {
                 var ntAccount = (NTAccount)controllerSid.Translate(typeof(NTAccount));
@@ -80,7 +80,7 @@ namespace Obrotro.Fma.Sdk.Dal
             }
             catch (Exception e)
             {
-                if (scriptAction != DatabaseScriptAction.RemoveController)
+                if (scriptAction != DatabaseScriptAction.EvictInstanceFailover)
                 {
                     throw new DALControllerNameLookupException(controllerSid, e);
                 }
@@ -115,7 +115,7 @@ namespace Obrotro.Fma.Sdk.Dal
 
             switch (scriptAction)
             {
-                case DatabaseScriptAction.CreateSchema:
+                case DatabaseScriptAction.CreateDatabase:
                     if (serviceScript == null)
                     {
                         throw new ArgumentNullException("serviceScript");
@@ -134,8 +134,8 @@ namespace Obrotro.Fma.Sdk.Dal
                         fmaFeatures = fmaSchemaCreationData.FmaFeatures;
                     }
                     break;
-                case DatabaseScriptAction.AddController:
-                case DatabaseScriptAction.RemoveController:
+                case DatabaseScriptAction.CreateInstanceAuthentication:
+                case DatabaseScriptAction.EvictInstanceFailover:
                     if (serviceScript == null)
                     {
                         throw new ArgumentNullException("serviceScript");
@@ -145,10 +145,10 @@ namespace Obrotro.Fma.Sdk.Dal
                         throw new ArgumentException(scriptAction + ": Unexpected data supplied");
                     }
                     break;
-                case DatabaseScriptAction.MirrorController:
+                case DatabaseScriptAction.AuthenticateDatabase:
                     if (serviceScript != null || arg != null)
                     {
-                        throw new ArgumentException("MirrorController: Unexpected data supplied");
+                        throw new ArgumentException("AuthenticateDatabase: Unexpected data supplied");
                     }
                     break;
                 default:
@@ -162,9 +162,9 @@ namespace Obrotro.Fma.Sdk.Dal
 			// =======================================================
             lines.Add(LoadResource("SqlServer.CommonPreamble.sql"));
 
-            // AddController and RemoveController run against an existing database, so they select
+            // CreateInstanceAuthentication and EvictInstanceFailover run against an existing database, so they select
             // it first.
-            if (scriptAction != DatabaseScriptAction.CreateSchema && scriptAction != DatabaseScriptAction.MirrorController)
+            if (scriptAction != DatabaseScriptAction.CreateDatabase && scriptAction != DatabaseScriptAction.AuthenticateDatabase)
 			{
                 // If we're not creating a schema or mirroring, then the database is already created and selected
                 lines.Add(LoadResource("SqlServer.SelectDatabase.sql"));
@@ -172,16 +172,16 @@ namespace Obrotro.Fma.Sdk.Dal
 
             // Order matters: the sysadmin validation comes first, then the owner-level validation
             // and schema, then logins, then users and the service script.
-            if (scriptAction == DatabaseScriptAction.CreateSchema)
+            if (scriptAction == DatabaseScriptAction.CreateDatabase)
             {
-                // If DbOwner or Mixed permissions has been explicitly requested, then we have to connect first as a user
-                // with SysAdmin rights, then ensure that the DbOwner user has the permissions needed to create the schema
-                if (databaseRight == DatabaseRight.SysAdmin || databaseRight == DatabaseRight.Mixed)
+                // If dbowner or app (mixed) permissions has been explicitly requested, then we have to connect first as a user
+                // with sysadmin rights, then ensure that the dbowner user has the permissions needed to create the schema
+                if (databaseRight == DatabaseRight.sysadmin || databaseRight == DatabaseRight.app)
                 {
                     lines.Add(LoadResource("SqlServer.ValidateDatabase.sysadmin.sql"));
                 }
 
-                if (databaseRight == DatabaseRight.DbOwner || databaseRight == DatabaseRight.Mixed)
+                if (databaseRight == DatabaseRight.dbowner || databaseRight == DatabaseRight.app)
                 {
                     List<ComponentSchema> componentSchemas = GetComponentSchemas(
                         DatabaseType.SqlServer,
@@ -200,20 +200,20 @@ namespace Obrotro.Fma.Sdk.Dal
             }
 
 
-            if (scriptAction == DatabaseScriptAction.CreateSchema || scriptAction == DatabaseScriptAction.AddController || scriptAction == DatabaseScriptAction.MirrorController)
+            if (scriptAction == DatabaseScriptAction.CreateDatabase || scriptAction == DatabaseScriptAction.CreateInstanceAuthentication || scriptAction == DatabaseScriptAction.AuthenticateDatabase)
             {
-                if (databaseRight == DatabaseRight.SysAdmin || databaseRight == DatabaseRight.Mixed)
+                if (databaseRight == DatabaseRight.sysadmin || databaseRight == DatabaseRight.app)
                 {
                     string resourceName = FmaEnv.IsOnPrem ? "SqlServer.CreateLogin.sql" : "SqlServer.CreateCloudLogin.sql";
                     lines.Add(LoadResource(resourceName));
                 }
             }
 
-            // MirrorController creates only the login, never the user, which is why it is excluded
+            // AuthenticateDatabase creates only the login, never the user, which is why it is excluded
             // here.
-            if (scriptAction == DatabaseScriptAction.CreateSchema || scriptAction == DatabaseScriptAction.AddController)
+            if (scriptAction == DatabaseScriptAction.CreateDatabase || scriptAction == DatabaseScriptAction.CreateInstanceAuthentication)
             {
-                if (databaseRight == DatabaseRight.DbOwner || databaseRight == DatabaseRight.Mixed)
+                if (databaseRight == DatabaseRight.dbowner || databaseRight == DatabaseRight.app)
                 {
                     string resourceName = FmaEnv.IsOnPrem ? "SqlServer.CreateUser.sql" : "SqlServer.CreateCloudUser.sql";
                     lines.Add(LoadResource(resourceName));
@@ -223,9 +223,9 @@ namespace Obrotro.Fma.Sdk.Dal
 
             // For removal the service script runs before the user is dropped, the reverse of the
             // add order.
-            if (scriptAction == DatabaseScriptAction.RemoveController)
+            if (scriptAction == DatabaseScriptAction.EvictInstanceFailover)
             {
-                if (databaseRight == DatabaseRight.DbOwner || databaseRight == DatabaseRight.Mixed)
+                if (databaseRight == DatabaseRight.dbowner || databaseRight == DatabaseRight.app)
                 {
                     lines.Add(serviceScript);
                     lines.Add(LoadResource("SqlServer.DropUser.sql"));

@@ -28,6 +28,12 @@ namespace Obrotro.Fma.Sdk.Dal
         SqlInt,
 		SqlQuery,
 		SqlQueryRetValue,
+		NonQuery,
+		Scalar,
+		Reader,
+		Table,
+		Insert,
+		Select,
 	}
 	#endregion
 
@@ -433,16 +439,16 @@ namespace Obrotro.Fma.Sdk.Dal
 	#region FenvavelTxOptions enum
 
 	/// <summary>
-	/// Flags: options combine bitwise, e.g. UseAutocommit | ReadOnly is 0x09; None (0) means no
+	/// Flags: options combine bitwise, e.g. NoTransaction | ReadOnly is 0x09; None (0) means no
 	/// option is set.
 	/// </summary>
 	[Flags]
 	public enum FenvavelTxOptions
 	{
 		None						= 0x00,
-		UseAutocommit				= 0x01,
-		RetryAfterDuplicateRecord	= 0x02,
-		IsReaper					= 0x04,
+		NoTransaction				= 0x01,
+		IdempotentInsert			= 0x02,
+		ReaperAction				= 0x04,
 		ReadOnly					= 0x08
 	}
 

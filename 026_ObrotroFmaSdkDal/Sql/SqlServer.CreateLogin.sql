@@ -1,0 +1,2 @@
+if suser_sid(N'{AccountName}') is null create login [{AccountName}] from windows;
+go

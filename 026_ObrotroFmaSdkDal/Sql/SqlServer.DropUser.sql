@@ -1,0 +1,2 @@
+if user_id(N'{AccountName}') is not null drop user [{AccountName}];
+go

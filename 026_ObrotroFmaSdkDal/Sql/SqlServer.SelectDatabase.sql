@@ -1,0 +1,2 @@
+use {DatabaseName};
+go

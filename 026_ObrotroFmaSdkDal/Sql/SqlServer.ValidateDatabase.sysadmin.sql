@@ -1,0 +1,2 @@
+if is_srvrolemember(N'sysadmin') <> 1 raiserror(N'ValidateDatabase.sysadmin', 16, 1);
+go
