@@ -103,7 +103,7 @@ namespace Obrotro.Fma.Sdk.EventLog
             catch (Exception exception)
             {
                 // Write failures are traced and swallowed, never thrown to callers.
-                Log.TraceMsg("An error has occured while tracing error to event log. Original event id {0}, EventLog type {1}, Exception: "
+                Utilities.Log.TraceMsg("An error has occured while tracing error to event log. Original event id {0}, EventLog type {1}, Exception: "
                 + "\n{2}", eventId, type.ToString(), exception);
             }
         }

@@ -106,9 +106,9 @@ namespace Obrotro.Fma.Sdk.ServiceCore
             if(registryConfig.IsSectionToBeSuppressed("ServiceStartup", true))
             {
                 this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.ServiceStatus);
-                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.DatabaseInitialization, new SuppressRepeatedMessage(EventComparisonCriteria.Message));
-                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.DatabaseConnectivity, new SuppressRepeatedMessage(EventComparisonCriteria.Message));
-                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.WorkflowStatus, new SuppressRepeatedMessage(EventComparisonCriteria.Message));
+                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.DatabaseInitialization, new SuppressRepeatedMessage(EventComparisonCriteria.All));
+                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.DatabaseConnectivity, new SuppressRepeatedMessage(EventComparisonCriteria.All));
+                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.WorkflowStatus, new SuppressRepeatedMessage(EventComparisonCriteria.All));
             }
             else
             {
@@ -121,7 +121,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
 
             if(registryConfig.IsSectionToBeSuppressed("NormalOperation", true))
             {
-                this.EventLogManager.AddEventGroup(Categories.NormalOperation, Groups.Status, new SuppressRepeatedMessage(EventComparisonCriteria.Message));
+                this.EventLogManager.AddEventGroup(Categories.NormalOperation, Groups.Status, new SuppressRepeatedMessage(EventComparisonCriteria.All));
             }
             else
             {
