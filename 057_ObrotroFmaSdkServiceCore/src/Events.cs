@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+extern alias eventlog;
 
 namespace Obrotro.Fma.Sdk.ServiceCore
 {
@@ -13,6 +14,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.EventLog;
     using Obrotro.Fma.Sdk.Registry;
     using Obrotro.Fma.Sdk.Utilities;
+    using EventDescriptor = eventlog::System.Diagnostics.Eventing.EventDescriptor;
 
     [GeneratedCodeAttribute("EventLogTool", "7.24.10000.0")]
     public class Events : IEvents
