@@ -24,6 +24,21 @@ namespace Obrotro.Fma.Sdk.InterServiceManager.Types
 		/// <summary>
 		/// Indicates CloudTrust ISM
 		/// </summary>
-		IsmCloudTrust = 1 
+		IsmCloudTrust = 1,
+
+		/// <summary>
+		/// No ISM type configured
+		/// </summary>
+		None = 2,
+
+		/// <summary>
+		/// ISM over WCF net.tcp
+		/// </summary>
+		WcfNetTcp = 3,
+
+		/// <summary>
+		/// The ISM of the Configuration Service itself
+		/// </summary>
+		ConfigService = 4
 	}
 }

@@ -1,0 +1,115 @@
+// Stand-in for the FMA Configuration Service, a controller service that these machines lack. It serves the
+// Configuration Service contract of the Inter-Service Manager (IConfigurationServiceApi) over WSHttp without
+// security, at the addresses given to it, answering from its data file: the registered service instances,
+// the service group, the zones, the edge servers and the trusted service accounts.
+namespace Obrotro.Stubs.ConfigurationService
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.ServiceModel;
+    using System.Xml.Linq;
+
+    using Obrotro.Fma.Sdk.InterServiceManager;
+    using Obrotro.Fma.Sdk.InterServiceManager.SharedTypes;
+    using Obrotro.Fma.Sdk.InterServiceManager.Types;
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public sealed class ConfigurationService : IConfigurationServiceApi, IDisposable
+    {
+        private readonly XElement data;
+        private readonly List<ServiceHost> hosts = new List<ServiceHost>();
+
+        /// <summary>Reads the data file (see configuration-service.xml beside this file).</summary>
+        public ConfigurationService(string dataFile)
+        {
+            this.data = XElement.Load(dataFile);
+        }
+
+        /// <summary>Serves the Configuration Service contract at each address.</summary>
+        public ConfigurationService Listen(params string[] addresses)
+        {
+            foreach (string address in addresses)
+            {
+                var host = new ServiceHost(this);
+                host.AddServiceEndpoint(typeof(IConfigurationServiceApi), new WSHttpBinding(SecurityMode.None), address);
+                host.Open();
+                this.hosts.Add(host);
+            }
+
+            return this;
+        }
+
+        public ServiceInstance[] GetRegisteredServiceConnections(string serviceGroupName, string serviceType, string binding, string interfaceType, int? version)
+        {
+            return this.data.Elements("Service")
+                .Select(s => new ServiceInstance
+                {
+                    ServiceGroupUid = (Guid?)s.Attribute("groupUid") ?? this.GetServiceGroupUid(),
+                    ServiceGroupName = (string)s.Attribute("groupName"),
+                    ServiceInstanceUid = (Guid)s.Attribute("uid"),
+                    ServiceType = (string)s.Attribute("type"),
+                    InterfaceType = (string)s.Attribute("interface"),
+                    Version = (int)s.Attribute("version"),
+                    Address = (string)s.Attribute("address"),
+                    Binding = (string)s.Attribute("binding"),
+                    ServiceAccount = (string)s.Attribute("account"),
+                    ServiceAccountSid = (string)s.Attribute("accountSid"),
+                })
+                .Where(s => serviceGroupName == null || s.ServiceGroupName == serviceGroupName)
+                .Where(s => serviceType == null || s.ServiceType == serviceType)
+                .Where(s => binding == null || s.Binding == binding)
+                .Where(s => interfaceType == null || s.InterfaceType == interfaceType)
+                .Where(s => version == null || s.Version == version)
+                .ToArray();
+        }
+
+        public Guid GetServiceGroupUid() => (Guid)this.data.Attribute("serviceGroupUid");
+
+        public string[] GetInterServiceAccountSids() => this.Sids("InterServiceAccount");
+
+        public string[] GetPeerServiceAccountSids() => this.Sids("PeerServiceAccount");
+
+        public Zone[] GetZones()
+        {
+            return this.data.Elements("Zone").Select(z => new Zone
+            {
+                Uid = (Guid)z.Attribute("uid"),
+                Name = (string)z.Attribute("name"),
+                IsPrimary = (bool?)z.Attribute("primary") ?? false,
+                ControllerSids = z.Elements("Controller").Select(c => (string)c.Attribute("sid")).ToArray(),
+            }).ToArray();
+        }
+
+        public EdgeServer[] GetEdgeServers()
+        {
+            return this.data.Elements("EdgeServer").Select(e => new EdgeServer
+            {
+                MachineAddress = (string)e.Attribute("address"),
+                Uuid = (Guid)e.Attribute("uid"),
+                Sid = (string)e.Attribute("sid"),
+                ZoneUid = (Guid)e.Attribute("zoneUid"),
+            }).ToArray();
+        }
+
+        public void Dispose()
+        {
+            foreach (ServiceHost host in this.hosts)
+            {
+                host.Abort();
+            }
+        }
+
+        private string[] Sids(string name) => this.data.Elements(name).Select(a => (string)a.Attribute("sid")).ToArray();
+
+        /// <summary>ConfigurationService.exe data-file address...: serves until Enter is pressed.</summary>
+        public static void Main(string[] args)
+        {
+            using (new ConfigurationService(args[0]).Listen(args.Skip(1).ToArray()))
+            {
+                Console.WriteLine("Configuration Service stand-in at {0}; Enter stops it", string.Join(" ", args.Skip(1)));
+                Console.ReadLine();
+            }
+        }
+    }
+}

@@ -1,0 +1,107 @@
+namespace Obrotro.Tests.Part044
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Threading;
+    using Obrotro.Fma.Sdk.InterServiceManager;
+    using Obrotro.Fma.Sdk.InterServiceManager.ServiceDiscovery;
+    using Obrotro.Fma.Sdk.InterServiceManager.Types;
+    using Obrotro.Fma.Sdk.Utilities.Logging;
+    using Obrotro.Stubs.ConfigurationService;
+    using Xunit;
+
+    /// <summary>
+    /// The Configuration Service stand-in serves its data file at a free port in place of 8731; the instance
+    /// registered at 8732 (this machine's own, so the preferred one) is a socket that drops every connection.
+    /// </summary>
+    public sealed class ConfigurationServiceFixture : IDisposable
+    {
+        public const string MachineSid = "S-1-5-21-1-2-3-1001";
+        public static readonly Guid ServiceGroupUid = new Guid("5b3c3d0e-6a43-4e0c-9a57-2f6a1c0d1e01");
+        private readonly ConfigurationService service;
+        private readonly TcpListener dead = new TcpListener(IPAddress.Loopback, 0);
+
+        public ConfigurationServiceFixture()
+        {
+            var live = new TcpListener(IPAddress.Loopback, 0);
+            live.Start();
+            int port = ((IPEndPoint)live.LocalEndpoint).Port;
+            live.Stop();
+            this.dead.Start();
+            new Thread(() => { try { while (true) { this.dead.AcceptSocket().Close(); this.DeadCalls++; } } catch (SocketException) { } }) { IsBackground = true }.Start();
+            this.Address = "http://127.0.0.1:" + port + "/Config";
+            this.DataFile = Path.GetTempFileName();
+            File.WriteAllText(this.DataFile, File.ReadAllText("configuration-service.xml")
+                .Replace("127.0.0.1:8731/", "127.0.0.1:" + port + "/")
+                .Replace("127.0.0.1:8732/", "127.0.0.1:" + ((IPEndPoint)this.dead.LocalEndpoint).Port + "/"));
+            this.service = new ConfigurationService(this.DataFile).Listen(this.Address);
+        }
+
+        public string Address { get; }
+
+        public string DataFile { get; }
+
+        public int DeadCalls { get; private set; }
+
+        /// <summary>An ISM of this machine initialized, as IsmFactory does, with the live Configuration Service.</summary>
+        public InterServiceManager NewIsm()
+        {
+            var ism = new InterServiceManager(MachineSid, FmaNullLog.Instance, Guid.Empty);
+            var initial = new ServiceInstance { Address = this.Address, ServiceGroupUid = ServiceGroupUid };
+            ism.Initialize(ServiceGroupUid, new CcServiceDiscovery(ism, new[] { initial }));
+            return ism;
+        }
+
+        public void Dispose()
+        {
+            this.service.Dispose();
+            this.dead.Stop();
+            File.Delete(this.DataFile);
+        }
+    }
+
+    public class InterServiceManagerTests : IClassFixture<ConfigurationServiceFixture>
+    {
+        private readonly ConfigurationServiceFixture fixture;
+
+        public InterServiceManagerTests(ConfigurationServiceFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void InitializeFillsTheCacheFromTheConfigurationService()
+        {
+            using (var ism = this.fixture.NewIsm())
+            {
+                Assert.NotNull(ism.GetPreferredServiceInstance(new ServiceFamily("Config", "InterService", 2, 2)));
+
+                Assert.Equal(new[] { "CTRL1$", "CTRL2$" }, ism.RegisteredServiceInstances.Select(s => s.ServiceAccount).OrderBy(a => a));
+                Assert.Equal("Primary", ism.Zones.Single().Name);
+                Assert.True(ism.IsThisMachineRegistered());
+                Assert.True(ism.IsServiceTrusted("S-1-5-20"));
+                Assert.False(ism.IsServiceTrusted("S-1-5-21-9-9-9-500"));
+                Assert.Throws<NoMatchingServiceInstanceException>(() => ism.GetPreferredServiceInstance(new ServiceFamily("Broker", "SDK", 1, 1)));
+            }
+        }
+
+        [Fact]
+        public void CallAndRetrySuspendsTheFailingInstanceAndUsesTheNext()
+        {
+            using (var ism = this.fixture.NewIsm())
+            {
+                var client = ism.GetClient<IConfigurationServiceApi>("Config", "InterService", 2, 2);
+                int before = this.fixture.DeadCalls;
+
+                Assert.Equal(ConfigurationServiceFixture.ServiceGroupUid, client.CallAndRetry(c => c.GetServiceGroupUid()));
+                Assert.Equal(before + 1, this.fixture.DeadCalls);
+
+                Assert.Equal(2, client.CallAndRetry(c => c.GetRegisteredServiceConnections(null, "Config", null, null, 2)).Length);
+                Assert.Equal(before + 1, this.fixture.DeadCalls);
+            }
+        }
+    }
+}
