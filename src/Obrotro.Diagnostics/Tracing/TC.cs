@@ -9,6 +9,10 @@ namespace Obrotro.Diagnostics.Tracing
     {
         private readonly List<KeyValuePair<string, string>> items = new List<KeyValuePair<string, string>>();
 
+        /// <summary>The pairs added on this thread that lead its next trace line.</summary>
+        [System.ThreadStatic]
+        private static TC pending;
+
         public TC()
         {
         }
@@ -22,10 +26,10 @@ namespace Obrotro.Diagnostics.Tracing
         {
             if (!string.IsNullOrEmpty(tcms))
             {
-                Add("tcms", tcms);
+                Put("tcms", tcms);
             }
 
-            Add("at", string.Concat(file, ":", line.ToString(System.Globalization.CultureInfo.InvariantCulture), " ", member));
+            Put("at", string.Concat(file, ":", line.ToString(System.Globalization.CultureInfo.InvariantCulture), " ", member));
         }
 
         public static implicit operator TC(string tcms)
@@ -33,18 +37,33 @@ namespace Obrotro.Diagnostics.Tracing
             var context = new TC();
             if (!string.IsNullOrEmpty(tcms))
             {
-                context.Add("tcms", tcms);
+                context.Put("tcms", tcms);
             }
 
             return context;
         }
 
-        public void Add(string key)
+        /// <summary>Adds a key to this thread's context, which leads the next trace line of a TraceModule.</summary>
+        public static void Add(string key)
         {
-            items.Add(new KeyValuePair<string, string>(key, null));
+            Add(key, null);
         }
 
-        public void Add(string key, string value)
+        /// <summary>Adds a pair to this thread's context, which leads the next trace line of a TraceModule.</summary>
+        public static void Add(string key, string value)
+        {
+            (pending = pending ?? new TC()).Put(key, value);
+        }
+
+        /// <summary>This thread's context as text, emptied.</summary>
+        internal static string TakePending()
+        {
+            string text = pending?.ToString() ?? string.Empty;
+            pending = null;
+            return text;
+        }
+
+        internal void Put(string key, string value)
         {
             items.Add(new KeyValuePair<string, string>(key, value));
         }
@@ -75,6 +94,20 @@ namespace Obrotro.Diagnostics.Tracing
             }
 
             return text.ToString();
+        }
+    }
+
+    /// <summary>The pairs of a context built with a collection initializer: new TC { "key", { "key", "value" } }.</summary>
+    public static class TCInitializer
+    {
+        public static void Add(this TC context, string key)
+        {
+            context.Put(key, null);
+        }
+
+        public static void Add(this TC context, string key, string value)
+        {
+            context.Put(key, value);
         }
     }
 }

@@ -7,7 +7,7 @@ namespace Obrotro.Diagnostics.Tracing
 
         public static void TraceInformation(string fmt, params object[] args)
         {
-            TraceWriter.Write(Name, "Information", TraceWriter.Format(fmt, args));
+            TraceWriter.Write(Name, "Information", TC.TakePending() + TraceWriter.Format(fmt, args));
         }
 
         public static void TraceInformation(TC context, string fmt, params object[] args)
@@ -17,7 +17,7 @@ namespace Obrotro.Diagnostics.Tracing
 
         public static void TraceWarning(string fmt, params object[] args)
         {
-            TraceWriter.Write(Name, "Warning", TraceWriter.Format(fmt, args));
+            TraceWriter.Write(Name, "Warning", TC.TakePending() + TraceWriter.Format(fmt, args));
         }
 
         public static void TraceWarning(TC context, string fmt, params object[] args)
@@ -27,7 +27,7 @@ namespace Obrotro.Diagnostics.Tracing
 
         public static void TraceError(string fmt, params object[] args)
         {
-            TraceWriter.Write(Name, "Error", TraceWriter.Format(fmt, args));
+            TraceWriter.Write(Name, "Error", TC.TakePending() + TraceWriter.Format(fmt, args));
         }
 
         public static void TraceError(TC context, string fmt, params object[] args)

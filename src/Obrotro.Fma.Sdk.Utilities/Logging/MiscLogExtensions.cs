@@ -29,6 +29,12 @@ namespace Obrotro.Fma.Sdk.Utilities.Logging
             return new TaggedLog(log, () => tag);
         }
 
+        /// <summary>The log tagged with the virtual site that the given function names at each line, if any.</summary>
+        public static IFmaLog WithVirtualSiteId(this IFmaLog log, Func<Guid?> virtualSiteId)
+        {
+            return new TaggedLog(log, () => virtualSiteId() is Guid id ? "[Site " + id + "] " : string.Empty);
+        }
+
         /// <summary>The log for messages meant only for a cloud deployment: on premises they go nowhere.</summary>
         public static IFmaLog CloudOnly(this IFmaLog log)
         {

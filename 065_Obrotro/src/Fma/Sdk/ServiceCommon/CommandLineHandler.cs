@@ -1,4 +1,5 @@
 using Obrotro.Fma.Sdk.Utilities;
+using Config = Obrotro.Fma.Sdk.Utilities.Config;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -23,6 +23,24 @@ namespace Obrotro.Fma.Sdk.ServiceCommon
         /// <summary>
         /// Service was hosted as a console service inside container
         /// </summary>
-        ConsoleInContainer = 3
+        ConsoleInContainer = 3,
+
+        Service = WindowsService,
+
+        ContainerService = WindowsServiceInContainer,
+
+        Local = Console,
+
+        ContainerApp = ConsoleInContainer,
+
+        Standalone,
+
+        SharedHosting,
+
+        ExeHosting,
+
+        IIS_Hosted_Both,
+
+        IIS_Hosted_NetTcp
     }
 }

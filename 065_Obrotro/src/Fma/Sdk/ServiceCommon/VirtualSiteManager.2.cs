@@ -142,7 +142,12 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.ServiceRegistration
         /// <summary>
         /// Disabled - the operation is disabled, e.g, registration backend feature toggle is turned off.
         /// </summary>
-        Disabled
+        Disabled,
+
+        /// <summary>
+        /// Failure indicates that the operation failed
+        /// </summary>
+        Failure
     }
 }
 

@@ -461,7 +461,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
       {
         // The process counts as a container when the Control key has a ContainerType value. A
         // missing key, a missing value or an access error all cache false.
-        using(var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control"))
+        using(var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control"))
         {
           var hasContainerType = key?.GetValue("ContainerType", null);
           if (hasContainerType != null)
