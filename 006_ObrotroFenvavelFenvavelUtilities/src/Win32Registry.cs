@@ -1,4 +1,5 @@
 using System;
+using Obrotro.Fma.Sdk.Registry;
 
 namespace Obrotro.Fenvavel.FenvavelUtilities
 {

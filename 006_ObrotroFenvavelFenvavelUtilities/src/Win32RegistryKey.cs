@@ -1,4 +1,5 @@
 using System;
+using Obrotro.Fma.Sdk.Registry;
 using System.ComponentModel;
 using System.Configuration;
 using System.Globalization;
@@ -748,7 +749,7 @@ namespace Obrotro.Fenvavel.FenvavelUtilities
                         WaitHandle eventHandle,
                         bool asynchronous)
                 {
-                    return RegNotifyChangeKeyValue(this, watchSubtree, notifyFilter,
+                    return NativeMethods.RegNotifyChangeKeyValue(this, watchSubtree, notifyFilter,
                         eventHandle.SafeWaitHandle, asynchronous);
                 }
             }
