@@ -9,6 +9,7 @@ using System.Linq;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
 using System.Text;
+using System.Xml.Linq;
 using Windows.ApplicationModel;
 using Windows.Management.Deployment;
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Configuration;
+using System.IO;
 using UWACacheGeneratorHelper;
 using UWACacheService.CdfModules;
 
@@ -15,6 +16,10 @@ namespace UWACacheService
 
         public static void DeleteTheCache()
         {
+            // The cache that 015's CacheWorker writes beside the service: Cache\Details and Cache\Icons.
+            string cacheFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cache");
+            if (Directory.Exists(cacheFolder))
+                Directory.Delete(cacheFolder, true);
         }
 
         /// <summary>

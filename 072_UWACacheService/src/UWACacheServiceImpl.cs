@@ -28,7 +28,6 @@ namespace UWACacheService {
                 return;
             }
 
-            // Passes straight to CacheTool, whose delete method currently has an empty body.
             CacheTool.DeleteTheCache();
         }
 
