@@ -5,9 +5,16 @@
      SysPager > ToolbarWindow32). Here Mono's NotifyIcon puts the icon into the X session itself, so the
      shell's chain is answered as present, each class with its own handle; any other class is not found (0).
    - RegisterHotKey/UnregisterHotKey: keep a table of (window, id, modifiers, key); a combination already
-     held by another id is refused, as Windows does. No key press reaches the program here (no WM_HOTKEY). */
+     held by another id is refused, as Windows does. No key press reaches the program here (no WM_HOTKEY).
+   - The seamless host agent's window ("Seamless Host Agent - user mode support") is there when the environment
+     variable SEAMLESS_HOST_LOG names its record: SendMessageTimeout appends each WM_COPYDATA it gets there as
+     "WM_COPYDATA <dwData> pid <Pid> len <Len> <AppUserModelId>" (the UniversalAppInfo that 055 sends). */
+#include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <stdint.h>
+
+#define SEAMLESS_HWND 0x200
 
 static const char *shell[] = { "Shell_TrayWnd", "TrayNotifyWnd", "SysPager", "ToolbarWindow32" };
 
@@ -22,7 +29,39 @@ static intptr_t find(intptr_t parent, const char *cls)
     return 0;
 }
 
-intptr_t FindWindow(const char *cls, const char *name) { return find(0, cls); }
+intptr_t FindWindow(const char *cls, const char *name)
+{
+    if (cls && strcmp(cls, "Seamless Host Agent - user mode support") == 0)
+        return getenv("SEAMLESS_HOST_LOG") ? SEAMLESS_HWND : 0;
+    return find(0, cls);
+}
+
+#define WM_COPYDATA 0x4a
+typedef struct { intptr_t dwData; int32_t cbData; void *lpData; } COPYDATASTRUCT;
+
+intptr_t SendMessageTimeout(intptr_t hwnd, uint32_t msg, intptr_t wparam, intptr_t lparam, uint32_t flags,
+                            uint32_t timeout, uintptr_t *result)
+{
+    const char *log = getenv("SEAMLESS_HOST_LOG");
+    const COPYDATASTRUCT *cd = (const COPYDATASTRUCT *)lparam;
+    const unsigned char *info;
+    FILE *f;
+    int i, wide;
+    *result = 0;
+    if (hwnd != SEAMLESS_HWND || !log)
+        return 0;
+    if (msg == WM_COPYDATA && cd && cd->cbData >= 8 && (f = fopen(log, "a"))) {
+        /* Pid and Len, then the id in 255 characters: UTF-16 or, as Mono marshals CharSet.Auto here, bytes. */
+        info = cd->lpData;
+        wide = cd->cbData >= 8 + 255 * 2;
+        fprintf(f, "WM_COPYDATA 0x%lx pid %d len %d ", (long)cd->dwData, *(const int32_t *)info, *(const int32_t *)(info + 4));
+        for (i = 8; i + wide < cd->cbData && info[i]; i += 1 + wide)
+            fputc(info[i], f);
+        fputc('\n', f);
+        fclose(f);
+    }
+    return 1;
+}
 
 intptr_t FindWindowEx(intptr_t parent, intptr_t after, const char *cls, const char *name)
 {
