@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.ServiceModel;
 using Obrotro.Fenvavel.FenvavelUtilities;
 using Obrotro.BrokerAgent.EventLog;
+using Obrotro.Fma.Sdk.EventLog;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.ShortcutDiscovery.Interop;
 using Microsoft.Win32;
