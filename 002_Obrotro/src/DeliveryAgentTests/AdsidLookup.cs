@@ -4,6 +4,8 @@ using System.Linq;
 using System.Security.Principal;
 using Obrotro.Fenvavel.BrokerAgent;
 using Obrotro.Fenvavel.FenvavelUtilities;
+using IRegistryKey = Obrotro.Fma.Sdk.Registry.IRegistryKey;
+using IRetryAlgorithm = Obrotro.Fma.Sdk.Utilities.IRetryAlgorithm;
 
 namespace Obrotro.DeliveryAgentTests
 {

@@ -6,7 +6,8 @@ using Obrotro.Fenvavel.BrokerAgent;
 using Obrotro.Fenvavel.FenvavelUtilities;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Constants;
-using Obrotro.Fenvavel.FenvavelUtilities.EventLogManagement;
+using Obrotro.Fma.Sdk.EventLog;
+using IRegistryKey = Obrotro.Fma.Sdk.Registry.IRegistryKey;
 using System;
 using System.Collections.ObjectModel;
 

@@ -480,6 +480,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                                 persistedDdcList.UpdateLists();
                             }
 
+                            tr.Close();
                             using (TextWriter writer = new StreamWriter(fileName))
                             {
                                 writer.Write(SerializationSupport.Serialize<ListOfDDcsListIfSids>(persistedDdcList));
