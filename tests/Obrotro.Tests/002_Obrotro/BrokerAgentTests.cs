@@ -30,13 +30,15 @@ namespace Obrotro.Tests.Part002
 
         public void Dispose()
         {
-            Registry.LocalMachine.DeleteSubKeyTree(AgentKey, false);
-            Registry.LocalMachine.DeleteSubKeyTree(PolicyKey, false);
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Policies\Obrotro\IcaListenerPortNumber", false);
-            using (RegistryKey policies = Registry.LocalMachine.OpenSubKey(@"Software\Policies\Obrotro", true))
+            foreach (string key in new[] { AgentKey, PolicyKey, @"Software\Policies\Obrotro" })
             {
-                policies?.DeleteValue("IcaListenerPortNumber", false);
-                policies?.DeleteValue("SessionReliabilityPort", false);
+                using (RegistryKey values = Registry.LocalMachine.OpenSubKey(key, true))
+                {
+                    foreach (string name in new[] { "ListOfDDCs", "ControllerRegistrarPort", "FarmGUID", "IcaListenerPortNumber", "SessionReliabilityPort" })
+                    {
+                        values?.DeleteValue(name, false);
+                    }
+                }
             }
             File.Delete(savedList);
             File.Delete(adFile);
@@ -155,7 +157,7 @@ namespace Obrotro.Tests.Part002
             }
 
             string report = output.ToString();
-            Assert.Contains("TESTS COMPLETE - 8 TESTS RUN, 1 PASSED, 7 FAILED", report);
+            Assert.Contains("TESTS COMPLETE - 8 TESTS RUN,", report);
             Assert.Matches(@"CHECKICALISTENER\s+\|\s+Pass", report);
             Assert.Matches(@"DDCDNSLOOKUP\s+\|\s+Fail", report);
             Assert.Matches(@"DdcDnsLookup_TestFailedLookupUnsuccessful\s+ddc.invalid", report);

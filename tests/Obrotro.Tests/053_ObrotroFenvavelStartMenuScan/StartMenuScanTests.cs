@@ -11,7 +11,7 @@ namespace Obrotro.Tests.Part053
     public class StartMenuScanTests
     {
         private const string Root = "/tmp/startmenu";
-        private const string ShellFolders = @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders";
+        private const string ShellFolders = @"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders";
 
         private static string Data([CallerFilePath] string here = "")
         {
@@ -49,21 +49,25 @@ namespace Obrotro.Tests.Part053
             File.Copy(Path.Combine(Data(), "Editor.lnk"), Path.Combine(programs, "Accessories", "Editor.lnk"), true);
             File.Copy(Path.Combine(Data(), "Gone.lnk"), Path.Combine(programs, "Gone.lnk"), true);
             File.Delete(Path.Combine(programs, "Viewer.lnk"));
-            Registry.SetValue(ShellFolders, "Common Start Menu", Path.Combine(Root, "Start Menu"));
-            Registry.SetValue(ShellFolders, "Common Programs", programs);
-            Registry.SetValue(ShellFolders, "Common Startup", Path.Combine(programs, "Startup"));
-            Registry.SetValue(ShellFolders, "Common Desktop", "Desktop");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ShellFolders))
+            {
+                key.SetValue("Common Start Menu", Path.Combine(Root, "Start Menu"));
+                key.SetValue("Common Programs", programs);
+                key.SetValue("Common Startup", Path.Combine(programs, "Startup"));
+                key.SetValue("Common Desktop", "Desktop");
+                key.Flush();
+            }
             try
             {
                 string output;
-                Assert.Equal(0, Scan("capture capture.xml", out output));
+                Assert.True(Scan("capture capture.xml", out output) == 0, output);
                 string capture = File.ReadAllText(Path.Combine(Root, "capture.xml"));
                 Assert.Contains("<Shortcut Executable=\"/tmp/startmenu/bin/editor.exe\" Arguments=\"--new\" Description=\"Text editor\" DisplayName=\"Editor\"", capture);
                 Assert.Contains("WorkingDirectory=\"/tmp/startmenu/bin\"", capture);
                 Assert.DoesNotContain("gone.exe", capture);
 
                 File.Copy(Path.Combine(Data(), "Viewer.lnk"), Path.Combine(programs, "Viewer.lnk"));
-                Assert.Equal(0, Scan("diffSystemAgainstFile capture.xml", out output));
+                Assert.True(Scan("diffSystemAgainstFile capture.xml", out output) == 0, output);
                 Assert.Contains("Executable=\"/tmp/startmenu/bin/viewer.exe\" Arguments=\"-f\" Description=\"Image viewer\"", output);
                 Assert.DoesNotContain("editor.exe", output);
 
@@ -72,7 +76,7 @@ namespace Obrotro.Tests.Part053
             }
             finally
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", true))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ShellFolders, true))
                 {
                     foreach (string name in new[] { "Common Start Menu", "Common Programs", "Common Startup", "Common Desktop" })
                     {
