@@ -81,10 +81,10 @@ namespace Obrotro.Tests.Part002
 
         /// <summary>
         /// FindControllers takes the saved auto-updated list first (an older-format file is read and saved again),
-        /// then the registry's list, then the farm in the directory.
+        /// then the registry's list, then the farm in the directory, then the INI file.
         /// </summary>
         [Fact]
-        public void FindControllersTakesTheSavedListThenTheRegistryThenTheDirectory()
+        public void FindControllersTakesTheSavedListThenTheRegistryThenTheDirectoryThenTheIniFile()
         {
             Set(AgentKey, "ListOfDDCs", "reg.invalid");
             Set(AgentKey, "ControllerRegistrarPort", 8080);
@@ -118,6 +118,19 @@ namespace Obrotro.Tests.Part002
             site = FindControllers();
             Assert.Equal(FarmDiscoveryMethod.OuBaseFarm, site.FarmDiscoveryMethod);
             Assert.Equal(new[] { "http://ad.invalid:80/Registrar" }, site.ControllerList.Select(c => c.Address));
+
+            File.WriteAllText(@"c:\personality.ini", "[VdaData]\nListOfDDCs=ini.invalid\nListOfSIDs=S-1-5-21-1-2-3-1004\n");
+            try
+            {
+                Registry.LocalMachine.OpenSubKey(PolicyKey, true).DeleteValue("FarmGUID");
+                site = FindControllers();
+                Assert.Equal(FarmDiscoveryMethod.IniFileListOfDDCs, site.FarmDiscoveryMethod);
+                Assert.Equal(new[] { "http://ini.invalid:8080/" }, site.ControllerList.Select(c => c.Address));
+            }
+            finally
+            {
+                File.Delete(@"c:\personality.ini");
+            }
         }
 
         /// <summary>
