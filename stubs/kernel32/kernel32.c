@@ -1,9 +1,12 @@
-/* Stand-in for LoadLibrary, GetProcAddress and SetErrorMode of kernel32.dll, which this host lacks: the first
-   two do the same work with dlopen and dlsym; there are no error dialogs to turn off here, so SetErrorMode
-   only keeps the mode (each call stores it and returns the last).
+/* Stand-in for LoadLibrary, GetProcAddress, SetErrorMode and GetCurrentThreadId of kernel32.dll, which this
+   host lacks: the first two do the same work with dlopen and dlsym; there are no error dialogs to turn off here,
+   so SetErrorMode only keeps the mode (each call stores it and returns the last); GetCurrentThreadId is the
+   calling thread's id from the kernel.
    Built by kernel32.csproj into libkernel32.so; a program maps "Kernel32.dll" to it
    with a Mono dllmap in its .config. */
 #include <dlfcn.h>
+#include <sys/syscall.h>
+#include <unistd.h>
 
 void *LoadLibrary(const char *file) { return dlopen(file, RTLD_NOW); }
 
@@ -17,3 +20,5 @@ unsigned int SetErrorMode(unsigned int mode)
     error_mode = mode;
     return previous;
 }
+
+unsigned int GetCurrentThreadId(void) { return (unsigned int)syscall(SYS_gettid); }
