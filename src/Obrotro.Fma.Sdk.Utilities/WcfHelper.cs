@@ -35,7 +35,7 @@ namespace Obrotro.Fma.Sdk.Utilities
             exception = null;
             try
             {
-                var sid = new WcfSupport().FindCallerSecurityIdentifier(OperationContext.Current);
+                var sid = new Obrotro.Fenvavel.FenvavelUtilities.WcfSupport().FindCallerSecurityIdentifier(OperationContext.Current);
                 return sid == null ? null : sid.Value;
             }
             catch (Exception e)
@@ -47,7 +47,7 @@ namespace Obrotro.Fma.Sdk.Utilities
 
         public static string GetCallerIPAddress()
         {
-            return new WcfSupport().FindClientIPAddress(OperationContext.Current);
+            return new Obrotro.Fenvavel.FenvavelUtilities.WcfSupport().FindClientIPAddress(OperationContext.Current);
         }
     }
 }
