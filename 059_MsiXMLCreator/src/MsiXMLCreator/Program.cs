@@ -643,7 +643,7 @@ namespace MsiXMLCreator
             Console.WriteLine( "Performing PE analysis..." );
             Process p = new Process();
             p.StartInfo.FileName = PathExtensions.Combine( executing_folder, PEDUMPEREXEFILE );
-            p.StartInfo.Arguments = PathExtensions.Combine( settings.OutputPath, FILEDETAILSXMLFILE );
+            p.StartInfo.Arguments = Path.GetFullPath( PathExtensions.Combine( settings.OutputPath, FILEDETAILSXMLFILE ) );
             p.StartInfo.WorkingDirectory = settings.OutputPath;
             p.StartInfo.UseShellExecute = false;
             // Output is redirected and must be drained continuously or the helper can block on a
@@ -668,9 +668,8 @@ namespace MsiXMLCreator
             // After a streaming error, PEDetails.xml may be partial and is still compressed.
             if( dotnetcheckoutputstreamer.Error != null ) Console.WriteLine( "!!!PE Dumper analysis failed to stream between processes: " + dotnetcheckoutputstreamer.Error );
 
+            sw0.Close();
             Console.WriteLine( "Compressing..." );
-            // sw0 is never flushed or closed, so buffered text may not be on disk yet when it is
-            // compressed.
             Compression.Compress( PathExtensions.Combine( settings.OutputPath, PEDETAILSXMLFILE ), PathExtensions.Combine( settings.OutputPath, PEDETAILSXMLFILE + ".gz" ) );
 
             Console.WriteLine( "Time ended: " + DateTime.Now );

@@ -46,6 +46,24 @@ namespace Obrotro.Tests.Part059
         }
 
         [Fact]
+        public void PeDetailsNameThePeFilesWhenTheFoldersAreGivenRelativeAsInTheReadme()
+        {
+            var cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = AppDiskSample.NewDir();
+            try
+            {
+                AppDiskSample.Lay("v1", "E:");
+                Directory.CreateDirectory("E:");
+                File.Copy(typeof(AppDiskDNA.AppDisk).Assembly.Location, @"E:/\Program Files\Demo\lib.dll");
+
+                Assert.Equal(0, Main("E:", "out"));
+
+                Assert.Contains(XDocument.Load(@"out/PEDetails.xml").Descendants("File"), f => (string)f.Attribute("name") == @"\Program Files\Demo\lib.dll");
+            }
+            finally { Environment.CurrentDirectory = cwd; }
+        }
+
+        [Fact]
         public void NoArgumentsPrintTheUsageAndReturnOne()
         {
             var console = System.Console.Out;
