@@ -1,6 +1,8 @@
 // Stand-in for System.Management.ManagementEventWatcher with WMI's registry event provider:
 // RegistryValueChangeEvent (Hive, KeyPath, ValueName) and RegistryKeyChangeEvent (Hive, KeyPath), raised
-// when Mono's registry changes, found by polling it. Other event classes are not served ("Invalid class").
+// when Mono's registry changes, found by polling it; and the event classes of WMI.NET 1.0 providers, fired in
+// this process (System.Management.Instrumentation.Instrumentation.Fire). Other event classes are not served
+// ("Invalid class").
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -25,6 +27,7 @@ namespace System.Management
         internal static int PollMilliseconds = 500;
         Timer timer;
         string last;
+        Action<object> fired;
 
         public ManagementEventWatcher() : this(new ManagementScope(), new EventQuery())
         {
@@ -54,6 +57,20 @@ namespace System.Management
         {
             Scope.Connect();
             var eventClass = Regex.Match(Query.QueryString ?? "", @"\bfrom\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
+            var cls = WmiRepository.Find(Scope.Path.NamespacePath, eventClass);
+            if (cls?.Instrumentation?.InstrumentationType == Instrumentation.InstrumentationType.Event)
+            {
+                var query = WqlSelect.Parse(Query.QueryString);
+                Stop();
+                fired = data =>
+                {
+                    var e = cls.Type.IsInstanceOfType(data) ? cls.Snapshot(data) : null;
+                    if (e != null && query.Matches(e))
+                        EventArrived?.Invoke(this, new EventArrivedEventArgs(e));
+                };
+                Instrumentation.Instrumentation.Fired += fired;
+                return;
+            }
             bool valueEvent = eventClass.Equals("RegistryValueChangeEvent", StringComparison.OrdinalIgnoreCase);
             if (!valueEvent && !eventClass.Equals("RegistryKeyChangeEvent", StringComparison.OrdinalIgnoreCase))
                 throw new ManagementException(ManagementStatus.InvalidClass);
@@ -97,6 +114,9 @@ namespace System.Management
         {
             timer?.Dispose();
             timer = null;
+            if (fired != null)
+                Instrumentation.Instrumentation.Fired -= fired;
+            fired = null;
         }
 
         public void Dispose()

@@ -45,7 +45,8 @@ namespace System.Management
         internal static string NamespaceOf(Type type)
         {
             var config = WmiClass.Find(Attribute.GetCustomAttributes(type.Assembly), "WmiConfiguration");
-            return Normalize((string)WmiClass.Value(config, "Scope") ?? @"root\default");
+            var instrumented = (Instrumentation.InstrumentedAttribute)Attribute.GetCustomAttribute(type.Assembly, typeof(Instrumentation.InstrumentedAttribute));
+            return Normalize((string)WmiClass.Value(config, "Scope") ?? instrumented?.NamespaceName ?? @"root\default");
         }
 
         internal static string Normalize(string ns) => (ns ?? @"root\cimv2").Replace('/', '\\').Trim('\\');

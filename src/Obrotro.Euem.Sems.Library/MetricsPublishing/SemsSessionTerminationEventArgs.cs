@@ -1,0 +1,6 @@
+namespace Obrotro.Euem.Sems.Library.MetricsPublishing
+{
+    public class SemsSessionTerminationEventArgs : SemsMetricEventArgs
+    {
+    }
+}
