@@ -17,11 +17,13 @@ namespace Obrotro.Tests.Part056
         /// <summary>
         /// The installed plug-in, loaded by the host, sets session 31's instances from a RoundTrip and a
         /// ClientStartup event (a null or negative duration is stored as 0), read back by WQL, and fires
-        /// Obrotro_Euem_Updated for each; uninstalling deletes the plug-in's key.
+        /// Obrotro_Euem_Updated for each; uninstalling deletes the plug-in's key. The installer opens SOFTWARE
+        /// read-only, so SOFTWARE\Obrotro must be there, as the product's other packages leave it.
         /// </summary>
         [Fact]
         public void EventsSetTheSessionsWmiInstances()
         {
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Obrotro").Dispose();
             var installer = new WmiPluginInstaller();
             installer.Install(new Hashtable());
             string output;
