@@ -17,7 +17,7 @@ namespace Obrotro.Tests.Part056
         /// <summary>
         /// The installed plug-in, loaded by the host, sets session 31's instances from a RoundTrip and a
         /// ClientStartup event (a null or negative duration is stored as 0), read back by WQL, and fires
-        /// Obrotro_Euem_Updated for each; uninstalling deletes the plug-in's key. The installer opens SOFTWARE
+        /// Obrotro_Euem_Updated for each; the session's termination removes them. Uninstalling deletes the plug-in's key. The installer opens SOFTWARE
         /// read-only, so SOFTWARE\Obrotro must be there, as the product's other packages leave it.
         /// </summary>
         [Fact]
@@ -35,7 +35,9 @@ namespace Obrotro.Tests.Part056
                     "Roundtrip SessionId=31 RoundtripTimeInMS=-5 NetworkLatencyInMS=40",
                     "ClientStartupTimes SessionId=31 Scd=1200 Cocd=300",
                     "query select RoundtripTime, NetworkLatency, FirstDrawRoundtripDuration from Obrotro_Euem_RoundTrip where SessionID = 31",
-                    "query select SCD, COCD, SCCD from Obrotro_Euem_ClientStartup where sessionId = 31")), writer);
+                    "query select SCD, COCD, SCCD from Obrotro_Euem_ClientStartup where sessionId = 31",
+                    "SessionTermination SessionId=31",
+                    "query select SessionID from Obrotro_Euem_RoundTrip where SessionID = 31")), writer);
                 output = writer.ToString();
             }
             finally
@@ -48,7 +50,8 @@ namespace Obrotro.Tests.Part056
                 "Obrotro_Euem_Updated SessionId=31 UpdateType=0",
                 "Obrotro_Euem_Updated SessionId=31 UpdateType=5",
                 "Obrotro_Euem_RoundTrip RoundtripTime=0 NetworkLatency=40 FirstDrawRoundtripDuration=0",
-                "Obrotro_Euem_ClientStartup SCD=1200 SCCD=0 COCD=300"
+                "Obrotro_Euem_ClientStartup SCD=1200 SCCD=0 COCD=300",
+                "Obrotro_Euem_Updated SessionId=31 UpdateType=3"
             }, output.Trim().Split('\n').Select(l => l.Trim()));
         }
 
