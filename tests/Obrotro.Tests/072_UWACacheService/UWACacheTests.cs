@@ -85,5 +85,27 @@ namespace Obrotro.Tests.Part072
                 Tool("DeleteTheCache");
             }
         }
+
+        // The icons come from WPF imaging, which Mono lacks (see README); their writing is 015's CacheWorker.
+        [Fact]
+        public void AnIconIsWrittenOnceUnlessOverwriteIsForced()
+        {
+            var type = typeof(UWACacheGeneratorHelper.Enumerate).Assembly.GetType("UWACacheGeneratorHelper.CacheWorker");
+            object worker = Activator.CreateInstance(type, true);
+            var package = new ObrotroUWAPackage { UserAppModelId = "Fabrikam.Notes_m4vb1t0q3k2s8!App" };
+            string ico = Path.Combine(Bin, "Cache", "Icons", package.UserAppModelId + ".ico");
+            try
+            {
+                type.GetMethod("SaveAppxIconToCache").Invoke(worker, new object[] { package, new byte[] { 1 }, false });
+                type.GetMethod("SaveAppxIconToCache").Invoke(worker, new object[] { package, new byte[] { 2 }, false });
+                Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(ico));
+                type.GetMethod("SaveAppxIconToCache").Invoke(worker, new object[] { package, new byte[] { 3 }, true });
+                Assert.Equal(new byte[] { 3 }, File.ReadAllBytes(ico));
+            }
+            finally
+            {
+                Tool("DeleteTheCache");
+            }
+        }
     }
 }
