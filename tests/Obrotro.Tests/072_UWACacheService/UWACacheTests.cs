@@ -1,8 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Linq;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using Newtonsoft.Json;
+using Obrotro.Fenvavel.Protocol.Cbp;
+using ShortcutEnumerator = Obrotro.Fenvavel.ShortcutDiscovery.ShortcutEnumerator;
 using Obrotro.PackageInterface;
 using Xunit;
 
@@ -10,6 +16,7 @@ namespace Obrotro.Tests.Part072
 {
     // The WCF calls stop at the service's caller check (Mono gives no caller identity), so the cache is built as
     // the service does after that check: CacheTool.BuildTheCache, in an AppDomain that reads the service's .config.
+    [Collection("Registry")]
     public class UWACacheTests
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -49,15 +56,21 @@ namespace Obrotro.Tests.Part072
         private static ObrotroUWAPackage Read(string fullName) =>
             JsonConvert.DeserializeObject<ObrotroUWAPackage>(File.ReadAllText(Path.Combine(Details, fullName + ".json")));
 
-        [Fact]
-        public void CacheHoldsTheAppsLessTheBlockedOneAndAnUpdateLeavesACachedPackageAlone()
+        // The service's own config, with one package on its block list (matched without regard to case).
+        private static string BlockingConfig()
         {
-            // The service's own config, with one package on its block list (matched without regard to case).
             var config = XDocument.Load(Path.Combine(Bin, "UWACacheService.exe.config"));
             config.Root.Element("AppsToBlockSection").Element("AppsToBlock")
                 .Add(new XElement("element", new XAttribute("AppName", "fabrikam.games_1.0.0.0_x64__m4vb1t0q3k2s8")));
             string configFile = Path.Combine(Path.GetTempPath(), "uwa072_" + Guid.NewGuid().ToString("N") + ".config");
             config.Save(configFile);
+            return configFile;
+        }
+
+        [Fact]
+        public void CacheHoldsTheAppsLessTheBlockedOneAndAnUpdateLeavesACachedPackageAlone()
+        {
+            string configFile = BlockingConfig();
             string apps = WindowsApps();
             Environment.SetEnvironmentVariable("WINDOWSAPPS", apps);
             try
@@ -82,6 +95,45 @@ namespace Obrotro.Tests.Part072
                 Environment.SetEnvironmentVariable("WINDOWSAPPS", null);
                 File.Delete(configFile);
                 Directory.Delete(apps, true);
+                Tool("DeleteTheCache");
+            }
+        }
+
+        // 084 reads the cache where the service is installed, %ProgramFiles(x86)%\Obrotro\UWACacheService (here a link to
+        // the service's build output). Its start-menu listing takes the UWA apps only on the Windows 10 family, which Mono
+        // is not, so the listing is called by name; IsShortcutPathValid is public.
+        [Fact]
+        public void TheBrokerAgentListsTheCachedAppsAsShortcutsToTheLauncher()
+        {
+            const string Key = @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion";
+            string programFiles = Path.Combine(Path.GetTempPath(), "pf86_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(programFiles, "Obrotro"));
+            Process.Start("ln", "-s " + Bin + " " + Path.Combine(programFiles, "Obrotro", "UWACacheService")).WaitForExit();
+            Registry.SetValue(Key, "ProgramFilesDir (x86)", programFiles);
+            // The enumerator's type also reads the shell folders as it starts.
+            Registry.SetValue(Key + @"\Explorer\Shell Folders", "Common Desktop", programFiles);
+            string configFile = BlockingConfig(), apps = WindowsApps();
+            Environment.SetEnvironmentVariable("WINDOWSAPPS", apps);
+            try
+            {
+                RunInService(CreateCache, configFile);
+                var shortcuts = ((IEnumerable<StartMenuShortcut>)typeof(ShortcutEnumerator)
+                    .GetMethod("DiscoverUWA", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null)).ToList();
+                Assert.Equal(new[] { "UniversalApp Fabrikam.Notes_m4vb1t0q3k2s8!App ", "UniversalApp Fabrikam.Paint_m4vb1t0q3k2s8!Paint " },
+                    shortcuts.Select(s => s.CommandLineArguments).OrderBy(a => a));
+                Assert.All(shortcuts, s => Assert.Equal("UWALauncher.exe", s.CommandLineExecutable));
+                Assert.True(ShortcutEnumerator.IsShortcutPathValid("Fabrikam.Notes_m4vb1t0q3k2s8!AppUWAHint"));
+                Assert.False(ShortcutEnumerator.IsShortcutPathValid("Fabrikam.Games_m4vb1t0q3k2s8!AppUWAHint"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINDOWSAPPS", null);
+                Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion", true).DeleteValue("ProgramFilesDir (x86)", false);
+                Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", true).DeleteValue("Common Desktop", false);
+                File.Delete(configFile);
+                Directory.Delete(apps, true);
+                File.Delete(Path.Combine(programFiles, "Obrotro", "UWACacheService"));
+                Directory.Delete(programFiles, true);
                 Tool("DeleteTheCache");
             }
         }
