@@ -39,7 +39,7 @@ namespace Obrotro.Tests.Part072
 
         // The package folders of the test data, and beside each folder its files under the names that the code
         // joins with backslashes ("<folder>\\AppxManifest.xml"), which Mono takes as part of a file name.
-        internal static string WindowsApps()
+        private static string WindowsApps()
         {
             string data = Path.Combine(Bin, "072_UWACacheService", "WindowsApps");
             string apps = Path.Combine(Path.GetTempPath(), "WindowsApps_" + Guid.NewGuid().ToString("N"));
