@@ -10,8 +10,9 @@ namespace Obrotro.Tests.Part066
     [Collection("Registry")]
     public class RegistryAccessTests
     {
-        private const string Root = @"Software\Obrotro\XDservices\Test066";
-        private const string PolicyRoot = @"Software\Policies\Obrotro\XDservices\Test066";
+        // Keys of this run only: other test runs on the machine share Mono's HKLM.
+        private static readonly string Root = @"Software\Obrotro\XDservices\Test066-" + PolicyValues.Session;
+        private static readonly string PolicyRoot = @"Software\Policies\Obrotro\XDservices\Test066-" + PolicyValues.Session;
 
         /// <summary>The policy root wins over the normal root, which serves what policy lacks; a write is read back.</summary>
         [Fact]
@@ -45,9 +46,25 @@ namespace Obrotro.Tests.Part066
                 Assert.Equal(80, registry.ReadValue("Port", RegistryAccessCacheSetting.Automatic));
                 registry.CacheCleared += (s, e) => cleared.Set();
 
-                values.Set(Root, "Port", 8080);
-                Assert.Equal(80, registry.ReadValue("Port", RegistryAccessCacheSetting.Automatic));
-                Assert.True(cleared.WaitOne(TimeSpan.FromSeconds(20)));
+                // Mono writes a changed key to its file when the key is flushed (else on a timer of its own). The
+                // write is repeated until seen: a change made before the watcher thread has registered goes unseen.
+                for (int i = 0; i < 40 && !cleared.WaitOne(i == 0 ? 0 : 500); i++)
+                {
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Root, true))
+                    {
+                        key.SetValue("Port", 8080);
+                        key.Flush();
+                    }
+
+                    if (i == 0)
+                    {
+                        // The cached value stands until the watcher has cleared the cache.
+                        object read = registry.ReadValue("Port", RegistryAccessCacheSetting.Automatic);
+                        Assert.True(read.Equals(80) || cleared.WaitOne(0));
+                    }
+                }
+
+                Assert.True(cleared.WaitOne(0));
                 Assert.Equal(8080, registry.ReadValue("Port", RegistryAccessCacheSetting.Automatic));
             }
         }
