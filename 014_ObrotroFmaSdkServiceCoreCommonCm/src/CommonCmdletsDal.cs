@@ -7,7 +7,6 @@ using System.Linq;
 using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
 using Obrotro.Fma.Sdk.Dal;
 using Obrotro.Fma.Sdk.Filtering;
-using Obrotro.Fma.Sdk.InterServiceManager.Proxies;
 using Obrotro.Fma.Sdk.InterServiceManager.Types;
 using Obrotro.Fma.Sdk.ServiceCore;
 using Obrotro.Fma.Sdk.ServiceCore.Common;

@@ -2,7 +2,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {
     using Obrotro.ConfigurationLogging.Client;
     using Obrotro.Fma.Sdk.Dal;
-    using Obrotro.Fma.Sdk.Dal.Adapters;
     using Obrotro.Fma.Sdk.Dal.Probe;
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
     using Obrotro.Fma.Sdk.Filtering;
@@ -15,7 +14,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Functional;
     using Obrotro.Fma.Sdk.Utilities.Logging;
-    using Obrotro.Fma.Sdk.Utilities.Registry;
     using Obrotro.Fma.Sdk.Utilities.Service;
     using System;
     using System.Collections.Generic;
@@ -25,6 +23,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
     using System.Security.Principal;
     using System.ServiceModel.Configuration;
     using static Obrotro.Fma.Sdk.Platform.Abstractions;
+    using ITimer = Obrotro.Fenvavel.FenvavelUtilities.ITimer;
 
     public abstract class CommonCmdletsLogic : ITaskLogic, ICommonCmdletsLogic, ICommonGetLogic, IDataStoreLogic, IMultipleDataStoreLogic, IManagementLogic, IRegistrationLogic, IRegistrationLogicBase, IConfigurationDataLogic
     {

@@ -6,23 +6,10 @@ using System.ServiceModel;
 using System.ServiceProcess;
 using Obrotro.ConfigurationLogging.Client;
 using Obrotro.Fma.Sdk.Dal;
-using Obrotro.Fma.Sdk.FMAUtilities;
 using Obrotro.Fma.Sdk.Filtering;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
-using Obrotro.Fma.Sdk.ServiceCore.Service;
-using Obrotro.Fma.Sdk.ServiceCore.Persistence;
-using Obrotro.Fma.Sdk.ServiceCore.Exceptions;
 using Obrotro.Fma.Sdk.ServiceCommon;
-using Obrotro.Fma.Sdk.Service.ServiceCore;
-using Obrotro.Fma.Sdk.Interfaces;
 using Obrotro.Fma.Sdk.Utilities.Service;
-using Obrotro.Fma.Tracing;
-using Obrotro.Fma.Sdk.Specifications;
-using SpecificationOperator = Obrotro.Fma.Sdk.Specifications.Operators.BooleanOperator;
-using SpecificationParameter = Obrotro.Fma.Sdk.Specifications.Parameter;
-using SpecificationCriterion = Obrotro.Fma.Sdk.Specifications.Criterion;
-using Obrotro.Fma.XFmaServiceCommon;
-using Obrotro.Fma.Sdk.ServiceCore.ConfigurationData;
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {
     /// <summary>

@@ -2,19 +2,13 @@ using System;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceProcess;
-using Obrotro.Fma.Sdk.DelegatedAdmin.Types;
 using Obrotro.Fma.Sdk.Dal;
 using Obrotro.Fma.Sdk.Filtering;
 using Obrotro.Fma.Sdk.InterServiceManager.Types;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
-using Obrotro.Fma.Sdk.ServiceCore.ConfigurationData;
-using Obrotro.Fma.Sdk.ServiceCore.Service;
 using Obrotro.Fma.Sdk.Utilities;
 using Obrotro.Fma.Sdk.Utilities.Service;
-using ReturnCode = Obrotro.Fma.Sdk.Dal.ReturnCode;
 using ReturnRecord = Obrotro.Fma.Sdk.ServiceCore.ReturnRecord;
-using Obrotro.Fma.XFmaServiceCommon;
-using Obrotro.Fma.Tracing;
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {
     /// <summary>

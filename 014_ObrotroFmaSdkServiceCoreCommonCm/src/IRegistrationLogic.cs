@@ -6,19 +6,12 @@ using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceProcess;
 using Obrotro.ConfigurationLogging.Client;
-using Obrotro.Fma.Sdk.DelegatedAdmin.Types;
 using Obrotro.Fma.Sdk.Filtering;
-using Obrotro.Fma.Sdk.InterServiceManager.BrokerProxies;
 using Obrotro.Fma.Sdk.InterServiceManager.Types;
 using Obrotro.Fma.Sdk.ServiceCommon;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
-using Obrotro.Fma.Sdk.ServiceCore.ConfigurationData;
-using Obrotro.Fma.Sdk.ServiceCore.Service;
 using Obrotro.Fma.Sdk.Utilities;
 using Obrotro.Fma.Sdk.Utilities.Service;
-using Obrotro.Fma.Sdk.Service.ServiceCore;
-using Obrotro.Fma.XFmaServiceCommon;
-using Obrotro.Fma.Tracing;
 
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {

@@ -1,14 +1,8 @@
 using System;
 using System.Resources;
-using Obrotro.Fma.Sdk.Service.ServiceCore;
-using Obrotro.Fma.Sdk.ServiceCore.Persistence;
-using Obrotro.Fma.Sdk.ServiceCore.Exceptions;
 using Obrotro.Fma.Sdk.ServiceCommon;
-using Obrotro.Fma.Sdk.ServiceCore.ConfigurationData;
 using Obrotro.Fma.Sdk.Utilities;
 using Obrotro.Fma.Sdk.Utilities.Service;
-using Obrotro.Fma.XFmaServiceCommon;
-using Obrotro.Fma.Tracing;
 using System.ServiceProcess;
 using System.Data.SqlClient;
 

@@ -7,32 +7,12 @@ using System.ServiceModel;
 using System.ServiceProcess;
 using Obrotro.ConfigurationLogging.Client;
 using Obrotro.Fma.Sdk.Dal;
-using Obrotro.Fma.Sdk.DelegatedAdmin.Types;
-using Obrotro.Fma.Sdk.Enumerations;
 using Obrotro.Fma.Sdk.Filtering;
 using Obrotro.Fma.Sdk.InterServiceManager.Types;
-using Obrotro.Fma.Sdk.Service.ServiceCore;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
-using Obrotro.Fma.Sdk.ServiceCore.ConfigurationData;
 using Obrotro.Fma.Sdk.Utilities;
-using Obrotro.Fma.Sdk.Utilities.Persistence;
-using Obrotro.Fma.XFmaServiceCommon;
 using Obrotro.Fma.Sdk.Utilities.Service;
-using Obrotro.Fma.Sdk.ServiceCore.Service;
-using Obrotro.Fma.Sdk.ServiceCore.Exceptions;
-using Obrotro.Fma.Sdk.ServiceCore.Persistence;
-using Obrotro.Fma.Tracing;
-using Obrotro.Fma.Sdk.Specifications;
-using SpecificationCriterion = Obrotro.Fma.Sdk.Specifications.Criterion;
-using SpecificationFilterParameter = Obrotro.Fma.Sdk.Specifications.FilterParameter;
-using SpecificationParameter = Obrotro.Fma.Sdk.Specifications.Parameter;
 using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-using VersionHelper = Obrotro.Fma.Sdk.DelegatedAdmin.Types.VersionHelper;
-using Obrotro.Fma.Sdk.ConfigurationLogging.Types;
-using Obrotro.Fma.Sdk.Interfaces;
-using Obrotro.Fma.SqlAbstractions.SqlCommandParameters;
-using Obrotro.Fma.SchemaProbeDal;
-using XFmaServiceCore = Obrotro.Fma.XFmaServiceCommon.FmaServiceCore;
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {
 	/// <summary>

@@ -3,27 +3,12 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.ServiceModel;
 using System.ServiceProcess;
-using Obrotro.Fma.Enum;
-using Obrotro.Fma.Sdk.ConfigurationLogging.Types;
-using Obrotro.Fma.Sdk.DelegatedAdmin.Types;
 using Obrotro.Fma.Sdk.Dal;
-using Obrotro.Fma.Sdk.Enumerations;
 using Obrotro.Fma.Sdk.Filtering;
 using Obrotro.Fma.Sdk.InterServiceManager.Types;
-using Obrotro.Fma.Sdk.Service.ServiceCore;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
-using Obrotro.Fma.Sdk.ServiceCore.ConfigurationData;
-using Obrotro.Fma.Sdk.Specifications;
 using Obrotro.Fma.Sdk.Utilities;
 using Obrotro.Fma.Sdk.Utilities.Service;
-using Obrotro.Fma.XFmaServiceCommon;
-using Obrotro.Fma.Tracing;
-using SpecificationCriterion = Obrotro.Fma.Sdk.Specifications.Criterion;
-using SpecificationFilterParameter = Obrotro.Fma.Sdk.Specifications.FilterParameter;
-using SpecificationParameter = Obrotro.Fma.Sdk.Specifications.Parameter;
-using VersionHelper = Obrotro.Fma.Sdk.DelegatedAdmin.Types.VersionHelper;
-using Obrotro.Fma.SchemaProbeDal;
-using Obrotro.Fma.Sdk.ServiceCore.Exceptions;
 using Obrotro.Fma.Sdk.ServiceCore;
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {

@@ -1,15 +1,7 @@
 using System;
-using Obrotro.Fma.Sdk.ConfigurationLogging.Types;
 using Obrotro.Fma.Sdk.InterServiceManager.Types;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
-using Obrotro.Fma.Sdk.ServiceCore.ConfigurationData;
-using Obrotro.Fma.Sdk.ServiceCore.Exceptions;
-using Obrotro.Fma.Sdk.ServiceCore.Service;
 using Obrotro.Fma.Sdk.Utilities;
-using Obrotro.Fma.SqlAbstractions.SqlCommandParameters;
-using Obrotro.Fma.XFmaServiceCommon;
-using SqlCommandParameters = Obrotro.Fma.SqlAbstractions.SqlCommandParameters;
-using Obrotro.Fma.Tracing;
 
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {

@@ -3,12 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ServiceModel;
 using Obrotro.ConfigurationLogging.Client;
-using Obrotro.Fma.Sdk.DelegatedAdmin.Types;
 using Obrotro.Fma.Sdk.InterServiceManager.Types;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
-using Obrotro.Fma.Sdk.ServiceCore.ConfigurationData;
-using Obrotro.Fma.Sdk.ServiceCore.Exceptions;
-using Obrotro.Fma.Sdk.ServiceCore.Service;
 using Obrotro.Fma.Sdk.Utilities;
 using Obrotro.Fma.Sdk.Utilities.Service;
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets

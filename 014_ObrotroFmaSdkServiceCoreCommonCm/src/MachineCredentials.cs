@@ -1,6 +1,5 @@
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {
-    using Obrotro.Fma.Sdk.Platform.Abstractions;
     using Obrotro.Fma.Sdk.Utilities;
 
     public static class MachineCredentials

@@ -1,4 +1,3 @@
-using Obrotro.Fma.Sdk.ServiceCore.Persistence;
 using Obrotro.Fma.Sdk.ServiceCore;
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
 using Obrotro.Fma.Sdk.Utilities.Service;
-using Obrotro.Fma.Upgrade.Types;
 
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {
@@ -204,6 +203,10 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         /// FMA-specific codes count down from -100, apart from the generic Failure of -1.
         /// </summary>
         UnknownSdkObject = -101,
+
+        AlreadyExist = DuplicateObject,
+
+        ElementNotFound = UnknownSdkObject,
     }
 
     #endregion

@@ -1,13 +1,9 @@
 using Obrotro.Fma.Sdk.InterServiceManager;
 using Obrotro.Fma.Sdk.InterServiceManager.Types;
-using Obrotro.Fma.Sdk.InterWorkflowExecutor;
 using Obrotro.Fma.Sdk.ServiceCore;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
 using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
-using Obrotro.Fma.Sdk.Security;
-using Obrotro.Fma.SqlScript.Schemas;
 using Obrotro.Fma.Sdk.Dal;
-using Obrotro.Fma.Sdk.FrameworkAPI;
 using System;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -487,6 +483,10 @@ namespace Obrotro.Fma.Sdk.ServiceCore {
         Login = 4,
         
         Evict = 8,
+
+        None = 0,
+
+        AuthenticateDatabase = 16,
     }
     
     [System.ComponentModel.DescriptionAttribute("thumbprint=Pt7aZ6MtsXD1tuQs2Vny1xY77QWYPhO8YV6py42h7Ag=")]

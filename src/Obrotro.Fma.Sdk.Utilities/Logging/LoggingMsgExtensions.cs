@@ -5,6 +5,11 @@ namespace Obrotro.Fma.Sdk.Utilities.Logging
     /// <summary>Formatted trace messages on an <see cref="IFmaLog"/>.</summary>
     public static class LoggingMsgExtensions
     {
+        public static void TraceMsg<T1>(this IFmaLog log, string traceMessage, T1 arg1)
+        {
+            log.TraceMsg(traceMessage, new object[] { arg1 });
+        }
+
         public static void TraceMsg(this IFmaLog log, string traceMessage, params object[] args)
         {
             log.TraceMsg(FmaLog.SeverityLevel.Info, Format(traceMessage, args));

@@ -56,7 +56,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon
             ism.Initialize(serviceGroupUid, CreateServiceDiscovery(ism, configInterServiceInstance));            
         }
        
-        public static IServiceDiscovery CreateServiceDiscovery(IInterServiceManager ism, IEnumerable<ServiceInstance> configInterServiceInstance)
+        public static IServiceDiscovery CreateServiceDiscovery(this IInterServiceManager ism, IEnumerable<ServiceInstance> configInterServiceInstance)
         {
             // The pre-existing service instances from configuration go straight to the discovery
             // object.
