@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Obrotro.Fma.Sdk.Registry;
+using Obrotro.Fma.Sdk.Utilities;
 
 using Microsoft.Win32;
 

@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using Obrotro.Fma.Sdk.Utilities;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Fma.Sdk.Platform.Abstractions;
+using Obrotro.Fma.Sdk.Utilities.Service;
 using Obrotro.Fma.Sdk.Registry;
 using Obrotro.Fma.Sdk.Utilities.Config;
 using Obrotro.Fma.Sdk.ServiceCore.Pipc;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Obrotro.Fma.Sdk.Utilities.Service;
 
 namespace Obrotro.Fma.Sdk.ServiceCore
 {

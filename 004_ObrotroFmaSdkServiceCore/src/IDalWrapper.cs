@@ -1,5 +1,6 @@
 using System;
 using Obrotro.Fma.Sdk.ServiceCore.Common;
+using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
 
 namespace Obrotro.Fma.Sdk.ServiceCore
 {

@@ -15,7 +15,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
     #region Partial class Obrotro.Fma.Sdk.ServiceCore.ServiceCore
     /// <summary>
     /// The <see cref="ServiceCore"/> class is a concrete implementation of
@@ -554,7 +553,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Service;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
 
     using Obrotro.ConfigurationLogging.Client;
     
@@ -672,7 +670,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Service;
     using Obrotro.Fma.Sdk.ServiceCommon.Settings;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
 
     partial class ServiceCore : Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets.IDataStore
     {
@@ -920,7 +917,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Service;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
 
     using Obrotro.ConfigurationLogging.Client;
     
@@ -997,7 +993,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Service;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
 
     using Obrotro.ConfigurationLogging.Client;
     

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Timers;
 using Obrotro.Fma.Sdk.Dal;
 using Obrotro.Fma.Sdk.Dal.Probe;
+using Obrotro.Fenvavel.FenvavelUtilities;
 using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
 using Obrotro.Fma.Sdk.InterServiceManager;
 using Obrotro.Fma.Sdk.ServiceCommon.Settings;
