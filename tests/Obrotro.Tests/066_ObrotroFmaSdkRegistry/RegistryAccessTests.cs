@@ -34,6 +34,30 @@ namespace Obrotro.Tests.Part066
             }
         }
 
+        /// <summary>A root that is missing at the start is read once it appears: the watcher on its nearest parent sees it.</summary>
+        [Fact]
+        public void ARootThatAppearsLaterIsRead()
+        {
+            string root = Root + @"\Later";
+            using (var registry = new RegistryAccess())
+            using (var values = new PolicyValues())
+            {
+                registry.Initialize(root, null, false);
+                Assert.Equal(7, registry.ReadValue("Port", RegistryAccessCacheSetting.Automatic, 7));
+
+                // Written again until seen: a change made before the watcher has registered goes unseen.
+                object read = null;
+                for (int i = 0; i < 40 && !Equals(read, 81); i++)
+                {
+                    values.Set(root, "Port", 81);
+                    Thread.Sleep(500);
+                    read = registry.ReadValue("Port", RegistryAccessCacheSetting.AlwaysRead);
+                }
+
+                Assert.Equal(81, read);
+            }
+        }
+
         /// <summary>A value changed in the registry behind the cache's back is seen once the watcher clears the cache.</summary>
         [Fact]
         public void ARegistryChangeClearsTheCache()
