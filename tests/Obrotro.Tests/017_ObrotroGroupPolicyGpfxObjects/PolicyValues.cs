@@ -52,7 +52,8 @@ namespace Obrotro.Tests.Accessors
                             break;
                         }
                     }
-                    Registry.LocalMachine.DeleteSubKey(key, false);
+                    try { Registry.LocalMachine.DeleteSubKey(key, false); }
+                    catch (System.IO.IOException) { break; } // another test's key appeared under it meanwhile
                 }
             }
         }
