@@ -38,6 +38,16 @@ namespace Obrotro.Tests.Part058
             }
         }
 
+        /// <summary>An App-V path maps onto the local folder of its token, else under the package's root.</summary>
+        [Fact]
+        public void ConvertsAppVPaths()
+        {
+            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\App\a.exe", XmlParser.ConvertToWindowsPath(@"[{ProgramFilesX86}]\App\a.exe", false));
+            Assert.Equal(@"Root\Vfs\ProgramFilesX86\App\a.exe", XmlParser.ConvertToWindowsPath(@"[{ProgramFilesX86}]\App\a.exe", true));
+            Assert.Equal(@"Root\bin\notes.exe", XmlParser.ConvertToWindowsPath(@"[{AppVPackageRoot}]\bin\notes.exe", true));
+            Assert.Null(XmlParser.ConvertToWindowsPath(@"C:\notes.exe", true));
+        }
+
         /// <summary>A package without AppxManifest.xml is refused.</summary>
         [Fact]
         public void RefusesAFileThatIsNoPackage()

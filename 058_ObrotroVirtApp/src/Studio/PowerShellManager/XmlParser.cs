@@ -325,11 +325,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                     appvOutput.Append(match.Groups[3].Value);
                 }
 
-                // This test starts a new if chain instead of continuing the one above. So after a
-                // local-folder token matched above, execution still reaches the final else, which
-                // appends group 3 a second time. For example, a local ProgramFiles path ends up
-                // with its remainder duplicated.
-                if (match.Groups[2].Value.Equals("AppData", StringComparison.OrdinalIgnoreCase)
+                else if (match.Groups[2].Value.Equals("AppData", StringComparison.OrdinalIgnoreCase)
                    && !targetInPackage)
                 {
                     appvOutput.Length = 0;
