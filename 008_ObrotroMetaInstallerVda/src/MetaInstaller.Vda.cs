@@ -537,7 +537,7 @@ namespace Obrotro.MetaInstaller.Vda
 
                     InstallationEnvironment.UserPrefs.MasterImage = true;
 
-                    InstallationEnvironment.UserPrefs.VdaEnvironmentMode = VdaEnvironment.Standard;
+                    InstallationEnvironment.UserPrefs.VdaEnvironmentMode = VdaEnvironment.MasterImageMcs;
 
                     _masterImageSpecified = true;
 
@@ -551,7 +551,7 @@ namespace Obrotro.MetaInstaller.Vda
 
                     InstallationEnvironment.UserPrefs.MasterImage = true;
 
-                    InstallationEnvironment.UserPrefs.VdaEnvironmentMode = VdaEnvironment.Standard;
+                    InstallationEnvironment.UserPrefs.VdaEnvironmentMode = VdaEnvironment.MasterImageMcs;
 
                     _masterImageSpecified = true;
 
@@ -565,7 +565,7 @@ namespace Obrotro.MetaInstaller.Vda
 
                     InstallationEnvironment.UserPrefs.MasterImage = true;
 
-                    InstallationEnvironment.UserPrefs.VdaEnvironmentMode = VdaEnvironment.Pvs;
+                    InstallationEnvironment.UserPrefs.VdaEnvironmentMode = VdaEnvironment.MasterImagePvs;
 
                     _masterImageSpecified = true;
 
@@ -578,7 +578,7 @@ namespace Obrotro.MetaInstaller.Vda
                     }
                     InstallationEnvironment.UserPrefs.MasterImage = false;
 
-                    InstallationEnvironment.UserPrefs.VdaEnvironmentMode = VdaEnvironment.Remote;
+                    InstallationEnvironment.UserPrefs.VdaEnvironmentMode = VdaEnvironment.RemotePC;
 
                     _remotePcSpecified = true;
 

@@ -363,7 +363,7 @@ namespace Obrotro.MetaInstaller
                 using (RichTextBox txt = new RichTextBox() { Rtf = helpText })
                 {
                     // Regardless of everything we always show help. 
-                    Console.WriteLine(String.Format(CultureInfo.InvariantCulture, "\n{0}\n{1}", prefix, txt.Text));
+                    global::System.Console.WriteLine(String.Format(CultureInfo.InvariantCulture, "\n{0}\n{1}", prefix, txt.Text));
                 }
             }
             else

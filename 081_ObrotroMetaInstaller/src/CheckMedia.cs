@@ -62,7 +62,7 @@ namespace Obrotro.MetaInstaller
                 {
                     // Without the full UI nobody can answer a dialog, so a missing media folder
                     // ends the search as a failure.
-                    if (InstallationEnvironment.UserPrefs.UIMode != UIMode.Full)
+                    if (InstallationEnvironment.UserPrefs.UIMode != InstallUIMode.Normal)
                     {
                         Log.TraceMsg("{0}: Install media not found at '{1}'. Exiting.", thisMethod.Name, installMediaPath);
                         _foundMedia = false;

@@ -204,7 +204,7 @@ namespace Obrotro.MetaInstaller {
 
             // In first-install mode an older version counts as its own state, ahead of any
             // dependency check.
-            if (InstallationEnvironment.InstallationMode == InstallationModes.FirstInstall && !AlreadyInstalled) {
+            if (InstallationEnvironment.InstallationMode == InstallMode.Install && !AlreadyInstalled) {
                 //We have a different version installed so this should be run in upgrade mode ....
                 return InstallState.OldVersionInstalled;
             }

@@ -10,7 +10,7 @@ using System.Windows;
 
 using Obrotro.MetaInstaller.Properties;
 
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Win32;
 
 namespace Obrotro.MetaInstaller

@@ -16,30 +16,6 @@ namespace Obrotro.MetaInstaller
     using Obrotro.MetaInstaller.Exceptions;
     using Microsoft.Win32;
 
-    public enum RebootLevel 
-    {
-        /// <summary>
-        /// No Reboot at all.  Happy.
-        /// </summary>
-        NoReboot,
-        
-        /// <summary>
-        /// System supports lazy reboot.
-        /// </summary>
-        LazyReboot,
-
-        /// <summary>
-        /// System handles the thing.  no other way but to reboot.
-        /// </summary>
-        ImmediateReboot,
-        
-        /// <summary>
-        /// Componenet stall installation until reboot is done.
-        /// </summary>
-        ImmediateRebootBeforeConfigure
-        
-    }
-
     /// <summary>
     /// Drives the component installation.  Service Packs intact.
     /// </summary>
@@ -597,7 +573,7 @@ namespace Obrotro.MetaInstaller
                     // will end up uninstalled or is part of this request.
                     foreach (IInstallableComponentGroup group in InstallationEnvironment.AvailableInstallationGroups)
                     {
-                        if (!group.IgnoreOnUninstall && (group.RemovalStatus(components) != InstallState.Uninstalled) && !groupsToInstall.Contains(group))
+                        if (!group.IgnoreOnUninstall && (group.RemovalStatus(components) != InstallState.NotInstalled) && !groupsToInstall.Contains(group))
                         {
                             uninstallAll = false;
                             break;
@@ -1168,7 +1144,7 @@ namespace Obrotro.MetaInstaller
             if (EnabledFeatures.CheckSiteStateBeforeUpgradePoi)
             {
                 // The site upgrade date is set only after every precheck has passed.
-                if (componentGroups.Any(x => x is Obrotro.MetaInstaller.Server.ComponentGroups.BrokerServicesComponentGroup) && InstallationEnvironment.Upgrading && EnvTestHelper.GetSiteUpgradeStatus() == SiteUpgradeStatus.Ready && !InstallationEnvironment.UserPrefs.InstallationResuming)
+                if (componentGroups.Any(x => x is Obrotro.MetaInstaller.Server.ComponentGroups.BrokerServicesComponentGroup) && InstallationEnvironment.Upgrading && EnvTestHelper.GetSiteUpgradeStatus() == SiteUpgradeStatus.NotUpgraded && !InstallationEnvironment.UserPrefs.InstallationResuming)
                 {
                     Log.TraceMsg("All set to Upgrade");
                     EnvTestHelper.ConfigureSiteSADate();
@@ -1349,7 +1325,7 @@ namespace Obrotro.MetaInstaller
 
                 // RebootLevel > 0 means any level other than NoReboot.
                 if (InstallContext.RebootLevel > 0)
-                    ret = InstallResult.FailedAndRebootNeeded;
+                    ret = InstallResult.FailureAndRebootNeeded;
                 else
                     ret = InstallResult.Failed;
 
@@ -1369,9 +1345,9 @@ namespace Obrotro.MetaInstaller
             else if (InstallContext.InstallNonfatalError)
             {
                 if (InstallContext.RebootLevel > 0)
-                    ret = InstallResult.NonFatalErrorAndRebootNeeded;
+                    ret = InstallResult.PartialSuccessAndRebootNeeded;
                 else
-                    ret = InstallResult.NonFatalError;
+                    ret = InstallResult.PartialSuccess;
 
 
                 try
@@ -1532,7 +1508,7 @@ namespace Obrotro.MetaInstaller
                 Log.TraceMsg("Remove failed");
 
                 if (InstallContext.RebootLevel != RebootLevel.NoReboot)
-                    ret = InstallResult.FailedAndRebootNeeded;
+                    ret = InstallResult.FailureAndRebootNeeded;
                 else
                     ret = InstallResult.Failed;
 
@@ -1734,7 +1710,7 @@ namespace Obrotro.MetaInstaller
                     {
                         if (group.GetType() == groupType)
                         {
-                            if (group.InstallationStatus() == InstallState.Uninstalled)
+                            if (group.InstallationStatus() == InstallState.NotInstalled)
                                 break;
 
                             groupFound = true;

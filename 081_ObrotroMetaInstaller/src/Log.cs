@@ -784,7 +784,7 @@ namespace Obrotro.MetaInstaller
                     FileVersionInfo info = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
                     this.theFile.WriteLine("Application version {0}", info.FileVersion);
                     this.theFile.WriteLine("Running from {0}", Assembly.GetExecutingAssembly().Location);
-                    Version version = MetaInstallerComponent.GetMediaVersion(includeChangeSet: false);
+                    Version version = MetaInstallerComponent.GetMediaVersion(forArpEntry: false);
                     this.theFile.WriteLine("Product Version {0}", version.ToString());
                 }
                 catch (Exception)

@@ -1,14 +1,13 @@
 namespace Obrotro.MetaInstaller
 {
-    using Analytics.Session;
+    using static Analytics.Session;
     using Obrotro.CoreUtilities;
     using Obrotro.MetaInstaller.Exceptions;
     using Console.Common;
-    using Console.Common.ErrorReport;
     using Console.CommonControls;
     using Console.CommonControls.ErrorHandling;
     using Diagnostics;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Microsoft.Win32;
     using Properties;
     using System;
@@ -25,7 +24,6 @@ namespace Obrotro.MetaInstaller
     using System.Windows.Media;
     using System.Windows.Threading;
     using WizardFramework;
-    using XR.DesktopMsiLib;
 
     public abstract class MetaInstallerApplication  : IDisposable
     {
@@ -52,7 +50,7 @@ namespace Obrotro.MetaInstaller
         public static string ShortApplicationNameWithVersion { get; private set; }
         public static bool RestartAfterReboot { get; set; }
 
-        private const string TempFolderPrefix = "rbt_";
+        internal const string TempFolderPrefix = "rbt_";
 
         private const string BrandingRegistryKey = "ProductType";
 
@@ -888,7 +886,7 @@ namespace Obrotro.MetaInstaller
                 "XDMI",
                 logger);
 
-            if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Standard)
+            if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Normal)
             {
                 ShowSplashScreen();
                 InstallationEnvironment.LicenseServerData.CheckLicenseServerCompatibility();

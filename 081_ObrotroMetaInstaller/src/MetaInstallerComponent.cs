@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using System.Security.Principal;
 using System.Net.NetworkInformation;
 using System.Linq;
-using Obrotro.VersionRepository;
 
 namespace Obrotro.MetaInstaller
 {
@@ -544,7 +543,7 @@ namespace Obrotro.MetaInstaller
         public static Version GetMediaVersion(bool forArpEntry)
         {
             Version version;
-            if (InstallationEnvironment.InstallationMode == InstallMode.Silent)
+            if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Quiet)
             {
                 // Silent Mode.
                 try

@@ -352,7 +352,12 @@ namespace Obrotro.MetaInstaller
         /// <summary>
         /// Convert to comma delimited
         /// </summary>
-        Delimit = 1
+        Delimit = 1,
+
+        /// <summary>
+        /// Replace each semicolon with the given separator (a space by default)
+        /// </summary>
+        ReplaceSemiColonWithSpace = 2
     }
 
     /// <summary>
@@ -436,7 +441,12 @@ namespace Obrotro.MetaInstaller
         /// <summary>
         /// Master image for MCS
         /// </summary>
-        MasterImageMcs = 2
+        MasterImageMcs = 2,
+
+        /// <summary>
+        /// Remote PC access to a physical machine
+        /// </summary>
+        RemotePC = 3
     }
 
     /// <summary>

@@ -9,7 +9,6 @@ namespace Obrotro.MetaInstaller
     using Obrotro.Diagnostics;
     using Obrotro.MetaInstaller.Analytics;
     using Obrotro.MetaInstaller.Exceptions;
-    using Obrotro.VersionRepository;
     using Microsoft.Win32;
 
     /// <summary>
@@ -129,11 +128,11 @@ namespace Obrotro.MetaInstaller
 
                 if (InstallationEnvironment.IsX64())
                 {
-                    target = hasMsi64Path ? MsiTargetType.Msi64Bit : (hasMsi32Path ? MsiTargetType.Msi32Bit : MsiTargetType.NoMsi);
+                    target = hasMsi64Path ? MsiTargetType.Msi64Bit : (hasMsi32Path ? MsiTargetType.Msi32Bit : MsiTargetType.MsiNotSupported);
                 }
                 else
                 {
-                    target = hasMsi32Path == true ? MsiTargetType.Msi32Bit : MsiTargetType.NoMsi;
+                    target = hasMsi32Path == true ? MsiTargetType.Msi32Bit : MsiTargetType.MsiNotSupported;
                 }
 
                 return target;

@@ -1,7 +1,7 @@
 using Obrotro.MetaInstaller.Properties;
 using Obrotro.MetaInstaller.UI;
 using Obrotro.MetaInstaller.Analytics;
-using Obrotro.MetaInstaller.Analytics.Session;
+using static Obrotro.MetaInstaller.Analytics.Session;
 
 
 namespace Obrotro.MetaInstaller

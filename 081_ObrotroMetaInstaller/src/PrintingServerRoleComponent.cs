@@ -182,8 +182,8 @@ namespace Obrotro.MetaInstaller
                 // Windows Server 2016 is not listed, even though the DISM check has a branch for
                 // versions at or above it.
                 case OS.WindowsServer2012R2:
-                case OS.Windows2019:
-                case OS.Windows2022:
+                case OS.WindowsServer2019:
+                case OS.WindowsServer2022:
                     return true;
                 
                 default:
@@ -208,7 +208,7 @@ namespace Obrotro.MetaInstaller
                 var os = InstallationEnvironment.OSVersion;
                 // On 2016 and later the foundation features are checked too; earlier versions
                 // check only the role.
-                if (os >= OS.Windows2016)
+                if (os >= OS.WindowsServer2016)
                 {
                     requiredDismFeatures.Add("Printing-Server-Foundation-Features");
                 }

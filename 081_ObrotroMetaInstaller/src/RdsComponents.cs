@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using Obrotro.MetaInstaller.Analytics;
 using Obrotro.MetaInstaller.Exceptions;
+using Obrotro.MetaInstaller.Prerequisites;
 using Obrotro.MetaInstaller.Properties;
 using Microsoft.Win32;
 
@@ -245,13 +246,13 @@ namespace Obrotro.MetaInstaller
             var os = InstallationEnvironment.OSVersion;
             // On servers from 2016 on, the role, ServerMediaFoundation and AppServer are all
             // needed; AppServer-UI is only for versions before 2016.
-            if (InstallationEnvironment.IsServerOS && InstallationEnvironment.OSVersion >= OS.Windows2016)
+            if (InstallationEnvironment.IsServerOS && InstallationEnvironment.OSVersion >= OS.WindowsServer2016)
             {
                 _missingRdsFeatures.Add("Remote-Desktop-Services");
                 _missingRdsFeatures.Add("ServerMediaFoundation");    // need this for H.264 Move/Scale hardware acceleration
             }
             _missingRdsFeatures.Add("AppServer");
-            if (os < OS.Windows2016)
+            if (os < OS.WindowsServer2016)
             {
                 _missingRdsFeatures.Add("AppServer-UI");
             }
@@ -275,7 +276,7 @@ namespace Obrotro.MetaInstaller
             // Before 2019, Desktop Experience features that are not installed are added to the
             // same DISM call. They are added after detection, so they never affect the installed
             // result.
-            if (os < OS.Windows2019)
+            if (os < OS.WindowsServer2019)
             {
                 DesktopExperienceComponent de = (DesktopExperienceComponent)Manager.GetComponent(typeof(DesktopExperienceComponent));
                 if (!de.AlreadyInstalled)

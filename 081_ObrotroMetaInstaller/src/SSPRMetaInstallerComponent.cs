@@ -1,14 +1,11 @@
 using System;
 using Obrotro.MetaInstaller.Analytics;
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using System.Security.Principal;
 using System.Windows;
 using Microsoft.Win32;
 using System.ServiceProcess;
 using Obrotro.MetaInstaller.Exceptions;
 using System.Management.Automation;
-using Obrotro.MetaInstaller.Resources;
 using System.Management;
 using System.Windows.Interop;
 using System.Security.Cryptography;

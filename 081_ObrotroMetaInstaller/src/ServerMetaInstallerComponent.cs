@@ -6,10 +6,6 @@ namespace Obrotro.MetaInstaller
 	using System.Security.Principal;
 	using System.Windows.Threading;
 	using Exceptions;
-	using Logging;
-	using PowerShell;
-	using Utilities;
-	using Wizard.Framework;
 
 	public sealed class ServerMetaInstallerComponent : MetaInstallerComponent
 	{

@@ -128,6 +128,10 @@ namespace System.Management
         {
         }
 
+        /// <summary>The class's instances, as a query for all of them answers (081 reads Win32_* classes this way).</summary>
+        public ManagementObjectCollection GetInstances() =>
+            new ManagementObjectSearcher(Scope, new ObjectQuery("select * from " + Path.ClassName)).Get();
+
         /// <summary>A class binds to its schema: its properties are there, with no values.</summary>
         internal override void Bind()
         {

@@ -20,7 +20,7 @@ namespace Obrotro.MetaInstaller.Analytics
                 {
                     if (InstallationEnvironment.UserPrefs.SendExperienceMetrics.Value)
                     {
-                        WizardFramework.RegSettings.SetSendExperienceMetrics(1);
+                        RegSettings.SetSendExperienceMetrics(1);
                         RunUploader();
                     }
                     else
@@ -29,9 +29,9 @@ namespace Obrotro.MetaInstaller.Analytics
                         RunUploader("-optout");
                     }
                 }
-                else if (WizardFramework.RegSettings.GetSendExperienceMetrics() == 1)
+                else if (RegSettings.GetSendExperienceMetrics() == 1)
                 {
-                    WizardFramework.RegSettings.SetSendExperienceMetrics(1);
+                    RegSettings.SetSendExperienceMetrics(1);
                     RunUploader();
                 }
             }
@@ -56,7 +56,7 @@ namespace Obrotro.MetaInstaller.Analytics
 
             CoreUtilities.RunProcessAsync(exe, parameters);
 
-            if (InstallationEnvironment.UserPrefs.UIMode != UiMode.Silent)
+            if (InstallationEnvironment.UserPrefs.UIMode != InstallUIMode.Quiet)
             {
                 // Waits 5 seconds in non-silent modes before returning, so the caller blocks for
                 // that time.

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using Obrotro.MetaInstaller.Analytics;
 using Obrotro.MetaInstaller.Exceptions;
-using Obrotro.MetaInstaller.Interop;
 
 namespace Obrotro.MetaInstaller.ComponentBase
 {

@@ -4,7 +4,6 @@ namespace Obrotro.MetaInstaller.Exceptions
 
     using System;
     using System.Runtime.Serialization;
-    using Obrotro.MetaInstaller.Extensions;
 
     #endregion
 

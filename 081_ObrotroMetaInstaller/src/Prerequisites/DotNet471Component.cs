@@ -215,7 +215,7 @@ namespace Obrotro.MetaInstaller.Prerequisites
                         // Success, reboot required.
                         pkgEvent.Succeeded = InstallationManager.DotNetInstalled = true;
                         // Recording a reboot event.
-                        context.RecordRebootEvent(Installations.RebootLevel.ImmediateReboot, Name);
+                        context.RecordRebootEvent(RebootLevel.ImmediateReboot, Name);
                         // declare partial success
                         returnCode = 0;
                         break;

@@ -141,7 +141,7 @@ namespace Obrotro.MetaInstaller.Prerequisites
                 if (3010 == result)
                 {
                     // ignore if we had pending reboot to install MSMQ and continue with out core install 
-                    context.RecordRebootEvent(Installations.RebootLevel.ImmediateReboot, Name);
+                    context.RecordRebootEvent(RebootLevel.ImmediateReboot, Name);
                     result = 0;
                 }
 

@@ -3,7 +3,6 @@ namespace Obrotro.MetaInstaller.Prerequisites
     #region Using
 
     using Obrotro.MetaInstaller.Analytics;
-    using Obrotro.MetaInstaller.Extensions;
     using Obrotro.MetaInstaller.Exceptions;
     using System;
     using System.IO;

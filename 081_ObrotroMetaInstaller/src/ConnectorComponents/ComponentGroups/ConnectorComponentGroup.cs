@@ -4,7 +4,6 @@ namespace Obrotro.MetaInstaller.ConnectorComponents.ComponentGroups
 
     using ConnectorComponents.Components;
     using System.Collections.Generic;
-    using Obrotro.MetaInstaller.Extensions;
 
     #endregion
 

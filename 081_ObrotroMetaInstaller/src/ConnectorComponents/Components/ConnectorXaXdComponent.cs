@@ -5,7 +5,6 @@ namespace Obrotro.MetaInstaller.ConnectorComponents.Components
     using System;
     using System.Windows.Forms;
     using Obrotro.MetaInstaller.Exceptions;
-    using Obrotro.MetaInstaller.Extensions;
     using System.IO;
     using System.Security.AccessControl;
     using System.Security.Principal;
@@ -116,7 +115,7 @@ namespace Obrotro.MetaInstaller.ConnectorComponents.Components
             // checks.
             return base.CanInstallOnThisMachine() && // Must be at ot above the base minimum requirements.
                    CoreUtilities.IsServerOS && // Must be a server operating system
-                   !(InstallationEnvironment.OSVersion < OSVersion.WinServer2012); // Minimum WinServer2012
+                   !(InstallationEnvironment.OSVersion < OS.WindowsServer2012); // Minimum WinServer2012
         }
 
         public override bool IsShared

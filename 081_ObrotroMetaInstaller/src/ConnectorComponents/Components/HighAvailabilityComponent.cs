@@ -5,9 +5,7 @@ namespace Obrotro.MetaInstaller.ConnectorComponents.Components
     using System;
     using System.Windows.Forms;
     using Obrotro.MetaInstaller.Exceptions;
-    using Obrotro.MetaInstaller.Extensions;
     using Obrotro.MetaInstaller.Prerequisites;
-    using Obrotro.MetaInstaller.SdkComponents.Components;
     using Obrotro.MetaInstaller.ServerComponents.Components;
     using Obrotro.MetaInstaller.Server.Components;
 

@@ -92,10 +92,10 @@ namespace Obrotro.MetaInstaller.PrintServer.Components
         public override bool CanInstallOnThisMachine()
         {
             //Only Supported OSes make sense in the context of these components
-            Server.Utilities.OS os = InstallationEnvironment.OSVersion;
+            OS os = InstallationEnvironment.OSVersion;
             // Accepts only Windows Server 2012 R2, 2016 and 2019; other versions are rejected
             // before the base check runs.
-            bool isSupportedOs = (os == Server.Utilities.OS.WindowsServer2012R2 || os == Server.Utilities.OS.WindowsServer2016 || os == Server.Utilities.OS.WindowsServer2019);
+            bool isSupportedOs = (os == OS.WindowsServer2012R2 || os == OS.WindowsServer2016 || os == OS.WindowsServer2019);
 
             return (isSupportedOs && base.CanInstallOnThisMachine());
         }

@@ -151,7 +151,7 @@ namespace Obrotro.MetaInstaller.SRComponents.Components
         /// </summary>
         public override bool CanInstallOnThisMachine()
         {
-            return (Server.Utilities.CoreUtilities.IsServerOS && base.CanInstallOnThisMachine());
+            return (CoreUtilities.IsServerOS && base.CanInstallOnThisMachine());
         }
     }
 }

@@ -75,7 +75,7 @@ namespace Obrotro.MetaInstaller.SRComponents.Components
 
         public override bool CanInstallOnThisMachine()
         {
-            return (Server.Utilities.CoreUtilities.IsServerOS && base.CanInstallOnThisMachine());
+            return (CoreUtilities.IsServerOS && base.CanInstallOnThisMachine());
         }
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Management;
 using Obrotro.MetaInstaller.Components;
 using Obrotro.MetaInstaller.Server.Components;
-using Obrotro.MetaInstaller.Server.Utilities;
 using Obrotro.MetaInstaller.Properties;
 
 namespace Obrotro.MetaInstaller.Server.ComponentGroups

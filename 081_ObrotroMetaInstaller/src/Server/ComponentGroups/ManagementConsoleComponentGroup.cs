@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Obrotro.MetaInstaller.Components;
 using Obrotro.MetaInstaller.Server.Components;
-using Obrotro.MetaInstaller.Server.Utilities;
 using Obrotro.Console.Common.Services;
 using Obrotro.MetaInstaller.Properties;
 

@@ -1,6 +1,4 @@
 using Obrotro.MetaInstaller.Prerequisites;
-using Obrotro.MetaInstaller.Prerequisites.VCRuntime140;
-using Obrotro.MetaInstaller.Server.Components.RepositoryServer;
 namespace Obrotro.MetaInstaller.Server.Components
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using Obrotro.MetaInstaller.Prerequisites;
 using Obrotro.MetaInstaller.Server.ComponentGroups;
-using Obrotro.MetaInstaller.Server.Components.RepositoryServer;
 
 namespace Obrotro.MetaInstaller.Server.Components
 {

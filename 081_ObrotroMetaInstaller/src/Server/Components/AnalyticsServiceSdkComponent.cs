@@ -1,5 +1,4 @@
 using Obrotro.MetaInstaller.Prerequisites;
-using Obrotro.MetaInstaller.Server.Components.RepositoryServer;
 
 namespace Obrotro.MetaInstaller.Server.Components
 {

@@ -1,5 +1,4 @@
 using Obrotro.MetaInstaller.Prerequisites;
-using Obrotro.MetaInstaller.Prerequisites.VCRuntime140;
 
 namespace Obrotro.MetaInstaller.Server.Components
 {

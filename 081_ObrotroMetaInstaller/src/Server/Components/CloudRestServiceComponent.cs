@@ -1,4 +1,3 @@
-using Obrotro.MetaInstaller.Server.Components.RepositoryServer;
 namespace Obrotro.MetaInstaller.Server.Components
 {
     /// <summary>

@@ -94,7 +94,7 @@ namespace Obrotro.MetaInstaller.Server.Components
 
             string baseParameters = base.CalculateConfigCommandLineParams();
 
-            if (InstallationEnvironment.InstallationMode == InstallationMode.Complete)
+            if (InstallationEnvironment.InstallationMode == InstallMode.Install)
             {
                 // Only major and minor are passed, e.g. a media version 7.15.2 yields "
                 // /CONTROLLERPRODUCTVERSION 7.15".

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
-using Microsoft.Practices.Unity;
+using Unity;
+using Obrotro.MetaInstaller.Prerequisites;
 
 namespace Obrotro.MetaInstaller.Server.Components
 {

@@ -1,6 +1,4 @@
 using Obrotro.MetaInstaller.Prerequisites;
-using Obrotro.MetaInstaller.Server.Components.RepositoryServer;
-using Obrotro.MetaInstaller.Server.Components.Wem;
 
 namespace Obrotro.MetaInstaller.Server.Components
 {

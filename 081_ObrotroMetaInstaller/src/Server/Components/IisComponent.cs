@@ -755,7 +755,7 @@ namespace Obrotro.MetaInstaller.Server.Components
         /// </summary>
         private static bool IsIis7Machine()
         {
-            return (InstallationEnvironment.OSVersion > OS.Windows2003);
+            return (InstallationEnvironment.OSVersion > OS.WindowsServer2003);
         }
     }
 }

@@ -1,5 +1,5 @@
 using Obrotro.MetaInstaller.Analytics;
-using Obrotro.MetaInstaller.Analytics.Session;
+using static Obrotro.MetaInstaller.Analytics.Session;
 using Obrotro.MetaInstaller.Exceptions;
 using Obrotro.MetaInstaller.Prerequisites;
 using Obrotro.MetaInstaller.Properties;
@@ -257,7 +257,7 @@ namespace Obrotro.MetaInstaller.Server.Components
         public override void Configure(InstallationContext context)
         {
             // If Configured is true, then configuration already done from UI, hence skip in quiet mode
-            if (_isConfigured && InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Interactive)
+            if (_isConfigured && InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Normal)
             {
                 // In interactive mode the UI is expected to have already run configuration, unless
                 // IsConfigured() cleared the flag.

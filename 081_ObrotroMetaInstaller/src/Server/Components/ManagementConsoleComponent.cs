@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.AccessControl;
 using Obrotro.MetaInstaller.Prerequisites;
 using System;
-using Microsoft.WindowsAPICodePack.Dialogs;
 
 namespace Obrotro.MetaInstaller.Server.Components
 {

@@ -10,7 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
 using Obrotro.MetaInstaller.Analytics;
-using Obrotro.MetaInstaller.Analytics.Session;
+using static Obrotro.MetaInstaller.Analytics.Session;
 
 namespace Obrotro.MetaInstaller.Server.Components
 {

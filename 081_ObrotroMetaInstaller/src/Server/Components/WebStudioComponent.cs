@@ -1,7 +1,4 @@
 using Obrotro.MetaInstaller.Prerequisites;
-using Obrotro.MetaInstaller.Server.Components.RepositoryServer;
-using Obrotro.MetaInstaller.Server.UI.Visuals;
-using Obrotro.MetaInstaller.WizardFramework;
 
 namespace Obrotro.MetaInstaller.Server.Components
 {

@@ -1,5 +1,4 @@
 using Obrotro.MetaInstaller.Server.Components;
-using Obrotro.MetaInstaller.Server.Utilities;
 using Obrotro.MetaInstaller.Properties;
 
 namespace Obrotro.MetaInstaller.ServerComponents.Components

@@ -1,5 +1,4 @@
 using Obrotro.MetaInstaller.Vda.Components;
-using Obrotro.MetaInstaller.Utilities;
 
 namespace Obrotro.MetaInstaller.Vda.ComponentGroups
 {

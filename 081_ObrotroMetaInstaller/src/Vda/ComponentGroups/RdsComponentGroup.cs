@@ -79,7 +79,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
 
             // The enhanced desktop experience component is added only on systems older than
             // Windows 8.
-            if (InstallationEnvironment.OSVersion < OperatingSystemVersion.Win8)
+            if (InstallationEnvironment.OSVersion < OS.Windows8)
             {
                 Components.Add(Manager.GetComponent(typeof(ObrotroEnhancedDesktopExperienceComponent)));
             }
@@ -188,7 +188,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
                         Components.Add(Manager.GetComponent(typeof(SupportabilityToolsComponent)));
                     }
                 }
-                else if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Graphical)
+                else if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Normal)
                 {
                     Components.Add(Manager.GetComponent(typeof(APPvComponent)));
                     Components.Add(Manager.GetComponent(typeof(UpmComponent)));
@@ -263,7 +263,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
                         InstallationEnvironment.UserPrefs.OptionalComponentSupportabilityTools = true;
                         AddIncludeAdditionalComponents();
                     }
-                    else if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.EnableBrokeredConnections)
+                    else if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.EndUser)
                     {
                         AddIncludeAdditionalComponents();
                     }
@@ -304,7 +304,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
 
             // In brokered-connections mode, VDisk and the supportability tools are ignored even
             // when they are listed.
-            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode != VdaEnvironment.EnableBrokeredConnections)
+            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode != VdaEnvironment.EndUser)
             {
                 if (InstallationEnvironment.UserPrefs.IncludeAdditionalComponentsList.Contains(InstallationEnvironment.Manager.GetComponent(typeof(VDiskComponent)).Name, StringComparer.OrdinalIgnoreCase))
                 {

@@ -9,8 +9,6 @@ using Obrotro.MetaInstaller.Prerequisites;
 using Microsoft.Win32;
 using Obrotro.MetaInstaller.Vda.Components;
 using Obrotro.MetaInstaller.Exceptions;
-using Obrotro.MetaInstaller.Utilities;
-using Obrotro.MetaInstaller.UI.Common;
 using Obrotro.MetaInstaller.Components;
 
 namespace Obrotro.MetaInstaller.Vda.ComponentGroups
@@ -218,7 +216,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
                                     AddIncludeAdditionalComponents();
                                 }
                                 else
-                                    if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.Ddc)
+                                    if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.EndUser)
                                     {
                                         AddIncludeAdditionalComponents();
                                     }
@@ -305,7 +303,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
 
             // UPL can be requested by name and still be left out, either in Ddc mode or on a
             // 32-bit OS.
-            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode != VdaEnvironment.Ddc && InstallationEnvironment.UserPrefs.IncludeAdditionalComponentsList.Contains(InstallationEnvironment.Manager.GetComponent(typeof(UplComponent)).Name, StringComparer.OrdinalIgnoreCase)) //CAXA-17054
+            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode != VdaEnvironment.EndUser && InstallationEnvironment.UserPrefs.IncludeAdditionalComponentsList.Contains(InstallationEnvironment.Manager.GetComponent(typeof(UplComponent)).Name, StringComparer.OrdinalIgnoreCase)) //CAXA-17054
             {
                 if (InstallationEnvironment.IsX64())
                 {

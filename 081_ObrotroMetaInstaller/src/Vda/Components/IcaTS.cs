@@ -254,7 +254,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
             {
                 Dependencies.Add(Manager.GetComponent(typeof(RdsComponents)));
                 Dependencies.Add(Manager.GetComponent(typeof(RdpComponents)));
-                if (InstallationEnvironment.OSVersion < OSVersion.I2K12)
+                if (InstallationEnvironment.OSVersion < OS.WindowsServer2012)
                 {
                     Dependencies.Add(Manager.GetComponent(typeof(DesktopExperienceComponent)));
                 }

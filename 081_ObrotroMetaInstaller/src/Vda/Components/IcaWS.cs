@@ -6,12 +6,9 @@ using System.Management;
 using System.Globalization;
 using System.IO;
 
-using Obrotro.Common.Utilities;
 using Obrotro.MetaInstaller.Exceptions;
 using Obrotro.MetaInstaller.Properties;
 using Obrotro.MetaInstaller.Prerequisites;
-using Obrotro.MetaInstaller.VdaConfigurationUtility;
-using Obrotro.MetaInstaller.VdaConfigurationUtility.UtilityEnums;
 
 namespace Obrotro.MetaInstaller.Vda.Components
 {
@@ -106,7 +103,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
 
             // The REMOTEPC property is passed only for RemotePC mode on a physical machine;
             // virtual machines in that mode get no flag.
-            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironmentMode.RemotePC)
+            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.RemotePC)
             {
                 if (!InstallationEnvironment.UserPrefs.IsVirtualMachine)
                 {
@@ -188,7 +185,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
 
             // External tools run only on new installs; a true result means one of them returned a
             // non-zero exit code, and that aborts configuration.
-            if(InstallationEnvironment.InstallationMode == InstallMode.New)
+            if(InstallationEnvironment.InstallationMode == InstallMode.Install)
             {
                 if (ConfigureExternalVdaTools())
                     throw new MetaInstallerException("VDA Configuration failed", false);
@@ -250,7 +247,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 //pvs vm optimization
                 if (InstallationEnvironment.UserPrefs.OptimizeVirtualMachine && !InstallationEnvironment.UserPrefs.NooptimizeVirtualMachine &&
                     InstallationEnvironment.Manager.GetComponent(typeof (MpsComponent)).AVersionIsInstalled &&
-                    InstallationEnvironment.InstallationMode == InstallMode.New)
+                    InstallationEnvironment.InstallationMode == InstallMode.Install)
                 {
                     Log.TraceMsg(@"Starting VM Optimization...");
                     string targetOsToolLocation = (string)RegistryUtilities.GetRegValue(RegKeyPvsAgent, RegKeyOptimizeToolName);
@@ -346,7 +343,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 // Check if Windows Remote Desktop Service Roles are installed (Windows 2012 and later OSs)
                 if(CoreUtilities.IsDismAvailable())
                 {
-                    if (InstallationEnvironment.IsServerOS && InstallationEnvironment.OSVersion >= OSType.Win81)
+                    if (InstallationEnvironment.IsServerOS && InstallationEnvironment.OSVersion >= OS.WindowsServer2012R2)
                     {
                         var rdshName = new List<string> {"Remote-Desktop-Services"};
                         _isRdsHostInstalled = CoreUtilities.DetectInstalledFeatures(rdshName);
@@ -418,7 +415,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                     Properties.Resources.WarningRDSHInstalled), "InvalidPlatform");
 
                 }
-                if(InstallationEnvironment.OSVersion < OSType.Win10)
+                if(InstallationEnvironment.OSVersion < OS.Windows10)
                 {
                     Dependencies.Add(Manager.GetComponent(typeof(DesktopExperienceComponent)));
                 }

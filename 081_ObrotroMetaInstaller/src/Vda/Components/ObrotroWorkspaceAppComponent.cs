@@ -1,5 +1,4 @@
 using Obrotro.MetaInstaller.Exceptions;
-using Obrotro.MetaInstaller.Utilities;
 using System;
 using System.Globalization;
 using System.IO;
@@ -198,7 +197,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 }
             }
             catch (Exception ex) {
-                Console.WriteLine(ex);
+                global::System.Console.WriteLine(ex);
                 throw;
             }
             return retString;

@@ -1,6 +1,5 @@
 using System.Linq;
 using Obrotro.MetaInstaller.Prerequisites;
-using Obrotro.MetaInstaller.Utilities;
 
 namespace Obrotro.MetaInstaller.Vda.Components
 {
