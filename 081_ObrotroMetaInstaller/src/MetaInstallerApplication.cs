@@ -1307,7 +1307,7 @@ namespace Obrotro.MetaInstaller
 
 			// run the actual installation manager
 			InstallResult retState = InstallationEnvironment.Manager.DoAction(selectedComponentsGroup);
-            Log.TraceMsg("Installation Manager returned {0}", retState);
+            Log.TraceMsg("InstallationManager returned {0}", retState);
             switch (retState)
             {
                 case InstallResult.SuccessRebootNeeded:

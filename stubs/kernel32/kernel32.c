@@ -1,4 +1,4 @@
-/* Stand-in for LoadLibrary, GetProcAddress and SetErrorMode of kernel32.dll, which this host lacks: the first
+/* Stand-in for LoadLibrary, GetProcAddress, SetErrorMode, GetVersionEx and GetNativeSystemInfo of kernel32.dll, which this host lacks: the first
    two do the same work with dlopen and dlsym; there are no error dialogs to turn off here, so SetErrorMode
    only keeps the mode (each call stores it and returns the last).
    Built by kernel32.csproj into libkernel32.so; a program maps "Kernel32.dll" to it
@@ -16,4 +16,22 @@ unsigned int SetErrorMode(unsigned int mode)
     unsigned int previous = error_mode;
     error_mode = mode;
     return previous;
+}
+
+/* GetVersionEx: this host is no Windows NT, so there is no version record to give; the call fails (returns FALSE)
+   and callers take their "version unknown" path. */
+int GetVersionEx(void *version_info) { return 0; }
+
+/* GetNativeSystemInfo: only the processor architecture is filled in, from the machine's own (uname):
+   PROCESSOR_ARCHITECTURE_AMD64 (9), _ARM64 (12), _INTEL (0), else _UNKNOWN (0xffff). */
+#include <string.h>
+#include <sys/utsname.h>
+
+void GetNativeSystemInfo(unsigned short *system_info)
+{
+    struct utsname name;
+    uname(&name);
+    system_info[0] = strcmp(name.machine, "x86_64") == 0 ? 9
+                   : strcmp(name.machine, "aarch64") == 0 ? 12
+                   : (name.machine[0] == 'i' && strstr(name.machine, "86")) ? 0 : 0xffff;
 }
