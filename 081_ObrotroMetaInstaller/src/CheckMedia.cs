@@ -198,7 +198,7 @@ namespace Obrotro.MetaInstaller
                     Action originatorThreadAction = () => OleSafeThread(mediaType);
                     // Invoke blocks until the delegate returns; the wait below also covers a
                     // search that signals after that.
-                    dispatcher.Invoke(originatorThreadAction);
+                    dispatcher.Invoke((Delegate)originatorThreadAction);
 
                     FinishedSearch.WaitOne(); // and wait until the media search is done
                 }

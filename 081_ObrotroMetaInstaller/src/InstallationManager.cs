@@ -878,7 +878,7 @@ namespace Obrotro.MetaInstaller
             }
 
 
-            if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Quiet)
+            if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Quiet && !InstallationEnvironment.UserPrefs.UserOverridenMediaFeature)
             {
                 if (!CoreUtilities.RequiredFeaturesPresent(CoreUtilities.RequiredFeaturesPresentCase.WindowsN))
                 {

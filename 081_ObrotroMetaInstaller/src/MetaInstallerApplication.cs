@@ -269,7 +269,7 @@ namespace Obrotro.MetaInstaller
                     if (dispatcher.CheckAccess())
                         PrivateHideSplashScreen();
                     else
-                        dispatcher.Invoke(new Action(PrivateHideSplashScreen));
+                        dispatcher.Invoke((Delegate)new Action(PrivateHideSplashScreen));
                 }
             }
             catch (Exception)
@@ -366,7 +366,7 @@ namespace Obrotro.MetaInstaller
                     if (dispatcher.CheckAccess())
                         PrivateShowSplashScreen();
                     else
-                        dispatcher.Invoke(new Action(PrivateShowSplashScreen));
+                        dispatcher.Invoke((Delegate)new Action(PrivateShowSplashScreen));
                 }
             }
             catch (Exception)

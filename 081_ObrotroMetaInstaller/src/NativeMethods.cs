@@ -89,13 +89,13 @@ namespace Obrotro.MetaInstaller
             public ushort wProcessorRevision;
         }
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiOpenProduct(string szProduct, out IntPtr hProduct);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiOpenPackage(string szPackagePath, out IntPtr hProduct);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiOpenPackageEx(string szPackagePath, uint dwOptions, out IntPtr hProduct);
 
         [DllImport("msi.dll")]
@@ -104,40 +104,40 @@ namespace Obrotro.MetaInstaller
         [DllImport("msi.dll")]
         internal static extern int MsiSetInternalUI(uint dwUILevel, IntPtr phWnd);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiGetProductProperty(IntPtr hProduct, string szProperty, StringBuilder lpValueBuf, ref int pcchValueBuf);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern int MsiQueryProductState(string szProduct);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiEnumRelatedProducts(string lpUpgradeCode, uint dwReserved, uint iProductIndex, StringBuilder lpProductBuf);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiGetProductInfo(string szProduct, string szProperty, StringBuilder lpValueBuf, ref int pcchValueBuf);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiApplyPatch(string szPatchPackage, string szInstallPackage, int eInstallType, string szCommandLine);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiApplyPatch(string szPatchPackage, int szInstallPackage, int eInstallType, string szCommandLine);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiApplyMultiplePatches(string szPatchPackages, string szProductCode, string szPropertiesList);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiApplyMultiplePatches(string szPatchPackages, IntPtr szProductCode, string szPropertiesList);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiConfigureProduct(string szProduct, int iInstallLevel, int eInstallState);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiConfigureProductEx(string szProduct, int iInstallLevel, int eInstallState, string szCommandLine);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiInstallProduct(string szPackagePath, string szCommandLine);
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
         internal static extern uint MsiEnableLog(int dwLogMode, string szLogFile, int dwLogAttributes);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]

@@ -42,10 +42,14 @@ static void uninstall_dir(char *out, size_t size, const char *product)
         snprintf(home_root, sizeof home_root, "%s/.mono/registry", getenv("HOME") ? getenv("HOME") : ".");
         root = home_root;
     }
-    snprintf(out, size, "%s/LocalMachine/software/microsoft/windows/currentversion/uninstall%s%s", root, product ? "/" : "",
-             product ? product : "");
-    for (char *p = out + strlen(root); *p; p++)
-        *p = (char)tolower((unsigned char)*p);
+    snprintf(out, size, "%s/LocalMachine/software/microsoft/windows/currentversion/uninstall", root);
+    if (product) {
+        /* Mono keeps a key in a folder of its lower-case name. */
+        size_t at = strlen(out);
+        snprintf(out + at, size - at, "/%s", product);
+        for (char *p = out + at; *p; p++)
+            *p = (char)tolower((unsigned char)*p);
+    }
 }
 
 static void make_dirs(const char *path)

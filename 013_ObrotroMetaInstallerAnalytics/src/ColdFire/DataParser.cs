@@ -1,10 +1,8 @@
 using Obrotro.MetaInstaller.Analytics.ColdFire;
-using Obrotro.MetaInstaller.Core.Events.EventsHistory;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using Obrotro.MetaInstaller.Core.Telemetry;
 using Obrotro.MetaInstaller.Core.Telemetry.Engine;
 
 namespace Obrotro.MetaInstaller.Analytics.ColdFire
