@@ -393,8 +393,13 @@ int main(int argc, char **argv)
         else if (strncasecmp(argv[i], "/l", 2) == 0 && i + 1 < argc)
             log = argv[i + 1];
     }
-    if (package)
-        return (int)install(package, command, log);
+    if (package) {
+        unsigned int status = install(package, command, log);
+        if (status != ERROR_SUCCESS)
+            write_log(log, package, "", status, command);
+        /* A process's exit status keeps only the low 8 bits of the Windows Installer code here. */
+        return (int)status;
+    }
     if (product)
         return (int)uninstall(product, log);
     fprintf(stderr, "usage: msiexec /i package | /x {ProductCode} [/lv log] [/quiet] [PROPERTY=value ...]\n");
