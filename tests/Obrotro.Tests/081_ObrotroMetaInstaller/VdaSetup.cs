@@ -75,6 +75,9 @@ namespace Obrotro.Tests.Part081
                 Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\NET Framework Setup\NDP\v4\Full", true).DeleteValue("Release");
             }
 
+            RegSettings.DeleteRegSettings();
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\VersionRepository", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\Obrotro Virtual Desktop Agent", false);
             Directory.Delete(Work, true);
         }
 
@@ -101,7 +104,10 @@ namespace Obrotro.Tests.Part081
                 Session.Controller.StartSession();
             }
 
-            return manager.DoAction(new List<IInstallableComponentGroup> { new XdsComponentGroup(manager) });
+            // As the setup program does: the session is closed with the result, which starts the uploader.
+            InstallResult result = manager.DoAction(new List<IInstallableComponentGroup> { new XdsComponentGroup(manager) });
+            Session.Controller.Close(result);
+            return result;
         }
     }
 }

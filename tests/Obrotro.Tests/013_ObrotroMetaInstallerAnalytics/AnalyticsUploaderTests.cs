@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
+using Obrotro.MetaInstaller;
+using Obrotro.MetaInstaller.Analytics;
+using Obrotro.Tests.Part081;
+using Xunit;
+
+namespace Obrotro.Tests.Part013
+{
+    /// <summary>
+    /// The collector is a TLS listener on 127.0.0.1:443 with the test certificate, which Mono is told to trust for the
+    /// test; the uploader's appSettings DefaultRttfHost points at it.
+    /// </summary>
+    [Collection("VdaSetup")]
+    public class AnalyticsUploaderTests
+    {
+        private static readonly string Data = Path.Combine(VdaSetup.Bin, "013_ObrotroMetaInstallerAnalytics");
+
+        private static string Receive(TcpListener listener, X509Certificate2 certificate)
+        {
+            using (var client = listener.AcceptTcpClient())
+            using (var tls = new SslStream(client.GetStream()))
+            {
+                tls.AuthenticateAsServer(certificate);
+                var reader = new StreamReader(tls, Encoding.UTF8);
+                int length = 0;
+                for (string line = reader.ReadLine(); line != string.Empty; line = reader.ReadLine())
+                {
+                    if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                    {
+                        length = int.Parse(line.Substring(15));
+                    }
+                }
+
+                var body = new char[length];
+                reader.ReadBlock(body, 0, length);
+                byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 16\r\nConnection: close\r\n\r\n{\"id\":\"tuple-1\"}");
+                tls.Write(answer, 0, answer.Length);
+                return new string(body);
+            }
+        }
+
+        [Fact]
+        public void AfterTheQuietInstall_TheUploaderPostsTheSessionToTheCollector()
+        {
+            string trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust", "88d0bdcb.0");
+            string config = Path.Combine(VdaSetup.Bin, "AnalyticsUploader.exe.config");
+            Directory.CreateDirectory(Path.GetDirectoryName(trust));
+            File.Copy(Path.Combine(Data, "88d0bdcb.0"), trust, true);
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"DefaultRttfHost\" value=\"127.0.0.1\" /></appSettings></configuration>");
+            var listener = new TcpListener(IPAddress.Loopback, 443);
+            listener.Start();
+            try
+            {
+                Task<string> received = Task.Run(() => Receive(listener, new X509Certificate2(Path.Combine(Data, "localhost.pfx"), string.Empty)));
+
+                Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install, telemetry: true));
+
+                Assert.True(received.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Contains("\"iid\":\"" + Session.Controller.SessionGuid.ToString("D") + "\"", received.Result);
+                Assert.Contains("\"res\":\"Success\"", received.Result);
+                Assert.Contains("IcaWS_x", received.Result);
+            }
+            finally
+            {
+                listener.Stop();
+                File.Delete(trust);
+                File.Delete(config);
+                VdaSetup.Run(InstallMode.Uninstall);
+                Directory.Delete(Path.Combine(DefaultContext.TelemetryRoot, "tmd." + Session.Controller.SessionGuid.ToString("D")), true);
+            }
+        }
+    }
+}
