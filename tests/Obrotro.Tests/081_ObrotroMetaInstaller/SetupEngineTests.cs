@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Obrotro.MetaInstaller;
 using Xunit;
 
@@ -36,6 +38,32 @@ namespace Obrotro.Tests.Part081
                 VdaSetup.Run(InstallMode.Uninstall);
                 File.Move(msi + ".away", msi);
                 File.Move(msi64 + ".away", msi64);
+            }
+        }
+    
+        [Fact]
+        public void TheMsiLogOfTheInstall_ReadsWithoutErrorsInTheLogAnalyzer()
+        {
+            Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
+            try
+            {
+                // The analyzer lower-cases the path it is given, so the log is read from a lower-case copy.
+                string log = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(VdaSetup.LogFile), @"MSI Log Files\"), @"Virtual Desktop Components\WS\IcaWS_*").First();
+                string copy = Path.Combine(VdaSetup.Work, "icaws.log");
+                File.Copy(log, copy);
+                var start = new ProcessStartInfo("mono", "\"" + Path.Combine(VdaSetup.Bin, "MSILogAnalyzer.exe") + "\" -msilogfile \"" + copy + "\" -upload no")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                };
+                using (var analyzer = Process.Start(start))
+                {
+                    Assert.Contains("No Errors Detected", analyzer.StandardOutput.ReadToEnd());
+                }
+            }
+            finally
+            {
+                VdaSetup.Run(InstallMode.Uninstall);
             }
         }
     }
