@@ -10,6 +10,20 @@ namespace Obrotro.Tests.Part081
     public class SetupEngineTests
     {
         [Fact]
+        public void CommandLine_QuietNoRebootRemoveAll_SetsTheRunsPreferences()
+        {
+            InstallationEnvironment.UserPrefs = new UserPreferences();
+
+            // A value that starts with "/" reads as a switch, so the log folder is given relative; values come back upper case.
+            new ArgumentParser(new[] { "/quiet", "/NOREBOOT", "/LOGPATH", "logs", "/REMOVEALL" }).Parse(null);
+
+            Assert.Equal(InstallUIMode.Quiet, InstallationEnvironment.UserPrefs.UIMode);
+            Assert.True(InstallationEnvironment.UserPrefs.NoReboot);
+            Assert.Equal("LOGS", InstallationEnvironment.UserPrefs.LogPath);
+            Assert.Equal(InstallMode.Uninstall, InstallationEnvironment.InstallationMode);
+        }
+
+        [Fact]
         public void QuietInstall_InstallsTheVdaMsis_AndRemoveAllRemovesThem()
         {
             Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
