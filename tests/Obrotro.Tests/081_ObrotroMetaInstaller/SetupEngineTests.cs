@@ -20,7 +20,8 @@ namespace Obrotro.Tests.Part081
             Assert.Equal(InstallUIMode.Quiet, InstallationEnvironment.UserPrefs.UIMode);
             Assert.True(InstallationEnvironment.UserPrefs.NoReboot);
             Assert.Equal("LOGS", InstallationEnvironment.UserPrefs.LogPath);
-            Assert.Equal(InstallMode.Uninstall, InstallationEnvironment.InstallationMode);
+            Assert.Equal(InstallMode.Uninstall, InstallationEnvironment.UnderlyingInstallMode);
+            Assert.Equal(InstallMode.Remove, InstallationEnvironment.InstallationMode);
         }
 
         [Fact]
