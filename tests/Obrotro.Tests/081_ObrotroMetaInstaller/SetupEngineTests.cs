@@ -1,0 +1,85 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Obrotro.MetaInstaller;
+using Xunit;
+
+namespace Obrotro.Tests.Part081
+{
+    [Collection("VdaSetup")]
+    public class SetupEngineTests
+    {
+        [Fact]
+        public void CommandLine_QuietNoRebootRemoveAll_SetsTheRunsPreferences()
+        {
+            InstallationEnvironment.UserPrefs = new UserPreferences();
+
+            // A value that starts with "/" reads as a switch, so the log folder is given relative; values come back upper case.
+            new ArgumentParser(new[] { "/quiet", "/NOREBOOT", "/LOGPATH", "logs", "/REMOVEALL" }).Parse(null);
+
+            Assert.Equal(InstallUIMode.Quiet, InstallationEnvironment.UserPrefs.UIMode);
+            Assert.True(InstallationEnvironment.UserPrefs.NoReboot);
+            Assert.Equal("LOGS", InstallationEnvironment.UserPrefs.LogPath);
+            Assert.Equal(InstallMode.Uninstall, InstallationEnvironment.UnderlyingInstallMode);
+            Assert.Equal(InstallMode.Remove, InstallationEnvironment.InstallationMode);
+        }
+
+        [Fact]
+        public void QuietInstall_InstallsTheVdaMsis_AndRemoveAllRemovesThem()
+        {
+            Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
+            Assert.NotNull(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
+            Assert.Null(Msi.EnumRelatedProducts(VdaSetup.BrokerAgentUpgradeCode, 0));
+            Assert.Contains("Installation completed successfully", File.ReadAllText(VdaSetup.LogFile));
+
+            Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Uninstall));
+            Assert.Null(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
+        }
+
+        [Fact]
+        public void QuietInstall_WithAnMsiMissingFromTheMedia_InstallsNothing()
+        {
+            string msi = Path.Combine(VdaSetup.Media, @"Virtual Desktop Components\WS\IcaWS_x86.msi");
+            string msi64 = msi.Replace("_x86", "_x64");
+            File.Move(msi, msi + ".away");
+            File.Move(msi64, msi64 + ".away");
+            try
+            {
+                Assert.Equal(InstallResult.Failed, VdaSetup.Run(InstallMode.Install));
+                Assert.Null(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
+            }
+            finally
+            {
+                VdaSetup.Run(InstallMode.Uninstall);
+                File.Move(msi + ".away", msi);
+                File.Move(msi64 + ".away", msi64);
+            }
+        }
+    
+        [Fact]
+        public void TheMsiLogOfTheInstall_ReadsWithoutErrorsInTheLogAnalyzer()
+        {
+            Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
+            try
+            {
+                // The analyzer lower-cases the path it is given, so the log is read from a lower-case copy.
+                string log = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(VdaSetup.LogFile), @"MSI Log Files\"), @"Virtual Desktop Components\WS\IcaWS_*").First();
+                string copy = Path.Combine(VdaSetup.Work, "icaws.log");
+                File.Copy(log, copy);
+                var start = new ProcessStartInfo("mono", "\"" + Path.Combine(VdaSetup.Bin, "MSILogAnalyzer.exe") + "\" -msilogfile \"" + copy + "\" -upload no")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                };
+                using (var analyzer = Process.Start(start))
+                {
+                    Assert.Contains("No Errors Detected", analyzer.StandardOutput.ReadToEnd());
+                }
+            }
+            finally
+            {
+                VdaSetup.Run(InstallMode.Uninstall);
+            }
+        }
+    }
+}
