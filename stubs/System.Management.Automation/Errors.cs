@@ -58,6 +58,16 @@ namespace System.Management.Automation
         public CommandNotFoundException(string message) : base(message) { }
     }
 
+    public class ItemNotFoundException : RuntimeException
+    {
+        public ItemNotFoundException(string message) : base(message) { }
+    }
+
+    public class CmdletInvocationException : RuntimeException
+    {
+        public CmdletInvocationException(string message) : base(message) { }
+    }
+
     public class GetValueInvocationException : RuntimeException
     {
         public GetValueInvocationException(string message, Exception innerException) : base(message, innerException) { }

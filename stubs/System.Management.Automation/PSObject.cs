@@ -96,3 +96,20 @@ namespace System.Management.Automation
         }
     }
 }
+
+namespace System.Management.Automation
+{
+    /// <summary>A user name and password that a script is given (081's call-home scripts).</summary>
+    public sealed class PSCredential
+    {
+        public PSCredential(string userName, Security.SecureString password)
+        {
+            UserName = userName;
+            Password = password;
+        }
+
+        public string UserName { get; }
+
+        public Security.SecureString Password { get; }
+    }
+}

@@ -47,6 +47,12 @@ namespace System.Management.Automation.Runspaces
         {
             return new Runspace(initialSessionState);
         }
+
+        /// <summary>A runspace with a host of its caller's (081's setup engine); the scripts here talk to no host.</summary>
+        public static Runspace CreateRunspace(Host.PSHost host)
+        {
+            return CreateRunspace();
+        }
     }
 
     public enum RunspaceState { BeforeOpen, Opening, Opened, Closed, Closing, Broken, Disconnecting, Disconnected, Connecting }
@@ -89,6 +95,13 @@ namespace System.Management.Automation.Runspaces
             return new Pipeline(this);
         }
 
+        public Pipeline CreatePipeline(string command)
+        {
+            var pipeline = new Pipeline(this);
+            pipeline.Commands.AddScript(command);
+            return pipeline;
+        }
+
         public void Dispose()
         {
             State = RunspaceState.Closed;
@@ -112,7 +125,7 @@ namespace System.Management.Automation.Runspaces
 
     public class Command
     {
-        internal readonly List<KeyValuePair<string, object>> Parameters = new List<KeyValuePair<string, object>>();
+        public readonly CommandParameterCollection Parameters = new CommandParameterCollection();
 
         public Command(string command, bool isScript)
         {
@@ -123,6 +136,14 @@ namespace System.Management.Automation.Runspaces
         public string CommandText { get; }
 
         public bool IsScript { get; }
+    }
+
+    public class CommandParameterCollection : List<KeyValuePair<string, object>>
+    {
+        public void Add(string name, object value)
+        {
+            Add(new KeyValuePair<string, object>(name, value));
+        }
     }
 
     public class CommandCollection : Collection<Command>
@@ -157,6 +178,18 @@ namespace System.Management.Automation.Runspaces
         public int Count
         {
             get { return items.Count; }
+        }
+
+        public bool EndOfPipeline
+        {
+            get { return items.Count == 0; }
+        }
+
+        public object Read()
+        {
+            T first = items[0];
+            items.RemoveAt(0);
+            return first;
         }
 
         public Collection<T> ReadToEnd()
