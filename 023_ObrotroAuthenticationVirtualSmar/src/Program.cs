@@ -47,7 +47,7 @@ namespace Obrotro.Authentication.VirtualSmartcard
                             {
                                 bool certificatesChanged = _agent.SyncCertificates();
 
-                                Configuration.GetSyncIntervalMinutes(ref syncIntervalMinutes, ref checkForNewClientCertInterval);
+                                Configuration.GetSyncIntervalMinutes(out syncIntervalMinutes, out checkForNewClientCertInterval);
                                 // The shorter sync interval is used only after a sync that changed
                                 // certificates while the desktop is active; otherwise the check
                                 // interval applies. With the values 5 and 30, an unchanged sync
@@ -122,11 +122,11 @@ namespace Obrotro.Authentication.VirtualSmartcard
             Trace.TraceInformation("OnDesktopLockEvent [Session Id: {0}] [Event: {1}]", sessionId, sessionEvent);
             bool currentIsDesktopActive = IsDesktopActive;
             // Any event other than unlock or logon, including lock, marks the desktop inactive.
-            var newIsDesktopActive = sessionEvent == DesktopLockDetection.SessionEvent.SessionUnlock ||
-                                     sessionEvent == DesktopLockDetection.SessionEvent.SessionLogon;
+            var newIsDesktopActive = sessionEvent == DesktopLockDetection.SessionEvent.Unlock ||
+                                     sessionEvent == DesktopLockDetection.SessionEvent.Connect;
             IsDesktopActive = newIsDesktopActive;
             
-            if (sessionEvent == DesktopLockDetection.SessionEvent.SessionLock && Configuration.IsVirtualSmartcardDisconnectOnLock())
+            if (sessionEvent == DesktopLockDetection.SessionEvent.Lock && Configuration.IsVirtualSmartcardDisconnectOnLock())
             {
                 Trace.TraceInformation("OnDesktopLockEvent Disconnecting locked session [Session Id: {0}]", sessionId);
                 _desktopLockDetection.DisconnectSession(sessionId);

@@ -71,7 +71,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
             }
 
             // Otherwise, prompt the user for a conscent to the private key operation
-            if (certAuth == null && consentScope != Configuration.ConsentScope.NoConsent)
+            if (certAuth == null && consentScope != Configuration.ConsentScope.NoConsentRequired)
             {
                 SecurityLoggingBase<CdfModule>.TraceInformation("CertificateAuthorization::PromptForAuthorization() Requesting Authorization for '{0}'", authKey);
                 SecurityPrompt securityPrompt = new SecurityPrompt(processName, thumbprint);
