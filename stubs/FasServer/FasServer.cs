@@ -15,7 +15,7 @@ using Obrotro.Authentication.UserCredentialServices;
 
 namespace FasServer
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class FasServer : IConvertCredentials, ILogonCsp, IVirtualSmartcard, IDisposable
     {
         private const int CRYPT_OAEP = 0x40;

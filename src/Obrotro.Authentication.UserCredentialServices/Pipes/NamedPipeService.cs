@@ -71,40 +71,60 @@ namespace Obrotro.Authentication.UserCredentialServices.Pipes
             _listeners.Clear();
         }
 
+        /// <summary>
+        /// The next instance is created as soon as a client connects, before that client is served, so a
+        /// client that connects meanwhile finds the pipe there.
+        /// </summary>
         private void Listen()
         {
-            while (!_stopping)
+            IPipeInstance instance = null;
+            try
             {
-                IPipeInstance instance = null;
+                instance = CreatePipeInstance();
+                while (!_stopping)
+                {
+                    instance.WaitForConnection();
+                    IPipeInstance connected = instance;
+                    instance = null;
+                    using (connected)
+                    {
+                        instance = CreatePipeInstance();
+                        if (!_stopping)
+                        {
+                            Serve(connected);
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                System.Diagnostics.Trace.WriteLine(_tracingTag + ": pipe " + PipeName + " failed: " + e.Message, "Error");
+            }
+            finally
+            {
+                instance?.Dispose();
+            }
+        }
+
+        private void Serve(IPipeInstance connected)
+        {
+            try
+            {
                 try
                 {
-                    instance = CreatePipeInstance();
-                    instance.WaitForConnection();
-                    if (_stopping)
-                    {
-                        break;
-                    }
-
-                    try
-                    {
-                        HandleMessage(instance);
-                    }
-                    catch (Exception e)
-                    {
-                        System.Diagnostics.Trace.WriteLine(_tracingTag + ": message failed: " + e.Message, "Error");
-                        SendNoOp(instance.Stream);
-                        instance.Stream.Flush();
-                    }
-                    instance.Disconnect();
+                    HandleMessage(connected);
                 }
                 catch (Exception e)
                 {
-                    System.Diagnostics.Trace.WriteLine(_tracingTag + ": pipe " + PipeName + " failed: " + e.Message, "Error");
+                    System.Diagnostics.Trace.WriteLine(_tracingTag + ": message failed: " + e.Message, "Error");
+                    SendNoOp(connected.Stream);
+                    connected.Stream.Flush();
                 }
-                finally
-                {
-                    instance?.Dispose();
-                }
+                connected.Disconnect();
+            }
+            catch (Exception e)
+            {
+                System.Diagnostics.Trace.WriteLine(_tracingTag + ": client of " + PipeName + " lost: " + e.Message, "Error");
             }
         }
     }
