@@ -60,9 +60,9 @@ namespace Obrotro.Tests.Part025
         }
 
         /// <summary>
-        /// Presses the button of each consent prompt that opens, until cancelled; returns the prompt count.
+        /// Refuses the first consent prompt and grants the next ones, until cancelled; returns the count.
         /// </summary>
-        static int AnswerPrompts(string button, CancellationToken stop)
+        static int AnswerPrompts(CancellationToken stop)
         {
             int prompts = 0;
             while (!stop.IsCancellationRequested)
@@ -70,6 +70,7 @@ namespace Obrotro.Tests.Part025
                 Form prompt = Application.OpenForms.Cast<Form>().ToArray().OfType<SecurityPrompt>().FirstOrDefault(f => f.IsHandleCreated && f.Visible);
                 if (prompt != null)
                 {
+                    string button = prompts == 0 ? "Cancel" : "OK";
                     prompt.Invoke((Action)(() => ((Button)prompt.Controls[button]).PerformClick()));
                     prompts++;
                     SpinWait.SpinUntil(() => !Application.OpenForms.Cast<Form>().Contains(prompt), 5000);
@@ -80,7 +81,7 @@ namespace Obrotro.Tests.Part025
         }
 
         [Fact]
-        public void ClientGetsTheCertificateASignatureAndThePlaintextAfterOneConsent()
+        public void ClientGetsTheCertificateASignatureAndThePlaintextOnceConsentIsGiven()
         {
             EnsureDisplay();
             // Under Mono the prompt leaves Windows Forms' synchronization context on the pipe's thread, and
@@ -92,7 +93,7 @@ namespace Obrotro.Tests.Part025
                 var agent = new VirtualSmartcardAgent();
                 var stop = new CancellationTokenSource();
                 int prompts = 0;
-                var answer = new Thread(() => prompts = AnswerPrompts("OK", stop.Token));
+                var answer = new Thread(() => prompts = AnswerPrompts(stop.Token));
                 answer.Start();
                 try
                 {
@@ -101,7 +102,12 @@ namespace Obrotro.Tests.Part025
                     int secret = ((InitializeSmartcardSessionMessage)Send(new InitializeSmartcardSessionMessage { CertificateThumbprint = certificate.Thumbprint })).ProcessSecret;
                     Assert.Equal(certificate.RawData, ((GetSmartcardCertificateMessage)Send(new GetSmartcardCertificateMessage { ProcessSecret = secret })).Certificate);
 
+                    // A request that the session drops (unknown certificate or secret, refused consent) gets no reply.
+                    Assert.ThrowsAny<IOException>(() => Send(new InitializeSmartcardSessionMessage { CertificateThumbprint = "00" + certificate.Thumbprint.Substring(2) }));
+                    Assert.ThrowsAny<IOException>(() => Send(new GetSmartcardCertificateMessage { ProcessSecret = secret + 1 }));
+
                     byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("to sign"));
+                    Assert.ThrowsAny<IOException>(() => Send(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c }));
                     for (int i = 0; i < 2; i++)
                     {
                         var signed = (PerformSmartcardSignMessage)Send(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c });
@@ -119,7 +125,7 @@ namespace Obrotro.Tests.Part025
                     answer.Join();
                     agent.Shutdown();
                 }
-                Assert.Equal(1, prompts);
+                Assert.Equal(2, prompts);
             }
         }
     }

@@ -45,7 +45,12 @@ namespace Obrotro.Tests.Part085
 
         public void Set(string name, object value)
         {
-            _policy.Set(VirtualSmartcardKey, name, value);
+            Set(VirtualSmartcardKey, name, value);
+        }
+
+        public void Set(string key, string name, object value)
+        {
+            _policy.Set(key, name, value);
         }
 
         public void LogOn()
