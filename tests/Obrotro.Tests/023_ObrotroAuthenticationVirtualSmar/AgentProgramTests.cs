@@ -13,7 +13,7 @@ namespace Obrotro.Tests.Part023
     /// its own: its shutdown ends ManagedCertificates for the rest of the domain, Mono keeps the registry it
     /// reads per domain, and its events are in static fields.
     /// </summary>
-    [Collection("Smart card logon")]
+    [Collection("Registry")]
     public class AgentProgramTests
     {
         public class AgentDomain : MarshalByRefObject

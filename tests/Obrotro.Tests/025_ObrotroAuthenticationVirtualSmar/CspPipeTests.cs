@@ -21,7 +21,7 @@ namespace Obrotro.Tests.Part025
     /// agent syncs the FAS stand-in's certificate, and the client's key operations go to the FAS key once the
     /// consent prompt (under Xvfb) is answered by the test.
     /// </summary>
-    [Collection("Smart card logon")]
+    [Collection("Registry")]
     public class CspPipeTests
     {
         static NamedPipeMessage Send(NamedPipeMessage message)

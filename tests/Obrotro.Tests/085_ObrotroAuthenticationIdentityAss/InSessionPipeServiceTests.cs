@@ -7,7 +7,7 @@ namespace Obrotro.Tests.Part085
     /// <summary>
     /// The in-session pipe hands FAS handles only to the trusted agent of a user whose logon it recorded.
     /// </summary>
-    [Collection("Smart card logon")]
+    [Collection("Registry")]
     public class InSessionPipeServiceTests
     {
         static RequestSmartcardHandleMessage.ErrorCode Request()

@@ -12,7 +12,7 @@ namespace Obrotro.Tests.Part085
     /// The identity assertion logon through the example logon host (stubs/LogonHost), in place of Windows
     /// logon: a ticket cookie of the FAS stand-in gives its certificate and a hash signed with its key.
     /// </summary>
-    [Collection("Smart card logon")]
+    [Collection("Registry")]
     public class LogonHostTests
     {
         static string[] RunHost(string credentialData, out int exitCode)

@@ -13,7 +13,7 @@ namespace Obrotro.Tests.Part085
     /// <summary>
     /// The smart card policies and a FAS stand-in of this run's user on a free port; LogOn does the identity
     /// assertion logon of that user in this process, as the logon host does. Tests using it belong to
-    /// [Collection("Smart card logon")]: the pipes and policy keys are the machine's.
+    /// [Collection("Registry")]: the pipes and policy keys are the machine's.
     /// </summary>
     public sealed class SmartcardLogon : IDisposable
     {
