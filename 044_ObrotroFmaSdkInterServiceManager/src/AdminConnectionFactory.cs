@@ -4,6 +4,7 @@ namespace Obrotro.Fma.Sdk.InterServiceManager
   using System.Collections.Concurrent;
   using System.Collections.Generic;
   using System.IO;
+  using System.Net;
   using System.ServiceModel;
   using System.ServiceModel.Channels;
 
@@ -102,9 +103,9 @@ namespace Obrotro.Fma.Sdk.InterServiceManager
         channel.Close();
         return result;
       }
-      catch (IOException e)
+      catch (Exception e) when (e is IOException || e is WebException)
       {
-        // A transport that drops the connection: WCF reports it as a communication failure.
+        // A transport that drops the connection (Mono lets these through): WCF reports it as a communication failure.
         channel.Abort();
         throw new CommunicationException(e.Message, e);
       }

@@ -1,7 +1,9 @@
 // Stand-in for the FMA Configuration Service, a controller service that these machines lack. It serves the
 // Configuration Service contract of the Inter-Service Manager (IConfigurationServiceApi) over WSHttp without
 // security, at the addresses given to it, answering from its data file: the registered service instances,
-// the service group, the zones, the edge servers and the trusted service accounts.
+// the service group, the zones, the edge servers and the trusted service accounts. Beside each address (its
+// last segment replaced by "FeatureChecks") it serves the feature checks (IFeatureChecksApi): the features,
+// licence and site of its data file, as they stand there.
 namespace Obrotro.Stubs.ConfigurationService
 {
     using System;
@@ -13,9 +15,10 @@ namespace Obrotro.Stubs.ConfigurationService
     using Obrotro.Fma.Sdk.InterServiceManager;
     using Obrotro.Fma.Sdk.InterServiceManager.SharedTypes;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
+    using Obrotro.InterService.Ccs;
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public sealed class ConfigurationService : IConfigurationServiceApi, IDisposable
+    public sealed class ConfigurationService : IConfigurationServiceApi, IFeatureChecksApi, IDisposable
     {
         private readonly XElement data;
         private readonly List<ServiceHost> hosts = new List<ServiceHost>();
@@ -33,6 +36,7 @@ namespace Obrotro.Stubs.ConfigurationService
             {
                 var host = new ServiceHost(this);
                 host.AddServiceEndpoint(typeof(IConfigurationServiceApi), new WSHttpBinding(SecurityMode.None), address);
+                host.AddServiceEndpoint(typeof(IFeatureChecksApi), new WSHttpBinding(SecurityMode.None), new Uri(new Uri(address), "FeatureChecks"));
                 host.Open();
                 this.hosts.Add(host);
             }
@@ -92,6 +96,40 @@ namespace Obrotro.Stubs.ConfigurationService
             }).ToArray();
         }
 
+        public bool IsFeatureEnabled(string feature) => this.Features().Any(f => (string)f.Attribute("name") == feature && (bool)f.Attribute("enabled"));
+
+        public bool IsFeatureDefined(string feature) => this.Features().Any(f => (string)f.Attribute("name") == feature);
+
+        public string[] GetEnabledFeatures() => this.Features().Where(f => (bool)f.Attribute("enabled")).Select(f => (string)f.Attribute("name")).ToArray();
+
+        public string[] GetDefinedFeatures() => this.Features().Select(f => (string)f.Attribute("name")).ToArray();
+
+        public string[] GetEnabledFeaturesForConfiguration(string productCode, string productEdition, string productVersion, string licensingModel)
+        {
+            throw new FaultException("Not served by the Configuration Service stand-in");
+        }
+
+        public string GetLicenseInfo(out string edition, out string version, out string burninDate, out string licenseModel, out string licenseServerAddress, out int licenseServerPort)
+        {
+            XElement license = this.data.Element("License") ?? new XElement("License");
+            edition = (string)license.Attribute("edition");
+            version = (string)license.Attribute("version");
+            burninDate = (string)license.Attribute("burninDate");
+            licenseModel = (string)license.Attribute("model");
+            licenseServerAddress = (string)license.Attribute("server");
+            licenseServerPort = (int?)license.Attribute("port") ?? 0;
+            return (string)license.Attribute("productCode");
+        }
+
+        public string GetSiteInfo(out Guid siteGuid)
+        {
+            XElement site = this.data.Element("Site");
+            siteGuid = (Guid?)site?.Attribute("uid") ?? Guid.Empty;
+            return (string)site?.Attribute("name");
+        }
+
+        public bool ZoneExists(Guid zoneUid) => this.GetZones().Any(z => z.Uid == zoneUid);
+
         public void Dispose()
         {
             foreach (ServiceHost host in this.hosts)
@@ -99,6 +137,8 @@ namespace Obrotro.Stubs.ConfigurationService
                 host.Abort();
             }
         }
+
+        private IEnumerable<XElement> Features() => this.data.Elements("Feature");
 
         private string[] Sids(string name) => this.data.Elements(name).Select(a => (string)a.Attribute("sid")).ToArray();
 

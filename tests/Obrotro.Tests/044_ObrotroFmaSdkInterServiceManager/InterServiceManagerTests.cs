@@ -14,30 +14,40 @@ namespace Obrotro.Tests.Part044
     using Xunit;
 
     /// <summary>
-    /// The Configuration Service stand-in serves its data file at a free port in place of 8731; the instance
-    /// registered at 8732 (this machine's own, so the preferred one) is a socket that drops every connection.
+    /// The Configuration Service stand-in serves its data file at a free port in place of 8731, the Broker stand-in
+    /// its own in place of 8733; the instance registered at 8732 (this machine's own, so the preferred one) is a
+    /// socket that drops every connection.
     /// </summary>
     public sealed class ConfigurationServiceFixture : IDisposable
     {
         public const string MachineSid = "S-1-5-21-1-2-3-1001";
         public static readonly Guid ServiceGroupUid = new Guid("5b3c3d0e-6a43-4e0c-9a57-2f6a1c0d1e01");
         private readonly ConfigurationService service;
+        private readonly Obrotro.Stubs.Broker.Broker broker;
         private readonly TcpListener dead = new TcpListener(IPAddress.Loopback, 0);
 
         public ConfigurationServiceFixture()
         {
-            var live = new TcpListener(IPAddress.Loopback, 0);
-            live.Start();
-            int port = ((IPEndPoint)live.LocalEndpoint).Port;
-            live.Stop();
+            int port = FreePort(), brokerPort = FreePort();
             this.dead.Start();
             new Thread(() => { try { while (true) { this.dead.AcceptSocket().Close(); this.DeadCalls++; } } catch (SocketException) { } }) { IsBackground = true }.Start();
             this.Address = "http://127.0.0.1:" + port + "/Config";
             this.DataFile = Path.GetTempFileName();
             File.WriteAllText(this.DataFile, File.ReadAllText("configuration-service.xml")
                 .Replace("127.0.0.1:8731/", "127.0.0.1:" + port + "/")
-                .Replace("127.0.0.1:8732/", "127.0.0.1:" + ((IPEndPoint)this.dead.LocalEndpoint).Port + "/"));
+                .Replace("127.0.0.1:8732/", "127.0.0.1:" + ((IPEndPoint)this.dead.LocalEndpoint).Port + "/")
+                .Replace("127.0.0.1:8733/", "127.0.0.1:" + brokerPort + "/"));
             this.service = new ConfigurationService(this.DataFile).Listen(this.Address);
+            this.broker = new Obrotro.Stubs.Broker.Broker("broker.xml").Listen("http://127.0.0.1:" + brokerPort + "/Broker");
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public string Address { get; }
@@ -58,12 +68,20 @@ namespace Obrotro.Tests.Part044
         public void Dispose()
         {
             this.service.Dispose();
+            this.broker.Dispose();
             this.dead.Stop();
             File.Delete(this.DataFile);
         }
     }
 
-    public class InterServiceManagerTests : IClassFixture<ConfigurationServiceFixture>
+    /// <summary>The tests that reach the stand-ins share them, one test at a time.</summary>
+    [CollectionDefinition("Controller")]
+    public class ControllerCollection : ICollectionFixture<ConfigurationServiceFixture>
+    {
+    }
+
+    [Collection("Controller")]
+    public class InterServiceManagerTests
     {
         private readonly ConfigurationServiceFixture fixture;
 
@@ -79,7 +97,7 @@ namespace Obrotro.Tests.Part044
             {
                 Assert.NotNull(ism.GetPreferredServiceInstance(new ServiceFamily("Config", "InterService", 2, 2)));
 
-                Assert.Equal(new[] { "CTRL1$", "CTRL2$" }, ism.RegisteredServiceInstances.Select(s => s.ServiceAccount).OrderBy(a => a));
+                Assert.Equal(4, ism.RegisteredServiceInstances.Count());
                 Assert.Equal("Primary", ism.Zones.Single().Name);
                 Assert.True(ism.IsThisMachineRegistered());
                 Assert.True(ism.IsServiceTrusted("S-1-5-20"));

@@ -73,7 +73,8 @@ namespace Obrotro.Tests.Part065
         }
     }
 
-    public class DelegatedAdminProviderTests : IClassFixture<ConfigurationServiceFixture>
+    [Collection("Controller")]
+    public class DelegatedAdminProviderTests
     {
         private readonly ConfigurationServiceFixture fixture;
 
