@@ -1,7 +1,15 @@
 namespace Obrotro.Fma.Sdk.Utilities
 {
-    /// <summary>The timer factory of part 006 under the name the FMA callers use.</summary>
-    public class Win32TimerFactory : Obrotro.Fenvavel.FenvavelUtilities.Win32TimerFactory
+    using System;
+
+    /// <summary>The timer factory of part 006 under the name the FMA callers use, and the platform's ITimerFactory2.</summary>
+    public class Win32TimerFactory : Obrotro.Fenvavel.FenvavelUtilities.Win32TimerFactory, ITimerFactory2
     {
+        public DateTime UtcNow => DateTime.UtcNow;
+
+        public IEventWaitHandle CreateManualResetEvent(bool initialState)
+        {
+            return new ManualResetEventWaitHandle(initialState);
+        }
     }
 }

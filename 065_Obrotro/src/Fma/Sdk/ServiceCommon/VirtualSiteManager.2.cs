@@ -102,6 +102,10 @@ namespace Obrotro.Fma.Sdk.ServiceCommon
         /// instance of FMA
         /// </summary>
         MultiTenant = 2,
+
+        Single = SingleTenant,
+
+        Multi = MultiTenant,
     }
 }
 
