@@ -16,7 +16,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.Runtime.InteropServices;
     using System.Security.Principal;
 
-    using Obrotro.Fma.Sdk.Platform.Abstractions;
+    using Obrotro.Fma.Sdk.Platform;
     using Obrotro.Fma.Sdk.Registry;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Logging;

@@ -9,7 +9,7 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using Obrotro.Fma.Sdk.Utilities;
 using Obrotro.Fma.Sdk.Utilities.Logging;
-using Obrotro.Fma.Sdk.Platform.Abstractions;
+using Obrotro.Fma.Sdk.Platform;
 using Obrotro.Fma.Sdk.Utilities.Service;
 using Obrotro.Fma.Sdk.Registry;
 using Obrotro.Fma.Sdk.Utilities.Config;

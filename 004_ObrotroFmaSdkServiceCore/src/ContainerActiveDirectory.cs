@@ -15,7 +15,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
 
     using Microsoft.Win32;
 
-    using Obrotro.Fma.Sdk.Platform.Abstractions;
+    using Obrotro.Fma.Sdk.Platform;
     using Obrotro.Fma.Sdk.Registry;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Logging;

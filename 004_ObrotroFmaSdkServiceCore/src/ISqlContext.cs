@@ -6,7 +6,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     /// <summary>
     /// Disposable, so it must be disposed once work on the connection is done.
     /// </summary>
-    public interface ISqlContext : IDisposable
+    public interface ISqlContext : CommonCmdlets.ISqlContext, IDisposable
     {
         /// <summary>
         /// Identifier this service instance gets when it is registered at start.

@@ -12,7 +12,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Fma.Sdk.Utilities.Service;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     #region Partial class Obrotro.Fma.Sdk.ServiceCore.ServiceCore
@@ -547,7 +546,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
@@ -663,7 +661,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
@@ -710,7 +707,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
@@ -836,7 +832,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore;
@@ -911,7 +906,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
@@ -987,7 +981,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;

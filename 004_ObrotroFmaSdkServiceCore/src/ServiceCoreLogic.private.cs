@@ -16,7 +16,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
     using Obrotro.Fma.Sdk.InterServiceManager;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
-    using Obrotro.Fma.Sdk.Platform.Abstractions;
+    using Obrotro.Fma.Sdk.Platform;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Config;

@@ -16,6 +16,7 @@ using Obrotro.Fma.Sdk.ServiceCommon.Settings;
 using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
 using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets.Registration;
 using Obrotro.Fma.Sdk.Utilities;
+using Obrotro.Fma.Sdk.Utilities.Config;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 
 namespace Obrotro.Fma.Sdk.ServiceCore

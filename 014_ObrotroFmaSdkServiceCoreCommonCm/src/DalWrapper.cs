@@ -19,6 +19,11 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             dal = Sdk.Utilities.TypeResolver<ICommonCmdletsDal>.Instance;
         }
+
+        protected T InvokeDalWithErrorHandling<T>(ref ReturnRecord returnRecord, Func<T> operation, T fallback)
+        {
+            return ((ISqlOperations)dal).InvokeDalWithErrorHandling(out returnRecord, operation, fallback);
+        }
         
         public ReturnRecord CommonGetLogic(string operationName, IDictionary<string, object> arguments, string groupByProperty, Guid[] gettableScopeIds, int skip, int maximumResultCount, bool returnTotalAvailableResultCount, out int totalAvailableResultCount, out object[] records)
         {

@@ -206,11 +206,11 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
             return new Obrotro.Fma.Sdk.Dal.Probe.SchemaProbeDAL(this.DalConnection, this.schemaName + ".", null, this.dalLog);
         }
 
-        public Obrotro.Fma.Sdk.Dal.Probe.SchemaProbeDAL CreateProbeDal(string connectionString, bool testing)
+        public Obrotro.Fma.Sdk.Dal.Probe.SchemaProbeDAL CreateProbeDal(string connectionString, bool testing = true, bool shouldLogInsecureMessage = false)
         {
             // Builds a separate connection without fixed-interval retry; testing cuts attempts
             // from five to one.
-            return new Obrotro.Fma.Sdk.Dal.Probe.SchemaProbeDAL(CreateDalConnection(connectionString, testing, false), this.schemaName + ".", null, this.dalLog);
+            return new Obrotro.Fma.Sdk.Dal.Probe.SchemaProbeDAL(CreateDalConnection(connectionString, testing, false), this.schemaName + ".", null, this.dalLog, shouldLogInsecureMessage);
         }
         
         protected virtual void OnConnectionChanged()

@@ -473,6 +473,9 @@ namespace Obrotro.Fma.Sdk.ServiceCore {
         Database = 1,
         
         FullDatabase = 1,
+
+        /// <summary>The script that creates the database: the same as Database.</summary>
+        Create = 1,
         
         /// <summary>
         /// The other values are distinct powers of two, but the enum has no Flags attribute, so

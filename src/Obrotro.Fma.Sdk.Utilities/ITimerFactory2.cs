@@ -14,5 +14,7 @@ namespace Obrotro.Fma.Sdk.Utilities
         IEventWaitHandle CreateManualResetEvent(bool initialState);
 
         ITimer CreateTimer(TimerCallback callback, object state, long dueTime, long period);
+
+        ITimer CreateTimer(TimerCallback callback, object state, TimeSpan delay, TimeSpan period);
     }
 }

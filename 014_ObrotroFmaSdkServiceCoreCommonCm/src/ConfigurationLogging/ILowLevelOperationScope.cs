@@ -8,6 +8,11 @@ namespace Obrotro.ConfigurationLogging.Client
     {
         void StartAndStopLoggableDetails(IEnumerable<OperationDetailInfoBase> details);
 
+        /// <summary>Why the caller's bearer token was refused; empty when it was accepted.</summary>
+        string InvalidBearerTokenMessage { get; }
+
+        void SetOperationResult(bool isSuccessful);
+
         void SetOperationResult(bool isSuccessful, DateTime endTime, string errorMessage);
 
         void StopOperation();

@@ -6,6 +6,13 @@ namespace Obrotro.Fma.Sdk.Filtering
     /// <summary>The log of the filtering code: the service's Filtering log.</summary>
     public static class FilteringLog
     {
-        public static IFmaLog Log => TypeResolver<ILoggerStore>.Instance?.Filtering ?? FmaNullLog.Instance;
+        private static IFmaLog source;
+
+        public static IFmaLog Log => source ?? TypeResolver<ILoggerStore>.Instance?.Filtering ?? FmaNullLog.Instance;
+
+        public static void ChangeLogSource(IFmaLog log)
+        {
+            source = log;
+        }
     }
 }
