@@ -12,10 +12,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Fma.Sdk.Utilities.Service;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
     #region Partial class Obrotro.Fma.Sdk.ServiceCore.ServiceCore
     /// <summary>
     /// The <see cref="ServiceCore"/> class is a concrete implementation of
@@ -548,13 +546,11 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Service;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
 
     using Obrotro.ConfigurationLogging.Client;
     
@@ -665,14 +661,12 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Service;
     using Obrotro.Fma.Sdk.ServiceCommon.Settings;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
 
     partial class ServiceCore : Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets.IDataStore
     {
@@ -713,7 +707,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
@@ -839,7 +832,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore;
@@ -914,13 +906,11 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Service;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
 
     using Obrotro.ConfigurationLogging.Client;
     
@@ -991,13 +981,11 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using System.CodeDom.Compiler;
 
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
-    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces.Interfaces;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Service;
-    using Obrotro.Fma.Sdk.ServiceCore.EventLog;
 
     using Obrotro.ConfigurationLogging.Client;
     
