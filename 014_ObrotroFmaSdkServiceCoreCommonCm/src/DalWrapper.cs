@@ -6,7 +6,7 @@ using Obrotro.Fma.Sdk.ServiceCore.Common;
 
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {
-    public abstract class DalWrapper : ITaskDalWrapper
+    public abstract class DalWrapper : ITaskDalWrapper, IDalWrapper
     {
         private readonly ICommonCmdletsDal dal;
         

@@ -5,14 +5,25 @@ namespace Obrotro.Tests.Part014
     using Microsoft.Win32;
     using Obrotro.Fma.Sdk.Filtering;
     using Obrotro.Fma.Sdk.Registry;
+    using Obrotro.Fma.Sdk.ServiceCore;
+    using Obrotro.Fma.Sdk.ServiceCore.Common;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
+    using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Fma.Sdk.Utilities.Service;
     using Xunit;
+    using CommonConstants = Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets.IConstants;
 
     /// <summary>What a service hands the common cmdlets: its constants, schemas, query schemas and settings.</summary>
-    internal sealed class ServiceConstants : IConstants
+    internal sealed class ServiceConstants : Obrotro.Fma.Sdk.ServiceCore.IConstants
     {
+        public Version ServiceVersion => new Version(1, 0);
+        public string TargetService => "Test";
+        public string DBUpgradeScriptsFolder => ".";
+        public IDictionary<string, Guid> DatabaseFeatures { get; } = new Dictionary<string, Guid>();
+        public ICollection<Guid> MandatoryDatabaseFeatures => null;
+        public ICollection<Guid> OptionalDatabaseFeatures => null;
+        public ServiceUpgradeInfo UpgradeInfo => null;
         public string ServiceType => "Test";
         public string ServiceInstanceName => "Test";
         public string ServiceRegistryName => "Test";
@@ -36,6 +47,43 @@ namespace Obrotro.Tests.Part014
     {
     }
 
+    internal sealed class ServiceSchemaProvider : Obrotro.Fma.Sdk.ServiceCore.SchemaProvider, Obrotro.Fma.Sdk.ServiceCore.ISchemaProvider
+    {
+        public ServiceSchemaProvider() : base(typeof(ServiceSchemaProvider).Assembly)
+        {
+        }
+    }
+
+    internal sealed class ServiceDal : ServiceCoreDal
+    {
+    }
+
+    internal sealed class ServiceDalWrapper : Obrotro.Fma.Sdk.ServiceCore.DalWrapper
+    {
+        public ServiceDalWrapper(ServiceDal dal) : base(dal, dal)
+        {
+        }
+    }
+
+    /// <summary>A service's logic over the common cmdlets, started as ServiceCoreLogic starts it.</summary>
+    internal sealed class ServiceLogic : ServiceCoreLogic
+    {
+        public ServiceLogic(SiteDataStoreConnection site, Obrotro.Fma.Sdk.ServiceCore.ISchemaProvider schemas, ServiceDalWrapper dal)
+        {
+            this.InitializeServiceCore(site, schemas, dal, dal, null, null, null);
+        }
+
+        public override void Initialize()
+        {
+        }
+
+        public override void Terminate()
+        {
+        }
+
+        public override ReturnRecord TestDatabaseAccess() => null;
+    }
+
     internal sealed class ServiceSettings : RegistrySettings
     {
         public const string Key = @"SOFTWARE\Obrotro\Test014";
@@ -51,7 +99,7 @@ namespace Obrotro.Tests.Part014
         [Fact]
         public void CommonGetFilterBuildsTheQueryOfTheOperationSchema()
         {
-            TypeResolver<IConstants>.Instance = new ServiceConstants();
+            TypeResolver<CommonConstants>.Instance = new ServiceConstants();
             try
             {
                 var schemas = new ServiceSchemas();
@@ -70,7 +118,7 @@ namespace Obrotro.Tests.Part014
             }
             finally
             {
-                TypeResolver<IConstants>.Instance = null;
+                TypeResolver<CommonConstants>.Instance = null;
             }
         }
 
@@ -105,6 +153,46 @@ namespace Obrotro.Tests.Part014
             }
             finally
             {
+                Registry.LocalMachine.DeleteSubKeyTree(ServiceSettings.Key, false);
+            }
+        }
+    
+        /// <summary>No database is reachable: the service reports its site store Unconfigured, through its DAL, while
+        /// the registry holds no connection string, and Unknown once one is there but nothing has probed it.</summary>
+        [Fact]
+        public void GetServiceStatusAndGetDataStoreReportTheSiteStore()
+        {
+            var constants = new ServiceConstants();
+            TypeResolver<CommonConstants>.Instance = constants;
+            TypeResolver<Obrotro.Fma.Sdk.ServiceCore.IConstants>.Instance = constants;
+            TypeResolver<ILoggerStore>.Instance = new LoggerStore(FmaNullLog.Instance);
+            try
+            {
+                var dal = new ServiceDal();
+                var wrapper = new ServiceDalWrapper(dal);
+                var site = new SiteDataStoreConnection("Test", constants.SchemaDefinitions, new ServiceSettings(), wrapper);
+                var schemas = new ServiceSchemaProvider();
+                dal.Initialize(site, schemas, null, null, FmaNullLog.Instance, FmaNullLog.Instance, FmaNullLog.Instance);
+                var logic = new ServiceLogic(site, schemas, wrapper);
+                site.Load();
+
+                logic.GetServiceStatus(out var status, out _);
+                Assert.Equal(ServiceStatus.Unconfigured, status);
+                logic.GetDataStore(out var stores);
+                Assert.Equal(new object[] { "Site", "TestSchema", ServiceStatus.Unconfigured }, new object[] { stores[0].DataStore, stores[0].SchemaName, stores[0].Status });
+
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + ServiceSettings.Key, "ConnectionString", "Server=127.0.0.1,1;Database=Site;Integrated Security=True");
+                site = new SiteDataStoreConnection("Test", constants.SchemaDefinitions, new ServiceSettings(), wrapper);
+                Assert.True(site.Open());
+                logic = new ServiceLogic(site, schemas, wrapper);
+                logic.GetServiceStatus(out status, out _);
+                Assert.Equal(ServiceStatus.Unknown, status);
+            }
+            finally
+            {
+                TypeResolver<CommonConstants>.Instance = null;
+                TypeResolver<Obrotro.Fma.Sdk.ServiceCore.IConstants>.Instance = null;
+                TypeResolver<ILoggerStore>.Instance = null;
                 Registry.LocalMachine.DeleteSubKeyTree(ServiceSettings.Key, false);
             }
         }
