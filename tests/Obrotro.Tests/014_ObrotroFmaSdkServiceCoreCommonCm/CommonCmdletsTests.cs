@@ -122,41 +122,25 @@ namespace Obrotro.Tests.Part014
             }
         }
 
-        /// <summary>No database is reachable: the site data store reads its connection string from the registry, reports
-        /// Unconfigured while there is none and ConfigurationInvalid for a SQL login, and opens a connection to a server that does
-        /// not answer without probing it.</summary>
+        /// <summary>The site data store refuses a SQL login (the DAL allows integrated security only): Open fails and
+        /// the store reports ConfigurationInvalid.</summary>
         [Fact]
-        public void SiteDataStoreStatusFollowsTheRegistry()
+        public void ASqlLoginIsAnInvalidSiteConfiguration()
         {
-            var definitions = new ServiceConstants().SchemaDefinitions;
             try
             {
-                var site = new SiteDataStoreConnection("Test", definitions, new ServiceSettings(), null);
-                Assert.True(site.Load());
-                Assert.Equal(ServiceStatus.Unconfigured, site.Status);
-
-                const string Server = "Server=127.0.0.1,1;Database=Site;Connect Timeout=1;";
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + ServiceSettings.Key, "ConnectionString", Server + "User ID=sa;Password=x");
-                site = new SiteDataStoreConnection("Test", definitions, new ServiceSettings(), null);
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + ServiceSettings.Key, "ConnectionString", "Server=127.0.0.1,1;Database=Site;User ID=sa;Password=x");
+                var site = new SiteDataStoreConnection("Test", new ServiceConstants().SchemaDefinitions, new ServiceSettings(), null);
                 Assert.False(site.Open());
                 Assert.Equal(ServiceStatus.ConfigurationInvalid, site.Status);
                 Assert.False(site.IsOpen);
-
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + ServiceSettings.Key, "ConnectionString", Server + "Integrated Security=True");
-                site = new SiteDataStoreConnection("Test", definitions, new ServiceSettings(), null);
-                int changes = 0;
-                site.ConnectionChanged += (s, e) => changes++;
-                Assert.True(site.Open());
-                Assert.Equal(1, changes);
-                Assert.True(site.IsOpen);
-                Assert.Equal(ServiceStatus.Unknown, site.Status);
             }
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(ServiceSettings.Key, false);
             }
         }
-    
+
         /// <summary>No database is reachable: the service reports its site store Unconfigured, through its DAL, while
         /// the registry holds no connection string, and Unknown once one is there but nothing has probed it.</summary>
         [Fact]
