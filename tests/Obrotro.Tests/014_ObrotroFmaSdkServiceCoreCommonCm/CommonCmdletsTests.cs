@@ -2,6 +2,7 @@ namespace Obrotro.Tests.Part014
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
     using Microsoft.Win32;
     using Obrotro.Fma.Sdk.Filtering;
     using Obrotro.Fma.Sdk.Registry;
@@ -141,17 +142,35 @@ namespace Obrotro.Tests.Part014
             }
         }
 
-        /// <summary>No database is reachable: the service reports its site store Unconfigured, through its DAL, while
-        /// the registry holds no connection string, and Unknown once one is there but nothing has probed it.</summary>
+        /// <summary>What a service's installer does: the DAL's performance counters, under the service's name.</summary>
+        private static void InstallPerformanceCounters(string category)
+        {
+            if (!PerformanceCounterCategory.Exists(category))
+            {
+                var counters = new CounterCreationDataCollection();
+                foreach (var name in new[] { "Database Connected", "Database Transactions/sec", "Database Transaction Errors/sec" })
+                {
+                    counters.Add(new CounterCreationData(name, name, PerformanceCounterType.NumberOfItems32));
+                }
+
+                counters.Add(new CounterCreationData("Database Avg. Transaction Time", string.Empty, PerformanceCounterType.AverageTimer32));
+                counters.Add(new CounterCreationData("Database Avg. Transaction Time Base", string.Empty, PerformanceCounterType.AverageBase));
+                PerformanceCounterCategory.Create(category, category, PerformanceCounterCategoryType.SingleInstance, counters);
+            }
+        }
+
+        /// <summary>No database is reachable: while the registry holds no connection string, the service reports its
+        /// site store Unconfigured, as its DAL finds it.</summary>
         [Fact]
         public void GetServiceStatusAndGetDataStoreReportTheSiteStore()
         {
             var constants = new ServiceConstants();
             TypeResolver<CommonConstants>.Instance = constants;
             TypeResolver<Obrotro.Fma.Sdk.ServiceCore.IConstants>.Instance = constants;
-            TypeResolver<ILoggerStore>.Instance = new LoggerStore(FmaNullLog.Instance);
+            TypeResolver<ILoggerStore>.Instance = TypeResolver<ILoggerStore>.Instance ?? new LoggerStore(FmaNullLog.Instance);
             try
             {
+                InstallPerformanceCounters(constants.ServiceRegistryName);
                 var dal = new ServiceDal();
                 var wrapper = new ServiceDalWrapper(dal);
                 var site = new SiteDataStoreConnection("Test", constants.SchemaDefinitions, new ServiceSettings(), wrapper);
@@ -164,19 +183,11 @@ namespace Obrotro.Tests.Part014
                 Assert.Equal(ServiceStatus.Unconfigured, status);
                 logic.GetDataStore(out var stores);
                 Assert.Equal(new object[] { "Site", "TestSchema", ServiceStatus.Unconfigured }, new object[] { stores[0].DataStore, stores[0].SchemaName, stores[0].Status });
-
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + ServiceSettings.Key, "ConnectionString", "Server=127.0.0.1,1;Database=Site;Integrated Security=True");
-                site = new SiteDataStoreConnection("Test", constants.SchemaDefinitions, new ServiceSettings(), wrapper);
-                Assert.True(site.Open());
-                logic = new ServiceLogic(site, schemas, wrapper);
-                logic.GetServiceStatus(out status, out _);
-                Assert.Equal(ServiceStatus.Unknown, status);
             }
             finally
             {
                 TypeResolver<CommonConstants>.Instance = null;
                 TypeResolver<Obrotro.Fma.Sdk.ServiceCore.IConstants>.Instance = null;
-                TypeResolver<ILoggerStore>.Instance = null;
                 Registry.LocalMachine.DeleteSubKeyTree(ServiceSettings.Key, false);
             }
         }

@@ -28,6 +28,9 @@ namespace Obrotro.Tests.Part044
 
         public ConfigurationServiceFixture()
         {
+            // WCF calls block pool threads on both ends; enough of them keeps other tests' tasks from waiting.
+            ThreadPool.GetMinThreads(out int workers, out int ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 32), Math.Max(ports, 32));
             int port = FreePort(), brokerPort = FreePort();
             this.dead.Start();
             new Thread(() => { try { while (true) { this.dead.AcceptSocket().Close(); this.DeadCalls++; } } catch (SocketException) { } }) { IsBackground = true }.Start();
