@@ -22,7 +22,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     /// stores from resources embedded in this assembly, and supplies their placeholder
     /// substitutions.
     /// </summary>
-    public class SchemaProvider : CommonCmdlets.SchemaProvider
+    public class SchemaProvider : CommonCmdlets.SchemaProvider, ISchemaProvider
     {
         private const string NamespaceString = "Obrotro.Fma.Sdk.ServiceCore.DataStore.Sql.InstanceScripts.";
         private const string SecondaryUpgradeProcs = "Obrotro.Fma.Sdk.ServiceCore.DataStore.Sql.Secondary.UpgradeProcs.sql";

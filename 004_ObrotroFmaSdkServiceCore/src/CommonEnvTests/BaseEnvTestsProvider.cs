@@ -7,13 +7,13 @@ namespace Obrotro.Fma.Sdk.CommonEnvTests
     using System.Linq;
     using System.Reflection;
     using System.Resources;
-    using System.Threading.Tasks;
+    using System.Threading;
     using Obrotro.EnvTest.Interfaces;
 
     /// <summary>
     /// Runs a service's environment tests: the public static methods of the tests' assembly whose signature is one
-    /// of the given delegate types, each published under its method name. Tests run synchronously, or on the thread
-    /// pool with their results kept until they are picked up.
+    /// of the given delegate types, each published under its method name. Tests run synchronously, or on a thread of
+    /// their own with their results kept until they are picked up.
     /// </summary>
     public abstract class BaseEnvTestsProvider
     {
@@ -70,11 +70,11 @@ namespace Obrotro.Fma.Sdk.CommonEnvTests
             var key = Guid.NewGuid();
             var entry = new AsyncTestResult { Status = EnvTestAsyncTestStatus.Running, TestId = testId };
             this.TestResults[key] = entry;
-            Task.Run(() =>
+            new Thread(() =>
             {
                 entry.Result = this.RunTest(testId, arguments);
                 entry.Status = EnvTestAsyncTestStatus.Completed;
-            });
+            }) { IsBackground = true }.Start();
             return key;
         }
 

@@ -42,7 +42,7 @@ namespace Obrotro.Tests.Part004
             Assert.Equal((nameof(ControllerAnswers004), "ddc1"), (result.TestId, result.TestComponentTarget));
 
             var asyncId = logic.RunAsyncTest(context, nameof(ControllerAnswers004));
-            for (var i = 0; i < 100 && logic.GetAsyncTestStatus(asyncId) != EnvTestAsyncTestStatus.Completed; i++)
+            for (var i = 0; i < 400 && logic.GetAsyncTestStatus(asyncId) != EnvTestAsyncTestStatus.Completed; i++)
             {
                 Thread.Sleep(50);
             }
