@@ -1,25 +1,19 @@
+using System;
+
 namespace Obrotro.Fma.Sdk.Utilities
 {
-    using System;
-    using System.Threading;
-
-    /// <summary>The timer factory of part 006 under the name the FMA callers use, and the platform's ITimerFactory2.</summary>
+    /// <summary>The timer factory of part 006 under the name the FMA callers use; it is also the platform's
+    /// ITimerFactory2 (a service registers it as TypeResolver&lt;ITimerFactory2&gt;.Instance).</summary>
     public class Win32TimerFactory : Obrotro.Fenvavel.FenvavelUtilities.Win32TimerFactory, ITimerFactory2
     {
-        public DateTime UtcNow => DateTime.UtcNow;
+        public DateTime UtcNow
+        {
+            get { return DateTime.UtcNow; }
+        }
 
         public IEventWaitHandle CreateManualResetEvent(bool initialState)
         {
-            return new EventHandle(initialState);
-        }
-
-        /// <summary>A manual-reset event that callers also wait on as a WaitHandle.</summary>
-        private sealed class EventHandle : EventWaitHandle, IEventWaitHandle
-        {
-            public EventHandle(bool initialState)
-                : base(initialState, EventResetMode.ManualReset)
-            {
-            }
+            return new ManualResetEventHandle(initialState);
         }
     }
 }
