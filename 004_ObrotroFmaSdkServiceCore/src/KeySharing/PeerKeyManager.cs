@@ -16,11 +16,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.KeySharing
             this.encryptionManager = encryptionManager;
         }
 
-        public bool IsInitialized { get; private set; }
-
         public void Initialize()
         {
-            this.IsInitialized = true;
         }
 
         public void CheckForPeerKeys()
@@ -29,7 +26,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore.KeySharing
 
         public void Dispose()
         {
-            this.IsInitialized = false;
         }
     }
 }

@@ -1,12 +1,7 @@
 namespace Obrotro.Fma.Sdk.SiteServices
 {
-    using System;
-
     /// <summary>The site services of one virtual site, over the site database session of the service that created it.</summary>
     public interface ISiteServiceManager
     {
-        Guid VirtualSiteId { get; }
-
-        ZoneData Zones { get; }
     }
 }
