@@ -15,6 +15,8 @@ namespace Obrotro.Tests.Part024
         /// the failure. Mono's SqlClient reports every network failure with error number 0, which is none of the
         /// numbers the code lists as connectivity errors: it is a general database error, and connectivity is noted
         /// OK as for any failure that is not a connectivity problem (on Windows, 10061 would make it Failed).
+        /// Performance counters are enabled as a service's SQL context enables them; no installer registered
+        /// their category here.
         /// </summary>
         [Fact]
         public void ExecuteAgainstAClosedPortIsRetriedThenClassified()
@@ -24,6 +26,7 @@ namespace Obrotro.Tests.Part024
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
+            DALRuntime.EnablePerformanceCounters("Test024");
             var connection = new DALConnection(SqlClientFactory.Instance, "Data Source=127.0.0.1," + port + ";Integrated Security=true;Connect Timeout=2", 2, 10, 20);
             IFenvavelTxProvider provider = FenvavelTxProviderFactory.Create(connection, "chb.");
             var changes = new List<DALConnectivity>();
