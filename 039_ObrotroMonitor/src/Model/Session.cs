@@ -4,6 +4,7 @@ namespace Obrotro.Monitor.Model
     using System.Collections.Generic;
     using Obrotro.Monitor.Model.Enums;
     using Obrotro.Monitor.Model.VShared;
+    using Attributes;
 
     using Fma.Monitor.BrokerCodes;
 

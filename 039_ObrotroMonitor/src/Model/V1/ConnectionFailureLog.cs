@@ -1,7 +1,7 @@
 namespace Obrotro.Monitor.Model.V1
 {
     using System;
-    using EntityFramework.Mappers.Attributes;
+    using Obrotro.Monitor.Model.Attributes;
     using Fma.Monitor.BrokerCodes;
 
     /// <summary>

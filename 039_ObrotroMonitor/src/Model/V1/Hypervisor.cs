@@ -2,7 +2,7 @@ namespace Obrotro.Monitor.Model.V1
 {
     using System;
     using System.Collections.Generic;
-    using EntityFramework.Mappers.Attributes;
+    using Obrotro.Monitor.Model.Attributes;
     using Enums;
 
     /// <summary>

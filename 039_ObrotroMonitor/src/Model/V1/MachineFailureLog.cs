@@ -1,7 +1,6 @@
 namespace Obrotro.Monitor.Model.V1
 {
     using System;
-    using EntityFramework.Mappers.Attributes;
     using Fma.Monitor.BrokerCodes;
 
     /// <summary>
