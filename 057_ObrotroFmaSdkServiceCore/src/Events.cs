@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+extern alias eventlog;
 
 namespace Obrotro.Fma.Sdk.ServiceCore
 {
@@ -13,6 +14,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
     using Obrotro.Fma.Sdk.EventLog;
     using Obrotro.Fma.Sdk.Registry;
     using Obrotro.Fma.Sdk.Utilities;
+    using EventDescriptor = eventlog::System.Diagnostics.Eventing.EventDescriptor;
 
     [GeneratedCodeAttribute("EventLogTool", "7.24.10000.0")]
     public class Events : IEvents
@@ -106,9 +108,9 @@ namespace Obrotro.Fma.Sdk.ServiceCore
             if(registryConfig.IsSectionToBeSuppressed("ServiceStartup", true))
             {
                 this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.ServiceStatus);
-                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.DatabaseInitialization, new SuppressRepeatedMessage(EventComparisonCriteria.Message));
-                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.DatabaseConnectivity, new SuppressRepeatedMessage(EventComparisonCriteria.Message));
-                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.WorkflowStatus, new SuppressRepeatedMessage(EventComparisonCriteria.Message));
+                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.DatabaseInitialization, new SuppressRepeatedMessage(EventComparisonCriteria.All));
+                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.DatabaseConnectivity, new SuppressRepeatedMessage(EventComparisonCriteria.All));
+                this.EventLogManager.AddEventGroup(Categories.ServiceStartup, Groups.WorkflowStatus, new SuppressRepeatedMessage(EventComparisonCriteria.All));
             }
             else
             {
@@ -121,7 +123,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
 
             if(registryConfig.IsSectionToBeSuppressed("NormalOperation", true))
             {
-                this.EventLogManager.AddEventGroup(Categories.NormalOperation, Groups.Status, new SuppressRepeatedMessage(EventComparisonCriteria.Message));
+                this.EventLogManager.AddEventGroup(Categories.NormalOperation, Groups.Status, new SuppressRepeatedMessage(EventComparisonCriteria.All));
             }
             else
             {
