@@ -7,7 +7,7 @@ namespace Obrotro.Monitor.Pipeline
     using System.Threading;
     using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Monitor.Common;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Microsoft.Practices.Unity.Configuration;
 
     /// <summary>

@@ -6,6 +6,7 @@ using Obrotro.Fma.CommandQueues;
 using Obrotro.Fma.Sdk.ServiceCore;
 using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
 using Obrotro.Fma.Sdk.ServiceCore.KeySharing;
+using Obrotro.Fma.Sdk.Utilities.Service;
 using Obrotro.Monitor.DataModel;
 
 namespace Obrotro.Monitor.Logic
@@ -124,12 +125,12 @@ namespace Obrotro.Monitor.Logic
             // Features - for Monitor, all features are available (e.g. there is no graceful degradation for some feature.)
             this.SdkSchemaFeatures = new[]
                                      {
-                                         Fma.Sdk.ServiceCore.CommonCmdlets.SdkSchemaFeature.AppsAndDesktops.ToString(),
-                                         Fma.Sdk.ServiceCore.CommonCmdlets.SdkSchemaFeature.Configuration.ToString(),
-                                         Fma.Sdk.ServiceCore.CommonCmdlets.SdkSchemaFeature.Monitoring.ToString(),
-                                         Fma.Sdk.ServiceCore.CommonCmdlets.SdkSchemaFeature.Overview.ToString(),
-                                         Fma.Sdk.ServiceCore.SdkSchemaFeature.Administrator.ToString(),
-                                         Fma.Sdk.ServiceCore.SdkSchemaFeature.Quickstart.ToString()
+                                         "AppsAndDesktops",
+                                         "Configuration",
+                                         "Monitoring",
+                                         "Overview",
+                                         "Administrator",
+                                         "Quickstart"
                                      };
 
             // Upgrade Info

@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+extern alias eventlog;
 namespace Obrotro.Monitor.Logic
 {
     using System.Diagnostics;
@@ -188,11 +189,11 @@ namespace Obrotro.Monitor.Logic
                 this.EventLogManager.AddEventGroup(
                         Categories.ServiceInitialization, 
                         Groups.OperationalEventVersion, 
-                        new SuppressRepeatedMessage(EventComparisonCriteria.MessageText | EventComparisonCriteria.EventDescriptionId));
+                        new SuppressRepeatedMessage(EventComparisonCriteria.EventArgs | EventComparisonCriteria.EventId));
                 this.EventLogManager.AddEventGroup(
                         Categories.ServiceInitialization, 
                         Groups.Polling,
-                        new SuppressRepeatedMessage(EventComparisonCriteria.MessageText | EventComparisonCriteria.EventDescriptionId));
+                        new SuppressRepeatedMessage(EventComparisonCriteria.EventArgs | EventComparisonCriteria.EventId));
             }
             else
             {
@@ -208,7 +209,7 @@ namespace Obrotro.Monitor.Logic
                 this.EventLogManager.AddEventGroup(
                         Categories.ServiceOperation, 
                         Groups.DataPersistence,
-                        new SuppressRepeatedMessage(EventComparisonCriteria.MessageText | EventComparisonCriteria.EventDescriptionId));
+                        new SuppressRepeatedMessage(EventComparisonCriteria.EventArgs | EventComparisonCriteria.EventId));
             }
             else
             {
@@ -222,7 +223,7 @@ namespace Obrotro.Monitor.Logic
                 this.EventLogManager.AddEventGroup(
                         Categories.EnvironmentTest, 
                         Groups.Status,
-                        new SuppressRepeatedMessage(EventComparisonCriteria.MessageText | EventComparisonCriteria.EventDescriptionId));
+                        new SuppressRepeatedMessage(EventComparisonCriteria.EventArgs | EventComparisonCriteria.EventId));
             }
             else
             {
@@ -236,7 +237,7 @@ namespace Obrotro.Monitor.Logic
                 this.EventLogManager.AddEventGroup(
                         Categories.DataAcquisition, 
                         Groups.BrokerQuery,
-                        new SuppressRepeatedMessage(EventComparisonCriteria.MessageText | EventComparisonCriteria.EventDescriptionId));
+                        new SuppressRepeatedMessage(EventComparisonCriteria.EventArgs | EventComparisonCriteria.EventId));
             }
             else
             {
@@ -320,14 +321,14 @@ namespace Obrotro.Monitor.Logic
             this.EventLogManager.LogEvent( System.Diagnostics.EventLogEntryType.Error, new [] { new System.Collections.Generic.KeyValuePair<string, string>(Categories.DataAcquisition, Groups.BrokerQuery)}, MessageIds.BrokerCallFailed, BrokerCallFailed, objectQueried);
         }
 
-        private static System.Diagnostics.Eventing.EventDescriptor MonitorInitialized = MonitorInitialized = new System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.MonitorInitialized, (byte)0, (byte)9, (byte)4, (byte)0, 0, -9223372036854775808);
-        private static System.Diagnostics.Eventing.EventDescriptor MonitorEnvironmentTestFault = MonitorEnvironmentTestFault = new System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.MonitorEnvironmentTestFault, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
-        private static System.Diagnostics.Eventing.EventDescriptor BrokerOperationalEventVersionFailure = BrokerOperationalEventVersionFailure = new System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.BrokerOperationalEventVersionFailure, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
-        private static System.Diagnostics.Eventing.EventDescriptor McsOperationalEventVersionFailure = McsOperationalEventVersionFailure = new System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.McsOperationalEventVersionFailure, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
-        private static System.Diagnostics.Eventing.EventDescriptor MonitorPollingFailure = MonitorPollingFailure = new System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.MonitorPollingFailure, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
-        private static System.Diagnostics.Eventing.EventDescriptor DataPersistenceError = DataPersistenceError = new System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.DataPersistenceError, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
-        private static System.Diagnostics.Eventing.EventDescriptor DataNotFoundError = DataNotFoundError = new System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.DataNotFoundError, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
-        private static System.Diagnostics.Eventing.EventDescriptor BrokerCallFailed = BrokerCallFailed = new System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.BrokerCallFailed, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
+        private static eventlog::System.Diagnostics.Eventing.EventDescriptor MonitorInitialized = MonitorInitialized = new eventlog::System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.MonitorInitialized, (byte)0, (byte)9, (byte)4, (byte)0, 0, -9223372036854775808);
+        private static eventlog::System.Diagnostics.Eventing.EventDescriptor MonitorEnvironmentTestFault = MonitorEnvironmentTestFault = new eventlog::System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.MonitorEnvironmentTestFault, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
+        private static eventlog::System.Diagnostics.Eventing.EventDescriptor BrokerOperationalEventVersionFailure = BrokerOperationalEventVersionFailure = new eventlog::System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.BrokerOperationalEventVersionFailure, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
+        private static eventlog::System.Diagnostics.Eventing.EventDescriptor McsOperationalEventVersionFailure = McsOperationalEventVersionFailure = new eventlog::System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.McsOperationalEventVersionFailure, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
+        private static eventlog::System.Diagnostics.Eventing.EventDescriptor MonitorPollingFailure = MonitorPollingFailure = new eventlog::System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.MonitorPollingFailure, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
+        private static eventlog::System.Diagnostics.Eventing.EventDescriptor DataPersistenceError = DataPersistenceError = new eventlog::System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.DataPersistenceError, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
+        private static eventlog::System.Diagnostics.Eventing.EventDescriptor DataNotFoundError = DataNotFoundError = new eventlog::System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.DataNotFoundError, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
+        private static eventlog::System.Diagnostics.Eventing.EventDescriptor BrokerCallFailed = BrokerCallFailed = new eventlog::System.Diagnostics.Eventing.EventDescriptor((int)MessageIds.BrokerCallFailed, (byte)0, (byte)9, (byte)2, (byte)0, 0, -9223372036854775808);
 
             /// <summary>
             /// Private variable to hold the event source value

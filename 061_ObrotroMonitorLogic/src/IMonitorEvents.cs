@@ -1,8 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
 using Obrotro.Fma.Sdk.EventLog;
-using Obrotro.Monitor.Logic.OperationalEvents.Apm;
-using Obrotro.Monitor.Logic.OperationalEvents.Pnaa;
 
 namespace Obrotro.Monitor.Logic
 {
@@ -10,7 +8,7 @@ namespace Obrotro.Monitor.Logic
     /// Provides raising operational and diagnostic events from Monitor service.
     /// </summary>
     [GeneratedCode("EventLogTool", "7.24.10000.0")]
-    public interface IMonitorEvents
+    public partial interface IMonitorEvents
     {
         /// <summary>
         /// Gets the Event Log Manager

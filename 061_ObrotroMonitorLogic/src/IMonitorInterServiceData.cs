@@ -2,7 +2,6 @@ using System.ServiceModel;
 using Obrotro.Fma.Sdk.ServiceCore;
 using Obrotro.Monitor.DataModel;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Model.Types;
 
 namespace Obrotro.Monitor.Logic
 {

@@ -1,10 +1,8 @@
 namespace Obrotro.InterService.Ccs {
     using System;
     using System.CodeDom.Compiler;
-    using Obrotro.FMA.Common;
     using Obrotro.Monitor.Common;
     using Obrotro.Monitor.InterService;
-    using Obrotro.Monitor.Configuration;
     
     
     /// <remarks/>

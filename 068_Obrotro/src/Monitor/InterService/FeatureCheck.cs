@@ -139,10 +139,10 @@ namespace Obrotro.Monitor.InterService
                 {
                     _isSingleVirtualSiteEnabled =
                         Fma.Sdk.ServiceCommon.Settings.ServiceSettings.Instance.VirtualSiteManagerMode ==
-                        Fma.Sdk.ServiceCommon.VirtualSiteManagerMode.Single;
+                        Fma.Sdk.ServiceCommon.VirtualSiteManagerMode.SingleTenant;
                     _isMultipleVirtualSitesEnabled =
                         Fma.Sdk.ServiceCommon.Settings.ServiceSettings.Instance.VirtualSiteManagerMode ==
-                        Fma.Sdk.ServiceCommon.VirtualSiteManagerMode.Multi;
+                        Fma.Sdk.ServiceCommon.VirtualSiteManagerMode.MultiTenant;
 
                     // Multitenant means either the Single or the Multi virtual site manager mode.
                     // Any other mode uses the cached single-site path.

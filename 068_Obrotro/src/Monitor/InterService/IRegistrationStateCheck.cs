@@ -1,6 +1,5 @@
 namespace Obrotro.Monitor.InterService
 {
-    using Obrotro.Monitor.Configuration;
     /// <summary>
     /// Interface to determine whether registration site configuration done or not.
     /// </summary>

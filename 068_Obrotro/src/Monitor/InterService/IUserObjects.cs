@@ -2,7 +2,6 @@ namespace Obrotro.Monitor.InterService
 {
     using System;    
     using System.Collections.Generic;
-    using Obrotro.FMA.Common;
     using Obrotro.Monitor.Common;
 
     /// <summary>
@@ -32,7 +31,7 @@ namespace Obrotro.Monitor.InterService
         /// <summary>
         /// Accessor for all controllers of a site.
         /// </summary>
-        List<DataModel.BrokerController> Controllers { get; }
+        List<BrokerController> Controllers { get; }
 
         /// <summary>
         /// Accessor for Controller Uuids.

@@ -1,6 +1,5 @@
 namespace Obrotro.Monitor.InterService
 {
-    using Obrotro.Monitor.Configuration;
 
     /// <summary>
     /// Wraps access to a VirtualSiteFeatureCheck instance, the site information passed to each

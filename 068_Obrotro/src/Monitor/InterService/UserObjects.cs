@@ -353,7 +353,7 @@ namespace Obrotro.Monitor.InterService
                         }
                         else
                         {
-                            allControllers = BrokerController.GetControllers();
+                            allControllers = BrokerController.GetControllers(null);
                         }
                         // Controllers are cached under the bare user SID with no tenant suffix,
                         // unlike catalogs and desktop groups.

@@ -1,8 +1,5 @@
 using Obrotro.Monitor.Common;
 using System;
-using Obrotro.Monitor.Interfaces;
-using Obrotro.Monitor.InterService.Common.Utility;
-using Obrotro.Monitor.ServiceCommon.InterServiceWrapper;
 
 namespace Obrotro.Monitor.InterService
 {
