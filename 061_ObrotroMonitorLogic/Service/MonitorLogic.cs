@@ -1,0 +1,45 @@
+namespace Obrotro.Monitor.Service
+{
+    using Obrotro.Fma.Sdk.ServiceCore;
+    using Obrotro.Fma.Sdk.Utilities;
+    using Obrotro.Monitor.Logic;
+    using Obrotro.Monitor.Pipeline;
+
+    /// <summary>
+    /// The Monitor service's core logic for a single site: on Initialize it takes the site-service leases and
+    /// builds and starts the pipelines of its configuration's unity section; Terminate stops them.
+    /// </summary>
+    public sealed class MonitorLogic : ServiceCoreLogic
+    {
+        private PipelineManager _pipelines;
+
+        public override void Initialize()
+        {
+            // A single-site service holds every lease itself, so each worker that waits for one runs.
+            var leases = SiteServicesLeaseStateManager.Instance;
+            leases.SetDataSyncLease(true);
+            leases.SetGroomingLease(true);
+            leases.SetResolutionLease(true);
+            leases.SetConsolidationLease(true);
+            leases.SetFullDataPollLease(true);
+            leases.SetNameResolutionLease(true);
+            leases.SetNotificationEngineLease(true);
+            leases.SetPredictionLease(true);
+            leases.SetOperationalEventLease(true);
+
+            _pipelines = new PipelineManager();
+            _pipelines.Setup();
+            _pipelines.Start();
+            TypeResolver<IMonitorEvents>.Instance.RaiseMonitorInitialized();
+        }
+
+        public override void Terminate()
+        {
+            if (_pipelines != null)
+            {
+                _pipelines.Dispose();
+                _pipelines = null;
+            }
+        }
+    }
+}
