@@ -1,5 +1,4 @@
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Common.Events;
 using Obrotro.Monitor.Common.Extensions;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Pipeline.BaseClasses;

@@ -4,7 +4,6 @@ using Obrotro.Monitor.Common;
 using Obrotro.Monitor.DataModel;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Repository.Monitor;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Contracts;

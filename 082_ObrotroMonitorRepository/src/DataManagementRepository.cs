@@ -9,7 +9,6 @@ using System.Reflection;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.DataModel;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
@@ -189,7 +188,7 @@ namespace Obrotro.Monitor.Repository
         /// <summary>
         /// Initializes a new instance of the DataManagementRepository class.
         /// </summary>
-        public DataManagementRepository(Obrotro.Monitor.Interfaces.DatabaseContext dbContext) : base(dbContext)
+        public DataManagementRepository(DatabaseContext dbContext) : base(dbContext)
         {
             // The configuration source is chosen by whether the virtual-site manager has been
             // initialized. Retention days are fixed here once and are not read again during the

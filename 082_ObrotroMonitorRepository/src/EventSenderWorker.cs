@@ -4,7 +4,6 @@ using System.Reflection;
 using Obrotro.Fma.Sdk.ServiceCommon;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Common.CustomExceptions;
 using Obrotro.Monitor.DataModel;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Logic;

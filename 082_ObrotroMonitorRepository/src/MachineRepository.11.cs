@@ -3,11 +3,7 @@ using System.Linq;
 using System.Data.Entity;
 using System.Data.Entity.Core.Objects;
 using Obrotro.Monitor.Model;
-using Obrotro.Monitor.Model.Host;
 using Obrotro.Monitor.Model.Pnaa;
-using Obrotro.Monitor.Common.Status;
-using FMATypes;
-using FMADataModel;
 using Obrotro.Monitor.InterService;
 
 

@@ -9,8 +9,6 @@ using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using System.Data;
-using Obrotro.Monitor.Repository.VApp;
-using Obrotro.Monitor.Model.DbQueryModel;
 
 namespace Obrotro.Monitor.Repository
 {

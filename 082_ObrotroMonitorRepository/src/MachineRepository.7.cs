@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.SqlClient;
 using System.Linq;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.DataModel;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Services.Common;
-using Obrotro.Monitor.Model.Entities;
 using Obrotro.Monitor.Model.Pnaa;
 using Obrotro.Monitor.Model.Enums;
 

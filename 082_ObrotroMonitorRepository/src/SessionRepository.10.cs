@@ -7,7 +7,6 @@ using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.VShared;
-using FMAUtils;
 
 namespace Obrotro.Monitor.Repository
 {

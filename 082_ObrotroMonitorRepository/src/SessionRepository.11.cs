@@ -8,13 +8,11 @@ namespace Obrotro.Monitor.Repository
     using System.Linq.Dynamic;
 
     using Obrotro.Monitor.Common.Extensions;
-    using Obrotro.Monitor.Common.Logging.Performance;
     using Obrotro.Monitor.InterService;
     using Obrotro.Monitor.Repository.Helpers;
 
     using Obrotro.Monitor.Model;
     using Obrotro.Monitor.Model.Enums;
-    using Obrotro.Monitor.Repository.Configuration;
     using System.Transactions;
     using Obrotro.Fma.Monitor.BrokerCodes;
     using System.Data.Entity.SqlServer;

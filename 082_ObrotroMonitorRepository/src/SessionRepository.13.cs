@@ -4,21 +4,12 @@ using System.Collections.ObjectModel;
 using System.Data;
 using System.Data.Entity;
 using System.Linq;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Model.Filters;
-using Obrotro.Monitor.Model.MetaData;
-using Obrotro.Monitor.Model.OldModel;
-using Obrotro.Monitor.Interfaces.Common;
-using Obrotro.Monitor.InterService.ArchiveService;
 using Obrotro.Monitor.InterService;
-using Obrotro.Monitor.Repository.DTO;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Common.ExceptionUtils;
-using Obrotro.Monitor.RepositoryHelper.ExceptionRecord;
 
 
 namespace Obrotro.Monitor.Repository

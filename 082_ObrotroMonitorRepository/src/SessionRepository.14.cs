@@ -1,35 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obrotro.Monitor.Common.Constants;
 using Obrotro.Monitor.Model;
-using Obrotro.Monitor.Model.Delivery;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Model.Filters;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;
-using Obrotro.Monitor.WebClient.Repository;
 using System.Data;
 using System.Collections.ObjectModel;
 using Obrotro.Monitor.Model.Notifications;
-using CbpTypes;
 using Obrotro.Monitor.Model.Machine;
-using Obrotro.Monitor.Common.Constants.ThresholdAlert;
 using System.Data.Entity.SqlServer;
-using Obrotro.Monitor.Common.MetricsLog;
 using Obrotro.Monitor.Common.Extensions;
-using Obrotro.Monitor.Common.Constants.Common;
-using Obrotro.Monitor.Common.Contract;
-using Obrotro.Monitor.Repository.QueryUtilities;
 using System.Data.SqlTypes;
 using System.Data.Entity;
-using Obrotro.Monitor.Common.Constants.ErrorHandling;
-using Obrotro.Monitor.Repository.QueryDefinitions;
-using Obrotro.Monitor.Common.Json.Errorhandling;
-using EntityFramework.Extensions;
-using Obrotro.Monitor.Model.MachinePool;
-using Obrotro.Monitor.Repository.FastRepository;
-using Obrotro.Monitor.Model.ObjectInspector;
 
 namespace Obrotro.Monitor.Repository
 {

@@ -1,7 +1,6 @@
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Model.Enums.MachineModeEnums;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using System;

@@ -4,7 +4,6 @@ using System.Data.Entity;
 using System.Linq;
 using System.Linq.Dynamic;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.Helpers;

@@ -5,7 +5,6 @@ using System.Linq;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.InterService;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 

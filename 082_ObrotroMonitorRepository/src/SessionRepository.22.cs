@@ -3,7 +3,6 @@ using System.Data.Entity;
 using System.Linq;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Interfaces.Repository;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;

@@ -5,7 +5,6 @@ using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.Helpers;
-using EntityFramework.Extensions;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using System.Linq.Dynamic;
 

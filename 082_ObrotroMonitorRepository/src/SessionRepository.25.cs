@@ -8,11 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using EntityFramework.Extensions;
 using System.Text;
-using Obrotro.Monitor.DiagnosticBuilder.TroubleshootingReport;
-using Obrotro.Monitor.Common.Enums;
-using Obrotro.Monitor.Model.ViewModel;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 
 namespace Obrotro.Monitor.Repository

@@ -1,6 +1,5 @@
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Repository.DataModel;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;

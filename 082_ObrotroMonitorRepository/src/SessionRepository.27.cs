@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Collections.Generic;
-using Microsoft.Data.Services.Client;
 using System.Data.Entity.SqlServer;
 using Obrotro.Fma.Monitor;
 using Obrotro.Monitor.Model;

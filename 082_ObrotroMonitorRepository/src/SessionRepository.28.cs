@@ -7,10 +7,7 @@ namespace Obrotro.Monitor.Repository
     using System.Data.SqlClient;
     using System.Linq;
     using Obrotro.Monitor.Common;
-    using Obrotro.Monitor.Interfaces;
     using Obrotro.Monitor.Model.Enums;
-    using Obrotro.Monitor.Repository.DataModel;
-    using Obrotro.Monitor.Model.Exceptions;
     using Obrotro.Fma.Monitor.BrokerCodes;
 
     /// <summary>

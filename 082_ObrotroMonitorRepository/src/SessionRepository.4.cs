@@ -8,8 +8,6 @@ using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Repository.LabelProviders;
-using Obrotro.Monitor.VProvisioning.Model;
 using Obrotro.WorkspaceAnalytics.CasInterfaces;
 using Obrotro.WorkspaceAnalytics.CasEventHubClient;
 

@@ -7,7 +7,6 @@ using Obrotro.Monitor.Model;
 using System.Collections.Generic;
 using Obrotro.Monitor.Model.Enums;
 using System.Collections.ObjectModel;
-using Obrotro.Monitor.DataModel.DataTransfer;
 using System.Data;
 using System.Data.Entity.SqlServer;
 

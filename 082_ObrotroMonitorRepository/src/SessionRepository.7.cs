@@ -8,7 +8,6 @@ using System.Data.Entity.SqlServer;
 using System.Linq;
 using System.Linq.Dynamic;
 using static Obrotro.Monitor.Model.MonitorConstants;
-using Obrotro.Monitor.Repository.VDataCache;
 
 namespace Obrotro.Monitor.Repository
 {

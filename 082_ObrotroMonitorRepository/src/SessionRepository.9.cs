@@ -6,25 +6,14 @@ using System.Web;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
-using Obrotro.Monitor.Model.Dto;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.VShared;
-using Obrotro.Monitor.Repository.VShared.SqlHelpers;
 using System.Threading;
-using Obrotro.Monitor.Model.DTO;
-using Obrotro.Monitor.Repository.VAppSyncer;
 using Obrotro.Monitor.DataModel;
-using EntityFramework.Extensions;
-using Obrotro.Monitor.Model.Mappers.VShared;
-using Obrotro.Monitor.Model.Dto.VShared;
-using Obrotro.Monitor.Common.VShared;
-using Obrotro.Monitor.Repository.VShared.Helpers;
 using System.Data.Entity;
 using System.Runtime.Caching;
-using Obrotro.Monitor.Model.Mappers;
-using Obrotro.Monitor.Pipeline.Syncer;
 
 namespace Obrotro.Monitor.Repository
 {

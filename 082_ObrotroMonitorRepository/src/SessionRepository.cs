@@ -4,12 +4,10 @@ using System.Data.Entity;
 using System.Linq;
 using Obrotro.Fma.Monitor.BrokerCodes;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.DataModel.Enums;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.Helpers;
-using Obrotro.Monitor.Repository.SQLDataAccess;
 using Obrotro.Monitor.Repository.VShared;
 using System.Collections.ObjectModel;
 

@@ -6,7 +6,6 @@ using Obrotro.Fma.Monitor.BrokerCodes;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.InterService;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Pipeline.BaseClasses;

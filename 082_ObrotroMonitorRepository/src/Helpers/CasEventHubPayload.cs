@@ -1,7 +1,6 @@
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.DataModel;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Repository.Helpers;

@@ -1,8 +1,3 @@
-using Obrotro.Monitor.Common.Interfaces.Publisher;
-using Obrotro.Monitor.Common.Utilities;
-using Obrotro.Monitor.DataModel.Model.Upload;
-using Obrotro.Monitor.DataModel.ModelBase.Upload;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.WorkspaceAnalytics.CasInterfaces;
 using Newtonsoft.Json.Linq;
 namespace Obrotro.Monitor.Repository.Helpers

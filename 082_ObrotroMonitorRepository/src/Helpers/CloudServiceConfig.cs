@@ -2,7 +2,6 @@ using System;
 using System.Security;
 using Obrotro.Fma.Sdk.Utilities;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Common.Interfaces.Publisher;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model;
 using Obrotro.WorkspaceAnalytics.Common;

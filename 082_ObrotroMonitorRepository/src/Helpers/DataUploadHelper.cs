@@ -7,7 +7,6 @@ using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.PollDefinitions;
-using EntityFramework.Extensions;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

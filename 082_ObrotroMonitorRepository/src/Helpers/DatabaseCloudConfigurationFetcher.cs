@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Caching;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Common.Interfaces.Publisher;
 using Obrotro.Monitor.DataModel;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model;

@@ -7,15 +7,10 @@ using System.Runtime.Caching;
 using Obrotro.Fma.Monitor.BrokerCodes;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Helpers;
-using Obrotro.Monitor.InterService.DsEvents;
-using Obrotro.Monitor.Interfaces;
-using Obrotro.Monitor.Interfaces.Exceptions;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Utils;
 using Obrotro.WorkspaceAnalytics.CasInterfaces;
-using static Obrotro.Monitor.Repository.CasEventSenderHelper;
+using static Obrotro.Monitor.Repository.Helpers.CasEventSenderHelper;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

@@ -8,7 +8,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using Obrotro.Monitor.DataModel;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.Pipeline.Payloads;
 using Obrotro.Monitor.Pipeline.BaseClasses;
 using Obrotro.WorkspaceAnalytics.Common;

@@ -24,5 +24,15 @@ namespace Obrotro.Monitor.Repository.PollDefinitions
 
         [BrokerPoll]
         public int Instances { get; set; }
+
+        /// <summary>One instance of the application in the session (DataUploadHelper adds one per counted instance).</summary>
+        public override EntityBase ConvertPollToModel()
+        {
+            return new ApplicationInstance
+            {
+                ApplicationId = ApplicationUUID,
+                SessionKey = SessionKey,
+            };
+        }
     }
 }

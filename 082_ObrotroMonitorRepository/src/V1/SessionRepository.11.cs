@@ -5,7 +5,6 @@ using System.Linq;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V1;
-using Obrotro.Monitor.Repository.Common.Helpers;
 using Obrotro.Monitor.Repository.V1.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using System.Linq.Expressions;

@@ -4,16 +4,9 @@ using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
-using BrokerCodes;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Common.Enums.V1;
-using Obrotro.Monitor.Model.Exceptions;
 using Obrotro.Monitor.Model.V1;
-using Obrotro.Monitor.Repository.Entity.V1;
-using Obrotro.Monitor.Repository.Entity.V1.Enums;
-using Obrotro.Monitor.Repository.Entity.V1.Repository;
 using Obrotro.Monitor.Repository.Exceptions;
-using Obrotro.Monitor.Repository.Extensions;
 
 namespace Obrotro.Monitor.Repository.V1
 {

@@ -16,9 +16,6 @@ namespace Obrotro.Monitor.Repository.V1
     using Obrotro.Monitor.Model.V1;
     using Obrotro.Monitor.Repository.V1.Helpers;
     using Obrotro.Monitor.Repository.VShared;
-    using Obrotro.Monitor.Repository.VShared.Concrete.SortExpressionParsers;
-    using Obrotro.Monitor.Repository.VShared.SortExpressionParsers;
-    using Obrotro.Monitor.Repository.V1.Helpers.QueryableExtensions.Machine;
 
     public partial class SessionRepository : BaseRepository
     {

@@ -4,13 +4,7 @@ using System.Data.Common;
 using System.Data.Entity;
 using System.Linq;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Exceptions;
-using Obrotro.Monitor.Interfaces;
-using Obrotro.Monitor.Interfaces.V1;
 using Obrotro.Monitor.InterService;
-using Obrotro.Monitor.Model.Enums.VShared;
-using Obrotro.Monitor.Model.Query.V1;
-using Obrotro.Monitor.Repository.V1.ExpressionEngine;
 using Obrotro.Monitor.Repository.V1.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 

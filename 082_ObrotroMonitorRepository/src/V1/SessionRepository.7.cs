@@ -9,7 +9,6 @@ using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V1;
 using Obrotro.Monitor.Repository.V1.Helpers;
-using Obrotro.Monitor.Repository.V1.Interface;
 using Obrotro.Monitor.Repository.VShared;
 
 namespace Obrotro.Monitor.Repository.V1

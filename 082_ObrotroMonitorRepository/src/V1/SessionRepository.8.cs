@@ -1,27 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obrotro.Monitor.Interface.Attributes;
 using Obrotro.Monitor.Model;
-using Obrotro.Monitor.Model.Count;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V1;
 using Obrotro.Monitor.Repository.V1.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using System.Collections.ObjectModel;
 using System.Linq.Expressions;
-using Obrotro.Monitor.Repository.V1.Exceptions;
 using Obrotro.Monitor.Repository.Exceptions;
-using Obrotro.Monitor.Model.V5;
-using Obrotro.Monitor.Repository.V5.Helpers.MetricsPlugin;
 using Obrotro.Monitor.Repository.V2.Helpers;
 using System.Data.Entity;
-using Obrotro.Monitor.Repository.DataManagement.Helpers;
-using Obrotro.Monitor.Interface.Contracts;
-using Obrotro.Monitor.Repository.Extensions;
-using Obrotro.Monitor.Repository.V3.Helpers;
-using Obrotro.Monitor.Translation;
-using Obrotro.Monitor.Repository.V1.Model;
 using System.Collections;
 using PV_EF = Obrotro.Monitor.Model.V1.Pivots;
 

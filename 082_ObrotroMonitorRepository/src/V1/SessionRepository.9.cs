@@ -6,16 +6,11 @@ namespace Obrotro.Monitor.Repository.V1
     using System.Linq;
     using System.Security.Principal;
     using Obrotro.Monitor.Common;
-    using Obrotro.Monitor.Common.Credentials;
-    using Obrotro.Monitor.Common.Exceptions;
     using Obrotro.Monitor.InterService;
-    using Obrotro.Monitor.Interfaces;
     using Obrotro.Monitor.Model;
-    using Obrotro.Monitor.Model.AdminOnly;
     using Obrotro.Monitor.Model.Enums;
     using Obrotro.Monitor.Model.V1;
     using Obrotro.Monitor.Repository.Helpers;
-    using Obrotro.Monitor.Repository.Interface;
     using Obrotro.Monitor.Repository.V1.Helpers;
     using Obrotro.Monitor.Repository.VShared;
 

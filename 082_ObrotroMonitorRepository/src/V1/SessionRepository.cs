@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Obrotro.Monitor.Repository.V1.Helpers;
-using Obrotro.Monitor.Interfaces.Data;
 using Obrotro.Monitor.Repository.VShared;
 using System.Data.Entity;
 using Obrotro.Monitor.InterService;

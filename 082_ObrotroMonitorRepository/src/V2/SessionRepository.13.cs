@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Data.Common;
 using System.Linq;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.DataModel.V2;
 using Obrotro.Monitor.Model.V2;
 
 namespace Obrotro.Monitor.Repository.V2

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
 using System.Linq;
-using CbpTypes;
 using Obrotro.Fma.Monitor.BrokerCodes;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.DataModel;
 using Obrotro.Monitor.Model.V2;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Repository.LongLivedDataContext;
-using FMAUtils;
 using Unity;
 
 namespace Obrotro.Monitor.Repository.V2

@@ -1,17 +1,10 @@
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Common.Filter;
 using Obrotro.Monitor.InterService;
-using Obrotro.Monitor.InterService.Filters;
 using Obrotro.Monitor.Model;
-using Obrotro.Monitor.Model.Constants;
-using Obrotro.Monitor.Model.Converters;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V2;
-using Obrotro.Monitor.Model.Version;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Repository.V2.Helpers;
-using Obrotro.Monitor.Repository.V2.Interfaces;
-using EntityFramework.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -20,9 +13,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel;
-using Obrotro.Monitor.Model.Exceptions;
-using Obrotro.Monitor.Model.Validation;
-using Obrotro.Monitor.Repository.V1.Exceptions;
 using Oe = System.Collections.ObjectModel;
 
 namespace Obrotro.Monitor.Repository.V2

@@ -9,14 +9,10 @@ using System.Collections.ObjectModel;
 using Obrotro.Fma.Monitor.BrokerCodes;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V2;
-using Obrotro.Monitor.DataModel.V2;
 using System.Data;
-using Obrotro.Monitor.Interfaces.Security;
-using Obrotro.Monitor.Interfaces.Security.Privileges;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Repository.V2.Helpers;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Common.Constants;
 
 namespace Obrotro.Monitor.Repository.V2
 {

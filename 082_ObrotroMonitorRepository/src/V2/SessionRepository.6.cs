@@ -1,5 +1,3 @@
-using Obrotro.Monitor.Database.Context;
-using Obrotro.Monitor.Exceptions;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.Session;

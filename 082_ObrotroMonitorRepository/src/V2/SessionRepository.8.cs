@@ -5,7 +5,6 @@ using System.Data.Entity;
 using System.Linq;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.V2.Helpers;
-using Obrotro.Monitor.Common.ExpressionEvaluator;
 using Obrotro.Monitor.Repository.VShared;
 
 namespace Obrotro.Monitor.Repository.V2

@@ -4,7 +4,6 @@ namespace Obrotro.Monitor.Repository.V2
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Linq;
-    using Obrotro.Monitor.Interfaces.Repositories.V2;
     using Obrotro.Monitor.Model.Enums;
     using Obrotro.Monitor.Model.V2;
     using Obrotro.Monitor.Repository.V2.Helpers;

@@ -4,7 +4,6 @@ using System.Data.Entity;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V2;
 using Obrotro.Monitor.InterService;
-using Obrotro.Monitor.DataModel.DataModel.Extension;
 using Obrotro.Monitor.Repository.V2.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using System.Collections.ObjectModel;

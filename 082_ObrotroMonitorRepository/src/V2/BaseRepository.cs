@@ -1,0 +1,12 @@
+namespace Obrotro.Monitor.Repository.V2
+{
+    /// <summary>
+    /// The unit of work over this namespace's DatabaseContext.
+    /// </summary>
+    public class BaseRepository : VShared.BaseRepository<DatabaseContext>
+    {
+        public BaseRepository(DatabaseContext dbContext) : base(dbContext)
+        {
+        }
+    }
+}
