@@ -1,8 +1,6 @@
 namespace Obrotro.InterService.Ccs {
     using System;
     using System.CodeDom.Compiler;
-    using Obrotro.Monitor.Common;
-    using Obrotro.Monitor.InterService;
     
     
     /// <remarks/>
