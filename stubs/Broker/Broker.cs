@@ -1,9 +1,10 @@
 // Stand-in for the Broker service's admin query interface (IBrokerAdminQuery), a controller service that these
 // machines lack. It serves the operations the project calls over WSHttp without security, at the addresses given
 // to it: objects of its data file by type ("Get" + element name), filtered by the Broker's filter text (terms
-// "Name -eq|-ne|-gt|-lt value" joined by -and/-or, left to right), sorted, paged, cut to the asked properties;
-// the delivery groups and catalogs that the given user SIDs see (an object with no VisibleTo is seen by all);
-// and machine commands, which reach only the machines of its data file and come back as they were sent.
+// "Name -eq|-ne|-gt|-lt value" joined by -and/-or, left to right), sorted, paged, cut to the asked properties
+// (whole numbers typed as int); the delivery groups and catalogs that the given user SIDs see (an object with no
+// VisibleTo is seen by all); and machine commands, which reach only the machines of its data file and come back
+// as they were sent.
 namespace Obrotro.Stubs.Broker
 {
     using System;
@@ -59,7 +60,7 @@ namespace Obrotro.Stubs.Broker
             {
                 Objects = objects.Skip(skip).Take(maximumResultCount)
                     .Select(o => o.Attributes().Where(a => a.Name != "VisibleTo" && (propertyList == null || propertyList.Contains(a.Name.LocalName)))
-                                  .ToDictionary(a => a.Name.LocalName, a => (object)a.Value))
+                                  .ToDictionary(a => a.Name.LocalName, a => Typed(a.Value)))
                     .ToArray(),
                 TotalAvailableResultCount = returnTotalAvailableResultCount ? objects.Count : 0,
             };
@@ -132,6 +133,9 @@ namespace Obrotro.Stubs.Broker
         }
 
         private static string Value(XElement o, string name) => (string)o.Attribute(name);
+
+        /// <summary>A property's value as the Broker types it: whole numbers as int, the rest as text.</summary>
+        private static object Typed(string text) => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? (object)n : text;
 
         private static double? Number(string text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double n) ? n : (double?)null;
 

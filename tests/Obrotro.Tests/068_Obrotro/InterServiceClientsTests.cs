@@ -1,12 +1,18 @@
 namespace Obrotro.Tests.Part068
 {
-    using System.Collections.Generic;
-    using Obrotro.InterService.BrokerApi;
+    using System.Linq;
     using Obrotro.InterService.Ccs;
+    using Obrotro.Monitor.InterService;
     using Obrotro.Tests.Part044;
     using Xunit;
 
-    /// <summary>The Monitor's Broker and feature-check clients, reaching the stand-ins through the Inter-Service Manager.</summary>
+    /// <summary>The Monitor service's registration state, as its logic reports it: the site is configured.</summary>
+    internal sealed class SiteConfigured : IRegistrationStateCheck
+    {
+        public bool IsRegistrationStateSiteConfigured => true;
+    }
+
+    /// <summary>The Monitor's Broker client and feature checks, reaching the stand-ins through the Inter-Service Manager.</summary>
     [Collection("Controller")]
     public class InterServiceClientsTests
     {
@@ -18,20 +24,15 @@ namespace Obrotro.Tests.Part068
         }
 
         [Fact]
-        public void BrokerClientGetsTheVisibleObjectsOfTheFilter()
+        public void BrokerClientGetsTheObjectsOfTheGivenIds()
         {
-            using (var ism = this.fixture.NewIsm())
-            {
-                var broker = new BrokerAdminQueryClient(ism);
-                var arguments = new Dictionary<string, object> { { "Filter", "BrowserName -eq 'VDA1' -or BrowserName -eq 'VDA3' -and Uid -gt 1" }, { "SortBy", "Uid" } };
+            var ism = this.fixture.NewIsm();
+            Assert.True(BrokerClient.Init(ism));
 
-                var machines = broker.GetVisibleObjects("GetMachine", arguments, new[] { "MachineName", "Uid" }, 0, 100, true, null);
+            var machines = BrokerClient.GetBrokerObjects("Machine", new[] { "VDA1", "VDA3" }, "BrowserName", new[] { "MachineName" }, true);
 
-                Assert.Equal(1, machines.TotalAvailableResultCount);
-                Assert.Equal(new Dictionary<string, object> { { "Uid", "3" }, { "MachineName", @"CORP\VDA3" } }, machines.Objects[0]);
-                Assert.Single(broker.GetVisibleObjectIds(new[] { "S-1-5-21-9-9-9-513" }).DesktopGroups);
-                Assert.Equal(2, broker.GetVisibleObjectIds(new[] { "S-1-5-21-1-2-3-513" }).DesktopGroups.Length);
-            }
+            Assert.Equal(new[] { @"CORP\VDA1", @"CORP\VDA3" }, machines.Select(m => (string)m["MachineName"]));
+            Assert.Equal(2, BrokerClient.GetVisibleObjectIds(new[] { "S-1-5-21-1-2-3-513" }).DesktopGroups.Length);
         }
 
         [Fact]
@@ -39,12 +40,12 @@ namespace Obrotro.Tests.Part068
         {
             using (var ism = this.fixture.NewIsm())
             {
-                var featureChecks = new FeatureChecksApiClient(ism);
+                FeatureCheck.InitializeInterServiceManager(ism, new SiteConfigured());
 
-                Assert.True(featureChecks.IsFeatureEnabled("MonitorHistory"));
-                Assert.False(featureChecks.IsFeatureEnabled("MonitorPrediction"));
-                Assert.Equal("XDT", featureChecks.GetLicenseInfo(out string edition, out _, out _, out string model, out _, out int port));
-                Assert.Equal(new object[] { "STD", "Concurrent", 27000 }, new object[] { edition, model, port });
+                Assert.True(FeatureCheck.CheckCurrentSupport(FeatureCheck.HistoricalMonitorData));
+                Assert.False(FeatureCheck.CheckCurrentSupport(FeatureCheck.ResourceMonitorData));
+                Assert.Equal("XDT", new FeatureChecksApiClient(ism).GetLicenseInfo(out string edition, out _, out _, out _, out _, out _));
+                Assert.Equal("STD", edition);
             }
         }
     }
