@@ -12,6 +12,8 @@ namespace Obrotro.Tests.Part004
     using Obrotro.Fma.Sdk.Utilities.Logging;
     using Xunit;
 
+    /// <summary>In the collection of the common cmdlets' tests, which set and clear the service's loggers.</summary>
+    [Collection("Registry")]
     public class EnvTestLogicTests
     {
         /// <summary>A service's environment test: a public static method of its assembly with a test signature.</summary>
