@@ -14,7 +14,9 @@ using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Fma.Sdk.ServiceCommon;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
+using Unity.Resolution;
 using Newtonsoft.Json.Linq;
 
 namespace Obrotro.Monitor.Repository

@@ -10,7 +10,9 @@ namespace Obrotro.Monitor.Repository
     using Obrotro.Monitor.Model.Enums;
     using Obrotro.Monitor.Repository.Helpers;
     using Obrotro.Monitor.Repository.VShared;
-    using Microsoft.Practices.Unity;
+    using Unity;
+    using Unity.Injection;
+    using Unity.Resolution;
 
     /// <summary>
     /// Class involved with performing operations on Machine table

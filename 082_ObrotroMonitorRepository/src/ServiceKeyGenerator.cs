@@ -6,9 +6,12 @@ using Obrotro.Monitor.Common;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Repository;
+using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Fma.Sdk.Utilities;
 using Obrotro.Fma.Sdk.Utilities.Logging;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
+using Unity.Resolution;
 
 namespace Obrotro.Monitor.Repository
 {

@@ -10,8 +10,8 @@ namespace Obrotro.Monitor.Registry
         {
             try
             {
-                using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                using (var key = root.OpenSubKey(path, false))
+                // The base key is left open, as in RegistryWatcher.
+                using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view).OpenSubKey(path, false))
                 {
                     return key != null;
                 }

@@ -93,12 +93,13 @@ namespace Obrotro.Monitor.Registry
             RegistrySubtreeChanged?.Invoke(this, EventArgs.Empty);
         }
 
+        /// <summary>
+        /// The base key is left open: Mono closes every open handle of a key when one of them is closed, and the
+        /// base key's handles are shared with the rest of the process.
+        /// </summary>
         private RegistryKey Open()
         {
-            using (var root = RegistryKey.OpenBaseKey(_hive, _view))
-            {
-                return root.OpenSubKey(_path, false);
-            }
+            return RegistryKey.OpenBaseKey(_hive, _view).OpenSubKey(_path, false);
         }
 
         private string Read()

@@ -10,7 +10,9 @@ using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model;
 using Obrotro.WorkspaceAnalytics.Common;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
+using Unity.Resolution;
 using Newtonsoft.Json;
 
 namespace Obrotro.Monitor.Repository.Helpers

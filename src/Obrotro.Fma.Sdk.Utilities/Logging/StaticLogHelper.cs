@@ -21,9 +21,24 @@ namespace Obrotro.Fma.Sdk.Utilities.Logging
             Logger.TraceMsg(traceMessage, args);
         }
 
+        public static void TraceMsg<T1>(string traceMessage, T1 arg1)
+        {
+            Logger.TraceMsg(traceMessage, arg1);
+        }
+
         public static void TraceErr(string traceMessage, params object[] args)
         {
             Logger.TraceErr(traceMessage, args);
+        }
+
+        public static void TraceErr<T1>(string traceMessage, T1 arg1)
+        {
+            Logger.TraceErr(traceMessage, arg1);
+        }
+
+        public static void TraceErr<T1, T2>(string traceMessage, T1 arg1, T2 arg2)
+        {
+            Logger.TraceErr(traceMessage, arg1, arg2);
         }
 
         public static void TraceEntryExit(string traceMessage, params object[] args)

@@ -8,6 +8,14 @@ namespace Obrotro.Tests.Part048
     using Obrotro.Monitor.HotfixInventory;
     using Xunit;
 
+    /// <summary>Runs alone: under Mono, closing a key's handle closes the key's other handles in the process, which
+    /// breaks a registry watcher's reads while other tests open and close keys.</summary>
+    [CollectionDefinition("Registry watchers", DisableParallelization = true)]
+    public class RegistryWatchersCollection
+    {
+    }
+
+    [Collection("Registry watchers")]
     public class HotfixInventoryTests
     {
         private static readonly string[][] Hotfixes =
@@ -76,9 +84,14 @@ namespace Obrotro.Tests.Part048
                     Thread.Sleep(1500);
                     AddMspHotfix(second, Hotfixes[1][1]);
 
-                    Assert.True(changes.TryTake(out var change, TimeSpan.FromSeconds(20)));
+                    // A report of the unchanged set (another writer under the key, or a read that raced a close) is passed over.
+                    string[] change;
+                    while (changes.TryTake(out change, TimeSpan.FromSeconds(20)) && change[1] == before)
+                    {
+                    }
+
+                    Assert.Equal(inventory.ComputeHash(), change?[1]);
                     Assert.NotEqual(before, change[1]);
-                    Assert.Equal(inventory.ComputeHash(), change[1]);
                 }
             }
             finally
