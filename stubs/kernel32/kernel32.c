@@ -1,9 +1,12 @@
-/* Stand-in for LoadLibrary, GetProcAddress, SetErrorMode, GetVersionEx and GetNativeSystemInfo of kernel32.dll, which this host lacks: the first
-   two do the same work with dlopen and dlsym; there are no error dialogs to turn off here, so SetErrorMode
-   only keeps the mode (each call stores it and returns the last).
+/* Stand-in for LoadLibrary, GetProcAddress, SetErrorMode, GetCurrentThreadId, GetVersionEx and GetNativeSystemInfo of
+   kernel32.dll, which this host lacks: the first two do the same work with dlopen and dlsym; there are no error dialogs
+   to turn off here, so SetErrorMode only keeps the mode (each call stores it and returns the last); GetCurrentThreadId
+   is the calling thread's id from the kernel.
    Built by kernel32.csproj into libkernel32.so; a program maps "Kernel32.dll" to it
    with a Mono dllmap in its .config. */
 #include <dlfcn.h>
+#include <sys/syscall.h>
+#include <unistd.h>
 
 void *LoadLibrary(const char *file) { return dlopen(file, RTLD_NOW); }
 
@@ -35,3 +38,5 @@ void GetNativeSystemInfo(unsigned short *system_info)
                    : strcmp(name.machine, "aarch64") == 0 ? 12
                    : (name.machine[0] == 'i' && strstr(name.machine, "86")) ? 0 : 0xffff;
 }
+
+unsigned int GetCurrentThreadId(void) { return (unsigned int)syscall(SYS_gettid); }
