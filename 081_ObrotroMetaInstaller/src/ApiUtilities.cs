@@ -18,6 +18,11 @@ namespace Obrotro.MetaInstaller
     public static class ApiUtilities
     {
         /// <summary>
+        /// Whether a screen reader is running (the wizard's pages move the focus for it).
+        /// </summary>
+        public static bool ScreenReaderIsActive => Obrotro.Console.CommonControls.ScreenReader.Enabled;
+
+        /// <summary>
         /// Gets the username of the logged in user for a given session id.
         /// </summary>
         /// <param name="sessionId">The session id.</param>

@@ -40,7 +40,17 @@ namespace Obrotro.MetaInstaller
         /// <summary>
         /// Show the Help.txt file
         /// </summary>
-        Help
+        Help,
+
+        /// <summary>
+        /// Modes that the wizard pages (054) test for and that this engine never sets.
+        /// </summary>
+        Upgrade,
+        Server,
+        Client,
+        Auto,
+        Extract,
+        Undefined
     }
 
     /// <summary>
@@ -114,7 +124,12 @@ namespace Obrotro.MetaInstaller
         /// <summary>
         /// Component is marked as installed and the same version is found.
         /// </summary>
-        Installed
+        Installed,
+
+        /// <summary>
+        /// A state that the autorun chooser (054) tests for and that this engine never reports.
+        /// </summary>
+        UpgradedPartialComponentsInstalled
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Forms.Design;
 
-using Obrotro.MetaInstaller.UI.SharedResources;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common
 {

@@ -73,6 +73,16 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common
         /// in the related group have failed for some general reason that is represented in the phase 
         /// they failed.
         /// </summary>
-        Failed
+        Failed,
+
+        /// <summary>
+        /// The post-install tasks have finished.
+        /// </summary>
+        Completed,
+
+        /// <summary>
+        /// The post-install tasks have finished, with non-fatal errors during the install.
+        /// </summary>
+        CompletedWithErrors
     }
 }

@@ -66,6 +66,14 @@ namespace Obrotro.MetaInstaller.Analytics
                 return pkgEvent;
             }
 
+            /// <summary>
+            /// A package event that is over as it is recorded.
+            /// </summary>
+            public static void AddPkgEvent(string stage, string action, string package, int returnCode, string statusText, bool bSuccess)
+            {
+                ClosePkgEvent(NewPkgEvent(stage, action, package), returnCode, statusText, bSuccess);
+            }
+
             public static void ClosePkgEvent(PkgEvent pkgEvent, int returnCode, string statusText = null, bool? bSuccess = null)
             {
                 if (pkgEvent == null)

@@ -4,8 +4,6 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
     using System.Collections.Generic;
     using System.Linq;
     using System.Windows;
-    using Obrotro.MetaInstaller.Component;
-    using Obrotro.MetaInstaller.Platform.Installer;
     using Obrotro.MetaInstaller.Server.Components;
     using Obrotro.MetaInstaller.UI.Resources;
     using Obrotro.MetaInstaller.WizardFramework;
@@ -183,7 +181,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                     else
                     {
                         // Cancelling the add/remove page ends the process with UserCancelled.
-                        CoreUtilities.Exit(InstallResult.UserCancelled);
+                        CoreUtilities.Exit(InstallResult.UserCanceled);
                     }
                 }
                 else

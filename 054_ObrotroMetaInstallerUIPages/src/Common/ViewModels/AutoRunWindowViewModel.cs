@@ -16,7 +16,6 @@ using Obrotro.MetaInstaller.PrintServer.ComponentGroups;
 using Obrotro.MetaInstaller.PrintServer.Components;
 using Obrotro.MetaInstaller.Server.Components;
 using Obrotro.MetaInstaller.Server.ComponentGroups;
-using Obrotro.MetaInstaller.Server.ComponentGroups.DDCSilentDialogHandler;
 using Obrotro.MetaInstaller.UI.Common.Commands;
 using Obrotro.MetaInstaller.UI.Common.ViewModels;
 using Obrotro.MetaInstaller.UI.Common.Controls;
@@ -399,18 +398,18 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                         // These four states are read with allowUpgrade false. License server
                         // detection later takes its own state with allowUpgrade true, so the two
                         // values can differ.
-                        _brokerServicesComponentGroupState = brokerServicesComponentGroup.InstallationStatus(allowUpgrade : false);
-                        _managementConsoleComponentGroupState = managementConsoleComponentGroup.InstallationStatus(allowUpgrade : false);
-                        _dmcComponentGroupState = dmcComponentGroup.InstallationStatus(allowUpgrade : false);
-                        _licenseServerComponentGroupState = licenseServerComponentGroup.InstallationStatus(allowUpgrade : false);
+                        _brokerServicesComponentGroupState = brokerServicesComponentGroup.InstallationStatus(false);
+                        _managementConsoleComponentGroupState = managementConsoleComponentGroup.InstallationStatus(false);
+                        _dmcComponentGroupState = dmcComponentGroup.InstallationStatus(false);
+                        _licenseServerComponentGroupState = licenseServerComponentGroup.InstallationStatus(false);
 
                         // Computed before any Detect method runs, because the Studio and Director
                         // detection read IsAnyControllerComponentGroupUpgradeable.
                         _isAnyControllerComponentGroupUpgradeable =
-                            (_brokerServicesComponentGroupState == InstallState.CanUpgrade ||
-                            _managementConsoleComponentGroupState == InstallState.CanUpgrade ||
-                            _dmcComponentGroupState == InstallState.CanUpgrade ||
-                            _licenseServerComponentGroupState == InstallState.CanUpgrade);
+                            (_brokerServicesComponentGroupState == InstallState.OldVersionInstalled ||
+                            _managementConsoleComponentGroupState == InstallState.OldVersionInstalled ||
+                            _dmcComponentGroupState == InstallState.OldVersionInstalled ||
+                            _licenseServerComponentGroupState == InstallState.OldVersionInstalled);
 
                         // The order matters. DetectPreinstalledServerFeatures sets the pre-Rhone,
                         // Jasper TP, XenApp and upgrading flags, and every later Detect method
@@ -445,7 +444,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                             // A detection failure is reported and the application exits with an
                             // unspecified-failure result.
                             CoreUtilities.ReportError(exception);
-                            CoreUtilities.Exit(InstallResult.UnspecifiedFailure);
+                            CoreUtilities.Exit(InstallResult.Failed);
                         }
 
                         // Marks the window ready, which raises AutoRunReadyEventHandler. This runs
@@ -596,8 +595,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             if (InstallationEnvironment.OSVersion ==
                                OS.WindowsServer2008R2 ||
                 InstallationEnvironment.OSVersion == OS.WindowsServer2012 ||
-                 InstallationEnvironment.OSVersion == OS.Win7x64 ||
-                 InstallationEnvironment.OSVersion == OS.Win8x64)
+                 InstallationEnvironment.OSVersion == OS.Windows7 ||
+                 InstallationEnvironment.OSVersion == OS.Windows8)
             {
                 try
                 {
@@ -682,7 +681,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             // XP and XP Embedded open their own support article; the OS versions in the next
             // branch open the shared OS-removal article.
             if (InstallationEnvironment.OSVersion == OS.WindowsXP ||
-                InstallationEnvironment.OSVersion == OS.WindowsXPEmbedded)
+                InstallationEnvironment.OSVersion == OS.WindowsXP)
             {
                 try
                 {
@@ -693,9 +692,9 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                     Log.TraceErr("Unable to launch KB article due to exception {0}", exception.Message);
                 }
             }
-            else if (InstallationEnvironment.OSVersion == OS.Win7x64 ||
-                InstallationEnvironment.OSVersion == OS.Win8x64 ||
-                (InstallationEnvironment.OSVersion == OS.Win10x86 &&
+            else if (InstallationEnvironment.OSVersion == OS.Windows7 ||
+                InstallationEnvironment.OSVersion == OS.Windows8 ||
+                (InstallationEnvironment.OSVersion == OS.Windows10 &&
                     !CoreUtilities.IsSupportedWin10))
             {
                 try
@@ -780,8 +779,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         {
             if (InstallationEnvironment.OSVersion == OS.WindowsServer2008R2 ||
                 InstallationEnvironment.OSVersion == OS.WindowsServer2012 ||
-                InstallationEnvironment.OSVersion == OS.Win7x64 ||
-                InstallationEnvironment.OSVersion == OS.Win8x64)
+                InstallationEnvironment.OSVersion == OS.Windows7 ||
+                InstallationEnvironment.OSVersion == OS.Windows8)
             {
                 try
                 {
@@ -1218,11 +1217,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 // constructor's worker.
                 switch (_dmcComponentGroupState)
                 {
-                    case InstallState.AlreadyInstalled:
+                    case InstallState.Installed:
                         this.ObrotroDirectorInstallationEnabled = false;
                         this.ObrotroDirectorInstallationDescription = PageStrings.InstallationOptions_AlreadyInstalled;
                         break;
-                    case InstallState.CanInstall:
+                    case InstallState.NotInstalled:
                     // A partial upgrade is handled the same way as a fresh install.
                     case InstallState.UpgradedPartialComponentsInstalled:
                         if (dmcComponentGroup.CanInstallOnThisMachine())
@@ -1247,7 +1246,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                         break;
                     // When Director itself can upgrade, the row is disabled; the upgrade text
                     // tells the user where the upgrade happens.
-                    case InstallState.CanUpgrade:
+                    case InstallState.OldVersionInstalled:
                         if (dmcComponentGroup.CanInstallOnThisMachine())
                         {
                             this.ObrotroDirectorInstallationEnabled = false;
@@ -1348,15 +1347,15 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             {
                 SRInstallationDescription = PageStrings.InstallationOptions_717UnsupportedOSMessage;
             }
-            else if (srServerComponentGroupState == InstallState.CanInstall &&
-                        srAgentComponentGroupState == InstallState.CanInstall &&
-                        srPlayerComponentGroupState == InstallState.CanInstall)
+            else if (srServerComponentGroupState == InstallState.NotInstalled &&
+                        srAgentComponentGroupState == InstallState.NotInstalled &&
+                        srPlayerComponentGroupState == InstallState.NotInstalled)
             {
                 SRInstallationDescription = string.Empty;
             }
-            else if (srServerComponentGroupState == InstallState.CanUpgrade ||
-                     srAgentComponentGroupState == InstallState.CanUpgrade ||
-                     srPlayerComponentGroupState == InstallState.CanUpgrade)
+            else if (srServerComponentGroupState == InstallState.OldVersionInstalled ||
+                     srAgentComponentGroupState == InstallState.OldVersionInstalled ||
+                     srPlayerComponentGroupState == InstallState.OldVersionInstalled)
             {
                 SRInstallationDescription = PageStrings.InstallationOptions_Description_Upgrade;
             }
@@ -1413,12 +1412,12 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 
             switch (licenseServerComponentGroupState)
             {
-                case InstallState.AlreadyInstalled:
+                case InstallState.Installed:
                     this.ObrotroLicenseServerInstallationEnabled = false;
                     this.ObrotroLicenseServerInstallationDescription =
                         PageStrings.InstallationOptions_AlreadyInstalled;
                     break;
-                case InstallState.CanInstall:
+                case InstallState.NotInstalled:
                 case InstallState.UpgradedPartialComponentsInstalled:
                     // Requires both the group's own platform check and a server OS as seen by
                     // CoreUtilities.
@@ -1428,10 +1427,10 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                         // with the three cached controller states. The result can therefore differ
                         // from IsAnyControllerComponentGroupUpgradeable.
                         if (_serverUpgrading
-                            && (_brokerServicesComponentGroupState == InstallState.CanUpgrade
-                            || _managementConsoleComponentGroupState == InstallState.CanUpgrade
-                            || _dmcComponentGroupState == InstallState.CanUpgrade
-                            || licenseServerComponentGroupState == InstallState.CanUpgrade))
+                            && (_brokerServicesComponentGroupState == InstallState.OldVersionInstalled
+                            || _managementConsoleComponentGroupState == InstallState.OldVersionInstalled
+                            || _dmcComponentGroupState == InstallState.OldVersionInstalled
+                            || licenseServerComponentGroupState == InstallState.OldVersionInstalled))
                         {
                             this.ObrotroLicenseServerInstallationEnabled = false;
                             this.ObrotroLicenseServerInstallationDescription =
@@ -1462,7 +1461,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 // An upgradeable license server is disabled here when it can install. It stays
                 // enabled with the unsupported-OS text only on a server OS where the group reports
                 // it cannot install.
-                case InstallState.CanUpgrade:
+                case InstallState.OldVersionInstalled:
                     if (licenseServerComponentGroup.CanInstallOnThisMachine())
                     {
                         this.ObrotroLicenseServerInstallationEnabled = false;
@@ -1541,18 +1540,18 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             {
                 switch (storeFrontComponentGroupState)
                 {
-                    case InstallState.AlreadyInstalled:
+                    case InstallState.Installed:
                         this.ObrotroStoreFrontInstallationEnabled = false;
                         this.ObrotroStoreFrontInstallationDescription =
                             PageStrings.InstallationOptions_AlreadyInstalled;
                         break;
-                    case InstallState.CanInstall:
+                    case InstallState.NotInstalled:
                     case InstallState.UpgradedPartialComponentsInstalled:
                         // A fresh or partial StoreFront install is enabled without regard to the
                         // controller-upgrade check that Studio and Director apply.
                         if (storeFrontComponentGroup.CanInstallOnThisMachine())
                         {
-                            if (_serverUpgrading && storeFrontComponentGroupState == InstallState.CanUpgrade)
+                            if (_serverUpgrading && storeFrontComponentGroupState == InstallState.OldVersionInstalled)
                             {
                                 //Upgrade scenario.
                                 this.ObrotroStoreFrontInstallationEnabled = true;
@@ -1572,7 +1571,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                         break;
                     // StoreFront is the only controller-side row whose upgrade can be started from
                     // here; the row stays enabled with the upgrade text.
-                    case InstallState.CanUpgrade:
+                    case InstallState.OldVersionInstalled:
                         if (storeFrontComponentGroup.CanInstallOnThisMachine())
                         {
                             this.ObrotroStoreFrontInstallationEnabled = true;
@@ -1630,11 +1629,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 
             switch (_managementConsoleComponentGroupState)
             {
-                case InstallState.AlreadyInstalled:
+                case InstallState.Installed:
                     this.ObrotroStudioInstallationEnabled = false;
                     this.ObrotroStudioInstallationDescription = PageStrings.InstallationOptions_AlreadyInstalled;
                     break;
-                case InstallState.CanInstall:
+                case InstallState.NotInstalled:
                 case InstallState.UpgradedPartialComponentsInstalled:
                     if (managementConsoleComponentGroup.CanInstallOnThisMachine())
                     {
@@ -1659,7 +1658,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                     break;
                 // An upgradeable Studio can be launched only on a supported workstation OS. On a
                 // server it is disabled, and the upgrade text points the user elsewhere.
-                case InstallState.CanUpgrade:
+                case InstallState.OldVersionInstalled:
                     if (managementConsoleComponentGroup.CanInstallOnThisMachine())
                     {
                         // On a supported workstation OS the upgrade can be launched from here
@@ -1751,7 +1750,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                     // With the media missing, an unsupported 32-bit Windows 10 is still enabled
                     // with its own message, because the command handler sends that OS to the
                     // support page.
-                    if (InstallationEnvironment.OSVersion == OS.Win10x86
+                    if (InstallationEnvironment.OSVersion == OS.Windows10
                         && !CoreUtilities.IsSupportedWin10)
                     {
                         VdaInstallationEnabled = true;
@@ -1764,18 +1763,18 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                     }
                 }
                 else if (InstallationEnvironment.OSVersion == OS.WindowsXP ||
-                         InstallationEnvironment.OSVersion == OS.WindowsXPEmbedded)
+                         InstallationEnvironment.OSVersion == OS.WindowsXP)
                 {
                     // XP and XP Embedded are enabled only so that the click opens the XP support
                     // article rather than launching setup.
                     VdaInstallationEnabled = true;
                     VdaInstallationDescription = PageStrings.InstallationOptions_XPVdaMessage;
                 }
-                else if (InstallationEnvironment.OSVersion == OS.Win7x64 ||
-                         InstallationEnvironment.OSVersion == OS.Win8x64 ||
-                         (InstallationEnvironment.OSVersion == OS.Win10x86
+                else if (InstallationEnvironment.OSVersion == OS.Windows7 ||
+                         InstallationEnvironment.OSVersion == OS.Windows8 ||
+                         (InstallationEnvironment.OSVersion == OS.Windows10
                          && !CoreUtilities.IsSupportedWin10) ||
-                         InstallationEnvironment.OSVersion == OS.Win10x64)
+                         InstallationEnvironment.OSVersion == OS.Windows10)
                 {
                     VdaInstallationEnabled = true;
                     VdaInstallationDescription =
@@ -1794,12 +1793,12 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 // or install wording always goes with an installable row.
                 InstallState xdsInstallState = xdsComponentGroup.InstallationStatus();
 
-                if (xdsInstallState == InstallState.AlreadyInstalled)
+                if (xdsInstallState == InstallState.Installed)
                 {
                     VdaInstallationDescription =
                         PageStrings.InstallationOptions_Button_VDAVDI_Description_Modify;
                 }
-                else if (xdsInstallState == InstallState.CanUpgrade)
+                else if (xdsInstallState == InstallState.OldVersionInstalled)
                 {
                     VdaInstallationDescription =
                         PageStrings.InstallationOptions_Button_VDAVDI_Description_Upgrade;
@@ -1856,7 +1855,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 RdsComponentGroup rdsComponentGroup = new RdsComponentGroup(_vdaManager);
                 InstallState rdsInstallState = rdsComponentGroup.InstallationStatus();
 
-                if (rdsInstallState == InstallState.AlreadyInstalled)
+                if (rdsInstallState == InstallState.Installed)
                 {
                     if (!CoreUtilities.IsAppServerClientCapable)
                     {
@@ -1869,7 +1868,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                             PageStrings.InstallationOptions_Button_VDAW10E_Description_Modify;
                     }
                 }
-                else if (rdsInstallState == InstallState.CanUpgrade)
+                else if (rdsInstallState == InstallState.OldVersionInstalled)
                 {
                     if (!CoreUtilities.IsAppServerClientCapable)
                     {

@@ -6,7 +6,7 @@ using Obrotro.MetaInstaller.Components;
 using Obrotro.MetaInstaller.UI.Common.Commands;
 using Obrotro.MetaInstaller.UI.Resources;
 using Obrotro.MetaInstaller.WizardFramework;
-using Microsoft.Practices.Unity;
+using Unity;
 using MIA = Obrotro.MetaInstaller.Analytics;
 using MICA = Obrotro.MetaInstaller.CoreUtilities;
 
@@ -181,8 +181,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 switch (BaseDataModel.Result)
                 {
                     case InstallResult.Success:
-                    case InstallResult.Successful:
-                    case InstallResult.UpdatedOnly:
+                    case InstallResult.SuccessRebootNeeded:
+                    case InstallResult.PartialSuccess:
                         {
                             // service doesn't properly recognize it has been installed until the page is activated
                             // so have to refresh check

@@ -361,20 +361,20 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                     switch (InstallationEnvironment.InstallationMode)
                     {
                         case InstallMode.Remove:
-                        case InstallMode.RepairOrRemove:
+                        case InstallMode.Uninstall:
                             // In removal modes, preselected groups are chosen only if something of
                             // them is installed.
-                            IsSelected = installState == InstallState.FullyInstalled ||
+                            IsSelected = installState == InstallState.Installed ||
                                          installState == InstallState.PartiallyInstalled;
                             break;
-                        case InstallMode.FreshInstallOrRepair:
-                        case InstallMode.FreshInstallOrReconfigure:
+                        case InstallMode.Install:
+                        case InstallMode.AddComponents:
                                 IsSelected = canIinstall &&
-                                         !(installState == InstallState.FullyInstalled);
+                                         !(installState == InstallState.Installed);
                             break;
                         case InstallMode.Reconfigure:
                             IsSelected = ComponentGroup.IsReconfigurable() &&
-                                         InstallState.FullyInstalled == installState;
+                                         InstallState.Installed == installState;
                             break;
                         default:
                             Log.TraceErr("Unknown InstallMode");
@@ -396,12 +396,12 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 switch (InstallationEnvironment.InstallationMode)
                 {
                     case InstallMode.Remove:
-                    case InstallMode.RepairOrRemove:
+                    case InstallMode.Uninstall:
                         // && binds tighter than ||: partially installed groups are always
                         // selected, and fully installed groups only when they are one of the
                         // listed group types.
                         IsSelected = InstallState.PartiallyInstalled == installState ||
-                                     InstallState.FullyInstalled == installState &&
+                                     InstallState.Installed == installState &&
                                      (
                                          this.ComponentGroup is XdsComponentGroup ||
                                          this.ComponentGroup is RdsComponentGroup ||
@@ -411,14 +411,14 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                                          this.ComponentGroup is ConnectorComponentGroup
                                      );
                         break;
-                    case InstallMode.FreshInstallOrRepair:
-                    case InstallMode.FreshInstallOrReconfigure:
+                    case InstallMode.Install:
+                    case InstallMode.AddComponents:
                         IsSelected = canIinstall &&
-                                     !(InstallState.FullyInstalled == installState);
+                                     !(InstallState.Installed == installState);
                         break;
                     case InstallMode.Reconfigure:
                         IsSelected = IsReconfigurable() &&
-                                     InstallState.FullyInstalled == installState;
+                                     InstallState.Installed == installState;
                         break;
                     default:
                         Log.TraceErr("Unknown InstallMode");
@@ -431,8 +431,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 // types are never editable.
                 Enabled =
                     (InstallationEnvironment.InstallationMode == InstallMode.Remove &&
-                     InstallState.FullyInstalled == installState ||
-                     (InstallationEnvironment.InstallationMode == InstallMode.FreshInstallOrRepair && canIinstall &&
+                     InstallState.Installed == installState ||
+                     (InstallationEnvironment.InstallationMode == InstallMode.Install && canIinstall &&
                       InstallState.NotInstalled == installState || this.ComponentGroup is PluginComponentGroup)) &&
                     !(this.ComponentGroup is XdsComponentGroup ||
                       this.ComponentGroup is RdsComponentGroup ||
@@ -475,7 +475,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             string descriptionToBeSet = group.Description; // Default Installation Mode
             switch (InstallationEnvironment.InstallationMode)
             {
-                case InstallMode.FreshInstallOrRepair:
+                case InstallMode.Install:
                     // A group that cannot be installed here gets the cannot-install text whatever
                     // its state.
                     if (!group.CanInstallOnThisMachine())
@@ -484,7 +484,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                     }
                     switch (state)
                     {
-                        case InstallState.FullyInstalled:
+                        case InstallState.Installed:
                             descriptionToBeSet = string.Format(CultureInfo.CurrentCulture, PageStrings.ComponentPage_Group_Description_InstallAlreadyInstalled, group.Name);
                             break;
                         case InstallState.OldVersionInstalled:
@@ -510,7 +510,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 case InstallMode.Remove:
                     switch (state)
                     {
-                        case InstallState.FullyInstalled:
+                        case InstallState.Installed:
                             descriptionToBeSet = string.Format(CultureInfo.CurrentCulture,
                                 PageStrings.ComponentPage_Group_Description_RemoveAlreadyInstalled, group.Name);
                             break;

@@ -11,7 +11,6 @@ using Obrotro.Console.Common;
 using Obrotro.Console.CommonControls.DialogHost;
 using Obrotro.Console.CommonControls.Services;
 using Obrotro.MetaInstaller.Exceptions;
-using Obrotro.MetaInstaller.ExtensionMethods;
 using Obrotro.MetaInstaller.UI.Common.Commands;
 using Obrotro.MetaInstaller.UI.Common.Controls;
 using Obrotro.MetaInstaller.UI.Controls;
@@ -20,8 +19,7 @@ using Obrotro.MetaInstaller.UI.Resources;
 using Obrotro.MetaInstaller.WizardFramework;
 using Obrotro.MetaInstaller.Server.ComponentGroups;
 using Obrotro.MetaInstaller.Vda.ComponentGroups;
-using Obrotro.MetaInstaller.Utilities;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Environment = System.Environment;
 
@@ -394,8 +392,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                     switch (InstallationEnvironment.InstallationMode)
                     {
                         case InstallMode.Remove:
-                        case InstallMode.Repair:
-                            if (currentInstallationStatus == InstallState.Installed || currentInstallationStatus == InstallState.Partial)
+                        case InstallMode.Uninstall:
+                            if (currentInstallationStatus == InstallState.Installed || currentInstallationStatus == InstallState.PartiallyInstalled)
                             {
                                 var componentGroup = BaseDataModel.ComponentGroups.First(c => c.ComponentGroup == component);
                                 _WritableAvailableComponentGroups.Add(componentGroup);
@@ -404,7 +402,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                             break;
 
                         case InstallMode.Install:
-                        case InstallMode.Prerequisite:
+                        case InstallMode.AddComponents:
                             if (currentInstallationStatus != InstallState.Installed)
 
                             {
@@ -414,7 +412,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 
                             break;
 
-                        case InstallMode.Update:
+                        case InstallMode.Reconfigure:
                             if (component.IsReconfigurable())
                             {
                                 var componentGroup = BaseDataModel.ComponentGroups.First(c => c.ComponentGroup == component);
@@ -438,8 +436,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                     switch (InstallationEnvironment.InstallationMode)
                     {
                         case InstallMode.Remove:
-                        case InstallMode.Repair:
-                            if (currentInstallationStatus == InstallState.Installed || currentInstallationStatus == InstallState.Partial)
+                        case InstallMode.Uninstall:
+                            if (currentInstallationStatus == InstallState.Installed || currentInstallationStatus == InstallState.PartiallyInstalled)
                             {
                                 _WritableAvailableComponentGroups.Add(c);
                             }
@@ -447,14 +445,14 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                             break;
 
                         case InstallMode.Install:
-                        case InstallMode.Prerequisite:
+                        case InstallMode.AddComponents:
                             if (currentInstallationStatus != InstallState.Installed)
                             {
                                 InsertComponentIntoList(c, _WritableAvailableComponentGroups);
                             }
                             break;
 
-                        case InstallMode.Update:
+                        case InstallMode.Reconfigure:
                             if (c.ComponentGroup.IsReconfigurable())
                             {
                                 _WritableAvailableComponentGroups.Add(c);
@@ -476,7 +474,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             {
                 //Since there are no components, remove MetaInstallerComponentGroup by force.
                 var InstallMode = InstallationEnvironment.InstallationMode;
-                if (InstallMode == InstallMode.Remove || InstallMode == InstallMode.Repair)
+                if (InstallMode == InstallMode.Remove || InstallMode == InstallMode.Uninstall)
                 {
                     var metaInstallerComponent = InstallationEnvironment.Manager.GetComponent<MetaInstallerComponent>();
                     metaInstallerComponent.Remove(InstallationEnvironment.Manager.InstallContext);
@@ -597,7 +595,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         /// </summary>
         public override bool GetPageState()
         {
-            if (InstallationEnvironment.UserPrefs.InstallationResuming || InstallationEnvironment.InstallationMode == InstallMode.Update)
+            if (InstallationEnvironment.UserPrefs.InstallationResuming || InstallationEnvironment.InstallationMode == InstallMode.Reconfigure)
                 return false;
 
             if (InstallationEnvironment.Upgrading)
@@ -613,11 +611,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 case InstallMode.Install:
                     return true;
                 case InstallMode.Remove:
-                case InstallMode.Repair:
+                case InstallMode.Uninstall:
                     return !BaseDataModel.ComponentGroups.Any(component =>
                     {
                         var currentState = component.ComponentGroup.InstallationStatus();
-                        return currentState == InstallState.Installed || currentState == InstallState.Partial;
+                        return currentState == InstallState.Installed || currentState == InstallState.PartiallyInstalled;
                     });
                 default:
                     return false;

@@ -1,9 +1,9 @@
 using System.Security;
+using Obrotro.Console.Common;
 using Obrotro.Console.CommonControls;
-using Obrotro.Console.CommonControls.Commands;
 using Obrotro.MetaInstaller.Exceptions;
 using Obrotro.MetaInstaller.UI.Resources;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Windows.Input;
 using System;
 using System.Net;
@@ -106,7 +106,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 
             // OK is enabled only while a user name is entered. CanExecute is re-evaluated whenever
             // UserName changes. The password is not checked.
-            RegisterOnPropertyChangedHandler(() => UserName, () => ((DelegateCommand)OkCommand).Update());
+            RegisterOnPropertyChangedHandler(() => UserName, () => ((DelegateCommand)OkCommand).RaiseCanExecuteChanged());
         }
 
         private bool CanExecuteOk(object obj)

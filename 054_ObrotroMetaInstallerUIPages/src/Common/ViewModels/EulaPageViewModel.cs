@@ -49,7 +49,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 
             // Shown only for Install or Update runs that are neither prerequisite-only nor
             // resuming.
-            if ((mode == InstallMode.Install || mode == InstallMode.Update) && InstallationEnvironment.UnderlyingInstallMode != InstallMode.Prerequisite && !InstallationEnvironment.UserPrefs.InstallationResuming)
+            if ((mode == InstallMode.Install || mode == InstallMode.Reconfigure) && InstallationEnvironment.UnderlyingInstallMode != InstallMode.AddComponents && !InstallationEnvironment.UserPrefs.InstallationResuming)
                 return true;
 
             return false;

@@ -1,10 +1,10 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Input;
+using Obrotro.Console.Common;
 using Obrotro.Console.CommonControls;
-using Obrotro.Console.CommonControls.Commands;
 using Obrotro.MetaInstaller.Exceptions;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 {

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Forms;
 
 using Obrotro.MetaInstaller.UI.Controls;
-using Obrotro.MetaInstaller.UI.Icons;
-using Obrotro.MetaInstaller.UI.SharedResources;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 {

@@ -154,7 +154,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             var result = BaseDataModel.Result;
 
             // Log whether the previous installation has succeeded or not
-            if (result == InstallResult.CriticalFailure)
+            if (result == InstallResult.Failed)
             {
                 Log.TraceMsg("License Server Installed has failed. Jumping to next page");
                 JumpToNextPage();

@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using Obrotro.MetaInstaller.UI.Resources;
 using Obrotro.MetaInstaller.UI.Common.ViewModels;
-using Obrotro.MetaInstaller.WizardFramework.Enumerations;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 {

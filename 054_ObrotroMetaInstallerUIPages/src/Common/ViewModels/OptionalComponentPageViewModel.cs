@@ -7,7 +7,6 @@ using Obrotro.Console.Common;
 using Obrotro.MetaInstaller.UI.Resources;
 using Obrotro.MetaInstaller.WizardFramework;
 using Obrotro.MetaInstaller.WizardFramework.Classes;
-using Obrotro.MetaInstaller.WizardFramework.Enumerations;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 {
@@ -57,7 +56,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         {
             bool personalizeEnabled = !InstallationEnvironment.UserPrefs.InstallationResuming;
             if (InstallationEnvironment.InstallationMode == InstallMode.Upgrade ||
-                InstallationEnvironment.InstallationMode == InstallMode.Update)
+                InstallationEnvironment.InstallationMode == InstallMode.Reconfigure)
             {
                 personalizeEnabled = false;
             }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Forms;
-using Obrotro.MetaInstaller.UI.SharedResources;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 {

@@ -13,7 +13,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
     using Obrotro.MetaInstaller.WizardFramework;
     using Obrotro.MetaInstaller.UI.Resources;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// Represents an arbitrary page in the Wizard
@@ -312,14 +312,14 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 
                 // Only a successful install whose reboot level is above RebootOptional asks for a
                 // restart.
-                if ((InstallResult.Success == Result) && ((int)InstallationEnvironment.Manager.InstallContext.RebootLevel > (int)RebootLevel.RebootOptional))
+                if ((InstallResult.Success == Result) && ((int)InstallationEnvironment.Manager.InstallContext.RebootLevel > (int)RebootLevel.LazyReboot))
                 {
                     PromptForRebootAction();
                 }
             }
             catch (Exception ex)
             {
-                Result = InstallResult.CriticalFailure;
+                Result = InstallResult.Failed;
                 Log.TraceErr("Exception thrown during installation. Notifying GUI to abort. Exception: {0}", ex.ToString());
             }
 
@@ -439,17 +439,17 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         {
             switch (CurrentComponentGroupAction)
             {
-                case GroupAction.DoInstall:
+                case GroupAction.Installing:
                     if (CurrentComponent.IsPrerequisite)
                         _prereqsToViewMap[this.CurrentComponent].Progress = ProgressState.Installing;
                     else if (CurrentComponentGroup != null)
                         _groupsToViewMap[CurrentComponentGroup].Progress = ProgressState.Installing;
                     break;
-                case GroupAction.DoRemove:
+                case GroupAction.Removing:
                     if (CurrentComponentGroup != null)
                         _groupsToViewMap[CurrentComponentGroup].Progress = ProgressState.Removing;
                     break;
-                case GroupAction.DoComplete:
+                case GroupAction.Configuring:
                     if (this.PostInstallTasks != null)
                         PostInstallTasks[0].Progress = ProgressState.Initializing;
                     break;
@@ -466,7 +466,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         {
             if (this.CurrentComponent != null)
             {
-                if (this.CurrentComponent.IsPrerequisite && this.CurrentComponentGroupAction == GroupAction.DoInstall)
+                if (this.CurrentComponent.IsPrerequisite && this.CurrentComponentGroupAction == GroupAction.Installing)
                 {
                     var componentVM = _prereqsToViewMap[this.CurrentComponent];
                     componentVM.Progress = ProgressState.Installed;
@@ -480,11 +480,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         {
             switch (CurrentComponentGroupAction)
             {
-                case GroupAction.DoInstall:
+                case GroupAction.Installing:
                     _groupsToViewMap[CurrentComponentGroup].Progress = ProgressState.Installed;
                     this.LastFinishedAutomationName = _groupsToViewMap[CurrentComponentGroup].AutomationTextWithState;
                     break;
-                case GroupAction.DoRemove:
+                case GroupAction.Removing:
                     _groupsToViewMap[CurrentComponentGroup].Progress = ProgressState.Removed;
                     this.LastFinishedAutomationName = _groupsToViewMap[CurrentComponentGroup].AutomationTextWithState;
                     break;
@@ -501,7 +501,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             {
                 return;
             }
-            if (this.CurrentComponentGroupAction == GroupAction.DoComplete)
+            if (this.CurrentComponentGroupAction == GroupAction.Configuring)
             {
                 PostInstallTasks[0].Progress = ProgressState.Failed;
                 this.LastFinishedAutomationName = PostInstallTasks[0].AutomationTextWithState;

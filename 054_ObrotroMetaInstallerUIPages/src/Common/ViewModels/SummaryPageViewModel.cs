@@ -8,21 +8,20 @@ using System.Windows;
 using Obrotro.Console.CommonControls;
 using Obrotro.Console.CommonControls.DialogHost;
 using Obrotro.Console.CommonControls.Services;
-using Obrotro.Console.CommonControls.Views;
 using Obrotro.MetaInstaller;
 using Obrotro.MetaInstaller.UI;
 using Obrotro.MetaInstaller.UI.Common.Controls;
 using Obrotro.MetaInstaller.UI.Common.Converters;
 using Obrotro.MetaInstaller.UI.Controls;
 using Obrotro.MetaInstaller.UI.DataModels;
+using Obrotro.MetaInstaller.UI.Pages.CommonUpgrade.ViewModels;
 using Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels;
 using Obrotro.MetaInstaller.UI.Resources;
 using Obrotro.MetaInstaller.Vda.Components;
 using Obrotro.MetaInstaller.WizardFramework;
-using Common.InstallerUI;
-using Microsoft.Practices.Unity;
-using IUnityContainer = Microsoft.Practices.Unity.IUnityContainer;
-using ResolverOverride = Microsoft.Practices.Unity.ResolverOverride;
+using Unity;
+using IUnityContainer = Unity.IUnityContainer;
+using ResolverOverride = Unity.Resolution.ResolverOverride;
 using Session = Obrotro.MetaInstaller.Analytics.Session;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
@@ -276,7 +275,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                                       InstallationEnvironment.Upgrading;
 
                 if (InstallationEnvironment.InstallationMode == InstallMode.Install &&
-                    !CoreUtilities.RequiredFeaturesPresent(CoreUtilities.RequiredFeaturesPresentCase.Install))
+                    !CoreUtilities.RequiredFeaturesPresent(CoreUtilities.RequiredFeaturesPresentCase.WindowsN))
                 {
                     var dialogHost = InstallationEnvironment.Container.Resolve<IDialogHost>();
                     var dialog = InstallationEnvironment.Container.Resolve<IMessageDialog>();
@@ -299,7 +298,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 {
                     // RalveVan Obrotro_PrintSpoolerService 
                     if (BaseDataModel.ComponentGroups.SelectMany(x => x.Components).Any(a => ((a is UpsClient) || (a is IcaWS) || (a is IcaTS)))
-                        && !CoreUtilities.RequiredFeaturesPresent(CoreUtilities.RequiredFeaturesPresentCase.SpoolerRunning))
+                        && !CoreUtilities.RequiredFeaturesPresent(CoreUtilities.RequiredFeaturesPresentCase.Spooler))
                     {
                         var host = InstallationEnvironment.Container.Resolve<IDialogHost>();
                         var messageDialog = InstallationEnvironment.Container.Resolve<IMessageDialog>();
@@ -483,7 +482,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 bool upgrading = InstallationEnvironment.Manager.UpgradingAnyComponent ||
                                 InstallationEnvironment.Upgrading;
 
-                if (!reconfiguring && (removing || upgrading) && !CoreUtilities.RequiredFeaturesPresent(CoreUtilities.RequiredFeaturesPresentCase.OneDRIVE))
+                if (!reconfiguring && (removing || upgrading) && !CoreUtilities.RequiredFeaturesPresent(CoreUtilities.RequiredFeaturesPresentCase.Euem))
                 {
                     // Add new install context for telemetry purposes 
                     InstallationEnvironment.Manager.InstallContext = new InstallationContext();
@@ -612,7 +611,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             // On None, the text says that no controller was specified. On Active Directory, it
             // uses the site name, or empty when no site is set. On registry-based entries, it
             // lists the addresses and is skipped entirely when there are none.
-            if (AddressType == AddressType.None || AddressType == AddressType.ActiveDirectory ||
+            if (AddressType == AddressType.ConfigureLater || AddressType == AddressType.ActiveDirectory ||
                 (AddressType == AddressType.RegistryBasedEntry && ControllerAddresses.Any()))
             {
                 installSummaryAutomationName += " " + PageStrings.InstallPage_Header_Controllers + " ";
@@ -628,7 +627,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 {
                     installSummaryAutomationName += " " + (ActiveDirectoryAddress?.Name ?? string.Empty);
                 }
-                else if (AddressType == AddressType.None)
+                else if (AddressType == AddressType.ConfigureLater)
                 {
                     installSummaryAutomationName += " " + PageStrings.SummaryPage_NoDeliveryControllerSpecified;
                 }

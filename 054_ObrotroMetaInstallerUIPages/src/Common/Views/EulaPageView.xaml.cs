@@ -3,7 +3,7 @@ using Obrotro.Console.CommonControls;
 using Obrotro.MetaInstaller.UI.Common.Converters;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 using Obrotro.MetaInstaller.UI.Resources;
-using Microsoft.Practices.Unity;
+using Unity;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common.Views

@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Obrotro.Console.CommonControls;
 using Obrotro.MetaInstaller;
-using Obrotro.MetaInstaller.UI.Common.Utilities;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common.Views
@@ -73,9 +72,9 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.Views
                 // restart option is then considered instead.
                 button.Focus();
             }
-            else if (this.DataContext is FinishedPageViewModel vm && ((vm.State == FinishedState.Complete && vm.Result == InstallResult.ActionCancelled) ||
-                (vm.State == FinishedState.Failed && vm.Result == InstallResult.ActionCancelled) ||
-                vm.Result == InstallResult.UserRebootRequested))
+            else if (this.DataContext is FinishedPageViewModel vm && ((vm.State == FinishedState.Complete && vm.Result == InstallResult.UserCanceled) ||
+                (vm.State == FinishedState.Failed && vm.Result == InstallResult.UserCanceled) ||
+                vm.Result == InstallResult.SuccessRebootNeeded))
             {
                 // Setting focus to restart button for restart installer and reboot case.
                 RestartMachineCheckBox.Focus();

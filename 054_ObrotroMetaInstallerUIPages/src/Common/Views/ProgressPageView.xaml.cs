@@ -6,7 +6,6 @@ using System.Windows;
 using Obrotro.Console.CommonControls;
 using Obrotro.MetaInstaller.UI.Common.Controls;
 using Obrotro.MetaInstaller.UI.Common.Converters;
-using Obrotro.MetaInstaller.UI.Common.Utilities;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Common.Views

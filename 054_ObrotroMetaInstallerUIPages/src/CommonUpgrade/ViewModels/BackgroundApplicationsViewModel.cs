@@ -3,8 +3,7 @@ using System.Globalization;
 using System.Linq;
 using Obrotro.Console.Common;
 using Obrotro.Console.CommonControls;
-using Obrotro.Console.CommonControls.Commands;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Windows.Input;
 using Obrotro.MetaInstaller.UI.Common.Converters;
 

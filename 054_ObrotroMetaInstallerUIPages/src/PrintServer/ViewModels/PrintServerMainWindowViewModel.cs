@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrotro.MetaInstaller.UI.DataModels;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 using Obrotro.MetaInstaller.WizardFramework;

@@ -6,7 +6,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.RemotePC.ViewModels
     using Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels;
     using Obrotro.MetaInstaller.UI.Resources;
     using Obrotro.MetaInstaller.WizardFramework;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using System;
     using System.Collections.Generic;
     using System.Linq;

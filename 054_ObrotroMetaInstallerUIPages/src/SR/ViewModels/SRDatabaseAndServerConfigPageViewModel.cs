@@ -18,7 +18,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
     using Obrotro.MetaInstaller.UI.Resources;
     using Obrotro.MetaInstaller.WizardFramework;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     using CC = Obrotro.Console.Common;
     using CIR = Obrotro.MetaInstaller.UI.Resources;

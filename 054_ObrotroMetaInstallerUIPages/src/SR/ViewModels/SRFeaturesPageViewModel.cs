@@ -155,8 +155,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
             {
                 // Disabled outside installation mode, when the server group is unselected, or when
                 // the group is already installed at the current state.
-                bool bEnabled = InstallationEnvironment.InstallationMode == InstallMode.Installation
-                            && SRServer.IsSelected && srServer.ComponentGroup.InstallationStatus(false) != InstallState.Current;
+                bool bEnabled = InstallationEnvironment.InstallationMode == InstallMode.Install
+                            && SRServer.IsSelected && srServer.ComponentGroup.InstallationStatus(false) != InstallState.Installed;
 
                 if (!bEnabled)
                 {
@@ -171,7 +171,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
                 return bEnabled;
             }
 
-            return InstallationEnvironment.InstallationMode == InstallMode.Installation;
+            return InstallationEnvironment.InstallationMode == InstallMode.Install;
         }
     }
 }

@@ -361,11 +361,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
             // feature selected.
             if (srServer != null && srLoggingFeature != null)
             {
-                return InstallationEnvironment.InstallationMode == InstallMode.Installation
+                return InstallationEnvironment.InstallationMode == InstallMode.Install
                           && srServer.IsSelected && srLoggingFeature.IsSelected;
             }
 
-            return InstallationEnvironment.InstallationMode == InstallMode.Installation;
+            return InstallationEnvironment.InstallationMode == InstallMode.Install;
         }
         
         public override Result PageActivate(WizardOperation action)

@@ -6,7 +6,7 @@ using System.Linq;
 using Obrotro.MetaInstaller.UI.DataModels;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 using Obrotro.MetaInstaller.WizardFramework;
-using Microsoft.Practices.Unity;
+using Unity;
 
 #endregion
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Obrotro.Console.CommonControls;
-using Obrotro.Console.CommonControls.Notification;
 using Obrotro.MetaInstaller.UI.Pages.SR.ViewModels;
 using Obrotro.Console.CommonControls.Text;
 

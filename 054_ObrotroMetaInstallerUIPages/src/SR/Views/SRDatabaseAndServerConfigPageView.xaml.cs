@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Obrotro.Console.CommonControls;
-using Obrotro.Console.CommonControls.Notification;
 using Obrotro.MetaInstaller.UI.Pages.SR.ViewModels;
 using Obrotro.Console.CommonControls.Text;
 

@@ -17,7 +17,7 @@ using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 using Obrotro.MetaInstaller.UI.Resources;
 using Obrotro.MetaInstaller.WizardFramework;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using CoreUtilities = Obrotro.MetaInstaller.CoreUtilities;
 
@@ -230,7 +230,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             AddressViewModel addressViewModel = (AddressViewModel)e.Argument;
             e.Result = e.Argument;
             addressViewModel.TestSuccess =
-            addressViewModel.TestOnAddSuccess = (CoreUtilities.TestAddress(addressViewModel.Address, out result) == CoreUtilities.TestAddressResult.Success);
+            addressViewModel.TestOnAddSuccess = (CoreUtilities.TestAddress(addressViewModel.Address, out result) == CoreUtilities.ConnectControllerResult.Success);
             addressViewModel.ErrorMessage = result;
         }
 
@@ -481,7 +481,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             // where the DMC group is selected and the broker services group is not.
             if (desktopDirector != null && controller != null)
             {
-                return InstallationEnvironment.InstallationMode == InstallMode.Installation &&
+                return InstallationEnvironment.InstallationMode == InstallMode.Install &&
                        desktopDirector.IsSelected && !controller.IsSelected;
             }
             
@@ -489,7 +489,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             // groups were not found together.
             TestControllersAsync();
 
-            return InstallationEnvironment.InstallationMode == InstallMode.Installation;
+            return InstallationEnvironment.InstallationMode == InstallMode.Install;
         }
 
         public override Result PageActivate(WizardOperation action)

@@ -11,7 +11,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
     using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
     using Obrotro.MetaInstaller.UI.Resources;
     using Obrotro.MetaInstaller.WizardFramework;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
@@ -61,7 +61,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             _sqlOption.Visible = this.ControllerGroup == null || (
                                  !_sqlComponent.AlreadyInstalled &&
                                  this.ControllerGroup.IsSelected &&
-                                 (InstallationEnvironment.InstallationMode == InstallMode.Fresh &&
+                                 (InstallationEnvironment.InstallationMode == InstallMode.Install &&
                                  !InstallationEnvironment.Upgrading));
 
             // Remote assistance visibility is decided in priority order: no director group shows
@@ -79,12 +79,12 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             {
                 var dmc = InstallationEnvironment.Manager.GetComponent<DMCComponent>();
 
-                _remoteAssistOption.Visible = dmc.InstallationStatus() == InstallState.AlreadyInstalled;
+                _remoteAssistOption.Visible = dmc.InstallationStatus() == InstallState.Installed;
             }
             else
             {
                 _remoteAssistOption.Visible = this.DirectorGroup.IsSelected &&
-                                              InstallationEnvironment.InstallationMode == InstallMode.Fresh;
+                                              InstallationEnvironment.InstallationMode == InstallMode.Install;
             }
 
             this.Enabled = this.GetPageState();

@@ -174,11 +174,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             InDomain = isInDomain;
 
             // Only set for a normal install off a domain when StoreFront did not end up installed.
-            InstallingOutsideDomain = (InstallationEnvironment.InstallationMode == InstallMode.Normal && !InDomain && !IsComponentInstalled(storeFrontComponentGroupViewModel));
+            InstallingOutsideDomain = (InstallationEnvironment.InstallationMode == InstallMode.Install && !InDomain && !IsComponentInstalled(storeFrontComponentGroupViewModel));
 
             // Nothing is offered for non-normal modes or for failed or canceled runs, so every
             // launch flag keeps its earlier value, false on a first visit.
-            if (InstallationEnvironment.InstallationMode == InstallMode.Normal && State != FinishedState.Failed && State != FinishedState.Canceled)
+            if (InstallationEnvironment.InstallationMode == InstallMode.Install && State != FinishedState.Failed && State != FinishedState.Canceled)
             {
                 if (isInDomain)
                 {

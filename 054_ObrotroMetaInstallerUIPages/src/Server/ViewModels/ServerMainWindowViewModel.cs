@@ -13,9 +13,8 @@ using Obrotro.MetaInstaller.UI.DataModels;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 using Obrotro.MetaInstaller.UI.Pages.Common.Views;
 using Obrotro.MetaInstaller.WizardFramework;
-using Obrotro.MetaInstaller.WizardFramework.Properties;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
 {
@@ -47,7 +46,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             // progress page.
             _cancelWizardCommand = CancelCommand;
             // Cancel with rollback is only possible on a normal, non-upgrade install.
-            _cancelRollbackCommandCanExecute = !InstallationEnvironment.Upgrading && (InstallationEnvironment.InstallationMode == InstallMode.Normal);
+            _cancelRollbackCommandCanExecute = !InstallationEnvironment.Upgrading && (InstallationEnvironment.InstallationMode == InstallMode.Install);
             
             _cancelRollbackCommand = new SimpleParameterCommand(CancelRollbackCommandExecute,
                                                                 CancelRollbackCommandCanExecute);

@@ -18,7 +18,7 @@ using Obrotro.MetaInstaller.UI.DataModels;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 using Obrotro.MetaInstaller.UI.Resources;
 using Obrotro.MetaInstaller.WizardFramework;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Windows.Input;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels

@@ -27,7 +27,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
 
         public override void CancelAction(ICollection<IInstallableComponentGroup> componentGroups)
         {
-            if (InstallationEnvironment.InstallationMode != InstallMode.Installation)
+            if (InstallationEnvironment.InstallationMode != InstallMode.Install)
             {
                 return;
             }
@@ -63,7 +63,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
                 Result = InstallResult.Aborted;
             }
 
-            InstallationEnvironment.InstallationMode = InstallMode.Installation;
+            InstallationEnvironment.InstallationMode = InstallMode.Install;
         }
 
         public override void AllGroupActionsFinished()

@@ -154,7 +154,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
         public override sealed  bool GetPageState()
         {
             return
-                InstallationEnvironment.UnderlyingInstallMode == InstallMode.Fresh &&
+                InstallationEnvironment.UnderlyingInstallMode == InstallMode.Install &&
                 InstallationEnvironment.Upgrading &&
                 InstallationEnvironment.BaseProductVersion >= ProductVersion.Rhone &&
                 !InstallationEnvironment.UserPrefs.InstallationResuming;

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using Obrotro.Console.CommonControls;
 using Obrotro.MetaInstaller.UI.Controls;
 using Obrotro.MetaInstaller.UI.Pages.Server.ViewModels;
-using Obrotro.MetaInstaller.UI.Common.Utilities;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Server.Views
 {

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Obrotro.Console.CommonControls;
 using Obrotro.MetaInstaller.Server;
-using Obrotro.MetaInstaller.SystemSettingConfiguration;
 using Obrotro.MetaInstaller.UI.Pages.Common.Views;
 using Obrotro.MetaInstaller.UI.Pages.Server.ViewModels;
 

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Obrotro.Console.CommonControls;
 using Obrotro.MetaInstaller.UI.Pages.Server.ViewModels;
-using Obrotro.MetaInstaller.UI.Common.Utilities;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Server.Views
 {

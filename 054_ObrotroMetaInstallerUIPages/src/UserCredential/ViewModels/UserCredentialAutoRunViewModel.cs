@@ -1,5 +1,4 @@
 using System.Windows;
-using Obrotro.MetaInstaller.Archive;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 using Obrotro.MetaInstaller.UI.Pages.Common.Views;
 

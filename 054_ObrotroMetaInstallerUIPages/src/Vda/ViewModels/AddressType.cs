@@ -1,9 +1,7 @@
 using System.Security.Principal;
 using System.Windows;
-using Obrotro.MetaInstaller.UI.Commands;
 using Obrotro.MetaInstaller.UI.Controls;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
-using Obrotro.MetaInstaller.UI.SharedResources;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
 {

@@ -26,7 +26,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
                 Environment = InstallationEnvironment.UserPrefs.VdaEnvironmentMode;
                  // set environment mode to the same as what was used upon initial install
             else
-                Environment = VdaEnvironment.Desktop; // Product defaults to single-session/desktop mode
+                Environment = VdaEnvironment.EndUser; // Product defaults to single-session/desktop mode
 
             PageTitle = PageStrings.EnvironmentPage_PageTitle;
             NavigationTitle = PageStrings.EnvironmentPage_NavigationTitle;
@@ -72,7 +72,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
         public override bool GetPageState()
         {
             // The page is shown only for a product upgrade; every other install mode hides it.
-            if (InstallationEnvironment.InstallationMode != InstallMode.ProductUpgrade)
+            if (InstallationEnvironment.InstallationMode != InstallMode.Install)
                 return false;
 
             // Upgrades from a base version of Jasper or later keep their existing environment, so

@@ -7,7 +7,6 @@ using System.Linq;
 using Obrotro.Console.CommonControls;
 using Obrotro.Console.CommonControls.Commands;
 using Obrotro.Console.CommonControls.DialogHost;
-using Obrotro.Console.CommonControls.Ui;
 using Obrotro.MetaInstaller;
 using Obrotro.MetaInstaller.UI;
 using Obrotro.MetaInstaller.UI.Common.Commands;
@@ -20,7 +19,7 @@ using Obrotro.MetaInstaller.UI.Resources;
 using Obrotro.MetaInstaller.Vda.Components;
 using Obrotro.MetaInstaller.Vda.ComponentGroups;
 using Obrotro.MetaInstaller.WizardFramework;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
 {
@@ -453,7 +452,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
             var vdaComponent = (!IcaWS.ServerVdaInstallation)
                 ? (InstallableComponent)InstallationEnvironment.Manager.GetComponent<Obrotro.MetaInstaller.Vda.Components.IcaWS>()
                 : (InstallableComponent)InstallationEnvironment.Manager.GetComponent<Obrotro.MetaInstaller.Vda.Components.IcaTS>();
-            if ((InstallationEnvironment.InstallationMode == InstallMode.Prepare && !isBaseComponentInstalled) || InstallationEnvironment.InstallationMode == InstallMode.Unattended)
+            if ((InstallationEnvironment.InstallationMode == InstallMode.Install && !isBaseComponentInstalled) || InstallationEnvironment.InstallationMode == InstallMode.AddComponents)
             {
                 return !InstallationEnvironment.UserPrefs.InstallationResuming && vdaComponent.CanInstallOnThisMachine();
             }

@@ -7,7 +7,7 @@ using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 using Obrotro.MetaInstaller.UI.Pages.Common.Views;
 using Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels;
 using Obrotro.MetaInstaller.WizardFramework;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
 {

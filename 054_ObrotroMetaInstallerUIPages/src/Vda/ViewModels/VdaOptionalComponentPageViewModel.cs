@@ -207,7 +207,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
             // The base component is chosen by IcaWS.ServerVdaInstallation. If that component
             // cannot install here, the page is disabled no matter what the options are.
             var componentIcaTs = IcaWS.ServerVdaInstallation
-                                     ? InstallationEnvironment.Manager.GetComponent<IcaTS>()
+                                     ? (InstallableComponent)InstallationEnvironment.Manager.GetComponent<IcaTS>()
                                      : InstallationEnvironment.Manager.GetComponent<IcaWS>();
             return enabled && (componentIcaTs.CanInstallOnThisMachine());
         }
@@ -225,11 +225,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
 
             // The title depends first on the MCS or PVS mode, then on whether the OS is a server
             // OS.
-            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.MachineCreationServices)
+            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.MasterImageMcs)
             {
                 PageTitle = PageStrings.OptionalComponentPage_PageTitle_Mcs;
             }
-            else if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.ProvisioningServices)
+            else if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.MasterImagePvs)
             {
                 PageTitle = PageStrings.OptionalComponentPage_PageTitle_Pvs;
             }
@@ -265,7 +265,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
                     // of each branch. Groups of other types are passed over and the loop moves on.
                     if( group is XdsComponentGroup )
                     {
-                        if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.MachineCreationServices)
+                        if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.MasterImageMcs)
                         {
                             if (_upmComponent != null && _upmComponent.Enabled)
                                 InstallationEnvironment.UserPrefs.OptionalComponentUpmComponent = _upmComponent.IsSelected = true; // Select UpmComponent if MCS
@@ -281,7 +281,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
                             if (_supportabilityToolsComponent != null && _supportabilityToolsComponent.Enabled)
                                 InstallationEnvironment.UserPrefs.OptionalComponentSupportabilityTools = _supportabilityToolsComponent.IsSelected = true; // Select SupportabilityToolsComponent if MCS
                         }
-                        else if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.ProvisioningServices)
+                        else if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.MasterImagePvs)
                         {
                             if (_upmComponent != null && _upmComponent.Enabled)
                                 InstallationEnvironment.UserPrefs.OptionalComponentUpmComponent = _upmComponent.IsSelected = true; // Select UpmComponent if PVS
@@ -302,7 +302,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
 
                     if (group is RdsComponentGroup)
                     {
-                        if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.MachineCreationServices)
+                        if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.MasterImageMcs)
                         {
                             if (_upmComponent != null && _upmComponent.Enabled)
                                 InstallationEnvironment.UserPrefs.OptionalComponentUpmComponent = _upmComponent.IsSelected = true; // Select UpmComponent if MCS
@@ -316,7 +316,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
                             if (_supportabilityToolsComponent != null && _supportabilityToolsComponent.Enabled)
                                 InstallationEnvironment.UserPrefs.OptionalComponentSupportabilityTools = _supportabilityToolsComponent.IsSelected = true; // Select SupportabilityToolsComponent if MCS
                         }
-                        else if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.ProvisioningServices)
+                        else if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.MasterImagePvs)
                         {
                             if (_upmComponent != null && _upmComponent.Enabled)
                                 InstallationEnvironment.UserPrefs.OptionalComponentUpmComponent = _upmComponent.IsSelected = true; // Select UpmComponent if PVS

@@ -42,7 +42,7 @@ namespace Obrotro.MetaInstaller.UI.DataModels
             Guid xdSiteGuid;
 
             //  Pre-set wherever we're going to store our controller addresses
-            if (InstallationEnvironment.InstallationMode == InstallMode.Reinstall || InstallationEnvironment.Upgrading || agentComponent.AVersionIsInstalled)
+            if (InstallationEnvironment.InstallationMode == InstallMode.Reconfigure || InstallationEnvironment.Upgrading || agentComponent.AVersionIsInstalled)
             {
                 try
                 {
@@ -200,7 +200,7 @@ namespace Obrotro.MetaInstaller.UI.DataModels
                 UserPrefs.VdaEnvironmentMode = value;
 
                 // For backwards compatability
-                UserPrefs.MasterImage = (value == VdaEnvironment.RalveVanPhysical) == false;
+                UserPrefs.MasterImage = (value == VdaEnvironment.RemotePC) == false;
             }
         }
 

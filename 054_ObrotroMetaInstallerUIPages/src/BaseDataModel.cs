@@ -1,0 +1,94 @@
+namespace Obrotro.MetaInstaller.UI
+{
+    using System.Collections.ObjectModel;
+    using System.Linq;
+    using Obrotro.MetaInstaller.UI.Common.ViewModels;
+    using Obrotro.MetaInstaller.UI.Controls;
+    using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
+    using Obrotro.MetaInstaller.WizardFramework;
+
+    /// <summary>
+    /// The wizard's state that its pages share: the product's component groups and the prerequisites they need, the
+    /// options, the controller addresses and the install folder, kept in the engine's UserPreferences where the
+    /// engine reads them.
+    /// </summary>
+    public class BaseDataModel : BaseViewModel
+    {
+        private bool canceled;
+
+        private readonly ObservableCollection<ComponentViewModel> prerequisites = new ObservableCollection<ComponentViewModel>();
+
+        public BaseDataModel()
+        {
+            Prerequisites = new ReadOnlyObservableCollection<ComponentViewModel>(prerequisites);
+            ReadOnlyPostInstallTasks = new ReadOnlyObservableCollection<ComponentGroupViewModel>(PostInstallTasks);
+        }
+
+        public static UserPreferences UserPrefs => InstallationEnvironment.UserPrefs;
+
+        public ObservableCollection<ComponentGroupViewModel> ComponentGroups { get; } = new ObservableCollection<ComponentGroupViewModel>();
+
+        public ReadOnlyObservableCollection<ComponentViewModel> Prerequisites { get; }
+
+        public ObservableCollection<ComponentGroupViewModel> PostInstallTasks { get; } = new ObservableCollection<ComponentGroupViewModel>();
+
+        public ReadOnlyObservableCollection<ComponentGroupViewModel> ReadOnlyPostInstallTasks { get; }
+
+        public ObservableCollection<OptionViewModel> ConfigOptions { get; } = new ObservableCollection<OptionViewModel>();
+
+        public ObservableCollection<OptionViewModel> OptionalComponents { get; } = new ObservableCollection<OptionViewModel>();
+
+        public ObservableCollection<IFirewallOptionViewModel> FirewallOptions { get; } = new ObservableCollection<IFirewallOptionViewModel>();
+
+        public ObservableCollection<AddressViewModel> ControllerAddresses { get; } = new ObservableCollection<AddressViewModel>();
+
+        public bool AutomaticFirewallConfig { get; set; } = true;
+
+        public bool CeipConfigure { get; set; }
+
+        public InstallResult Result { get; set; }
+
+        public bool Canceled
+        {
+            get { return canceled; }
+            set { OnPropertyChanged(ref canceled, value, () => Canceled); }
+        }
+
+        public string InstallPath
+        {
+            get { return UserPrefs.InstallDirectory; }
+            set { OnPropertyChanged(() => UserPrefs.InstallDirectory, value, () => InstallPath); }
+        }
+
+        public ComponentGroupViewModel GetComponentViewModel<T>() where T : IInstallableComponentGroup
+        {
+            return ComponentGroups.FirstOrDefault(group => group.ComponentGroup is T);
+        }
+
+        /// <summary>
+        /// The prerequisites of the selected groups' components that are not installed yet, one row each.
+        /// </summary>
+        public void UpdatePrerequisiteList()
+        {
+            prerequisites.Clear();
+            var needed = ComponentGroups.Where(group => group.IsSelected)
+                .SelectMany(group => group.Components)
+                .SelectMany(component => component.AllDependencies)
+                .Where(dependency => dependency.IsPrerequisite && !dependency.AlreadyInstalled)
+                .Distinct();
+            foreach (var prerequisite in needed)
+            {
+                prerequisites.Add(new ComponentViewModel(prerequisite));
+            }
+        }
+
+        /// <summary>
+        /// Writes the controller addresses, space-separated, to UserPrefs.ControllerNames (the form the engine and
+        /// the data models read).
+        /// </summary>
+        public void UpdateControllerString(object sender = null, System.EventArgs e = null)
+        {
+            UserPrefs.ControllerNames = string.Join(" ", ControllerAddresses.Select(address => address.Address).Where(address => !string.IsNullOrEmpty(address)));
+        }
+    }
+}

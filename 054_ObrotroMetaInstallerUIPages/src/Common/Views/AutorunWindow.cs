@@ -1,0 +1,17 @@
+namespace Obrotro.MetaInstaller.UI.Pages.Common.Views
+{
+    using System.Windows;
+    using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
+
+    /// <summary>
+    /// The autorun chooser's window; its content is the chooser's view model, shown through the data templates.
+    /// </summary>
+    public class AutorunWindow : Window
+    {
+        public AutorunWindow(AutoRunWindowViewModel viewModel)
+        {
+            DataContext = viewModel;
+            Content = viewModel;
+        }
+    }
+}

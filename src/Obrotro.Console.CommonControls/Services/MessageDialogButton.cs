@@ -1,0 +1,11 @@
+namespace Obrotro.Console.CommonControls.Services
+{
+    /// <summary>
+    /// The button that closed a message dialog.
+    /// </summary>
+    public enum MessageDialogButton
+    {
+        OK,
+        Cancel
+    }
+}
