@@ -21,7 +21,7 @@ namespace Obrotro.MetaInstaller.UI
         public BaseDataModel()
         {
             Prerequisites = new ReadOnlyObservableCollection<ComponentViewModel>(prerequisites);
-            ReadOnlyPostInstallTasks = new ReadOnlyObservableCollection<ComponentGroupViewModel>(PostInstallTasks);
+            ControllerAddresses.CollectionChanged += UpdateControllerString;
         }
 
         public static UserPreferences UserPrefs => InstallationEnvironment.UserPrefs;
@@ -30,9 +30,10 @@ namespace Obrotro.MetaInstaller.UI
 
         public ReadOnlyObservableCollection<ComponentViewModel> Prerequisites { get; }
 
-        public ObservableCollection<ComponentGroupViewModel> PostInstallTasks { get; } = new ObservableCollection<ComponentGroupViewModel>();
-
-        public ReadOnlyObservableCollection<ComponentGroupViewModel> ReadOnlyPostInstallTasks { get; }
+        /// <summary>
+        /// The rows of the post-install tasks, for a product that shows them; null (none) here.
+        /// </summary>
+        public ReadOnlyObservableCollection<ComponentGroupViewModel> ReadOnlyPostInstallTasks { get; set; }
 
         public ObservableCollection<OptionViewModel> ConfigOptions { get; } = new ObservableCollection<OptionViewModel>();
 
@@ -84,7 +85,7 @@ namespace Obrotro.MetaInstaller.UI
 
         /// <summary>
         /// Writes the controller addresses, space-separated, to UserPrefs.ControllerNames (the form the engine and
-        /// the data models read).
+        /// the data models read); run whenever the list changes, and after an address is edited.
         /// </summary>
         public void UpdateControllerString(object sender = null, System.EventArgs e = null)
         {
