@@ -35,7 +35,7 @@ namespace Obrotro.MetaInstaller.Vda
             var exitCode = app.Main(args);
             // The registry entry and the file cleanup happen only for a normal install, after the
             // application has returned its exit code. The cleanup is given that exit code.
-            if (InstallationEnvironment.InstallationMode == InstallMode.Normal)
+            if (InstallationEnvironment.InstallationMode == InstallMode.Install)
             {
                 MsiInstallationStatusRegistryEntry.AddRegistryEntry();
                 CoreUtilities.RemovedHadronFiles(exitCode);
@@ -208,7 +208,7 @@ namespace Obrotro.MetaInstaller.Vda
             {
                 var vdaInstall = false;
 
-                if (InstallationEnvironment.InstallationMode == InstallMode.Normal)
+                if (InstallationEnvironment.InstallationMode == InstallMode.Install)
                 {
                     foreach (var group in InstallationEnvironment.AvailableInstallationGroups)
                     {
@@ -221,8 +221,8 @@ namespace Obrotro.MetaInstaller.Vda
                             // breaks either way, so a later matching group is never looked at. The
                             // group must be installable here and not already at this version.
                             if (!(group.CanInstallOnThisMachine() &&
-                                  (state == InstallState.NotInstalled || state == InstallState.NewerInstalled ||
-                                   state == InstallState.NoProductsInstalled)))
+                                  (state == InstallState.NotInstalled || state == InstallState.OldVersionInstalled ||
+                                   state == InstallState.NotInstalled)))
                             {
                                 break;
                             }
@@ -241,7 +241,7 @@ namespace Obrotro.MetaInstaller.Vda
         {
             PerformVirtualMachineCheck();
 
-            return InstallResult.Ok;
+            return InstallResult.Success;
         }
 
         private static void PerformVirtualMachineCheck()
@@ -306,7 +306,7 @@ namespace Obrotro.MetaInstaller.Vda
                         return CoreResources.RemoveUsingARPWrongComponents;
                     }
                 }
-                else if (InstallationEnvironment.InstallationMode == InstallMode.Normal)
+                else if (InstallationEnvironment.InstallationMode == InstallMode.Install)
                 {
                     IInstallableComponent vdaComponent;
                     if (CoreUtilities.IsVdaServerOS)
