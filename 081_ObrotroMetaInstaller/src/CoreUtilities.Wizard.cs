@@ -11,6 +11,16 @@ namespace Obrotro.MetaInstaller
     public static partial class CoreUtilities
     {
         /// <summary>
+        /// The outcome of the connector's test of a controller address.
+        /// </summary>
+        public enum TestAddressResult
+        {
+            SUCCESS,
+            CONNECT_FAILURE,
+            UNEXPECTED_ERROR
+        }
+
+        /// <summary>
         /// The wizard's exit: the WPF application ends and the setup returns.
         /// </summary>
         public static void ExitAction() => System.Windows.Application.Current?.Shutdown();

@@ -5,7 +5,7 @@ namespace Obrotro.Console.CommonControls
     /// <summary>
     /// Marks a view as the data template of a view model type (see AutoDataTemplateResourceDictionary).
     /// </summary>
-    [AttributeUsage(AttributeTargets.Class)]
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class DataTemplatedAttribute : Attribute
     {
         public DataTemplatedAttribute(Type viewModelType)

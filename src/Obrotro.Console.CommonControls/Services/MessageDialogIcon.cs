@@ -5,6 +5,7 @@ namespace Obrotro.Console.CommonControls.Services
     /// </summary>
     public enum MessageDialogIcon
     {
-        None
+        None,
+        Warning
     }
 }

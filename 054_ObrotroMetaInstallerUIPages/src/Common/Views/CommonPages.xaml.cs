@@ -8,6 +8,7 @@ using Obrotro.Console.CommonControls;
 using Obrotro.MetaInstaller.UI.Common.Controls;
 using Obrotro.MetaInstaller.UI.Common.Converters;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
+using Obrotro.MetaInstaller.UI.Pages.CommonUpgrade.ViewModels;
 using Obrotro.MetaInstaller.UI.Pages.SR.ViewModels;
 using Obrotro.MetaInstaller.UI.Resources;
 using Obrotro.MetaInstaller.UI.Pages.Server.ViewModels;

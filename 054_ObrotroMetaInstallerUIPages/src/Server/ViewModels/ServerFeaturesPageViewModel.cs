@@ -79,7 +79,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             {
                 var dmc = InstallationEnvironment.Manager.GetComponent<DMCComponent>();
 
-                _remoteAssistOption.Visible = dmc.InstallationStatus() == InstallState.Installed;
+                _remoteAssistOption.Visible = dmc.InstallationStatus(true) == InstallState.Installed;
             }
             else
             {
