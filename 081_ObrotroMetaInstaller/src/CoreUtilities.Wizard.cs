@@ -16,8 +16,28 @@ namespace Obrotro.MetaInstaller
         public enum TestAddressResult
         {
             SUCCESS,
+            ADDRESS_EMPTY,
             CONNECT_FAILURE,
             UNEXPECTED_ERROR
+        }
+
+        /// <summary>
+        /// Checks a controller address before it is tested: true (with the result and its message) when it is refused,
+        /// else false with the host to test.
+        /// </summary>
+        public static bool ValidateAddress(string address, out string errorMessage, out string host, out TestAddressResult result)
+        {
+            host = address?.Trim();
+            if (string.IsNullOrEmpty(host))
+            {
+                errorMessage = Properties.Resources.TestAddressErrorAddressEmpty;
+                result = TestAddressResult.ADDRESS_EMPTY;
+                return true;
+            }
+
+            errorMessage = string.Empty;
+            result = TestAddressResult.SUCCESS;
+            return false;
         }
 
         /// <summary>

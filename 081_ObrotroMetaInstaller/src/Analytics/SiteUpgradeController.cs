@@ -12,6 +12,16 @@ namespace Obrotro.MetaInstaller.Analytics
 
         public static bool IsProcessingDone { get; set; }
 
+        /// <summary>
+        /// Whether the site-test telemetry of this run has been sent.
+        /// </summary>
+        public static bool IsResultUploaded { get; private set; }
+
+        /// <summary>
+        /// Drops the site-test telemetry gathered so far.
+        /// </summary>
+        public static void ClearData() => data = new SiteUpgradeDC();
+
         public static void Init()
         {
             data = new SiteUpgradeDC
@@ -61,6 +71,7 @@ namespace Obrotro.MetaInstaller.Analytics
             {
                 Finish();
                 AnalyticsUploadClient.UploadAnonymously(JsonSerialiser.ToJson(data));
+                IsResultUploaded = true;
             }
             catch (Exception ex)
             {

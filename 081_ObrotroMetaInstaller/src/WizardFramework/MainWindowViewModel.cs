@@ -5,6 +5,8 @@ namespace Obrotro.MetaInstaller.WizardFramework
     using System.Collections.ObjectModel;
     using System.Linq;
     using System.Windows;
+    using System.Windows.Input;
+    using Obrotro.MetaInstaller.UI.Common.Commands;
     using Obrotro.MetaInstaller.UI.Common.ViewModels;
     using Unity;
 
@@ -17,12 +19,23 @@ namespace Obrotro.MetaInstaller.WizardFramework
         private readonly List<WizardPage> pages = new List<WizardPage>();
         private WizardPage currentPage;
         private int visible;
+        private ICommand cancelCommand;
 
         protected MainWindowViewModel(IUnityContainer container, string title)
         {
             Container = container;
             Title = title;
             Pages = new ReadOnlyCollection<WizardPage>(pages);
+            CancelCommand = new SimpleParameterCommand(parameter => Cancel());
+        }
+
+        /// <summary>
+        /// The window's Cancel button; a product's wizard may put another command in its place.
+        /// </summary>
+        public ICommand CancelCommand
+        {
+            get { return cancelCommand; }
+            set { OnPropertyChanged(ref cancelCommand, value, () => CancelCommand); }
         }
 
         public IUnityContainer Container { get; }

@@ -65,6 +65,11 @@ namespace Obrotro.MetaInstaller.WizardFramework
 
         public bool CancelButtonEnabled { get { return cancelButtonEnabled; } set { OnPropertyChanged(ref cancelButtonEnabled, value, () => CancelButtonEnabled); } }
 
+        /// <summary>
+        /// Whether the page shows as done in the wizard's list of pages.
+        /// </summary>
+        public bool IsCompletedPage { get; set; }
+
         public bool CloseButtonEnabled { get { return closeButtonEnabled; } set { OnPropertyChanged(ref closeButtonEnabled, value, () => CloseButtonEnabled); } }
 
         /// <summary>

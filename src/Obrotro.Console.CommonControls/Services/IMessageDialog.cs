@@ -20,6 +20,8 @@ namespace Obrotro.Console.CommonControls.Services
 
         bool ShowQuestion(IDialogHost host, string question);
 
+        bool ShowQuestion(IDialogHost host, SimpleMessage question);
+
         void ShowProgressWindow(IDialogHost host, System.Action work);
 
         bool Show(IDialogHost host, object viewModel);

@@ -95,15 +95,15 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             {
                 case "CallHomeChecked":
                     if (CallHomeChecked)
-                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.WantsToBeCompliant;
+                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.Diagnostic;
                     break;
                 case "CeipChecked":
                     if (CeipChecked)
-                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.WantsToParticipateInCeip;
+                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.Unidentified;
                     break;
                 case "NeitherChecked":
                     if (NeitherChecked)
-                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.DoesNotWishToParticipate;
+                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.None;
                     break;
             }
         }

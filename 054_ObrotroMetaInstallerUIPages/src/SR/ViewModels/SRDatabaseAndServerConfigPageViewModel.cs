@@ -422,7 +422,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
             // passed by ref and may be overwritten.
             if (addressVm.TestSuccess == true)
             {
-                addressVm.TestSuccess = DatabaseUtilities.TestUserPermission(addressVm.Address, ref errorMessage);
+                addressVm.TestSuccess = DatabaseUtilities.TestUserPermission(addressVm.Address, out errorMessage);
                 addressVm.ErrorMessage = errorMessage;
             }
 

@@ -306,7 +306,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
 
             if (instanceAddress.TestSuccess == true)
             {
-                instanceAddress.TestSuccess = DatabaseUtilities.TestUserPermission(instanceAddress.Address, ref errorMessage);
+                instanceAddress.TestSuccess = DatabaseUtilities.TestUserPermission(instanceAddress.Address, out errorMessage);
                 instanceAddress.ErrorMessage = errorMessage;
             }
             if (instanceAddress.TestSuccess == true)

@@ -72,7 +72,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
                 dialogHost,
                 new SimpleMessage(
                     new SimpleMessageViewModel(
-                        Resources.CancelDialogText)));
+                        Resources.PageStrings.CancelDialogText)));
 
             if (answer)
             {

@@ -388,7 +388,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
       {
         NextButtonEnabled = Skipped || AllTestsDone;
       }
-      if (UpgradeStatus == SiteUpgradeStatus.SiteTestNotRequired)
+      if (UpgradeStatus == SiteUpgradeStatus.Upgraded)
       {
         NextButtonEnabled = true;
       }
@@ -529,7 +529,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
       // The site status is queried again because another controller may have started the upgrade
       // while the tests were running. In that case the results are discarded and Next is allowed.
       UpgradeStatus = EnvTestHelper.GetSiteUpgradeStatus();
-      if (UpgradeStatus == SiteUpgradeStatus.SiteTestNotRequired)
+      if (UpgradeStatus == SiteUpgradeStatus.Upgraded)
       {
         ShowCannotRunMessage = true;
         ShowMessageText = PageStrings.ServerPreUpgradeSiteTests_AlreadyUpgradedMessage;
@@ -557,7 +557,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
               SiteUpgradeController.SetTestResult("Fail");
               // Looks for a failed test whose component explanation contains the
               // OutOfMemoryException type name, and in that case offers a retry hint.
-              if (_allResults.Values.Count(r => r.Any(s => s.ResultStatus == TestResultStatus.Failure && s.TestComponents.Any(t => t.TestComponentResults.Any(u => u.Explanation.Contains("System.OutOfMemoryException"))))) > 0)
+              if (_allResults.Values.Count(r => r.Any(s => s.ResultStatus == TestResultStatus.Failed && s.TestComponents.Any(t => t.TestComponentResults.Any(u => u.Explanation.Contains("System.OutOfMemoryException"))))) > 0)
               {
                 IDialogHost dialogHost = InstallationEnvironment.Container.Resolve<IDialogHost>();
                 IMessageDialog messageDialog = InstallationEnvironment.Container.Resolve<IMessageDialog>();
@@ -581,7 +581,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
         if (!Canceled && (AuthenticationFailed || HasFailedTests))
         {
           SiteUpgradeStatus status = EnvTestHelper.GetSiteUpgradeStatus();
-          if (status == SiteUpgradeStatus.SiteTestNotRequired)
+          if (status == SiteUpgradeStatus.Upgraded)
           {
             ShowCannotRunMessage = true;
             ShowMessageText = PageStrings.ServerPreUpgradeSiteTests_AlreadyUpgradedMessage;
@@ -651,7 +651,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
 
       // Telemetry is sent once per completed or failed run. Canceled runs and already-upgraded
       // sites send nothing from this handler.
-      if (!Canceled && UpgradeStatus != SiteUpgradeStatus.SiteTestNotRequired)
+      if (!Canceled && UpgradeStatus != SiteUpgradeStatus.Upgraded)
       {
         SiteUpgradeController.UploadSiteUpgradeTelemetry();
       }
@@ -819,7 +819,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
           {
             if (AuthenticationFailed)
             {
-              if (EnvTestHelper.GetSiteUpgradeStatus() == SiteUpgradeStatus.SiteTestNotRequired)
+              if (EnvTestHelper.GetSiteUpgradeStatus() == SiteUpgradeStatus.Upgraded)
               {
                 ShowCannotRunMessage = true;
                 ShowMessageText = PageStrings.ServerPreUpgradeSiteTests_AlreadyUpgradedMessage;
@@ -908,7 +908,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
           EnvTestHelper.GetConfigTestModulePath();
           UpgradeStatus = EnvTestHelper.GetSiteUpgradeStatus();
           EnvTestHelper.GetEnvTestModulePath();
-          if (UpgradeStatus == SiteUpgradeStatus.SiteTestNotRequired)
+          if (UpgradeStatus == SiteUpgradeStatus.Upgraded)
           {
             HasFailedTests = false;
             AuthenticationFailed = false;
@@ -928,7 +928,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             ShowMessageText = PageStrings.ServerPreUpgradeSiteTests_ServiceInstanceIssueMessage;
             return true;
           }
-          else if (UpgradeStatus == SiteUpgradeStatus.InsufficientPermissionsToRunSiteTests)
+          else if (UpgradeStatus == SiteUpgradeStatus.PermissionDenied)
           {
             ShowCannotRunMessage = true;
             ShowRunTests = true;
@@ -1001,7 +1001,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
         Log.TraceMsg("Selected skip of the preliminary site tests");
       }
 
-      if (!SiteUpgradeController.IsTestCompleted)
+      if (!SiteUpgradeController.IsProcessingDone)
       {
         SiteUpgradeController.SetTestResult("Ignore");
         Log.TraceMsg("Site tests were not completed. So Ignoring test result");
@@ -1026,7 +1026,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
 
       // Covers leaving without a completed upload, for example after a skip or a cancel. In that
       // case a minimal record holding only the site id and the source version is sent.
-      if (!SiteUpgradeController.IsResultUploaded && EnvTestHelper.GetSiteUpgradeStatus() != SiteUpgradeStatus.SiteTestNotRequired)
+      if (!SiteUpgradeController.IsResultUploaded && EnvTestHelper.GetSiteUpgradeStatus() != SiteUpgradeStatus.Upgraded)
       {
         SiteUpgradeController.Init();
         SiteUpgradeController.SetSiteGuid(EnvTestHelper.GetSiteId());

@@ -33,7 +33,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             }
 
             // Cancel is refused while groups are already being removed, and Canceled is cleared.
-            if (CurrentComponentGroupAction == GroupAction.Remove)
+            if (CurrentComponentGroupAction == GroupAction.Removing)
             {
                 Canceled = false;
                 return;

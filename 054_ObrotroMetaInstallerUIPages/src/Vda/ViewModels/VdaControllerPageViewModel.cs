@@ -447,7 +447,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
                 return false;
             }
             var isBaseComponentInstalled = BaseDataModel.ComponentGroups.Any(
-            component => (component.ComponentGroup is RdsComponentGroup || component.ComponentGroup is XdsComponentGroup || component.ComponentGroup is RemotePC.ComponentGroups.RemotePCComponentGroup) && component.ComponentGroup.InstallationStatus() == Obrotro.MetaInstaller.InstallState.Installed);
+            component => (component.ComponentGroup is RdsComponentGroup || component.ComponentGroup is XdsComponentGroup || component.ComponentGroup is Obrotro.MetaInstaller.RemotePC.ComponentGroups.RemotePCComponentGroup) && component.ComponentGroup.InstallationStatus() == Obrotro.MetaInstaller.InstallState.Installed);
             // Server installs check the terminal-services component, others the workstation one.
             var vdaComponent = (!IcaWS.ServerVdaInstallation)
                 ? (InstallableComponent)InstallationEnvironment.Manager.GetComponent<Obrotro.MetaInstaller.Vda.Components.IcaWS>()
