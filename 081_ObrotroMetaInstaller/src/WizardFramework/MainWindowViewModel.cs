@@ -91,19 +91,16 @@ namespace Obrotro.MetaInstaller.WizardFramework
         }
 
         /// <summary>
-        /// Asks each page whether it is shown and makes the current page (the first shown page at the start) active.
+        /// Shows the current page (at the start, the first page that is part of the run and shown) and activates it.
         /// </summary>
         public void RefreshPage()
         {
-            foreach (var page in pages)
-            {
-                page.Enabled = page.GetPageState();
-            }
-
             if (CurrentPage == null)
             {
-                CurrentPage = pages.FirstOrDefault(page => page.Enabled);
+                CurrentPage = pages.FirstOrDefault(page => page.Enabled && page.GetPageState());
             }
+
+            CurrentPage?.PageActivate(WizardOperation.Next);
         }
 
         /// <summary>
@@ -121,9 +118,8 @@ namespace Obrotro.MetaInstaller.WizardFramework
             int step = operation == WizardOperation.Back ? -1 : 1;
             for (index += step; index >= 0 && index < pages.Count; index += step)
             {
-                if (pages[index].GetPageState())
+                if (pages[index].Enabled && pages[index].GetPageState())
                 {
-                    pages[index].Enabled = true;
                     CurrentPage = pages[index];
                     return CurrentPage.PageActivate(operation);
                 }
