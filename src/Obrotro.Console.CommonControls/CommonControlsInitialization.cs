@@ -4,7 +4,8 @@ namespace Obrotro.Console.CommonControls
     using Unity;
 
     /// <summary>
-    /// Sets up the console common controls for a WPF application: the dispatcher and title that their dialogs use.
+    /// Sets up the console common controls for a WPF application: the dispatcher and title that their dialogs use, and
+    /// the dialog service over the main window.
     /// </summary>
     public static class CommonControlsInitialization
     {
@@ -17,6 +18,8 @@ namespace Obrotro.Console.CommonControls
             Dispatcher = dispatcher;
             ApplicationTitle = applicationTitle;
             container.RegisterInstance(dispatcher);
+            container.RegisterType<DialogHost.IDialogHost, DialogHost.ApplicationDialogHost>();
+            container.RegisterType<Services.IMessageDialog, Services.MessageDialog>();
         }
     }
 }
