@@ -27,7 +27,16 @@ namespace Obrotro.MetaInstaller.WizardFramework
             Title = title;
             Pages = new ReadOnlyCollection<WizardPage>(pages);
             CancelCommand = new SimpleParameterCommand(parameter => Cancel());
+            NextCommand = new SimpleParameterCommand(parameter => Move(WizardOperation.Next), parameter => CurrentPage?.NextButtonEnabled == true);
+            BackCommand = new SimpleParameterCommand(parameter => Move(WizardOperation.Back), parameter => CurrentPage?.BackButtonEnabled == true);
         }
+
+        /// <summary>
+        /// The window's Next and Back buttons.
+        /// </summary>
+        public ICommand NextCommand { get; }
+
+        public ICommand BackCommand { get; }
 
         /// <summary>
         /// The window's Cancel button; a product's wizard may put another command in its place.
