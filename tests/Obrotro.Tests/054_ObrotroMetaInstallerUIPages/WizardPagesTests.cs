@@ -121,23 +121,10 @@ namespace Obrotro.Tests.Part054
         [Fact]
         public void ProgressPage_InstallsTheChosenGroupsThroughTheEngine_AndShowsEachGroupsProgress()
         {
-            var model = NewModel();
-            var wizard = new VdaMainWindowViewModel(InstallationEnvironment.Container, model, null, "VDA setup");
-            wizard.Initialize();
-            model.ConfigureRemoteAssistance = false; // its tool (077) is not on the test media
-            var progress = wizard.Pages.OfType<ProgressPageViewModel>().Single();
-            var vda = model.ComponentGroups.Single();
-            Assert.Equal(ProgressState.NotStarted, vda.Progress);
+            var (model, wizard) = RunWizardInstall();
             try
             {
-                wizard.CurrentPage = progress;
-                progress.PageActivate(WizardOperation.Next);
-                for (int i = 0; i < 600 && !(wizard.CurrentPage is FinishedPageViewModel); i++)
-                {
-                    Thread.Sleep(100);
-                }
-
-                Assert.Equal(ProgressState.Installed, vda.Progress);
+                Assert.Equal(ProgressState.Installed, model.ComponentGroups.Single().Progress);
                 Assert.Equal(InstallResult.Success, model.Result);
                 Assert.NotNull(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
                 Assert.Equal(FinishedState.Complete, ((FinishedPageViewModel)wizard.CurrentPage).State);
@@ -146,6 +133,50 @@ namespace Obrotro.Tests.Part054
             {
                 VdaSetup.Run(InstallMode.Uninstall);
             }
+        }
+
+        [Fact]
+        public void ProgressPage_ShowsTheGroupThatFailed_AndTheFinishedPageTheFailure()
+        {
+            string msi = Path.Combine(VdaSetup.Media, @"Virtual Desktop Components\WS\IcaWS_x86.msi");
+            string msi64 = msi.Replace("_x86", "_x64");
+            File.Move(msi, msi + ".away");
+            File.Move(msi64, msi64 + ".away");
+            try
+            {
+                var (model, wizard) = RunWizardInstall();
+                Assert.Equal(ProgressState.Failed, model.ComponentGroups.Single().Progress);
+                Assert.Equal(InstallResult.Failed, model.Result);
+                Assert.Equal(FinishedState.Failed, ((FinishedPageViewModel)wizard.CurrentPage).State);
+            }
+            finally
+            {
+                VdaSetup.Run(InstallMode.Uninstall);
+                File.Move(msi + ".away", msi);
+                File.Move(msi64 + ".away", msi64);
+            }
+        }
+
+        /// <summary>
+        /// The VDA wizard from its progress page on: the install runs on the page's worker, then the wizard moves on
+        /// to the finished page.
+        /// </summary>
+        private static (VdaDataModel, VdaMainWindowViewModel) RunWizardInstall()
+        {
+            var model = NewModel();
+            var wizard = new VdaMainWindowViewModel(InstallationEnvironment.Container, model, null, "VDA setup");
+            wizard.Initialize();
+            model.ConfigureRemoteAssistance = false; // its tool (077) is not on the test media
+            Assert.Equal(ProgressState.NotStarted, model.ComponentGroups.Single().Progress);
+            var progress = wizard.Pages.OfType<ProgressPageViewModel>().Single();
+            wizard.CurrentPage = progress;
+            progress.PageActivate(WizardOperation.Next);
+            for (int i = 0; i < 600 && !(wizard.CurrentPage is FinishedPageViewModel); i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            return (model, wizard);
         }
     }
 }
