@@ -95,15 +95,15 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             {
                 case "CallHomeChecked":
                     if (CallHomeChecked)
-                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.WantsToBeCompliant;
+                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.Diagnostic;
                     break;
                 case "CeipChecked":
                     if (CeipChecked)
-                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.WantsToParticipateInCeip;
+                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.Unidentified;
                     break;
                 case "NeitherChecked":
                     if (NeitherChecked)
-                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.DoesNotWishToParticipate;
+                        InstallationEnvironment.UserPrefs.LicenseServerTelemetryData = LicenseServerTelemetryData.None;
                     break;
             }
         }
@@ -154,7 +154,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             var result = BaseDataModel.Result;
 
             // Log whether the previous installation has succeeded or not
-            if (result == InstallResult.CriticalFailure)
+            if (result == InstallResult.Failed)
             {
                 Log.TraceMsg("License Server Installed has failed. Jumping to next page");
                 JumpToNextPage();
