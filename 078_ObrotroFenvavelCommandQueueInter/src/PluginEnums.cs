@@ -123,6 +123,11 @@ namespace Obrotro.Fenvavel.CommandQueueInterface
         /// </summary>
         Ok = 0,
         Fail = 1,
-        InvalidCommand = 2
+        InvalidCommand = 2,
+
+        // The names under which the plug-ins (036, 043, 050, 052) return these three.
+        ERROR_SUCCESS = Ok, SUCCESS = Ok, success = Ok, SpecificSuccess = Ok,
+        ERROR_INVALID_DATA = Fail, FAIL = Fail, failure = Fail,
+        ERROR_INVALID_COMMAND = InvalidCommand, InvalidCommandForPlugin = InvalidCommand
     };
 }

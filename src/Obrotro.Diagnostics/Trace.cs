@@ -37,6 +37,12 @@ namespace Obrotro.Diagnostics
             TraceWriter.Write(moduleName, "Message", TraceWriter.Format(fmt, args));
         }
 
+        /// <summary>A message of the first trace level.</summary>
+        public void TraceMsg1(string fmt, params object[] args)
+        {
+            TraceWriter.Write(moduleName, "Message1", TraceWriter.Format(fmt, args));
+        }
+
         public void TraceErr(string fmt, params object[] args)
         {
             TraceWriter.Write(moduleName, "Error", TraceWriter.Format(fmt, args));
