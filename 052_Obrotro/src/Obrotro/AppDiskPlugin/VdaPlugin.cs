@@ -1,4 +1,3 @@
-using Obrotro.AppDiskDNA;
 using Obrotro.Fenvavel.CommandQueueInterface;
 
 namespace Obrotro.AppDiskPlugin

@@ -10,7 +10,7 @@ namespace BriveTor.Asm.Common.Extensions
         /// directory separator and that path2 does not start with one, so that path2 is always
         /// appended to path1. Returns an empty string if the paths cannot be combined.
         /// </summary>
-        public static string Combine(string path1, string path2)
+        public static string Combine(this string path1, string path2)
         {
             try
             {
