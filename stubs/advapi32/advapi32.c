@@ -173,3 +173,67 @@ unsigned int RegNotifyChangeKeyValue(void *handle, int watchSubtree, unsigned in
     pthread_detach(thread);
     return ERROR_SUCCESS;
 }
+
+/* Stand-in for ConvertStringSidToSid and LookupAccountSid: SIDs in their binary form (revision, count of
+   sub-authorities, 48-bit authority, 32-bit sub-authorities). The accounts that this host has are the local system
+   (S-1-5-18, NT AUTHORITY\SYSTEM) and its Unix users in the form that Windows gives them, S-1-22-1-<uid>
+   ("Unix User\<name>", from the password database); any other SID is not mapped (ERROR_NONE_MAPPED). The last
+   error is set through errno, which Mono reads as the last Win32 error. */
+#include <errno.h>
+#include <pwd.h>
+
+#define ERROR_INVALID_SID 1337
+#define ERROR_NONE_MAPPED 1332
+#define ERROR_INSUFFICIENT_BUFFER 122
+
+int ConvertStringSidToSid(const char *text, unsigned char **sid)
+{
+    unsigned long long authority;
+    unsigned long sub[15];
+    int n = 0, used, i;
+    const char *p = text;
+    if (sscanf(p, "S-1-%llu%n", &authority, &used) != 1) {
+        errno = ERROR_INVALID_SID;
+        return 0;
+    }
+    for (p += used; n < 15 && sscanf(p, "-%lu%n", &sub[n], &used) == 1; p += used)
+        n++;
+    *sid = calloc(1, 8 + 4 * n);
+    (*sid)[0] = 1;
+    (*sid)[1] = (unsigned char)n;
+    for (i = 0; i < 6; i++)
+        (*sid)[2 + i] = (unsigned char)(authority >> (8 * (5 - i)));
+    for (i = 0; i < n; i++)
+        memcpy(*sid + 8 + 4 * i, &(uint32_t){ (uint32_t)sub[i] }, 4);
+    return 1;
+}
+
+int LookupAccountSid(const char *system, const unsigned char *sid, char *name, uint32_t *name_size,
+                     char *domain, uint32_t *domain_size, int *use)
+{
+    uint32_t sub[2] = { 0, 0 };
+    const char *account = 0, *authority = 0;
+    struct passwd *user;
+    if (sid[1] >= 1)
+        memcpy(sub, sid + 8, 4 * (sid[1] > 1 ? 2 : 1));
+    if (sid[7] == 5 && sid[1] == 1 && sub[0] == 18) {
+        account = "SYSTEM"; authority = "NT AUTHORITY"; *use = 5; /* SidTypeWellKnownGroup */
+    } else if (sid[7] == 22 && sid[1] == 2 && sub[0] == 1 && (user = getpwuid(sub[1]))) {
+        account = user->pw_name; authority = "Unix User"; *use = 1; /* SidTypeUser */
+    }
+    if (!account) {
+        errno = ERROR_NONE_MAPPED;
+        return 0;
+    }
+    if (*name_size <= strlen(account) || *domain_size <= strlen(authority)) {
+        *name_size = strlen(account) + 1;
+        *domain_size = strlen(authority) + 1;
+        errno = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    strcpy(name, account);
+    strcpy(domain, authority);
+    *name_size = strlen(account);
+    *domain_size = strlen(authority);
+    return 1;
+}

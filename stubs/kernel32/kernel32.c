@@ -17,3 +17,42 @@ unsigned int SetErrorMode(unsigned int mode)
     error_mode = mode;
     return previous;
 }
+
+/* GlobalMemoryStatusEx: the physical memory and the commit limit (memory and swap) of /proc/meminfo; available
+   memory is the kernel's MemAvailable. The process's virtual address space is not measured (left 0). */
+#include <stdio.h>
+#include <string.h>
+
+typedef struct {
+    unsigned int dwLength, dwMemoryLoad;
+    unsigned long long ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile,
+        ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual;
+} MEMORYSTATUSEX;
+
+int GlobalMemoryStatusEx(MEMORYSTATUSEX *status)
+{
+    char line[256];
+    unsigned long long kb, total = 0, available = 0, swap = 0, swap_free = 0;
+    FILE *f = fopen("/proc/meminfo", "r");
+    if (!f)
+        return 0;
+    while (fgets(line, sizeof line, f)) {
+        char key[64];
+        if (sscanf(line, "%63[^:]: %llu", key, &kb) != 2)
+            continue;
+        if (!strcmp(key, "MemTotal")) total = kb * 1024;
+        else if (!strcmp(key, "MemAvailable")) available = kb * 1024;
+        else if (!strcmp(key, "SwapTotal")) swap = kb * 1024;
+        else if (!strcmp(key, "SwapFree")) swap_free = kb * 1024;
+    }
+    fclose(f);
+    if (!total)
+        return 0;
+    status->ullTotalPhys = total;
+    status->ullAvailPhys = available;
+    status->dwMemoryLoad = (unsigned int)((total - available) * 100 / total);
+    status->ullTotalPageFile = total + swap;
+    status->ullAvailPageFile = available + swap_free;
+    status->ullTotalVirtual = status->ullAvailVirtual = status->ullAvailExtendedVirtual = 0;
+    return 1;
+}

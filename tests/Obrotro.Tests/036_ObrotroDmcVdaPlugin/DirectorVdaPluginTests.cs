@@ -1,0 +1,81 @@
+namespace Obrotro.Tests.Part036
+{
+    using System;
+    using System.Collections.ObjectModel;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using System.Text;
+    using Microsoft.Win32;
+    using Obrotro.Dmc.Vda.Command.Interface;
+    using Obrotro.Dmc.Vda.Common;
+    using Obrotro.Dmc.Vda.Plugin;
+    using Obrotro.Fenvavel.CommandQueueInterface;
+    using Xunit;
+
+    /// <summary>The Director plug-in, started by the plug-in host as the broker agent starts it, and called through 078's
+    /// command queue. Its sessions are the ICA stack's (HKLM\Software\Obrotro\Ica\Session\CtxSessions); the per-session
+    /// object runs in this process's session.</summary>
+    public class DirectorVdaPluginTests
+    {
+        const string SessionsKey = @"Software\Obrotro\Ica\Session\CtxSessions";
+
+        static PluginSynchronousMessageResponse Call(string command, object payload)
+        {
+            var list = new PluginSynchronousMessageList();
+            list.MessageList.Add(new PluginSynchronousMessage(command, payload == null ? new byte[0] : SerializerUtil.SerializePayload((dynamic)payload)));
+            return CommandQueue.CallSynchronousMethodOnPlugin("Obrotro.Dmc.Vda.Plugin", list).ResponseList.Single();
+        }
+
+        static T Reply<T>(PluginSynchronousMessageResponse response)
+        {
+            Assert.Equal(PluginSynchronousMessageSuccessStatus.Ok, response.Status);
+            return SerializerUtil.DeserializePayload<T>(response.Message);
+        }
+
+        [Fact]
+        public void AnswersSessionProcessAndMachineCommandsAndEchoesTheBroker()
+        {
+            Guid here = Guid.NewGuid(), other = Guid.NewGuid();
+            string ping = Path.GetTempFileName();
+            File.WriteAllText(ping, "hello");
+            using (RegistryKey sessions = Registry.LocalMachine.CreateSubKey(SessionsKey))
+            {
+                sessions.SetValue(here.ToString("B"), Process.GetCurrentProcess().SessionId.ToString());
+                sessions.SetValue(other.ToString("B"), "7");
+            }
+
+            try
+            {
+                var output = new StringWriter();
+                FenvavelVdaPluginHost.Program.Run(new[] { typeof(DirectorVdaPlugin).Assembly.Location },
+                    new StringReader("message Obrotro.Dmc.Vda.Plugin Ping " + ping + "\n"), output);
+                Assert.Contains("to broker from Obrotro.Dmc.Vda.Plugin: REPLY_Ping ECHO: hello", output.ToString());
+
+                Assert.Equal(7u, Reply<GetWindowsSessionIdReply>(Call("GetWindowsSessionId", new GetWindowsSessionIdPayload { BrokerSessionKey = other })).WindowsSessionId);
+
+                var processes = Reply<Collection<RunningProcess>>(Call("GetRunningProcesses", new EnumerateTasksPayload { SessionId = here.ToString() }));
+                RunningProcess self = processes.Single(p => p.ProcessId == Process.GetCurrentProcess().Id);
+                Assert.Equal(Environment.UserName, self.UserName);
+                Assert.Equal("SYSTEM", processes.Single(p => p.ProcessId == 1).UserName);
+
+                var metrics = Reply<MachineMetrics>(Call("GetMachineMetricValues", null));
+                Assert.InRange(metrics.PercentageMemoryUsage, 1, 100);
+                Assert.InRange(metrics.PercentageProcessorUsage, 0, 100);
+
+                PluginSynchronousMessageResponse unknown = Call("Reboot", null);
+                Assert.Equal(PluginSynchronousMessageSuccessStatus.InvalidCommand, unknown.Status);
+                Assert.Equal("Invalid Command : Reboot", Encoding.ASCII.GetString(unknown.Message));
+            }
+            finally
+            {
+                File.Delete(ping);
+                using (RegistryKey sessions = Registry.LocalMachine.OpenSubKey(SessionsKey, true))
+                {
+                    sessions.DeleteValue(here.ToString("B"));
+                    sessions.DeleteValue(other.ToString("B"));
+                }
+            }
+        }
+    }
+}
