@@ -6,6 +6,7 @@ namespace Obrotro.Tests.Part036
     using System.IO;
     using System.Linq;
     using System.Text;
+    using System.Threading;
     using Microsoft.Win32;
     using Obrotro.Dmc.Vda.Command.Interface;
     using Obrotro.Dmc.Vda.Common;
@@ -54,9 +55,17 @@ namespace Obrotro.Tests.Part036
 
                 Assert.Equal(7u, Reply<GetWindowsSessionIdReply>(Call("GetWindowsSessionId", new GetWindowsSessionIdPayload { BrokerSessionKey = other })).WindowsSessionId);
 
-                var processes = Reply<Collection<RunningProcess>>(Call("GetRunningProcesses", new EnumerateTasksPayload { SessionId = here.ToString() }));
-                RunningProcess self = processes.Single(p => p.ProcessId == Process.GetCurrentProcess().Id);
+                // A process's memory and CPU figures come from the counters that the listing starts to refresh every 2 s.
+                Collection<RunningProcess> processes = null;
+                RunningProcess self = null;
+                for (int i = 0; i < 20 && (self == null || self.MemoryPrivateInKB == 0); i++, Thread.Sleep(500))
+                {
+                    processes = Reply<Collection<RunningProcess>>(Call("GetRunningProcesses", new EnumerateTasksPayload { SessionId = here.ToString() }));
+                    self = processes.Single(p => p.ProcessId == Process.GetCurrentProcess().Id);
+                }
+
                 Assert.Equal(Environment.UserName, self.UserName);
+                Assert.InRange(self.MemoryPrivateInKB, 1, int.MaxValue);
                 Assert.Equal("SYSTEM", processes.Single(p => p.ProcessId == 1).UserName);
 
                 var metrics = Reply<MachineMetrics>(Call("GetMachineMetricValues", null));
