@@ -95,3 +95,7 @@ int UnregisterHotKey(intptr_t hwnd, int id)
         }
     return 0;
 }
+
+/* EnumDesktopWindows: this host has no Windows desktop, so there is no top-level window to hand to the callback;
+   the enumeration itself succeeds. */
+int EnumDesktopWindows(intptr_t desktop, int (*callback)(intptr_t, intptr_t), intptr_t lparam) { return 1; }
