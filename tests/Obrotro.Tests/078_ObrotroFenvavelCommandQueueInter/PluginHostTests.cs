@@ -43,7 +43,7 @@ namespace Obrotro.Tests.Part078
             string text = output.ToString();
             Assert.Equal(0, code);
             Assert.Contains("started " + typeof(EchoTestPlugin).FullName, text);
-            Assert.Contains("Obrotro.Tests Echo: Ok [] Echo=hello", text);
+            Assert.Contains("Obrotro.Tests Echo: " + PluginSynchronousMessageSuccessStatus.Ok + " [] Echo=hello", text);
             Assert.Contains("to broker from Obrotro.Tests (urgent): LoggedOn " + key, text);
             Assert.Contains("NoSuchPlugin Echo: no plug-in answers", text);
         }
