@@ -99,3 +99,19 @@ int UnregisterHotKey(intptr_t hwnd, int id)
 /* EnumDesktopWindows: this host has no Windows desktop, so there is no top-level window to hand to the callback;
    the enumeration itself succeeds. */
 int EnumDesktopWindows(intptr_t desktop, int (*callback)(intptr_t, intptr_t), intptr_t lparam) { return 1; }
+
+/* The window calls that 019 makes on a window it was handed (to close it, or for its icon): no window is there on
+   this host (see EnumDesktopWindows), so each handle is invalid and the calls fail as Windows fails them for an
+   invalid handle (ERROR_INVALID_WINDOW_HANDLE, through errno, which Mono reads as the last error). */
+#include <errno.h>
+#define ERROR_INVALID_WINDOW_HANDLE 1400
+
+int IsHungAppWindow(intptr_t hwnd) { return 0; }
+intptr_t HungWindowFromGhostWindow(intptr_t hwnd) { return 0; }
+intptr_t GhostWindowFromHungWindow(intptr_t hwnd) { return 0; }
+unsigned GetWindowThreadProcessId(intptr_t hwnd, unsigned *pid) { errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
+int GetClassName(intptr_t hwnd, char *name, int size) { errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
+int PostMessage(intptr_t hwnd, unsigned msg, uintptr_t wparam, intptr_t lparam) { errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
+intptr_t SendMessage(intptr_t hwnd, int msg, intptr_t wparam, intptr_t lparam) { errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
+intptr_t GetClassLongPtr(intptr_t hwnd, int index) { errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
+int DestroyIcon(intptr_t icon) { return 0; }
