@@ -1,14 +1,13 @@
 namespace Obrotro.MetaInstaller
 {
-    using Analytics.Session;
+    using static Analytics.Session;
     using Obrotro.CoreUtilities;
     using Obrotro.MetaInstaller.Exceptions;
     using Console.Common;
-    using Console.Common.ErrorReport;
     using Console.CommonControls;
     using Console.CommonControls.ErrorHandling;
     using Diagnostics;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Microsoft.Win32;
     using Properties;
     using System;
@@ -25,7 +24,6 @@ namespace Obrotro.MetaInstaller
     using System.Windows.Media;
     using System.Windows.Threading;
     using WizardFramework;
-    using XR.DesktopMsiLib;
 
     public abstract class MetaInstallerApplication  : IDisposable
     {
@@ -52,7 +50,7 @@ namespace Obrotro.MetaInstaller
         public static string ShortApplicationNameWithVersion { get; private set; }
         public static bool RestartAfterReboot { get; set; }
 
-        private const string TempFolderPrefix = "rbt_";
+        internal const string TempFolderPrefix = "rbt_";
 
         private const string BrandingRegistryKey = "ProductType";
 
@@ -271,7 +269,7 @@ namespace Obrotro.MetaInstaller
                     if (dispatcher.CheckAccess())
                         PrivateHideSplashScreen();
                     else
-                        dispatcher.Invoke(new Action(PrivateHideSplashScreen));
+                        dispatcher.Invoke((Delegate)new Action(PrivateHideSplashScreen));
                 }
             }
             catch (Exception)
@@ -368,7 +366,7 @@ namespace Obrotro.MetaInstaller
                     if (dispatcher.CheckAccess())
                         PrivateShowSplashScreen();
                     else
-                        dispatcher.Invoke(new Action(PrivateShowSplashScreen));
+                        dispatcher.Invoke((Delegate)new Action(PrivateShowSplashScreen));
                 }
             }
             catch (Exception)
@@ -888,7 +886,7 @@ namespace Obrotro.MetaInstaller
                 "XDMI",
                 logger);
 
-            if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Standard)
+            if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Normal)
             {
                 ShowSplashScreen();
                 InstallationEnvironment.LicenseServerData.CheckLicenseServerCompatibility();
@@ -1309,7 +1307,7 @@ namespace Obrotro.MetaInstaller
 
 			// run the actual installation manager
 			InstallResult retState = InstallationEnvironment.Manager.DoAction(selectedComponentsGroup);
-            Log.TraceMsg("Installation Manager returned {0}", retState);
+            Log.TraceMsg("InstallationManager returned {0}", retState);
             switch (retState)
             {
                 case InstallResult.SuccessRebootNeeded:

@@ -1,9 +1,12 @@
-/* Stand-in for LoadLibrary, GetProcAddress and SetErrorMode of kernel32.dll, which this host lacks: the first
-   two do the same work with dlopen and dlsym; there are no error dialogs to turn off here, so SetErrorMode
-   only keeps the mode (each call stores it and returns the last).
+/* Stand-in for LoadLibrary, GetProcAddress, SetErrorMode, GetCurrentThreadId, GetVersionEx and GetNativeSystemInfo
+   of kernel32.dll, which this host lacks: the first two do the same work with dlopen and dlsym; there are no error
+   dialogs to turn off here, so SetErrorMode only keeps the mode (each call stores it and returns the last);
+   GetCurrentThreadId is the calling thread's id from the kernel.
    Built by kernel32.csproj into libkernel32.so; a program maps "Kernel32.dll" to it
    with a Mono dllmap in its .config. */
 #include <dlfcn.h>
+#include <sys/syscall.h>
+#include <unistd.h>
 
 void *LoadLibrary(const char *file) { return dlopen(file, RTLD_NOW); }
 
@@ -56,3 +59,23 @@ int GlobalMemoryStatusEx(MEMORYSTATUSEX *status)
     status->ullTotalVirtual = status->ullAvailVirtual = status->ullAvailExtendedVirtual = 0;
     return 1;
 }
+
+/* GetVersionEx: this host is no Windows NT, so there is no version record to give; the call fails (returns FALSE)
+   and callers take their "version unknown" path. */
+int GetVersionEx(void *version_info) { return 0; }
+
+/* GetNativeSystemInfo: only the processor architecture is filled in, from the machine's own (uname):
+   PROCESSOR_ARCHITECTURE_AMD64 (9), _ARM64 (12), _INTEL (0), else _UNKNOWN (0xffff). */
+#include <string.h>
+#include <sys/utsname.h>
+
+void GetNativeSystemInfo(unsigned short *system_info)
+{
+    struct utsname name;
+    uname(&name);
+    system_info[0] = strcmp(name.machine, "x86_64") == 0 ? 9
+                   : strcmp(name.machine, "aarch64") == 0 ? 12
+                   : (name.machine[0] == 'i' && strstr(name.machine, "86")) ? 0 : 0xffff;
+}
+
+unsigned int GetCurrentThreadId(void) { return (unsigned int)syscall(SYS_gettid); }
