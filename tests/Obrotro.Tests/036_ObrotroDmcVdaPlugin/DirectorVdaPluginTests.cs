@@ -16,7 +16,9 @@ namespace Obrotro.Tests.Part036
 
     /// <summary>The Director plug-in, started by the plug-in host as the broker agent starts it, and called through 078's
     /// command queue. Its sessions are the ICA stack's (HKLM\Software\Obrotro\Ica\Session\CtxSessions); the per-session
-    /// object runs in this process's session.</summary>
+    /// object runs in this process's session. The session it maps to session 0 is one more session-0 instance of 076's
+    /// classes, which 050's test selects, hence that test's collection.</summary>
+    [Collection("Part063")]
     public class DirectorVdaPluginTests
     {
         const string SessionsKey = @"Software\Obrotro\Ica\Session\CtxSessions";
