@@ -1,7 +1,5 @@
 using Obrotro.Monitor.Pipeline;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Interfaces;
-using Obrotro.Monitor.Interfaces.Config;
 using System;
 
 namespace Obrotro.Monitor.VdaPlugin

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Obrotro.Monitor.Pipeline;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Interfaces;
-using Obrotro.Monitor.Interfaces.Config;
 
 namespace Obrotro.Monitor.VdaPlugin
 {

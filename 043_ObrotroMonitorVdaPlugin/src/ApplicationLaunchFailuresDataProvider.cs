@@ -126,7 +126,7 @@ namespace Obrotro.Monitor.VdaPlugin
                 // Errors are collected on any server OS, or on a workstation when that setting
                 // allows it. The tracking level must be 3 (errors only) or 4 (errors and
                 // warnings). Any other level collects no errors.
-                return (NativeMethods.IsOS(NativeMethods.OS.ANYSERVER) || EnableWorkstationVDAFaultMonitoring) &&
+                return (NativeMethods.IsOS(NativeMethods.OS_ANYSERVER) || EnableWorkstationVDAFaultMonitoring) &&
                        (ApplicationFailureTrackingLevel == 3 || ApplicationFailureTrackingLevel == 4);
             }
         }
@@ -137,7 +137,7 @@ namespace Obrotro.Monitor.VdaPlugin
             {
                 // Same OS rule as errors. Level 2 means warnings only and level 4 means both, so a
                 // level of 3 collects no warnings.
-                return (NativeMethods.IsOS(NativeMethods.OS.ANYSERVER) || EnableWorkstationVDAFaultMonitoring) &&
+                return (NativeMethods.IsOS(NativeMethods.OS_ANYSERVER) || EnableWorkstationVDAFaultMonitoring) &&
                        (ApplicationFailureTrackingLevel == 2 || ApplicationFailureTrackingLevel == 4);
             }
         }
@@ -431,7 +431,7 @@ namespace Obrotro.Monitor.VdaPlugin
                         errorLogFailureData.Enqueue(applicationFaultEtwTrace);
                         PluginLog.TraceMsg("{0} : Added LogData with ApplicationName : {1}", PROVIDERNAME, applicationFaultEtwTrace.ApplicationName);
                     }
-                    else if (applicationFaultEtwTrace.FaultLevel == (int)EventType.Warning && WarningCollectionEnabled)
+                    else if (applicationFaultEtwTrace.FaultLevel == (int)EventType.Fault && WarningCollectionEnabled)
                     {
                         warningLogFailureData.Enqueue(applicationFaultEtwTrace);
                         PluginLog.TraceMsg("{0} : Added LogData with ApplicationName : {1}", PROVIDERNAME, applicationFaultEtwTrace.ApplicationName);
@@ -507,7 +507,7 @@ namespace Obrotro.Monitor.VdaPlugin
             bool isError = Convert.ToBoolean(rnd.Next(0, 2));
             failureData.Add(new FailureData
             {
-                FailureType = isError ? EventType.Error: EventType.Warning,
+                FailureType = isError ? EventType.Error: EventType.Fault,
                 FaultingApplicationName = app.Name,
                 FaultingApplicationPath = app.Path,
                 EventDescription = $"Faulting application name: {app.Name}" +
@@ -611,7 +611,7 @@ namespace Obrotro.Monitor.VdaPlugin
                     {
                         processedFailures.Add(new FailureData()
                         {
-                            FailureType = EventType.Warning,
+                            FailureType = EventType.Fault,
                             FaultingApplicationName = faultEtwTrace.ApplicationName,
                             FaultingApplicationPath = faultEtwTrace.ApplicationPath,
                             EventDescription = faultEtwTrace.EventDescription,

@@ -9,15 +9,12 @@ using System.Runtime.Caching;
 using System.Threading;
 
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
-using Obrotro.Monitor.Contracts.Configuration.VdaPlugin;
-using Obrotro.Monitor.VdaPlugin.CommandQueue;
 using Obrotro.Monitor.Pipeline;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.Common.Extensions;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Diagnostics.Exceptions;
 using Obrotro.SessionIdKeyConversion;
-using Obrotro.Monitor.VdaPlugin.WMI;
 
 namespace Obrotro.Monitor.VdaPlugin
 {
@@ -109,7 +106,7 @@ namespace Obrotro.Monitor.VdaPlugin
                                                                             "Monitor",
                                                                             payload.Urgent);
 
-                PluginLog.TraceMsg(payload.FormatTraceMsg(VdaEventPayload.PayloadMsgType.VdaEventPayload, CommandQueueName));
+                PluginLog.TraceMsg(payload.FormatTraceMsg(VdaEventPayload.PayloadMsgType.MSG_PAYLOAD_SENT, CommandQueueName));
 
             }
             catch (Exception ex)

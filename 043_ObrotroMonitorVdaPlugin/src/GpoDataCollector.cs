@@ -33,7 +33,7 @@ namespace Obrotro.Monitor.VdaPlugin
             Guid? activityIdOfLatestGPOUpdate = null;
             List<EventRecord> activityIdEvent = new List<EventRecord>();
             Collection<GPORecord> gpoDataCollection = new Collection<GPORecord>();
-            GPODataState gpoDataState = GPODataState.RollUp;
+            GPODataState gpoDataState = GPODataState.Present;
             PluginLog.TraceMsg("Collecting gpo data for user :{0}", userName);
 
             List<GPORecord> consolidateGPOData = new List<GPORecord>();
@@ -60,7 +60,7 @@ namespace Obrotro.Monitor.VdaPlugin
                     if (activityIdOfLatestGPOUpdate.HasValue)
                     {
                         //Change the state to Refresh if we have roll up GPO start event and update the upcoming queries
-                        gpoDataState = GPODataState.Refresh;
+                        gpoDataState = GPODataState.Present;
                         // Replaces the start events with the extension events of that refresh
                         // only. If the id was null the list still holds start events, which the
                         // filters below ignore.
@@ -111,11 +111,11 @@ namespace Obrotro.Monitor.VdaPlugin
                         // exception ends the whole collection, discarding records already added.
                         record.ErrorCode = (uint)finalEvent.Properties[1].Value;
                         record.Time = (uint)finalEvent.Properties[0].Value;
-                        // Event 5016 maps to Success, 6016 to Failed, and anything else, which can
-                        // only be 7016, to Retry.
+                        // Event 5016 maps to Passed, 6016 to Error, and anything else, which can
+                        // only be 7016, to Warning.
                         record.State = (finalEvent.Id == CseCompletedMin)
-                                        ? CSEState.Success
-                                        : (finalEvent.Id == AsyncCseCompletedMin) ? CSEState.Failed : CSEState.Retry;
+                                        ? CSEState.Passed
+                                        : (finalEvent.Id == AsyncCseCompletedMin) ? CSEState.Error : CSEState.Warning;
                         consolidateGPOData.Add(record);
                     }
                 }
@@ -125,7 +125,7 @@ namespace Obrotro.Monitor.VdaPlugin
                 PluginLog.TraceErr("This error occurred  while retrieving GPO Data records{0}", e.Message);
                 // The state is only logged; callers get whatever records were added before the
                 // failure.
-                gpoDataState = GPODataState.Failure;
+                gpoDataState = GPODataState.Exception;
             }
 
             PluginLog.TraceMsg("GPO DATA State: {0}", gpoDataState);

@@ -7,7 +7,6 @@ using System.Runtime.Caching;
 using System.Threading;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.Pipeline;
 using Obrotro.Monitor.Diagnostics;
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
@@ -366,7 +365,7 @@ namespace Obrotro.Monitor.VdaPlugin
                 Description = new List<string>() { "GPO1", "GPO2", "GPO3" },
                 ErrorCode = 0,
                 Time = 719,
-                State = CSEState.ProcessingSuccessful
+                State = CSEState.Passed
             };
             // The same record instance is added three times to simulate several extensions in one
             // payload.

@@ -58,7 +58,7 @@ namespace Obrotro.Monitor.VdaPlugin
 
             try
             {
-                sessionsKey = Registry.LocalMachine.OpenSubKey(@"Software\Obrotro\ICA\Session");
+                sessionsKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Obrotro\ICA\Session");
 
                 if (sessionsKey == null)
                 {

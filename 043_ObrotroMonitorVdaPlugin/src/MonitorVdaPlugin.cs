@@ -1,12 +1,9 @@
 namespace Obrotro.Monitor.VdaPlugin
 {
     using Obrotro.Diagnostics;
-    using Obrotro.Fma.Sdk.Logging;
-    using Obrotro.Fma.Sdk.Trace;
-    using Obrotro.Fma.Sdk.Trace.Discovery;
+    using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.GroupPolicy.GpfxObjects;
-    using Obrotro.GroupPolicy.Services;
     using Obrotro.Monitor.Diagnostics;
     using Obrotro.Monitor.Diagnostics.Exceptions;
     using Obrotro.Monitor.Pipeline;
@@ -609,7 +606,7 @@ namespace Obrotro.Monitor.VdaPlugin
                         {
                             // Timer items are grouped by collection interval. For example, three
                             // items at 60s and one at 300s give two groups of three and one.
-                            if (configInfo.Value.Type == CollectionType.Timer)
+                            if (configInfo.Value.Type == Operationtype.Timer)
                             {
                                 if (timerConfigDataDictionary.ContainsKey(configInfo.Value.CollectionInterval))
                                 {

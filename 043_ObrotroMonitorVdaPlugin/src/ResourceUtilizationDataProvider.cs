@@ -1,8 +1,6 @@
 using Obrotro.Monitor.Diagnostics.Exceptions;
 using Obrotro.Monitor.Pipeline;
-using Obrotro.Monitor.VdaPlugin.Configuration;
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
-using Obrotro.Monitor.VdaPlugin.Config;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;

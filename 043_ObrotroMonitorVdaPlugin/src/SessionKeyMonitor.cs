@@ -131,7 +131,7 @@ namespace Obrotro.Monitor.VdaPlugin
         {
             newKeys = new List<KeyValuePair<string,string>>();
 
-            RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(_registryMonitorConfigSection.RegistryKey);
+            RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_registryMonitorConfigSection.RegistryKey);
 
             if (registryKey == null)
             {

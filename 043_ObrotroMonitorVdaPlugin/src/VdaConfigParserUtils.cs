@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
-using Microsoft.Practices.Unity;
+using Obrotro.Monitor.Common;
+using Unity;
 using static Obrotro.Monitor.VdaPlugin.Constants;
 
 namespace Obrotro.Monitor.VdaPlugin

@@ -18,7 +18,7 @@ namespace Obrotro.Monitor.VdaPlugin
         {
             // Always opens from HKLM, whatever key this instance holds. A missing subkey still
             // yields a wrapper, one holding null.
-            return new WinRegKeyHKLM(Registry.LocalMachine.OpenSubKey(name, writable));
+            return new WinRegKeyHKLM(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(name, writable));
         }
 
         public object GetValue(string name)

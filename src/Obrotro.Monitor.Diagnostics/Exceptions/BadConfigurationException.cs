@@ -9,5 +9,9 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         public BadConfigurationException(string message) : base(message)
         {
         }
+
+        public BadConfigurationException(string format, params object[] args) : base(string.Format(format, args))
+        {
+        }
     }
 }

@@ -1,0 +1,13 @@
+namespace Obrotro.Monitor.VdaPlugin
+{
+    using System.Configuration;
+
+    /// <summary>
+    /// The logon metrics provider's settings (VdaPlugin.config, section LogonMetricsConfigSection).
+    /// </summary>
+    public class LogonMetricsConfigSection : ConfigurationSection
+    {
+        [ConfigurationProperty("SimulationMode", IsRequired = false, DefaultValue = 0)]
+        public int SimulationMode => (int)this["SimulationMode"];
+    }
+}
