@@ -1,5 +1,6 @@
 namespace Obrotro.Monitor.VdaPlugin
 {
+    using System.Threading;
     using Obrotro.Monitor.HotfixInventory;
     using Obrotro.Monitor.Pipeline;
 
@@ -16,6 +17,8 @@ namespace Obrotro.Monitor.VdaPlugin
         /// </summary>
         public static HotfixInformation hotfixAnalysis;
 
+        private HotfixInformation started;
+
         public HotfixDataProvider()
         {
             Name = HotfixDataProviderName;
@@ -25,15 +28,17 @@ namespace Obrotro.Monitor.VdaPlugin
         {
             PluginLog.TraceMsg("{0} start data monitor", HotfixDataProviderName);
             var log = PluginLog.Instance;
-            hotfixAnalysis = new HotfixInformation(
+            hotfixAnalysis = started = new HotfixInformation(
                 new AggregatingHotfixInformationSource(log, new ModernRegistryHotfixSource(log), new LegacyRegistryHotfixSource(log)), log);
         }
 
         public override void StopDataMonitor()
         {
             PluginLog.TraceMsg("{0} stop data monitor", HotfixDataProviderName);
-            hotfixAnalysis?.Dispose();
-            hotfixAnalysis = null;
+            // Only this provider's own inventory: another plug-in instance may have started since.
+            Interlocked.CompareExchange(ref hotfixAnalysis, null, started);
+            started?.Dispose();
+            started = null;
         }
     }
 }
