@@ -62,7 +62,7 @@ namespace Obrotro.MetaInstaller
                 {
                     // Without the full UI nobody can answer a dialog, so a missing media folder
                     // ends the search as a failure.
-                    if (InstallationEnvironment.UserPrefs.UIMode != UIMode.Full)
+                    if (InstallationEnvironment.UserPrefs.UIMode != InstallUIMode.Normal)
                     {
                         Log.TraceMsg("{0}: Install media not found at '{1}'. Exiting.", thisMethod.Name, installMediaPath);
                         _foundMedia = false;
@@ -198,7 +198,7 @@ namespace Obrotro.MetaInstaller
                     Action originatorThreadAction = () => OleSafeThread(mediaType);
                     // Invoke blocks until the delegate returns; the wait below also covers a
                     // search that signals after that.
-                    dispatcher.Invoke(originatorThreadAction);
+                    dispatcher.Invoke((Delegate)originatorThreadAction);
 
                     FinishedSearch.WaitOne(); // and wait until the media search is done
                 }
