@@ -46,14 +46,14 @@ namespace Obrotro.Monitor.VdaPlugin
                             string payloadMessage = hotfixData.VdaPayloadToString();
                             byte[] returnPayload = Encoding.UTF8.GetBytes(payloadMessage);
                             
-                            responseList.ResponseList.Add(new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.Ok, string.Empty, returnPayload));
+                            responseList.ResponseList.Add(new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.success, string.Empty, returnPayload));
                             PluginLog.TraceMsg("{0} synchronously sent {1} payload : {2}", "VDA", hotfixData.GetType().Name, payloadMessage);
 
                         }
                         else
                         {
                             byte[] returnPayload = Encoding.UTF8.GetBytes("");
-                            responseList.ResponseList.Add(new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.Fail, "Hotfix provider not initialized", returnPayload));
+                            responseList.ResponseList.Add(new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.failure, "Hotfix provider not initialized", returnPayload));
                             PluginLog.TraceMsg("Hotfix library not initialized, hotfixes not returned.");
                         }
                         
