@@ -54,7 +54,9 @@ namespace FenvavelVdaPluginHost
                 }
             }
             var queue = CommandQueue.m_PluginToBrokerCommandQueue;
-            new Thread(() => { while (queue.m_MessageQueuedEvent.WaitOne()) Drain(output); }) { IsBackground = true }.Start();
+            bool ended = false;
+            var drainer = new Thread(() => { while (queue.m_MessageQueuedEvent.WaitOne() && !ended) Drain(output); }) { IsBackground = true };
+            drainer.Start();
             string line;
             while ((line = input.ReadLine()) != null)
             {
@@ -75,6 +77,9 @@ namespace FenvavelVdaPluginHost
                 if (stop != null) Call(output, stop, stop.IsStatic ? null : plugin);
             }
             Drain(output);
+            ended = true;
+            queue.m_MessageQueuedEvent.Set();
+            drainer.Join();
             return 0;
         }
 

@@ -5,7 +5,7 @@
 // write counters (024's Obrotro.Fma.Sdk.Dal), in place of System.dll's.
 namespace System.Diagnostics
 {
-    public sealed class PerformanceCounter : IDisposable
+    internal sealed class PerformanceCounter : IDisposable
     {
         private long rawValue;
 

@@ -18,7 +18,7 @@ namespace Obrotro.Tests.Part036
     /// command queue. Its sessions are the ICA stack's (HKLM\Software\Obrotro\Ica\Session\CtxSessions); the per-session
     /// object runs in this process's session. The session it maps to session 0 is one more session-0 instance of 076's
     /// classes, which 050's test selects, hence that test's collection.</summary>
-    [Collection("Part063")]
+    [Collection("Registry")]
     public class DirectorVdaPluginTests
     {
         const string SessionsKey = @"Software\Obrotro\Ica\Session\CtxSessions";

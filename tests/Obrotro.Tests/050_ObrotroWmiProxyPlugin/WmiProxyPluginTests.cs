@@ -17,7 +17,7 @@ namespace Obrotro.Tests.Part050
 {
     /// <summary>The WMI proxy plug-in, started as the broker agent starts it and called through 078's command queue,
     /// on the HDX classes (076) and the UPM Task class (063) that the WMI stand-in serves in this process.</summary>
-    [Collection("Part063")]
+    [Collection("Registry")]
     public class WmiProxyPluginTests
     {
         static readonly Type[] Known = { typeof(string[]), typeof(ushort[]) };

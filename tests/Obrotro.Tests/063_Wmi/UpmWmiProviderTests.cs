@@ -11,7 +11,7 @@ namespace Obrotro.Tests.Part063
 {
     /// <summary>The UPM admin WMI provider, driven through its host program over the WMI and UPM service stand-ins.
     /// The provider's task list and the service are process-wide, so these tests share one collection.</summary>
-    [Collection("Part063")]
+    [Collection("Registry")]
     public class UpmWmiProviderTests
     {
         static string Run(string script)

@@ -7,7 +7,8 @@ namespace Obrotro.Tests.Part078
     using Obrotro.Fenvavel.CommandQueueInterface;
     using Xunit;
 
-    /// <summary>A plug-in as the broker agent loads them: it answers synchronous messages and tells the broker of logons.</summary>
+    /// <summary>A plug-in as the broker agent loads them: it answers synchronous messages and tells the broker of completed
+    /// logons (the logon itself also reaches the other plug-ins that the run's tests start in this process).</summary>
     public class EchoTestPlugin
     {
         public void StartPlugin()
@@ -19,10 +20,11 @@ namespace Obrotro.Tests.Part078
                     PluginSynchronousMessageSuccessStatus.Ok, "", Encoding.UTF8.GetBytes(m.CommandName + "=" + Encoding.UTF8.GetString(m.Message)))));
                 return responses;
             });
-            SessionNotifications.RegisterLogonEventHandler(n => CommandQueue.SendMessageToBroker(new PluginCommandQueueMessage("LoggedOn", n.SessionKey.ToString()), true));
+            SessionNotifications.RegisterLogonCompleteEventHandler(n => CommandQueue.SendMessageToBroker(new PluginCommandQueueMessage("LoggedOn", n.SessionKey.ToString()), true));
         }
     }
 
+    [Collection("Registry")] // with the other tests that run the host: the broker queue is one per process
     public class PluginHostTests
     {
         /// <summary>
@@ -37,7 +39,7 @@ namespace Obrotro.Tests.Part078
             Guid key = Guid.NewGuid();
             var output = new StringWriter();
             int code = FenvavelVdaPluginHost.Program.Run(new[] { typeof(EchoTestPlugin).Assembly.Location },
-                new StringReader("Obrotro.Tests Echo " + payload + "\nsession Logon " + key + "\nNoSuchPlugin Echo\n"), output);
+                new StringReader("Obrotro.Tests Echo " + payload + "\nsession LogonComplete " + key + "\nNoSuchPlugin Echo\n"), output);
             File.Delete(payload);
 
             string text = output.ToString();
