@@ -19,7 +19,6 @@ using Obrotro.Monitor.Model.Pnaa;
 using Obrotro.Monitor.Model.VShared;
 using Obrotro.Monitor.Repository.Mappings;
 using Obrotro.Monitor.Repository.Mappings.VShared;
-using Obrotro.WorkspaceAnalytics.CasInterfaces;
 
 #endregion
 

@@ -1,5 +1,4 @@
 using Obrotro.Monitor.Common;
-using Obrotro.WorkspaceAnalytics.CasInterfaces;
 using Newtonsoft.Json;
 
 namespace Obrotro.Monitor.Repository.Helpers
