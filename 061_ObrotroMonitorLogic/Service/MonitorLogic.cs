@@ -4,14 +4,18 @@ namespace Obrotro.Monitor.Service
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Monitor.Logic;
     using Obrotro.Monitor.Pipeline;
+    using Obrotro.Monitor.Pipeline.Providers;
 
     /// <summary>
     /// The Monitor service's core logic for a single site: on Initialize it takes the site-service leases and
-    /// builds and starts the pipelines of its configuration's unity section; Terminate stops them.
+    /// builds and starts the pipelines of its configuration's unity section and starts the workers; Terminate stops
+    /// them. 064's poll workers and 082's workers are not built (see the README's parts list).
     /// </summary>
     public sealed class MonitorLogic : ServiceCoreLogic
     {
         private PipelineManager _pipelines;
+
+        private AsyncNameResolutionWorker _nameResolution;
 
         public override void Initialize()
         {
@@ -30,11 +34,19 @@ namespace Obrotro.Monitor.Service
             _pipelines = new PipelineManager();
             _pipelines.Setup();
             _pipelines.Start();
+            _nameResolution = new AsyncNameResolutionWorker();
+            _nameResolution.StartWorker();
             TypeResolver<IMonitorEvents>.Instance.RaiseMonitorInitialized();
         }
 
         public override void Terminate()
         {
+            if (_nameResolution != null)
+            {
+                _nameResolution.StopWorker();
+                _nameResolution = null;
+            }
+
             if (_pipelines != null)
             {
                 _pipelines.Dispose();
