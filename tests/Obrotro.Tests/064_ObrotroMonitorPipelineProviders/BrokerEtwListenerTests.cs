@@ -56,6 +56,7 @@ namespace Obrotro.Tests.Part064
         private static void Listen()
         {
             string work = (string)AppDomain.CurrentDomain.GetData("work");
+            string eventLogType = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE"); // the process's, for the other tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + work);
             TypeResolver<IMonitorEvents>.Instance = new MonitorEvents(new EventLogSettings().GetRegistry(), null);
             var errors = new List<string>();
@@ -66,6 +67,7 @@ namespace Obrotro.Tests.Part064
                 listener.StopListener();
             }
 
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", eventLogType);
             AppDomain.CurrentDomain.SetData("errors", string.Join("\n", errors));
         }
     }
