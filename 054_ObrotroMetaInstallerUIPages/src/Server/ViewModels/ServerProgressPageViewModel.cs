@@ -27,13 +27,13 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
 
         public override void CancelAction(ICollection<IInstallableComponentGroup> componentGroups)
         {
-            if (InstallationEnvironment.InstallationMode != InstallMode.Installation)
+            if (InstallationEnvironment.InstallationMode != InstallMode.Install)
             {
                 return;
             }
 
             // Cancel is refused while groups are already being removed, and Canceled is cleared.
-            if (CurrentComponentGroupAction == GroupAction.Remove)
+            if (CurrentComponentGroupAction == GroupAction.Removing)
             {
                 Canceled = false;
                 return;
@@ -63,7 +63,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
                 Result = InstallResult.Aborted;
             }
 
-            InstallationEnvironment.InstallationMode = InstallMode.Installation;
+            InstallationEnvironment.InstallationMode = InstallMode.Install;
         }
 
         public override void AllGroupActionsFinished()
