@@ -6,7 +6,7 @@ using Obrotro.Fma.Sdk.ServiceCore.Common;
 
 namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 {
-    public abstract class DalWrapper : ITaskDalWrapper
+    public abstract class DalWrapper : ITaskDalWrapper, IDalWrapper
     {
         private readonly ICommonCmdletsDal dal;
         
@@ -18,6 +18,11 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         protected DalWrapper()
         {
             dal = Sdk.Utilities.TypeResolver<ICommonCmdletsDal>.Instance;
+        }
+
+        protected T InvokeDalWithErrorHandling<T>(ref ReturnRecord returnRecord, Func<T> operation, T fallback)
+        {
+            return ((ISqlOperations)dal).InvokeDalWithErrorHandling(out returnRecord, operation, fallback);
         }
         
         public ReturnRecord CommonGetLogic(string operationName, IDictionary<string, object> arguments, string groupByProperty, Guid[] gettableScopeIds, int skip, int maximumResultCount, bool returnTotalAvailableResultCount, out int totalAvailableResultCount, out object[] records)

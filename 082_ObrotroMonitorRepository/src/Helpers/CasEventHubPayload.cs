@@ -1,13 +1,14 @@
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.DataModel;
-using Obrotro.Monitor.Interfaces;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.WorkspaceAnalytics.CasConfigClient;
 using Obrotro.WorkspaceAnalytics.CasInterfaces;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
+using Unity.Resolution;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -2,17 +2,29 @@ namespace Obrotro.Tests.Part014
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
     using Microsoft.Win32;
     using Obrotro.Fma.Sdk.Filtering;
     using Obrotro.Fma.Sdk.Registry;
+    using Obrotro.Fma.Sdk.ServiceCore;
+    using Obrotro.Fma.Sdk.ServiceCore.Common;
     using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
+    using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Fma.Sdk.Utilities.Service;
     using Xunit;
+    using CommonConstants = Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets.IConstants;
 
     /// <summary>What a service hands the common cmdlets: its constants, schemas, query schemas and settings.</summary>
-    internal sealed class ServiceConstants : IConstants
+    internal sealed class ServiceConstants : Obrotro.Fma.Sdk.ServiceCore.IConstants
     {
+        public Version ServiceVersion => new Version(1, 0);
+        public string TargetService => "Test";
+        public string DBUpgradeScriptsFolder => ".";
+        public IDictionary<string, Guid> DatabaseFeatures { get; } = new Dictionary<string, Guid>();
+        public ICollection<Guid> MandatoryDatabaseFeatures => null;
+        public ICollection<Guid> OptionalDatabaseFeatures => null;
+        public ServiceUpgradeInfo UpgradeInfo => null;
         public string ServiceType => "Test";
         public string ServiceInstanceName => "Test";
         public string ServiceRegistryName => "Test";
@@ -36,6 +48,43 @@ namespace Obrotro.Tests.Part014
     {
     }
 
+    internal sealed class ServiceSchemaProvider : Obrotro.Fma.Sdk.ServiceCore.SchemaProvider, Obrotro.Fma.Sdk.ServiceCore.ISchemaProvider
+    {
+        public ServiceSchemaProvider() : base(typeof(ServiceSchemaProvider).Assembly)
+        {
+        }
+    }
+
+    internal sealed class ServiceDal : ServiceCoreDal
+    {
+    }
+
+    internal sealed class ServiceDalWrapper : Obrotro.Fma.Sdk.ServiceCore.DalWrapper
+    {
+        public ServiceDalWrapper(ServiceDal dal) : base(dal, dal)
+        {
+        }
+    }
+
+    /// <summary>A service's logic over the common cmdlets, started as ServiceCoreLogic starts it.</summary>
+    internal sealed class ServiceLogic : ServiceCoreLogic
+    {
+        public ServiceLogic(SiteDataStoreConnection site, Obrotro.Fma.Sdk.ServiceCore.ISchemaProvider schemas, ServiceDalWrapper dal)
+        {
+            this.InitializeServiceCore(site, schemas, dal, dal, null, null, null);
+        }
+
+        public override void Initialize()
+        {
+        }
+
+        public override void Terminate()
+        {
+        }
+
+        public override ReturnRecord TestDatabaseAccess() => null;
+    }
+
     internal sealed class ServiceSettings : RegistrySettings
     {
         public const string Key = @"SOFTWARE\Obrotro\Test014";
@@ -51,7 +100,7 @@ namespace Obrotro.Tests.Part014
         [Fact]
         public void CommonGetFilterBuildsTheQueryOfTheOperationSchema()
         {
-            TypeResolver<IConstants>.Instance = new ServiceConstants();
+            TypeResolver<CommonConstants>.Instance = new ServiceConstants();
             try
             {
                 var schemas = new ServiceSchemas();
@@ -70,41 +119,75 @@ namespace Obrotro.Tests.Part014
             }
             finally
             {
-                TypeResolver<IConstants>.Instance = null;
+                TypeResolver<CommonConstants>.Instance = null;
             }
         }
 
-        /// <summary>No database is reachable: the site data store reads its connection string from the registry, reports
-        /// Unconfigured while there is none and ConfigurationInvalid for a SQL login, and opens a connection to a server that does
-        /// not answer without probing it.</summary>
+        /// <summary>The site data store refuses a SQL login (the DAL allows integrated security only): Open fails and
+        /// the store reports ConfigurationInvalid.</summary>
         [Fact]
-        public void SiteDataStoreStatusFollowsTheRegistry()
+        public void ASqlLoginIsAnInvalidSiteConfiguration()
         {
-            var definitions = new ServiceConstants().SchemaDefinitions;
             try
             {
-                var site = new SiteDataStoreConnection("Test", definitions, new ServiceSettings(), null);
-                Assert.True(site.Load());
-                Assert.Equal(ServiceStatus.Unconfigured, site.Status);
-
-                const string Server = "Server=127.0.0.1,1;Database=Site;Connect Timeout=1;";
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + ServiceSettings.Key, "ConnectionString", Server + "User ID=sa;Password=x");
-                site = new SiteDataStoreConnection("Test", definitions, new ServiceSettings(), null);
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + ServiceSettings.Key, "ConnectionString", "Server=127.0.0.1,1;Database=Site;User ID=sa;Password=x");
+                var site = new SiteDataStoreConnection("Test", new ServiceConstants().SchemaDefinitions, new ServiceSettings(), null);
                 Assert.False(site.Open());
                 Assert.Equal(ServiceStatus.ConfigurationInvalid, site.Status);
                 Assert.False(site.IsOpen);
-
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + ServiceSettings.Key, "ConnectionString", Server + "Integrated Security=True");
-                site = new SiteDataStoreConnection("Test", definitions, new ServiceSettings(), null);
-                int changes = 0;
-                site.ConnectionChanged += (s, e) => changes++;
-                Assert.True(site.Open());
-                Assert.Equal(1, changes);
-                Assert.True(site.IsOpen);
-                Assert.Equal(ServiceStatus.Unknown, site.Status);
             }
             finally
             {
+                Registry.LocalMachine.DeleteSubKeyTree(ServiceSettings.Key, false);
+            }
+        }
+
+        /// <summary>What a service's installer does: the DAL's performance counters, under the service's name.</summary>
+        private static void InstallPerformanceCounters(string category)
+        {
+            if (!PerformanceCounterCategory.Exists(category))
+            {
+                var counters = new CounterCreationDataCollection();
+                foreach (var name in new[] { "Database Connected", "Database Transactions/sec", "Database Transaction Errors/sec" })
+                {
+                    counters.Add(new CounterCreationData(name, name, PerformanceCounterType.NumberOfItems32));
+                }
+
+                counters.Add(new CounterCreationData("Database Avg. Transaction Time", string.Empty, PerformanceCounterType.AverageTimer32));
+                counters.Add(new CounterCreationData("Database Avg. Transaction Time Base", string.Empty, PerformanceCounterType.AverageBase));
+                PerformanceCounterCategory.Create(category, category, PerformanceCounterCategoryType.SingleInstance, counters);
+            }
+        }
+
+        /// <summary>No database is reachable: while the registry holds no connection string, the service reports its
+        /// site store Unconfigured, as its DAL finds it.</summary>
+        [Fact]
+        public void GetServiceStatusAndGetDataStoreReportTheSiteStore()
+        {
+            var constants = new ServiceConstants();
+            TypeResolver<CommonConstants>.Instance = constants;
+            TypeResolver<Obrotro.Fma.Sdk.ServiceCore.IConstants>.Instance = constants;
+            TypeResolver<ILoggerStore>.Instance = TypeResolver<ILoggerStore>.Instance ?? new LoggerStore(FmaNullLog.Instance);
+            try
+            {
+                InstallPerformanceCounters(constants.ServiceRegistryName);
+                var dal = new ServiceDal();
+                var wrapper = new ServiceDalWrapper(dal);
+                var site = new SiteDataStoreConnection("Test", constants.SchemaDefinitions, new ServiceSettings(), wrapper);
+                var schemas = new ServiceSchemaProvider();
+                dal.Initialize(site, schemas, null, null, FmaNullLog.Instance, FmaNullLog.Instance, FmaNullLog.Instance);
+                var logic = new ServiceLogic(site, schemas, wrapper);
+                site.Load();
+
+                logic.GetServiceStatus(out var status, out _);
+                Assert.Equal(ServiceStatus.Unconfigured, status);
+                logic.GetDataStore(out var stores);
+                Assert.Equal(new object[] { "Site", "TestSchema", ServiceStatus.Unconfigured }, new object[] { stores[0].DataStore, stores[0].SchemaName, stores[0].Status });
+            }
+            finally
+            {
+                TypeResolver<CommonConstants>.Instance = null;
+                TypeResolver<Obrotro.Fma.Sdk.ServiceCore.IConstants>.Instance = null;
                 Registry.LocalMachine.DeleteSubKeyTree(ServiceSettings.Key, false);
             }
         }

@@ -8,8 +8,6 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using Obrotro.AppLibrary.ObjectModel;
-using Obrotro.AppLibrary.ObjectModel.Application;
 using Microsoft.Win32;
 using String = System.String;
 
@@ -54,12 +52,12 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager {
     /// <summary>
     /// An enum that indicates the versioning criteria wrt the required appv version for certain powershell versions/cmdlets.
     /// </summary>
-    public enum AppVVersionCheckCriteria { OnlyMajor, Exact, LesserThan, GreaterThan }
+    public enum AppVVersionCheckCriteria { OnlyMajor, Exact, LesserThan, GreaterThan, AtLeastSP1, MinVersionOnly }
 
     [Flags]
     public enum ProfileValues { NoInterface = 0x0001 }
 
-    public enum HashType { SHA1 = 20, SHA2 = 32, None = 0 }
+    public enum HashType { SHA1 = 20, SHA2 = 32, None = 0, md5_trunc16 = 16 }
 
     public enum HashEncodingType { UNICODE = 0, BASE64 = 1 }
 

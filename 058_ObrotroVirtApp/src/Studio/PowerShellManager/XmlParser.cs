@@ -286,54 +286,50 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                     && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_PROGRAM_FILESX86));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_PROGRAM_FILESX86));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if ((match.Groups[2].Value.Equals("ProgramFiles", StringComparison.OrdinalIgnoreCase) || match.Groups[2].Value.Equals("ProgramFilesX64", StringComparison.OrdinalIgnoreCase))
                         && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_PROGRAM_FILES));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_PROGRAM_FILES));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if (match.Groups[2].Value.Equals("System", StringComparison.OrdinalIgnoreCase)
                         && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_SYSTEM));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_SYSTEM));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if (match.Groups[2].Value.Equals("SystemX86", StringComparison.OrdinalIgnoreCase)
                         && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_SYSTEMX86));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_SYSTEMX86));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if ((match.Groups[2].Value.Equals("ProgramFilesCommon", StringComparison.OrdinalIgnoreCase) ||
                             match.Groups[2].Value.Equals("ProgramFilesCommonX64", StringComparison.OrdinalIgnoreCase)) && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_PROGRAM_FILES_COMMON));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_PROGRAM_FILES_COMMON));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if (match.Groups[2].Value.Equals("ProgramFilesCommonX86", StringComparison.OrdinalIgnoreCase)
                    && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_PROGRAM_FILES_COMMONX86));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_PROGRAM_FILES_COMMONX86));
                     appvOutput.Append(match.Groups[3].Value);
                 }
 
-                // This test starts a new if chain instead of continuing the one above. So after a
-                // local-folder token matched above, execution still reaches the final else, which
-                // appends group 3 a second time. For example, a local ProgramFiles path ends up
-                // with its remainder duplicated.
-                if (match.Groups[2].Value.Equals("AppData", StringComparison.OrdinalIgnoreCase)
+                else if (match.Groups[2].Value.Equals("AppData", StringComparison.OrdinalIgnoreCase)
                    && !targetInPackage)
                 {
                     appvOutput.Length = 0;
-                    appvOutput.Append(NativeMethods.GetSystemPath(CsidlFlags.CSIDL_APPDATA));
+                    appvOutput.Append(NativeMethods.GetSystemPath(SpecialFolderCSIDL.CSIDL_APPDATA));
                     appvOutput.Append(match.Groups[3].Value);
                 }
                 else if (!match.Groups[2].Value.Equals("AppVPackageRoot", StringComparison.OrdinalIgnoreCase) & targetInPackage)
