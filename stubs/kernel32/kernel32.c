@@ -1,5 +1,5 @@
-/* Stand-in for LoadLibrary, GetProcAddress, SetErrorMode, GetCurrentThreadId, GetVersionEx and GetNativeSystemInfo
-   of kernel32.dll, which this host lacks: the first two do the same work with dlopen and dlsym; there are no error
+/* Stand-in for LoadLibrary, GetProcAddress, SetErrorMode, GetCurrentThreadId, GetVersionEx, GetNativeSystemInfo and
+   GetConsoleProcessList of kernel32.dll, which this host lacks: the first two do the same work with dlopen and dlsym; there are no error
    dialogs to turn off here, so SetErrorMode only keeps the mode (each call stores it and returns the last);
    GetCurrentThreadId is the calling thread's id from the kernel.
    Built by kernel32.csproj into libkernel32.so; a program maps "Kernel32.dll" to it
@@ -40,3 +40,12 @@ void GetNativeSystemInfo(unsigned short *system_info)
 }
 
 unsigned int GetCurrentThreadId(void) { return (unsigned int)syscall(SYS_gettid); }
+
+/* GetConsoleProcessList: this host has no console sessions to share, so the list is this process alone, as the call
+   gives for a process attached to a console of its own: its id is stored when there is room, and the count is 1. */
+unsigned int GetConsoleProcessList(unsigned int *process_list, unsigned int process_count)
+{
+    if (process_count >= 1)
+        process_list[0] = (unsigned int)getpid();
+    return 1;
+}

@@ -40,7 +40,6 @@ namespace Obrotro.MetaInstaller.Analytics
                         InstallMode = InstallationEnvironment.InstallationMode.ToString(),
                         UIMode = InstallationEnvironment.UserPrefs.UIMode.ToString(),
                         MasterImage = InstallationEnvironment.UserPrefs.MasterImage,
-                        OSVersion = InstallationEnvironment.OSVersion.ToString(),
                         Language = CultureInfo.CurrentUICulture.Name
                     };
                     Save();
@@ -141,6 +140,9 @@ namespace Obrotro.MetaInstaller.Analytics
                     }
 
                     session.SessionEnd = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
+
+                    // Read at the end: the OS is worked out once, and /DISABLEOSCHECK is parsed after the session starts.
+                    session.OSVersion = InstallationEnvironment.OSVersion.ToString();
                     session.InstallResult = result.ToString("G");
                     Save();
                     PkgEventsList.Save(Path.Combine(SessionFolder, "msi_events_" + Name + ".json"));
