@@ -126,10 +126,27 @@ namespace Obrotro.Tests.Part008
         [DllImport("libX11.so.6")]
         private static extern int XCloseDisplay(IntPtr display);
 
+        private delegate int XErrorHandler(IntPtr display, IntPtr error);
+
+        // A window that closes between the listing and the name query is an X error, which by default ends the process.
+        private static readonly XErrorHandler IgnoreErrors = (display, error) => 0;
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XSetErrorHandler(XErrorHandler handler);
+
+        [DllImport("libX11.so.6", EntryPoint = "XSetErrorHandler")]
+        private static extern IntPtr XRestoreErrorHandler(IntPtr handler);
+
         /// <summary>The names of the top-level windows on the display.</summary>
         private static string[] WindowNames(string display)
         {
             IntPtr x = XOpenDisplay(display);
+            if (x == IntPtr.Zero)
+            {
+                return new string[0];
+            }
+
+            IntPtr previous = XSetErrorHandler(IgnoreErrors);
             try
             {
                 XQueryTree(x, XDefaultRootWindow(x), out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
@@ -140,6 +157,7 @@ namespace Obrotro.Tests.Part008
             finally
             {
                 XCloseDisplay(x);
+                XRestoreErrorHandler(previous);
             }
         }
 
