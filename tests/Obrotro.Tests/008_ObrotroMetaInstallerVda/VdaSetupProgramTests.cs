@@ -171,14 +171,18 @@ namespace Obrotro.Tests.Part008
                 try
                 {
                     Assert.True(SpinWait.SpinUntil(() => File.Exists("/tmp/.X11-unix/X" + display.Substring(1)), 10000));
-                    var start = new ProcessStartInfo("mono", Exe + "/DISABLEOSCHECK /HELP") { UseShellExecute = false };
+                    var start = new ProcessStartInfo("mono", Exe + "/DISABLEOSCHECK /HELP") { UseShellExecute = false, RedirectStandardOutput = true };
                     start.EnvironmentVariables["DISPLAY"] = display;
                     start.EnvironmentVariables["TMPDIR"] = VdaSetup.Work;
                     using (var setup = Process.Start(start))
                     {
                         bool shown = SpinWait.SpinUntil(() => WindowNames(display).Contains("ShowHelp"), 30000);
                         bool waiting = !setup.HasExited;
-                        setup.Kill();
+                        if (waiting)
+                        {
+                            setup.Kill();
+                        }
+
                         Assert.True(shown && waiting);
                     }
                 }
