@@ -141,11 +141,6 @@ namespace Obrotro.Tests.Part008
         private static string[] WindowNames(string display)
         {
             IntPtr x = XOpenDisplay(display);
-            if (x == IntPtr.Zero)
-            {
-                return new string[0];
-            }
-
             IntPtr previous = XSetErrorHandler(IgnoreErrors);
             try
             {
@@ -164,13 +159,13 @@ namespace Obrotro.Tests.Part008
         [Fact]
         public void Help_ShowsTheHelpDialog()
         {
-            // An Xvfb of this test; the dialog is looked for among its windows, then the setup program is ended.
-            string display = ":" + (500 + new Random().Next(400));
-            using (var xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -nolisten tcp") { UseShellExecute = false, RedirectStandardError = true }))
+            // An Xvfb of this test (it picks a free display and prints its number once it answers); the dialog is
+            // looked for among its windows, then the setup program is ended.
+            using (var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -noreset") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {
                 try
                 {
-                    Assert.True(SpinWait.SpinUntil(() => File.Exists("/tmp/.X11-unix/X" + display.Substring(1)), 10000));
+                    string display = ":" + xvfb.StandardOutput.ReadLine();
                     var start = new ProcessStartInfo("mono", Exe + "/DISABLEOSCHECK /HELP") { UseShellExecute = false, RedirectStandardOutput = true };
                     start.EnvironmentVariables["DISPLAY"] = display;
                     start.EnvironmentVariables["TMPDIR"] = VdaSetup.Work;
@@ -188,7 +183,8 @@ namespace Obrotro.Tests.Part008
                 }
                 finally
                 {
-                    xvfb.Kill();
+                    // Ended with SIGTERM, so that it removes its socket and lock file.
+                    Process.Start("kill", xvfb.Id.ToString()).WaitForExit();
                 }
             }
         }
