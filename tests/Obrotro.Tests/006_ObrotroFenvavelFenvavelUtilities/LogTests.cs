@@ -5,6 +5,7 @@ namespace Obrotro.Tests.Part006
     using Obrotro.Fenvavel.FenvavelUtilities;
     using Xunit;
 
+    [Collection("Registry")] // with 002, whose broker agent writes through the same static Log
     public class LogTests
     {
         /// <summary>

@@ -13,6 +13,7 @@ namespace Obrotro.Tests.Part047
     /// Runs MSILogAnalyzer.exe under mono in a temp folder, with its config pointing the outside
     /// services at this machine.
     /// </summary>
+    [Collection("VdaSetup")] // with 081's run of the analyzer in this process
     public class MSILogAnalyzerTests
     {
         private const string Closed = "http://127.0.0.1:1/";

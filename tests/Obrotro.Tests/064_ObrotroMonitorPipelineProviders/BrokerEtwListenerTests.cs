@@ -14,6 +14,7 @@ namespace Obrotro.Tests.Part064
     /// The broker's operational events, read through the event-log stand-in from the file that the appSettings key of
     /// the broker channel names, with the Monitor's events written to Mono's local event log.
     /// </summary>
+    [Collection("EventLog")] // it points MONO_EVENTLOG_TYPE at its own store for the process
     public class BrokerEtwListenerTests
     {
         private const string LogOn = "2\t{0}\tdatetime:2026-12-13T10:00:00.0000000Z\tguid:6f1c2a3e-0000-4000-8000-000000000001\tstring:S-1-5-21-1-2-3-1001"

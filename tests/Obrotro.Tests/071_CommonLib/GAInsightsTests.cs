@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Obrotro.Tests.Part071
 {
+    [Collection("Registry")] // it runs the collector in an AppDomain of its own
     public class GAInsightsTests
     {
         [Fact]
