@@ -132,25 +132,38 @@ namespace Obrotro.Tests.Part043
         }
 
         /// <summary>
-        /// The broker's registration and session-validation notifications, through the plug-in host, reach
-        /// VdaSessionEventListener and set CommandQueueSink's registration and validation time.
+        /// The broker's registration, session-validation and logon notifications, through the plug-in host, reach
+        /// VdaSessionEventListener and set CommandQueueSink's registration and validation time; the logon of a
+        /// prepared session with its ICA session details starts the event-log watcher (an empty log here).
         /// </summary>
         [Fact]
         public void SessionEventsThroughTheHost_ReachTheListenerAndTheSink()
         {
             Guid key = Guid.NewGuid();
+            const string Sessions = @"Software\Obrotro\ICA\Session";
+            using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Sessions + @"\CtxSessions")) k.SetValue("{" + key + "}", "919");
+            using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Sessions + @"\919\Connection")) k.SetValue("UserSid", "S-1-5-21-919");
             using (var trace = new TraceLines())
             using (var plugin = new MonitorVdaPlugin())
             {
-                plugin.StartPlugin();
-                CommandQueueSink.VdaRegistered = false;
-                // The host plays the broker only: the assembly it loads has no plug-in of its own.
-                FenvavelVdaPluginHost.Program.Run(new[] { typeof(Obrotro.Monitor.VdaPlugin.VdaCommands.VdaHotfixData).Assembly.Location },
-                    new StringReader("registration Registered\nvalidate " + key + " Allow true\n"), new StringWriter());
+                try
+                {
+                    plugin.StartPlugin();
+                    CommandQueueSink.VdaRegistered = false;
+                    // The host plays the broker only: the assembly it loads has no plug-in of its own.
+                    FenvavelVdaPluginHost.Program.Run(new[] { typeof(Obrotro.Monitor.VdaPlugin.VdaCommands.VdaHotfixData).Assembly.Location },
+                        new StringReader("registration Registered\nvalidate " + key + " Allow true\nprepare " + key + " false DOM user token true\nsession Logon " + key + "\n"), new StringWriter());
 
-                Assert.True(CommandQueueSink.VdaRegistered);
-                Assert.True(CommandQueueSink.SessionValidationTimestamp[key].Item2);
-                Assert.True(trace.WaitFor("OnVdaRegistration: [RegistrationEvent=Registered]"));
+                    Assert.True(CommandQueueSink.VdaRegistered);
+                    Assert.True(CommandQueueSink.SessionValidationTimestamp[key].Item2);
+                    Assert.True(trace.WaitFor("OnVdaRegistration: [RegistrationEvent=Registered]", "OnLogon: [SessionKey=" + key + "]",
+                        "Enabling Log watcher", "Skipped removing sessionId " + key));
+                }
+                finally
+                {
+                    using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Sessions + @"\CtxSessions", true)) k.DeleteValue("{" + key + "}");
+                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Sessions + @"\919");
+                }
             }
         }
     }
