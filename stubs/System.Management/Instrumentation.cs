@@ -44,8 +44,7 @@ namespace System.Management.Instrumentation
         public override void Uninstall(IDictionary savedState)
         {
             base.Uninstall(savedState);
-            foreach (var type in Instrumentation.ClassesOf(GetType().Assembly))
-                WmiRepository.Unregister(type);
+            Instrumentation.UnregisterAssembly(GetType().Assembly);
         }
     }
 
@@ -93,6 +92,17 @@ namespace System.Management.Instrumentation
                 if (registered.Add(assembly))
                     foreach (var type in ClassesOf(assembly))
                         WmiRepository.Register(type);
+        }
+
+        /// <summary>The schema is taken out on the assembly's uninstall; its next install or use enters it again.</summary>
+        internal static void UnregisterAssembly(Assembly assembly)
+        {
+            lock (registered)
+            {
+                registered.Remove(assembly);
+                foreach (var type in ClassesOf(assembly))
+                    WmiRepository.Unregister(type);
+            }
         }
     }
 

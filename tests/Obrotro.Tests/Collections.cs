@@ -16,4 +16,18 @@ namespace Obrotro.Tests
     public class EventLogCollection
     {
     }
+
+    /// <summary>
+    /// Tests that start programs and wait for them (the AppDisk tools, the web proxy with its SOCKS server) run after
+    /// the parallel ones too: while those start their own programs, such a wait here took over a minute.
+    /// </summary>
+    [CollectionDefinition("AppDisk programs", DisableParallelization = true)]
+    public class AppDiskProgramsCollection
+    {
+    }
+
+    [CollectionDefinition("HdxWebProxy registry", DisableParallelization = true)]
+    public class HdxWebProxyCollection
+    {
+    }
 }

@@ -183,7 +183,7 @@ namespace Obrotro.Tests.Part001
             Assert.EndsWith("from 127.0.0.1", browse(port, false));
             setPolicy("http://127.0.0.1:" + m_socksPort);
             string answer = "";
-            for (var wait = Stopwatch.StartNew(); wait.ElapsedMilliseconds < 5000 && !answer.EndsWith("from 127.0.0.2"); Thread.Sleep(200))
+            for (var wait = Stopwatch.StartNew(); wait.ElapsedMilliseconds < 20000 && !answer.EndsWith("from 127.0.0.2"); Thread.Sleep(200))
             {
                 answer = browse(port, false);
             }

@@ -9,6 +9,7 @@ namespace Obrotro.Tests.Part056
     using Obrotro.Euem.Sems.Library.MetricsPublishing;
     using Obrotro.Euem.Sems.Plugins;
     using Obrotro.Euem.Sems.Plugins.Support;
+    using Obrotro.Euem.Sems.Plugins.Wmi;
     using Xunit;
 
     [Collection("Registry")]
@@ -17,14 +18,16 @@ namespace Obrotro.Tests.Part056
         /// <summary>
         /// The installed plug-in, loaded by the host, sets session 31's instances from a RoundTrip and a
         /// ClientStartup event (a null or negative duration is stored as 0), read back by WQL, and fires
-        /// Obrotro_Euem_Updated for each; the session's termination removes them. Uninstalling deletes the plug-in's key. The installer opens SOFTWARE
+        /// Obrotro_Euem_Updated for each; the session's termination removes them. Installed as installutil installs the assembly (the WMI schema, then the plug-in's key); uninstalling deletes the key. The installer opens SOFTWARE
         /// read-only, so SOFTWARE\Obrotro must be there, as the product's other packages leave it.
         /// </summary>
         [Fact]
         public void EventsSetTheSessionsWmiInstances()
         {
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Obrotro").Dispose();
+            var schema = new OldInstaller();
             var installer = new WmiPluginInstaller();
+            schema.Install(new Hashtable());
             installer.Install(new Hashtable());
             string output;
             try
@@ -43,6 +46,7 @@ namespace Obrotro.Tests.Part056
             finally
             {
                 installer.Uninstall(null);
+                schema.Uninstall(null);
             }
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrotro\Euem\Plugins\WmiPlugin"));
             Assert.Equal(new[]
@@ -58,6 +62,7 @@ namespace Obrotro.Tests.Part056
         [Fact]
         public void DisposeUnregistersTheHandlers()
         {
+            new OldInstaller().Install(new Hashtable());
             var publisher = new SemsMetricsPublisher();
             var plugin = new WmiPlugin();
             plugin.Initialize(publisher, null);
