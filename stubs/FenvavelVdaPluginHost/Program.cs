@@ -55,7 +55,8 @@ namespace FenvavelVdaPluginHost
             }
             var queue = CommandQueue.m_PluginToBrokerCommandQueue;
             bool ended = false;
-            var drainer = new Thread(() => { while (queue.m_MessageQueuedEvent.WaitOne() && !ended) Drain(output); }) { IsBackground = true };
+            // "ended" is read before each wait too: a Drain that was running when the end was signalled resets the event.
+            var drainer = new Thread(() => { while (!ended && queue.m_MessageQueuedEvent.WaitOne() && !ended) Drain(output); }) { IsBackground = true };
             drainer.Start();
             string line;
             while ((line = input.ReadLine()) != null)
