@@ -132,11 +132,11 @@ namespace Obrotro.Monitor.HotfixInventory
                         // burst of changes produces a single broadcast.
                         if (_broadcastPending != null)
                         {
-                            // kill off the broadcast pending
-                            _broadcastPending.Unregister(_broadcasterCancellationEvent);
+                            // kill off the broadcast pending. Unregister is given no handle to signal:
+                            // it signals the one it is given, possibly only once the new wait below is
+                            // registered, and this event would then cancel that wait too.
+                            _broadcastPending.Unregister(null);
                             _broadcastPending = null;
-                            // Reset after unregistering so the new wait below starts from an
-                            // unsignalled event and runs to its timeout.
                             _broadcasterCancellationEvent.Reset();
                             TraceMsg("Previously queued broadcast of change cancelled");
                         }

@@ -1,11 +1,14 @@
 // Stand-in for System.Management.ManagementEventWatcher with WMI's registry event provider:
 // RegistryValueChangeEvent (Hive, KeyPath, ValueName) and RegistryKeyChangeEvent (Hive, KeyPath), raised
-// when Mono's registry changes, found by polling it; and the event classes of WMI.NET 1.0 providers, fired in
+// when Mono's registry changes, found by polling the key's file; and the event classes of WMI.NET 1.0 providers, fired in
 // this process (System.Management.Instrumentation.Instrumentation.Fire). Other event classes are not served
 // ("Invalid class").
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml;
 using Microsoft.Win32;
 
 namespace System.Management
@@ -76,18 +79,33 @@ namespace System.Management
                 throw new ManagementException(ManagementStatus.InvalidClass);
             var q = WqlSelect.Parse(Query.QueryString);
             string hiveName = q.Condition("Hive"), keyPath = q.Condition("KeyPath"), valueName = q.Condition("ValueName");
-            RegistryKey hive = hiveName == "HKEY_LOCAL_MACHINE" ? Registry.LocalMachine : hiveName == "HKEY_USERS" ? Registry.Users : null;
+            string hive = hiveName == "HKEY_LOCAL_MACHINE" ? "LocalMachine" : hiveName == "HKEY_USERS" ? "Users" : null;
             if (hive == null || keyPath == null || (valueEvent && valueName == null))
                 throw new ManagementException(ManagementStatus.InvalidQuery);
             Stop();
+            string folder = Path.Combine(HiveFolder(hive), keyPath.Replace('\\', '/').Trim('/').ToLowerInvariant());
+            // Mono serves a key that the process holds open from the copy it read first, and closing any handle on
+            // the key drops that copy (the other handles then read no values). So the key is polled in its file, and
+            // only when it has changed is a handle opened and closed, so that the handlers, which open the key again,
+            // read it as it is now; one watcher of the process does this at a time.
             Func<string> read = () =>
             {
-                using (var key = hive.OpenSubKey(keyPath))
+                if (!Directory.Exists(folder))
+                    return null;
+                string file = Path.Combine(folder, "values.xml");
+                if (!File.Exists(file))
+                    return "";
+                try
                 {
-                    if (key == null)
-                        return null;
-                    var names = valueEvent ? new[] { valueName } : key.GetValueNames().OrderBy(n => n).ToArray();
-                    return string.Join("\n", names.Select(n => n + "=" + Text(key.GetValue(n, null, RegistryValueOptions.DoNotExpandEnvironmentNames))));
+                    var document = new XmlDocument();
+                    document.Load(file);
+                    return string.Join("\n", document.SelectNodes("/values/value").Cast<XmlElement>()
+                        .Where(v => !valueEvent || v.GetAttribute("name").Equals(valueName, StringComparison.OrdinalIgnoreCase))
+                        .Select(v => v.OuterXml).OrderBy(v => v, StringComparer.Ordinal));
+                }
+                catch (Exception e) when (e is IOException || e is XmlException)
+                {
+                    return last; // being written: read again at the next poll
                 }
             };
             last = read();
@@ -103,12 +121,29 @@ namespace System.Management
                 if (valueEvent)
                     e.properties.Add("ValueName", valueName);
                 e.properties.Add("TIME_CREATED", (ulong)DateTime.UtcNow.ToFileTimeUtc());
-                EventArrived?.Invoke(this, new EventArrivedEventArgs(e));
+                lock (Registries)
+                {
+                    using ((hive == "Users" ? Registry.Users : Registry.LocalMachine).OpenSubKey(keyPath))
+                    {
+                    }
+                    EventArrived?.Invoke(this, new EventArrivedEventArgs(e));
+                }
             }, null, PollMilliseconds, PollMilliseconds);
         }
 
-        static string Text(object value) =>
-            value is Array a ? string.Join(",", a.Cast<object>()) : value == null ? "\0" : value.GetType().Name + ":" + value;
+        static readonly object Registries = new object();
+
+        [DllImport("libc")]
+        static extern int access(string path, int mode);
+
+        /// <summary>Where Mono keeps a hive: the machine's folder ($MONO_REGISTRY_PATH, else /etc/mono/registry) when it
+        /// may write there, else ~/.mono/registry.</summary>
+        static string HiveFolder(string hive)
+        {
+            string machine = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry";
+            return access(machine, 2) == 0 ? Path.Combine(machine, hive)
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "registry", hive);
+        }
 
         public void Stop()
         {

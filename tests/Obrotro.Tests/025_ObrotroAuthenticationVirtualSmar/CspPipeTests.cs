@@ -35,6 +35,28 @@ namespace Obrotro.Tests.Part025
             }
         }
 
+        /// <summary>
+        /// Sends a request that asks for consent. Under Mono the prompt's constructor fails now and then: its picture box
+        /// starts a second image load while the first still runs ("WebClient does not support concurrent I/O
+        /// operations"). The request is then dropped with no prompt shown, and it is sent again.
+        /// </summary>
+        static NamedPipeMessage SendForConsent(NamedPipeMessage message)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                int before = Volatile.Read(ref prompts);
+                try
+                {
+                    return Send(message);
+                }
+                catch (IOException) when (attempt < 2 && Volatile.Read(ref prompts) == before)
+                {
+                }
+            }
+        }
+
+        static int prompts;
+
         [DllImport("libc")]
         static extern int setenv(string name, string value, int overwrite);
 
@@ -60,24 +82,22 @@ namespace Obrotro.Tests.Part025
         }
 
         /// <summary>
-        /// Refuses the first consent prompt and grants the next ones, until cancelled; returns the count.
+        /// Refuses the first consent prompt and grants the next ones, until cancelled; counts them in prompts.
         /// </summary>
-        static int AnswerPrompts(CancellationToken stop)
+        static void AnswerPrompts(CancellationToken stop)
         {
-            int prompts = 0;
+            prompts = 0;
             while (!stop.IsCancellationRequested)
             {
                 Form prompt = Application.OpenForms.Cast<Form>().ToArray().OfType<SecurityPrompt>().FirstOrDefault(f => f.IsHandleCreated && f.Visible);
                 if (prompt != null)
                 {
-                    string button = prompts == 0 ? "Cancel" : "OK";
+                    string button = Interlocked.Increment(ref prompts) == 1 ? "Cancel" : "OK";
                     prompt.Invoke((Action)(() => ((Button)prompt.Controls[button]).PerformClick()));
-                    prompts++;
                     SpinWait.SpinUntil(() => !Application.OpenForms.Cast<Form>().Contains(prompt), 5000);
                 }
                 Thread.Sleep(100);
             }
-            return prompts;
         }
 
         [Fact]
@@ -92,8 +112,7 @@ namespace Obrotro.Tests.Part025
                 logon.LogOn();
                 var agent = new VirtualSmartcardAgent();
                 var stop = new CancellationTokenSource();
-                int prompts = 0;
-                var answer = new Thread(() => prompts = AnswerPrompts(stop.Token));
+                var answer = new Thread(() => AnswerPrompts(stop.Token));
                 answer.Start();
                 try
                 {
@@ -103,14 +122,14 @@ namespace Obrotro.Tests.Part025
                     Assert.Equal(certificate.RawData, ((GetSmartcardCertificateMessage)Send(new GetSmartcardCertificateMessage { ProcessSecret = secret })).Certificate);
 
                     // A request that the session drops (unknown certificate or secret, refused consent) gets no reply.
-                    Assert.ThrowsAny<IOException>(() => Send(new InitializeSmartcardSessionMessage { CertificateThumbprint = "00" + certificate.Thumbprint.Substring(2) }));
+                    Assert.ThrowsAny<IOException>(() => Send(new InitializeSmartcardSessionMessage { CertificateThumbprint = (certificate.Thumbprint.StartsWith("00") ? "11" : "00") + certificate.Thumbprint.Substring(2) }));
                     Assert.ThrowsAny<IOException>(() => Send(new GetSmartcardCertificateMessage { ProcessSecret = secret + 1 }));
 
                     byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("to sign"));
-                    Assert.ThrowsAny<IOException>(() => Send(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c }));
+                    Assert.ThrowsAny<IOException>(() => SendForConsent(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c }));
                     for (int i = 0; i < 2; i++)
                     {
-                        var signed = (PerformSmartcardSignMessage)Send(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c });
+                        var signed = (PerformSmartcardSignMessage)SendForConsent(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c });
                         Assert.True(certificate.GetRSAPublicKey().VerifyHash(hash, signed.SignedData, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
                     }
                     byte[] plaintext = Encoding.UTF8.GetBytes("session key");

@@ -62,8 +62,10 @@ namespace Obrotro.Tests.Part081
             Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
             try
             {
-                // The analyzer lower-cases the path it is given, so the log is read from a lower-case copy.
-                string log = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(VdaSetup.LogFile), @"MSI Log Files\"), @"Virtual Desktop Components\WS\IcaWS_*").First();
+                // The analyzer lower-cases the path it is given, so the log is read from a lower-case copy. The folder
+                // also keeps the logs of the other tests' installs (some with the package missing) and of the uninstalls.
+                string log = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(VdaSetup.LogFile), @"MSI Log Files\"), @"Virtual Desktop Components\WS\IcaWS_*")
+                    .Where(file => !file.Contains("_uninstall")).OrderBy(File.GetLastWriteTimeUtc).Last();
                 string copy = Path.Combine(VdaSetup.Work, "icaws.log");
                 File.Copy(log, copy);
                 var start = new ProcessStartInfo("mono", "\"" + Path.Combine(VdaSetup.Bin, "MSILogAnalyzer.exe") + "\" -msilogfile \"" + copy + "\" -upload no")
