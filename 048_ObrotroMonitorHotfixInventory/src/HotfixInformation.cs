@@ -137,7 +137,6 @@ namespace Obrotro.Monitor.HotfixInventory
                             // registered, and this event would then cancel that wait too.
                             _broadcastPending.Unregister(null);
                             _broadcastPending = null;
-                            _broadcasterCancellationEvent.Reset();
                             TraceMsg("Previously queued broadcast of change cancelled");
                         }
 
