@@ -371,8 +371,10 @@ namespace Obrotro.MetaInstaller
                         
                         // OpenSubKey returns null for a missing key, and calling GetValue on it
                         // throws; the catch turns that into an empty result.
-                        lastKnownDrive = (string)Registry.LocalMachine.OpenSubKey(key).GetValue(
-                            "LastKnownDrive");
+                        using (var productKey = Registry.LocalMachine.OpenSubKey(key))
+                        {
+                            lastKnownDrive = (string)productKey.GetValue("LastKnownDrive");
+                        }
                     }
                     catch (Exception e)
                     {
@@ -399,14 +401,20 @@ namespace Obrotro.MetaInstaller
                     // is only logged.
                     if (string.IsNullOrEmpty(lastKnownDrive))
                     {
-                        Registry.LocalMachine.OpenSubKey(key, true).DeleteValue("LastKnownDrive");
+                        using (var productKey = Registry.LocalMachine.OpenSubKey(key, true))
+                        {
+                            productKey.DeleteValue("LastKnownDrive");
+                        }
                         Log.TraceMsg("The value for 'LastKnownDrive' removed from registry.");
                     }
                     else
                     {
                         // CreateSubKey opens the key or creates it, so the first save works even
                         // when the product key does not exist yet.
-                        Registry.LocalMachine.CreateSubKey(key).SetValue("LastKnownDrive", lastKnownDrive);
+                        using (var productKey = Registry.LocalMachine.CreateSubKey(key))
+                        {
+                            productKey.SetValue("LastKnownDrive", lastKnownDrive);
+                        }
                     }
 
                 }

@@ -62,8 +62,13 @@ namespace AppVClientStandIn
         public void Save()
         {
             Directory.CreateDirectory(Folder);
-            using (var writer = File.CreateText(StateFile))
+            // Written aside and put in place in one step: Load, in another process, takes no lock.
+            using (var writer = File.CreateText(StateFile + ".new"))
                 new XmlSerializer(typeof(ClientState)).Serialize(writer, this);
+            if (File.Exists(StateFile))
+                File.Replace(StateFile + ".new", StateFile, null);
+            else
+                File.Move(StateFile + ".new", StateFile);
         }
 
         /// <summary>Puts the client back as installed, with no scripts logged.</summary>

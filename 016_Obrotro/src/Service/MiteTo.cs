@@ -102,34 +102,16 @@ namespace Obrotro.Service
             {
                 brokerAgentPipeCanStop = true;
 
-                using (var client = new NamedPipeClientStream(
-                    ".",
-                    "galretiaAppVSeviceBrokerAgentPipe",
-                    PipeDirection.InOut,
-                    PipeOptions.WriteThrough,
-                    TokenImpersonationLevel.Impersonation
-                    ))
-                {
-                    client.Connect();
-                    ServiceBrokerProtocolHelper.SendRequest(new Request { RequestTask = RequestTask.ShutdownPipeServerRequest}, client);
-                }
+                // Through the plug-ins' own client, which makes a connection again that Mono drops while the pipe
+                // closes its previous one (see AppVService).
+                AppVService.SendBrokerAgentPipeMessage(new Request { RequestTask = RequestTask.ShutdownPipeServerRequest });
             }
 
             if (userPipeIsRunning)
             {
                 userPipeCanStop = true;
 
-                using (var client = new NamedPipeClientStream(
-                    ".",
-                    "galretiaAppVSeviceUserPipe",
-                    PipeDirection.InOut,
-                    PipeOptions.WriteThrough,
-                    TokenImpersonationLevel.Impersonation
-                    ))
-                {
-                    client.Connect();
-                    ServiceBrokerProtocolHelper.SendRequest(new Request { RequestTask = RequestTask.ShutdownPipeServerRequest}, client);
-                }
+                AppVService.SendUserPipeMessage(new Request { RequestTask = RequestTask.ShutdownPipeServerRequest });
             }
         }
         private void CloseBrokerAgentRunspace()

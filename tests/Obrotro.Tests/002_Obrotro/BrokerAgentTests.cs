@@ -30,11 +30,11 @@ namespace Obrotro.Tests.Part002
 
         public void Dispose()
         {
-            foreach (string key in new[] { AgentKey, PolicyKey, @"Software\Policies\Obrotro" })
+            foreach (string key in new[] { AgentKey, AgentKey + @"\State2", PolicyKey, @"Software\Policies\Obrotro" })
             {
                 using (RegistryKey values = Registry.LocalMachine.OpenSubKey(key, true))
                 {
-                    foreach (string name in new[] { "ListOfDDCs", "ControllerRegistrarPort", "FarmGUID", "IcaListenerPortNumber", "SessionReliabilityPort" })
+                    foreach (string name in new[] { "ListOfDDCs", "ControllerRegistrarPort", "FarmGUID", "IcaListenerPortNumber", "SessionReliabilityPort", "IdentityLocation" })
                     {
                         values?.DeleteValue(name, false);
                     }

@@ -60,14 +60,23 @@ namespace Obrotro.Tests.Part008
         [Fact]
         public void QuietInstall_InstallsTheVdaWithItsSwitches_AndRemoveAllRemovesIt()
         {
-            Assert.Equal(0, Run(Install + " /CONTROLLERS ddc1.example.test;ddc2.example.test /PORTNUMBER 8080 /ENABLE_HDX_PORTS", out string output));
-            Assert.Contains("Main_Return_Success", output);
-            Assert.NotNull(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
-            Assert.Equal(0, Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\MetaInstall", "ExitCode", null));
-            string log = File.ReadAllText(Path.Combine(LogFolder, "RalveVan Installation.log"));
-            Assert.Contains("ControllerNames = DDC1.EXAMPLE.TEST DDC2.EXAMPLE.TEST", log);
-            Assert.Contains("WcfPort = 8080", log);
-            Assert.Contains("Groups scheduled for action: 'ComponentGroupXds'", log);
+            string output;
+            try
+            {
+                Assert.Equal(0, Run(Install + " /CONTROLLERS ddc1.example.test;ddc2.example.test /PORTNUMBER 8080 /ENABLE_HDX_PORTS", out output));
+                Assert.Contains("Main_Return_Success", output);
+                Assert.NotNull(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
+                Assert.Equal(0, Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\MetaInstall", "ExitCode", null));
+                string log = File.ReadAllText(Path.Combine(LogFolder, "RalveVan Installation.log"));
+                Assert.Contains("ControllerNames = DDC1.EXAMPLE.TEST DDC2.EXAMPLE.TEST", log);
+                Assert.Contains("WcfPort = 8080", log);
+                Assert.Contains("Groups scheduled for action: 'ComponentGroupXds'", log);
+            }
+            catch
+            {
+                Run("/QUIET /NOREBOOT /DISABLEOSCHECK /REMOVEALL", out output);
+                throw;
+            }
 
             Assert.Equal(0, Run("/QUIET /NOREBOOT /DISABLEOSCHECK /REMOVEALL", out output));
             Assert.Null(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
@@ -87,9 +96,11 @@ namespace Obrotro.Tests.Part008
         [Fact]
         public void TheLogOfTheQuietInstall_ReadsWithoutErrorsInTheLogAnalyzer()
         {
-            Assert.Equal(0, Run(Install, out string output));
+            string output;
             try
             {
+                Assert.Equal(0, Run(Install, out output));
+
                 // The analyzer's meta-installer route reads "<folder>\RalveVan Installation.log" (one file name here).
                 string folder = Path.Combine(VdaSetup.Work, "mla");
                 Directory.CreateDirectory(Path.Combine(folder, "logs"));

@@ -169,11 +169,13 @@ namespace Obrotro.Tests.Part054
             model.ConfigureRemoteAssistance = false; // its tool (077) is not on the test media
             Assert.Equal(ProgressState.NotStarted, model.ComponentGroups.Single().Progress);
             var progress = wizard.Pages.OfType<ProgressPageViewModel>().Single();
-            wizard.CurrentPage = progress;
-            progress.PageActivate(WizardOperation.Next);
-            for (int i = 0; i < 600 && !(wizard.CurrentPage is FinishedPageViewModel); i++)
+            using (var finished = new ManualResetEventSlim())
             {
-                Thread.Sleep(100);
+                // The wizard shows the finished page first and activates it then (which sets its state).
+                wizard.Pages.OfType<FinishedPageViewModel>().Single().OnPageActivate += finished.Set;
+                wizard.CurrentPage = progress;
+                progress.PageActivate(WizardOperation.Next);
+                finished.Wait(60000);
             }
 
             return (model, wizard);

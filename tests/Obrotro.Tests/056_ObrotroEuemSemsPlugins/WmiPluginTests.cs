@@ -62,13 +62,21 @@ namespace Obrotro.Tests.Part056
         [Fact]
         public void DisposeUnregistersTheHandlers()
         {
-            new OldInstaller().Install(new Hashtable());
-            var publisher = new SemsMetricsPublisher();
-            var plugin = new WmiPlugin();
-            plugin.Initialize(publisher, null);
-            plugin.Dispose();
-            publisher.Raise(new SemsRoundtripEventArgs { SessionId = 32, RoundtripTimeInMS = 7 });
-            Assert.Empty(new ManagementObjectSearcher(@"root\obrotro\euem", "select * from Obrotro_Euem_RoundTrip where SessionID = 32").Get().Cast<ManagementBaseObject>());
+            var schema = new OldInstaller();
+            schema.Install(new Hashtable());
+            try
+            {
+                var publisher = new SemsMetricsPublisher();
+                var plugin = new WmiPlugin();
+                plugin.Initialize(publisher, null);
+                plugin.Dispose();
+                publisher.Raise(new SemsRoundtripEventArgs { SessionId = 32, RoundtripTimeInMS = 7 });
+                Assert.Empty(new ManagementObjectSearcher(@"root\obrotro\euem", "select * from Obrotro_Euem_RoundTrip where SessionID = 32").Get().Cast<ManagementBaseObject>());
+            }
+            finally
+            {
+                schema.Uninstall(null);
+            }
         }
     }
 }

@@ -64,7 +64,8 @@ namespace Obrotro.Tests.Part064
             using (var listener = new BrokerEtwListener(null) { ErrorLogger = (format, args) => errors.Add(string.Format(format, args)) })
             {
                 listener.StartListener();
-                Thread.Sleep(1500);
+                // The last record's version failure is the listener's last event.
+                SpinWait.SpinUntil(() => Directory.GetFiles(work, "*.log", SearchOption.AllDirectories).Any(file => File.ReadAllText(file).Contains("InstanceID: 2002")), 30000);
                 listener.StopListener();
             }
 

@@ -25,9 +25,9 @@ namespace Obrotro.Tests.Part075
         [Fact]
         public void AfterTheQuietInstall_ListsEachVdaComponentWithItsVersion()
         {
-            Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
             try
             {
+                Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
                 string listing = Run();
 
                 Assert.Contains("ComponentIcaWs 7.15.1000", listing);

@@ -27,10 +27,18 @@ namespace Obrotro.Tests.Part081
         [Fact]
         public void QuietInstall_InstallsTheVdaMsis_AndRemoveAllRemovesThem()
         {
-            Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
-            Assert.NotNull(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
-            Assert.Null(Msi.EnumRelatedProducts(VdaSetup.BrokerAgentUpgradeCode, 0));
-            Assert.Contains("Installation completed successfully", File.ReadAllText(VdaSetup.LogFile));
+            try
+            {
+                Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
+                Assert.NotNull(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
+                Assert.Null(Msi.EnumRelatedProducts(VdaSetup.BrokerAgentUpgradeCode, 0));
+                Assert.Contains("Installation completed successfully", File.ReadAllText(VdaSetup.LogFile));
+            }
+            catch
+            {
+                VdaSetup.Run(InstallMode.Uninstall);
+                throw;
+            }
 
             Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Uninstall));
             Assert.Null(Msi.EnumRelatedProducts(VdaSetup.IcaWsUpgradeCode, 0));
@@ -59,9 +67,10 @@ namespace Obrotro.Tests.Part081
         [Fact]
         public void TheMsiLogOfTheInstall_ReadsWithoutErrorsInTheLogAnalyzer()
         {
-            Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
             try
             {
+                Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install));
+
                 // The analyzer lower-cases the path it is given, so the log is read from a lower-case copy. The folder
                 // also keeps the logs of the other tests' installs (some with the package missing) and of the uninstalls.
                 string log = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(VdaSetup.LogFile), @"MSI Log Files\"), @"Virtual Desktop Components\WS\IcaWS_*")

@@ -37,7 +37,11 @@ namespace Obrotro.Tests.Part081
         public VdaSetup()
         {
             Environment.SetEnvironmentVariable("PATH", Bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-            Registry.SetValue(DotNetKey, "Release", 528040);
+            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\NET Framework Setup\NDP\v4\Full"))
+            {
+                key.SetValue("Release", 528040);
+                key.Flush(); // Mono writes a change to its files only seconds later; the setup program reads them at once
+            }
 
             // The engine joins media paths with backslashes; under Mono each such path is one file name.
             string source = Path.Combine(Bin, "081_ObrotroMetaInstaller", "media");
