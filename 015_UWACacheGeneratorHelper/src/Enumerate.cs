@@ -202,12 +202,12 @@ namespace UWACacheGeneratorHelper
         {
             UWACacheGeneratorTracer.Cdf.TraceMsg("UWACacheGeneratorHelper.Enumerate.SavePackagesAndTheirIcons - Enter");
             CacheWorker cacheWorker = new CacheWorker();
-            HashSet<string> existingJsons = new HashSet<string>();
+            HashSet<string> existingJsons = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (Directory.Exists(cacheWorker.CACHE_DETAILS_FOLDER))
             {
                 foreach (var current in Directory.EnumerateFiles(cacheWorker.CACHE_DETAILS_FOLDER, "*.json", SearchOption.TopDirectoryOnly))
                 {
-                    existingJsons.Add(current.ToUpper());
+                    existingJsons.Add(current);
                 }
             }
 
@@ -256,7 +256,7 @@ namespace UWACacheGeneratorHelper
                     }
 
                     // This check ensures that we are not duplicating any existing cache file
-                    string jsonFileName = cacheWorker.CACHE_DETAILS_FOLDER + @"\" + applicationPackage.Id.FullName + ".json";
+                    string jsonFileName = Path.Combine(cacheWorker.CACHE_DETAILS_FOLDER, applicationPackage.Id.FullName + ".json");
                     if (!forceOverwrite && File.Exists(jsonFileName))
                     {
                         var winPkgVersion = getWinPkgVersionFromJsonFile(jsonFileName);
@@ -349,7 +349,7 @@ namespace UWACacheGeneratorHelper
 
                     if (the_jsonFolder != string.Empty)
                     {
-                        string jsonFileName = the_jsonFolder + @"\" + x.Id.FullName + ".json";
+                        string jsonFileName = Path.Combine(the_jsonFolder, x.Id.FullName + ".json");
                         if(System.IO.File.Exists(jsonFileName))
                         {
                             var winPkgVersion = getWinPkgVersionFromJsonFile(jsonFileName);

@@ -99,6 +99,28 @@ namespace Obrotro.Tests.Part072
             }
         }
 
+        // The cached JSON of a package that is no longer installed is deleted at the next build, so 084 no longer lists it.
+        [Fact]
+        public void AnUninstalledPackageLeavesTheCache()
+        {
+            string apps = WindowsApps();
+            Environment.SetEnvironmentVariable("WINDOWSAPPS", apps);
+            try
+            {
+                RunInService(CreateCache, Path.Combine(Bin, "UWACacheService.exe.config"));
+                Directory.Delete(Path.Combine(apps, Notes), true);
+                RunInService(UpdateCacheWithoutOverwrite, Path.Combine(Bin, "UWACacheService.exe.config"));
+                Assert.Equal(new[] { "Fabrikam.Games_1.0.0.0_x64__m4vb1t0q3k2s8.json", Paint + ".json" },
+                    Directory.GetFiles(Details).Select(Path.GetFileName).OrderBy(f => f));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINDOWSAPPS", null);
+                Directory.Delete(apps, true);
+                Tool("DeleteTheCache");
+            }
+        }
+
         // 084 reads the cache where the service is installed, %ProgramFiles(x86)%\Obrotro\UWACacheService (here a link to
         // the service's build output). Its start-menu listing takes the UWA apps only on the Windows 10 family, which Mono
         // is not, so the listing is called by name; IsShortcutPathValid is public.
