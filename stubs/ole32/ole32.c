@@ -4,9 +4,12 @@
    program through LD_LIBRARY_PATH (the call is Mono's own, so a program's dllmap does not reach it).
    ActivateApplication activates an app whose package is installed, i.e. whose folder is in the folder that the
    environment variable WINDOWSAPPS names (as for the PackageManager stand-in, stubs/Windows): the folder of
-   package family Name_PublisherId is Name_Version_Architecture_ResourceId_PublisherId. It appends
-   "activate <AppUserModelId>" to the file that ACTIVATION_LOG names and starts no process (process id 0).
-   An app whose package is not installed is refused with 0x80270134 (package not installed). */
+   package family Name_PublisherId is Name_Version_Architecture_ResourceId_PublisherId, and whose id is that of an
+   <Application> in the package's AppxManifest.xml. It appends "activate <AppUserModelId>" to the file that
+   ACTIVATION_LOG names and starts no process (process id 0). An app whose package is not installed is refused
+   with 0x80270134 (package not installed), an app that the manifest does not declare with 0x87B20C15 (the
+   code's "app not found"). */
+#include <ctype.h>
 #include <dirent.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -41,8 +44,8 @@ static int Release(Manager *self)
     return refs;
 }
 
-/* Whether a package folder of family "Name_PublisherId" is in WINDOWSAPPS. */
-static int installed(const char *family)
+/* Whether a package folder of family "Name_PublisherId" is in WINDOWSAPPS; its manifest's path goes to manifest. */
+static int installed(const char *family, char *manifest, size_t size)
 {
     const char *root = getenv("WINDOWSAPPS"), *sep = strrchr(family, '_');
     struct dirent *e;
@@ -53,14 +56,36 @@ static int installed(const char *family)
     while (!found && (e = readdir(d))) {
         const char *last = strrchr(e->d_name, '_');
         found = strncmp(e->d_name, family, sep - family + 1) == 0 && last && strcmp(last, sep) == 0;
+        if (found)
+            snprintf(manifest, size, "%s/%s/AppxManifest.xml", root, e->d_name);
     }
     closedir(d);
     return found;
 }
 
+/* Whether the manifest has an <Application> element with Id="app". */
+static int declared(const char *manifest, const char *app)
+{
+    char text[65536], id[600], *p = text, *q, *end;
+    FILE *f = fopen(manifest, "r");
+    size_t n = f ? fread(text, 1, sizeof text - 1, f) : 0;
+    if (f)
+        fclose(f);
+    text[n] = 0;
+    snprintf(id, sizeof id, "Id=\"%s\"", app);
+    while ((p = strstr(p, "<Application")) && (end = strchr(p, '>'))) {
+        *end = 0;
+        for (q = p; (q = strstr(q + 1, id)); )
+            if (isspace((unsigned char)q[-1]))
+                return 1;
+        p = end + 1;
+    }
+    return 0;
+}
+
 static int ActivateApplication(Manager *self, const uint16_t *aumid, const uint16_t *args, int options, uint32_t *pid)
 {
-    char id[512], *bang;
+    char id[512], manifest[4096], *bang;
     const char *log = getenv("ACTIVATION_LOG");
     FILE *f;
     int i;
@@ -71,8 +96,10 @@ static int ActivateApplication(Manager *self, const uint16_t *aumid, const uint1
     if (!(bang = strchr(id, '!')))
         return (int)0x80070057; /* E_INVALIDARG */
     *bang = 0;
-    if (!installed(id))
+    if (!installed(id, manifest, sizeof manifest))
         return (int)0x80270134;
+    if (!declared(manifest, bang + 1))
+        return (int)0x87B20C15;
     *bang = '!';
     if (log && (f = fopen(log, "a"))) {
         fprintf(f, "activate %s\n", id);

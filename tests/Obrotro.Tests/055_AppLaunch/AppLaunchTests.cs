@@ -66,10 +66,13 @@ namespace Obrotro.Tests.Part055
             Assert.Equal(sent + sent, Record("seamless.log"));
         }
 
-        [Fact]
-        public void AnAppThatIsNotInstalledIsTriedFiveTimes()
+        // An app whose package is not installed, and one that the installed package's manifest does not declare.
+        [Theory]
+        [InlineData("Fabrikam.Other_m4vb1t0q3k2s8!App")]
+        [InlineData("Fabrikam.Notes_m4vb1t0q3k2s8!NoSuchApp")]
+        public void AnAppThatIsNotInstalledIsTriedFiveTimes(string app)
         {
-            Assert.Equal(0, Launch("'Fabrikam.Other_m4vb1t0q3k2s8!App'"));
+            Assert.Equal(0, Launch("'" + app + "'"));
             Assert.Equal("", Record("activation.log"));
             Assert.Equal(5, Record("seamless.log").Split('\n').Length - 1);
         }
