@@ -2,8 +2,9 @@
 // which Mono lacks (NotImplementedException). Compiled into Obrotro.Dmc.Vda.Command.Implementation (012) in place of
 // System's PerformanceCounterCategory and of the two collections that ReadCategory returns; the instance names and the
 // other categories are System's own (reached through the alias system). Per process (Mono names an instance
-// "<pid>/<name>"): "ID Process" is the pid, "% Processor Time" Mono's own counter of that name, and
-// "Working Set - Private" the process's private resident memory (RssAnon of /proc/<pid>/status), in bytes.
+// "<pid>/<name>"): "ID Process" is the pid, "% Processor Time" the process's processor time (utime + stime of
+// /proc/<pid>/stat, in clock ticks of 1/100 s) as a 100 ns timer, and "Working Set - Private" the process's private
+// resident memory (RssAnon of /proc/<pid>/status), in bytes.
 extern alias system;
 
 namespace System.Diagnostics
@@ -55,7 +56,10 @@ namespace System.Diagnostics
                         }
                     }
 
-                    CounterSample processorTime = new PerformanceCounter("Process", "% Processor Time", name, true).NextSample();
+                    string stat = File.ReadAllText("/proc/" + pid + "/stat");
+                    string[] fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+                    long now = DateTime.UtcNow.Ticks, ticks = long.Parse(fields[11]) + long.Parse(fields[12]);
+                    var processorTime = new CounterSample(ticks * 100000, 0, 10000000, 10000000, now, now, PerformanceCounterType.Timer100Ns);
                     if (privateBytes >= 0)
                     {
                         ids.Add(name, new InstanceData(name, new CounterSample(pid, 0, 0, 0, 0, 0, PerformanceCounterType.NumberOfItems32)));
@@ -63,7 +67,7 @@ namespace System.Diagnostics
                         memory.Add(name, new InstanceData(name, new CounterSample(privateBytes, 0, 0, 0, 0, 0, PerformanceCounterType.NumberOfItems64)));
                     }
                 }
-                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     // The process has ended (or is a kernel thread without memory of its own).
                 }

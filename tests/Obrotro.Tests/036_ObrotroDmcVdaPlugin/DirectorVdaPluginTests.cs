@@ -42,6 +42,8 @@ namespace Obrotro.Tests.Part036
             Guid here = Guid.NewGuid(), other = Guid.NewGuid();
             string ping = Path.GetTempFileName();
             File.WriteAllText(ping, "hello");
+            // One busy thread, whose share of all the processors is at most one processor's.
+            Process busy = Process.Start("sh", "-c \"while :; do :; done\"");
             using (RegistryKey sessions = Registry.LocalMachine.CreateSubKey(SessionsKey))
             {
                 sessions.SetValue(here.ToString("B"), Process.GetCurrentProcess().SessionId.ToString());
@@ -59,15 +61,17 @@ namespace Obrotro.Tests.Part036
 
                 // A process's memory and CPU figures come from the counters that the listing starts to refresh every 2 s.
                 Collection<RunningProcess> processes = null;
-                RunningProcess self = null;
-                for (int i = 0; i < 20 && (self == null || self.MemoryPrivateInKB == 0); i++, Thread.Sleep(500))
+                RunningProcess self = null, loop = null;
+                for (int i = 0; i < 20 && (self == null || self.MemoryPrivateInKB == 0 || loop.CpuUsagePercent == 0); i++, Thread.Sleep(500))
                 {
                     processes = Reply<Collection<RunningProcess>>(Call("GetRunningProcesses", new EnumerateTasksPayload { SessionId = here.ToString() }));
                     self = processes.Single(p => p.ProcessId == Process.GetCurrentProcess().Id);
+                    loop = processes.Single(p => p.ProcessId == busy.Id);
                 }
 
                 Assert.Equal(Environment.UserName, self.UserName);
                 Assert.InRange(self.MemoryPrivateInKB, 1, int.MaxValue);
+                Assert.InRange(loop.CpuUsagePercent, 1, 100 / Environment.ProcessorCount);
                 Assert.Equal("SYSTEM", processes.Single(p => p.ProcessId == 1).UserName);
 
                 var metrics = Reply<MachineMetrics>(Call("GetMachineMetricValues", null));
@@ -80,6 +84,7 @@ namespace Obrotro.Tests.Part036
             }
             finally
             {
+                busy.Kill();
                 File.Delete(ping);
                 using (RegistryKey sessions = Registry.LocalMachine.OpenSubKey(SessionsKey, true))
                 {
