@@ -41,7 +41,7 @@ namespace System.Management
             Options = new ObjectGetOptions();
         }
 
-        /// <summary>Options.Timeout is kept but not needed: the stand-in answers in the calling process.</summary>
+        /// <summary>Options.Timeout is kept but not needed.</summary>
         public ObjectGetOptions Options { get; set; }
 
         public virtual ManagementPath Path
@@ -74,7 +74,7 @@ namespace System.Management
                 return;
             Scope.Connect();
             var cls = WmiRepository.FindOrFail(Scope.Path.NamespacePath, path.ClassName);
-            var copy = cls.Snapshot(cls.Bind(path.Keys));
+            var copy = cls.Port != 0 ? ProviderHost.Get(cls, path) : cls.Snapshot(cls.Bind(path.Keys));
             Class = cls;
             Instance = copy.Instance;
             ClassName = cls.Name;
@@ -110,7 +110,8 @@ namespace System.Management
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
         {
             Bind();
-            return Class.Invoke(Instance, methodName, inParameters);
+            return Class.Port != 0 ? ProviderHost.Call(Class, Path, this is ManagementClass, methodName, inParameters)
+                : Class.Invoke(Instance, methodName, inParameters);
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for System.Management.ManagementScope and the option classes: a connection to a WMI namespace
-// of this machine. Timeouts are kept but not needed: the stand-in answers in the calling process.
+// of this machine. Timeouts are kept but not needed.
 using System.Runtime.InteropServices;
 
 namespace System.Management

@@ -11,13 +11,14 @@
 //   Those attributes are System.Core's on Windows; a provider project compiles Provider/ProviderAttributes.cs
 //   into itself for them (see that file), and this stand-in reads them by name.
 // - Queries (ManagementObjectSearcher, ManagementObject, ManagementClass, InvokeMethod) are answered from
-//   those classes by calling their enumerators, binds, probes and tasks, in the calling process.
-// - Across processes: RegisterType also writes a line "class<TAB>assembly file<TAB>type" to
-//   ~/.mono/wmi/<namespace>.reg (next to Mono's registry, ~/.mono/registry). A process that queries a class
-//   it has not registered itself loads the provider assembly named there and answers from its classes
-//   in-process (so a tray tool reads the HDX provider's classes, whose data comes from the machine).
-//   Instances that live only in the memory of a provider's host (the UPM provider's Task list) are seen
-//   only inside that host process.
+//   those classes by calling their enumerators, binds, probes and tasks, in the process that registered them.
+// - Across processes: RegisterType also writes a line "class<TAB>assembly file<TAB>type<TAB>port" to
+//   ~/.mono/wmi/<namespace>.reg (next to Mono's registry, ~/.mono/registry), the port being the one that the
+//   registering process listens on (ProviderHost.cs). A query or method call from a process that has not
+//   registered the class itself is carried there while that host runs, so the instances in its memory (the
+//   UPM provider's Task list) are served as WMI serves them from a provider's process. With no host
+//   listening, the process loads the provider assembly named there and answers from its classes in-process
+//   (so a tray tool reads the HDX provider's classes, whose data comes from the machine).
 // - A class that nothing registered fails as WMI does for a missing class ("Invalid class"); an instance
 //   that is not there, "Not found". Nothing is made up: Win32_* classes are not served.
 using System.Collections;
@@ -60,7 +61,7 @@ namespace System.Management
                 var file = RegistrationFile(cls.Namespace);
                 var lines = File.Exists(file) ? File.ReadAllLines(file).ToList() : new List<string>();
                 lines.RemoveAll(l => l.Split('\t')[0].Equals(cls.Name, StringComparison.OrdinalIgnoreCase));
-                lines.Add(cls.Name + "\t" + type.Assembly.Location + "\t" + type.FullName);
+                lines.Add(cls.Name + "\t" + type.Assembly.Location + "\t" + type.FullName + "\t" + ProviderHost.Port);
                 Directory.CreateDirectory(RegistrationDirectory);
                 File.WriteAllLines(file, lines);
             }
@@ -75,9 +76,15 @@ namespace System.Management
                 if (table.TryGetValue(cls.Namespace, out classes))
                     classes.Remove(cls.Name);
                 var file = RegistrationFile(cls.Namespace);
-                if (File.Exists(file))
-                    File.WriteAllLines(file, File.ReadAllLines(file)
-                        .Where(l => !l.Split('\t')[0].Equals(cls.Name, StringComparison.OrdinalIgnoreCase)).ToArray());
+                if (!File.Exists(file))
+                    return;
+                var lines = File.ReadAllLines(file).Where(l => !l.Split('\t')[0].Equals(cls.Name, StringComparison.OrdinalIgnoreCase)).ToArray();
+                if (lines.Length > 0)
+                    File.WriteAllLines(file, lines);
+                else
+                    File.Delete(file);
+                if (!Directory.EnumerateFileSystemEntries(RegistrationDirectory).Any())
+                    Directory.Delete(RegistrationDirectory);
             }
         }
 
@@ -101,7 +108,8 @@ namespace System.Management
             }
         }
 
-        /// <summary>The class registered in this process, else the one a provider host filed; null if none.</summary>
+        /// <summary>The class registered in this process, else the one a provider host filed, served by that host while it
+        /// listens; null if none.</summary>
         internal static WmiClass Find(string ns, string className)
         {
             ns = Normalize(ns);
@@ -115,14 +123,15 @@ namespace System.Management
                 if (!File.Exists(file))
                     return null;
                 var line = File.ReadAllLines(file).Select(l => l.Split('\t'))
-                    .FirstOrDefault(f => f.Length == 3 && f[0].Equals(className, StringComparison.OrdinalIgnoreCase));
+                    .FirstOrDefault(f => f.Length >= 3 && f[0].Equals(className, StringComparison.OrdinalIgnoreCase));
                 if (line == null || !File.Exists(line[1]))
                     return null;
                 var name = AssemblyName.GetAssemblyName(line[1]).FullName;
                 var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == name)
                                ?? Assembly.LoadFrom(line[1]);
                 cls = new WmiClass(assembly.GetType(line[2], true), ns);
-                Add(cls);
+                if (line.Length > 3 && ProviderHost.Listening(int.Parse(line[3])))
+                    cls.Port = int.Parse(line[3]);
                 return cls;
             }
         }
@@ -139,6 +148,8 @@ namespace System.Management
             scope.Connect();
             var query = WqlSelect.Parse(wql);
             var cls = FindOrFail(scope.Path.NamespacePath, query.ClassName);
+            if (cls.Port != 0)
+                return ProviderHost.Query(cls, wql);
             var result = new List<ManagementBaseObject>();
             foreach (var instance in cls.Enumerate())
             {

@@ -1,22 +1,21 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Management.Instrumentation;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Obrotro.Fenvavel.CommandQueueInterface;
-using Obrotro.UPM.Wmi;
 using Obrotro.WmiProxyPlugin;
-using UpmCom;
 using Xunit;
 
 namespace Obrotro.Tests.Part050
 {
     /// <summary>The WMI proxy plug-in, started as the broker agent starts it and called through 078's command queue,
-    /// on the HDX classes (076) and the UPM Task class (063) that the WMI stand-in serves in this process.</summary>
+    /// on the HDX classes (076) and the UPM Task class (063) that the WMI stand-in serves.</summary>
     [Collection("Registry")]
     public class WmiProxyPluginTests
     {
@@ -45,18 +44,14 @@ namespace Obrotro.Tests.Part050
         [Fact]
         public void SelectsAndCallsTheMappedClassesAndRefusesAnUnknownCommand()
         {
-            // The plug-in reads its mappings from "<its folder>\WMIProxyConfig.xml", the name that the code builds.
-            string folder = Path.GetDirectoryName(typeof(WmiProxy).Assembly.Location);
-            File.Copy(Path.Combine(folder, "WMIProxyConfig.xml"), folder + "\\WMIProxyConfig.xml", true);
-            // The two providers' hosts register their classes in this process, as the broker agent's WMI service would serve them.
+            // The HDX classes are registered in this process; the UPM provider's host (063) runs as a process of its own,
+            // and its task is reached there through the WMI stand-in.
             var hdxClasses = typeof(HDX.WMI.Provider.Host.Program).Assembly.GetTypes().Where(t => t.GetCustomAttributes(false).Any(a => a.GetType().Name == "ManagementEntityAttribute")).ToArray();
             Array.ForEach(hdxClasses, InstrumentationManager.RegisterType);
-            UpmService.TaskDuration = TimeSpan.FromHours(1);
-            var upm = new AdminProvider();
-            upm.ResetUpmProfile("S-1-5-21-1-2-3-1050");
-            var task = Task.EnumerateTasks().Cast<Task>().OrderBy(t => t.TaskId).Last();
-            string path = new ManagementObjectSearcher(@"root\obrotro\profiles", "select * from Task where TaskId=" + task.TaskId)
-                .Get().Cast<ManagementObject>().Single().Path.Path;
+            var upm = Process.Start(new ProcessStartInfo("mono", typeof(Obrotro.UPM.Wmi.Host.Program).Assembly.Location)
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            upm.StandardInput.WriteLine("reset-upm S-1-5-21-1-2-3-1050\nquery select * from Task");
+            string taskId = Regex.Match(upm.StandardOutput.ReadLine(), @"TaskId=(\d+)").Groups[1].Value, left;
 
             var plugin = new WmiProxy();
             new Thread(plugin.StartPlugin) { IsBackground = true }.Start();
@@ -69,9 +64,8 @@ namespace Obrotro.Tests.Part050
                 var rows = Read<List<WmiProxySelectReply>>(Call("WMISelectThinwire", Serialize(select)));
                 Assert.Equal(0u, Convert.ToUInt32(rows.Single().Result["SessionID"]));
 
-                var call = new WmiCallPayload { InstancePath = path };
+                var call = new WmiCallPayload { InstancePath = @"\\" + Environment.MachineName + @"\root\obrotro\profiles:Task.TaskId=" + taskId };
                 Read<WmiCallResultSet>(Call("WMICallCancelTask", Serialize(call)));
-                Assert.DoesNotContain(Task.EnumerateTasks().Cast<Task>(), t => t.TaskId == task.TaskId);
 
                 var unknown = Call("Reboot", new byte[0]);
                 Assert.Equal(PluginSynchronousMessageSuccessStatus.InvalidCommand, unknown.Status);
@@ -80,9 +74,13 @@ namespace Obrotro.Tests.Part050
             finally
             {
                 plugin.StopPlugin();
-                upm.Dispose();
+                upm.StandardInput.WriteLine("query select * from Task");
+                upm.StandardInput.Close();
+                left = upm.StandardOutput.ReadToEnd();
+                upm.WaitForExit();
                 Array.ForEach(hdxClasses, InstrumentationManager.UnregisterType);
             }
+            Assert.Equal("", left);
         }
     }
 }
