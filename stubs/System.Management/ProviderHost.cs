@@ -7,6 +7,7 @@
 //   {"call", namespace, relative path, isClass, method, in-parameters} the out-parameters, or null
 // answered by {status, message of the cause, result}: status 0, else the ManagementStatus of the host's failure.
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -65,26 +66,26 @@ namespace System.Management
         {
             using (client)
             {
-                var stream = client.GetStream();
-                object[] request, answer;
                 try
                 {
-                    request = (object[])new BinaryFormatter().Deserialize(stream);
+                    var stream = client.GetStream();
+                    var request = (object[])new BinaryFormatter().Deserialize(stream);
+                    object[] answer;
+                    try
+                    {
+                        answer = new object[] { 0, null, Serve(request) };
+                    }
+                    catch (Exception e)
+                    {
+                        var m = e as ManagementException;
+                        answer = new object[] { (int)(m?.ErrorCode ?? ManagementStatus.Failed), m != null ? m.InnerException?.Message : e.Message, null };
+                    }
+                    new BinaryFormatter().Serialize(stream, answer);
                 }
-                catch (SerializationException)
+                catch (Exception e) when (e is SerializationException || e is IOException)
                 {
-                    return; // a look whether the host listens
+                    // a look whether the host listens, or a caller that has gone
                 }
-                try
-                {
-                    answer = new object[] { 0, null, Serve(request) };
-                }
-                catch (Exception e)
-                {
-                    var m = e as ManagementException;
-                    answer = new object[] { (int)(m?.ErrorCode ?? ManagementStatus.Failed), m != null ? m.InnerException?.Message : e.Message, null };
-                }
-                new BinaryFormatter().Serialize(stream, answer);
             }
         }
 
