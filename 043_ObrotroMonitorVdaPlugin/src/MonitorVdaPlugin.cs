@@ -13,6 +13,7 @@ namespace Obrotro.Monitor.VdaPlugin
     using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;
+    using System.Collections.Specialized;
     using System.Configuration;
     using System.ComponentModel;
     using System.Globalization;
@@ -105,6 +106,11 @@ namespace Obrotro.Monitor.VdaPlugin
         /// StartPlugin clears it.
         /// </summary>
         private bool _stopReceived;
+
+        /// <summary>
+        /// The process's appSettings with the plugin's own (VdaPlugin.config) over them, set by StartPlugin.
+        /// </summary>
+        private NameValueCollection _appSettings;
 
         /// <summary>
         /// Traces the monitor vda plugin module.
@@ -223,15 +229,16 @@ namespace Obrotro.Monitor.VdaPlugin
             Configuration config = ConfigurationManager.OpenMappedExeConfiguration(configMap, ConfigurationUserLevel.None);
 
             AppSettingsSection sect = (AppSettingsSection)config.GetSection("appSettings");
-            // Each appSettings entry from the plugin file is copied into the process-wide
-            // AppSettings. Keys that already exist there are overwritten. Later reads such as
-            // IsSimulationMode depend on this copy.
+            // Each appSettings entry from the plugin file is copied over a copy of the process-wide
+            // AppSettings, which are read-only. Keys that already exist there are overwritten. Later
+            // reads such as IsSimulationMode depend on this copy.
+            this._appSettings = new NameValueCollection(ConfigurationManager.AppSettings);
             if (sect.Settings.Count != 0)
             {
                 foreach (string key in sect.Settings.AllKeys)
                 {
                     string value = sect.Settings[key].Value;
-                    ConfigurationManager.AppSettings.Set(key, value);
+                    this._appSettings.Set(key, value);
                 }
             }
 
@@ -289,7 +296,7 @@ namespace Obrotro.Monitor.VdaPlugin
                                 // In simulation mode the registry reads, watchers and initial
                                 // schedule build are all skipped. Any value other than the exact
                                 // text "true" counts as not simulated.
-                                if(ConfigurationManager.AppSettings.Get("IsSimulationMode") != "true")
+                                if(this._appSettings.Get("IsSimulationMode") != "true")
                                 {
                                     // Automation mode must be known before the first schedule
                                     // build below, because the parser calls receive it.

@@ -1,7 +1,7 @@
 // Stand-in for the VDA broker agent's plug-in host, which is not in the tree. It does the broker's part for the
 // plug-ins and no more: loads each plug-in assembly, calls StartPlugin, hands session notifications, broker
 // messages and synchronous messages to 078's CommandQueue, prints each response and what the plug-ins send to
-// the broker. One instruction a line of input (see README, "Plug-in host"); StopPlugin at the end of input.
+// the broker. One instruction a line of input (see README, "Plug-in host"); StopPlugin (else Dispose) at the end of input.
 namespace FenvavelVdaPluginHost
 {
     using System;
@@ -76,6 +76,7 @@ namespace FenvavelVdaPluginHost
                 Type type = plugin as Type ?? plugin.GetType();
                 MethodInfo stop = type.GetMethod("StopPlugin", Type.EmptyTypes);
                 if (stop != null) Call(output, stop, stop.IsStatic ? null : plugin);
+                else (plugin as IDisposable)?.Dispose();
             }
             Drain(output);
             ended = true;

@@ -28,6 +28,8 @@ namespace Obrotro.Tests.Part043
 
             public override void WriteLine(string message) { lock (text) text.AppendLine(message); }
 
+            public override string ToString() { lock (text) return text.ToString(); }
+
             public bool WaitFor(params string[] lines)
             {
                 for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(40); Thread.Sleep(200))
@@ -76,6 +78,40 @@ namespace Obrotro.Tests.Part043
                 Assert.Contains("<HotfixName>XD_Fix_0043</HotfixName>", xml);
             }
             Assert.Null(HotfixDataProvider.hotfixAnalysis);
+        }
+
+        /// <summary>An appSettings entry of VdaPlugin.config is read as the plug-in's own: IsSimulationMode skips the policy's accessors.</summary>
+        [Fact]
+        public void StartPlugin_ReadsTheAppSettingsOfItsOwnConfig()
+        {
+            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MonitorVdaPlugin.PluginConfigName);
+            string shipped = File.ReadAllText(config);
+            try
+            {
+                File.WriteAllText(config, shipped.Replace("<appSettings />", "<appSettings><add key=\"IsSimulationMode\" value=\"true\" /></appSettings>"));
+                using (var trace = new TraceLines())
+                using (var plugin = new MonitorVdaPlugin())
+                {
+                    plugin.StartPlugin();
+                    Assert.Contains("MonitorVdaPlugin started", trace.ToString());
+                    Assert.DoesNotContain("Initializing the data collection accessor", trace.ToString());
+                }
+            }
+            finally
+            {
+                File.WriteAllText(config, shipped);
+            }
+        }
+
+        /// <summary>At the end of its input the host disposes the plug-in, which has no StopPlugin, and so stops its pipelines.</summary>
+        [Fact]
+        public void TheHostDisposesThePlugin_AtTheEndOfItsInput()
+        {
+            using (var trace = new TraceLines())
+            {
+                FenvavelVdaPluginHost.Program.Run(new[] { typeof(MonitorVdaPlugin).Assembly.Location }, new StringReader(""), new StringWriter());
+                Assert.Contains("MonitorVdaPlugin terminated", trace.ToString());
+            }
         }
 
         /// <summary>A failure restarts the pipelines (a new hotfix provider); bad configuration stops them.</summary>
