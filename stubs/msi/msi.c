@@ -153,7 +153,10 @@ static unsigned int give(const char *value, char *buf, int *len)
     return ERROR_SUCCESS;
 }
 
-static void write_log(const char *log, const char *name, const char *version, unsigned int status, const char *command)
+/* A verbose log with the lines of a Windows Installer log that 047 reads: the banners, the command line, the
+   language (English here), the product's properties, the outcome and the engine's return code. A package that
+   cannot be opened names no product. */
+static void write_log(const char *log, const char *package, const char *name, const char *version, unsigned int status, const char *command)
 {
     if (!log || !*log)
         return;
@@ -165,10 +168,15 @@ static void write_log(const char *log, const char *name, const char *version, un
     strftime(now, sizeof now, "%m/%d/%Y  %H:%M:%S", localtime(&t));
     fprintf(f, "=== Verbose logging started: %s  Build type: SHIP UNICODE 5.00.10011.00  Calling process: msiexec ===\n", now);
     fprintf(f, "MSI (s) (00:00) [00:00:00:000]: Command Line: %s\n", command);
-    fprintf(f, "Property(S): ProductName = %s\nProperty(S): ProductVersion = %s\n", name, version);
-    fprintf(f, "MSI (s) (00:00) [00:00:00:000]: Windows Installer %s the product. Product Name: %s. Product Version: %s. Product Language: 1033. "
-               "Manufacturer: Obrotro. Installation success or error status: %u.\n",
-            strstr(command, "/x") ? "removed" : "installed", name, version, status);
+    fprintf(f, "MSI (s) (00:00) [00:00:00:000]: LangId=1033,\nProperty(S): ProductLanguage = 1033\nProperty(S): UserLanguageID = 1033\n");
+    if (*name)
+        fprintf(f, "Property(S): ProductName = %s\nProperty(S): ProductVersion = %s\n", name, version);
+    fprintf(f, "MSI (s) (00:00) [00:00:00:000]: Product: %s -- %s.\n", *name ? name : package,
+            status ? "Installation failed" : strstr(command, "/x") ? "Removal completed successfully" : "Installation completed successfully");
+    if (*name)
+        fprintf(f, "MSI (s) (00:00) [00:00:00:000]: Windows Installer %s the product. Product Name: %s. Product Version: %s. Product Language: 1033. "
+                   "Manufacturer: Obrotro. Installation success or error status: %u.\n",
+                strstr(command, "/x") ? "removed" : "installed", name, version, status);
     fprintf(f, "MSI (c) (00:00) [00:00:00:000]: MainEngineThread is returning %u\n", status);
     fprintf(f, "=== Verbose logging stopped: %s ===\n", now);
     fclose(f);
@@ -202,7 +210,7 @@ static unsigned int install(const char *package, const char *command_line, const
     }
     fputs("<value name=\"WindowsInstaller\"\ntype=\"int\">1</value>\n</values>\n", f);
     fclose(f);
-    write_log(log, name, version, ERROR_SUCCESS, command_line ? command_line : "");
+    write_log(log, package, name, version, ERROR_SUCCESS, command_line ? command_line : "");
     return ERROR_SUCCESS;
 }
 
@@ -217,7 +225,7 @@ static unsigned int uninstall(const char *product, const char *log)
     if (system(command) != 0)
         return ERROR_INVALID_PARAMETER;
     snprintf(command, sizeof command, "/x %s", product);
-    write_log(log, name, version, ERROR_SUCCESS, command);
+    write_log(log, product, name, version, ERROR_SUCCESS, command);
     return ERROR_SUCCESS;
 }
 
@@ -396,7 +404,7 @@ int main(int argc, char **argv)
     if (package) {
         unsigned int status = install(package, command, log);
         if (status != ERROR_SUCCESS)
-            write_log(log, package, "", status, command);
+            write_log(log, package, "", "", status, command);
         /* A process's exit status keeps only the low 8 bits of the Windows Installer code here. */
         return (int)status;
     }

@@ -98,6 +98,21 @@ namespace Obrotro.Tests.Part047
             Assert.DoesNotContain("FailureErrorCode_text", output);
         }
 
+        /// <summary>The log that Windows Installer (the stand-in msiexec) writes for a package it cannot open is analysed as failed.</summary>
+        [Fact]
+        public void LogOfAPackageThatCannotBeOpened_ReportsTheFailure()
+        {
+            Directory.CreateDirectory(dir);
+            string log = Path.Combine(dir, "open.log");
+            var msiexec = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "msiexec"), "/i \"" + Path.Combine(dir, "none.msi") + "\" /lv \"" + log + "\"") { UseShellExecute = false };
+            using (var p = Process.Start(msiexec)) p.WaitForExit();
+
+            string output = Run(Closed, Closed, "-msilogfile", log, "-upload", "no");
+
+            Assert.Contains("MSIReturnCode_text 1619", output);
+            Assert.Contains("none.msi -- Installation failed.", output);
+        }
+
         [Fact]
         public void MetaInstallerFolder_FindsAndAnalysesTheFailingComponentsLog()
         {
