@@ -15,7 +15,7 @@ namespace Obrotro.Tests.Part044
 
     /// <summary>
     /// The Configuration Service stand-in serves its data file at a free port in place of 8731, the Broker stand-in
-    /// its own in place of 8733; the instance registered at 8732 (this machine's own, so the preferred one) is a
+    /// its own in place of 8734; the instance registered at 8732 (this machine's own, so the preferred one) is a
     /// socket that drops every connection.
     /// </summary>
     public sealed class ConfigurationServiceFixture : IDisposable
@@ -39,7 +39,7 @@ namespace Obrotro.Tests.Part044
             File.WriteAllText(this.DataFile, File.ReadAllText("configuration-service.xml")
                 .Replace("127.0.0.1:8731/", "127.0.0.1:" + port + "/")
                 .Replace("127.0.0.1:8732/", "127.0.0.1:" + ((IPEndPoint)this.dead.LocalEndpoint).Port + "/")
-                .Replace("127.0.0.1:8733/", "127.0.0.1:" + brokerPort + "/"));
+                .Replace("127.0.0.1:8734/", "127.0.0.1:" + brokerPort + "/"));
             this.service = new ConfigurationService(this.DataFile).Listen(this.Address);
             this.broker = new Obrotro.Stubs.Broker.Broker("broker.xml").Listen("http://127.0.0.1:" + brokerPort + "/Broker");
         }

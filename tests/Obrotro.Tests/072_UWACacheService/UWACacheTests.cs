@@ -138,6 +138,20 @@ namespace Obrotro.Tests.Part072
             }
         }
 
+        // The service's TCP endpoint and the stand-ins run beside it (the Broker where the Configuration Service's data
+        // registers it, the FAS server at its Address) each listen on a port of their own.
+        [Fact]
+        public void TheServiceAndTheBrokerAndFasStandInsListenOnPortsOfTheirOwn()
+        {
+            string service = XDocument.Load(Path.Combine(Bin, "UWACacheService.exe.config")).Descendants("endpoint")
+                .Select(e => (string)e.Attribute("address")).Single(a => a.StartsWith("net.tcp:"));
+            string broker = XDocument.Load(Path.Combine(Bin, "configuration-service.xml")).Descendants("Service")
+                .Single(e => (string)e.Attribute("type") == "Broker").Attribute("address").Value;
+            string fas = XDocument.Load(Path.Combine(Bin, "FasServer.exe.config")).Descendants("add")
+                .Single(e => (string)e.Attribute("key") == "Address").Attribute("value").Value;
+            Assert.Equal(3, new[] { new Uri(service).Port, new Uri(broker).Port, new Uri("net.tcp://" + fas).Port }.Distinct().Count());
+        }
+
         // The icons come from WPF imaging, which Mono lacks (see README); their writing is 015's CacheWorker.
         [Fact]
         public void AnIconIsWrittenOnceUnlessOverwriteIsForced()
