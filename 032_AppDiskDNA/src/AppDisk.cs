@@ -490,7 +490,8 @@ namespace AppDiskDNA
 
             try
             {
-                using (XmlReader reader = XmlReader.Create(AppDiskPath + APPDISKMETADATAXMLPATH))
+                using (FileStream metadata = File.OpenRead(AppDiskPath + APPDISKMETADATAXMLPATH))
+                using (XmlReader reader = XmlReader.Create(metadata))
                 {
                     AppDiskApplicationInfo AppInfo = new AppDiskApplicationInfo();
 

@@ -24,13 +24,11 @@ namespace Obrotro.Tests.Part032
                 File.Copy(f, f.EndsWith(".xml") ? metadata : root + layerDef + "\\" + Path.GetFileName(f));
         }
 
-        /// <summary>
-        /// XmlReader takes a rooted name as a URI, whose backslashes are separators, so there the
-        /// metadata lies inside the folder root; a relative name stays one file name.
-        /// </summary>
+        /// <summary>The metadata's name as the reader joins it onto root (a rooted root is made a folder).</summary>
         public static string MetadataPath(string root)
         {
-            return Path.IsPathRooted(root) ? Path.Combine(Directory.CreateDirectory(root).FullName, "AppDiskMetadata.xml") : root + @"\AppDiskMetadata.xml";
+            if (Path.IsPathRooted(root)) Directory.CreateDirectory(root);
+            return root + @"\AppDiskMetadata.xml";
         }
 
         public static string NewDir()

@@ -55,6 +55,8 @@ namespace Obrotro.Tests.Part052
             try
             {
                 AppDiskSample.Lay("v1", drive);
+                // The plug-in finds the drive by the metadata on the volume; the reader joins its name with a backslash.
+                File.Copy(AppDiskSample.MetadataPath(drive), Path.Combine(drive, "AppDiskMetadata.xml"));
                 File.Copy(typeof(AppDiskDNA.AppDisk).Assembly.Location, Path.Combine(drive, @"\Program Files\Demo\lib.dll"));
 
                 AppDiskVdaPlugin.StartPlugin();
