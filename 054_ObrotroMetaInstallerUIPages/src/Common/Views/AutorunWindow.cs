@@ -4,7 +4,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.Views
     using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 
     /// <summary>
-    /// The autorun chooser's window; its content is the chooser's view model, shown through the data templates.
+    /// The autorun chooser's window; its content is the chooser's view model, shown through the data templates. It
+    /// shows while the view model is Visible, as the wizard's MainWindow does.
     /// </summary>
     public class AutorunWindow : Window
     {
@@ -12,6 +13,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.Views
         {
             DataContext = viewModel;
             Content = viewModel;
+            SetBinding(VisibilityProperty, "Visible");
         }
     }
 }
