@@ -43,7 +43,15 @@ namespace Obrotro.MetaInstaller.UI
 
         public ObservableCollection<AddressViewModel> ControllerAddresses { get; } = new ObservableCollection<AddressViewModel>();
 
-        public bool AutomaticFirewallConfig { get; set; } = true;
+        /// <summary>
+        /// Whether setup opens the firewall ports itself (UserPrefs.ChangeFirewall, the /ENABLE_HDX_PORTS of the command
+        /// line, which the components' configuration reads).
+        /// </summary>
+        public bool AutomaticFirewallConfig
+        {
+            get { return UserPrefs.ChangeFirewall; }
+            set { UserPrefs.ChangeFirewall = value; }
+        }
 
         public bool CeipConfigure { get; set; }
 
