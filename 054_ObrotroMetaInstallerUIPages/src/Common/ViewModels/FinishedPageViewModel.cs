@@ -6,8 +6,9 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
     using Obrotro.MetaInstaller.WizardFramework;
 
     /// <summary>
-    /// The wizard's last page: the outcome of the run (from the install result), the rows of the prerequisites, groups
-    /// and post-install tasks as the progress page left them, and the restart of the machine when the run needs one.
+    /// The wizard's last page: the outcome of the run (from the install result, or the cancel), the rows of the
+    /// prerequisites, groups and post-install tasks as the progress page left them, and the restart of the machine when
+    /// the run needs one.
     /// </summary>
     public class FinishedPageViewModel : BasePageViewModel
     {
@@ -54,7 +55,9 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 
         public override Result PageActivate(WizardOperation action)
         {
-            switch (Result)
+            // A run that a page canceled (the summary's abort, the progress page's stop) shows as canceled whatever its
+            // result.
+            switch (BaseDataModel.Canceled ? InstallResult.UserCanceled : Result)
             {
                 case InstallResult.Success:
                 case InstallResult.PartialSuccess:
