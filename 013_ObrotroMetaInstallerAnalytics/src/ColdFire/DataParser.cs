@@ -153,10 +153,8 @@ namespace Obrotro.MetaInstaller.Analytics.ColdFire
                         // Levels 0 and 1 leave reboots and pkgEvents null, so ConvertBundle must
                         // read them only in its default branch, for levels 2 and above.
                         eventBundle.reboots = GetEvents<EventCore>(folder, GetRebootNames).Cast<object>().ToList<object>();
-                        // A missing or unreadable MSI events file gives null, and Cast then
-                        // throws; the catch below turns that into a null result for the whole
-                        // session.
-                        eventBundle.pkgEvents = GetMsiEventsList(Path.Combine(folder, MSIEventFilePrefix + name + ".json")).Cast<object>().ToList<object>();
+                        // A session without package events has no MSI events file (081 writes none for an empty list).
+                        eventBundle.pkgEvents = (GetMsiEventsList(Path.Combine(folder, MSIEventFilePrefix + name + ".json")) ?? new List<MsiEvent>()).Cast<object>().ToList<object>();
                         break;
                 }
                 return ConvertBundle(eventBundle, level);

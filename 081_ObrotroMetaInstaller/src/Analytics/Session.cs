@@ -37,9 +37,6 @@ namespace Obrotro.MetaInstaller.Analytics
                         Sid = SessionGuid,
                         SessionStart = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
                         ApplicationType = MetaInstallerApplication.ApplicationType.ToString(),
-                        InstallMode = InstallationEnvironment.InstallationMode.ToString(),
-                        UIMode = InstallationEnvironment.UserPrefs.UIMode.ToString(),
-                        MasterImage = InstallationEnvironment.UserPrefs.MasterImage,
                         Language = CultureInfo.CurrentUICulture.Name
                     };
                     Save();
@@ -141,8 +138,11 @@ namespace Obrotro.MetaInstaller.Analytics
 
                     session.SessionEnd = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
 
-                    // Read at the end: the OS is worked out once, and /DISABLEOSCHECK is parsed after the session starts.
+                    // Read at the end: the OS is worked out once, and the switches are parsed after the session starts.
                     session.OSVersion = InstallationEnvironment.OSVersion.ToString();
+                    session.InstallMode = InstallationEnvironment.InstallationMode.ToString();
+                    session.UIMode = InstallationEnvironment.UserPrefs.UIMode.ToString();
+                    session.MasterImage = InstallationEnvironment.UserPrefs.MasterImage;
                     session.InstallResult = result.ToString("G");
                     Save();
                     PkgEventsList.Save(Path.Combine(SessionFolder, "msi_events_" + Name + ".json"));

@@ -46,11 +46,14 @@ namespace Obrotro.Tests.Part013
             }
         }
 
-        [Fact]
-        public void AfterTheQuietInstall_TheUploaderPostsTheSessionToTheCollector()
+        /// <summary>
+        /// Runs <paramref name="run"/> with the uploader in <paramref name="folder"/> pointed at the collector, and
+        /// returns what the uploader posted.
+        /// </summary>
+        internal static string Collect(string folder, Action run)
         {
             string trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust", "88d0bdcb.0");
-            string config = Path.Combine(VdaSetup.Bin, "AnalyticsUploader.exe.config");
+            string config = Path.Combine(folder, "AnalyticsUploader.exe.config");
             Directory.CreateDirectory(Path.GetDirectoryName(trust));
             File.Copy(Path.Combine(Data, "88d0bdcb.0"), trust, true);
             File.WriteAllText(config, "<configuration><appSettings><add key=\"DefaultRttfHost\" value=\"127.0.0.1\" /></appSettings></configuration>");
@@ -59,19 +62,30 @@ namespace Obrotro.Tests.Part013
             try
             {
                 Task<string> received = Task.Run(() => Receive(listener, new X509Certificate2(Path.Combine(Data, "localhost.pfx"), string.Empty)));
-
-                Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install, telemetry: true));
-
+                run();
                 Assert.True(received.Wait(TimeSpan.FromSeconds(60)));
-                Assert.Contains("\"iid\":\"" + Session.Controller.SessionGuid.ToString("D") + "\"", received.Result);
-                Assert.Contains("\"res\":\"Success\"", received.Result);
-                Assert.Contains("IcaWS_x", received.Result);
+                return received.Result;
             }
             finally
             {
                 listener.Stop();
                 File.Delete(trust);
                 File.Delete(config);
+            }
+        }
+
+        [Fact]
+        public void AfterTheQuietInstall_TheUploaderPostsTheSessionToTheCollector()
+        {
+            try
+            {
+                string posted = Collect(VdaSetup.Bin, () => Assert.Equal(InstallResult.Success, VdaSetup.Run(InstallMode.Install, telemetry: true)));
+                Assert.Contains("\"iid\":\"" + Session.Controller.SessionGuid.ToString("D") + "\"", posted);
+                Assert.Contains("\"res\":\"Success\"", posted);
+                Assert.Contains("IcaWS_x", posted);
+            }
+            finally
+            {
                 VdaSetup.Run(InstallMode.Uninstall);
                 Directory.Delete(Path.Combine(DefaultContext.TelemetryRoot, "tmd." + Session.Controller.SessionGuid.ToString("D")), true);
             }
