@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
 using System.Windows.Forms;
 using Obrotro.Authentication.UserCredentialServices;
 using Obrotro.Authentication.UserCredentialServices.Tracing;
@@ -74,8 +75,13 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
             if (certAuth == null && consentScope != Configuration.ConsentScope.NoConsentRequired)
             {
                 SecurityLoggingBase<CdfModule>.TraceInformation("CertificateAuthorization::PromptForAuthorization() Requesting Authorization for '{0}'", authKey);
+                SynchronizationContext context = SynchronizationContext.Current;
                 SecurityPrompt securityPrompt = new SecurityPrompt(processName, thumbprint);
                 securityPrompt.ShowDialog();
+
+                // The prompt leaves Windows Forms' context on this thread, which runs no message loop after it: the
+                // FAS replies below would be posted to it and never run.
+                SynchronizationContext.SetSynchronizationContext(context);
                 if (!securityPrompt.IsClickOk)
                 {
                     SecurityLoggingBase<CdfModule>.TraceSecurity(301, "Virtual Smart Card: The user denied access to '{0}'.", authKey);

@@ -97,7 +97,6 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
             // 
             // VirtualSmartcardImage
             // 
-            this.VirtualSmartcardImage.ImageLocation = VirtualSmartCardImageFileName ;
             this.VirtualSmartcardImage.Location = new System.Drawing.Point(0, 0);
             this.VirtualSmartcardImage.Margin = new System.Windows.Forms.Padding(0);
             this.VirtualSmartcardImage.Name = "VirtualSmartcardImage";

@@ -35,26 +35,6 @@ namespace Obrotro.Tests.Part025
             }
         }
 
-        /// <summary>
-        /// Sends a request that asks for consent. Under Mono the prompt's constructor fails now and then: its picture box
-        /// starts a second image load while the first still runs ("WebClient does not support concurrent I/O
-        /// operations"). The request is then dropped with no prompt shown, and it is sent again.
-        /// </summary>
-        static NamedPipeMessage SendForConsent(NamedPipeMessage message)
-        {
-            for (int attempt = 0; ; attempt++)
-            {
-                int before = Volatile.Read(ref prompts);
-                try
-                {
-                    return Send(message);
-                }
-                catch (IOException) when (attempt < 2 && Volatile.Read(ref prompts) == before)
-                {
-                }
-            }
-        }
-
         static int prompts;
 
         [DllImport("libc")]
@@ -104,9 +84,6 @@ namespace Obrotro.Tests.Part025
         public void ClientGetsTheCertificateASignatureAndThePlaintextOnceConsentIsGiven()
         {
             EnsureDisplay();
-            // Under Mono the prompt leaves Windows Forms' synchronization context on the pipe's thread, and
-            // Mono's HTTP client then posts the FAS reply to that thread, which waits for it: a deadlock.
-            WindowsFormsSynchronizationContext.AutoInstall = false;
             using (var logon = new SmartcardLogon())
             {
                 logon.LogOn();
@@ -126,10 +103,10 @@ namespace Obrotro.Tests.Part025
                     Assert.ThrowsAny<IOException>(() => Send(new GetSmartcardCertificateMessage { ProcessSecret = secret + 1 }));
 
                     byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("to sign"));
-                    Assert.ThrowsAny<IOException>(() => SendForConsent(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c }));
+                    Assert.ThrowsAny<IOException>(() => Send(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c }));
                     for (int i = 0; i < 2; i++)
                     {
-                        var signed = (PerformSmartcardSignMessage)SendForConsent(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c });
+                        var signed = (PerformSmartcardSignMessage)Send(new PerformSmartcardSignMessage { ProcessSecret = secret, HashToSign = hash, HashType = 0x800c });
                         Assert.True(certificate.GetRSAPublicKey().VerifyHash(hash, signed.SignedData, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
                     }
                     byte[] plaintext = Encoding.UTF8.GetBytes("session key");
