@@ -14,7 +14,7 @@ namespace Obrotro.Networking.WebSocket.Core
         /// <summary>
         /// The exception may be null when the close was not caused by an error.
         /// </summary>
-        Task DisconnectedAsync(DisconnectedReason reason, string closeStatusDescription, Exception exceptionCaught);
+        Task DisconnectedAsync(DisconnectedReason reason, string closeStatusDescription, Exception exceptionCaught = null);
         void AddBytesSent(long count);
     }
 }

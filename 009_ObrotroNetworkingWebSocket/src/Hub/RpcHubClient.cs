@@ -2129,7 +2129,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                  }
                                  // Handlers may change Uri and ConnectOptions on these args; the
                                  // connect uses the values found on them afterwards.
-                                 var eventArgs = new RpcHubClientConnectingEventArgs(uriInfo.Uri, connectOptions, isGeneratedUri: false, expectedHostId: uriInfo.HostId, initialProperties: uriInfo.Properties, connectSequence: connectSequence, connectTime: connectTime);
+                                 var eventArgs = new RpcHubClientConnectingEventArgs(uriInfo.Uri, connectOptions, isAdditionalServer: false, hostId: uriInfo.HostId, uriProperties: uriInfo.Properties, connectSequence: connectSequence, connectTime: connectTime);
 
                                  await OnClientConnectingAsync(eventArgs).ConfigureAwait(false);
 
@@ -2205,7 +2205,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                               {
                                  connectOptions.SetRequestHeader(GatewayClientHeaderKey, "True");
                               }
-                              var eventArgs = new RpcHubClientConnectingEventArgs(uriInfo.Uri, connectOptions, isGeneratedUri: false, expectedHostId: uriInfo.HostId, initialProperties: uriInfo.Properties, connectSequence: connectSequence, connectTime: connectTime);
+                              var eventArgs = new RpcHubClientConnectingEventArgs(uriInfo.Uri, connectOptions, isAdditionalServer: false, hostId: uriInfo.HostId, uriProperties: uriInfo.Properties, connectSequence: connectSequence, connectTime: connectTime);
 
                               await OnClientConnectingAsync(eventArgs).ConfigureAwait(false);
                               if (eventArgs.Skip)
@@ -2310,7 +2310,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                  }
                                  // Marked as generated, with the listed HostId as the expected
                                  // host and no initial properties.
-                                 var eventArgs = new RpcHubClientConnectingEventArgs(item.Value, connectOptions, isGeneratedUri: true, expectedHostId: item.Key, initialProperties: null, connectSequence: connectSequence, connectTime: connectTime);
+                                 var eventArgs = new RpcHubClientConnectingEventArgs(item.Value, connectOptions, isAdditionalServer: true, hostId: item.Key, uriProperties: null, connectSequence: connectSequence, connectTime: connectTime);
 
                                  await OnClientConnectingAsync(eventArgs).ConfigureAwait(false);
                                  if (eventArgs.Skip)

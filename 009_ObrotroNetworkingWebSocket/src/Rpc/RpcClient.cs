@@ -789,12 +789,12 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 }
 
                 RpcConnection internalConnection = new RpcConnection(
-                    rpcOwner: this,
+                    rpcClient: this,
                     isClient: true,
                     connectionId: connectionId,
-                    transport: transport,
-                    acceptData: connectionAcceptedEventArgs.AcceptData,
-                    connectData: connectionAcceptedEventArgs.AcceptTag);
+                    webSocketTransport: transport,
+                    acceptDataThatWillBeSentToClient: connectionAcceptedEventArgs.AcceptData,
+                    acceptTag: connectionAcceptedEventArgs.AcceptTag);
 
                 // Routing is switched before SetConnection. New datagrams go straight to the
                 // connection, and any datagram already blocked in ConnectHandler is released to

@@ -86,7 +86,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 Dispose();
 
                 // Make sure static disposer is running
-                StaticDeferredDisposer.Instance.Stop(runEvenIfEmpty: true);
+                StaticDeferredDisposer.Instance.Stop(processAllPendingNow: true);
                 StaticDeferredDisposer.Instance.Resume();
 
                 // Now restart the server and we should be good to go

@@ -156,7 +156,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
             // The generated type must still implement contractType, or the ServiceType setter
             // throws.
-            var serviceType = InterceptionCompiler.Instance.CreateInterceptorClass(className, baseClass, implementationType, interceptorMethodName, allInterfaceMethods, false);
+            var serviceType = InterceptionCompiler.Instance.CreateInterceptorClass(className, baseClass, contractType, implementationType, interceptorMethodName, allInterfaceMethods, false);
 
             // The object initializer runs before any binding, so the ServiceId read-only check
             // passes here.

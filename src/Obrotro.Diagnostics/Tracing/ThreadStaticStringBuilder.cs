@@ -14,7 +14,7 @@ namespace Obrotro.Diagnostics.Tracing
             return Acquire(null, 16);
         }
 
-        public static StringBuilder Acquire(string prefix, int capacity)
+        public static StringBuilder Acquire(string prefix, int capacity = 16)
         {
             StringBuilder builder = cached;
             cached = null;
@@ -30,7 +30,7 @@ namespace Obrotro.Diagnostics.Tracing
             return prefix == null ? builder : builder.Append(prefix);
         }
 
-        public static string ReleaseToString(StringBuilder builder)
+        public static string ReleaseToString(this StringBuilder builder)
         {
             string text = builder.ToString();
             cached = builder;

@@ -24,5 +24,15 @@ namespace Obrotro.Diagnostics.Tracing
         {
             TraceWriter.Write(name, "Error", message);
         }
+
+        public void TraceInformation(string message)
+        {
+            TraceWriter.Write(name, "Information", message);
+        }
+
+        public void TraceWarning(string message)
+        {
+            TraceWriter.Write(name, "Warning", message);
+        }
     }
 }
