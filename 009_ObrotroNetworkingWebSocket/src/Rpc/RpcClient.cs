@@ -38,6 +38,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
 
             public ConnectHandler(RpcClient owner, Func<ReceiveStream, RpcPacket> getAcceptPacket)
+                : base(TaskCreationOptions.RunContinuationsAsynchronously)
             {
                 m_rpcOwner = owner;
                 m_getAcceptPacket = getAcceptPacket;
