@@ -104,10 +104,11 @@ namespace Obrotro.Networking.WebSocket.Example
             {
                 hub.AddServices(new RpcService<IRelay, Relay>(connection => new Relay(hub)));
                 hub.AddProxies(new RpcProxy<IGreeter>());
+                long revision = 1;
                 hub.QueryServersListAsync += e =>
                 {
-                    e.NewRevisionNumber = 1;
-                    e.ServersList = new Dictionary<string, Uri> { ["hub"] = hubUri };
+                    e.NewRevisionNumber = revision;
+                    e.ServersList = new Dictionary<string, Uri> { ["hub"] = new Uri(hubUri, "?revision=" + revision) };
                     return Task.CompletedTask;
                 };
                 await hub.StartServerAsync("hub", new RpcHubServerOptions { Url = Prefix(port, "hub") }).ConfigureAwait(false);
@@ -117,7 +118,11 @@ namespace Obrotro.Networking.WebSocket.Example
                 alpha.AddProxies(new RpcProxy<IRelay>());
                 alpha.ServersListReceivedAsync += e =>
                 {
-                    serversList.TrySetResult(e.ServersList);
+                    if (e.NewRevisionNumber == 2)
+                    {
+                        serversList.TrySetResult(e.ServersList);
+                    }
+
                     return Task.CompletedTask;
                 };
                 await alpha.StartClientAsync("alpha", () => Task.FromResult<IEnumerable<Uri>>(new[] { hubUri }), new RpcHubClientOptions()).ConfigureAwait(false);
@@ -125,10 +130,11 @@ namespace Obrotro.Networking.WebSocket.Example
                 lines.Add("Hub connections: " + string.Join(", ", hub.Connections.Values.Select(c => c.HostId).OrderBy(h => h)));
                 lines.Add("Alpha reaches beta: " + await Task.Run(() => alpha.GetChannelByHostId<IRelay>("hub").GreetAt("beta", "alpha")).ConfigureAwait(false));
 
-                var revisions = await hub.RefreshServersListAsync(1).ConfigureAwait(false);
-                lines.Add("Refresh answered by " + revisions.Count + " client(s) at revision " + string.Join(", ", revisions.Values.Distinct()));
+                revision = 2;
+                var revisions = await hub.RefreshServersListAsync(revision).ConfigureAwait(false);
+                lines.Add("Refresh to revision 2 answered by " + revisions.Count + " client(s), which held revision " + string.Join(", ", revisions.Values.Distinct()));
                 var received = await WaitAsync(serversList.Task).ConfigureAwait(false);
-                lines.Add("Alpha's servers list: " + string.Join(", ", received.Select(item => item.Key + "=" + item.Value)));
+                lines.Add("Alpha's servers list of revision 2: " + string.Join(", ", received.Select(item => item.Key + "=" + item.Value)));
             }
             finally
             {

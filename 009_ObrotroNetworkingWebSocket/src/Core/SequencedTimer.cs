@@ -15,7 +15,7 @@ namespace Obrotro.Networking.WebSocket.Core
         private readonly string m_tcms;
         private readonly object m_lock = new object();
         private IDeferredSchedulerWorkItem m_workItem;
-        private TaskCompletionSource<object> m_nextRun = new TaskCompletionSource<object>();
+        private TaskCompletionSource<object> m_nextRun = NewRun();
         private TimeSpan m_lastInterval;
         private bool m_running;
         private bool m_runAgain;
@@ -63,6 +63,12 @@ namespace Obrotro.Networking.WebSocket.Core
             return waitForInitialRun ? nextRun : Tasks.CompletedTask;
         }
 
+        /// <summary>Whoever waits for a run goes on off the timer's thread, which may be a connection's receive pump.</summary>
+        private static TaskCompletionSource<object> NewRun()
+        {
+            return new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+
         private void Tick(object state)
         {
             Task.Run(RunAsync);
@@ -88,7 +94,7 @@ namespace Obrotro.Networking.WebSocket.Core
                 m_running = true;
                 m_workItem = null;
                 thisRun = m_nextRun;
-                m_nextRun = new TaskCompletionSource<object>();
+                m_nextRun = NewRun();
                 eventArgs = new SequencedTimerEventArgs(m_lastInterval >= m_sequencer.MaxInterval, m_sequencer.MaxInterval);
             }
 
