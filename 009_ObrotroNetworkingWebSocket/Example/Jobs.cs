@@ -147,8 +147,9 @@ namespace Obrotro.Networking.WebSocket.Example
         }
 
         /// <summary>
-        /// Two hubs, "east" and "west", joined by their inter-gateways; gateway client "alpha" of east calls the
-        /// greeter of gateway client "beta" of west.
+        /// Two hubs, "east" and "west", joined by their inter-gateways. "beta", a gateway client of west, hosts the
+        /// greeter; west's gateway tells east's about it, and east reaches it by its host id through that link.
+        /// "alpha", a client of east, calls the greeter there through east (as in the hub job).
         /// </summary>
         public static async Task<IList<string>> InterGatewayAsync(int port)
         {
@@ -160,15 +161,25 @@ namespace Obrotro.Networking.WebSocket.Example
             var westGateway = RpcHubInterGateway.GetInterGatewayInstance("example-west-gateway" + suffix);
             var alpha = RpcHubClient.GetClientInstance("example-gw-alpha" + suffix);
             var beta = RpcHubClient.GetClientInstance("example-gw-beta" + suffix);
+            // Each inter-gateway goes by its hub's host id.
             var gateways = new[]
             {
-                new RpcHubUriInfo { HostId = "east-gateway", Uri = Uri(port, "east-gateway") },
-                new RpcHubUriInfo { HostId = "west-gateway", Uri = Uri(port, "west-gateway") },
+                new RpcHubUriInfo { HostId = "east", Uri = Uri(port, "east-gateway") },
+                new RpcHubUriInfo { HostId = "west", Uri = Uri(port, "west-gateway") },
             };
             RpcHubGetUrisToConnectTo getGateways = e => Task.FromResult<IEnumerable<RpcHubUriInfo>>(gateways);
             var betaSeen = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             try
             {
+                east.AddServices(new RpcService<IRelay, Relay>(connection => new Relay(east)));
+                east.AddProxies(new RpcProxy<IGreeter>());
+                east.VirtualConnectionsAdded += (sender, e) =>
+                {
+                    if (east.Connections.ContainsKey("beta"))
+                    {
+                        betaSeen.TrySetResult(true);
+                    }
+                };
                 await east.StartServerAsync("east", new RpcHubServerOptions { Url = Prefix(port, "east") }, eastGateway, getGateways,
                     new RpcHubInterGatewayOptions { Url = Prefix(port, "east-gateway") }).ConfigureAwait(false);
                 await west.StartServerAsync("west", new RpcHubServerOptions { Url = Prefix(port, "west") }, westGateway, getGateways,
@@ -176,23 +187,16 @@ namespace Obrotro.Networking.WebSocket.Example
 
                 beta.AddServices(new RpcService<IGreeter, Greeter>(connection => new Greeter("beta", new Notes())));
                 await beta.StartGatewayClientAsync("beta", e => Task.FromResult<IEnumerable<RpcHubUriInfo>>(new[] { new RpcHubUriInfo { Uri = Uri(port, "west") } }), new RpcHubClientOptions()).ConfigureAwait(false);
-                alpha.AddProxies(new RpcProxy<IGreeter>());
-                alpha.VirtualConnectionsAdded += (sender, e) =>
-                {
-                    if (alpha.Connections.ContainsKey("beta"))
-                    {
-                        betaSeen.TrySetResult(true);
-                    }
-                };
-                await alpha.StartGatewayClientAsync("alpha", e => Task.FromResult<IEnumerable<RpcHubUriInfo>>(new[] { new RpcHubUriInfo { Uri = Uri(port, "east") } }), new RpcHubClientOptions()).ConfigureAwait(false);
+                alpha.AddProxies(new RpcProxy<IRelay>());
+                await alpha.StartClientAsync("alpha", () => Task.FromResult<IEnumerable<Uri>>(new[] { Uri(port, "east") }), new RpcHubClientOptions()).ConfigureAwait(false);
 
-                if (!alpha.Connections.ContainsKey("beta"))
+                if (!east.Connections.ContainsKey("beta"))
                 {
                     await WaitAsync(betaSeen.Task).ConfigureAwait(false);
                 }
 
-                lines.Add("Alpha's connections: " + string.Join(", ", alpha.Connections.Values.Select(c => c.HostId + (c.IsVirtual ? " (virtual)" : string.Empty)).OrderBy(h => h)));
-                lines.Add("Alpha reaches beta: " + await Task.Run(() => alpha.GetChannelByHostId<IGreeter>("beta").Greet("alpha")).ConfigureAwait(false));
+                lines.Add("East's connections: " + string.Join(", ", east.Connections.Values.Select(c => c.HostId + (c.IsVirtual ? " (through the gateway)" : string.Empty)).OrderBy(h => h)));
+                lines.Add("Alpha reaches beta: " + await Task.Run(() => alpha.GetChannelByHostId<IRelay>("east").GreetAt("beta", "alpha")).ConfigureAwait(false));
             }
             finally
             {
@@ -200,8 +204,6 @@ namespace Obrotro.Networking.WebSocket.Example
                 beta.Dispose();
                 east.Dispose();
                 west.Dispose();
-                eastGateway.Dispose();
-                westGateway.Dispose();
             }
 
             return lines;
