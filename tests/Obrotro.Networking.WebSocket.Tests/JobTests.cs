@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Obrotro.Networking.WebSocket.Example;
+using Xunit;
+
+namespace Obrotro.Networking.WebSocket.Tests
+{
+    /// <summary>Each job of the library, each on its own port of 127.0.0.1.</summary>
+    public class JobTests
+    {
+        [Fact]
+        public async Task RpcCallsBothOperationsAndFailsAfterTheServerStopped()
+        {
+            var lines = await Jobs.RpcAsync(50911);
+
+            Assert.Equal(new[]
+            {
+                "Greet: Hello client from server",
+                "Note received by the server: one-way note",
+                "Greet after stop raised System.ObjectDisposedException",
+            }, lines);
+        }
+
+        [Fact]
+        public async Task DatagramsGoBothWays()
+        {
+            var lines = await Jobs.DatagramsAsync(50912);
+
+            Assert.Equal(new[]
+            {
+                "Server received: first, client received: echo of first",
+                "Server received: second, client received: echo of second",
+            }, lines);
+        }
+
+        [Fact]
+        public async Task HubReachesAClientByHostIdAndRefreshesTheServersList()
+        {
+            var lines = await Jobs.HubAsync(50913);
+
+            Assert.Equal(new[]
+            {
+                "Hub connections: alpha, beta",
+                "Alpha reaches beta: Hello alpha from beta",
+                "Refresh to revision 2 answered by 2 client(s), which held revision 1",
+                "Alpha's servers list of revision 2: hub=ws://127.0.0.1:50913/hub/?revision=2",
+            }, lines);
+        }
+
+        [Fact]
+        public async Task InterGatewayReachesAClientOfTheOtherHub()
+        {
+            var lines = await Jobs.InterGatewayAsync(50914);
+
+            Assert.Equal(new[]
+            {
+                "East's connections: alpha, beta (through the gateway)",
+                "Alpha reaches beta: Hello alpha from beta",
+            }, lines);
+        }
+
+        [Fact]
+        public async Task FileTransferCopiesTheListedFilesByteForByte()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "009-files-" + Guid.NewGuid().ToString("N"));
+            string source = Path.Combine(root, "source");
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            var random = new Random(9);
+            var large = new byte[100000];
+            random.NextBytes(large);
+            File.WriteAllBytes(Path.Combine(source, "large.bin"), large);
+            File.WriteAllText(Path.Combine(source, "small.txt"), "small");
+            File.WriteAllText(Path.Combine(source, "sub", "left-out.txt"), "below the top level");
+            try
+            {
+                var lines = await Jobs.FileTransferAsync(50915, source, Path.Combine(root, "target"));
+
+                Assert.Equal(new[]
+                {
+                    "Sources: large.bin (100000 bytes), small.txt (5 bytes)",
+                    "Received large.bin: same bytes",
+                    "Received small.txt: same bytes",
+                }, lines);
+                Assert.Equal(new[] { "large.bin", "small.txt" }, Directory.GetFiles(Path.Combine(root, "target")).Select(Path.GetFileName).OrderBy(n => n));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public async Task HubClientReconnectsWithItsBackoff()
+        {
+            var lines = await Jobs.ReconnectAsync(50916);
+
+            Assert.Equal("Connected to: hub", lines[0]);
+            // Three failed tries a second or more apart (the Fibonacci backoff from one second), then the reconnect.
+            var seconds = lines[1].Substring(lines[1].IndexOf(':') + 1).Split(',').Select(s => double.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(3, seconds.Length);
+            Assert.True(seconds[1] - seconds[0] >= 0.9 && seconds[2] - seconds[1] >= 0.9, lines[1]);
+            Assert.StartsWith("Reconnected to: hub, ", lines[2]);
+        }
+    }
+}
