@@ -9,7 +9,6 @@ namespace Obrotro.Networking.WebSocket.Example
     {
         public static async Task<int> Main(string[] args)
         {
-            if (Environment.GetEnvironmentVariable("WSX_TRACE") != null) System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(Console.Error));
             var jobs = new Dictionary<string, Func<Task<IList<string>>>>(StringComparer.OrdinalIgnoreCase)
             {
                 ["rpc"] = () => Jobs.RpcAsync(50901),
