@@ -104,7 +104,7 @@ namespace Obrotro.Networking.WebSocket.Core
             public string ToText<T>(Stream stream)
             {
                 var source = m_streamHook == null ? stream : m_streamHook.InsertReaderStream(stream);
-                using (var reader = new StreamReader(source, Encoding.UTF8, false, 1024, !ReferenceEquals(source, stream) ? false : true))
+                using (var reader = new StreamReader(source, Encoding.UTF8, false, 1024, ReferenceEquals(source, stream)))
                 {
                     string text = reader.ReadToEnd();
                     Log.Rpc.TraceVerbose("{0}: {1}", typeof(T).Name, text);
