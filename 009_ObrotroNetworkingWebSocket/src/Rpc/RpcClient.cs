@@ -38,6 +38,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
 
             public ConnectHandler(RpcClient owner, Func<ReceiveStream, RpcPacket> getAcceptPacket)
+                : base(TaskCreationOptions.RunContinuationsAsynchronously)
             {
                 m_rpcOwner = owner;
                 m_getAcceptPacket = getAcceptPacket;
@@ -789,12 +790,12 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 }
 
                 RpcConnection internalConnection = new RpcConnection(
-                    rpcOwner: this,
+                    rpcClient: this,
                     isClient: true,
                     connectionId: connectionId,
-                    transport: transport,
-                    acceptData: connectionAcceptedEventArgs.AcceptData,
-                    connectData: connectionAcceptedEventArgs.AcceptTag);
+                    webSocketTransport: transport,
+                    acceptDataThatWillBeSentToClient: connectionAcceptedEventArgs.AcceptData,
+                    acceptTag: connectionAcceptedEventArgs.AcceptTag);
 
                 // Routing is switched before SetConnection. New datagrams go straight to the
                 // connection, and any datagram already blocked in ConnectHandler is released to
