@@ -17,7 +17,7 @@ namespace Obrotro.Networking.WebSocket.Example
     {
         /// <summary>
         /// An RpcServer hosts the greeter; an RpcClient calls it through its proxy (a reply, then a one-way note),
-        /// and calls again after the server stopped.
+        /// and calls again after the server stopped, once the client has taken in the server's close.
         /// </summary>
         public static async Task<IList<string>> RpcAsync(int port)
         {
@@ -25,6 +25,12 @@ namespace Obrotro.Networking.WebSocket.Example
             var notes = new Notes();
             var server = new RpcServer(new RpcOptions().AddServices(new RpcService<IGreeter, Greeter>(connection => new Greeter("server", notes))));
             var client = new RpcClient(new RpcOptions().AddProxies(new RpcProxy<IGreeter>()));
+            var disconnected = new TaskCompletionSource<DisconnectedReason>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.ClientDisconnectedAsync += e =>
+            {
+                disconnected.TrySetResult(e.Reason);
+                return Task.CompletedTask;
+            };
             try
             {
                 await server.StartServerAsync(Prefix(port, "rpc")).ConfigureAwait(false);
@@ -35,6 +41,8 @@ namespace Obrotro.Networking.WebSocket.Example
                 lines.Add("Note received by the server: " + notes.Next());
 
                 await server.StopAsync().ConfigureAwait(false);
+                // StopAsync returns once the client answered the close; the client tears its connection down after.
+                lines.Add("Client disconnected: " + await WaitAsync(disconnected.Task).ConfigureAwait(false));
                 try
                 {
                     lines.Add("Greet after stop: " + greeter.Greet("client"));
@@ -128,7 +136,7 @@ namespace Obrotro.Networking.WebSocket.Example
                 await alpha.StartClientAsync("alpha", () => Task.FromResult<IEnumerable<Uri>>(new[] { hubUri }), new RpcHubClientOptions()).ConfigureAwait(false);
 
                 lines.Add("Hub connections: " + string.Join(", ", hub.Connections.Values.Select(c => c.HostId).OrderBy(h => h)));
-                lines.Add("Alpha reaches beta: " + await Task.Run(() => alpha.GetChannelByHostId<IRelay>("hub").GreetAt("beta", "alpha")).ConfigureAwait(false));
+                lines.Add("Alpha reaches beta: " + await WaitAsync(Task.Run(() => alpha.GetChannelByHostId<IRelay>("hub").GreetAt("beta", "alpha"))).ConfigureAwait(false));
 
                 revision = 2;
                 var revisions = await hub.RefreshServersListAsync(revision).ConfigureAwait(false);
@@ -147,8 +155,9 @@ namespace Obrotro.Networking.WebSocket.Example
         }
 
         /// <summary>
-        /// Two hubs, "east" and "west", joined by their inter-gateways. "beta", a gateway client of west, hosts the
-        /// greeter; west's gateway tells east's about it, and east reaches it by its host id through that link.
+        /// Two hubs, "east" and "west", joined by their inter-gateways (west's start returns with its gateway's link to
+        /// east's joined). "beta", a gateway client of west, hosts the greeter; west's gateway tells east's about it,
+        /// and east reaches it by its host id through that link.
         /// "alpha", a client of east, calls the greeter there through east (as in the hub job).
         /// </summary>
         public static async Task<IList<string>> InterGatewayAsync(int port)
@@ -184,6 +193,7 @@ namespace Obrotro.Networking.WebSocket.Example
                     new RpcHubInterGatewayOptions { Url = Prefix(port, "east-gateway") }).ConfigureAwait(false);
                 await west.StartServerAsync("west", new RpcHubServerOptions { Url = Prefix(port, "west") }, westGateway, getGateways,
                     new RpcHubInterGatewayOptions { Url = Prefix(port, "west-gateway") }).ConfigureAwait(false);
+                lines.Add("West's gateway joined to: " + string.Join(", ", westGateway.Connections.Keys));
 
                 beta.AddServices(new RpcService<IGreeter, Greeter>(connection => new Greeter("beta", new Notes())));
                 await beta.StartGatewayClientAsync("beta", e => Task.FromResult<IEnumerable<RpcHubUriInfo>>(new[] { new RpcHubUriInfo { Uri = Uri(port, "west") } }), new RpcHubClientOptions()).ConfigureAwait(false);
@@ -196,7 +206,7 @@ namespace Obrotro.Networking.WebSocket.Example
                 }
 
                 lines.Add("East's connections: " + string.Join(", ", east.Connections.Values.Select(c => c.HostId + (c.IsVirtual ? " (through the gateway)" : string.Empty)).OrderBy(h => h)));
-                lines.Add("Alpha reaches beta: " + await Task.Run(() => alpha.GetChannelByHostId<IRelay>("east").GreetAt("beta", "alpha")).ConfigureAwait(false));
+                lines.Add("Alpha reaches beta: " + await WaitAsync(Task.Run(() => alpha.GetChannelByHostId<IRelay>("east").GreetAt("beta", "alpha"))).ConfigureAwait(false));
             }
             finally
             {

@@ -19,6 +19,7 @@ namespace Obrotro.Networking.WebSocket.Tests
             {
                 "Greet: Hello client from server",
                 "Note received by the server: one-way note",
+                "Client disconnected: RemoteClose",
                 "Greet after stop raised System.ObjectDisposedException",
             }, lines);
         }
@@ -54,8 +55,11 @@ namespace Obrotro.Networking.WebSocket.Tests
         {
             var lines = await Jobs.InterGatewayAsync(50914);
 
+            // West's start returns with its gateway's link to east's joined, so beta, which connects after it, is
+            // announced to east once (a repeated announcement of beta's first connection dropped it at east).
             Assert.Equal(new[]
             {
+                "West's gateway joined to: east",
                 "East's connections: alpha, beta (through the gateway)",
                 "Alpha reaches beta: Hello alpha from beta",
             }, lines);
