@@ -26,7 +26,9 @@ namespace Obrotro.Monitor.Common
         Reconnecting,
         Pending,
         Unknown,
-        Other
+        Other,
+        Ended,
+        Listening,
     }
 
     /// <summary>

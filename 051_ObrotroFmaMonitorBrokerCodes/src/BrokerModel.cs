@@ -111,7 +111,10 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
         SoftRegistered = 1001,
         Unknown = 1002,
         RegistrationNeverAttempted = 1003,
-        TemporaryUnregistration = 1004
+        TemporaryUnregistration = 1004,
+        ConnectionLost,
+        NoDeregistration,
+        NotSpecified,
     }
 
     /// <summary>
@@ -154,7 +157,8 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
         Network,
         Disk,
         HostConnection,
-        HostReboot
+        HostReboot,
+        PowerMetric,
     }
 
     public enum HypervisorAlertSeverityCode
@@ -178,7 +182,13 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
         FailedToStart = 2,
         StuckOnBoot = 3,
         Unregistered = 4,
-        MaxCapacity = 5
+        MaxCapacity = 5,
+        NoFault,
+        AllFaultStateCodes,
+        NotFaulted,
+        FMSState_Undefined,
+        FMSState_Completed,
+        Failure,
     }
 
     public enum PowerActionReasonCode
@@ -203,7 +213,8 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
         Reset = 4,
         Restart = 5,
         Suspend = 6,
-        Resume = 7
+        Resume = 7,
+        StartVm,
     }
 
     public enum PowerStateCode
@@ -218,14 +229,16 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
         Suspending = 7,
         Resuming = 8,
         Unmanaged = 9,
-        NotSupported = 10
+        NotSupported = 10,
+        Starting,
     }
 
     public enum PvdStateCode
     {
         Unknown = 0,
         None = 1,
-        Preparing = 2
+        Preparing = 2,
+        PreparingImage,
     }
 
     public enum SessionDisconnectCode
@@ -267,14 +280,17 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
         /// must allow for the gap after 25.
         /// </summary>
         NoMachineAvailable = 100,
-        MachineNotFunctional = 101
+        MachineNotFunctional = 101,
+        NoFailure,
     }
 
     public enum SessionSupportCode
     {
         Unknown = 0,
         SingleSession = 1,
-        MultiSession = 2
+        MultiSession = 2,
+        MultipleConcurrent,
+        None,
     }
 
     public enum WindowsConnectionSettingCode

@@ -18,6 +18,7 @@ using Unity;
 using Unity.Injection;
 using Unity.Resolution;
 using Newtonsoft.Json.Linq;
+using LifeCycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
 
 namespace Obrotro.Monitor.Repository
 {

@@ -9,6 +9,7 @@ using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.Helpers;
+using ServiceCommon = Obrotro.Fma.Sdk.ServiceCommon;
 
 namespace Obrotro.Monitor.Repository
 {

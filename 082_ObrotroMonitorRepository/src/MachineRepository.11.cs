@@ -5,14 +5,16 @@ using System.Data.Entity.Core.Objects;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Pnaa;
 using Obrotro.Monitor.InterService;
+using LIFECYCLE_STATE = Obrotro.Monitor.Model.Enums.LifecycleState;
+using NOTIFICATION_PRIORITY = Obrotro.Monitor.Model.Enums.NotificationRulePriorityType;
+using MONITORED_OBJECT_TYPE = Obrotro.Monitor.Model.Enums.NotificationRuleTargetType;
 
 
 namespace Obrotro.Monitor.Repository
 {
-    public class MachineRepository : BaseRepository
+    public partial class MachineRepository : BaseRepository
     {
         
-        private const string _alertsMonitorData = "ProactiveNotifications";
 
 
         #region public method

@@ -11,14 +11,13 @@ using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.Mappings;
 using Obrotro.Monitor.Repository.VShared;
-using CTXLog = Obrotro.Monitor.InterService.CTXLog;
-using LoggingLevel = Obrotro.Logging.LoggingLevel;
 using Obrotro.WorkspaceAnalytics.Common;
 using static Obrotro.WorkspaceAnalytics.Common.ECache;
 using System.Runtime.Caching;
 using Obrotro.WorkspaceAnalytics.CasConfigClient;
 using Obrotro.WorkspaceAnalytics.CasInterfaces;
 using System.Net.Http;
+using FailureCategoryCode = Obrotro.Monitor.Model.Enums.FailureCategory;
 
 namespace Obrotro.Monitor.Repository
 {

@@ -9,6 +9,7 @@ using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using System.Data;
+using LoadIndexResource = Obrotro.Monitor.Repository.VShared.LoadIndexType;
 
 namespace Obrotro.Monitor.Repository
 {

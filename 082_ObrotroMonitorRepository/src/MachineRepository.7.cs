@@ -11,6 +11,7 @@ using System.Data;
 using Newtonsoft.Json;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.InterService;
+using Constants = Obrotro.Monitor.Model.MonitorConstants;
 
 namespace Obrotro.Monitor.Repository
 {

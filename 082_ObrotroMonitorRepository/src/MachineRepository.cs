@@ -1,5 +1,4 @@
 using Obrotro.Fma.Monitor.BrokerCodes;
-using Obrotro.Monitor.Common.Utils;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
@@ -10,6 +9,8 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
+using DesktopGroupLifeCycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
+using ErrorCategoryCode = Obrotro.Monitor.Model.Enums.FailureCategory;
 
 namespace Obrotro.Monitor.Repository
 {

@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Repository
 {
     using Obrotro.Monitor.Repository.Helpers;
     using Session = Model.Session;
+    using ProtocolType = Obrotro.Monitor.Model.Enums.FailureCategory;
+    using LogOnSteps = Obrotro.Monitor.Model.Enums.LogOnStep;
 
     /// <summary>
     /// This class performs all the db operations related to Session Drilldown

@@ -16,6 +16,10 @@ namespace Obrotro.Monitor.Repository
     using System.Transactions;
     using Obrotro.Fma.Monitor.BrokerCodes;
     using System.Data.Entity.SqlServer;
+    using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
+    using DesktopGroupRole = Obrotro.Monitor.Model.Enums.MachineRole;
+    using LogOnStepEnum = Obrotro.Monitor.Model.Enums.LogOnStep;
+    using InteractiveSessionConstants = Obrotro.Monitor.Model.Enums.InteractiveSessionStep;
 
     public partial class SessionRepository : BaseRepository
     {

@@ -15,6 +15,8 @@ using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.Properties;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.DataModel;
+using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
+using DesktopRole = Obrotro.Monitor.Model.Enums.MachineRole;
 #endregion
 
 namespace Obrotro.Monitor.Repository
@@ -145,15 +147,15 @@ namespace Obrotro.Monitor.Repository
                                                                         Duration = a.lt.Duration,
                                                                         Breakdown = new Collection<LogOnStepItem>()
                                                                             {
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Common.DataStructures.Enumerations.LogOnStep.Overall, Duration = a.lt.Duration },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Common.DataStructures.Enumerations.LogOnStep.Brokering, Duration = sg == null ? (double?)null : sg.Brokering },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Common.DataStructures.Enumerations.LogOnStep.VmStart, Duration = sg == null ? (double?)null : sg.VmStart },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Common.DataStructures.Enumerations.LogOnStep.Hdx, Duration = sg == null ? (double?)null : sg.Hdx },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Common.DataStructures.Enumerations.LogOnStep.Authentication, Duration = sg == null ? (double?)null : sg.Authentication },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Common.DataStructures.Enumerations.LogOnStep.Gpo, Duration = sg == null ? (double?)null : sg.Gpo },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Common.DataStructures.Enumerations.LogOnStep.LogonScripts, Duration = sg == null ? (double?)null : sg.LogonScripts },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Common.DataStructures.Enumerations.LogOnStep.ProfileLoad, Duration = sg == null ? (double?)null : sg.ProfileLoad },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Common.DataStructures.Enumerations.LogOnStep.Interactive, Duration = sg == null ? (double?)null : sg.Interactive },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Overall, Duration = a.lt.Duration },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Brokering, Duration = sg == null ? (double?)null : sg.Brokering },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.VmStart, Duration = sg == null ? (double?)null : sg.VmStart },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Hdx, Duration = sg == null ? (double?)null : sg.Hdx },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Authentication, Duration = sg == null ? (double?)null : sg.Authentication },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Gpo, Duration = sg == null ? (double?)null : sg.Gpo },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.LogonScripts, Duration = sg == null ? (double?)null : sg.LogonScripts },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.ProfileLoad, Duration = sg == null ? (double?)null : sg.ProfileLoad },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Interactive, Duration = sg == null ? (double?)null : sg.Interactive },
                                                                             },
                                                                     }).ToList();
             }

@@ -8,11 +8,12 @@ using Obrotro.Monitor.Repository.VShared;
 using System.Data;
 using System.Collections.ObjectModel;
 using Obrotro.Monitor.Model.Notifications;
-using Obrotro.Monitor.Model.Machine;
 using System.Data.Entity.SqlServer;
 using Obrotro.Monitor.Common.Extensions;
 using System.Data.SqlTypes;
 using System.Data.Entity;
+using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
+using LogOnSteps = Obrotro.Monitor.Model.Enums.LogOnStep;
 
 namespace Obrotro.Monitor.Repository
 {

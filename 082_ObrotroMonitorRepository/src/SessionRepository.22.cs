@@ -8,6 +8,7 @@ using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Model.Enums;
 using System.Linq.Dynamic;
+using LifeCycleStates = Obrotro.Monitor.Model.Enums.LifecycleState;
 
 namespace Obrotro.Monitor.Repository
 {

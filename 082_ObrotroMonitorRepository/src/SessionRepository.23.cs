@@ -10,6 +10,7 @@ using System.Linq.Dynamic;
 
 
 using System.Data.Entity;
+using ProbeObjectTypeEnum = Obrotro.Monitor.Model.Enums.LifecycleState;
 
 
 namespace Obrotro.Monitor.Repository

@@ -19,7 +19,7 @@ namespace Obrotro.Monitor.Repository
         /// Holds one logon timing sample. Each phase is nullable, so a phase with no measurement
         /// stays null rather than zero.
         /// </summary>
-        private class LogOnDurationDetailsBreakdown
+        public class LogOnDurationDetailsBreakdown
         {
             public DateTime? Time;
             public double? Hdx;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Runtime.Caching;
+using DesktopKindType = Obrotro.Monitor.Model.Enums.DesktopKind;
 using static Obrotro.Monitor.Model.FormattedBreakdown;
 
 namespace Obrotro.Monitor.Repository
@@ -12,7 +13,7 @@ namespace Obrotro.Monitor.Repository
     /// <summary>
     /// Repository class for session data.
     /// </summary>
-    public class SessionRepository : BaseRepository
+    public partial class SessionRepository : BaseRepository
     {
         #region session
 

@@ -7,6 +7,8 @@ using Obrotro.Fma.Monitor;
 using Obrotro.Monitor.Model;
 using System.Data.Entity;
 using Obrotro.Monitor.DataModel;
+using LogOnStep = Obrotro.Monitor.Model.Enums.LogOnStep;
+using BrokerCodes = Obrotro.Fma.Monitor.BrokerCodes;
 
 namespace Obrotro.Monitor.Repository
 {

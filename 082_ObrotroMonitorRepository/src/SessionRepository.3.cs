@@ -10,7 +10,6 @@ using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;
-using Obrotro.Monitor.Repository.WorkspaceAnalytics;
 using System.Data.Entity.Infrastructure;
 using dtoProtocols = Obrotro.Fma.Monitor.BrokerCodes;
 
@@ -20,8 +19,6 @@ namespace Obrotro.Monitor.Repository
 {
     public partial class SessionRepository : BaseRepository
     {
-        private IUserObjects _delegatedAdminUser;
-        private bool _isApplicationDataEnabled = false;
 
 
         public IQueryable<TrendItem> GetUserApplicationUsageTrend(DateTime startDate, DateTime? endDate, Collection<Guid> desktopGroupFilter, Collection<Guid> applicationFilter, int intervalLength)

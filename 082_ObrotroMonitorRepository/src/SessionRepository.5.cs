@@ -12,6 +12,7 @@ namespace Obrotro.Monitor.Repository
     using System.Linq.Expressions;
     using System.Linq.Dynamic;
     using Obrotro.Monitor.Repository.VShared;
+    using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
 
     /// <summary>
     /// Session repository - this class implements all queries on the Session table.

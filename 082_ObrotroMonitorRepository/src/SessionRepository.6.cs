@@ -9,6 +9,7 @@ using Obrotro.Monitor.Model.Enums;
 using System.Collections.ObjectModel;
 using System.Data;
 using System.Data.Entity.SqlServer;
+using ConnectionState = Obrotro.Monitor.Model.Enums.ConnectionState;
 
 namespace Obrotro.Monitor.Repository
 {

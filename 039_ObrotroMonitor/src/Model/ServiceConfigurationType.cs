@@ -17,6 +17,14 @@ namespace Obrotro.Monitor.Model
         AnalyticsServiceName,
         AnalyticsServiceInstanceId,
         AnalyticsServiceEncryptedPrivateKey,
-        RoutingTemplateUrl
+        RoutingTemplateUrl,
+        ServiceStateEndPoint,
+        CustomerId,
+        InstanceId,
+        CustomerInfoIdentifierId,
+        SendDataEnabled,
+        PrivateKey,
+        ServiceName,
+        ServiceInstanceId,
     }
 }

@@ -12,6 +12,7 @@ using Obrotro.Monitor.Pipeline.BaseClasses;
 using Obrotro.Monitor.Pipeline.Payloads;
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
 using Newtonsoft.Json.Linq;
+using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

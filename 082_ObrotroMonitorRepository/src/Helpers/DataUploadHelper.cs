@@ -13,6 +13,8 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Globalization;
 using System.Linq;
+using MachineRoleCode = Obrotro.Monitor.Model.Enums.MachineRole;
+using SessionTypeCode = Obrotro.Monitor.Model.Enums.SessionType;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {
@@ -91,7 +93,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     {
                         StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Process DesktopGroups - calling save changes for {0} out of sync deleted Delivery Group.", count);
 
-                        _repository.SaveChanges(SaveChangesOptions.None);
+                        _repository.SaveChanges();
                         count = 0;
                     }
                 }
@@ -100,7 +102,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 {
                     StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Process DesktopGroups - calling save changes for {0} out of sync deleted Delivery Group.", count);
 
-                    _repository.SaveChanges(SaveChangesOptions.None);
+                    _repository.SaveChanges();
                     count = 0;
                 }
             }
@@ -1221,7 +1223,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 {
                     StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Session Data Sync - calling save changes for {0} out of sync terminated sessions.", saveCounter);
 
-                    _repository.SaveChanges(SaveChangesOptions.None);
+                    _repository.SaveChanges();
                     saveCounter = 0;
                 }
             }

@@ -14,6 +14,7 @@ using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
+using ChangeType = Obrotro.Monitor.Model.Enums.HotfixChangeType;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

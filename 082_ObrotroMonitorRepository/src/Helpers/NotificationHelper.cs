@@ -17,6 +17,7 @@ using System.Net.Mail;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using HypervisorMetric = Obrotro.Fma.Monitor.BrokerCodes.HypervisorAlertMetricCode;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

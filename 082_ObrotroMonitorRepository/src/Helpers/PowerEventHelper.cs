@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Globalization;
 using System.Linq;
+using FaultState = Obrotro.Fma.Monitor.BrokerCodes.MachineFaultStateCode;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

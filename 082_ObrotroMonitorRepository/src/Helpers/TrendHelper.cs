@@ -11,6 +11,7 @@ using Obrotro.Fma.Sdk.ServiceCommon;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.DataModel;
+using TaskLogResult = Obrotro.Monitor.Model.Enums.TaskResult;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

@@ -1,3 +1,5 @@
+using Obrotro.Monitor.Model;
+
 namespace Obrotro.Monitor.Repository.V1
 {
     using System;
@@ -6,7 +8,6 @@ namespace Obrotro.Monitor.Repository.V1
     using System.Data.Entity.Infrastructure;
     using Obrotro.Monitor.Common;
     using Obrotro.Monitor.Logic;
-    using Obrotro.Monitor.Model;
     using Obrotro.Monitor.Model.V1;
     using Obrotro.Monitor.Model.VShared;
     using Obrotro.Monitor.Repository.Mappings;

@@ -11,10 +11,11 @@ using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V1;
 using Obrotro.Monitor.Repository.V1.Helpers;
 using Obrotro.Monitor.Repository.VShared;
-using FailureCategory = Obrotro.Monitor.Repository.VShared.FailureCategory;
+using FailureCategory = Obrotro.Monitor.Model.Enums.FailureCategory;
 using LoadIndexType = Obrotro.Monitor.Repository.VShared.LoadIndexType;
 using Machine = Obrotro.Monitor.Model.V1.Machine;
 using Session = Obrotro.Monitor.Model.V1.Session;
+using FailureLogSummary = Obrotro.Monitor.Model.V1.FailureLogSummary;
 
 namespace Obrotro.Monitor.Repository.V1
 {

@@ -7,6 +7,8 @@ using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.V1;
 using Obrotro.Monitor.Repository.V1.Helpers;
 using Obrotro.Monitor.Repository.VShared;
+using SessionState = Obrotro.Monitor.Common.SessionState;
+using LogOnStep = Obrotro.Monitor.Model.Enums.LogOnStep;
 
 namespace Obrotro.Monitor.Repository.V1
 {

@@ -8,6 +8,7 @@ using Obrotro.Monitor.Model.V1;
 using Obrotro.Monitor.Repository.V1.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using System.Linq.Expressions;
+using LifecycleStates = Obrotro.Monitor.Model.Enums.LifecycleState;
 
 namespace Obrotro.Monitor.Repository.V1
 {

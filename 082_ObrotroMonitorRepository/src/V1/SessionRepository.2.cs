@@ -8,6 +8,7 @@ using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Fma.Monitor.BrokerCodes;
 using System.Data.Entity.SqlServer;
 using Obrotro.Monitor.Repository.V1.Helpers;
+using ModelLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
 
 namespace Obrotro.Monitor.Repository.V1
 {

@@ -19,7 +19,7 @@ namespace Obrotro.Monitor.Repository.V1
         /// requested. The results are built in memory, and AsQueryable only wraps the list, so
         /// later query operators run in memory and not in the database.
         /// </summary>
-        public IQueryable<Model.V1.ConnectionFailureTrend> GetConnectionFailureTrendsByType(
+        public IQueryable<ConnectionFailureTrend> GetConnectionFailureTrendsByType(
             DateTime startDate, 
             DateTime? endDate,
             int intervalLength,
@@ -118,7 +118,7 @@ namespace Obrotro.Monitor.Repository.V1
             // caller's end date.
             var failureType = from a in failureTypes
                               from failureJoined in a.codesWithData
-                              select new Model.V1.ConnectionFailureTrend()
+                              select new ConnectionFailureTrend()
                               {
                                   TotalFailureCount = failureJoined == null ? 0 : failureJoined.TotalFailureCount,
                                   ConnectionFailureCode = a.failureCode,
@@ -131,7 +131,7 @@ namespace Obrotro.Monitor.Repository.V1
             // If the user wants to see all failures, add their totals up into a new failure code of -1.
             if (connectionFailureType == 0)
             {
-                failureTypesList.Add(new Model.V1.ConnectionFailureTrend()
+                failureTypesList.Add(new ConnectionFailureTrend()
                 {
                     ConnectionFailureCode = -1,
                     TotalFailureCount = failureType.Sum(x => x.TotalFailureCount),

@@ -7,15 +7,16 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Data.Entity;
-using Obrotro.Monitor.Model.V1;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.Model.Enums;
 
 namespace Obrotro.Monitor.Repository.V1
 {
-    public class SessionRepository : BaseRepository
+    using Obrotro.Monitor.Model.V1;
+    using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
+    using LogOnBreakdownStep = Obrotro.Monitor.Model.Enums.LogOnStep;
+    public partial class SessionRepository : BaseRepository
     {
-        private IUserObjects _delegatedAdminUser;
 
         /// <summary>
         /// Builds one trend point per interval of intervalLength minutes, summing FailureCount over

@@ -10,6 +10,7 @@ using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V1;
 using Obrotro.Monitor.Repository.V1.Helpers;
 using Obrotro.Monitor.Repository.VShared;
+using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
 
 namespace Obrotro.Monitor.Repository.V1
 {

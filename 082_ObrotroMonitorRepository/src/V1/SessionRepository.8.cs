@@ -12,7 +12,8 @@ using Obrotro.Monitor.Repository.Exceptions;
 using Obrotro.Monitor.Repository.V2.Helpers;
 using System.Data.Entity;
 using System.Collections;
-using PV_EF = Obrotro.Monitor.Model.V1.Pivots;
+using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
+using LogonStepType = Obrotro.Monitor.Model.Enums.LogOnStep;
 
 namespace Obrotro.Monitor.Repository.V1
 {

@@ -11,7 +11,7 @@ using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V1;
 namespace Obrotro.Monitor.Repository.V1
 {
-    public class SessionRepository :BaseRepository
+    public partial class SessionRepository :BaseRepository
     {
         IList<DesktopGroupDataTransfer> _allDesktopGroups;
         IUserObjects _delegatedAdminUser;

@@ -8,6 +8,8 @@ using Obrotro.Monitor.Model.V2;
 using Obrotro.Monitor.Repository.V2.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using System.Collections.ObjectModel;
+using VDAType = Obrotro.Monitor.Model.Enums.MachineRole;
+using SummaryFailureCategory = Obrotro.Monitor.Model.Enums.FailureCategory;
 
 namespace Obrotro.Monitor.Repository.V2
 {

@@ -172,47 +172,47 @@ namespace Obrotro.Monitor.Repository.V2
                                 {
                                    // This step reuses the overall per-row average rather than a
                                    // step field, so it carries the same figure as Value.
-                                   LogOnStep = ((int)Model.LogOnStep.PreSessionBrokering),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.PreSessionBrokering),
                                    Duration = dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount)  // this has to be done becuase the filtered summary does not have an equal breakdown to the fetched logon summary points
                                 },
                                 new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Brokering),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Brokering),
                                    Duration = dGroup.Average(x => x.BrokeringDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.VmStart),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.VmStart),
                                    Duration = dGroup.Average(x => x.VMStartDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Hdx),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Hdx),
                                    Duration = dGroup.Average(x => x.HdxDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Authentication),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Authentication),
                                    Duration = dGroup.Average(x => x.AuthenticationDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                    LogOnStep = ((int)Model.LogOnStep.ProfileLoad),
+                                    LogOnStep = ((int)Model.Enums.LogOnStep.ProfileLoad),
                                     Duration = dGroup.Average(x => x.ProfileLoadDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                    LogOnStep = ((int)Model.LogOnStep.Gpo),
+                                    LogOnStep = ((int)Model.Enums.LogOnStep.Gpo),
                                     Duration = dGroup.Average(x => x.GpoDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.LogonScript),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.LogonScript),
                                     Duration = dGroup.Average(x => x.LogOnScriptsDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Interactive),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Interactive),
                                    Duration = dGroup.Average(x => x.InteractiveDuration)
                                 }
                             }
@@ -250,47 +250,47 @@ namespace Obrotro.Monitor.Repository.V2
                                 {
                                    // This step reuses the overall per-row average rather than a
                                    // step field, so it carries the same figure as Value.
-                                   LogOnStep = ((int)Model.LogOnStep.PreSessionBrokering),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.PreSessionBrokering),
                                    Duration = dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount)  // this has to be done becuase the filtered summary does not have an equal breakdown to the fetched logon summary points
                                 },
                                 new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Brokering),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Brokering),
                                    Duration = dGroup.Average(x => x.BrokeringDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.VmStart),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.VmStart),
                                    Duration = dGroup.Average(x => x.VMStartDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Hdx),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Hdx),
                                    Duration = dGroup.Average(x => x.HdxDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Authentication),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Authentication),
                                    Duration = dGroup.Average(x => x.AuthenticationDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.ProfileLoad),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.ProfileLoad),
                                     Duration = dGroup.Average(x => x.ProfileLoadDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                    LogOnStep = ((int)Model.LogOnStep.Gpo),
+                                    LogOnStep = ((int)Model.Enums.LogOnStep.Gpo),
                                     Duration = dGroup.Average(x => x.GpoDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.LogonScript),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.LogonScript),
                                     Duration = dGroup.Average(x => x.LogOnScriptsDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Interactive),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Interactive),
                                    Duration = dGroup.Average(x => x.InteractiveDuration)
                                 }
                             }
@@ -323,47 +323,47 @@ namespace Obrotro.Monitor.Repository.V2
                                 {
                                    // This step reuses the overall per-row average rather than a
                                    // step field, so it carries the same figure as Value.
-                                   LogOnStep = ((int)Model.LogOnStep.PreSessionBrokering),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.PreSessionBrokering),
                                    Duration = dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount)  // this has to be done becuase the filtered summary does not have an equal breakdown to the fetched logon summary points
                                 },
                                 new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Brokering),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Brokering),
                                    Duration = dGroup.Average(x => x.BrokeringDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.VmStart),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.VmStart),
                                    Duration = dGroup.Average(x => x.VMStartDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Hdx),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Hdx),
                                    Duration = dGroup.Average(x => x.HdxDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Authentication),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Authentication),
                                    Duration = dGroup.Average(x => x.AuthenticationDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.ProfileLoad),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.ProfileLoad),
                                     Duration = dGroup.Average(x => x.ProfileLoadDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                    LogOnStep = ((int)Model.LogOnStep.Gpo),
+                                    LogOnStep = ((int)Model.Enums.LogOnStep.Gpo),
                                     Duration = dGroup.Average(x => x.GpoDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.LogonScript),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.LogonScript),
                                     Duration = dGroup.Average(x => x.LogOnScriptsDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Interactive),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Interactive),
                                    Duration = dGroup.Average(x => x.InteractiveDuration)
                                 }
                             }
@@ -396,47 +396,47 @@ namespace Obrotro.Monitor.Repository.V2
                                 {
                                    // This step reuses the overall per-row average rather than a
                                    // step field, so it carries the same figure as Value.
-                                   LogOnStep = ((int)Model.LogOnStep.PreSessionBrokering),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.PreSessionBrokering),
                                    Duration = dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount)  // this has to be done becuase the filtered summary does not have an equal breakdown to the fetched logon summary points
                                 },
                                 new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Brokering),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Brokering),
                                    Duration = dGroup.Average(x => x.BrokeringDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.VmStart),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.VmStart),
                                    Duration = dGroup.Average(x => x.VMStartDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Hdx),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Hdx),
                                    Duration = dGroup.Average(x => x.HdxDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Authentication),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Authentication),
                                    Duration = dGroup.Average(x => x.AuthenticationDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.ProfileLoad),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.ProfileLoad),
                                     Duration = dGroup.Average(x => x.ProfileLoadDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                    LogOnStep = ((int)Model.LogOnStep.Gpo),
+                                    LogOnStep = ((int)Model.Enums.LogOnStep.Gpo),
                                     Duration = dGroup.Average(x => x.GpoDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.LogonScript),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.LogonScript),
                                     Duration = dGroup.Average(x => x.LogOnScriptsDuration)
                                 },
                                new LogOnStepItem
                                 {
-                                   LogOnStep = ((int)Model.LogOnStep.Interactive),
+                                   LogOnStep = ((int)Model.Enums.LogOnStep.Interactive),
                                    Duration = dGroup.Average(x => x.InteractiveDuration)
                                 }
                             }

@@ -4,10 +4,10 @@ using System.Data.Entity;
 using System.Globalization;
 using System.Linq;
 using Obrotro.Monitor.Model;
-using Obrotro.Monitor.Model.V2;
 
 namespace Obrotro.Monitor.Repository.V2
 {
+    using Obrotro.Monitor.Model.V2;
     public partial class SessionRepository : BaseRepository
     {
         /// <summary>

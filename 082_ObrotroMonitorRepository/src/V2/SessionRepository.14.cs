@@ -12,7 +12,7 @@ using Unity;
 
 namespace Obrotro.Monitor.Repository.V2
 {
-    public class SessionRepository : BaseRepository
+    public partial class SessionRepository : BaseRepository
     {
         /// <summary>
         /// Retrieves a list containing the total number of connected sessions per defined time interval per broker specified during
@@ -256,15 +256,15 @@ namespace Obrotro.Monitor.Repository.V2
 
                                     Breakdown = new Collection<LogOnStepItem>()
                                     {
-                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.StartToEnumeration, Duration = dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount) },
-                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.BrokerCreateDelay, Duration = dGroup.Average(x => x.BrokeringDuration) },
-                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.VmStart, Duration = dGroup.Average(x => x.VMStartDuration) },
-                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.HdxConnection, Duration = dGroup.Average(x => x.HdxDuration) },
-                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.Pluginprep, Duration = dGroup.Average(x => x.AuthenticationDuration) },
-                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.ProfileLoad, Duration = dGroup.Average(x => x.ProfileLoadDuration) },
-                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.GroupPolicy, Duration = dGroup.Average(x => x.GpoDuration) },
-                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.LogonScripts, Duration = dGroup.Average(x => x.LogOnScriptsDuration) },
-                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.InteractiveSessionStartup, Duration = dGroup.Average(x => x.InteractiveDuration) }
+                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.StartToEnumeration, Duration = dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount) },
+                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.BrokerCreateDelay, Duration = dGroup.Average(x => x.BrokeringDuration) },
+                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.VmStart, Duration = dGroup.Average(x => x.VMStartDuration) },
+                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.HdxConnection, Duration = dGroup.Average(x => x.HdxDuration) },
+                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Pluginprep, Duration = dGroup.Average(x => x.AuthenticationDuration) },
+                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.ProfileLoad, Duration = dGroup.Average(x => x.ProfileLoadDuration) },
+                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.GroupPolicy, Duration = dGroup.Average(x => x.GpoDuration) },
+                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.LogonScripts, Duration = dGroup.Average(x => x.LogOnScriptsDuration) },
+                                        new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.InteractiveSessionStartup, Duration = dGroup.Average(x => x.InteractiveDuration) }
                                     }
                                 };
             // join with all days of week (to account for no days) Weeks is 0 to 6  we need to join 0-6 and a NULL item or one that exists
@@ -320,15 +320,15 @@ namespace Obrotro.Monitor.Repository.V2
 
                                 Breakdown = new Collection<LogOnStepItem>()
                                 {
-                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.StartToEnumeration, Duration = mGroup.Average(x => x.TotalDuration / x.TotalLogOnCount) },
-                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.BrokerCreateDelay, Duration = mGroup.Average(x => x.BrokeringDuration) },
-                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.VmStart, Duration = mGroup.Average(x => x.VMStartDuration) },
-                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.HdxConnection, Duration = mGroup.Average(x => x.HdxDuration) },
-                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.Pluginprep, Duration = mGroup.Average(x => x.AuthenticationDuration) },
-                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.ProfileLoad, Duration = mGroup.Average(x => x.ProfileLoadDuration) },
-                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.GroupPolicy, Duration = mGroup.Average(x => x.GpoDuration) },
-                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.LogonScripts, Duration = mGroup.Average(x => x.LogOnScriptsDuration) },
-                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.InteractiveSessionStartup, Duration = mGroup.Average(x => x.InteractiveDuration) }
+                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.StartToEnumeration, Duration = mGroup.Average(x => x.TotalDuration / x.TotalLogOnCount) },
+                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.BrokerCreateDelay, Duration = mGroup.Average(x => x.BrokeringDuration) },
+                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.VmStart, Duration = mGroup.Average(x => x.VMStartDuration) },
+                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.HdxConnection, Duration = mGroup.Average(x => x.HdxDuration) },
+                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Pluginprep, Duration = mGroup.Average(x => x.AuthenticationDuration) },
+                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.ProfileLoad, Duration = mGroup.Average(x => x.ProfileLoadDuration) },
+                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.GroupPolicy, Duration = mGroup.Average(x => x.GpoDuration) },
+                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.LogonScripts, Duration = mGroup.Average(x => x.LogOnScriptsDuration) },
+                                    new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.InteractiveSessionStartup, Duration = mGroup.Average(x => x.InteractiveDuration) }
                                 }
                             };
             // join with all months (to account for no months) Months is 1 to 12  we need to join 1-12 and a NULL item or one that exists
@@ -380,15 +380,15 @@ namespace Obrotro.Monitor.Repository.V2
                                
                                Breakdown = new Collection<LogOnStepItem>()
                                {
-                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.StartToEnumeration, Duration = yGroup.Average(x => x.TotalDuration / x.TotalLogOnCount) },
-                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.BrokerCreateDelay, Duration = yGroup.Average(x => x.BrokeringDuration) },
-                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.VmStart, Duration = yGroup.Average(x => x.VMStartDuration) },
-                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.HdxConnection, Duration = yGroup.Average(x => x.HdxDuration) },
-                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.Pluginprep, Duration = yGroup.Average(x => x.AuthenticationDuration) },
-                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.ProfileLoad, Duration = yGroup.Average(x => x.ProfileLoadDuration) },
-                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.GroupPolicy, Duration = yGroup.Average(x => x.GpoDuration) },
-                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.LogonScripts, Duration = yGroup.Average(x => x.LogOnScriptsDuration) },
-                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.V2.LogOnAnalytics.LogOnStep.InteractiveSessionStartup, Duration = yGroup.Average(x => x.InteractiveDuration) }
+                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.StartToEnumeration, Duration = yGroup.Average(x => x.TotalDuration / x.TotalLogOnCount) },
+                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.BrokerCreateDelay, Duration = yGroup.Average(x => x.BrokeringDuration) },
+                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.VmStart, Duration = yGroup.Average(x => x.VMStartDuration) },
+                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.HdxConnection, Duration = yGroup.Average(x => x.HdxDuration) },
+                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Pluginprep, Duration = yGroup.Average(x => x.AuthenticationDuration) },
+                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.ProfileLoad, Duration = yGroup.Average(x => x.ProfileLoadDuration) },
+                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.GroupPolicy, Duration = yGroup.Average(x => x.GpoDuration) },
+                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.LogonScripts, Duration = yGroup.Average(x => x.LogOnScriptsDuration) },
+                                   new LogOnStepItem { LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.InteractiveSessionStartup, Duration = yGroup.Average(x => x.InteractiveDuration) }
                                }
                            };
             // join with all years and get year groups function

@@ -13,6 +13,7 @@ using System.Data;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Repository.V2.Helpers;
 using Obrotro.Monitor.Common;
+using Constants = Obrotro.Monitor.Model.MonitorConstants;
 
 namespace Obrotro.Monitor.Repository.V2
 {
@@ -34,7 +35,7 @@ namespace Obrotro.Monitor.Repository.V2
             bool includeDisconnected = connectionStateFilter.Contains(Obrotro.Monitor.Model.Enums.ConnectionState.Disconnected) || connectionStateFilter.Count == 0;
 
             // An open-ended range runs up to the current UTC time when choosing the granularity.
-            TimeGranularity granularity = TrendHelper.GetGranularity(startDate, (endDate.HasValue) ? endDate.Value : DateTime.UtcNow);
+            int granularity = TrendHelper.GetGranularity(startDate, (endDate.HasValue) ? endDate.Value : DateTime.UtcNow);
 
             // Given the time range, what hour intervals need to queried from the DB (intervals are at hour:30 minutes) 
             int hourToQuery = TrendHelper.GetHourToQuery(startDate);

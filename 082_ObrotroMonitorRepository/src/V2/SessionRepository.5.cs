@@ -1,7 +1,6 @@
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Model.V2;
 using Obrotro.Monitor.Repository.V2.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using System;
@@ -10,6 +9,7 @@ using System.Linq;
 
 namespace Obrotro.Monitor.Repository.V2
 {
+    using Obrotro.Monitor.Model.V2;
     public partial class SessionRepository : BaseRepository
     {
         #region Connection Failure

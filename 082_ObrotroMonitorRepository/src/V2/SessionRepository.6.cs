@@ -1,6 +1,5 @@
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model.Enums;
-using Obrotro.Monitor.Model.Session;
 using Obrotro.Monitor.Model.V2;
 using Obrotro.Monitor.Repository.V2.Helpers;
 using Obrotro.Monitor.Repository.VShared;
@@ -11,6 +10,8 @@ using System.Data.Services.Client;
 using System.Linq;
 using ObrotroModels = Obrotro.Monitor.Model.V2;
 using ObrotroModelsEnums = Obrotro.Monitor.Model.Enums;
+using ConnectionFailureTypes = Obrotro.Monitor.Model.Enums.FailureCategory;
+using ConnectionFailureCategories = Obrotro.Monitor.Model.Enums.ConnectionFailureType;
 
 namespace Obrotro.Monitor.Repository.V2
 {

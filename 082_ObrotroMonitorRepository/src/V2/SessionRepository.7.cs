@@ -5,13 +5,15 @@ using System.Globalization;
 using System.Linq;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
-using Obrotro.Monitor.Model.V2;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.V2.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 
 namespace Obrotro.Monitor.Repository.V2
 {
+    using Obrotro.Monitor.Model.V2;
+    using MachineRoles = Obrotro.Monitor.Model.Enums.MachineRole;
+    using SessionState = Obrotro.Monitor.Common.SessionState;
     public partial class SessionRepository : BaseRepository
     {
         /// <summary>

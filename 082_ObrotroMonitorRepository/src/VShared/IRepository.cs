@@ -20,7 +20,8 @@ namespace Obrotro.Monitor.Repository.VShared
         Memory,
         SessionCount,
         Disk,
-        Network
+        Network,
+        CPU,
     }
 
     /// <summary>

@@ -25,7 +25,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// Permanently assigned, may be static.
         /// </summary>
-        Permanent
+        Permanent,
+        Undefined,
     }
 
 }

@@ -7,5 +7,6 @@ namespace Obrotro.Monitor.Model.Enums
     {
         Unknown,
         Timestamp,
+        Id,
     }
 }

@@ -1,11 +1,12 @@
 namespace Obrotro.Monitor.Model.Enums
 {
     /// <summary>
-    /// Only Unknown 0 and Timestamp 1 are defined.
+    /// Unknown 0 and Timestamp 1, then Id.
     /// </summary>
     public enum ApplicationFaultSortBy
     {
         Unknown,
         Timestamp,
+        Id,
     }
 }

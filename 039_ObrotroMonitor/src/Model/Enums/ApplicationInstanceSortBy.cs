@@ -11,5 +11,10 @@ namespace Obrotro.Monitor.Model.Enums
         MachineName,
         SessionState,
         SessionIdleTime,
+        UserName,
+        ApplicationStartTime,
+        ApplicationEndTime,
+        ApplicationName,
+        None,
     }
 }

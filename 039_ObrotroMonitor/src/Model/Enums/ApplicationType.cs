@@ -6,6 +6,7 @@ namespace Obrotro.Monitor.Model.Enums
         /// There is no Unknown member, so the default value 0 means HostedOnDesktop.
         /// </summary>
         HostedOnDesktop,
-        InstalledOnClient
+        InstalledOnClient,
+        Other,
     }
 }

@@ -28,6 +28,14 @@ namespace Obrotro.Monitor.Model.Enums
         /// These members have no summaries, but their numbers are explicit.
         /// </summary>
         NoLicensesAvailable = 4,
-        Configuration = 5
+        Configuration = 5,
+        Undefined,
+        All,
+        Success,
+        AllFailures,
+        NotApplicable,
+        NoConnection,
+        AllConnectionFailures,
+        UserMisconfigurationServerless,
     }
 }

@@ -13,6 +13,7 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// Shared desktops
         /// </summary>
-        Shared
+        Shared,
+        RemotePC,
     }
 }

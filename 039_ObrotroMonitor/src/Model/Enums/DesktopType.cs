@@ -30,6 +30,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// Unknown type
         /// </summary>
-        Unknown
+        Unknown,
+        Desktop,
+        PublishedContent,
     }
 }

@@ -6,7 +6,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// All is the first member, so a default stage value selects every probe stage.
         /// </summary>
-        All, StorefrontReachable, StorefrontAuthentication, StorefrontEnumeration, IcaFileDownload, ApplicationLaunch
+        All, StorefrontReachable, StorefrontAuthentication, StorefrontEnumeration, IcaFileDownload, ApplicationLaunch,
+        Total,
 
     }
     public enum ResourceUsageSortBy
@@ -15,7 +16,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// The sort enums all put Unknown first, so an unset field means no sort key was chosen.
         /// </summary>
-        Unknown, MachineName, TotalSessionCount, AverageProcessorLoad, ProcessorLoadPeak, AverageMemoryUtilization, MemoryUtilizationPeak
+        Unknown, MachineName, TotalSessionCount, AverageProcessorLoad, ProcessorLoadPeak, AverageMemoryUtilization, MemoryUtilizationPeak,
+        NONE,
 
     }
     public enum ProcessUsageSortBy
@@ -42,7 +44,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// Unknown is the default order, neither ascending nor descending.
         /// </summary>
-        Unknown, Asc, Desc
+        Unknown, Asc, Desc,
+        ASC,
 
     }
     public enum SessionAutoReconnectType
@@ -58,7 +61,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// Desktop is the default, since there is no Unknown member.
         /// </summary>
-        Desktop, Application
+        Desktop, Application,
+        None,
 
     }
     public enum RegistrationState
@@ -77,7 +81,8 @@ namespace Obrotro.Monitor.Model.Enums
     public enum ProvisioningType
     {
 
-        Unknown, MCS, PVS, Manual
+        Unknown, MCS, PVS, Manual,
+        Other,
 
     }
     public enum TaskResult
@@ -86,13 +91,20 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// Unknown as default keeps an unreported task result apart from Success.
         /// </summary>
-        Unknown, Success, Failure, Skipped
+        Unknown, Success, Failure, Skipped,
+        SuccessfulCompletion,
+        Failed,
+        NoRowsProcessed,
+        Succeeded,
 
     }
     public enum TaskCategory
     {
 
-        Unknown, Consolidation, Reaping, Grooming, Cas
+        Unknown, Consolidation, Reaping, Grooming, Cas,
+        CasSiteSync,
+        SchedulerJob,
+        Overall,
 
     }
 }

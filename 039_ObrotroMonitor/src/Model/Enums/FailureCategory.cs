@@ -7,6 +7,12 @@ namespace Obrotro.Monitor.Model.Enums
         /// </summary>
         Unknown,
         Connection,
-        Machine
+        Machine,
+        FaultState,
+        ConnectionFailure,
+        Usage,
+        MachineFailure,
+        MachineFault,
+        Hdx,
     }
 }

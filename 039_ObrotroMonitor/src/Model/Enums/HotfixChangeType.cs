@@ -14,6 +14,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// Added
         /// </summary>
-        Add = 1
+        Add = 1,
+        Removed = Remove,
+        Added = Add,
     }
 }

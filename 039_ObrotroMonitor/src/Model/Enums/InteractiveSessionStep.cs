@@ -19,5 +19,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// The shell.
         /// </summary>
         Shell,
+        Step1,
+        Step2,
+        Step3,
     }
 }

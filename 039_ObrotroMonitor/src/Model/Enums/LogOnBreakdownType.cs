@@ -9,6 +9,11 @@ namespace Obrotro.Monitor.Model.Enums
         None,
         UsersLastSession,
         UsersSessionAverage,
-        DesktopGroupAverage
+        DesktopGroupAverage,
+        LogOnBreakdown,
+        LastSession,
+        UserAverage,
+        GroupAverage,
+        LastSessionAverage,
     }
 }

@@ -18,6 +18,20 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// Machine if both VDA and DDC.
         /// </summary>
-        Both
+        Both,
+        ServerDesktop,
+        Controller,
+        Broker,
+        NA,
+        None,
+        Single_Session_Host,
+        VDI,
+        Vdi,
+        VDA,
+        Desktop,
+        Server,
+        Standard,
+        Sbc,
+        Session,
     }
 }

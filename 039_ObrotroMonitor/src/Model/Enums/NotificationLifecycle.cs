@@ -37,5 +37,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// state before entering the complete state.  This state can only occur after the _BEGAN_ state.
         /// </remarks>
         NotificationComplete,
+        Open,
+        DISMISSED,
+        OPENED,
     }
 }

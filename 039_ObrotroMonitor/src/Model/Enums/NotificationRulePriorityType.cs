@@ -9,6 +9,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// No Unknown member, so the default 0 is Alarm.
         /// </summary>
         Alarm,
-        Alert
+        Alert,
+        Critical,
+        Warning,
     }
 }

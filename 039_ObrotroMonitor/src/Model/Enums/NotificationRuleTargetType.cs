@@ -48,5 +48,7 @@ namespace Obrotro.Monitor.Model.Enums
         /// User
         /// </summary>
         User = 7,
+        Computer,
+        Machine,
     }
 }

@@ -51,7 +51,8 @@ namespace Obrotro.Monitor.Model.Enums
         /// <summary>
         /// The notification was completed.
         /// </summary>
-        NotificationCompleted
+        NotificationCompleted,
+        Begin,
 
     }
 }

@@ -9,6 +9,7 @@ using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V2;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Logic;
+using TaskLogHandler = Obrotro.Monitor.Model.Enums;
 
 namespace Obrotro.Monitor.Repository.V2.Helpers
 {
