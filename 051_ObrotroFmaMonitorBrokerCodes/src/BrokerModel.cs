@@ -115,6 +115,7 @@ namespace Obrotro.Fma.Monitor.BrokerCodes
         ConnectionLost,
         NoDeregistration,
         NotSpecified,
+        UnknownReasonCode,
     }
 
     /// <summary>

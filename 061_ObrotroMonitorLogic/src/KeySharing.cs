@@ -21,7 +21,7 @@ namespace Obrotro.Monitor.Logic
         /// </summary>
         /// <param name="monitorVirtualSiteContextBase">The virtual site context.</param>
         /// <returns>An instance of a secret encryption manager.</returns>
-        public static ISecretEncryptionManager GetInstance(MonitorVirtualSiteContextBase monitorVirtualSiteContextBase)
+        public static ISecretEncryptionManager GetInstance(MonitorVirtualSiteContextBase monitorVirtualSiteContextBase = null)
         {
             // When virtual sites are running, each tenant carries its own encryption manager, so
             // the context passed in must not be null.

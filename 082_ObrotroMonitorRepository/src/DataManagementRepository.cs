@@ -2207,6 +2207,47 @@ namespace Obrotro.Monitor.Repository
             return activeMachines;
         }
 
+        /// <summary>
+        /// The active and disconnected sessions of active machines, read in pages of 1000 as the machines are.
+        /// </summary>
+        private List<object> GetActiveSessions(string siteId)
+        {
+            StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Entry GetActiveSessions: Getting Active Sessions for Session Sync");
+            int readCount = 0;
+            int lastReadCount = -1;
+            var activeSessions = new List<object>();
+
+            while (lastReadCount != 0)
+            {
+                string currentUtcTime = DateTime.UtcNow.ToString("s", CultureInfo.InvariantCulture);
+                var selectedSessions = this.DatabaseContext.Sessions.Where(session =>
+                                         session.LifecycleState == (int)LifeCycleState.Active &&
+                                         (session.ConnectionState == (int)Model.Enums.ConnectionState.Active || session.ConnectionState == (int)Model.Enums.ConnectionState.Disconnected)
+                                         ).Select(session => new
+                                         {
+                                             sessionKey = session.SessionKey,
+                                             startDate = session.StartDate,
+                                             connectionState = session.ConnectionState,
+                                             sessionType = session.SessionType,
+                                             userId = session.User != null ? session.User.Sid : null,
+                                             userName = session.User != null ? session.User.UserName : null,
+                                             machineId = session.MachineId,
+                                             machineName = session.Machine != null ? session.Machine.Name : null,
+                                             deliveryGroupId = session.Machine != null ? session.Machine.DesktopGroupId : null,
+                                             siteId = siteId,
+                                             eventTime = currentUtcTime
+                                         }).OrderBy(s => s.sessionKey).Skip(readCount).Take(1000).ToList();
+
+                activeSessions.AddRange(selectedSessions);
+                readCount += selectedSessions.Count;
+                lastReadCount = selectedSessions.Count == 1000 ? selectedSessions.Count : 0;
+                StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Read {0} ActiveSession records from DB. Total session records read so far {1}", selectedSessions.Count, readCount);
+            }
+
+            StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Exit GetActiveSessions: Read total {0} Active Sessions from Monitor DB", activeSessions.Count);
+            return activeSessions;
+        }
+
         private List<object> GetActiveApplications(string siteId)
         {
             StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Entry GetApplications: Getting Application data for Application Sync");

@@ -10,6 +10,7 @@ using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.Helpers;
 using ServiceCommon = Obrotro.Fma.Sdk.ServiceCommon;
+using Unity;
 
 namespace Obrotro.Monitor.Repository
 {

@@ -176,5 +176,50 @@ namespace Obrotro.Monitor.Repository
 
             return isDissmissed;
         }
+
+        /// <summary>
+        /// The notifications triggered in the range, in the given states and priorities, narrowed to the given source
+        /// types, source and categories (the rule's template) when they are given, less those of the excluded sources.
+        /// </summary>
+        private IQueryable<NotificationSummary> NotificationSummaryQueryable(Collection<int> notificationSourceType, string sourceId, Collection<string> notificationCategories,
+            DateTime startDate, DateTime endDate, List<int> states, List<int> alertPriorities, Collection<string> excludeSystemAlerts)
+        {
+            var notifications = DatabaseContext.Notifications.Where(notification => states.Contains(notification.LifecycleState)
+                && alertPriorities.Contains(notification.NotificationPriority)
+                && notification.FirstTimeNotificationTriggered >= startDate && notification.FirstTimeNotificationTriggered <= endDate);
+            if (notificationSourceType != null && notificationSourceType.Count > 0)
+            {
+                notifications = notifications.Where(notification => notificationSourceType.Contains(notification.NotificationTarget.NotificationRuleTargetType));
+            }
+
+            if (notificationCategories != null && notificationCategories.Count > 0)
+            {
+                notifications = notifications.Where(notification => notificationCategories.Contains(notification.NotificationRule.NotificationTemplateId));
+            }
+
+            var summaries = from notification in notifications
+                            from source in notification.NotificationTarget.NotificationTargetValues.DefaultIfEmpty()
+                            select new { notification, SourceId = source.Value };
+            if (!string.IsNullOrEmpty(sourceId))
+            {
+                summaries = summaries.Where(summary => summary.SourceId == sourceId);
+            }
+
+            if (excludeSystemAlerts != null && excludeSystemAlerts.Count > 0)
+            {
+                summaries = summaries.Where(summary => !excludeSystemAlerts.Contains(summary.SourceId));
+            }
+
+            return summaries.Select(summary => new NotificationSummary
+            {
+                NotificationId = summary.notification.Id,
+                Date = summary.notification.FirstTimeNotificationTriggered ?? summary.notification.CreatedDate,
+                NotificationState = summary.notification.LifecycleState,
+                PolicyId = summary.notification.NotificationRuleId,
+                PolicyName = summary.notification.NotificationRule.Name,
+                SourceId = summary.SourceId,
+                Category = summary.notification.NotificationRule.NotificationTemplateId
+            });
+        }
     }
 }

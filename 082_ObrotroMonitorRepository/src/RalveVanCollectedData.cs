@@ -90,7 +90,7 @@ namespace Obrotro.Monitor.Repository
                                         // The failure is only traced, with its message and stack,
                                         // and the container is dropped rather than retried or
                                         // queued again.
-                                        DataProcessingLogSourceFactory.TraceErr(
+                                        DataProcessingLog.TraceErr(
                                             "Exception occured while processing a batch of Ralvevan collected data. {0} , {1}",
                                             e.DetailedMessage(),
                                             e.StackTrace);

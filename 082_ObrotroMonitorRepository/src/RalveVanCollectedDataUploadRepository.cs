@@ -5,6 +5,7 @@ namespace Obrotro.Monitor.Repository
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Monitor.Common;
+    using Obrotro.Monitor.Model;
     using Obrotro.Monitor.Model.Enums;
     using Obrotro.Monitor.Repository.Helpers;
     using Obrotro.Monitor.Repository.PollDefinitions;
@@ -46,17 +47,17 @@ namespace Obrotro.Monitor.Repository
             {
                 DataUploadHelper dataUploadHelper = new DataUploadHelper(this);
 
-                var desktopGroups = completedPuppetPoll.PolledObjects.OfType<FullDesktopGroupPoll>().Select(poll => poll.ConvertPollToModel()).ToList();
-                var deliveryGroups = completedPuppetPoll.PolledObjects.OfType<DesktopGroupPoll>().Select(poll => poll.ConvertPollToModel()).ToList();
+                var desktopGroups = completedPuppetPoll.PolledObjects.OfType<FullDesktopGroupPoll>().Select(poll => (DesktopGroup)poll.ConvertPollToModel()).ToList();
+                var deliveryGroups = completedPuppetPoll.PolledObjects.OfType<DesktopGroupPoll>().Select(poll => (DesktopGroup)poll.ConvertPollToModel()).ToList();
 
-                var catalogs = completedPuppetPoll.PolledObjects.OfType<CatalogPoll>().Select(poll => poll.ConvertPollToModel()).ToList();
-                var hypervisors = completedPuppetPoll.PolledObjects.OfType<HypervisorPoll>().Select(poll => poll.ConvertPollToModel()).ToList();
+                var catalogs = completedPuppetPoll.PolledObjects.OfType<CatalogPoll>().Select(poll => (Catalog)poll.ConvertPollToModel()).ToList();
+                var hypervisors = completedPuppetPoll.PolledObjects.OfType<HypervisorPoll>().Select(poll => (Hypervisor)poll.ConvertPollToModel()).ToList();
 
-                var machines = completedPuppetPoll.PolledObjects.OfType<MachinePoll>().Select(poll => poll.ConvertPollToModel()).ToList();
-                var sessions = completedPuppetPoll.PolledObjects.OfType<SessionPoll>().Select(poll => poll.ConvertPollToModel()).ToList();
-                var applications = completedPuppetPoll.PolledObjects.OfType<ApplicationPoll>().Select(poll => poll.ConvertPollToModel()).ToList();
+                var machines = completedPuppetPoll.PolledObjects.OfType<MachinePoll>().Select(poll => (Machine)poll.ConvertPollToModel()).ToList();
+                var sessions = completedPuppetPoll.PolledObjects.OfType<SessionPoll>().Select(poll => (Session)poll.ConvertPollToModel()).ToList();
+                var applications = completedPuppetPoll.PolledObjects.OfType<ApplicationPoll>().Select(poll => (Application)poll.ConvertPollToModel()).ToList();
 
-                var auditSessions = completedPuppetPoll.PolledObjects.OfType<SessionAuditPoll>().Select(poll => poll.ConvertPollToModel()).ToList();
+                var auditSessions = completedPuppetPoll.PolledObjects.OfType<SessionAuditPoll>().Select(poll => (Session)poll.ConvertPollToModel()).ToList();
                 // The sync and instance polls are passed on as raw poll objects. The helper
                 // methods take them together with the poll date instead of as converted models.
                 var sessionSyncs = completedPuppetPoll.PolledObjects.OfType<SessionSyncPoll>().ToList();
@@ -173,7 +174,7 @@ namespace Obrotro.Monitor.Repository
                 // repeated for every type below.
                 if (VirtualSiteManager.Initialized)
                 {
-                    this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue.AddToQueue<CatalogPoll>(requiresCatalog);
+                    ((VirtualSitePollingQueue)this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue).AddToQueue<CatalogPoll>(requiresCatalog);
                 }
                 else
                 {
@@ -194,7 +195,7 @@ namespace Obrotro.Monitor.Repository
             {
                 if (VirtualSiteManager.Initialized)
                 {
-                    this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue.AddToQueue<HypervisorPoll>(requiresHypervisor);
+                    ((VirtualSitePollingQueue)this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue).AddToQueue<HypervisorPoll>(requiresHypervisor);
                 }
                 else
                 {
@@ -214,7 +215,7 @@ namespace Obrotro.Monitor.Repository
             {
                 if (VirtualSiteManager.Initialized)
                 {
-                    this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue.AddToQueue<MachinePoll>(requiresMachines);
+                    ((VirtualSitePollingQueue)this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue).AddToQueue<MachinePoll>(requiresMachines);
                 }
                 else
                 {
@@ -235,7 +236,7 @@ namespace Obrotro.Monitor.Repository
             {
                 if (VirtualSiteManager.Initialized)
                 {
-                    this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue.AddToQueue<DesktopGroupPoll>(requiresDesktopGroup);
+                    ((VirtualSitePollingQueue)this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue).AddToQueue<DesktopGroupPoll>(requiresDesktopGroup);
                 }
                 else
                 {
@@ -256,7 +257,7 @@ namespace Obrotro.Monitor.Repository
             {
                 if (VirtualSiteManager.Initialized)
                 {
-                    this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue.AddToQueue<SessionPoll>(requiresSession);
+                    ((VirtualSitePollingQueue)this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue).AddToQueue<SessionPoll>(requiresSession);
                 }
                 else
                 {
@@ -277,7 +278,7 @@ namespace Obrotro.Monitor.Repository
             {
                 if (VirtualSiteManager.Initialized)
                 {
-                    this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue.AddToQueue<ApplicationPoll>(requiresApplication);
+                    ((VirtualSitePollingQueue)this.DatabaseContext.VirtualSiteContext.VirtualSitePollingQueue).AddToQueue<ApplicationPoll>(requiresApplication);
                 }
                 else
                 {

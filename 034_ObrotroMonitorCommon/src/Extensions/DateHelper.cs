@@ -98,7 +98,7 @@ namespace Obrotro.Monitor.Common.Extensions
         /// <param name="dateTime2">DataTime2</param>
         /// <param name="precision">Precision range value</param>
         /// <returns>Whether the value should be updated</returns>
-        public static bool ShouldValueBeUpdated(DateTime? dateTime1, DateTime? dateTime2, TimeSpan precision)
+        public static bool ShouldValueBeUpdated(this DateTime? dateTime1, DateTime? dateTime2, TimeSpan precision)
         {
             // If either value is missing, this always returns true. Otherwise it returns true when
             // the absolute gap is at least precision, so a gap equal to precision counts as an

@@ -120,7 +120,13 @@ namespace Obrotro.Monitor.Common.Extensions
 
         // Converts a string value to an enum
         // If the string is null or empty, or else cannot be converted, returns the defaultvalue
-        public static int ConvertEnum<T>(string value, int defaultValue = 0)
+        /// <summary>Converts a string value to an enum, as the other overload, with a default of the enum's own type.</summary>
+        public static int ConvertEnum<T>(this string value, T defaultValue) where T : struct
+        {
+            return value.ConvertEnum<T>(Convert.ToInt32(defaultValue, CultureInfo.InvariantCulture));
+        }
+
+        public static int ConvertEnum<T>(this string value, int defaultValue = 0)
         {
             // Null, empty and unparseable input all return defaultValue, even though the log
             // message on failure says 0.

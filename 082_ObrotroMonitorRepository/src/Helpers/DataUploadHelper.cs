@@ -50,7 +50,7 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// </summary>
         /// <param name="desktopGroups">List of desktop groups to be stored in the Monitor Database</param>
         /// <returns></returns>
-        public int ProcessDesktopGroups(IList<DesktopGroup> desktopGroups, bool isFullPoll)
+        public int ProcessDesktopGroups(IList<DesktopGroup> desktopGroups, bool forceUpdate)
         {
             if (desktopGroups == null)
             {
@@ -62,7 +62,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             int deleted = 0;
 
             // If this was a full poll, ensure any delivery groups we don't know are deleted
-            if (isFullPoll)
+            if (forceUpdate)
             {
                 // Only a full poll may retire groups. A partial list would otherwise delete every
                 // group it happens to omit.
@@ -1924,11 +1924,11 @@ namespace Obrotro.Monitor.Repository.Helpers
                     while (batchExecution < toDelete.Count)
                     {
                         IEnumerable<long> batchList = toDelete.Skip(batchExecution).Take(batchSize);
-                        // This runs one UPDATE statement straight against the database through
-                        // EntityFramework.Extended. It bypasses the change tracker and takes
-                        // effect at once, not at the next SaveChanges. Instances loaded into this
-                        // context keep their old EndDate.
-                        _context.ApplicationInstances.Where(a => batchList.Contains(a.Id)).Update(ai => new ApplicationInstance { EndDate = pollDate });
+                        // The instances of the slice are loaded and ended; the change is saved with the context.
+                        foreach (var applicationInstance in _context.ApplicationInstances.Where(a => batchList.Contains(a.Id)).ToList())
+                        {
+                            applicationInstance.EndDate = pollDate;
+                        }
 
                         batchExecution += batchSize;
                     }

@@ -130,7 +130,7 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// <param name="context"></param>
         /// <param name="machineSid"></param>
         /// <returns></returns>
-        public static Machine FindOrCreateMachine(DatabaseContext context, string machineSid, string machineName, Guid? catalogId, DateTime creationDate, MachineRole machineRole)
+        public static Machine FindOrCreateMachine(DatabaseContext context, string machineSid, string machineName = null, Guid? catalogId = null, DateTime eventTime = default(DateTime), MachineRole machineRole = MachineRole.NA)
         {
             // Same two-step lookup as for users, so machines added in this batch but not yet saved
             // are reused.
@@ -143,8 +143,8 @@ namespace Obrotro.Monitor.Repository.Helpers
                 machine.Name = machineName;
                 machine.Sid = machineSid;
                 machine.Id = Guid.NewGuid();
-                machine.CreatedDate = creationDate;
-                machine.ModifiedDate = creationDate;
+                machine.CreatedDate = eventTime;
+                machine.ModifiedDate = eventTime;
                 machine.MachineRole = (int)machineRole;
                 // Only VDA machines are linked to a catalog. A new broker starts as Unlicensed.
                 if (machineRole == MachineRole.Vda)
@@ -152,7 +152,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     if (catalogId != null)
                     {
                         machine.CatalogId = catalogId;
-                        machine.Catalog = FindOrCreateCatalog(context, catalogId.Value, null, creationDate);
+                        machine.Catalog = FindOrCreateCatalog(context, catalogId.Value, null, eventTime);
                     }
                 }
                 else if (machineRole == MachineRole.Broker)
@@ -168,7 +168,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 if (string.IsNullOrWhiteSpace(machine.Name) && !string.IsNullOrWhiteSpace(machineName))
                 {
                     machine.Name = machineName;
-                    machine.ModifiedDate = creationDate;
+                    machine.ModifiedDate = eventTime;
                 }
 
                 // Catalog could be missing for VMs that already happen in Logging Database and have
@@ -186,9 +186,9 @@ namespace Obrotro.Monitor.Repository.Helpers
                     // missing.
                     if (machine.CatalogId == null && catalogId != null)
                     {
-                        machine.Catalog = FindOrCreateCatalog(context, catalogId.Value, null, creationDate);
+                        machine.Catalog = FindOrCreateCatalog(context, catalogId.Value, null, eventTime);
                         machine.CatalogId = catalogId;
-                        machine.ModifiedDate = creationDate;
+                        machine.ModifiedDate = eventTime;
 
                         // ReSharper disable once PossibleNullReferenceException
                         context.ObjectContext.DetectChanges();
@@ -205,7 +205,7 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// <param name="context"></param>
         /// <param name="catalogId"></param>
         /// <returns></returns>
-        public static Catalog FindOrCreateCatalog(DatabaseContext context, Guid catalogId, string catalogName, DateTime creationDate)
+        public static Catalog FindOrCreateCatalog(DatabaseContext context, Guid catalogId, string catalogName = null, DateTime eventTime = default(DateTime))
         {
             var catalog = context.Catalogs.Find(catalogId);
             if (catalog == null)
@@ -213,8 +213,8 @@ namespace Obrotro.Monitor.Repository.Helpers
                 catalog = context.Catalogs.Create();
                 catalog.Name = catalogName;
                 catalog.Id = catalogId;
-                catalog.CreatedDate = creationDate;
-                catalog.ModifiedDate = creationDate;
+                catalog.CreatedDate = eventTime;
+                catalog.ModifiedDate = eventTime;
                 catalog.LifecycleState = (int)LifecycleState.Unlicensed;
                 catalog = context.Catalogs.Add(catalog);
                 // New catalogs and groups start Unlicensed, and the name may be null until a later
@@ -225,7 +225,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             {
                 // Update missing data 
                 catalog.Name = catalogName;
-                catalog.ModifiedDate = creationDate;
+                catalog.ModifiedDate = eventTime;
                 StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Updated existing catalog with incomplete information from creation event for catalog id: {0}, name: {1}", catalogId, catalogName);
             }
             return catalog;
@@ -237,7 +237,7 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// <param name="context"></param>
         /// <param name="groupId"></param>
         /// <returns></returns>
-        public static DesktopGroup FindOrCreateGroup(DatabaseContext context, Guid groupId, string groupName, DateTime creationDate)
+        public static DesktopGroup FindOrCreateGroup(DatabaseContext context, Guid groupId, string groupName = null, DateTime eventTime = default(DateTime))
         {
             var group = context.DesktopGroups.Find(groupId);
             if (group == null)
@@ -245,8 +245,8 @@ namespace Obrotro.Monitor.Repository.Helpers
                 group = context.DesktopGroups.Create();
                 group.Name = groupName;
                 group.Id = groupId;
-                group.CreatedDate = creationDate;
-                group.ModifiedDate = creationDate;
+                group.CreatedDate = eventTime;
+                group.ModifiedDate = eventTime;
                 group.LifecycleState = (int)LifecycleState.Unlicensed;
                 group = context.DesktopGroups.Add(group);
                 StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Created new group from creation event for group id: {0}, name: {1}", groupId, groupName);
@@ -263,7 +263,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             {
                 // Update missing data 
                 group.Name = groupName;
-                group.ModifiedDate = creationDate;
+                group.ModifiedDate = eventTime;
 
                 StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Updated existing group with incomplete information from creation event for group id: {0}, name: {1}", groupId, groupName);
 
@@ -283,15 +283,15 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// <param name="context"></param>
         /// <param name="applicationId"></param>
         /// <returns></returns>
-        public static Application FindOrCreateApplication(DatabaseContext context, Guid applicationId, DateTime creationDate)
+        public static Application FindOrCreateApplication(DatabaseContext context, Guid applicationId, DateTime eventTime)
         {
             var application = context.Applications.Find(applicationId);
             if (application == null)
             {
                 application = context.Applications.Create();
                 application.Id = applicationId;
-                application.CreatedDate = creationDate;
-                application.ModifiedDate = creationDate;
+                application.CreatedDate = eventTime;
+                application.ModifiedDate = eventTime;
                 // Applications found only through events start as Discovered with empty names, not
                 // nulls.
                 application.LifecycleState = (int)LifecycleState.Discovered;

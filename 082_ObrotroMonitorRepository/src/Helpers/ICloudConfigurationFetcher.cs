@@ -12,6 +12,6 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// <summary>
         /// Callers here pass null as the default and treat null as not configured.
         /// </summary>
-        string GetStringValue(ServiceConfigurationType key, string defaultValue);
+        string GetStringValue(ServiceConfigurationType key, string defaultValue = null);
     }
 }

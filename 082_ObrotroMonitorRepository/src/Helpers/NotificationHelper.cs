@@ -354,7 +354,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     // EnableSsl is reset to false first so that a non-SSL server does not inherit
                     // SSL from an earlier action.
                     smtpClient.Host = serverConfiguration.HostName;
-                    smtpClient.Port = serverConfiguration.Port;
+                    smtpClient.Port = (int)serverConfiguration.Port;
                     smtpClient.EnableSsl = false;
 
                     // The server configuration field Protocol will populate from the phprovider.xml

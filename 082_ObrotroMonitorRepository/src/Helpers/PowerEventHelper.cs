@@ -9,7 +9,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Globalization;
 using System.Linq;
-using FaultState = Obrotro.Fma.Monitor.BrokerCodes.MachineFaultStateCode;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

@@ -272,7 +272,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             // healthy to something else, as fault state DB entities are only created in that case.  This .ctor will
             // gracefully deal with coercing the reason.
             Fma.Monitor.BrokerCodes.DeregistrationReasonCode reasonCode =
-                (machine.LastDeregisteredCode == (int)Model.Enums.DeregistrationReasonCode.UnknownReasonCode
+                (machine.LastDeregisteredCode == (int)Fma.Monitor.BrokerCodes.DeregistrationReasonCode.UnknownReasonCode
                     ? Fma.Monitor.BrokerCodes.DeregistrationReasonCode.InternalError500Undefined
                     : (Fma.Monitor.BrokerCodes.DeregistrationReasonCode)machine.LastDeregisteredCode);
 
@@ -698,7 +698,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                             switch (action.NotificationRuleActionType)
                             {
                                 // Only email actions are handled. Other action types are skipped.
-                                case (int)Notifications.Enums.Action.Email:
+                                case (int)Model.Enums.NotificationRuleActionType.Email:
                                     var actionEmail = context.NotificationActionEmails.Where(a => a.Action.Id == action.Id).Include(a => a.EmailAddresses).Include(a => a.ServerConfiguration).Include(a => a.Action).ToList();
                                     // An exception from sending leaves the per-alert try and
                                     // reaches the outer catch, which stops the remaining alerts.

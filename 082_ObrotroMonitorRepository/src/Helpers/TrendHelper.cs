@@ -12,6 +12,7 @@ using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.DataModel;
 using TaskLogResult = Obrotro.Monitor.Model.Enums.TaskResult;
+using Obrotro.Monitor.Common.Extensions;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

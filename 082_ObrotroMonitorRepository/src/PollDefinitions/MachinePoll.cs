@@ -178,7 +178,7 @@ namespace Obrotro.Monitor.Repository.PollDefinitions
             // A polled machine is never marked as preparing.
             result.IsPreparing = false;
             result.FunctionalLevel = FunctionalLevel.ConvertEnum(FunctionalLevelCode.Unknown);
-            result.MachineRole = MachineRole.Vda;
+            result.MachineRole = (int)MachineRole.Vda;
             // The arrays are joined with commas and no escaping, so a name that contains a comma
             // cannot be told apart from two names. For example, ["a","b"] becomes "a,b". A null or
             // empty array leaves the property unset, not set to an empty string.

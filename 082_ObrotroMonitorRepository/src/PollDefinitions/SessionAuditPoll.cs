@@ -129,7 +129,7 @@ namespace Obrotro.Monitor.Repository.PollDefinitions
 
             // The Machine holds only the SID, name and VDA role. The other machine fields come
             // from MachinePoll.
-            session.Machine = new Machine { Sid = DesktopSID, Name = MachineName, MachineRole = MachineRole.Vda};
+            session.Machine = new Machine { Sid = DesktopSID, Name = MachineName, MachineRole = (int)MachineRole.Vda};
             session.User = CreateUserFromPoll();
             session.IsAnonymous = IsAnonymousUser;
             // SessionType is qualified with the namespace because the property of the same name

@@ -127,7 +127,7 @@ namespace Obrotro.Monitor.Repository.PollDefinitions
             };
            
 
-            session.Machine = new Machine { Sid = DesktopSID, Name = MachineName, MachineRole = MachineRole.Vda};
+            session.Machine = new Machine { Sid = DesktopSID, Name = MachineName, MachineRole = (int)MachineRole.Vda};
             session.User = CreateUserFromPoll();
             session.IsAnonymous = IsAnonymousUser;
             // SessionType is qualified with the namespace because the property of the same name

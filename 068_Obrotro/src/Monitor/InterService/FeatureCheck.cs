@@ -608,7 +608,7 @@ namespace Obrotro.Monitor.InterService
         /// If the feature is not supported or if the Feature Check fails, returns Guid.Empty.
         /// </summary>
         /// <returns>The site ID; Guid.Empty otherwise.</returns>
-        public static Guid GetSiteId(IVirtualSiteFeatureCheck mtFeatureCheck)
+        public static Guid GetSiteId(this IVirtualSiteFeatureCheck mtFeatureCheck)
         {
             if (IsMultitenantEnabled)
             {
@@ -631,7 +631,7 @@ namespace Obrotro.Monitor.InterService
         /// If the feature is not supported or if the Feature Check fails, returns a null string instead.
         /// </summary>
         /// <returns>A string containing the site name; null instead.</returns>
-        public static string GetSiteName(IVirtualSiteFeatureCheck mtFeatureCheck)
+        public static string GetSiteName(this IVirtualSiteFeatureCheck mtFeatureCheck)
         {
             if (IsMultitenantEnabled)
             {

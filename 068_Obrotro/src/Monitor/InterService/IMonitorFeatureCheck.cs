@@ -27,6 +27,6 @@ namespace Obrotro.Monitor.InterService
         /// <summary>
         /// This method is used to determine whether the feature passed in Input parameter is enabled.
         /// </summary>
-        bool FeatureEnabled(string featureName, IVirtualSiteFeatureCheck mtFeatureCheck, string customerId);
+        bool FeatureEnabled(string featureName, IVirtualSiteFeatureCheck mtFeatureCheck, string customerId = null);
     }
 }

@@ -1,0 +1,46 @@
+using Newtonsoft.Json;
+
+namespace Obrotro.Monitor.Repository.Helpers
+{
+    /// <summary>
+    /// The JSON shape of a machine's power state change.
+    /// </summary>
+    public class BrokerMachinePowerActionUpdatePayload
+    {
+        [JsonProperty(PropertyName = "siteId")]
+        public string SiteId { get; set; }
+
+        [JsonProperty(PropertyName = "siteName")]
+        public string SiteName { get; set; }
+
+        [JsonProperty(PropertyName = "eventTime")]
+        public string EventTime { get; set; }
+
+        [JsonProperty(PropertyName = "deliveryGroupId")]
+        public string DeliveryGroupId { get; set; }
+
+        [JsonProperty(PropertyName = "deliveryGroupName")]
+        public string DeliveryGroupName { get; set; }
+
+        [JsonProperty(PropertyName = "machineId")]
+        public string MachineId { get; set; }
+
+        [JsonProperty(PropertyName = "machineName")]
+        public string MachineName { get; set; }
+
+        [JsonProperty(PropertyName = "machineSid")]
+        public string MachineSid { get; set; }
+
+        [JsonProperty(PropertyName = "sessionSupport")]
+        public int? SessionSupport { get; set; }
+
+        [JsonProperty(PropertyName = "powerState")]
+        public int PowerState { get; set; }
+
+        [JsonProperty(PropertyName = "hostedMachineName")]
+        public string HostedMachineName { get; set; }
+
+        [JsonProperty(PropertyName = "hostingServerName")]
+        public string HostingServerName { get; set; }
+    }
+}
