@@ -32,7 +32,7 @@ namespace Obrotro.CloudServices.ServiceRuntime.ApiClient.Security
             {
                 this.rsa.FromXmlString(privateKey);
             }
-            catch (Exception e) when (e is CryptographicException || e is System.Xml.XmlException || e is ArgumentNullException)
+            catch (Exception e)
             {
                 this.rsa.Dispose();
                 throw new ArgumentException("The private key is no RSA key.", "privateKey", e);
