@@ -12,7 +12,6 @@ using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.Mappings;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.WorkspaceAnalytics.Common;
-using static Obrotro.WorkspaceAnalytics.Common.ECache;
 using System.Runtime.Caching;
 using Obrotro.WorkspaceAnalytics.CasConfigClient;
 using Obrotro.WorkspaceAnalytics.CasInterfaces;

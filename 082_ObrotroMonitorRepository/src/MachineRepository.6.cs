@@ -10,15 +10,11 @@ using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Repository.VShared;
-using Obrotro.WorkspaceAnalytics.CasInterfaces.Notifications;
-using Obrotro.WorkspaceAnalytics.Common.Constants;
 using Obrotro.WorkspaceAnalytics.Common;
 using System.Dynamic;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Newtonsoft.Json;
 using System.Threading;
-using Obrotro.WorkspaceAnalytics.CasInterfaces.V2;
-using Obrotro.WorkspaceAnalytics.Common.Model;
 
 namespace Obrotro.Monitor.Repository
 {

@@ -7,7 +7,7 @@ using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.Pnaa;
 using Obrotro.Monitor.Repository.VShared;
 using System.Data.Entity;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 
 namespace Obrotro.Monitor.Repository
 {

@@ -5,7 +5,7 @@ namespace Obrotro.Monitor.Repository
     using System.Data.Entity;
     using System.Data.Entity.Infrastructure;
     using System.Linq;
-    using System.Linq.Dynamic;
+    using System.Linq.Dynamic.Core;
 
     using Obrotro.Monitor.Common.Extensions;
     using Obrotro.Monitor.InterService;

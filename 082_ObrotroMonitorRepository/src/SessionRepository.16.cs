@@ -3,7 +3,7 @@ using System.Data.Entity.SqlServer;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.Data;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Obrotro.Monitor.DataModel;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;

@@ -6,7 +6,7 @@ using Obrotro.Monitor.Repository.VShared;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Data.Entity;
 using System.Data.Entity.Core.EntityClient;
 using System.Data.SqlClient;

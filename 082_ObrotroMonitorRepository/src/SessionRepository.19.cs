@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;

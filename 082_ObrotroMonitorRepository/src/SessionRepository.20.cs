@@ -8,7 +8,7 @@ using System.Collections.ObjectModel;
 using System.Data.Entity;
 using System.Data.Entity.SqlServer;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 
 namespace Obrotro.Monitor.Repository
 {

@@ -4,7 +4,7 @@ using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using System;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.DataModel;
 using Obrotro.Monitor.Repository.Helpers;

@@ -7,7 +7,7 @@ using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Model.Enums;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using LifeCycleStates = Obrotro.Monitor.Model.Enums.LifecycleState;
 
 namespace Obrotro.Monitor.Repository

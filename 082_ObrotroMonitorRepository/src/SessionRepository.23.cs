@@ -6,7 +6,7 @@ using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Fma.Sdk.Utilities.Logging;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 
 
 using System.Data.Entity;

@@ -6,7 +6,7 @@ using Obrotro.Monitor.Repository.VShared;
 using Obrotro.Monitor.Repository.Helpers;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model.Enums;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.Common;
 

@@ -10,7 +10,7 @@ namespace Obrotro.Monitor.Repository
     using Obrotro.Monitor.Model.Enums;
     using Obrotro.Monitor.Repository.Helpers;
     using System.Linq.Expressions;
-    using System.Linq.Dynamic;
+    using System.Linq.Dynamic.Core;
     using Obrotro.Monitor.Repository.VShared;
     using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
 

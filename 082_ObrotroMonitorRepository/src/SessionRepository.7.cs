@@ -6,7 +6,7 @@ using System;
 using System.Data.Entity;
 using System.Data.Entity.SqlServer;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using static Obrotro.Monitor.Model.MonitorConstants;
 
 namespace Obrotro.Monitor.Repository

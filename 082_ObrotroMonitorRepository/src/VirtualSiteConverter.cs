@@ -2,6 +2,8 @@ namespace Obrotro.Monitor.Repository
 {
     using System;
     using System.Collections.Generic;
+    using NumericLogOnBreakdownType = Obrotro.Monitor.Model.Enums.LogOnBreakdownType;
+    using NumericLogOnStep = Obrotro.Monitor.Model.Enums.LogOnStep;
 
     /// <summary>
     /// data transfer object class representing connection detail.

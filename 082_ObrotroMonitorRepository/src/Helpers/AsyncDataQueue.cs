@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using System.Collections.ObjectModel;
-using Obrotro.WorkspaceAnalytics.Common.DataObjects;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

@@ -19,7 +19,6 @@ using Obrotro.Monitor.Model.Attributes;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Pipeline.BaseClasses;
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
-using Obrotro.WorkspaceAnalytics.CasInterfaces.DownloadLinks;
 using Unity;
 using Unity.Injection;
 using Unity.Resolution;
@@ -28,8 +27,6 @@ using Newtonsoft.Json;
 using Obrotro.Fma.Sdk.ServiceCommon;
 using Obrotro.Fma.Sdk.Utilities.Logging;
 using Obrotro.Monitor.VdaPlugin;
-using Obrotro.WorkspaceAnalytics.CasConfigClient.CasApiObjects.CasFeature;
-using Obrotro.WorkspaceAnalytics.CasEventHubClient.CasApiObjects;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {

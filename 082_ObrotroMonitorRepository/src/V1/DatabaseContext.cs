@@ -1,4 +1,5 @@
 using Obrotro.Monitor.Model;
+using Obrotro.Monitor.Repository.Mappings;
 
 namespace Obrotro.Monitor.Repository.V1
 {
@@ -10,7 +11,6 @@ namespace Obrotro.Monitor.Repository.V1
     using Obrotro.Monitor.Logic;
     using Obrotro.Monitor.Model.V1;
     using Obrotro.Monitor.Model.VShared;
-    using Obrotro.Monitor.Repository.Mappings;
     using Obrotro.Monitor.Repository.Mappings.VShared;
     using Obrotro.Monitor.Repository.V1.Mappings;
     using Obrotro.Fma.Sdk.ServiceCommon;
