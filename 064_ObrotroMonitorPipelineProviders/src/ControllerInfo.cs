@@ -72,7 +72,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
                     var securityIdentifier = activeDirectoryProvider.FindThisComputerSid();
                     if (VirtualSiteManager.Initialized)
                     {
-                        objArray = this._virtualSiteContext.VirtualSiteBrokerClient.GetBrokerObjects("Controller",
+                        objArray = ((VirtualSiteBrokerClient)this._virtualSiteContext.VirtualSiteBrokerClient).GetBrokerObjects("Controller",
                             new[] {securityIdentifier.Value}, "SID", _properties, false);
                     }
                     else

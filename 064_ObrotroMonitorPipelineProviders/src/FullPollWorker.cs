@@ -165,11 +165,11 @@ namespace Obrotro.Monitor.Pipeline.Providers
             {
                 StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg(
                     "Adding [FullDesktopGroupPoll, CatalogPoll, HypervisorPoll, MachinePoll, SessionPoll] to Virtual Site Polling Queue");
-                _virtualSiteContext.VirtualSitePollingQueue.AddToQueue<FullDesktopGroupPoll>(null);
-                _virtualSiteContext.VirtualSitePollingQueue.AddToQueue<CatalogPoll>(null);
-                _virtualSiteContext.VirtualSitePollingQueue.AddToQueue<HypervisorPoll>(null);
-                _virtualSiteContext.VirtualSitePollingQueue.AddToQueue<MachinePoll>(null);
-                _virtualSiteContext.VirtualSitePollingQueue.AddToQueue<SessionPoll>(null);
+                ((VirtualSitePollingQueue)_virtualSiteContext.VirtualSitePollingQueue).AddToQueue<FullDesktopGroupPoll>(null);
+                ((VirtualSitePollingQueue)_virtualSiteContext.VirtualSitePollingQueue).AddToQueue<CatalogPoll>(null);
+                ((VirtualSitePollingQueue)_virtualSiteContext.VirtualSitePollingQueue).AddToQueue<HypervisorPoll>(null);
+                ((VirtualSitePollingQueue)_virtualSiteContext.VirtualSitePollingQueue).AddToQueue<MachinePoll>(null);
+                ((VirtualSitePollingQueue)_virtualSiteContext.VirtualSitePollingQueue).AddToQueue<SessionPoll>(null);
             }
             else
             {
@@ -192,8 +192,8 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 if (VirtualSiteManager.Initialized)
                 {
                     StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Adding [ApplicationPoll, ApplicationInstancePoll] to Virtual Site Polling Queue");
-                    _virtualSiteContext.VirtualSitePollingQueue.AddToQueue<ApplicationPoll>(null);
-                    _virtualSiteContext.VirtualSitePollingQueue.AddToQueue<ApplicationInstancePoll>(null);
+                    ((VirtualSitePollingQueue)_virtualSiteContext.VirtualSitePollingQueue).AddToQueue<ApplicationPoll>(null);
+                    ((VirtualSitePollingQueue)_virtualSiteContext.VirtualSitePollingQueue).AddToQueue<ApplicationInstancePoll>(null);
                 }
                 else
                 {

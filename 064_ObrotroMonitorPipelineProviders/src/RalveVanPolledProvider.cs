@@ -198,7 +198,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
             // Returns null when nothing is queued or the wait was cancelled.
             if (VirtualSiteManager.Initialized)
             {
-                pollRequest = VirtualSiteContext.VirtualSitePollingQueue.GetNextRequest(stopToken);
+                pollRequest = ((VirtualSitePollingQueue)VirtualSiteContext.VirtualSitePollingQueue).GetNextRequest(stopToken);
             }
             else
             {
@@ -244,7 +244,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
                         // Re-add to the queue to reprocess later
                         if (VirtualSiteManager.Initialized)
                         {
-                            VirtualSiteContext.VirtualSitePollingQueue.AddToQueue(pollRequest.ItemType, pollRequest.ItemIds);
+                            ((VirtualSitePollingQueue)VirtualSiteContext.VirtualSitePollingQueue).AddToQueue(pollRequest.ItemType, pollRequest.ItemIds);
                         }
                         else
                         {
@@ -257,7 +257,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
                         // Re-add to the queue to reprocess later
                         if (VirtualSiteManager.Initialized)
                         {
-                            VirtualSiteContext.VirtualSitePollingQueue.AddToQueue(pollRequest.ItemType, pollRequest.ItemIds);
+                            ((VirtualSitePollingQueue)VirtualSiteContext.VirtualSitePollingQueue).AddToQueue(pollRequest.ItemType, pollRequest.ItemIds);
                         }
                         else
                         {

@@ -116,8 +116,8 @@ namespace Obrotro.Monitor.Pipeline.Providers
             if (VirtualSiteManager.Initialized)
             {
                 // A null id list means every object of the type is polled, not a subset.
-                _virtualSiteContext.VirtualSitePollingQueue.AddToQueue<SessionSyncPoll>(null);
-                _virtualSiteContext.VirtualSitePollingQueue.AddToQueue<MachineSyncPoll>(null);
+                ((VirtualSitePollingQueue)_virtualSiteContext.VirtualSitePollingQueue).AddToQueue<SessionSyncPoll>(null);
+                ((VirtualSitePollingQueue)_virtualSiteContext.VirtualSitePollingQueue).AddToQueue<MachineSyncPoll>(null);
             }
             else
             {

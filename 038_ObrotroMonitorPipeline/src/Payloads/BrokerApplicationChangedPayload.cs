@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerApplicationChangedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerApplicationChanged", 1, FromEvent);
+
         /// <summary>
         /// Gets or sets the application identifier.
         /// </summary>

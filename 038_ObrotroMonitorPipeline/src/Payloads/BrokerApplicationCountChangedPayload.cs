@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerApplicationCountChangedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerApplicationCountChanged", 1, FromEvent);
+
         /// <summary>
         /// Gets or sets the session key.
         /// </summary>

@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerApplicationDeletedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerApplicationDeleted", 1, FromEvent);
+
         /// <summary>
         /// Id of the application
         /// </summary>       

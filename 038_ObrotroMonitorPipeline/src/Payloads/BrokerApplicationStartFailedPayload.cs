@@ -13,6 +13,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerApplicationStartFailedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerApplicationStartFailed", 2, FromEvent);
+
         /// <summary>
         /// SessionKey for Application
         /// </summary>

@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerCatalogDeletedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerCatalogDeleted", 1, FromEvent);
+
         #region Properties
         /// <summary>
         /// Catalog Id

@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerDesktopGroupDeletedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerDesktopGroupDeleted", 1, FromEvent);
+
         #region Properties
         /// <summary>
         /// DesktopGroup Identifier

@@ -9,6 +9,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerHypervisorAlertCreatedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerHypervisorAlertCreated", 1, FromEvent);
+
         /// <summary>
         /// Gets or sets the Hypervisor Alert JSON string of the entity as a whole.
         /// </summary>

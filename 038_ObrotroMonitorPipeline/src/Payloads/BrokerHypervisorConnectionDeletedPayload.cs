@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerHypervisorConnectionDeletedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerHypervisorConnectionDeleted", 1, FromEvent);
+
         #region Properties
         /// <summary>
         /// Hypervisor Id

@@ -13,6 +13,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerLaunchResourceFailedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerLaunchResourceFailed", 2, FromEvent);
+
         #region Properties
         /// <summary>
         /// SessionKey Identifier

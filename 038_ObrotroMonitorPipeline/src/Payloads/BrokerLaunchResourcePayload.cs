@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerLaunchResourcePayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerLaunchResource", 2, FromEvent);
+
         #region Properties
         /// <summary>
         /// SessionKey Identifier

@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerMachineAddedToGroupPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerMachineAddedToGroup", 1, FromEvent);
+
         #region Properties
         /// <summary>
         /// Machine Sid

@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerMachineMaintenanceModeChangedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerMachineMaintenanceModeChanged", 1, FromEvent);
+
         #region Properties
         /// <summary>
         /// Machine Sid

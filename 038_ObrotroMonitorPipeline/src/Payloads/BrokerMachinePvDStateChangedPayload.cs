@@ -14,6 +14,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerMachinePvDStateChangedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerMachinePvDStateChanged", 1, FromEvent);
+
         #region Properties
         /// <summary>
         /// Machine Sid

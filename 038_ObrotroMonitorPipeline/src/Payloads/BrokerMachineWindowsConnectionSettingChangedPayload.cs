@@ -14,6 +14,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerMachineWindowsConnectionSettingChangedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerMachineWindowsConnectionSettingChanged", 1, FromEvent);
+
         #region Properties
         /// <summary>
         /// Machine Sid

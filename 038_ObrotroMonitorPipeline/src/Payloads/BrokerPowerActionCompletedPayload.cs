@@ -13,6 +13,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerPowerActionCompletedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerPowerActionCompleted", 1, FromEvent);
+
         #region Properties
         /// <summary>
         /// Action Id

@@ -13,6 +13,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerPowerStateUpdatedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerPowerStateUpdated", 1, FromEvent);
+
         #region Properties
         /// <summary>
         /// Machine Sid

@@ -13,6 +13,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerRebootRequestPayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerRebootRequest", 1, FromEvent);
+
 		public string MachineSid { get; set; }
 		public PowerActionReasonCode RebootReason { get; set; }
 

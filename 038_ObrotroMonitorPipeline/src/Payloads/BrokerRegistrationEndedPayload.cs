@@ -13,6 +13,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerRegistrationEndedPayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerRegistrationEnded", 1, FromEvent);
+
 		public string MachineSid { get; set; }
 
 		public DeregistrationReasonCode DeregistrationReason { get; set; }

@@ -11,6 +11,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerRegistrationStartedPayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerRegistrationStarted", 1, FromEvent);
+
 		public string MachineSid { get; set; }
 
 		/// <summary>

@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerSessionAuditPayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionAudit", 1, FromEvent);
+
 		public string MachineSid { get; set; }
 		public bool NoSessionsPresent { get; set; }
 

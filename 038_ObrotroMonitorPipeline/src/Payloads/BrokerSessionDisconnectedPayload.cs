@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerSessionDisconnectedPayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionDisconnected", 1, FromEvent);
+
 		public Guid SessionKey { get; set; }
 		public SessionDisconnectCode DisconnectReason { get; set; }
 

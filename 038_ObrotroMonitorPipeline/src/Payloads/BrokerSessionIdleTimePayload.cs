@@ -10,6 +10,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerSessionIdleTimePayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionIdleTime", 1, FromEvent);
+
         /// <summary>
         /// Gets or sets the idle time in json for the session the event came from.
         /// </summary>

@@ -11,6 +11,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerSessionLogOnCompletePayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionLogOnComplete", 1, FromEvent);
+
 		public Guid SessionKey { get; set; }
 
 		/// <summary>

@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerSessionLogOnPayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionLogOn", 1, FromEvent);
+
 		public Guid SessionKey { get; set; }
 		public string MachineSid { get; set; }
 		public string ClientIPAddress { get; set; }

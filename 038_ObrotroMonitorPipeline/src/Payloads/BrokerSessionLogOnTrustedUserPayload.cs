@@ -11,6 +11,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerSessionLogOnTrustedUserPayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionLogOnTrustedUser", 1, FromEvent);
+
 		public Guid SessionKey { get; set; }
 		public string TrustedUserSid { get; set; }
 		public string TrustedUserName { get; set; }

@@ -14,6 +14,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerSessionReconnectFailedPayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionReconnectFailed", 2, FromEvent);
+
 		public Guid SessionKey { get; set; }
 		public string ClientIPAddress { get; set; }
 		public string ClientName { get; set; }

@@ -12,6 +12,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 	/// </summary>
 	public class BrokerSessionReconnectPayload : EventPayload
 	{
+		public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionReconnect", 2, FromEvent);
+
 		public Guid SessionKey { get; set; }
 		public string ClientIPAddress { get; set; }
 		public string ClientName { get; set; }

@@ -14,6 +14,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerSessionStartFailedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionStartFailed", 1, FromEvent);
+
         public Guid SessionKey { get; set; }
         public string MachineSid { get; set; }
         public string ClientIPAddress { get; set; }

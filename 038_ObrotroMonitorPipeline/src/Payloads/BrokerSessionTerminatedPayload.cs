@@ -13,6 +13,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerSessionTerminatedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionTerminated", 1, FromEvent);
+
         public Guid SessionKey { get; set; }
         public SessionFailureCode FailureReason { get; set; }
 

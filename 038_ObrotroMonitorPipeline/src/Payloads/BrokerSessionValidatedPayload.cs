@@ -13,6 +13,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class BrokerSessionValidatedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("BrokerSessionValidated", 1, FromEvent);
+
         public Guid SessionKey { get; set; }
         public string MachineSid { get; set; }
         public bool IsNonBrokered { get; set; }

@@ -11,6 +11,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
     /// </summary>
     public class McsCatalogImageUpdatedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("McsCatalogImageUpdatedPayload", 1, FromEvent);
+
         public Guid ProvisioningSchemeId { get; set; }
 
         public static McsCatalogImageUpdatedPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)

@@ -8,6 +8,8 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 {
     public class McsMachineImageUpdatedPayload : EventPayload
     {
+        public static readonly BaseClasses.OpEventVersionInfo VersionInfo = new BaseClasses.OpEventVersionInfo("McsMachineImageUpdatedPayload", 1, FromEvent);
+
         public string MachineSid { get; set; }
 
         /// <summary>
