@@ -4,18 +4,20 @@ namespace Obrotro.Monitor.Service
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Monitor.Logic;
     using Obrotro.Monitor.Pipeline;
+    using Obrotro.Monitor.Common;
     using Obrotro.Monitor.Pipeline.Providers;
+    using Obrotro.Monitor.Repository;
 
     /// <summary>
     /// The Monitor service's core logic for a single site: on Initialize it takes the site-service leases and
-    /// builds and starts the pipelines of its configuration's unity section and starts the workers; Terminate stops
-    /// them. 064's poll workers and 082's workers are not built (see the README's parts list).
+    /// builds and starts the pipelines of its configuration's unity section and starts the workers (064's name
+    /// resolution and poll workers, 082's data management and cloud workers); Terminate stops them.
     /// </summary>
     public sealed class MonitorLogic : ServiceCoreLogic
     {
         private PipelineManager _pipelines;
 
-        private AsyncNameResolutionWorker _nameResolution;
+        private MonitorWorker[] _workers;
 
         public override void Initialize()
         {
@@ -34,17 +36,29 @@ namespace Obrotro.Monitor.Service
             _pipelines = new PipelineManager();
             _pipelines.Setup();
             _pipelines.Start();
-            _nameResolution = new AsyncNameResolutionWorker();
-            _nameResolution.StartWorker();
+            _workers = new MonitorWorker[]
+            {
+                new AsyncNameResolutionWorker(), new FullPollWorker(), new SyncPollWorker(), new ResolutionPollWorker(),
+                new ConsolidationWorker(), new GroomingWorker(), new ReapingWorker(), new ProbeDesktopWorker(), new EventSenderWorker(),
+            };
+            foreach (var worker in _workers)
+            {
+                worker.StartWorker();
+            }
+
             TypeResolver<IMonitorEvents>.Instance.RaiseMonitorInitialized();
         }
 
         public override void Terminate()
         {
-            if (_nameResolution != null)
+            if (_workers != null)
             {
-                _nameResolution.StopWorker();
-                _nameResolution = null;
+                foreach (var worker in _workers)
+                {
+                    worker.StopWorker();
+                }
+
+                _workers = null;
             }
 
             if (_pipelines != null)
