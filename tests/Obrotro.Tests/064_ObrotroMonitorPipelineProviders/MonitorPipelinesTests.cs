@@ -1,0 +1,133 @@
+namespace Obrotro.Tests.Part064
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+    using System.Xml.Linq;
+    using Obrotro.Fma.Sdk.Utilities;
+    using Obrotro.Monitor.Logic;
+    using Obrotro.Monitor.Pipeline;
+    using Obrotro.Monitor.Repository;
+    using Xunit;
+
+    /// <summary>
+    /// The Monitor service's pipelines, built from the service's own configuration (061's Service/ App.config) in a
+    /// domain whose appSettings name the broker channel's file, with the database on 127.0.0.1 where none answers.
+    /// </summary>
+    [Collection("EventLog")] // it points MONO_EVENTLOG_TYPE at its own store for the process
+    public class MonitorPipelinesTests
+    {
+        private const string LogOn = "2\t{0}\tdatetime:2026-12-13T10:00:00.0000000Z\tguid:6f1c2a3e-0000-4000-8000-000000000001\tstring:S-1-5-21-1-2-3-1001"
+            + "\tstring:10.0.0.5\tstring:client1\tstring:19.0\tstring:10.0.0.1\tbool:true\tstring:HDX\tstring:S-1-5-21-1-2-3-500\tstring:alice"
+            + "\tstring:DOM\tstring:alice@dom\tstring:Alice\tbool:false\n";
+
+        private const string PowerStateUpdated = "16\t1\tdatetime:2026-12-13T10:01:00.0000000Z\tstring:S-1-5-21-1-2-3-1001\tint:3\tstring:hv1\tstring:vm1\n";
+
+        [Fact]
+        public void BrokerEvents_ReachTheUploadRepository_TheMissingDatabaseIsLogged_AndAnUnknownVersionRaisesItsEvent()
+        {
+            string work = Path.Combine(Path.GetTempPath(), "pipelines064-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            File.WriteAllText(Path.Combine(work, "broker-events.txt"), string.Format(LogOn, 1) + PowerStateUpdated + string.Format(LogOn, 3));
+            string trace = RunPipelines(work, "Processed");
+
+            // Both records of version 1 become BrokerEventData, go through AsyncDataQueue and are processed by the
+            // upload repository, whose database step fails at the connection and is logged for each event.
+            Assert.Contains("Received 2 event records.", trace);
+            Assert.Contains("Exception processing payload", trace);
+            Assert.Contains("Processed 0 event records.", trace);
+
+            // The logon of version 3 is refused (BrokerSessionLogOn is mapped at version 1): event 2002 of the Monitor.
+            string log = string.Join("\n", Directory.GetFiles(work, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
+            Assert.Single(log.Split(new[] { "InstanceID: 2002" }, StringSplitOptions.None).Skip(1));
+            Directory.Delete(work, true);
+        }
+
+        /// <summary>
+        /// Builds and starts the service's pipelines in a domain of their own until the trace holds the awaited text,
+        /// and returns the trace.
+        /// </summary>
+        internal static string RunPipelines(string work, string awaited)
+        {
+            string serviceConfig = Path.Combine(RepositoryRoot(), "061_ObrotroMonitorLogic", "Service", "bin", "Debug", "net48", "Obrotro.Monitor.Service.exe.config");
+            var config = XDocument.Load(serviceConfig);
+            config.Root.Element("configSections").AddAfterSelf(new XElement("appSettings",
+                new XElement("add", new XAttribute("key", "Obrotro-RalveVan-BrokerMonitor/Operational"), new XAttribute("value", Path.Combine(work, "broker-events.txt")))));
+            string configFile = Path.Combine(work, "service.config");
+            config.Save(configFile);
+
+            var domain = AppDomain.CreateDomain("pipelines064", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
+            try
+            {
+                domain.SetData("work", work);
+                domain.SetData("config", configFile);
+                domain.SetData("awaited", awaited);
+                domain.DoCallBack(Run);
+                return (string)domain.GetData("trace");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        // In the domain: the Monitor's events and the database's address as the service would have them, then the
+        // pipelines of the configuration, with the trace caught until the awaited text is in it.
+        private static void Run()
+        {
+            string work = (string)AppDomain.CurrentDomain.GetData("work");
+            string eventLogType = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + work);
+            TypeResolver<IMonitorEvents>.Instance = new MonitorEvents(new EventLogSettings().GetRegistry(), null);
+            DatabaseContext.ConnectionString = "Data Source=127.0.0.1,1;Initial Catalog=Monitor;User ID=monitor;Password=none;Connect Timeout=2";
+            var trace = new StringWriter();
+            var listener = new TextWriterTraceListener(trace);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                using (var pipelines = new PipelineManager())
+                {
+                    pipelines.Setup((string)AppDomain.CurrentDomain.GetData("config"), "unity");
+                    pipelines.Start();
+                    string awaited = (string)AppDomain.CurrentDomain.GetData("awaited");
+                    for (int i = 0; i < 120 && !Text(trace).Contains(awaited); i++)
+                    {
+                        Thread.Sleep(250);
+                    }
+
+                    pipelines.Stop();
+                }
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", eventLogType);
+            }
+
+            AppDomain.CurrentDomain.SetData("trace", Text(trace));
+        }
+
+        private static string Text(StringWriter trace)
+        {
+            lock (trace)
+            {
+                Trace.Flush();
+                return trace.ToString();
+            }
+        }
+
+        private static string RepositoryRoot()
+        {
+            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "Obrotro.sln")))
+            {
+                folder = folder.Parent;
+            }
+
+            return folder.FullName;
+        }
+    }
+}
