@@ -91,7 +91,16 @@ namespace Obrotro.Monitor.Pipeline.Sinks
 
             while (fRunning)
             {
-                var index = WaitHandle.WaitAny(fWaitHandles);
+                int index;
+                try
+                {
+                    index = WaitHandle.WaitAny(fWaitHandles);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Dispose closed the events while this worker waited on them: the sink has ended.
+                    break;
+                }
 
                 // The exit event wins over pending data when both are signalled, so items still
                 // queued at disposal are not persisted.

@@ -10,6 +10,8 @@ namespace Obrotro.Tests.Part064
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Monitor.Logic;
     using Obrotro.Monitor.Pipeline;
+    using Obrotro.Monitor.Pipeline.Providers;
+    using Obrotro.Monitor.VdaPlugin.VdaCommands;
     using Obrotro.Monitor.Repository;
     using Xunit;
 
@@ -26,60 +28,63 @@ namespace Obrotro.Tests.Part064
 
         private const string PowerStateUpdated = "16\t1\tdatetime:2026-12-13T10:01:00.0000000Z\tstring:S-1-5-21-1-2-3-1001\tint:3\tstring:hv1\tstring:vm1\n";
 
+        /// <summary>
+        /// The broker, MCS and VDA event jobs run in one domain of the service's pipelines.
+        /// </summary>
         [Fact]
-        public void BrokerEvents_ReachTheUploadRepository_TheMissingDatabaseIsLogged_AndAnUnknownVersionRaisesItsEvent()
+        public void BrokerMcsAndVdaEvents_ReachTheUploadRepositories_TheMissingDatabaseIsLogged_AndAnUnknownVersionRaisesItsEvent()
         {
             string work = Path.Combine(Path.GetTempPath(), "pipelines064-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
             File.WriteAllText(Path.Combine(work, "broker-events.txt"), string.Format(LogOn, 1) + PowerStateUpdated + string.Format(LogOn, 3));
-            string trace = RunPipelines(work, "Processed");
+            File.WriteAllText(Path.Combine(work, "mcs-events.txt"), "0\t1\tdatetime:2026-12-13T10:02:00.0000000Z\tguid:6f1c2a3e-0000-4000-8000-000000000002\n");
+            var received = new[] { "Received 2 event records.", "Received 1 event records.", "Received 1 VDA resource event records.", "Processed 0 event records." };
+            string trace = RunPipelines(work, received);
 
-            // Both records of version 1 become BrokerEventData, go through AsyncDataQueue and are processed by the
-            // upload repository, whose database step fails at the connection and is logged for each event.
-            Assert.Contains("Received 2 event records.", trace);
+            // Both broker records of version 1 become BrokerEventData, go through AsyncDataQueue and are processed by
+            // the upload repository, whose database step fails at the connection and is logged for each event. The
+            // MCS record becomes BrokerEventData through McsEventProvider; the VDA resource sample given to
+            // VdaEventProvider's listener becomes VdaEventData; each reaches its upload repository.
+            Assert.All(received, text => Assert.Contains(text, trace));
             Assert.Contains("Exception processing payload", trace);
-            Assert.Contains("Processed 0 event records.", trace);
 
             // The logon of version 3 is refused (BrokerSessionLogOn is mapped at version 1): event 2002 of the Monitor.
             string log = string.Join("\n", Directory.GetFiles(work, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
             Assert.Single(log.Split(new[] { "InstanceID: 2002" }, StringSplitOptions.None).Skip(1));
+            Assert.Contains("BrokerSessionLogOn", log);
             Directory.Delete(work, true);
         }
 
         /// <summary>
-        /// Builds and starts the service's pipelines in a domain of their own until the trace holds the awaited text,
+        /// Builds and starts the service's pipelines in a domain of their own until the trace holds the awaited texts,
         /// and returns the trace.
         /// </summary>
-        internal static string RunPipelines(string work, string awaited)
+        internal static string RunPipelines(string work, string[] awaited)
         {
             string serviceConfig = Path.Combine(RepositoryRoot(), "061_ObrotroMonitorLogic", "Service", "bin", "Debug", "net48", "Obrotro.Monitor.Service.exe.config");
             var config = XDocument.Load(serviceConfig);
             config.Root.Element("configSections").AddAfterSelf(new XElement("appSettings",
-                new XElement("add", new XAttribute("key", "Obrotro-RalveVan-BrokerMonitor/Operational"), new XAttribute("value", Path.Combine(work, "broker-events.txt")))));
+                new XElement("add", new XAttribute("key", "Obrotro-RalveVan-BrokerMonitor/Operational"), new XAttribute("value", Path.Combine(work, "broker-events.txt"))),
+                new XElement("add", new XAttribute("key", "Obrotro-RalveVan-MCSMonitor/Operational"), new XAttribute("value", Path.Combine(work, "mcs-events.txt")))));
             string configFile = Path.Combine(work, "service.config");
             config.Save(configFile);
 
+            // The domain is left loaded: the registry watcher threads that it starts would crash Mono when a later
+            // domain is made after its unload.
             var domain = AppDomain.CreateDomain("pipelines064", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
-            try
-            {
-                domain.SetData("work", work);
-                domain.SetData("config", configFile);
-                domain.SetData("awaited", awaited);
-                domain.DoCallBack(Run);
-                return (string)domain.GetData("trace");
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            domain.SetData("work", work);
+            domain.SetData("config", configFile);
+            domain.SetData("awaited", awaited);
+            domain.DoCallBack(Run);
+            return (string)domain.GetData("trace");
         }
 
-        // In the domain: the Monitor's events and the database's address as the service would have them, then the
-        // pipelines of the configuration, with the trace caught until the awaited text is in it.
+        // In the domain: the Monitor's events in the work folder and the database's address as the service would
+        // have them, then the pipelines of the configuration, with the trace caught until the awaited texts are in it.
         private static void Run()
         {
             string work = (string)AppDomain.CurrentDomain.GetData("work");
-            string eventLogType = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+            string eventLogType = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE"); // the process's, for the other tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + work);
             TypeResolver<IMonitorEvents>.Instance = new MonitorEvents(new EventLogSettings().GetRegistry(), null);
             DatabaseContext.ConnectionString = "Data Source=127.0.0.1,1;Initial Catalog=Monitor;User ID=monitor;Password=none;Connect Timeout=2";
@@ -92,8 +97,12 @@ namespace Obrotro.Tests.Part064
                 {
                     pipelines.Setup((string)AppDomain.CurrentDomain.GetData("config"), "unity");
                     pipelines.Start();
-                    string awaited = (string)AppDomain.CurrentDomain.GetData("awaited");
-                    for (int i = 0; i < 120 && !Text(trace).Contains(awaited); i++)
+                    // The VDA's data arrives through the VDA event listener of the service's VdaEventProvider.
+                    ((VdaEventProvider)pipelines.GetProviderByName("VdaEventProvider")).VdaListener.Add(
+                        new VdaResourceData { workerSid = "S-1-5-21-1-2-3-1001", Now = DateTime.UtcNow, PercentCPU = 12, TotalSession = 1 });
+
+                    var awaited = (string[])AppDomain.CurrentDomain.GetData("awaited");
+                    for (int i = 0; i < 120 && !awaited.All(Text(trace).Contains); i++)
                     {
                         Thread.Sleep(250);
                     }
