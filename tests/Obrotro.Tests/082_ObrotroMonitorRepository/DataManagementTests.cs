@@ -27,7 +27,8 @@ namespace Obrotro.Tests.Part082
             var delays = configuration.GetType().GetProperties().Where(p => p.Name.Contains("StartupDelay") && p.PropertyType == typeof(int) && p.CanWrite).ToList();
             var saved = delays.ToDictionary(p => p, p => p.GetValue(configuration));
             var trace = new StringWriter();
-            var listener = new TextWriterTraceListener(trace);
+            var writer = TextWriter.Synchronized(trace);
+            var listener = new TextWriterTraceListener(writer);
             Trace.Listeners.Add(listener);
             var leases = SiteServicesLeaseStateManager.Instance;
             var workers = new List<MonitorWorker>();
@@ -41,12 +42,12 @@ namespace Obrotro.Tests.Part082
                 workers.AddRange(new MonitorWorker[] { new GroomingWorker(), new ConsolidationWorker(), new ReapingWorker() });
                 workers.ForEach(w => w.StartWorker());
                 var awaited = new[] { "Error running GroomSessionData", "Error running Consolidate", "Error running Reap" };
-                for (int i = 0; i < 400 && !awaited.All(Text(trace).Contains); i++)
+                for (int i = 0; i < 400 && !awaited.All(Text(trace, writer).Contains); i++)
                 {
                     Thread.Sleep(250);
                 }
 
-                Assert.All(awaited, text => Assert.Contains(text, Text(trace)));
+                Assert.All(awaited, text => Assert.Contains(text, Text(trace, writer)));
             }
             finally
             {
@@ -63,11 +64,12 @@ namespace Obrotro.Tests.Part082
             }
         }
 
-        private static string Text(StringWriter trace)
+        // The listener writes through a synchronized writer, which locks itself; the text is read under that lock.
+        private static string Text(StringWriter trace, TextWriter writer)
         {
-            lock (trace)
+            Trace.Flush();
+            lock (writer)
             {
-                Trace.Flush();
                 return trace.ToString();
             }
         }
