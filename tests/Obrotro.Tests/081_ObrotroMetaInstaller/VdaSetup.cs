@@ -38,6 +38,10 @@ namespace Obrotro.Tests.Part081
         {
             Environment.SetEnvironmentVariable("PATH", Bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Registry.SetValue(DotNetKey, "Release", 528040);
+            using (var dotNet = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\NET Framework Setup\NDP\v4\Full"))
+            {
+                dotNet.Flush(); // Mono writes a changed key to its file some seconds later; the setup program reads the file
+            }
 
             // The engine joins media paths with backslashes; under Mono each such path is one file name.
             string source = Path.Combine(Bin, "081_ObrotroMetaInstaller", "media");
