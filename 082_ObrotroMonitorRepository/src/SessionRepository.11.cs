@@ -5,7 +5,7 @@ namespace Obrotro.Monitor.Repository
     using System.Data.Entity;
     using System.Data.Entity.Infrastructure;
     using System.Linq;
-    using System.Linq.Dynamic;
+    using System.Linq.Dynamic.Core;
 
     using Obrotro.Monitor.Common.Extensions;
     using Obrotro.Monitor.InterService;
@@ -16,6 +16,10 @@ namespace Obrotro.Monitor.Repository
     using System.Transactions;
     using Obrotro.Fma.Monitor.BrokerCodes;
     using System.Data.Entity.SqlServer;
+    using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
+    using DesktopGroupRole = Obrotro.Monitor.Model.Enums.MachineRole;
+    using LogOnStepEnum = Obrotro.Monitor.Model.Enums.LogOnStep;
+    using InteractiveSessionConstants = Obrotro.Monitor.Model.Enums.InteractiveSessionStep;
 
     public partial class SessionRepository : BaseRepository
     {

@@ -13,6 +13,8 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Globalization;
 using System.Linq;
+using MachineRoleCode = Obrotro.Monitor.Model.Enums.MachineRole;
+using SessionTypeCode = Obrotro.Monitor.Model.Enums.SessionType;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {
@@ -48,7 +50,7 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// </summary>
         /// <param name="desktopGroups">List of desktop groups to be stored in the Monitor Database</param>
         /// <returns></returns>
-        public int ProcessDesktopGroups(IList<DesktopGroup> desktopGroups, bool isFullPoll)
+        public int ProcessDesktopGroups(IList<DesktopGroup> desktopGroups, bool forceUpdate)
         {
             if (desktopGroups == null)
             {
@@ -60,7 +62,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             int deleted = 0;
 
             // If this was a full poll, ensure any delivery groups we don't know are deleted
-            if (isFullPoll)
+            if (forceUpdate)
             {
                 // Only a full poll may retire groups. A partial list would otherwise delete every
                 // group it happens to omit.
@@ -91,7 +93,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     {
                         StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Process DesktopGroups - calling save changes for {0} out of sync deleted Delivery Group.", count);
 
-                        _repository.SaveChanges(SaveChangesOptions.None);
+                        _repository.SaveChanges();
                         count = 0;
                     }
                 }
@@ -100,7 +102,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 {
                     StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Process DesktopGroups - calling save changes for {0} out of sync deleted Delivery Group.", count);
 
-                    _repository.SaveChanges(SaveChangesOptions.None);
+                    _repository.SaveChanges();
                     count = 0;
                 }
             }
@@ -1221,7 +1223,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 {
                     StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Session Data Sync - calling save changes for {0} out of sync terminated sessions.", saveCounter);
 
-                    _repository.SaveChanges(SaveChangesOptions.None);
+                    _repository.SaveChanges();
                     saveCounter = 0;
                 }
             }
@@ -1922,11 +1924,11 @@ namespace Obrotro.Monitor.Repository.Helpers
                     while (batchExecution < toDelete.Count)
                     {
                         IEnumerable<long> batchList = toDelete.Skip(batchExecution).Take(batchSize);
-                        // This runs one UPDATE statement straight against the database through
-                        // EntityFramework.Extended. It bypasses the change tracker and takes
-                        // effect at once, not at the next SaveChanges. Instances loaded into this
-                        // context keep their old EndDate.
-                        _context.ApplicationInstances.Where(a => batchList.Contains(a.Id)).Update(ai => new ApplicationInstance { EndDate = pollDate });
+                        // The instances of the slice are loaded and ended; the change is saved with the context.
+                        foreach (var applicationInstance in _context.ApplicationInstances.Where(a => batchList.Contains(a.Id)).ToList())
+                        {
+                            applicationInstance.EndDate = pollDate;
+                        }
 
                         batchExecution += batchSize;
                     }

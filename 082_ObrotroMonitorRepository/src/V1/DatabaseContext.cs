@@ -1,3 +1,6 @@
+using Obrotro.Monitor.Model;
+using Obrotro.Monitor.Repository.Mappings;
+
 namespace Obrotro.Monitor.Repository.V1
 {
     using System;
@@ -6,10 +9,8 @@ namespace Obrotro.Monitor.Repository.V1
     using System.Data.Entity.Infrastructure;
     using Obrotro.Monitor.Common;
     using Obrotro.Monitor.Logic;
-    using Obrotro.Monitor.Model;
     using Obrotro.Monitor.Model.V1;
     using Obrotro.Monitor.Model.VShared;
-    using Obrotro.Monitor.Repository.Mappings;
     using Obrotro.Monitor.Repository.Mappings.VShared;
     using Obrotro.Monitor.Repository.V1.Mappings;
     using Obrotro.Fma.Sdk.ServiceCommon;
