@@ -4,7 +4,7 @@
 // firewall (Store) that keeps the rules, open ports, applications and services, and answers the
 // checks from them. Only the members the callers use are here. The firewall's service, MpsSvc, is entered in
 // Mono's registry by Store.RegisterService, which the service-manager stand-in (stubs/System.ServiceProcess)
-// calls when it starts, so that the firewall counts as installed and running there.
+// calls for each controller it makes, so that the firewall counts as installed and running there.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,7 @@
 // the keys under HKLM\SYSTEM\CurrentControlSet\Services in Mono's registry, where Windows keeps them; a name
 // not there throws InvalidOperationException. One whose Start value is 2 (automatic) counts as running until
 // stopped, any other as stopped. Start and Stop change that state in this process only: no program is run.
-// When it starts, it has the firewall stand-in (stubs/Interop.NetFwTypeLib) register the firewall's service,
+// Each one that is made has the firewall stand-in (stubs/Interop.NetFwTypeLib) register the firewall's service,
 // MpsSvc, if absent: the firewall is installed here as that stand-in. Only this machine's services are
 // seen; MachineName is kept.
 using System.Collections.Generic;
@@ -27,12 +27,11 @@ namespace System.ServiceProcess
         private static readonly Dictionary<string, ServiceControllerStatus> states =
             new Dictionary<string, ServiceControllerStatus>(StringComparer.OrdinalIgnoreCase);
 
-        static ServiceController()
+        public ServiceController()
         {
+            MachineName = ".";
             NetFwTypeLib.Store.RegisterService();
         }
-
-        public ServiceController() { MachineName = "."; }
 
         public ServiceController(string name) : this() { ServiceName = name; }
 

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
+using Obrotro.Tests.Accessors;
 using Xunit;
 
 namespace Obrotro.Tests.Part001
@@ -47,6 +48,7 @@ namespace Obrotro.Tests.Part001
                 key.DeleteValue("WebBrowserRedirectionProxyAddress", false);
                 key.DeleteValue("AllowNonTlsPacUri", false);
             }
+            PolicyValues.Prune(PolicyKey);
         }
 
         static int freePort()

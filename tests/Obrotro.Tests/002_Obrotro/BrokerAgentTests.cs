@@ -11,6 +11,7 @@ namespace Obrotro.Tests.Part002
     using Microsoft.Win32;
     using Obrotro.Fenvavel.BrokerAgent;
     using Obrotro.Fenvavel.FenvavelUtilities;
+    using Obrotro.Tests.Accessors;
     using Xunit;
 
     /// <summary>The agent's settings and controller discovery on Mono's registry, a saved list and the directory stand-in.</summary>
@@ -21,6 +22,8 @@ namespace Obrotro.Tests.Part002
         private const string PolicyKey = @"Software\Policies\Obrotro\VirtualDesktopAgent";
         private readonly string savedList = Path.Combine(AgentSupportMethods.PersistentDataLocation, "SavedListOfDdcsSids.xml");
         private readonly string adFile = Path.GetTempFileName();
+        private readonly PolicyValues keys = new PolicyValues().New(AgentKey, PolicyKey, @"Software\Policies\Obrotro", PolicyValues.FirewallService);
+        private readonly NewFolders folders = new NewFolders(AgentSupportMethods.PersistentDataLocation);
 
         public BrokerAgentTests()
         {
@@ -43,6 +46,8 @@ namespace Obrotro.Tests.Part002
             File.Delete(savedList);
             File.Delete(adFile);
             Environment.SetEnvironmentVariable("OBROTRO_AD_CONTROLLERS", null);
+            keys.Dispose();
+            folders.Dispose();
         }
 
         private static void Set(string key, string name, object value)

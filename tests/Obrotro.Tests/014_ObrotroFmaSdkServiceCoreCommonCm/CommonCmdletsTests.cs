@@ -12,6 +12,7 @@ namespace Obrotro.Tests.Part014
     using Obrotro.Fma.Sdk.Utilities;
     using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Fma.Sdk.Utilities.Service;
+    using Obrotro.Tests.Accessors;
     using Xunit;
     using CommonConstants = Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets.IConstants;
 
@@ -139,6 +140,7 @@ namespace Obrotro.Tests.Part014
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(ServiceSettings.Key, false);
+                PolicyValues.Prune(ServiceSettings.Key);
             }
         }
 
@@ -189,6 +191,7 @@ namespace Obrotro.Tests.Part014
                 TypeResolver<CommonConstants>.Instance = null;
                 TypeResolver<Obrotro.Fma.Sdk.ServiceCore.IConstants>.Instance = null;
                 Registry.LocalMachine.DeleteSubKeyTree(ServiceSettings.Key, false);
+                PolicyValues.Prune(ServiceSettings.Key);
             }
         }
     }

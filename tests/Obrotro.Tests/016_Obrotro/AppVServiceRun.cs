@@ -7,12 +7,13 @@ namespace Obrotro.Tests.Part016
     using AppVClientStandIn;
 
     /// <summary>
-    /// The App-V service MiteTo for one test, on an empty App-V client (the PowerShell stand-in's state): run by
+    /// The App-V service MiteTo for one test, on an empty App-V client (the PowerShell stand-in's state, removed again): run by
     /// Mono's service host from 016's own output (the tests' folder holds 077's ServiceProcess stand-in), and
     /// ended as the host ends a service (SIGTERM: OnStop).
     /// </summary>
     internal sealed class AppVServiceRun : IDisposable
     {
+        private readonly NewFolders client = new NewFolders(ClientState.Folder);
         private readonly Process host;
 
         public AppVServiceRun()
@@ -43,10 +44,17 @@ namespace Obrotro.Tests.Part016
             // the service is stopped once it waits for the next one.
             System.Threading.Thread.Sleep(1000);
             Process.Start("kill", host.Id.ToString()).WaitForExit();
-            if (!host.WaitForExit(20000))
+            try
             {
-                host.Kill();
-                throw new TimeoutException("MiteTo did not stop.");
+                if (!host.WaitForExit(20000))
+                {
+                    host.Kill();
+                    throw new TimeoutException("MiteTo did not stop.");
+                }
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
     }

@@ -12,8 +12,12 @@ namespace Obrotro.Tests.Part016
     using Xunit;
 
     [Collection("Registry")]
-    public class MiteToTests
+    public class MiteToTests : IDisposable
     {
+        private readonly Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+
+        public void Dispose() => Array.ForEach(new[] { a, b }, p => File.Delete(Path.Combine(Path.GetTempPath(), p + ".appv")));
+
         private static Response Send(RequestTask task, string body = null)
         {
             return AppVService.SendBrokerAgentPipeMessage(new Request { RequestTask = task, MessageBody = body });
@@ -41,7 +45,7 @@ namespace Obrotro.Tests.Part016
         [Fact]
         public void AnswersTheBrokerAgentRequests()
         {
-            Guid group = Guid.NewGuid(), a = Guid.NewGuid(), av = Guid.NewGuid(), b = Guid.NewGuid(), bv = Guid.NewGuid();
+            Guid group = Guid.NewGuid(), av = Guid.NewGuid(), bv = Guid.NewGuid();
             string dir = Path.Combine(Path.GetTempPath(), "ObrotroAppVPkgCache");
             Directory.CreateDirectory(dir);
             string cached = AppvPackage.Write(Path.Combine(dir, $@"x\Old_{b}_{bv}.appv"), b, bv);

@@ -17,12 +17,15 @@ namespace Obrotro.Tests.Part020
     {
     }
 
-    public class ConsoleCommonTests
+    public class ConsoleCommonTests : IDisposable
     {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "part020_" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose() => NewFolders.Delete(dir);
+
         [Fact]
         public void CommonLogWritesToTheSinksItsAppSettingsName()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "part020_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var logFile = Path.Combine(dir, "logs", "common.log");
             var configFile = Path.Combine(dir, "app.config");

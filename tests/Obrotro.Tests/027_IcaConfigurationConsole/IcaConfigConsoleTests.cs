@@ -9,11 +9,15 @@ using Xunit;
 
 namespace Obrotro.Tests.Part027
 {
-    public class IcaConfigConsoleTests
+    public class IcaConfigConsoleTests : IDisposable
     {
-        private static string NewLog() => Path.Combine(Path.GetTempPath(), "ica027_" + Guid.NewGuid().ToString("N"), "run.log");
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "ica027_" + Guid.NewGuid().ToString("N"));
 
-        private static MainDataModel Model(params string[] args)
+        public void Dispose() => NewFolders.Delete(dir);
+
+        private string NewLog() => Path.Combine(dir, Guid.NewGuid().ToString("N"), "run.log");
+
+        private MainDataModel Model(params string[] args)
         {
             var container = new UnityContainer();
             container.RegisterInstance<ILogger>(new FileLogger(NewLog()));

@@ -39,14 +39,18 @@ namespace Obrotro.Tests.Part032
         }
     }
 
-    public class AppDiskTests
+    public class AppDiskTests : IDisposable
     {
+        private readonly string dir = AppDiskSample.NewDir();
+
+        public void Dispose() => NewFolders.Delete(dir);
+
         [Theory]
         [InlineData("v1", 1)]
         [InlineData("v2", 2)]
         public void OpenReadsMetadataFilesAndRegistryValues(string version, int protocol)
         {
-            var root = Path.Combine(AppDiskSample.NewDir(), "E:");
+            var root = Path.Combine(dir, "E:");
             AppDiskSample.Lay(version, root);
 
             using (var disk = AppDisk.Open(root))
@@ -77,7 +81,7 @@ namespace Obrotro.Tests.Part032
         [InlineData("<AppDiskMetadata><ProtocolVersion>two</ProtocolVersion></AppDiskMetadata>")]
         public void OpenRefusesALayerWithoutUsableMetadata(string metadata)
         {
-            var root = Path.Combine(AppDiskSample.NewDir(), "E:");
+            var root = Path.Combine(dir, "E:");
             if (metadata != null)
                 File.WriteAllText(AppDiskSample.MetadataPath(root), metadata);
             Assert.Null(AppDisk.Open(root));
@@ -86,7 +90,7 @@ namespace Obrotro.Tests.Part032
         [Fact]
         public void AnInventoryWithoutTheSignatureIsRejected()
         {
-            var root = Path.Combine(AppDiskSample.NewDir(), "E:");
+            var root = Path.Combine(dir, "E:");
             AppDiskSample.Lay("v2", root);
             File.WriteAllBytes(root + @"\ObrotroPvD\Settings\LayerDef\SNAPSHOT.DRV.DAT", new byte[24]);
             Assert.Throws<InvalidDataException>(() => AppDisk.Open(root).EnumerateFiles());

@@ -12,6 +12,7 @@ namespace Obrotro.Tests.Part036
     using Obrotro.Dmc.Vda.Common;
     using Obrotro.Dmc.Vda.Plugin;
     using Obrotro.Fenvavel.CommandQueueInterface;
+    using Obrotro.Tests.Accessors;
     using Xunit;
 
     /// <summary>The Director plug-in, started by the plug-in host as the broker agent starts it, and called through 078's
@@ -91,6 +92,7 @@ namespace Obrotro.Tests.Part036
                     sessions.DeleteValue(here.ToString("B"));
                     sessions.DeleteValue(other.ToString("B"));
                 }
+                PolicyValues.Prune(SessionsKey);
             }
         }
     }

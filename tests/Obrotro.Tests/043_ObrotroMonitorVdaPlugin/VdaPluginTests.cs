@@ -199,6 +199,7 @@ namespace Obrotro.Tests.Part043
                 {
                     using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Sessions + @"\CtxSessions", true)) k.DeleteValue("{" + key + "}");
                     Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Sessions + @"\919");
+                    PolicyValues.Prune(Sessions + @"\CtxSessions");
                 }
             }
         }

@@ -7,6 +7,7 @@ namespace Obrotro.Tests.Part045
     using Microsoft.Win32;
     using Obrotro.Cam.ImageAnalysis.DataLoaders;
     using Obrotro.Cam.ImageAnalysis.Example;
+    using Obrotro.Tests.Accessors;
     using Xunit;
 
     [Collection("Registry")]
@@ -52,7 +53,10 @@ namespace Obrotro.Tests.Part045
             finally
             {
                 foreach (var key in keys)
+                {
                     Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                    PolicyValues.Prune(key);
+                }
             }
         }
 

@@ -14,10 +14,12 @@ namespace Obrotro.Tests.Part047
     /// services at this machine.
     /// </summary>
     [Collection("VdaSetup")] // with 081's run of the analyzer in this process
-    public class MSILogAnalyzerTests
+    public class MSILogAnalyzerTests : IDisposable
     {
         private const string Closed = "http://127.0.0.1:1/";
         private readonly string dir = Path.Combine(Path.GetTempPath(), "mla" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose() => NewFolders.Delete(dir);
         private static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "047_ObrotroMSILogAnalyzer");
 
         private string Run(string uploadUri, string updateUri, params string[] args)

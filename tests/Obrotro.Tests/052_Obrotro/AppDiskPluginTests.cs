@@ -79,8 +79,11 @@ namespace Obrotro.Tests.Part052
             finally
             {
                 Run("umount", drive);
-                if (Directory.Exists(Path.GetDirectoryName(written)))
-                    Directory.Delete(Path.GetDirectoryName(written), true);
+                NewFolders.Delete(Path.GetDirectoryName(written));
+                NewFolders.Delete(volume);
+                NewFolders.Delete(drive);
+                Array.ForEach(Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(drive) + "*"), File.Delete);
+                File.Delete(Path.Combine(Path.GetTempPath(), "AppDiskVdaPluginlog.txt"));
             }
         }
     }

@@ -8,6 +8,7 @@ using System.Threading;
 using Microsoft.Win32;
 using Obrotro.AppDiskPlugin;
 using Obrotro.Fenvavel.CommandQueueInterface;
+using Obrotro.Tests.Accessors;
 using Obrotro.Tests.Part032;
 using Xunit;
 
@@ -64,6 +65,9 @@ namespace Obrotro.Tests.Part052
                 Environment.SetEnvironmentVariable("PATH", path);
                 Environment.SetEnvironmentVariable("ProgramFiles", null);
                 Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\VirtualDesktopAgent\AppDisksStatus", false);
+                PolicyValues.Prune(@"Software\Obrotro\VirtualDesktopAgent");
+                NewFolders.Delete(programFiles);
+                File.Delete(Path.Combine(Path.GetTempPath(), "AppDiskVdaPluginlog.txt"));
                 Directory.Delete(Path.Combine(Path.GetTempPath(), "AppDiskVDAPlugin-" + task), true);
             }
         }

@@ -4,7 +4,7 @@ namespace Obrotro.Tests.Part053
     using System.Diagnostics;
     using System.IO;
     using System.Runtime.CompilerServices;
-    using Microsoft.Win32;
+    using Obrotro.Tests.Accessors;
     using Xunit;
 
     [Collection("Registry")]
@@ -41,6 +41,7 @@ namespace Obrotro.Tests.Part053
         public void CapturesAndDiffsTheStartMenu()
         {
             string programs = Path.Combine(Root, "Start Menu", "Programs");
+            var made = new NewFolders(Root);
             Directory.CreateDirectory(Path.Combine(programs, "Accessories"));
             Directory.CreateDirectory(Path.Combine(Root, "bin"));
             Directory.CreateDirectory(Path.Combine(Root, "Users", @"Default\AppData\Roaming\Microsoft\Windows\Start Menu\Programs"));
@@ -49,14 +50,11 @@ namespace Obrotro.Tests.Part053
             File.Copy(Path.Combine(Data(), "Editor.lnk"), Path.Combine(programs, "Accessories", "Editor.lnk"), true);
             File.Copy(Path.Combine(Data(), "Gone.lnk"), Path.Combine(programs, "Gone.lnk"), true);
             File.Delete(Path.Combine(programs, "Viewer.lnk"));
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ShellFolders))
-            {
-                key.SetValue("Common Start Menu", Path.Combine(Root, "Start Menu"));
-                key.SetValue("Common Programs", programs);
-                key.SetValue("Common Startup", Path.Combine(programs, "Startup"));
-                key.SetValue("Common Desktop", "Desktop");
-                key.Flush();
-            }
+            var values = new PolicyValues()
+                .Set(ShellFolders, "Common Start Menu", Path.Combine(Root, "Start Menu"))
+                .Set(ShellFolders, "Common Programs", programs)
+                .Set(ShellFolders, "Common Startup", Path.Combine(programs, "Startup"))
+                .Set(ShellFolders, "Common Desktop", "Desktop");
             try
             {
                 string output;
@@ -76,13 +74,8 @@ namespace Obrotro.Tests.Part053
             }
             finally
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ShellFolders, true))
-                {
-                    foreach (string name in new[] { "Common Start Menu", "Common Programs", "Common Startup", "Common Desktop" })
-                    {
-                        key.DeleteValue(name, false);
-                    }
-                }
+                values.Dispose();
+                made.Dispose();
             }
         }
     }

@@ -10,6 +10,7 @@ namespace Obrotro.Tests.Part056
     using Obrotro.Euem.Sems.Plugins;
     using Obrotro.Euem.Sems.Plugins.Support;
     using Obrotro.Euem.Sems.Plugins.Wmi;
+    using Obrotro.Tests.Accessors;
     using Xunit;
 
     [Collection("Registry")]
@@ -47,6 +48,7 @@ namespace Obrotro.Tests.Part056
             {
                 installer.Uninstall(null);
                 schema.Uninstall(null);
+                PolicyValues.Prune(@"SOFTWARE\Obrotro\Euem\Plugins");
             }
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrotro\Euem\Plugins\WmiPlugin"));
             Assert.Equal(new[]

@@ -4,6 +4,7 @@ namespace Obrotro.Tests.Part057
     using System.Linq;
     using Obrotro.Fma.Sdk.Registry;
     using Obrotro.Fma.Sdk.ServiceCore;
+    using Obrotro.Tests.Accessors;
     using Obrotro.Tests.Part010;
     using Xunit;
 
@@ -19,6 +20,7 @@ namespace Obrotro.Tests.Part057
         {
             using (var store = new LocalEventLog())
             using (var registry = new RegistryAccess())
+            using (new PolicyValues().New(@"Software\Obrotro\XDservices\Test057"))
             {
                 registry.Initialize(@"Software\Obrotro\XDservices\Test057", null, false);
                 var events = new Events(registry, "Test057");

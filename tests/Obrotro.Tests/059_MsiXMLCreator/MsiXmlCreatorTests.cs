@@ -9,8 +9,12 @@ using Xunit;
 namespace Obrotro.Tests.Part059
 {
     [Collection("AppDisk programs")]
-    public class MsiXmlCreatorTests
+    public class MsiXmlCreatorTests : IDisposable
     {
+        private readonly string dir = AppDiskSample.NewDir();
+
+        public void Dispose() => NewFolders.Delete(dir);
+
         static int Main(params string[] args)
         {
             return (int)typeof(MsiXMLCreator.MSISchemaDefinition).Assembly.EntryPoint.Invoke(null, new object[] { args });
@@ -19,7 +23,6 @@ namespace Obrotro.Tests.Part059
         [Fact]
         public void WritesTheMsiTablesFileDetailsAndPeDetailsOfAnAppDisk()
         {
-            var dir = AppDiskSample.NewDir();
             var root = Path.Combine(dir, "E:");
             var output = Path.Combine(dir, "out");
             AppDiskSample.Lay("v1", root);
@@ -49,7 +52,7 @@ namespace Obrotro.Tests.Part059
         public void PeDetailsNameThePeFilesWhenTheFoldersAreGivenRelativeAsInTheReadme()
         {
             var cwd = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = AppDiskSample.NewDir();
+            Environment.CurrentDirectory = dir;
             try
             {
                 AppDiskSample.Lay("v1", "E:");

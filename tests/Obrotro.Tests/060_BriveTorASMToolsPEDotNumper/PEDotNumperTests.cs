@@ -12,15 +12,18 @@ namespace Obrotro.Tests.Part060
     /// The program changes the working directory to each assembly's folder.
     /// </summary>
     [Collection("AppDisk programs")]
-    public class PEDotNumperTests
+    public class PEDotNumperTests : IDisposable
     {
+        private readonly string dir = AppDiskSample.NewDir();
+
+        public void Dispose() => NewFolders.Delete(dir);
+
         static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pedotnumper.exe");
 
         [Fact]
         public void EnrichesThePEDumperOutputInPlace()
         {
             // pedotnumper.exe itself: a .NET exe with a P/Invoke of kernel32.dll's SetErrorMode.
-            var dir = AppDiskSample.NewDir();
             File.Copy(Exe, Path.Combine(dir, "pedotnumper.exe"));
             var xml = Path.Combine(dir, "pedumper.xml");
             new XElement("FileAnalyserResults", new XElement("Directory", new XAttribute("path", dir),

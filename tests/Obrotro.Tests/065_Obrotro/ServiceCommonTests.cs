@@ -10,6 +10,7 @@ namespace Obrotro.Tests.Part065
     using Obrotro.Fma.Sdk.ServiceCommon.VirtualSite;
     using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Fma.Sdk.Utilities.Service;
+    using Obrotro.Tests.Accessors;
     using Obrotro.Tests.Part044;
     using Xunit;
 
@@ -69,6 +70,7 @@ namespace Obrotro.Tests.Part065
             {
                 VirtualSiteManager.Closedown();
                 Registry.LocalMachine.DeleteSubKeyTree(Sites, false);
+                PolicyValues.Prune(Sites);
             }
         }
     }

@@ -5,11 +5,11 @@ using System.IO;
 using System.Reflection;
 using System.Linq;
 using System.Xml.Linq;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using ShortcutEnumerator = Obrotro.Fenvavel.ShortcutDiscovery.ShortcutEnumerator;
 using Obrotro.PackageInterface;
+using Obrotro.Tests.Accessors;
 using Xunit;
 
 namespace Obrotro.Tests.Part072
@@ -127,13 +127,12 @@ namespace Obrotro.Tests.Part072
         [Fact]
         public void TheBrokerAgentListsTheCachedAppsAsShortcutsToTheLauncher()
         {
-            const string Key = @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion";
             string programFiles = Path.Combine(Path.GetTempPath(), "pf86_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(programFiles, "Obrotro"));
             Process.Start("ln", "-s " + Bin + " " + Path.Combine(programFiles, "Obrotro", "UWACacheService")).WaitForExit();
-            Registry.SetValue(Key, "ProgramFilesDir (x86)", programFiles);
             // The enumerator's type also reads the shell folders as it starts.
-            Registry.SetValue(Key + @"\Explorer\Shell Folders", "Common Desktop", programFiles);
+            var values = new PolicyValues().Set(@"Software\Microsoft\Windows\CurrentVersion", "ProgramFilesDir (x86)", programFiles)
+                .Set(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", "Common Desktop", programFiles);
             string configFile = BlockingConfig(), apps = WindowsApps();
             Environment.SetEnvironmentVariable("WINDOWSAPPS", apps);
             try
@@ -150,8 +149,7 @@ namespace Obrotro.Tests.Part072
             finally
             {
                 Environment.SetEnvironmentVariable("WINDOWSAPPS", null);
-                Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion", true).DeleteValue("ProgramFilesDir (x86)", false);
-                Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", true).DeleteValue("Common Desktop", false);
+                values.Dispose();
                 File.Delete(configFile);
                 Directory.Delete(apps, true);
                 File.Delete(Path.Combine(programFiles, "Obrotro", "UWACacheService"));

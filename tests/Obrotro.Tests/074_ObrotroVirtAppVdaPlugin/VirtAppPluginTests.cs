@@ -15,8 +15,12 @@ namespace Obrotro.Tests.Part074
     using Xunit;
 
     [Collection("Registry")]
-    public class VirtAppPluginTests
+    public class VirtAppPluginTests : IDisposable
     {
+        private readonly Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+
+        public void Dispose() => Array.ForEach(new[] { a, b }, p => File.Delete(Path.Combine(Path.GetTempPath(), p + ".appv")));
+
         private static void WaitFor(Func<ClientState, bool> condition)
         {
             var clock = Stopwatch.StartNew();
@@ -35,7 +39,7 @@ namespace Obrotro.Tests.Part074
         [Fact]
         public void PushesThePolicyToTheAppVService()
         {
-            Guid a = Guid.NewGuid(), av = Guid.NewGuid(), b = Guid.NewGuid(), bv = Guid.NewGuid();
+            Guid av = Guid.NewGuid(), bv = Guid.NewGuid();
             string asd(Guid p, Guid v, string name) => $"{Guid.NewGuid()};{AppvPackage.Write(Path.Combine(Path.GetTempPath(), p + ".appv"), p, v)};{p};{v};{name}";
             using (new AppVServiceRun())
             using (var policy = new PolicyValues()

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Security.AccessControl;
 using Microsoft.Win32;
 using NetFwTypeLib;
+using Obrotro.Tests.Accessors;
 using Xunit;
 
 namespace Obrotro.Tests.Part077
@@ -31,6 +32,10 @@ namespace Obrotro.Tests.Part077
         private const string RemoteAssistance = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Remote Assistance";
         private const string Policies = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
 
+        private readonly PolicyValues keys = new PolicyValues().New(@"SYSTEM\CurrentControlSet\Control\Remote Assistance",
+            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", PolicyValues.FirewallService);
+        private readonly PolicyValues classes = new PolicyValues(Registry.ClassesRoot).New(@"AppID\{F8FD03A6-DDD9-4C1B-84EE-58159476A0D7}");
+
         private static int Main(params string[] args)
         {
             Type program = Assembly.Load("ConfigRemoteMgmt").GetType("ConfigRemoteMgmt.Program");
@@ -48,6 +53,8 @@ namespace Obrotro.Tests.Part077
             {
                 key?.DeleteValue("LocalAccountTokenFilterPolicy", false);
             }
+            keys.Dispose();
+            classes.Dispose();
         }
 
         private static CommonAce FirstAce(string permission)

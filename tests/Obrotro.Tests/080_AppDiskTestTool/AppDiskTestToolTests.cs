@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
+using Obrotro.Tests.Accessors;
 using Obrotro.Tests.Part032;
 using Xunit;
 
@@ -16,10 +17,11 @@ namespace Obrotro.Tests.Part080
     {
         readonly string cwd = Directory.GetCurrentDirectory();
         readonly string profile = Environment.GetEnvironmentVariable("USERPROFILE");
+        readonly string dir = AppDiskSample.NewDir();
 
         public AppDiskTestToolTests()
         {
-            Directory.SetCurrentDirectory(AppDiskSample.NewDir());
+            Directory.SetCurrentDirectory(dir);
             Environment.SetEnvironmentVariable("USERPROFILE", "profile");
         }
 
@@ -27,6 +29,7 @@ namespace Obrotro.Tests.Part080
         {
             Directory.SetCurrentDirectory(cwd);
             Environment.SetEnvironmentVariable("USERPROFILE", profile);
+            NewFolders.Delete(dir);
         }
 
         static string Run(params string[] args)
@@ -55,7 +58,11 @@ namespace Obrotro.Tests.Part080
             }
             string html;
             try { html = Run("E:", "-noacl"); }
-            finally { Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\AppDiskDemo"); }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\AppDiskDemo");
+                PolicyValues.Prune(@"Software\Obrotro");
+            }
 
             Assert.Contains(@"<td>File</td><td>C:\Program Files\Demo\lib.dll</td><td>Not Found</td>", html);
             Assert.DoesNotContain("demo.txt", html);
@@ -68,6 +75,7 @@ namespace Obrotro.Tests.Part080
         public void WithoutADriveChecksTheVolumesUnderProgramData()
         {
             var volume = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro", "AppDisks", "Volumes", Guid.NewGuid().ToString("B"));
+            var made = new NewFolders(volume);
             try
             {
                 AppDiskSample.Lay("v1", Path.Combine(volume, "MetaData"), @"\Settings\LayerDef");
@@ -75,7 +83,7 @@ namespace Obrotro.Tests.Part080
                 var html = Run("-noacl");
                 Assert.Contains(@"<td>C:\Program Files\Demo\demo.txt</td><td>Not Found</td>", html);
             }
-            finally { Directory.Delete(volume, true); }
+            finally { made.Dispose(); }
         }
 
         [Fact]

@@ -2,10 +2,13 @@ namespace Obrotro.Tests.Part085
 {
     using System;
     using System.Diagnostics;
+    using System.IO;
     using System.Net;
     using System.Net.Sockets;
+    using Microsoft.Win32;
     using Obrotro.Authentication.IdentityAssertion;
     using Obrotro.Authentication.UserCredentialServices;
+    using Obrotro.Authentication.VirtualSmartcard.Agent;
     using Obrotro.Tests.Accessors;
     using Obrotro_Authentication_HdxCredentialSelector_Sdk;
     using Xunit;
@@ -19,7 +22,13 @@ namespace Obrotro.Tests.Part085
     {
         public const string VirtualSmartcardKey = @"Software\Policies\Obrotro\Authentication\VirtualSmartcard";
 
+        private static readonly string MonoUserFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono");
+
         private readonly PolicyValues _policy = new PolicyValues();
+
+        // What the agent makes: its list of the certificates it put in the user's store, and that store.
+        private readonly PolicyValues _user = new PolicyValues(Registry.CurrentUser).New(ManagedCertificates.ManagedCertificatesKeyHive);
+        private readonly NewFolders _store = new NewFolders(Path.Combine(MonoUserFolder, "certs", "My"), Path.Combine(MonoUserFolder, "keypairs"));
         private ComServer _comServer;
 
         public SmartcardLogon()
@@ -68,6 +77,8 @@ namespace Obrotro.Tests.Part085
             _comServer?.Dispose();
             Fas.Dispose();
             _policy.Dispose();
+            _user.Dispose();
+            _store.Dispose();
         }
     }
 }
