@@ -26,6 +26,7 @@ namespace Obrotro.Tests.Part001
         readonly int m_webPort;
         readonly int m_socksPort = freePort();
         readonly Process m_socks;
+        readonly PolicyValues m_policy = new PolicyValues().Keep(PolicyKey);
         Process m_proxy;
 
         public HdxWebProxyTests()
@@ -43,12 +44,7 @@ namespace Obrotro.Tests.Part001
                 if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(); }
             }
             m_web.Stop();
-            using (var key = Registry.LocalMachine.CreateSubKey(PolicyKey))
-            {
-                key.DeleteValue("WebBrowserRedirectionProxyAddress", false);
-                key.DeleteValue("AllowNonTlsPacUri", false);
-            }
-            PolicyValues.Prune(PolicyKey);
+            m_policy.Dispose();
         }
 
         static int freePort()

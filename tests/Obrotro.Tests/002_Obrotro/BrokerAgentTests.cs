@@ -22,7 +22,7 @@ namespace Obrotro.Tests.Part002
         private const string PolicyKey = @"Software\Policies\Obrotro\VirtualDesktopAgent";
         private readonly string savedList = Path.Combine(AgentSupportMethods.PersistentDataLocation, "SavedListOfDdcsSids.xml");
         private readonly string adFile = Path.GetTempFileName();
-        private readonly PolicyValues keys = new PolicyValues().New(AgentKey, PolicyKey, @"Software\Policies\Obrotro", PolicyValues.FirewallService);
+        private readonly PolicyValues keys = new PolicyValues().Keep(AgentKey, AgentKey + @"\State2", PolicyKey, @"Software\Policies\Obrotro", PolicyValues.FirewallService);
         private readonly NewFolders folders = new NewFolders(AgentSupportMethods.PersistentDataLocation);
 
         public BrokerAgentTests()
@@ -33,16 +33,6 @@ namespace Obrotro.Tests.Part002
 
         public void Dispose()
         {
-            foreach (string key in new[] { AgentKey, AgentKey + @"\State2", PolicyKey, @"Software\Policies\Obrotro" })
-            {
-                using (RegistryKey values = Registry.LocalMachine.OpenSubKey(key, true))
-                {
-                    foreach (string name in new[] { "ListOfDDCs", "ControllerRegistrarPort", "FarmGUID", "IcaListenerPortNumber", "SessionReliabilityPort", "IdentityLocation" })
-                    {
-                        values?.DeleteValue(name, false);
-                    }
-                }
-            }
             File.Delete(savedList);
             File.Delete(adFile);
             Environment.SetEnvironmentVariable("OBROTRO_AD_CONTROLLERS", null);

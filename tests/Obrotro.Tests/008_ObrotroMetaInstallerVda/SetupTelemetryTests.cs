@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Text.RegularExpressions;
-using Obrotro.MetaInstaller.Analytics;
 using Obrotro.Tests.Part013;
 using Obrotro.Tests.Part081;
 using Xunit;
@@ -13,7 +11,7 @@ namespace Obrotro.Tests.Part008
     /// beside the setup program posts its session to the test's collector.
     /// </summary>
     [Collection("VdaSetup")]
-    public class SetupTelemetryTests
+    public class SetupTelemetryTests : VdaSetup.Test
     {
         [Fact]
         public void QuietRemotePcRemovalWithABadSwitch_SendsTheSessionWithTheSwitchesOfTheRun()
@@ -29,7 +27,6 @@ namespace Obrotro.Tests.Part008
             var start = new ProcessStartInfo("xvfb-run", "-a mono \"" + Path.Combine(setup, "RalveVanVdaSetup.exe") + "\" /QUIET /DISABLEOSCHECK /REMOTEPC /REMOVEALL /PORTNUMBER 70000") { UseShellExecute = false };
             start.EnvironmentVariables["TMPDIR"] = VdaSetup.Work;
             string posted = AnalyticsUploaderTests.Collect(setup, () => Process.Start(start).WaitForExit());
-            Directory.Delete(Path.Combine(DefaultContext.TelemetryRoot, "tmd." + Regex.Match(posted, "\"iid\":\"([^\"]+)\"").Groups[1].Value), true);
 
             Assert.Contains("\"res\":\"MissingCommandLineArgument\"", posted);
             Assert.Contains("\"mode\":\"Remove\"", posted);

@@ -18,7 +18,7 @@ namespace Obrotro.Tests.Part008
     /// /LOGPATH ../LOGS (a path that starts with "/" reads as a switch) is the work folder's LOGS.
     /// </summary>
     [Collection("VdaSetup")]
-    public class VdaSetupProgramTests
+    public class VdaSetupProgramTests : VdaSetup.Test
     {
         private const string Install = "/QUIET /NOREBOOT /DISABLEOSCHECK /NO_MEDIAFOUNDATION_ACK /COMPONENTS VDA /EXCLUDE ComponentBrokerAgent /REMOTEPC";
         private static readonly string Setup = Path.Combine(VdaSetup.Media, "setup");

@@ -18,7 +18,7 @@ namespace Obrotro.Tests.Part013
     /// test; the uploader's appSettings DefaultRttfHost points at it.
     /// </summary>
     [Collection("VdaSetup")]
-    public class AnalyticsUploaderTests
+    public class AnalyticsUploaderTests : VdaSetup.Test
     {
         private static readonly string Data = Path.Combine(VdaSetup.Bin, "013_ObrotroMetaInstallerAnalytics");
 
@@ -54,6 +54,7 @@ namespace Obrotro.Tests.Part013
         {
             string trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust", "88d0bdcb.0");
             string config = Path.Combine(folder, "AnalyticsUploader.exe.config");
+            var trustFolder = new NewFolders(Path.GetDirectoryName(trust));
             Directory.CreateDirectory(Path.GetDirectoryName(trust));
             File.Copy(Path.Combine(Data, "88d0bdcb.0"), trust, true);
             File.WriteAllText(config, "<configuration><appSettings><add key=\"DefaultRttfHost\" value=\"127.0.0.1\" /></appSettings></configuration>");
@@ -71,6 +72,7 @@ namespace Obrotro.Tests.Part013
                 listener.Stop();
                 File.Delete(trust);
                 File.Delete(config);
+                trustFolder.Dispose();
             }
         }
 
@@ -87,7 +89,6 @@ namespace Obrotro.Tests.Part013
             finally
             {
                 VdaSetup.Run(InstallMode.Uninstall);
-                Directory.Delete(Path.Combine(DefaultContext.TelemetryRoot, "tmd." + Session.Controller.SessionGuid.ToString("D")), true);
             }
         }
     }

@@ -2,12 +2,14 @@ namespace Obrotro.Tests.Accessors
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using Microsoft.Win32;
 
     /// <summary>
-    /// Writes registry values (HKLM unless another hive is given) for one test and, at Dispose, puts back what was
-    /// there before: the values it set, the keys it named with New, and the keys left empty. Tests using it run one
-    /// at a time (in [Collection("Registry")] or another collection that is not run in parallel).
+    /// Writes registry values (HKLM unless another hive is given) for one test and, at Dispose, puts the keys that it
+    /// wrote in, or was told to keep, back as they were: a key that was missing is deleted with all under it, and so
+    /// are the keys above it left empty; the values of one that was there are put back. Tests using it run one at a
+    /// time (in [Collection("Registry")] or another collection that is not run in parallel).
     /// </summary>
     internal sealed class PolicyValues : IDisposable
     {
@@ -18,9 +20,7 @@ namespace Obrotro.Tests.Accessors
         public const string FirewallService = @"SYSTEM\CurrentControlSet\Services\MpsSvc";
 
         private readonly RegistryKey hive;
-        private readonly List<string[]> written = new List<string[]>();
-        private readonly List<object> before = new List<object>();
-        private readonly List<string> created = new List<string>();
+        private readonly Dictionary<string, Dictionary<string, object[]>> kept = new Dictionary<string, Dictionary<string, object[]>>(StringComparer.OrdinalIgnoreCase);
 
         public PolicyValues(RegistryKey hive = null)
         {
@@ -35,27 +35,23 @@ namespace Obrotro.Tests.Accessors
 
         public PolicyValues Set(string key, string name, object value)
         {
+            Keep(key);
             using (RegistryKey k = hive.CreateSubKey(key))
             {
-                before.Add(k.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames));
                 k.SetValue(name, value);
                 k.Flush(); // Mono writes a change to its files only seconds later; a program that the test starts reads them at once
             }
-            written.Add(new[] { key, name });
             return this;
         }
 
-        /// <summary>Has Dispose delete these keys, with all under them, where they are missing now.</summary>
-        public PolicyValues New(params string[] keys)
+        /// <summary>Has Dispose put these keys back as they are now (what a test or the code it runs changes in them).</summary>
+        public PolicyValues Keep(params string[] keys)
         {
-            foreach (string key in keys)
+            foreach (string key in keys.Where(key => !kept.ContainsKey(key)))
             {
                 using (RegistryKey k = hive.OpenSubKey(key))
                 {
-                    if (k == null)
-                    {
-                        created.Add(key);
-                    }
+                    kept[key] = k?.GetValueNames().ToDictionary(name => name, name => new[] { k.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames), k.GetValueKind(name) });
                 }
             }
             return this;
@@ -63,20 +59,26 @@ namespace Obrotro.Tests.Accessors
 
         public void Dispose()
         {
-            for (int i = written.Count - 1; i >= 0; i--)
+            foreach (var key in kept.Where(key => key.Value != null))
             {
-                using (RegistryKey k = hive.OpenSubKey(written[i][0], true))
+                using (RegistryKey k = hive.CreateSubKey(key.Key))
                 {
-                    if (before[i] == null)
-                        k?.DeleteValue(written[i][1], false);
-                    else
-                        k?.SetValue(written[i][1], before[i]);
-                    k?.Flush();
+                    foreach (string name in k.GetValueNames().Where(name => !key.Value.ContainsKey(name)))
+                    {
+                        k.DeleteValue(name);
+                    }
+                    foreach (var value in key.Value)
+                    {
+                        k.SetValue(value.Key, value.Value[0], (RegistryValueKind)value.Value[1]);
+                    }
+                    k.Flush();
                 }
             }
-            created.ForEach(key => hive.DeleteSubKeyTree(key, false));
-            written.ForEach(value => Prune(value[0], hive));
-            created.ForEach(key => Prune(key, hive));
+            foreach (string key in kept.Where(key => key.Value == null).Select(key => key.Key))
+            {
+                hive.DeleteSubKeyTree(key, false);
+                Prune(key, hive);
+            }
         }
 
         /// <summary>Removes the key, and the keys above it, as far as they are empty.</summary>

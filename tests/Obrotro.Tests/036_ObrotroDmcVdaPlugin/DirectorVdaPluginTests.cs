@@ -7,7 +7,6 @@ namespace Obrotro.Tests.Part036
     using System.Linq;
     using System.Text;
     using System.Threading;
-    using Microsoft.Win32;
     using Obrotro.Dmc.Vda.Command.Interface;
     using Obrotro.Dmc.Vda.Common;
     using Obrotro.Dmc.Vda.Plugin;
@@ -45,11 +44,8 @@ namespace Obrotro.Tests.Part036
             File.WriteAllText(ping, "hello");
             // One busy thread, whose share of all the processors is at most one processor's.
             Process busy = Process.Start("sh", "-c \"while :; do :; done\"");
-            using (RegistryKey sessions = Registry.LocalMachine.CreateSubKey(SessionsKey))
-            {
-                sessions.SetValue(here.ToString("B"), Process.GetCurrentProcess().SessionId.ToString());
-                sessions.SetValue(other.ToString("B"), "7");
-            }
+            var sessions = new PolicyValues().Set(SessionsKey, here.ToString("B"), Process.GetCurrentProcess().SessionId.ToString())
+                .Set(SessionsKey, other.ToString("B"), "7");
 
             try
             {
@@ -87,12 +83,7 @@ namespace Obrotro.Tests.Part036
             {
                 busy.Kill();
                 File.Delete(ping);
-                using (RegistryKey sessions = Registry.LocalMachine.OpenSubKey(SessionsKey, true))
-                {
-                    sessions.DeleteValue(here.ToString("B"));
-                    sessions.DeleteValue(other.ToString("B"));
-                }
-                PolicyValues.Prune(SessionsKey);
+                sessions.Dispose();
             }
         }
     }

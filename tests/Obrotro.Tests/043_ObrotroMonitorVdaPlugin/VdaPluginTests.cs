@@ -177,8 +177,7 @@ namespace Obrotro.Tests.Part043
         {
             Guid key = Guid.NewGuid();
             const string Sessions = @"Software\Obrotro\ICA\Session";
-            using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Sessions + @"\CtxSessions")) k.SetValue("{" + key + "}", "919");
-            using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Sessions + @"\919\Connection")) k.SetValue("UserSid", "S-1-5-21-919");
+            var sessions = new PolicyValues().Set(Sessions + @"\CtxSessions", "{" + key + "}", "919").Set(Sessions + @"\919\Connection", "UserSid", "S-1-5-21-919");
             using (var trace = new TraceLines())
             using (var plugin = new MonitorVdaPlugin())
             {
@@ -197,9 +196,7 @@ namespace Obrotro.Tests.Part043
                 }
                 finally
                 {
-                    using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Sessions + @"\CtxSessions", true)) k.DeleteValue("{" + key + "}");
-                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Sessions + @"\919");
-                    PolicyValues.Prune(Sessions + @"\CtxSessions");
+                    sessions.Dispose();
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace Obrotro.Tests.Part054
     /// loads for its pages and its autorun chooser.
     /// </summary>
     [Collection("VdaSetup")]
-    public class WizardJoinsTests
+    public class WizardJoinsTests : VdaSetup.Test
     {
         private static VdaMainWindowViewModel NewWizard(InstallMode mode)
         {

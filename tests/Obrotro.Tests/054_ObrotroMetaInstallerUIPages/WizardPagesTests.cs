@@ -20,7 +20,7 @@ namespace Obrotro.Tests.Part054
     /// the setup program sets it up, against the media and MSI stand-in of the 081 tests.
     /// </summary>
     [Collection("VdaSetup")]
-    public class WizardPagesTests
+    public class WizardPagesTests : VdaSetup.Test
     {
         private static VdaDataModel NewModel(bool resuming = false)
         {

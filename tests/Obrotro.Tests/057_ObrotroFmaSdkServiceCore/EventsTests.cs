@@ -20,7 +20,7 @@ namespace Obrotro.Tests.Part057
         {
             using (var store = new LocalEventLog())
             using (var registry = new RegistryAccess())
-            using (new PolicyValues().New(@"Software\Obrotro\XDservices\Test057"))
+            using (new PolicyValues().Keep(@"Software\Obrotro\XDservices\Test057"))
             {
                 registry.Initialize(@"Software\Obrotro\XDservices\Test057", null, false);
                 var events = new Events(registry, "Test057");

@@ -7,7 +7,7 @@ using Xunit;
 namespace Obrotro.Tests.Part075
 {
     [Collection("VdaSetup")]
-    public class VerifyVdaMsiInstallStatusTests
+    public class VerifyVdaMsiInstallStatusTests : VdaSetup.Test
     {
         private static string Run()
         {

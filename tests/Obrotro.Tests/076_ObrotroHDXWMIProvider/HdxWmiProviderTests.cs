@@ -30,7 +30,7 @@ namespace Obrotro.Tests.Part076
         {
             int session = PolicyValues.Session;
             int current = Process.GetCurrentProcess().SessionId;
-            using (new PolicyValues().New(PolicyValues.FirewallService)
+            using (new PolicyValues().Keep(PolicyValues.FirewallService)
                 .Set(@"Software\Obrotro\Ica\Session\CtxSessions", "{" + Guid.NewGuid() + "}", session.ToString())
                 .Set(@"Software\Obrotro\Ica\Session\" + current + @"\Connection", "WanScalersPresent", 1)
                 .Set(@"Software\Policies\Obrotro\GraphicsPolicies", "FramesPerSecond", 17)

@@ -32,9 +32,9 @@ namespace Obrotro.Tests.Part077
         private const string RemoteAssistance = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Remote Assistance";
         private const string Policies = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
 
-        private readonly PolicyValues keys = new PolicyValues().New(@"SYSTEM\CurrentControlSet\Control\Remote Assistance",
+        private readonly PolicyValues keys = new PolicyValues().Keep(@"SYSTEM\CurrentControlSet\Control\Remote Assistance",
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", PolicyValues.FirewallService);
-        private readonly PolicyValues classes = new PolicyValues(Registry.ClassesRoot).New(@"AppID\{F8FD03A6-DDD9-4C1B-84EE-58159476A0D7}");
+        private readonly PolicyValues classes = new PolicyValues(Registry.ClassesRoot).Keep(@"AppID\{F8FD03A6-DDD9-4C1B-84EE-58159476A0D7}");
 
         private static int Main(params string[] args)
         {
@@ -47,12 +47,6 @@ namespace Obrotro.Tests.Part077
         public void Dispose()
         {
             Store.Rules.Remove(raRule);
-            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\Remote Assistance", false);
-            Registry.ClassesRoot.DeleteSubKeyTree(@"AppID\{F8FD03A6-DDD9-4C1B-84EE-58159476A0D7}", false);
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", true))
-            {
-                key?.DeleteValue("LocalAccountTokenFilterPolicy", false);
-            }
             keys.Dispose();
             classes.Dispose();
         }

@@ -7,7 +7,7 @@ using Xunit;
 namespace Obrotro.Tests.Part081
 {
     [Collection("VdaSetup")]
-    public class SetupEngineTests
+    public class SetupEngineTests : VdaSetup.Test
     {
         [Fact]
         public void CommandLine_QuietNoRebootRemoveAll_SetsTheRunsPreferences()
@@ -82,6 +82,7 @@ namespace Obrotro.Tests.Part081
                     UseShellExecute = false,
                     RedirectStandardOutput = true
                 };
+                start.EnvironmentVariables["TMPDIR"] = VdaSetup.Work; // where it writes its own log
                 using (var analyzer = Process.Start(start))
                 {
                     Assert.Contains("No Errors Detected", analyzer.StandardOutput.ReadToEnd());

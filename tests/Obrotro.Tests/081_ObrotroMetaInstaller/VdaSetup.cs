@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Microsoft.Win32;
 using Obrotro.MetaInstaller;
 using Obrotro.MetaInstaller.Analytics;
 using Obrotro.MetaInstaller.Vda.ComponentGroups;
+using Obrotro.Tests.Accessors;
 using Xunit;
 
 namespace Obrotro.Tests.Part081
@@ -27,21 +27,16 @@ namespace Obrotro.Tests.Part081
     {
         internal const string IcaWsUpgradeCode = "{C5CA087F-BA72-41A1-A469-E137ECB54D2E}";
         internal const string BrokerAgentUpgradeCode = "{BAF5CDCA-ED04-4FD6-B1CC-33BFEFAE3B5E}";
-        private const string DotNetKey = @"HKEY_LOCAL_MACHINE\Software\Microsoft\NET Framework Setup\NDP\v4\Full";
         internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         internal static readonly string Work = Path.Combine(Path.GetTempPath(), "vdasetup" + Guid.NewGuid().ToString("N"));
         internal static readonly string Media = Path.Combine(Work, "media");
         private readonly List<string> runtimes = new List<string>();
-        private readonly object dotNetRelease = Registry.GetValue(DotNetKey, "Release", null);
+        private readonly PolicyValues keys = new PolicyValues().Keep(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");
 
         public VdaSetup()
         {
             Environment.SetEnvironmentVariable("PATH", Bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\NET Framework Setup\NDP\v4\Full"))
-            {
-                key.SetValue("Release", 528040);
-                key.Flush(); // Mono writes a change to its files only seconds later; the setup program reads them at once
-            }
+            keys.Set(@"Software\Microsoft\NET Framework Setup\NDP\v4\Full", "Release", 528040);
 
             // The engine joins media paths with backslashes; under Mono each such path is one file name.
             string source = Path.Combine(Bin, "081_ObrotroMetaInstaller", "media");
@@ -74,15 +69,25 @@ namespace Obrotro.Tests.Part081
         public void Dispose()
         {
             runtimes.ForEach(product => Process.Start("msiexec", "/x " + product).WaitForExit());
-            if (dotNetRelease == null)
-            {
-                Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\NET Framework Setup\NDP\v4\Full", true).DeleteValue("Release");
-            }
-
-            RegSettings.DeleteRegSettings();
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\VersionRepository", false);
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\Obrotro Virtual Desktop Agent", false);
             Directory.Delete(Work, true);
+            keys.Dispose();
+        }
+
+        /// <summary>
+        /// A test of this collection: at its end, the keys that the setup runs write in are put back as they were, and
+        /// the runs' telemetry sessions are deleted.
+        /// </summary>
+        public abstract class Test : IDisposable
+        {
+            private readonly PolicyValues keys = new PolicyValues().Keep(@"Software\Obrotro", RegSettings.MetaInstallerRegistryKey,
+                @"Software\Obrotro\VersionRepository", @"Software\Obrotro\Obrotro Virtual Desktop Agent", PolicyValues.FirewallService);
+            private readonly NewFolders telemetry = new NewFolders(DefaultContext.TelemetryRoot);
+
+            public void Dispose()
+            {
+                keys.Dispose();
+                telemetry.Dispose();
+            }
         }
 
         internal static InstallResult Run(InstallMode mode, bool telemetry = false)

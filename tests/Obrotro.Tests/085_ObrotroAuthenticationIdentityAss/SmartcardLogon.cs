@@ -27,7 +27,7 @@ namespace Obrotro.Tests.Part085
         private readonly PolicyValues _policy = new PolicyValues();
 
         // What the agent makes: its list of the certificates it put in the user's store, and that store.
-        private readonly PolicyValues _user = new PolicyValues(Registry.CurrentUser).New(ManagedCertificates.ManagedCertificatesKeyHive);
+        private readonly PolicyValues _user = new PolicyValues(Registry.CurrentUser).Keep(ManagedCertificates.ManagedCertificatesKeyHive);
         private readonly NewFolders _store = new NewFolders(Path.Combine(MonoUserFolder, "certs", "My"), Path.Combine(MonoUserFolder, "keypairs"));
         private ComServer _comServer;
 
