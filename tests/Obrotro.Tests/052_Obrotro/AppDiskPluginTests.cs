@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -32,6 +33,20 @@ namespace Obrotro.Tests.Part052
             Marshal.Copy(data, bytes, 0, bytes.Length);
             Marshal.FreeHGlobal(data);
             return bytes;
+        }
+
+        /// <summary>
+        /// Takes the plug-in out of the process again: it has no stop, and its session listeners, which StartPlugin
+        /// registers each time, would log later tests' sessions. Its log goes too.
+        /// </summary>
+        internal static void StopPlugin()
+        {
+            foreach (var field in typeof(SessionNotifications).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+            {
+                if (field.GetValue(null) is Delegate handlers)
+                    field.SetValue(null, handlers.GetInvocationList().Where(d => !(d.Target is AppDiskPluginSessionEventListener)).Aggregate((Delegate)null, Delegate.Combine));
+            }
+            File.Delete(Path.Combine(Path.GetTempPath(), "AppDiskVdaPluginlog.txt"));
         }
 
         static void Run(string program, string arguments)
@@ -83,7 +98,7 @@ namespace Obrotro.Tests.Part052
                 NewFolders.Delete(volume);
                 NewFolders.Delete(drive);
                 Array.ForEach(Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(drive) + "*"), File.Delete);
-                File.Delete(Path.Combine(Path.GetTempPath(), "AppDiskVdaPluginlog.txt"));
+                StopPlugin();
             }
         }
     }

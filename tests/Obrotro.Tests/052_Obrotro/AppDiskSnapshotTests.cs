@@ -67,7 +67,7 @@ namespace Obrotro.Tests.Part052
                 Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro\VirtualDesktopAgent\AppDisksStatus", false);
                 PolicyValues.Prune(@"Software\Obrotro\VirtualDesktopAgent");
                 NewFolders.Delete(programFiles);
-                File.Delete(Path.Combine(Path.GetTempPath(), "AppDiskVdaPluginlog.txt"));
+                AppDiskPluginTests.StopPlugin();
                 Directory.Delete(Path.Combine(Path.GetTempPath(), "AppDiskVDAPlugin-" + task), true);
             }
         }
