@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
+using Obrotro.Tests.Accessors;
 using Xunit;
 
 namespace Obrotro.Tests.Part001
@@ -25,6 +26,7 @@ namespace Obrotro.Tests.Part001
         readonly int m_webPort;
         readonly int m_socksPort = freePort();
         readonly Process m_socks;
+        readonly PolicyValues m_policy = new PolicyValues().Keep(PolicyKey);
         Process m_proxy;
 
         public HdxWebProxyTests()
@@ -42,11 +44,7 @@ namespace Obrotro.Tests.Part001
                 if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(); }
             }
             m_web.Stop();
-            using (var key = Registry.LocalMachine.CreateSubKey(PolicyKey))
-            {
-                key.DeleteValue("WebBrowserRedirectionProxyAddress", false);
-                key.DeleteValue("AllowNonTlsPacUri", false);
-            }
+            m_policy.Dispose();
         }
 
         static int freePort()
