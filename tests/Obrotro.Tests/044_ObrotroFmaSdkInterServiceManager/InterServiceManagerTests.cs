@@ -15,8 +15,8 @@ namespace Obrotro.Tests.Part044
 
     /// <summary>
     /// The Configuration Service stand-in serves its data file at a free port in place of 8731, the Broker stand-in
-    /// its own in place of 8734; the instance registered at 8732 (this machine's own, so the preferred one) is a
-    /// socket that drops every connection.
+    /// its own in place of 8734, the Delegated Admin stand-in its own in place of 8736; the instance registered at
+    /// 8732 (this machine's own, so the preferred one) is a socket that drops every connection.
     /// </summary>
     public sealed class ConfigurationServiceFixture : IDisposable
     {
@@ -24,6 +24,7 @@ namespace Obrotro.Tests.Part044
         public static readonly Guid ServiceGroupUid = new Guid("5b3c3d0e-6a43-4e0c-9a57-2f6a1c0d1e01");
         private readonly ConfigurationService service;
         private readonly Obrotro.Stubs.Broker.Broker broker;
+        private readonly Obrotro.Stubs.DelegatedAdmin.DelegatedAdmin admin;
         private readonly TcpListener dead = new TcpListener(IPAddress.Loopback, 0);
 
         public ConfigurationServiceFixture()
@@ -31,7 +32,7 @@ namespace Obrotro.Tests.Part044
             // WCF calls block pool threads on both ends; enough of them keeps other tests' tasks from waiting.
             ThreadPool.GetMinThreads(out int workers, out int ports);
             ThreadPool.SetMinThreads(Math.Max(workers, 32), Math.Max(ports, 32));
-            int port = FreePort(), brokerPort = FreePort();
+            int port = FreePort(), brokerPort = FreePort(), adminPort = FreePort();
             this.dead.Start();
             new Thread(() => { try { while (true) { this.dead.AcceptSocket().Close(); this.DeadCalls++; } } catch (SocketException) { } }) { IsBackground = true }.Start();
             this.Address = "http://127.0.0.1:" + port + "/Config";
@@ -39,9 +40,11 @@ namespace Obrotro.Tests.Part044
             File.WriteAllText(this.DataFile, File.ReadAllText("configuration-service.xml")
                 .Replace("127.0.0.1:8731/", "127.0.0.1:" + port + "/")
                 .Replace("127.0.0.1:8732/", "127.0.0.1:" + ((IPEndPoint)this.dead.LocalEndpoint).Port + "/")
-                .Replace("127.0.0.1:8734/", "127.0.0.1:" + brokerPort + "/"));
+                .Replace("127.0.0.1:8734/", "127.0.0.1:" + brokerPort + "/")
+                .Replace("127.0.0.1:8736/", "127.0.0.1:" + adminPort + "/"));
             this.service = new ConfigurationService(this.DataFile).Listen(this.Address);
             this.broker = new Obrotro.Stubs.Broker.Broker("broker.xml").Listen("http://127.0.0.1:" + brokerPort + "/Broker");
+            this.admin = new Obrotro.Stubs.DelegatedAdmin.DelegatedAdmin("delegated-admin.xml").Listen("http://127.0.0.1:" + adminPort + "/Admin");
         }
 
         private static int FreePort()
@@ -72,6 +75,7 @@ namespace Obrotro.Tests.Part044
         {
             this.service.Dispose();
             this.broker.Dispose();
+            this.admin.Dispose();
             this.dead.Stop();
             File.Delete(this.DataFile);
         }
@@ -100,7 +104,7 @@ namespace Obrotro.Tests.Part044
             {
                 Assert.NotNull(ism.GetPreferredServiceInstance(new ServiceFamily("Config", "InterService", 2, 2)));
 
-                Assert.Equal(4, ism.RegisteredServiceInstances.Count());
+                Assert.Equal(8, ism.RegisteredServiceInstances.Count());
                 Assert.Equal("Primary", ism.Zones.Single().Name);
                 Assert.True(ism.IsThisMachineRegistered());
                 Assert.True(ism.IsServiceTrusted("S-1-5-20"));

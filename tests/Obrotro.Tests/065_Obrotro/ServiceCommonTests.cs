@@ -84,22 +84,27 @@ namespace Obrotro.Tests.Part065
         }
 
         /// <summary>
-        /// No Delegated Admin service is registered with the Configuration Service: the check can't be made, so the
-        /// operation is refused, and a caller that is a local administrator does not get past that.
+        /// The Delegated Admin stand-in answers from its file: an administrator's rights allow what its roles grant, over
+        /// their scopes; a caller who is not in the file is refused (a local administrator too, when the service has no
+        /// registration logic to fall back on).
         /// </summary>
         [Fact]
-        public void RefusesWhenThePermissionCannotBeChecked()
+        public void AllowsWhatTheAdministratorsRightsGrant_AndRefusesOthers()
         {
             using (var ism = this.fixture.NewIsm())
             {
                 var provider = new DelegatedAdminProvider("Monitor", null, ism, FmaNullLog.Instance);
+                string[] alice = { "S-1-5-21-1-2-3-1105" }, bob = { "S-1-5-21-1-2-3-1106" }, stranger = { "S-1-5-21-1-2-3-1999", "S-1-5-32-544" };
 
-                var e = Assert.Throws<AuthorizationFailureException>(() => provider.DemandPermission("GetSites"));
-                Assert.Equal("GetSites", e.Operation);
-                Assert.IsType<NoMatchingServiceInstanceException>(e.InnerException);
-                Assert.Throws<AuthorizationFailureException>(() => provider.RunAs(new[] { "S-1-5-32-544" },
-                    () => provider.DemandPermission("GetSites", ServiceRegistrationStates.Registered)));
-                Assert.Throws<AuthorizationFailureException>(() => provider.CheckScopePermissions("GetSites"));
+                provider.RunAs(alice, () => provider.DemandPermission("SetDBConnection"));
+                Assert.Null(provider.RunAs(alice, () => provider.CheckScopePermissions("GetServiceStatus")));
+                Assert.Equal(new[] { new Guid("3e0b6b5a-1c2d-4e3f-8a9b-0c1d2e3f4a01") }, provider.RunAs(bob, () => provider.CheckScopePermissions("GetServiceStatus")));
+                Assert.Throws<UnauthorizedAccessException>(() => provider.RunAs(bob, () => provider.DemandPermission("SetDBConnection")));
+                Assert.Throws<UnauthorizedAccessException>(() => provider.RunAs(stranger, () => provider.DemandPermission("GetServiceStatus", ServiceRegistrationStates.Registered)));
+                Assert.Throws<UnauthorizedAccessException>(() => provider.RunAs(stranger, () => provider.DemandScopePermissions("GetServiceStatus")));
+                Assert.True(provider.LookupScope(new[] { "Lab", "Nowhere" }, out ScopeReference[] scopes));
+                Assert.Equal("Lab", scopes[0].ScopeName);
+                Assert.Null(scopes[1]);
             }
         }
     }
