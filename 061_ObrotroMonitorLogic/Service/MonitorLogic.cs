@@ -1,24 +1,34 @@
 namespace Obrotro.Monitor.Service
 {
+    using Obrotro.ConfigurationLogging.Client;
+    using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
+    using Obrotro.Fma.Sdk.InterServiceManager;
     using Obrotro.Fma.Sdk.ServiceCore;
+    using Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets;
     using Obrotro.Fma.Sdk.Utilities;
+    using Obrotro.Monitor.InterService;
     using Obrotro.Monitor.Logic;
     using Obrotro.Monitor.Pipeline;
     using Obrotro.Monitor.Pipeline.Providers;
+    using Obrotro.Monitor.Repository;
 
     /// <summary>
     /// The Monitor service's core logic for a single site: on Initialize it takes the site-service leases and
     /// builds and starts the pipelines of its configuration's unity section and starts the workers; Terminate stops
     /// them. 064's poll workers and 082's workers are not built (see the README's parts list).
     /// </summary>
-    public sealed class MonitorLogic : ServiceCoreLogic
+    public sealed class MonitorLogic : ServiceCoreLogic, IRegistrationStateCheck
     {
         private PipelineManager _pipelines;
+
+        private MonitorDal _dal;
 
         private AsyncNameResolutionWorker _nameResolution;
 
         public override void Initialize()
         {
+            InitializeDataStores();
+
             // A single-site service holds every lease itself, so each worker that waits for one runs.
             var leases = SiteServicesLeaseStateManager.Instance;
             leases.SetDataSyncLease(true);
@@ -52,6 +62,29 @@ namespace Obrotro.Monitor.Service
                 _pipelines.Dispose();
                 _pipelines = null;
             }
+
+            _dal?.Dispose();
+        }
+
+        /// <summary>
+        /// FMA's service core over the site's data stores: the Site store's connection string in the registry, the
+        /// Monitor store's in the site database. The Monitor repository (DatabaseContext) uses the Monitor store's,
+        /// from the start and as it changes.
+        /// </summary>
+        private void InitializeDataStores()
+        {
+            var constants = TypeResolver<Fma.Sdk.ServiceCore.IConstants>.Instance;
+            _dal = new MonitorDal();
+            var wrapper = new MonitorDalWrapper(_dal);
+            var site = new SiteDataStoreConnection(constants.ServiceRegistryName, constants.SchemaDefinitions, new DBConnectionSettings(), wrapper);
+            var schemas = new Fma.Sdk.ServiceCore.SchemaProvider(typeof(MonitorLogic).Assembly);
+            _dal.Initialize(site, schemas);
+            InitializeServiceCore(site, schemas, wrapper, wrapper, TypeResolver<IInterServiceManager>.Instance, TypeResolver<IDelegatedAdminProvider>.Instance, TypeResolver<IConfigurationLoggingProvider>.Instance);
+
+            var monitorStore = site.Connections["Monitor"];
+            monitorStore.ConnectionChanged += (sender, e) => DatabaseContext.ConnectionString = monitorStore.ConnectionString;
+            DatabaseContext.ConnectionString = monitorStore.ConnectionString;
+            _dal.Connect();
         }
     }
 }

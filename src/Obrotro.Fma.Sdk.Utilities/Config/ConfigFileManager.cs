@@ -75,9 +75,10 @@ namespace Obrotro.Fma.Sdk.Utilities.Config
             }
         }
 
+        /// <summary>Writes every section back: Mono drops, under Modified, a section that was read and left unchanged.</summary>
         public void Save()
         {
-            configuration.Save(ConfigurationSaveMode.Modified);
+            configuration.Save(ConfigurationSaveMode.Full);
         }
     }
 }
