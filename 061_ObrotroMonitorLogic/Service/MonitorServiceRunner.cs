@@ -2,6 +2,7 @@ namespace Obrotro.Monitor.Service
 {
     using System;
     using System.Configuration;
+    using Obrotro.ConfigurationLogging.Client;
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
     using Obrotro.Fma.Sdk.EventLog;
     using Obrotro.Fma.Sdk.InterServiceManager;
@@ -45,6 +46,7 @@ namespace Obrotro.Monitor.Service
             InitializeCdfTracing(new InfrastructureLogSourceFactory().BuildFmaLog(), null, null, null, null, null);
             InitializeActiveDirectory();
 
+            TypeResolver<IConfigurationLoggingProvider>.Instance = new ConfigurationLoggingProvider(TypeResolver<ILoggerStore>.Instance.ConfigLogging);
             var logic = new MonitorLogic();
             TypeResolver<IServiceCoreLogic>.Instance = logic;
             TypeResolver<ICommonCmdletsLogic>.Instance = logic;
