@@ -54,7 +54,6 @@ namespace Obrotro.Fma.Sdk.ServiceCore {
         FeatureNotEnabled,
         ServiceStatusNotRunning,
         InvalidBearerToken,
-        NoError,
         ServiceConfigurationFailure,
         ConfigurationAlreadyInProgress,
         DatabaseVersionCheckFailed,
@@ -85,6 +84,11 @@ namespace Obrotro.Fma.Sdk.ServiceCore {
         /// <summary>
         /// Sentinel after the last real code; new codes go above it.
         /// </summary>
-        LargestReturnCode
+        LargestReturnCode,
+
+        /// <summary>
+        /// The name the callers give success: the same code as Success, so a record they create is a success.
+        /// </summary>
+        NoError = Success,
     }
 }

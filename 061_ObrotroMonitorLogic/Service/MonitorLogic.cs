@@ -23,6 +23,9 @@ namespace Obrotro.Monitor.Service
 
         private MonitorDal _dal;
 
+        /// <summary>The Monitor's DAL calls, with FMA's error handling.</summary>
+        internal MonitorDalWrapper Dal { get; private set; }
+
         private AsyncNameResolutionWorker _nameResolution;
 
         public override void Initialize()
@@ -75,7 +78,7 @@ namespace Obrotro.Monitor.Service
         {
             var constants = TypeResolver<Fma.Sdk.ServiceCore.IConstants>.Instance;
             _dal = new MonitorDal();
-            var wrapper = new MonitorDalWrapper(_dal);
+            var wrapper = Dal = new MonitorDalWrapper(_dal);
             var site = new SiteDataStoreConnection(constants.ServiceRegistryName, constants.SchemaDefinitions, new DBConnectionSettings(), wrapper);
             var schemas = new Fma.Sdk.ServiceCore.SchemaProvider(typeof(MonitorLogic).Assembly);
             _dal.Initialize(site, schemas);
