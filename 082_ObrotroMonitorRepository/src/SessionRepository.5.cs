@@ -10,8 +10,9 @@ namespace Obrotro.Monitor.Repository
     using Obrotro.Monitor.Model.Enums;
     using Obrotro.Monitor.Repository.Helpers;
     using System.Linq.Expressions;
-    using System.Linq.Dynamic;
+    using System.Linq.Dynamic.Core;
     using Obrotro.Monitor.Repository.VShared;
+    using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
 
     /// <summary>
     /// Session repository - this class implements all queries on the Session table.

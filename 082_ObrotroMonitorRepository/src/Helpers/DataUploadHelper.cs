@@ -7,12 +7,15 @@ using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.PollDefinitions;
+using EntityFramework.Extensions;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Globalization;
 using System.Linq;
+using MachineRoleCode = Obrotro.Monitor.Model.Enums.MachineRole;
+using SessionTypeCode = Obrotro.Monitor.Model.Enums.SessionType;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {
@@ -48,7 +51,7 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// </summary>
         /// <param name="desktopGroups">List of desktop groups to be stored in the Monitor Database</param>
         /// <returns></returns>
-        public int ProcessDesktopGroups(IList<DesktopGroup> desktopGroups, bool isFullPoll)
+        public int ProcessDesktopGroups(IList<DesktopGroup> desktopGroups, bool forceUpdate)
         {
             if (desktopGroups == null)
             {
@@ -60,7 +63,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             int deleted = 0;
 
             // If this was a full poll, ensure any delivery groups we don't know are deleted
-            if (isFullPoll)
+            if (forceUpdate)
             {
                 // Only a full poll may retire groups. A partial list would otherwise delete every
                 // group it happens to omit.
@@ -91,7 +94,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     {
                         StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Process DesktopGroups - calling save changes for {0} out of sync deleted Delivery Group.", count);
 
-                        _repository.SaveChanges(SaveChangesOptions.None);
+                        _repository.SaveChanges();
                         count = 0;
                     }
                 }
@@ -100,7 +103,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 {
                     StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Process DesktopGroups - calling save changes for {0} out of sync deleted Delivery Group.", count);
 
-                    _repository.SaveChanges(SaveChangesOptions.None);
+                    _repository.SaveChanges();
                     count = 0;
                 }
             }
@@ -1221,7 +1224,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 {
                     StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Session Data Sync - calling save changes for {0} out of sync terminated sessions.", saveCounter);
 
-                    _repository.SaveChanges(SaveChangesOptions.None);
+                    _repository.SaveChanges();
                     saveCounter = 0;
                 }
             }

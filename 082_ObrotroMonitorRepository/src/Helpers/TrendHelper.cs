@@ -11,6 +11,8 @@ using Obrotro.Fma.Sdk.ServiceCommon;
 using Obrotro.Monitor.Logic;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.DataModel;
+using TaskLogResult = Obrotro.Monitor.Model.Enums.TaskResult;
+using Obrotro.Monitor.Common.Extensions;
 
 namespace Obrotro.Monitor.Repository.Helpers
 {
