@@ -48,17 +48,24 @@ namespace Obrotro.Tests.Part061
             Assert.Contains("Unknown option: /Bogus", refused);
         }
 
-        /// <summary>Under mono-service the runner opens its WCF host, initializes the Monitor and stops on a stop request.</summary>
+        /// <summary>
+        /// Under mono-service the runner opens its WCF host and initializes the Monitor: the five pipelines of its
+        /// configuration and the workers start; a stop request ends them with the service.
+        /// </summary>
         [Fact]
-        public void Service_OpensItsWcfHost_AndStops()
+        public void Service_StartsItsPipelinesAndWorkers_AndStops()
         {
             using (var service = new ServiceRun(this.fixture))
             {
                 service.Start();
                 Assert.Contains("InstanceID: 2000", service.Events()); // MonitorInitialized
                 Assert.True(Connects(8741), "the SDK endpoint is not open");
+                Assert.Contains("Loaded a total of 5 pipelines.", service.Trace());
+                Assert.Contains("Async name resolution worker started.", service.Trace());
+                Assert.Contains("Starting the grooming service", service.Trace());
                 service.Stop();
                 Assert.Contains("InstanceID: 1001", service.Events()); // ServiceStopped
+                Assert.Contains("Async name resolution worker stopped.", service.Trace());
                 Assert.False(Connects(8741));
             }
         }
@@ -251,11 +258,14 @@ namespace Obrotro.Tests.Part061
                 return Directory.Exists(folder) ? string.Join("\n", Directory.GetFiles(folder, "*.log").Select(File.ReadAllText)) : string.Empty;
             }
 
+            public string Trace() => File.Exists(Path.Combine(this.Work, "trace.log")) ? File.ReadAllText(Path.Combine(this.Work, "trace.log")) : string.Empty;
+
             public void Start()
             {
                 string lockFile = Path.Combine(this.Work, "service.lock");
                 var start = new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:\"" + this.Work + "\" -m:" + Path.GetFileName(this.Work) + " \"" + this.Exe + "\"") { UseShellExecute = false };
                 start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(this.Work, "events");
+                start.EnvironmentVariables["MONO_TRACE_LISTENER"] = Path.Combine(this.Work, "trace.log");
                 Process.Start(start).WaitForExit();
                 Assert.True(Poll(() => this.Events().Contains("InstanceID: 1000")), "the service did not start: " + this.Events()); // ServiceStarted
                 this.pid = int.Parse(File.ReadAllText(lockFile).Trim());
