@@ -477,12 +477,17 @@ namespace Obrotro.Monitor.Service
             return record;
         }
 
-        /// <summary>Whether the analytics service takes the site's data, as AnalyticsServiceHelper asks it.</summary>
+        /// <summary>The analytics service's state of the site, as AnalyticsServiceHelper asks it: the days until its token expires.</summary>
         public ReturnRecord GetConfigurationStatus(out int daysToTokenExpiry)
         {
-            daysToTokenExpiry = 0;
-            return this.Checked("GetConfigurationStatus", null, context =>
-                new AnalyticsServiceHelper().IsDataSendingEnabled(null) ? Done() : ReturnRecord.CreateRecord(ReturnCode.FeatureNotEnabled));
+            int result = 0;
+            var record = this.Checked("GetConfigurationStatus", null, context =>
+            {
+                result = AnalyticsServiceHelper.CheckServiceStatus(null).DaysToExpiration;
+                return Done();
+            });
+            daysToTokenExpiry = result;
+            return record;
         }
 
         /// <summary>The features that the Configuration Service enables are stored in the site database (IMonitorDalBase).</summary>

@@ -177,7 +177,7 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// <summary>
         /// Any failure here throws; IsDataSendingEnabled turns exceptions into a cached answer.
         /// </summary>
-        private static ServiceState CheckServiceStatus(MonitorVirtualSiteContextBase virtualSiteContext )
+        public static ServiceState CheckServiceStatus(MonitorVirtualSiteContextBase virtualSiteContext )
         {
             ICloudConfigurationFetcher fetcher = UnityDependencies.Default.Resolve<ICloudConfigurationFetcher>();
             fetcher.VirtualSiteContext = virtualSiteContext;
