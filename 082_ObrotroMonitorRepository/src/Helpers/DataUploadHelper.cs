@@ -7,6 +7,7 @@ using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Repository.PollDefinitions;
+using EntityFramework.Extensions;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -1924,11 +1925,11 @@ namespace Obrotro.Monitor.Repository.Helpers
                     while (batchExecution < toDelete.Count)
                     {
                         IEnumerable<long> batchList = toDelete.Skip(batchExecution).Take(batchSize);
-                        // The instances of the slice are loaded and ended; the change is saved with the context.
-                        foreach (var applicationInstance in _context.ApplicationInstances.Where(a => batchList.Contains(a.Id)).ToList())
-                        {
-                            applicationInstance.EndDate = pollDate;
-                        }
+                        // This runs one UPDATE statement straight against the database through
+                        // EntityFramework.Extended. It bypasses the change tracker and takes
+                        // effect at once, not at the next SaveChanges. Instances loaded into this
+                        // context keep their old EndDate.
+                        _context.ApplicationInstances.Where(a => batchList.Contains(a.Id)).Update(ai => new ApplicationInstance { EndDate = pollDate });
 
                         batchExecution += batchSize;
                     }

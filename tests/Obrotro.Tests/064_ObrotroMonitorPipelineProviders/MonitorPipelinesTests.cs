@@ -73,9 +73,9 @@ namespace Obrotro.Tests.Part064
         {
             string serviceConfig = Path.Combine(RepositoryRoot(), "061_ObrotroMonitorLogic", "Service", "bin", "Debug", "net48", "Obrotro.Monitor.Service.exe.config");
             var config = XDocument.Load(serviceConfig);
-            config.Root.Element("configSections").AddAfterSelf(new XElement("appSettings",
+            config.Root.Element("appSettings").Add(
                 new XElement("add", new XAttribute("key", "Obrotro-RalveVan-BrokerMonitor/Operational"), new XAttribute("value", Path.Combine(work, "broker-events.txt"))),
-                new XElement("add", new XAttribute("key", "Obrotro-RalveVan-MCSMonitor/Operational"), new XAttribute("value", Path.Combine(work, "mcs-events.txt")))));
+                new XElement("add", new XAttribute("key", "Obrotro-RalveVan-MCSMonitor/Operational"), new XAttribute("value", Path.Combine(work, "mcs-events.txt"))));
             string configFile = Path.Combine(work, "service.config");
             config.Save(configFile);
 
