@@ -44,7 +44,7 @@ namespace Obrotro.Monitor.Repository
             {
                 // Raw samples have one value each, so the same column serves as both average and
                 // peak.
-                sqlQuery = _delegatedAdminUser.Filter(DatabaseContext.ProcessUtilization).Where(summary => summary.CollectedDate >= queryStartDate && summary.CollectedDate < queryEndDate)
+                sqlQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ProcessUtilization).Where(summary => summary.CollectedDate >= queryStartDate && summary.CollectedDate < queryEndDate)
                 .Select(summary => new ProcessUtilizationQueryData
                 {
                     Date = summary.CollectedDate,
@@ -58,7 +58,7 @@ namespace Obrotro.Monitor.Repository
             }
             else if (granularity == 20)
             {
-                sqlQuery = _delegatedAdminUser.Filter(DatabaseContext.ProcessUtilizationMinuteSummary).Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate < queryEndDate)
+                sqlQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ProcessUtilizationMinuteSummary).Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate < queryEndDate)
                  .Select(summary => new ProcessUtilizationQueryData
                  {
                      Date = summary.SummaryDate,
@@ -72,7 +72,7 @@ namespace Obrotro.Monitor.Repository
             }
             else if (granularity == 120)
             {
-                sqlQuery = _delegatedAdminUser.Filter(DatabaseContext.ProcessUtilizationHourSummary).Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate < queryEndDate)
+                sqlQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ProcessUtilizationHourSummary).Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate < queryEndDate)
                 .Select(summary => new ProcessUtilizationQueryData
                 {
                     Date = summary.SummaryDate,
@@ -86,7 +86,7 @@ namespace Obrotro.Monitor.Repository
             }
             else
             {
-                sqlQuery = _delegatedAdminUser.Filter(DatabaseContext.ProcessUtilizationDaySummary).Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate < queryEndDate)
+                sqlQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ProcessUtilizationDaySummary).Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate < queryEndDate)
                 .Select(summary => new ProcessUtilizationQueryData
                 {
                     Date = summary.SummaryDate,
@@ -103,7 +103,7 @@ namespace Obrotro.Monitor.Repository
             // aggregated. A null collection throws here.
             if (machineSids.Count > 0)
             {
-                var machines = _delegatedAdminUser.Filter(DatabaseContext.Machines).Select(machine => new
+                var machines = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Machines).Select(machine => new
                 {
                     MachineId = machine.Id,
                     MachineSid = machine.Sid,
@@ -142,7 +142,7 @@ namespace Obrotro.Monitor.Repository
                 MemoryUtilizationPeak = processGroup.Max(x => x.MemoryUtilizationPeak)
             });
 
-            var query1 = _delegatedAdminUser.Filter(DatabaseContext.Processes);
+            var query1 = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Processes);
             // Each aggregated row is matched to process records by key; a key with no visible
             // process record is dropped, and a key with several records yields one row per record.
             var query = queryAggregate.Join(query1, process => process.ProcessKey, data => data.ProcessKey,

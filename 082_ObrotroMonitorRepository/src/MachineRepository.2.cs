@@ -61,7 +61,7 @@ namespace Obrotro.Monitor.Repository
             ValidationHelper.ValidateEnum(typeof(SessionSupportCode), sessionSupportFilter.Cast<int>().ToList());
 
             var queryStartDate = TrendHelper.GetQueryStartDate(startDate, intervalLength);
-            var queryEndDate = endDate.GetQueryEndDate(intervalLength);
+            var queryEndDate = TrendHelper.GetQueryEndDate(endDate, intervalLength);
 
             var intervalOffset = TrendHelper.GetIntervalOffset(startDate, intervalLength);
 
@@ -96,7 +96,7 @@ namespace Obrotro.Monitor.Repository
             var countQueryDate = date.HasValue ? date.Value : TrendHelper.GetLatestDateWithData
                                         (this.DatabaseContext.TaskLogs, DataManagementTask.UpdateSummaryUnused, this.DatabaseContext.VirtualSiteContext);
             var granularity = TrendHelper.GetGranularity(countQueryDate, this.DatabaseContext.VirtualSiteContext);
-            countQueryDate = date.AdjustTimelineDate(granularity);
+            countQueryDate = TrendHelper.AdjustTimelineDate(date, granularity);
 
             // The result is the largest single summary row, not a sum across rows.
             // DefaultIfEmpty(0) makes an empty match return 0 instead of Max failing on an empty

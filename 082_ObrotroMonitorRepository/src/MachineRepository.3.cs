@@ -48,13 +48,13 @@ namespace Obrotro.Monitor.Repository
                 // tick-based minute key can't be translated to SQL. A long range under a short
                 // interval loads all of its raw rows.
                 trends =
-                    (from loadIndex in _delegatedAdminUser.Filter(DatabaseContext.LoadIndexes)
+                    (from loadIndex in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.LoadIndexes)
                      where
                          loadIndex.CreatedDate >= queryStartDate &&
                          loadIndex.CreatedDate < queryEndDate &&
                          (desktopGroups.Contains(loadIndex.Machine.DesktopGroup.Id) || desktopGroups.Count == 0) &&
                          (machineSids.Contains(loadIndex.Machine.Sid) || machineSids.Count == 0) &&
-                         loadIndex.Machine.MachineRole == MachineRole.Single_Session_Host
+                         loadIndex.Machine.MachineRole == (int)MachineRole.Single_Session_Host
                      select loadIndex)
                     .ToList()
                     .GroupBy(
@@ -124,7 +124,7 @@ namespace Obrotro.Monitor.Repository
                 // passes the caller's endDate. Both set _shouldCalculateAvg, so minute buckets are
                 // averaged again into each interval, and both hand over the task logs for
                 // SummarizeLoadIndex.
-                return TrendHelper.GroupByTimeline(startDate, queryEndDate, intervalLength, trends.ToList(), _shouldCalculateAvg: true, _taskLogs: DatabaseContext.TaskLogs, _dataManagementTask: DataManagementTask.SummarizeLoadIndex, VirtualSiteContext: DatabaseContext.VirtualSiteContext);
+                return TrendHelper.GroupByTimeline(startDate, queryEndDate, intervalLength, trends.ToList(), true, DatabaseContext.TaskLogs, DataManagementTask.SummarizeLoadIndex, DatabaseContext.VirtualSiteContext);
             }
             else
             {
@@ -133,13 +133,13 @@ namespace Obrotro.Monitor.Repository
                 int granularity = TrendHelper.GetGranularity(intervalLength);
                 int hourToQuery = TrendHelper.GetHourToQuery(startDate, intervalLength);
 
-                var query = (from loadIndex in _delegatedAdminUser.Filter(DatabaseContext.LoadIndexSummaries)
+                var query = (from loadIndex in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.LoadIndexSummaries)
                              where
                                  loadIndex.SummaryDate >= queryStartDate && loadIndex.SummaryDate < queryEndDate &&
                                  ((loadIndex.SummaryDate.Hour == hourToQuery) || (hourToQuery == -1))
                                  && (desktopGroups.Contains(loadIndex.Machine.DesktopGroup.Id) || desktopGroups.Count == 0) &&
                                  (machineSids.Contains(loadIndex.Machine.Sid) || machineSids.Count == 0) &&
-                                 loadIndex.Machine.MachineRole == MachineRole.Single_Session_Host &&
+                                 loadIndex.Machine.MachineRole == (int)MachineRole.Single_Session_Host &&
                                  loadIndex.Granularity == granularity
                              group loadIndex by loadIndex.SummaryDate)
 
@@ -205,7 +205,7 @@ namespace Obrotro.Monitor.Repository
                                  });
 
                 // Here the raw endDate, which may be null, is passed as the timeline end.
-                return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, query.ToList(), _shouldCalculateAvg: true, _taskLogs: DatabaseContext.TaskLogs, _dataManagementTask: DataManagementTask.SummarizeLoadIndex, VirtualSiteContext: DatabaseContext.VirtualSiteContext);
+                return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, query.ToList(), true, DatabaseContext.TaskLogs, DataManagementTask.SummarizeLoadIndex, DatabaseContext.VirtualSiteContext);
             }
         }
         #endregion GetEffectiveLoadIndexTrend

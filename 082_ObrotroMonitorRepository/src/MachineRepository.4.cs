@@ -60,12 +60,12 @@ namespace Obrotro.Monitor.Repository
                 // The query is limited to what the delegated admin user may see. An empty
                 // desktopGroups or machineSids collection disables that filter. The end bound is
                 // exclusive and the start bound is inclusive. Only VDI machines are counted.
-                var intervalGroups = (from loadIndex in _delegatedAdminUser.Filter(DatabaseContext.LoadIndexes)
+                var intervalGroups = (from loadIndex in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.LoadIndexes)
                     where
                         (loadIndex.CreatedDate < queryEndDate && loadIndex.CreatedDate >= queryStartDate)
                         && (desktopGroups.Contains(loadIndex.Machine.DesktopGroup.Id) || desktopGroups.Count == 0)
                         && (machineSids.Contains(loadIndex.Machine.Sid) || machineSids.Count == 0)
-                        && (loadIndex.Machine.MachineRole == MachineRole.VDI)
+                        && (loadIndex.Machine.MachineRole == (int)MachineRole.VDI)
                     group loadIndex by loadIndex.CreatedDate);
 
                 // ToList runs the database query here, so the later per-minute grouping and
@@ -95,14 +95,14 @@ namespace Obrotro.Monitor.Repository
 
                 // A hourToQuery of -1 means every hour of the day is kept. Any other value
                 // restricts the summaries to that hour.
-                var intervalGroups = (from loadIndex in _delegatedAdminUser.Filter(DatabaseContext.LoadIndexSummaries)
+                var intervalGroups = (from loadIndex in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.LoadIndexSummaries)
                     where
                         (loadIndex.SummaryDate < queryEndDate && loadIndex.SummaryDate >= queryStartDate &&
                          loadIndex.Granularity == granularity &&
                          (loadIndex.SummaryDate.Hour == hourToQuery || hourToQuery == -1))
                         && (desktopGroups.Contains(loadIndex.Machine.DesktopGroup.Id) || desktopGroups.Count == 0)
                         && (machineSids.Contains(loadIndex.Machine.Sid) || machineSids.Count == 0)
-                        && (loadIndex.Machine.MachineRole == MachineRole.VDI)
+                        && (loadIndex.Machine.MachineRole == (int)MachineRole.VDI)
                     group loadIndex by loadIndex.SummaryDate);
 
                 // Count adds up each summary's SumCount rather than counting summary rows. This

@@ -159,10 +159,10 @@ namespace Obrotro.Monitor.Repository
                     {
                         MachineId = machine.Sid,
                         MachineName = machine.Name,
-                        AverageMemoryUtilization = (long)(data.AverageMemoryUtilization ?? 0),
-                        ProcessorLoadPeak = (int)(data.ProcessorLoadPeak ?? 0),
-                        AverageProcessorLoad = (int)(data.AverageProcessorLoad ?? 0),
-                        MemoryUtilizationPeak = (long)(data.MemoryUtilizationPeak ?? 0),
+                        AverageMemoryUtilization = (long)data.AverageMemoryUtilization,
+                        ProcessorLoadPeak = (int)data.ProcessorLoadPeak,
+                        AverageProcessorLoad = (int)data.AverageProcessorLoad,
+                        MemoryUtilizationPeak = (long)data.MemoryUtilizationPeak,
                         TotalSessionCount = (int)data.TotalSessionCount,
                     });
 

@@ -75,21 +75,21 @@ namespace Obrotro.Monitor.Repository
                         {
                             // Step 1 adds the logon script span to the GPO span, so two phases
                             // that run separately count as one step.
-                            InteractiveSessionStep = InteractiveSessionConstants.Step1,
+                            InteractiveSessionStep = (int)InteractiveSessionConstants.Step1,
                             Duration = DateHelper.findDiffMS(metric.LogOnScriptsStartDate, metric.LogOnScriptsEndDate) + DateHelper.findDiffMS(metric.GpoStartDate, metric.GpoEndDate)
                         },
                     
                         // 2. User Initialization
                         new InteractiveSesssionItem()
                         {
-                            InteractiveSessionStep = InteractiveSessionConstants.Step2,
+                            InteractiveSessionStep = (int)InteractiveSessionConstants.Step2,
                             Duration = DateHelper.findDiffMS(metric.UserInitStartDate, metric.UserInitEndDate)
                         },
 
                         // 3. From User Initialization to Interactive 
                         new InteractiveSesssionItem()
                         {
-                            InteractiveSessionStep = InteractiveSessionConstants.Step3,
+                            InteractiveSessionStep = (int)InteractiveSessionConstants.Step3,
                             Duration = 
                                   metric.UserInitEndDate != null && metric.UserInitStartDate !=null ?  DateHelper.findDiffMS(metric.UserInitEndDate, metric.InteractiveEndDate):
                                   metric.LogOnScriptsEndDate != null ?  DateHelper.findDiffMS(metric.LogOnScriptsEndDate, metric.InteractiveEndDate):
@@ -116,15 +116,15 @@ namespace Obrotro.Monitor.Repository
             var sessionOrderByDescending = 
                 Obrotro.Monitor.Repository.Helpers.DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.Sessions)
                     .Where(s => s.User.Sid == userSid)
-                    .Where(s => s.LifecycleState != SessionLifecycleState.Terminated)
-                    .Where(s => s.LifecycleState != SessionLifecycleState.Disconnected)
+                    .Where(s => s.LifecycleState != (int)SessionLifecycleState.Terminated)
+                    .Where(s => s.LifecycleState != (int)SessionLifecycleState.Disconnected)
                     .OrderByDescending(s => s.StartDate); 
 
             // A non-empty machineSid takes priority; desktopGroupUid is only used when machineSid
             // is null or empty.
             var mostRecentSession = !String.IsNullOrEmpty(machineSid)
-                ? sessionOrderByDescending.FirstOrDefault(s => s.Machine.Sid == machineSid && s.Machine.MachineRole == DesktopGroupRole.Standard)
-                : sessionOrderByDescending.FirstOrDefault(s => s.Machine.DesktopGroup.Id == desktopGroupUid && s.Machine.MachineRole == DesktopGroupRole.Standard);
+                ? sessionOrderByDescending.FirstOrDefault(s => s.Machine.Sid == machineSid && s.Machine.MachineRole == (int)DesktopGroupRole.Standard)
+                : sessionOrderByDescending.FirstOrDefault(s => s.Machine.DesktopGroup.Id == desktopGroupUid && s.Machine.MachineRole == (int)DesktopGroupRole.Standard);
 
             // LastSession is stored as an int on the result, converted with the invariant culture.
             int lastSession = Convert.ToInt32(LogOnBreakdownType.LastSession, System.Globalization.CultureInfo.InvariantCulture);
@@ -147,63 +147,63 @@ namespace Obrotro.Monitor.Repository
                         // 0. Logon workflow time
                         new LogOnStepItem()
                         {
-                            LogOnStep = LogOnStepEnum.LogonWorkflow,
+                            LogOnStep = (int)LogOnStepEnum.LogonWorkflow,
                             Duration = g.Average(conn => conn.Session.LogOnDuration)
                         },
                     
                         // 1. Broker
                         new LogOnStepItem()
                         {
-                            LogOnStep = LogOnStepEnum.Broker,
+                            LogOnStep = (int)LogOnStepEnum.Broker,
                             Duration = g.Average(sd => (long?)sd.BrokeringDuration)
                         },
 
                         // 2. VM Start
                         new LogOnStepItem()
                         {
-                            LogOnStep = LogOnStepEnum.VMStart,
+                            LogOnStep = (int)LogOnStepEnum.VMStart,
                             Duration = g.Average(sd => (int?)DbFunctions.DiffMilliseconds(sd.VMStartStartDate, sd.VMStartEndDate))
                         },
                     
                         // 3. HDX
                         new LogOnStepItem()
                         {
-                            LogOnStep = LogOnStepEnum.HDX,
+                            LogOnStep = (int)LogOnStepEnum.HDX,
                             Duration = g.Average(sd => (int?)DbFunctions.DiffMilliseconds(sd.HdxStartDate, sd.HdxEndDate))
                         },
                     
                         // 4. VDA.Authentication
                         new LogOnStepItem()
                         {
-                            LogOnStep = LogOnStepEnum.Authenticaion,
+                            LogOnStep = (int)LogOnStepEnum.Authenticaion,
                             Duration = g.Average(sd => (int?)sd.AuthenticationDuration)
                         },
                     
                         // 5. Logon scripts.GPO
                         new LogOnStepItem()
                         {
-                            LogOnStep = LogOnStepEnum.GPO,
+                            LogOnStep = (int)LogOnStepEnum.GPO,
                             Duration = g.Average(sd => (int?)DbFunctions.DiffMilliseconds(sd.GpoStartDate, sd.GpoEndDate))
                         },
                     
                         // 6. Logon scripts.Static
                         new LogOnStepItem()
                         {
-                            LogOnStep = LogOnStepEnum.LogonScript,
+                            LogOnStep = (int)LogOnStepEnum.LogonScript,
                             Duration = g.Average(sd => (int?)DbFunctions.DiffMilliseconds(sd.LogOnScriptsStartDate, sd.LogOnScriptsEndDate))
                         },
                     
                         // 7. Profile load
                         new LogOnStepItem()
                         {
-                            LogOnStep = LogOnStepEnum.ProfileLoad,
+                            LogOnStep = (int)LogOnStepEnum.ProfileLoad,
                             Duration = g.Average(sd => (int?)DbFunctions.DiffMilliseconds(sd.ProfileLoadStartDate, sd.ProfileLoadEndDate))
                         },
                     
                         // 8. Interactive
                         new LogOnStepItem()
                         {
-                            LogOnStep = LogOnStepEnum.Interactive,
+                            LogOnStep = (int)LogOnStepEnum.Interactive,
                             Duration = g.Average(sd => (int?)DbFunctions.DiffMilliseconds(sd.InteractiveStartDate, sd.InteractiveEndDate))
                         }
                     }

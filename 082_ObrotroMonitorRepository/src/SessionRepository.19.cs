@@ -30,11 +30,11 @@ namespace Obrotro.Monitor.Repository
             var sortByWithDirection = $"{(sortField == ApplicationErrorSortBy.Timestamp ? "ErrorReportedDate" : sortField == ApplicationErrorSortBy.Id ? "Id" : sortField.ToString())} {sortOrder}";
 
             // The date range is applied to the admin-filtered set before any optional filter.
-            IQueryable<ApplicationError> applicationErrors = _delegatedAdminUser.Filter(this.DatabaseContext.ApplicationErrors).Where(appError => appError.ErrorReportedDate >= startDate && (endDate == null || appError.ErrorReportedDate <= endDate));
+            IQueryable<ApplicationError> applicationErrors = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.ApplicationErrors).Where(appError => appError.ErrorReportedDate >= startDate && (endDate == null || appError.ErrorReportedDate <= endDate));
             string filteredApplication = string.Empty;
             if (filterOnPublishedAppById)
             {
-                var filteredApplications = _delegatedAdminUser.Filter(this.DatabaseContext.Applications).Where(app => app.Id == publishedAppIdFilters.Value);
+                var filteredApplications = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.Applications).Where(app => app.Id == publishedAppIdFilters.Value);
                 // Read once up front so every row carries the same name; an application the admin
                 // cannot see yields an empty name.
                 filteredApplication = filteredApplications.FirstOrDefault()?.Name ?? string.Empty;

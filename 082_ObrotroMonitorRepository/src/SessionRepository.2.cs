@@ -131,7 +131,7 @@ namespace Obrotro.Monitor.Repository
             // An application counts if it was created before the end and either is not deleted or
             // was modified after the start, which is taken here as the deletion time.
             var applicationTotalsCount = DelegatedAdminHelper.Filter(this._delegatedAdminUser, this.DatabaseContext.Applications)
-                .Where(applicationDefinition => (applicationDefinition.CreatedDate < realEndDate) && ((applicationDefinition.LifecycleState != LifecycleState.Deleted) || (applicationDefinition.LifecycleState == LifecycleState.Deleted && applicationDefinition.ModifiedDate > realStartDate)) &&
+                .Where(applicationDefinition => (applicationDefinition.CreatedDate < realEndDate) && ((applicationDefinition.LifecycleState != (int)LifecycleState.Deleted) || (applicationDefinition.LifecycleState == (int)LifecycleState.Deleted && applicationDefinition.ModifiedDate > realStartDate)) &&
                     (applicationDefinition.DesktopGroups.Select(x => x.Id).Intersect(desktopGroupFilter).Any() || desktopGroupFilter.Count == 0))
                 .Count();
 

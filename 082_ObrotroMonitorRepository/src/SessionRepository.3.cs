@@ -39,7 +39,7 @@ namespace Obrotro.Monitor.Repository
 
             // The delegated admin filter comes first, so totals only cover summaries this
             // administrator may see.
-            var q = _delegatedAdminUser.Filter(DatabaseContext.ApplicationActivitySummaries)
+            var q = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ApplicationActivitySummaries)
                                 .Where(applicationSummary => applicationSummary.SummaryDate < queryEndDate && applicationSummary.SummaryDate >= queryStartDate)
                                 .Where(applicationSummary => applicationSummary.Granularity == granularity)
                                 .Where(applicationSummary => applicationSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)

@@ -55,7 +55,7 @@ namespace Obrotro.Monitor.Repository
             // Only active groups the delegated administrator may see form the reporting set;
             // padding and the final join both rely on this list, so groups outside it never appear
             // in the result.
-            var DesktopGroups = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.DesktopGroups).Where(dg => dg.LifecycleState == LifecycleState.Active)
+            var DesktopGroups = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.DesktopGroups).Where(dg => dg.LifecycleState == (int)LifecycleState.Active)
               .Where(dg => sessionSupport.Contains(dg.SessionSupport) || sessionSupport.Count == 0)
               .Where(dg => desktopGroupFilter.Contains(dg.Id) || desktopGroupFilter.Count == 0)
               .Select(dg => new DesktopGroupDataTransfer { Name = dg.Name, Id = dg.Id })
@@ -105,10 +105,10 @@ namespace Obrotro.Monitor.Repository
             var sessionsQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Sessions)
                 .Where(sess => (sess.StartDate < queryEndDate && (sess.EndDate == null || ((DateTime)sess.EndDate) > queryStartDate)))
                 .Where(sess => sess.Machine.DesktopGroup != null && ((desktopGroupFilter.Contains(sess.Machine.DesktopGroup.Id) || (desktopGroupFilter.Count == 0))))
-                .Where(sess => sess.Machine.MachineRole == MachineRole.VDA)
+                .Where(sess => sess.Machine.MachineRole == (int)MachineRole.VDA)
                 .Where(sess => sess.User != null)
-                .Where(sess => sess.LifecycleState != LifecycleState.FailedConnect)
-                .Where(sess => sess.LifecycleState != LifecycleState.FailedLaunch)
+                .Where(sess => sess.LifecycleState != (int)LifecycleState.FailedConnect)
+                .Where(sess => sess.LifecycleState != (int)LifecycleState.FailedLaunch)
                 .Select(sess => new
                 {
                     StartDate = sess.StartDate,

@@ -166,7 +166,7 @@ namespace Obrotro.Monitor.Repository
 
             // FillToPresent is true here but false for the count trend, so the two timelines can
             // end at different points.
-            return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, groupedTrendItems.ToList(), FillToPresent: true, TaskLog: DatabaseContext.TaskLogs, TaskType: DataManagementTask.SessionSummary, _virtualSiteContext: DatabaseContext.VirtualSiteContext);
+            return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, groupedTrendItems.ToList(), true, DatabaseContext.TaskLogs, DataManagementTask.SessionSummary, DatabaseContext.VirtualSiteContext);
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace Obrotro.Monitor.Repository
                                                                 countGrouping.Sum(u => u.LogOnCount)
                                                         });
 
-            return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, groupedTrendItems.ToList(), FillToPresent: false, TaskLog: DatabaseContext.TaskLogs, TaskType: DataManagementTask.SessionSummary, _virtualSiteContext: DatabaseContext.VirtualSiteContext);
+            return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, groupedTrendItems.ToList(), false, DatabaseContext.TaskLogs, DataManagementTask.SessionSummary, DatabaseContext.VirtualSiteContext);
         }
     }
 }

@@ -26,8 +26,8 @@ namespace Obrotro.Monitor.Repository.V1
             DateTime queryEndDate = TrendHelper.GetQueryEndDate(endDate, 1);
             int granularity = TrendHelper.GetGranularity(startDate, DatabaseContext.VirtualSiteContext);
             int hourToQuery = TrendHelper.GetHourToQuery(startDate);
-            var summaryQueryable = _delegatedAdminUser
-                        .Filter(DatabaseContext.SessionActivitySummaries)
+            var summaryQueryable = DelegatedAdminHelper
+                        .Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                         .Where(summary => (summary.SummaryDate >= queryStartDate) && summary.SummaryDate <= queryEndDate)
                         .Where(summary => summary.TotalLogOnCount > 0)
                         .Where(summary => summary.Granularity == granularity)
@@ -54,7 +54,7 @@ namespace Obrotro.Monitor.Repository.V1
             if (propertiesToLoad.Contains("Breakdown"))
             {
 
-                var breakdown = _delegatedAdminUser.Filter(DatabaseContext.Connections)
+                var breakdown = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Connections)
                     .Where(logonConnection => logonConnection.LogOnEndDate >= startDate && logonConnection.LogOnStartDate <= endDate)
                     .Where(logonConnection => logonConnection.LogOnEndDate.HasValue)
                     .Where(logonConnection => logonConnection.LogOnStartDate.HasValue)
@@ -78,7 +78,7 @@ namespace Obrotro.Monitor.Repository.V1
                 // match SummaryDate in the join below: below 60 the key keeps the minute, below
                 // 1440 the hour, otherwise midnight. For example 14:37 becomes 14:37:00, 14:00:00
                 // or 00:00:00.
-                var query2 = breakdown.GroupBy(x => DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, granularity < 1440 ? x.Date.Hour : 0, granularity < 60 ? x.Date.Minute : 0, 0),
+                var query2 = breakdown.GroupBy(x => DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, granularity < 1440 ? x.Date.Hour : 0, granularity < 60 ? x.Date.Minute : 0, 0)).Select(
                 intervalGroup => new
                 {
                     SummaryDate = intervalGroup.Key,

@@ -9,6 +9,8 @@ using Obrotro.Monitor.Repository.V1.Helpers;
 using Obrotro.Monitor.Repository.VShared;
 using System.Linq.Expressions;
 using LifecycleStates = Obrotro.Monitor.Model.Enums.LifecycleState;
+using Session = Obrotro.Monitor.Model.V1.Session;
+using Connection = Obrotro.Monitor.Model.V1.Connection;
 
 namespace Obrotro.Monitor.Repository.V1
 {
@@ -27,8 +29,8 @@ namespace Obrotro.Monitor.Repository.V1
                 .Include(s => s.Connections))
                 .Where(session => session.Machine.DesktopGroup.Id == desktopGroupId)
                 .Where(session => session.StartDate.HasValue)
-                .Where(session => session.LifecycleState != LifecycleStates.ShutDown)
-                .Where(session => session.LifecycleState != LifecycleStates.Finished)
+                .Where(session => session.LifecycleState != (int)LifecycleStates.ShutDown)
+                .Where(session => session.LifecycleState != (int)LifecycleStates.Finished)
                 .OrderByDescending(session => session.StartDate.Value);
 
             ConnectionDetail connectionDetail = null;
@@ -67,8 +69,8 @@ namespace Obrotro.Monitor.Repository.V1
                 .Include(s => s.Connections))
                 .Where(session => session.Machine.Sid == machineSid)
                 .Where(session => session.StartDate.HasValue)
-                .Where(session => session.LifecycleState != LifecycleStates.ShutDown)
-                .Where(session => session.LifecycleState != LifecycleStates.Finished)
+                .Where(session => session.LifecycleState != (int)LifecycleStates.ShutDown)
+                .Where(session => session.LifecycleState != (int)LifecycleStates.Finished)
                 .OrderByDescending(session => session.StartDate.Value);
 
             ConnectionDetail connectionDetail = null;

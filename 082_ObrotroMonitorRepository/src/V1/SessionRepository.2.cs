@@ -47,12 +47,12 @@ namespace Obrotro.Monitor.Repository.V1
 
             List<int> sessionSupport = sessionSupportFilter.Cast<int>().ToList();
 
-            Collection<DateTime> timeline = TrendHelper.BuildTimeline(startDate, endDate, granularity);
+            Collection<DateTime> timeline = TrendHelper.BuildTimeline(startDate, endDate, granularity, null, null);
 
             // Only desktop groups with lifecycle state 0 inside the administrator's delegated
             // scope are kept. This list drives the padding and the final left join.
             List<DesktopGroupDataTransfer> desktopGroupDataTransfers =
-                _delegatedAdminUser.Filter(DatabaseContext.DesktopGroups)
+                DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.DesktopGroups)
                     .Where(dg => dg.LifecycleState == 0)
                     .Where(dg => sessionSupport.Contains(dg.SessionSupport) || sessionSupport.Count == 0)
                     .Where(dg => desktopGroupFilter.Contains(dg.Id) || desktopGroupFilter.Count == 0)
@@ -64,7 +64,7 @@ namespace Obrotro.Monitor.Repository.V1
                     .ToList();
 
             var sessionActivitySummariesQuery =
-                _delegatedAdminUser.Filter(DatabaseContext.SessionActivitySummaries)
+                DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                     .Where(dgs => dgs.SummaryDate >= queryStartDate && dgs.SummaryDate <= queryEndDate)
                     .Where(dgs => dgs.Granularity == granularity)
                     .Where(dgs => (dgs.SummaryDate.Hour == hourToQuery) || (granularity < 1440))
@@ -128,7 +128,7 @@ namespace Obrotro.Monitor.Repository.V1
 
             // This is an interval overlap test: the session started before the range end and
             // either is still open or ended after the range start.
-            var sessionsQuery = _delegatedAdminUser.Filter(DatabaseContext.Sessions)
+            var sessionsQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Sessions)
                                        .Where(sess => (sess.StartDate < queryEndDate) &&
                                                     (!sess.EndDate.HasValue || sess.EndDate.Value >
                                                         queryStartDate))

@@ -78,7 +78,7 @@ namespace Obrotro.Monitor.Repository.V1
             if (_allDesktopGroups == null)
             {
                 var desktopGroups = Helpers.DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.DesktopGroups)
-                    .Where(dg => dg.LifecycleState == (byte)Obrotro.Monitor.Model.Enums.DesktopGroupLifecycleState.Active)
+                    .Where(dg => dg.LifecycleState == (byte)Obrotro.Monitor.Model.Enums.LifecycleState.Active)
                     .Select(dg => new DesktopGroupDataTransfer { Id = dg.Id, Name = dg.Name });
                 _allDesktopGroups = desktopGroups.ToList();
             }

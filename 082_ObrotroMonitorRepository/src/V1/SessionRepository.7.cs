@@ -81,7 +81,7 @@ namespace Obrotro.Monitor.Repository.V1
 
             // Raw slot counts, which may start before startDate, are handed over with the
             // requested period to be placed on the timeline.
-            return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, usersByTime, isDecreasing: false, taskLogs: DatabaseContext.TaskLogs);
+            return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, usersByTime, false, DatabaseContext.TaskLogs, null);
         }
     }
 }

@@ -14,6 +14,8 @@ using System.Data.Entity;
 using System.Collections;
 using SessionLifecycleState = Obrotro.Monitor.Model.Enums.LifecycleState;
 using LogonStepType = Obrotro.Monitor.Model.Enums.LogOnStep;
+using TrendHelper = Obrotro.Monitor.Repository.V1.Helpers.TrendHelper;
+using DelegatedAdminHelper = Obrotro.Monitor.Repository.V1.Helpers.DelegatedAdminHelper;
 
 namespace Obrotro.Monitor.Repository.V1
 {
@@ -92,8 +94,8 @@ namespace Obrotro.Monitor.Repository.V1
                 .Where(connections => connections.LogOnEndDate.HasValue)
                 .Where(connections => connections.EstablishmentDate.HasValue)
                 .Where(connections => connections.IsReconnect == false)
-                .Where(connections => connections.Session.LifecycleState != SessionLifecycleState.Loaded)
-                .Where(connections => connections.Session.LifecycleState != SessionLifecycleState.Unregistered)
+                .Where(connections => connections.Session.LifecycleState != (int)SessionLifecycleState.Loaded)
+                .Where(connections => connections.Session.LifecycleState != (int)SessionLifecycleState.Unregistered)
                 .GroupBy(connections => DbFunctions.AddSeconds(queryStartDate, DbFunctions.DiffSeconds(queryStartDate, connections.LogOnEndDate) - DbFunctions.DiffSeconds(queryStartDate, connections.LogOnEndDate) % (intervalLength * 60)))
                             .Select(detailGrouping => new
                             {

@@ -13,6 +13,9 @@ namespace Obrotro.Monitor.Repository.V1
     using Obrotro.Monitor.Repository.Helpers;
     using Obrotro.Monitor.Repository.V1.Helpers;
     using Obrotro.Monitor.Repository.VShared;
+    using TrendHelper = Obrotro.Monitor.Repository.V1.Helpers.TrendHelper;
+    using DelegatedAdminHelper = Obrotro.Monitor.Repository.V1.Helpers.DelegatedAdminHelper;
+    using SessionActivitySummary = Obrotro.Monitor.Model.V1.SessionActivitySummary;
 
     public partial class SessionRepository : BaseRepository
     {

@@ -47,7 +47,7 @@ namespace Obrotro.Monitor.Repository.V2
 
             // The delegated admin filter is applied before anything else so every later step,
             // including the breakdown join, only sees rows this user may view.
-            IQueryable<SessionActivitySummary> sessionActivitySummaries = _delegatedAdminUser.Filter(DatabaseContext.SessionActivitySummaries)
+            IQueryable<SessionActivitySummary> sessionActivitySummaries = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate <= queryEndDate)
                 .Where(summary => summary.TotalLogOnCount > 0)
                 .Where(summary => summary.Granularity == granularity)
@@ -77,7 +77,7 @@ namespace Obrotro.Monitor.Repository.V2
             {
                 // This query only loads single connections before aggegating the info because the aggregate would consider a reconnects to be 'in one attempt' 
                 //          even though it may have happened hours after the initial logon.
-                var singleConnections = _delegatedAdminUser.Filter(DatabaseContext.Connections)
+                var singleConnections = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Connections)
                     .Where(logonConnection => logonConnection.InteractiveEndDate >= startDate && logonConnection.LogOnStartDate <= endDate)
                     .Where(logonConnection => logonConnection.InteractiveEndDate.HasValue)
                     .Where(logonConnection => logonConnection.LogOnStartDate.HasValue)

@@ -14,6 +14,8 @@ using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel;
 using Oe = System.Collections.ObjectModel;
+using ApplicationInstance = Obrotro.Monitor.Model.V2.ApplicationInstance;
+using Session = Obrotro.Monitor.Model.V2.Session;
 
 namespace Obrotro.Monitor.Repository.V2
 {

@@ -57,7 +57,7 @@ namespace Obrotro.Monitor.Repository.V2
             // optional session support and id filters. In each filter, an empty collection matches
             // everything.
             var repositoryFilteredDesktopGroups = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.DesktopGroups)
-                .Where(dg => dg.LifecycleState == LifecycleState.Active)
+                .Where(dg => dg.LifecycleState == (int)LifecycleState.Active)
                 .Where(dg => sessionSupport.Contains(dg.SessionSupport) || sessionSupport.Count == 0)
                 .Where(dg => desktopGroupFilter.Contains(dg.Id) || desktopGroupFilter.Count == 0);
 
@@ -140,10 +140,10 @@ namespace Obrotro.Monitor.Repository.V2
                 DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.Sessions)
                 .Where(sess => sess.StartDate < queryEndDate && (!sess.EndDate.HasValue || sess.EndDate.Value > queryStartDate))
                 .Where(sess => sess.Machine.DesktopGroup != null && (desktopGroupFilter.Contains(sess.Machine.DesktopGroup.Id) || desktopGroupFilter.Count == 0))
-                .Where(sess => sess.Machine.MachineRole == MachineRole.VDA)
+                .Where(sess => sess.Machine.MachineRole == (int)MachineRole.VDA)
                 .Where(sess => sess.User != null)
-                .Where(sess => sess.LifecycleState != LifecycleState.Deleted)
-                .Where(sess => sess.LifecycleState != LifecycleState.Modified)
+                .Where(sess => sess.LifecycleState != (int)LifecycleState.Deleted)
+                .Where(sess => sess.LifecycleState != (int)LifecycleState.Modified)
                 .Select(sess => new
                 {
                     StartDate = sess.StartDate,

@@ -46,7 +46,7 @@ namespace Obrotro.Monitor.Repository.V2
             var usageFailures = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.FailureLogSummaries).Join(DatabaseContext.ConnectionFailureCategories,
                             connectionFailure => connectionFailure.FailureCode, connectionCategory => connectionCategory.ConnectionFailureEnumValue,
                             (connectionFailure, connectionCategory) => new { connectionFailure, connectionCategory })
-                .Where(h => h.connectionFailure.FailureCategory == FailureCategory.Usage).Where(
+                .Where(h => h.connectionFailure.FailureCategory == (int)FailureCategory.Usage).Where(
                     h => h.connectionFailure.Granularity == granularity &&
                         h.connectionFailure.SummaryDate >= queryStartDate && h.connectionFailure.SummaryDate < queryEndDate
                         && (h.connectionFailure.SummaryDate.Hour == hourToQuery || hourToQuery == -1) &&
@@ -131,7 +131,7 @@ namespace Obrotro.Monitor.Repository.V2
             var failureLogs = (from failureLog in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.FailureLogSummaries).Join(DatabaseContext.ConnectionFailureCategories,
                                             failureLog => failureLog.FailureCode, connectionCategory => connectionCategory.ConnectionFailureEnumValue,
                                             (failureLog, connectionCategory) => new { failureLog, connectionCategory })
-                                    where failureLog.failureLog.FailureCategory == FailureCategory.Usage
+                                    where failureLog.failureLog.FailureCategory == (int)FailureCategory.Usage
                                     where failureLog.failureLog.Granularity == granularity
                                     where failureLog.failureLog.SummaryDate.Hour == hourToQuery ||
                                           hourToQuery == -1

@@ -103,7 +103,7 @@ namespace Obrotro.Monitor.Repository.V2
             {
                 var all =
                 (
-                from dg in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.DesktopGroups).Where(dg => dg.LifecycleState == (int)ObrotroModelsEnums.ObjectLifecycleStateEnum.Normal)
+                from dg in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.DesktopGroups).Where(dg => dg.LifecycleState == (int)ObrotroModelsEnums.LifecycleState.Normal)
                 select new DesktopGroupDataTransfer
                 {
                     Id = dg.Id,

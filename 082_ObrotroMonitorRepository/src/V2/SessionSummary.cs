@@ -38,6 +38,12 @@ namespace Obrotro.Monitor.Repository.V2
             set;
         }
 
+        public int PeakSessionCount
+        {
+            get;
+            set;
+        }
+
         public int UniqueUserCount
         {
             get;
