@@ -59,5 +59,14 @@ namespace Obrotro.Monitor.Repository.V2
             set;
         }
         
+    
+
+        public DateTime Time { get; set; }
+
+        public int Hour { get; set; }
+
+        public int Granularity { get; set; }
+
+        public IList<TrendItem> Breakdown { get; set; }
     }
 }

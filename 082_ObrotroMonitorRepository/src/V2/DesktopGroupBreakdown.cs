@@ -31,5 +31,16 @@ namespace Obrotro.Monitor.Repository.V2
             // Throws NullReferenceException when DesktopGroup has not been set.
             get { return DesktopGroup.Id; }
         }
+    
+
+        public string Platform { get; set; }
+
+        public string Controller { get; set; }
+
+        public string Name { get; set; }
+
+        public int TotalSessions { get; set; }
+
+        public string DesktopGroupName { get; set; }
     }
 }

@@ -34,5 +34,8 @@ namespace Obrotro.Monitor.Repository.V2
             set;
             get;
         }
+    
+
+        public int UserCount { get; set; }
     }
 }

@@ -733,7 +733,7 @@ namespace Obrotro.Monitor.Repository.V2
                                  Time = summed.Time,
                                  Machine = new DesktopGroupBreakdown
                                  {
-                                     Id = g.Key.MachineId,
+                                     DesktopGroup = new DesktopGroupDataTransfer { Id = g.Key.MachineId },
                                      Platform = g.Key.Platform,
                                      Controller = g.Key.ControllerId,
                                      Name = g.Key.MachineName,

@@ -341,7 +341,7 @@ namespace Obrotro.Monitor.Repository.V2
                 });
         }
 
-        public IEnumerable<TrendItem> GetAverageLogonDurationSummaryTrend(
+        public IEnumerable<LogOnDurationTrendItem> GetAverageLogonDurationSummaryTrend(
             DateTime from, 
             DateTime to, 
             List<Guid> desktopGroupIds)
@@ -956,7 +956,7 @@ namespace Obrotro.Monitor.Repository.V2
             // The forward map turns the stored desktop-group key of each failure row into the
             // desktop-group Guid. It is consulted only when a filter list is given. With an empty
             // list every row gets Guid.Empty and passes the filter, so all groups are included.
-            var fID = this.FindUseSetting<Domain.Entities.DesktopGroup>(DomainIdRepository.DesktopGroupIdType).IdentifierMap.ForwardMap;
+            var fID = this.DynamicDataLookupsDatabase.DesktopGroups.ToDictionary(d => d.Id);
             // The rows are materialised before the map lookup, because the dictionary lookup runs
             // in memory, not in the database query. This first pass collects only the distinct
             // failure codes that survive the desktop-group filter.
@@ -1104,7 +1104,7 @@ namespace Obrotro.Monitor.Repository.V2
                             ProcessNames = sessGroup.Key.ProcessNames,
                             DesktopGroup =
                                 sessGroup.Key.DesktopGroup != null
-                                    ? new DesktopGroupDataTransfer {Id = (Guid) sessGroup.Key.DesktopGroup}
+                                    ? new DesktopGroup {Id = (Guid) sessGroup.Key.DesktopGroup}
                                     : null,
                             DesktopGroupId = (Guid) sessGroup.Key.DesktopGroup
                         },
@@ -1125,7 +1125,7 @@ namespace Obrotro.Monitor.Repository.V2
             // Only failures with the requested code and a known desktop group are counted. Rows
             // with a null group cannot be matched to a group below.
             var failureCountsGroup = failureDetails
-                .Where(r => r.FailureCode == failureCode && r.DesktopGroup != null)
+                .Where(r => r.FailureCode.ToString() == failureCode && r.DesktopGroup != null)
                 .GroupBy(r => r.DesktopGroup)
                 .Select(g => new DesktopGroupBreakdown
                 {

@@ -1220,7 +1220,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .GroupBy(
                     x => x.Minute,
                     (key, group) => new { Minute = key, Count = group.GroupBy(x => x.ApplicationUid, (idKey, idGroup) => new { ApplicationUid = idKey, Value = idGroup.Where(s => s.State == 1).Sum(s => s.Duration) }) })
-                .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = (double)x.Count.Select(g => g.Value).Concat(new[] { 0 }).Sum() });
+                .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = (double)x.Count.Select(g => g.Value).Concat(new int?[] { 0 }).Sum() });
 
             return appInstanceTicks;
         }
@@ -1300,7 +1300,7 @@ namespace Obrotro.Monitor.Repository.V2
 
             public System.Guid DesktopGroupUid { get; set; }
 
-            public System.Guid? UserKey { get; set; }
+            public long? UserKey { get; set; }
 
             public int Hour { get; set; }
 

@@ -61,5 +61,18 @@ namespace Obrotro.Monitor.Repository.V2
             // Throws NullReferenceException when DesktopGroup has not been set.
             get { return DesktopGroup.Id; }
         }
+    
+
+        public int Value { get; set; }
+
+        public DateTime Time { get; set; }
+
+        public DesktopGroupBreakdown Machines { get; set; }
+
+        public int HourOfDay { get; set; }
+
+        public int DayOfWeek { get; set; }
+
+        public double PerHourTotalDuration { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Data.Services.Common;
 
 namespace Obrotro.Monitor.Repository.V2
@@ -34,5 +35,8 @@ namespace Obrotro.Monitor.Repository.V2
             get;
             set;
         }
+    
+
+        public Collection<LogOnStepItem> Breakdown { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Collections.Generic;
 using System.Globalization;
 using Obrotro.Monitor.Model.Enums;
@@ -96,5 +97,10 @@ namespace Obrotro.Monitor.Model.V2
         /// The DAL should NEVER get to this method
         /// </summary>
         public virtual IList<ApplicationInstance> ApplicationInstances { get; set; }
+    
+
+        // Read by the later read side (V2 session repository); not mapped, as no schema of the tree holds them.
+        [NotMapped]
+        public IList<ApplicationUsage> ApplicationUsages { get; set; }
     }
 }

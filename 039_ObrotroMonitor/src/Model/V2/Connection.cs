@@ -1,5 +1,7 @@
 #region
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
 #endregion
 
 namespace Obrotro.Monitor.Model.V2
@@ -201,5 +203,34 @@ namespace Obrotro.Monitor.Model.V2
         /// </summary>
         public virtual Session Session { get; set; }
 
+    
+
+        // Read by the later read side (V2 session repository); not mapped, as no schema of the tree holds them.
+        [NotMapped]
+        public DateTime? StartDate { get; set; }
+
+        [NotMapped]
+        public string ConnectionTypeName { get; set; }
+
+        [NotMapped]
+        public RemoteHostingMachine RemoteHostingMachine { get; set; }
+
+        [NotMapped]
+        public DesktopGroup DesktopGroup { get; set; }
+
+        [NotMapped]
+        public long? UserId { get; set; }
+
+        [NotMapped]
+        public DateTime? ReconnectionDate { get; set; }
+
+        [NotMapped]
+        public int? ReconnectionCount { get; set; }
+
+        [NotMapped]
+        public string RemoteUserName { get; set; }
+
+        [NotMapped]
+        public IList<ConnectionFailureLog> Failures { get; set; }
     }
 }

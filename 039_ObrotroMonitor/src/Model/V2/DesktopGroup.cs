@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Collections.Generic;
 using Obrotro.Fma.Monitor.BrokerCodes;
 using Obrotro.Monitor.Model.Enums;
@@ -123,5 +124,13 @@ namespace Obrotro.Monitor.Model.V2
         /// </summary>
         /// <value>The applications.</value>
         public virtual IList<Application> Applications { get; set; }
+    
+
+        // Read by the later read side (V2 session repository); not mapped, as no schema of the tree holds them.
+        [NotMapped]
+        public IList<Connection> Sessions { get; set; }
+
+        [NotMapped]
+        public IList<Tag> Tags { get; set; }
     }
 }

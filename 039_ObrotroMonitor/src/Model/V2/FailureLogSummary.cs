@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.ComponentModel.DataAnnotations.Schema;
 using Obrotro.Monitor.Model.Enums;
 
 #endregion
@@ -67,5 +68,49 @@ namespace Obrotro.Monitor.Model.V2
         ///     time period but will not adjust existing rows.
         /// </summary>
         public Int32 Granularity { get; set; }
+    
+
+        // Read by the later read side (V2 session repository); not mapped, as no schema of the tree holds them.
+        [NotMapped]
+        public long FailureLogId { get; set; }
+
+        [NotMapped]
+        public UserDataTransfer User { get; set; }
+
+        [NotMapped]
+        public MachineDataTransfer ConnectedMachine { get; set; }
+
+        [NotMapped]
+        public bool? ConnectedWithHCD { get; set; }
+
+        [NotMapped]
+        public bool? AutoLaunchDesktop { get; set; }
+
+        [NotMapped]
+        public int? FailurePhaseEnum { get; set; }
+
+        [NotMapped]
+        public int? FailureCategoryEnum { get; set; }
+
+        [NotMapped]
+        public DateTime? StartDate { get; set; }
+
+        [NotMapped]
+        public DateTime? EndDate { get; set; }
+
+        [NotMapped]
+        public Guid? SessionId { get; set; }
+
+        [NotMapped]
+        public string ApplicationName { get; set; }
+
+        [NotMapped]
+        public string ApplicationInstance { get; set; }
+
+        [NotMapped]
+        public string ApplicationOwner { get; set; }
+
+        [NotMapped]
+        public string ProcessNames { get; set; }
     }
 }
