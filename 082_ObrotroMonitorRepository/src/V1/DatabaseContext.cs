@@ -11,6 +11,7 @@ namespace Obrotro.Monitor.Repository.V1
     using Obrotro.Monitor.Logic;
     using Obrotro.Monitor.Model.V1;
     using Obrotro.Monitor.Model.VShared;
+    using Obrotro.Monitor.Repository.Entity.V1;
     using Obrotro.Monitor.Repository.Mappings.VShared;
     using Obrotro.Monitor.Repository.V1.Mappings;
     using Obrotro.Fma.Sdk.ServiceCommon;
@@ -281,6 +282,17 @@ namespace Obrotro.Monitor.Repository.V1
         /// Gets or sets the hypervisors.
         /// </summary>
         public DbSet<Hypervisor> Hypervisors { get; set; }
+
+        // The summary sets that the later queries of the V1 session repository read (written from them).
+        public DbSet<DesktopGroupSession> DesktopGroupSessions { get; set; }
+
+        public DbSet<DesktopGroupConnection> DesktopGroupConnections { get; set; }
+
+        public DbSet<DesktopGroupConcurrentSession> DesktopGroupConcurrentSessions { get; set; }
+
+        public DbSet<LogonDurationItem> LogonDurationItems { get; set; }
+
+        public DbSet<ConnectionFailureSummary> ConnectionFailureSummaries { get; set; }
 
         /// <summary>
         /// Gets the virtual site context.

@@ -1,5 +1,6 @@
 namespace Obrotro.Monitor.Repository.V1
 {
+    using System;
     using System.Collections.ObjectModel;
     using System.Data.Services.Common;
 
@@ -42,5 +43,48 @@ namespace Obrotro.Monitor.Repository.V1
         /// The GroupBy date.
         /// </value>
         public int GroupByDate { get; set; }
+    
+
+        public DateTime StartDate { get; set; }
+
+        public DayOfWeek StartDayOfWeek { get; set; }
+
+        public int StartMonth { get; set; }
+
+        public int Count { get; set; }
+
+        public double? AverageConnectionDuration { get; set; }
+
+        public double? AverageLogOnDuration { get; set; }
+
+        public double? AverageBrokeringDuration { get; set; }
+
+        public double? AverageMachineCreationDuration { get; set; }
+
+        public double? AverageMachineStartDuration { get; set; }
+
+        public double? AverageDesktopVirtualizationDuration { get; set; }
+
+        public double? AverageDesktopStartDuration { get; set; }
+
+        public double? AverageDirectoryServicesDuration { get; set; }
+
+        public double? AverageProfileLoadDuration { get; set; }
+
+        public double? AverageGPOsDuration { get; set; }
+
+        public double? AverageLogonScriptsDuration { get; set; }
+
+        public double? AverageMaintenanceModeDuration { get; set; }
+
+        public double? AverageStartDuration { get; set; }
+
+        public double? AverageSessionReconnectionDuration { get; set; }
+
+        public double? AverageCasUserAssignmentDuration { get; set; }
+
+        public double? SolidAverageConnectionDuration { get; set; }
+
+        public double? DashedAverageConnectionDuration { get; set; }
     }
 }

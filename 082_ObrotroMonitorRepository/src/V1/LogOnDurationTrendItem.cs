@@ -33,5 +33,8 @@ namespace Obrotro.Monitor.Repository.V1
         /// The date.
         /// </value>
         public DateTime Date { get; set; }
+    
+
+        public double? Value { get; set; }
     }
 }

@@ -7,6 +7,8 @@ using System.Threading;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.Model.V1;
 using Obrotro.Monitor.Repository.Exceptions;
+using Obrotro.Monitor.Repository.Extensions;
+using ConnectionStatus = Obrotro.Monitor.Model.Enums.ConnectionState;
 
 namespace Obrotro.Monitor.Repository.V1
 {
@@ -569,7 +571,7 @@ namespace Obrotro.Monitor.Repository.V1
                         AverageSessionReconnectionDuration =
                             logonDuration.SessionReconnectionDuration,
                         AverageCasUserAssignmentDuration = logonDuration.CasUserAssignmentDuration,
-                        Count = logonDuration.Key.HasValue ? 1 : 0
+                        Count = logonDuration.Key != default(DateTime) ? 1 : 0
                     })
                 .GroupBy(connection => connection.StartDate.Date.Add(connection.StartDate.TimeOfDay));
 
@@ -740,7 +742,8 @@ namespace Obrotro.Monitor.Repository.V1
                             logonDuration.SessionReconnectionDuration,
                         AverageCasUserAssignmentDuration = logonDuration.CasUserAssignmentDuration,
                         Count = logonDuration.Key != 0 ? 1 : 0
-                    });
+                    })
+                    .GroupBy(item => item.StartDayOfWeek);
 
             // Durations are summed per DayOfWeek across every week in the range. Count is 0 only
             // for the Sunday group, because DayOfWeek.Sunday has the value 0 and every other day
@@ -889,7 +892,8 @@ namespace Obrotro.Monitor.Repository.V1
                             logonDuration.SessionReconnectionDuration,
                         AverageCasUserAssignmentDuration =
                             logonDuration.CasUserAssignmentDuration
-                    });
+                    })
+                    .GroupBy(item => item.StartMonth);
 
             // Grouping uses only the month number, 1 to 12. January of two different years
             // therefore falls into the same bucket, and its durations are summed together.

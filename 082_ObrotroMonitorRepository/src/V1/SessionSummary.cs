@@ -80,5 +80,8 @@ namespace Obrotro.Monitor.Repository.V1
         /// The identifier.
         /// </value>
         public Guid Id { get { return DesktopGroup.Id; } }
+    
+
+        public bool IsActiveUser { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 namespace Obrotro.Monitor.Model.V1
 {
     using System;
+    using System.ComponentModel.DataAnnotations.Schema;
     using Enums;
 
     /// <summary>
@@ -60,5 +61,19 @@ namespace Obrotro.Monitor.Model.V1
         /// Holds the summary granularity as a plain integer; this code gives it no unit.
         /// </summary>
         public int Granularity { get; set; }
+    
+
+        // Read by the later read side (V1 session repository); not mapped, as no schema of the tree holds them.
+        [NotMapped]
+        public FailurePath FailurePath { get; set; }
+
+        [NotMapped]
+        public double FailureDuration { get; set; }
+
+        [NotMapped]
+        public DateTime Day { get; set; }
+
+        [NotMapped]
+        public string MachineOrDeliveryGroupName { get; set; }
     }
 }
