@@ -58,5 +58,10 @@ namespace Obrotro.Monitor.Repository
         /// Gets or sets info per delivery group for current failure type
         /// </summary>
         public IList<DesktopGroupBreakdown> DesktopGroupBreakdown { get; set; }
+    
+
+        public DateTime? Date { get; set; }
+
+        public IEnumerable<object> FailureCounts { get; set; }
     }
 }

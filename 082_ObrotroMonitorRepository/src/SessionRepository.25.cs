@@ -30,6 +30,10 @@ namespace Obrotro.Monitor.Repository
             public double? ProfileLoad;
             public double? LogonScripts;
             public double? VmStart;
+            public DateTime Minute;
+            public double Duration;
+            public int LogOns;
+            public int LogOnCount;
         }
 
         public int GetDesktopProbeResultsCount(DateTime startDate, DateTime? endDate, ProbeStageName probeStageIdFilter, string desktopIdFilter, int? endpointIdFilter)

@@ -1,3 +1,5 @@
+using Obrotro.Fma.Sdk.Utilities.Logging;
+using Obrotro.Monitor.Common;
 using Obrotro.Monitor.Model;
 using Obrotro.Monitor.Model.Enums;
 using System;
@@ -26,7 +28,7 @@ namespace Obrotro.Monitor.Repository
         /// <returns>List of count grouped by minutes</returns>
         public List<TrendItem> GetSessionConcurrentCountInMinutes(TrendArgument argument)
         {
-            Logger.Info($"Querying concurrent session count in minutes between {argument.DateFrom} and {argument.DateTo}");
+            StaticLogHelper<ApiLogSourceFactory>.TraceMsg($"Querying concurrent session count in minutes between {argument.DateFrom} and {argument.DateTo}");
 
             // The window excludes DateFrom and includes DateTo, so a row stamped exactly at
             // DateFrom belongs to the previous period.

@@ -135,7 +135,7 @@ namespace Obrotro.Monitor.Repository
                              select
                                  new TrendItem
                                      {
-                                         Date = durationGrouping.Key,
+                                         Date = durationGrouping.Key.Value,
                                          Value = (durationGrouping.Sum(u => (double?)u.Duration) / durationGrouping.Sum(u => (double?)u.LogOns))
                                      };
 
@@ -150,7 +150,7 @@ namespace Obrotro.Monitor.Repository
                              select
                                  new TrendItem
                                      {
-                                         Date = durationGrouping.Key,
+                                         Date = durationGrouping.Key.Value,
                                          Value = (durationGrouping.Sum(u => (double?)u.Duration) / durationGrouping.Sum(u => (double?)u.LogOns))
                                      };
 
@@ -179,7 +179,7 @@ namespace Obrotro.Monitor.Repository
                              select
                                  new TrendItem
                                      {
-                                         Date = countGrouping.Key,
+                                         Date = countGrouping.Key.Value,
                                          Value = (countGrouping.Sum(u => (double?)u.LogOns))
                                      };
 
@@ -192,7 +192,7 @@ namespace Obrotro.Monitor.Repository
                     select
                         new TrendItem
                         {
-                            Date = countGrouping.Key,
+                            Date = countGrouping.Key.Value,
                             Value = (countGrouping.Sum(u => (double?)u.LogOns))
                         };
 
@@ -293,7 +293,7 @@ namespace Obrotro.Monitor.Repository
                                 group fl by (DbFunctions.CreateDateTime(fl.EndTime.Value.Year, fl.EndTime.Value.Month, fl.EndTime.Value.Day, 0, 0, 0))
                                     into failureCountGroup
                                     select
-                                        new TrendItem { Date = failureCountGroup.Key,
+                                        new TrendItem { Date = failureCountGroup.Key.Value,
                                                         Value = (failureCountGroup.Sum(x => (double?)x.Count))
                                                       };
             }
@@ -306,7 +306,7 @@ namespace Obrotro.Monitor.Repository
                                     select
                                         new TrendItem
                                             {
-                                                Date = failureCountGroup.Key,
+                                                Date = failureCountGroup.Key.Value,
                                                 Value = (failureCountGroup.Sum(x => (double?)x.Count))
                                             };
             }
@@ -424,48 +424,48 @@ namespace Obrotro.Monitor.Repository
                                                                         {
                                                                             // The first step carries the overall average
                                                                             // duration for the bucket, not a separate stage.
-                                                                            LogOnStep = LogOnStep.EndUserDeviceToObrotro,
+                                                                            LogOnStep = (int)LogOnStep.EndUserDeviceToObrotro,
                                                                             Duration = lt.Duration
                                                                         },
 
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.BrokerageInfrastructure,
+                                                                            LogOnStep = (int)LogOnStep.BrokerageInfrastructure,
                                                                             Duration = sg == null ? null : sg.Brokering
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.WindowsBoot,
+                                                                            LogOnStep = (int)LogOnStep.WindowsBoot,
                                                                             Duration = sg == null ? null : sg.VmStart
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.HdxConnection,
+                                                                            LogOnStep = (int)LogOnStep.HdxConnection,
                                                                             Duration = sg == null ? null : sg.Hdx
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.AuthenticationInteraction,
+                                                                            LogOnStep = (int)LogOnStep.AuthenticationInteraction,
                                                                             Duration = sg == null ? null : sg.Authentication
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.GroupPolicyApplication,
+                                                                            LogOnStep = (int)LogOnStep.GroupPolicyApplication,
                                                                             Duration = sg == null ? null : sg.Gpo
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.LogonScripts,
+                                                                            LogOnStep = (int)LogOnStep.LogonScripts,
                                                                             Duration = sg == null ? null : sg.LogonScripts
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.WindowsProfile,
+                                                                            LogOnStep = (int)LogOnStep.WindowsProfile,
                                                                             Duration = sg == null ? null : sg.ProfileLoad
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.Interactive,
+                                                                            LogOnStep = (int)LogOnStep.Interactive,
                                                                             Duration = sg == null ? null : sg.Interactive
                                                                         },
                                                                    }
@@ -521,48 +521,48 @@ namespace Obrotro.Monitor.Repository
                                                                    {
                                                                     new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.EndUserDeviceToObrotro,
+                                                                            LogOnStep = (int)LogOnStep.EndUserDeviceToObrotro,
                                                                             Duration = lt.Duration
                                                                         },
 
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.BrokerageInfrastructure,
+                                                                            LogOnStep = (int)LogOnStep.BrokerageInfrastructure,
                                                                             Duration = sg == null ? null : sg.Brokering
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.WindowsBoot,
+                                                                            LogOnStep = (int)LogOnStep.WindowsBoot,
                                                                             Duration = sg == null ? null : sg.VmStart
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.HdxConnection,
+                                                                            LogOnStep = (int)LogOnStep.HdxConnection,
                                                                             Duration = sg == null ? null : sg.Hdx
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.AuthenticationInteraction,
+                                                                            LogOnStep = (int)LogOnStep.AuthenticationInteraction,
                                                                             Duration = sg == null ? null : sg.Authentication
                                                                         },
                                                                          new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.GroupPolicyApplication,
+                                                                            LogOnStep = (int)LogOnStep.GroupPolicyApplication,
                                                                             Duration = sg == null ? null : sg.Gpo
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.LogonScripts,
+                                                                            LogOnStep = (int)LogOnStep.LogonScripts,
                                                                             Duration = sg == null ? null : sg.LogonScripts
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.WindowsProfile,
+                                                                            LogOnStep = (int)LogOnStep.WindowsProfile,
                                                                             Duration = sg == null ? null : sg.ProfileLoad
                                                                         },
                                                                         new LogOnStepItem()
                                                                         {
-                                                                            LogOnStep = LogOnStep.Interactive,
+                                                                            LogOnStep = (int)LogOnStep.Interactive,
                                                                             Duration = sg == null ? null : sg.Interactive
                                                                         },
                                                                    }
@@ -712,15 +712,15 @@ namespace Obrotro.Monitor.Repository
                                                                        Value = hwf.TotalLogOnCount,
                                                                        Breakdown = new ObservableCollection<LogOnStepItem>()
                                                                          {
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.EndUserDeviceToObrotro, Duration = hwf.TotalDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.BrokerageInfrastructure, Duration = hwf.BrokeringDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.WindowsBoot, Duration = hwf.VMStartDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.HdxConnection, Duration = hwf.HdxDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.AuthenticationInteraction, Duration = hwf.AuthenticationDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.GroupPolicyApplication, Duration = hwf.GpoDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.LogonScripts, Duration = hwf.LogOnScriptsDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.WindowsProfile, Duration = hwf.ProfileLoadDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.Interactive, Duration = hwf.InteractiveDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.EndUserDeviceToObrotro, Duration = hwf.TotalDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.BrokerageInfrastructure, Duration = hwf.BrokeringDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.WindowsBoot, Duration = hwf.VMStartDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.HdxConnection, Duration = hwf.HdxDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.AuthenticationInteraction, Duration = hwf.AuthenticationDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.GroupPolicyApplication, Duration = hwf.GpoDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.LogonScripts, Duration = hwf.LogOnScriptsDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.WindowsProfile, Duration = hwf.ProfileLoadDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.Interactive, Duration = hwf.InteractiveDuration },
                                                                          }
                                                                    });
 
@@ -771,15 +771,15 @@ namespace Obrotro.Monitor.Repository
                 Value = dgs == null ? (double?)null : dgs.TotalLogOnCount,
                 Breakdown = new ObservableCollection<LogOnStepItem>()
                                                                          {
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.EndUserDeviceToObrotro, Duration = dgs == null ? (double?)null : dgs.TotalDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.BrokerageInfrastructure, Duration = dgs == null ? 0 : dgs.BrokeringDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.WindowsBoot, Duration = dgs == null ? 0 : dgs.VMStartDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.HdxConnection, Duration = dgs == null ? 0 : dgs.HdxDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.AuthenticationInteraction, Duration = dgs == null ? 0 : dgs.AuthenticationDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.GroupPolicyApplication, Duration = dgs == null ? 0 : dgs.GpoDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.LogonScripts, Duration = dgs == null ? 0 : dgs.LogOnScriptsDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.WindowsProfile, Duration = dgs == null ? 0 : dgs.ProfileLoadDuration },
-                                                                             new LogOnStepItem() { LogOnStep = LogOnStep.Interactive, Duration = dgs == null ? 0 : dgs.InteractiveDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.EndUserDeviceToObrotro, Duration = dgs == null ? (double?)null : dgs.TotalDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.BrokerageInfrastructure, Duration = dgs == null ? 0 : dgs.BrokeringDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.WindowsBoot, Duration = dgs == null ? 0 : dgs.VMStartDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.HdxConnection, Duration = dgs == null ? 0 : dgs.HdxDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.AuthenticationInteraction, Duration = dgs == null ? 0 : dgs.AuthenticationDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.GroupPolicyApplication, Duration = dgs == null ? 0 : dgs.GpoDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.LogonScripts, Duration = dgs == null ? 0 : dgs.LogOnScriptsDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.WindowsProfile, Duration = dgs == null ? 0 : dgs.ProfileLoadDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.Interactive, Duration = dgs == null ? 0 : dgs.InteractiveDuration },
                                                                          }
             });
 

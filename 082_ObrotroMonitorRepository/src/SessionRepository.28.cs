@@ -8,6 +8,8 @@ namespace Obrotro.Monitor.Repository
     using System.Linq;
     using Obrotro.Monitor.Common;
     using Obrotro.Monitor.Model.Enums;
+    using Obrotro.Monitor.Model.Exceptions;
+    using Obrotro.Monitor.Repository.Properties;
     using Obrotro.Fma.Monitor.BrokerCodes;
 
     /// <summary>
@@ -991,7 +993,7 @@ namespace Obrotro.Monitor.Repository
                                 IsRemotePC = grp.Key.IsRemotePcGroup,
                                 Name = grp.Key.Name,
                                 Id = grp.Key.DesktopGroupId,
-                                DeliveryType = (DesktopGroupDeliveryType)grp.Key.DeliveryType,
+                                DeliveryType = (int)grp.Key.DeliveryType,
                                 IsEnrollmentRequired = grp.Key.IsEnrollmentRequired,
                                 UserFilterEnabled = grp.Key.UserFilterEnabled
                             } as DesktopGroupDataTransfer),
@@ -1015,7 +1017,7 @@ namespace Obrotro.Monitor.Repository
                                 IsRemotePC = grp.Key.IsRemotePcGroup,
                                 Name = grp.Key.Name,
                                 Id = grp.Key.DesktopGroupId,
-                                DeliveryType = (DesktopGroupDeliveryType)grp.Key.DeliveryType,
+                                DeliveryType = (int)grp.Key.DeliveryType,
                                 IsEnrollmentRequired = grp.Key.IsEnrollmentRequired,
                                 UserFilterEnabled = grp.Key.UserFilterEnabled
                             },

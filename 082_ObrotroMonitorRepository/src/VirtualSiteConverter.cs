@@ -406,6 +406,18 @@ namespace Obrotro.Monitor.Repository
             get;
             set;
         }
+
+        public int DeliveryType { get; set; }
+
+        public bool IsRemotePC { get; set; }
+
+        public bool IsEnrollmentRequired { get; set; }
+
+        public bool UserFilterEnabled { get; set; }
+
+        public bool DataCollectionEnabled { get; set; }
+
+        public bool MetadataCollectionEnabled { get; set; }
     }
 
     /// <summary>

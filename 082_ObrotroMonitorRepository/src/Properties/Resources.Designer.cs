@@ -164,5 +164,24 @@ namespace Obrotro.Monitor.Repository.Properties {
                 return ResourceManager.GetString("TriggeredEmailSubjectTemplate", resourceCulture);
             }
         }
+    
+        
+        internal static string All {
+            get {
+                return ResourceManager.GetString("All", resourceCulture);
+            }
+        }
+        
+        internal static string InternalSearchErrorMessage {
+            get {
+                return ResourceManager.GetString("InternalSearchErrorMessage", resourceCulture);
+            }
+        }
+        
+        internal static string NoDeliveryGroup {
+            get {
+                return ResourceManager.GetString("NoDeliveryGroup", resourceCulture);
+            }
+        }
     }
 }

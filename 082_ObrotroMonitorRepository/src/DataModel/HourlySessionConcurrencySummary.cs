@@ -1,0 +1,18 @@
+using System;
+
+namespace Obrotro.Monitor.Repository.DataModel
+{
+    /// <summary>
+    /// The peak concurrent sessions of a delivery type in one hour.
+    /// </summary>
+    public class HourlySessionConcurrencySummary
+    {
+        public long Id { get; set; }
+
+        public DateTime SummaryDate { get; set; }
+
+        public string DeliveryType { get; set; }
+
+        public int PeakConcurrentSessions { get; set; }
+    }
+}
