@@ -84,6 +84,7 @@ namespace Obrotro.Monitor.Repository.DataModel
         {
             modelBuilder.HasDefaultSchema("MonitorData");
             modelBuilder.Entity<SessionJobMapView>().HasKey(v => new { v.SessionKey, v.JobId });
+            modelBuilder.Entity<Session>().HasOptional(s => s.LogOn).WithRequired(l => l.Session);
         }
     }
 }
