@@ -1,5 +1,3 @@
-using System;
-
 namespace Obrotro.Monitor.Repository.DataModel
 {
     /// <summary>

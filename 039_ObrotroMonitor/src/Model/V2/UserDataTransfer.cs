@@ -1,5 +1,3 @@
-using System;
-
 namespace Obrotro.Monitor.Model.V2
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using Obrotro.Monitor.Model.V1;
 
 namespace Obrotro.Monitor.Repository.Entity.V1
