@@ -121,9 +121,8 @@ namespace Obrotro.Monitor.Repository
                         });
 
                 // The raw branch passes queryEndDate as the timeline end, while the summary branch
-                // passes the caller's endDate. Both set _shouldCalculateAvg, so minute buckets are
-                // averaged again into each interval, and both hand over the task logs for
-                // SummarizeLoadIndex.
+                // passes the caller's endDate. Both pass true for nullForNoData, so intervals without
+                // data stay null, and both hand over the task logs for SummarizeLoadIndex.
                 return TrendHelper.GroupByTimeline(startDate, queryEndDate, intervalLength, trends.ToList(), true, DatabaseContext.TaskLogs, DataManagementTask.SummarizeLoadIndex, DatabaseContext.VirtualSiteContext);
             }
             else

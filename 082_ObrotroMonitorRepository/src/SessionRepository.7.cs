@@ -164,8 +164,8 @@ namespace Obrotro.Monitor.Repository
                                                                                             : (double?)null
                                                                                         });
 
-            // FillToPresent is true here but false for the count trend, so the two timelines can
-            // end at different points.
+            // nullForNoData is true here but false for the count trend, so an interval without
+            // logons has no duration here and a count of 0 there.
             return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, groupedTrendItems.ToList(), true, DatabaseContext.TaskLogs, DataManagementTask.SessionSummary, DatabaseContext.VirtualSiteContext);
         }
 
