@@ -1,10 +1,11 @@
 // Stand-in for the Broker service's admin query interface (IBrokerAdminQuery), a controller service that these
 // machines lack. It serves the operations the project calls over WSHttp without security, at the addresses given
 // to it: objects of its data file by type ("Get" + element name), filtered by the Broker's filter text (terms
-// "Name -eq|-ne|-gt|-lt value" joined by -and/-or, left to right), sorted, paged, cut to the asked properties
-// (whole numbers typed as int); the delivery groups and catalogs that the given user SIDs see (an object with no
-// VisibleTo is seen by all); and machine commands, which reach only the machines of its data file and come back
-// as they were sent.
+// "Name -eq|-ne|-gt|-lt value" joined by -and/-or, left to right), sorted, paged, with each asked property (null
+// where the object has none; attributes typed as int, bool, Guid or UTC time when they read as one, else text; a
+// property given as child elements is a list); the delivery groups and catalogs that the given user SIDs see (an
+// object with no VisibleTo is seen by all, and a query with no user SIDs, the service's own, sees all); and machine
+// commands, which reach only the machines of its data file and come back as they were sent.
 namespace Obrotro.Stubs.Broker
 {
     using System;
@@ -59,8 +60,8 @@ namespace Obrotro.Stubs.Broker
             return new BrokerObjects
             {
                 Objects = objects.Skip(skip).Take(maximumResultCount)
-                    .Select(o => o.Attributes().Where(a => a.Name != "VisibleTo" && (propertyList == null || propertyList.Contains(a.Name.LocalName)))
-                                  .ToDictionary(a => a.Name.LocalName, a => Typed(a.Value)))
+                    .Select(o => (propertyList ?? o.Attributes().Select(a => a.Name.LocalName).Where(n => n != "VisibleTo").ToArray())
+                                  .Distinct().ToDictionary(name => name, name => Property(o, name)))
                     .ToArray(),
                 TotalAvailableResultCount = returnTotalAvailableResultCount ? objects.Count : 0,
             };
@@ -129,13 +130,43 @@ namespace Obrotro.Stubs.Broker
         private static bool Visible(XElement o, string[] userSid)
         {
             string visibleTo = (string)o.Attribute("VisibleTo");
-            return visibleTo == null || (userSid != null && visibleTo.Split(',').Intersect(userSid, StringComparer.OrdinalIgnoreCase).Any());
+            return visibleTo == null || userSid == null || visibleTo.Split(',').Intersect(userSid, StringComparer.OrdinalIgnoreCase).Any();
         }
 
         private static string Value(XElement o, string name) => (string)o.Attribute(name);
 
-        /// <summary>A property's value as the Broker types it: whole numbers as int, the rest as text.</summary>
-        private static object Typed(string text) => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? (object)n : text;
+        /// <summary>A property of the object: its attribute, or the list of its child elements of that name, or null.</summary>
+        private static object Property(XElement o, string name)
+        {
+            string[] items = o.Elements(name).Select(e => e.Value).ToArray();
+            if (items.Length == 0)
+            {
+                return Value(o, name) is string text ? Typed(text) : null;
+            }
+
+            return items.All(i => Typed(i) is Guid) ? (object)items.Select(Guid.Parse).ToArray() : items;
+        }
+
+        /// <summary>A value as the Broker types it: whole numbers as int, true/false as bool, GUIDs, UTC times, the rest as text.</summary>
+        private static object Typed(string text)
+        {
+            if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n))
+            {
+                return n;
+            }
+
+            if (bool.TryParse(text, out bool b))
+            {
+                return b;
+            }
+
+            if (Guid.TryParseExact(text, "D", out Guid g))
+            {
+                return g;
+            }
+
+            return DateTime.TryParseExact(text, "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out DateTime t) ? t : (object)text;
+        }
 
         private static double? Number(string text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double n) ? n : (double?)null;
 

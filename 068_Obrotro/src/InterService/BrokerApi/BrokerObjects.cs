@@ -8,6 +8,7 @@ namespace Obrotro.InterService.BrokerApi
     [DebuggerStepThroughAttribute()]
     [GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
     [DataContractAttribute(Name="BrokerObjects", Namespace="http://schemas.datacontract.org/2004/07/Obrotro.Broker.Admin")]
+    [KnownType(typeof(string[])), KnownType(typeof(System.Guid[]))] // Mono's WCF reads a reply's object values with these only, not the contract's ServiceKnownTypes: the two that the polls' lists carry
     public class BrokerObjects : object, System.Runtime.Serialization.IExtensibleDataObject
     {
         
