@@ -37,6 +37,8 @@ namespace Obrotro.MetaInstaller
                 // on key clashes.
                 this.Resources.MergedDictionaries.Add(Application.LoadComponent(dictionaryLocation) as ResourceDictionary);
                 this.Resources.MergedDictionaries.Add(Application.LoadComponent(baseResourceDictionaryLocation) as ResourceDictionary);
+                // The [DataTemplated] views of the pages' assembly (the dialogs among them) become their view models' templates.
+                Obrotro.Console.CommonControls.AutoDataTemplateResourceDictionary.LoadAutoDataTemplates(System.Reflection.Assembly.Load("UI"));
                 MetaInstallerWindow = new MainWindow { DataContext = this.viewModel, Title = MetaInstallerApplication.ApplicationNameWithVersion };
                 
                 // The splash screen is hidden both on Loaded and whenever the window becomes
