@@ -10,11 +10,8 @@ namespace Obrotro.Monitor.Registry
         {
             try
             {
-                // The base key is left open, as in RegistryWatcher.
-                using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view).OpenSubKey(path, false))
-                {
-                    return key != null;
-                }
+                // The keys are left open, as in RegistryWatcher.
+                return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view).OpenSubKey(path, false) != null;
             }
             catch (System.Security.SecurityException)
             {

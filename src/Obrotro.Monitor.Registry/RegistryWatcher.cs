@@ -60,10 +60,8 @@ namespace Obrotro.Monitor.Registry
         /// <summary>True when the key exists and holds a value or a subkey.</summary>
         public bool KeyHasContents()
         {
-            using (var key = Open())
-            {
-                return key != null && (key.ValueCount > 0 || key.SubKeyCount > 0);
-            }
+            var key = Open();
+            return key != null && (key.ValueCount > 0 || key.SubKeyCount > 0);
         }
 
         public void Dispose()
@@ -81,7 +79,7 @@ namespace Obrotro.Monitor.Registry
                     return;
                 }
 
-                reading = Read();
+                reading = Read() ?? _lastReading;
                 if (reading == _lastReading)
                 {
                     return;
@@ -94,27 +92,26 @@ namespace Obrotro.Monitor.Registry
         }
 
         /// <summary>
-        /// The base key is left open: Mono closes every open handle of a key when one of them is closed, and the
-        /// base key's handles are shared with the rest of the process.
+        /// The keys that the watcher opens are left open: Mono closes every open handle of a key when one of them is
+        /// closed, and the keys' handles are shared with the rest of the process (the hotfix reads among them).
         /// </summary>
         private RegistryKey Open()
         {
             return RegistryKey.OpenBaseKey(_hive, _view).OpenSubKey(_path, false);
         }
 
+        /// <summary>The reading of the key, or null where it fails (another part of the process closed a key under it).</summary>
         private string Read()
         {
             var text = new StringBuilder();
             try
             {
-                using (var key = Open())
-                {
-                    Append(key, text);
-                }
+                Append(Open(), text);
             }
             catch (Exception e)
             {
                 _log?.TraceErr("Reading {0} failed: {1}", _path, e.Message);
+                return null;
             }
 
             return text.ToString();
@@ -136,11 +133,7 @@ namespace Obrotro.Monitor.Registry
             foreach (var name in key.GetSubKeyNames())
             {
                 text.Append('[').Append(name);
-                using (var sub = key.OpenSubKey(name, false))
-                {
-                    Append(sub, text);
-                }
-
+                Append(key.OpenSubKey(name, false), text);
                 text.Append(']');
             }
         }

@@ -62,6 +62,8 @@ namespace Obrotro.Tests.Part048
                 {
                     Registry.LocalMachine.DeleteSubKeyTree(root + "\\" + fix[0], false);
                 }
+
+                Accessors.PolicyValues.Prune(root);
             }
         }
     
@@ -98,6 +100,7 @@ namespace Obrotro.Tests.Part048
             {
                 Registry.LocalMachine.DeleteSubKeyTree(first, false);
                 Registry.LocalMachine.DeleteSubKeyTree(second, false);
+                Accessors.PolicyValues.Prune(root);
             }
         }
     

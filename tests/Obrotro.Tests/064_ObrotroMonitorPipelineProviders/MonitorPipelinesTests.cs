@@ -63,6 +63,7 @@ namespace Obrotro.Tests.Part064
             {
                 Registry.LocalMachine.DeleteSubKeyTree(Hotfixes + "{5C2E4A1B-7D3F-4B6E-9A2C-3E1F5D7B9C64}", false);
                 Registry.LocalMachine.DeleteSubKeyTree(Hotfixes + "{6D3F5B2C-8E4A-4C7F-8B3D-4F2A6E8C0D75}", false);
+                Accessors.PolicyValues.Prune(Hotfixes.TrimEnd('\\'));
             }
 
             // Both broker records of version 1 become BrokerEventData, go through AsyncDataQueue and are processed by
