@@ -22,7 +22,7 @@ namespace Obrotro.Tests.Part082
     /// The cloud upload: 082's event sender queues broker event data for the event hub, and the queue sends it
     /// through the cloud analytics stand-in to a listener on 127.0.0.1 (appSettings CasEventHubAddress).
     /// </summary>
-    [Collection("EventLog")] // it creates and unloads a domain
+    [Collection("EventLog")] // it creates a domain
     public class CloudUploadTests
     {
         [Fact]
@@ -58,6 +58,8 @@ namespace Obrotro.Tests.Part082
                 }) { IsBackground = true };
                 serving.Start();
 
+                // The domain is left loaded, as the pipelines test's: under Mono its unload waits for ever on the thread pool
+                // work of the queue that runs in it, or a later domain crashes.
                 var domain = AppDomain.CreateDomain("cloud082", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
                 try
                 {
@@ -79,7 +81,6 @@ namespace Obrotro.Tests.Part082
                 }
                 finally
                 {
-                    AppDomain.Unload(domain);
                     listener.Stop();
                 }
             }
