@@ -7,6 +7,7 @@ namespace Obrotro.Fma.Sdk.InterServiceManager
   using System.Net;
   using System.ServiceModel;
   using System.ServiceModel.Channels;
+  using System.Transactions;
 
   using Obrotro.Fma.Sdk.InterServiceManager.Types;
 
@@ -85,7 +86,11 @@ namespace Obrotro.Fma.Sdk.InterServiceManager
 
     public TResult CallAndRetry<TResult>(Func<T, TResult> operation, IEnumerable<MessageHeader> headersToAdd)
     {
+      // Mono opens the factory of a WSHttp or NetTcp binding inside a transaction scope that it never ends, which
+      // would stay this thread's ambient transaction: the caller's is put back.
+      Transaction ambient = Transaction.Current;
       T proxy = this.channelFactory.CreateChannel();
+      Transaction.Current = ambient;
       var channel = (IClientChannel)proxy;
       try
       {

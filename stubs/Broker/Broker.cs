@@ -14,6 +14,7 @@ namespace Obrotro.Stubs.Broker
     using System.Linq;
     using System.ServiceModel;
     using System.Text.RegularExpressions;
+    using System.Transactions;
     using System.Xml.Linq;
 
     using Obrotro.InterService.BrokerApi;
@@ -36,7 +37,11 @@ namespace Obrotro.Stubs.Broker
             {
                 var host = new ServiceHost(this);
                 host.AddServiceEndpoint(typeof(IBrokerAdminQuery), new WSHttpBinding(SecurityMode.None), address);
+                // Mono opens a WSHttp listener inside a transaction scope that it never ends: the thread's ambient
+                // transaction is put back.
+                Transaction ambient = Transaction.Current;
                 host.Open();
+                Transaction.Current = ambient;
                 this.hosts.Add(host);
             }
 

@@ -10,6 +10,7 @@ namespace Obrotro.Stubs.ConfigurationService
     using System.Collections.Generic;
     using System.Linq;
     using System.ServiceModel;
+    using System.Transactions;
     using System.Xml.Linq;
 
     using Obrotro.Fma.Sdk.InterServiceManager;
@@ -37,7 +38,11 @@ namespace Obrotro.Stubs.ConfigurationService
                 var host = new ServiceHost(this);
                 host.AddServiceEndpoint(typeof(IConfigurationServiceApi), new WSHttpBinding(SecurityMode.None), address);
                 host.AddServiceEndpoint(typeof(IFeatureChecksApi), new WSHttpBinding(SecurityMode.None), new Uri(new Uri(address), "FeatureChecks"));
+                // Mono opens a WSHttp listener inside a transaction scope that it never ends: the thread's ambient
+                // transaction is put back.
+                Transaction ambient = Transaction.Current;
                 host.Open();
+                Transaction.Current = ambient;
                 this.hosts.Add(host);
             }
 

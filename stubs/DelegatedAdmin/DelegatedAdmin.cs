@@ -10,6 +10,7 @@ namespace Obrotro.Stubs.DelegatedAdmin
     using System.Collections.Generic;
     using System.Linq;
     using System.ServiceModel;
+    using System.Transactions;
     using System.Xml.Linq;
 
     using Obrotro.InterService.DelegatedAdminApi.V1;
@@ -42,7 +43,11 @@ namespace Obrotro.Stubs.DelegatedAdmin
                     host.AddServiceEndpoint(contracts[version - 1], new WSHttpBinding(SecurityMode.None), address + "/V" + version);
                 }
 
+                // Mono opens a WSHttp listener inside a transaction scope that it never ends: the thread's ambient
+                // transaction is put back.
+                Transaction ambient = Transaction.Current;
                 host.Open();
+                Transaction.Current = ambient;
                 this.hosts.Add(host);
             }
 

@@ -6,6 +6,7 @@ namespace Obrotro.Tests.Part044
     using System.Net;
     using System.Net.Sockets;
     using System.Threading;
+    using System.Transactions;
     using Obrotro.Fma.Sdk.InterServiceManager;
     using Obrotro.Fma.Sdk.InterServiceManager.ServiceDiscovery;
     using Obrotro.Fma.Sdk.InterServiceManager.Types;
@@ -126,6 +127,9 @@ namespace Obrotro.Tests.Part044
 
                 Assert.Equal(2, client.CallAndRetry(c => c.GetRegisteredServiceConnections(null, "Config", null, null, 2)).Length);
                 Assert.Equal(before + 1, this.fixture.DeadCalls);
+
+                // The calls leave no ambient transaction on the caller's thread for a later TransactionScope to join.
+                Assert.Null(Transaction.Current);
             }
         }
     }
