@@ -219,7 +219,7 @@ namespace Obrotro.DeliveryAgentTests
 
         /// <summary>
         /// Tries each resolved address in order and returns the first socket that connects. A
-        /// failed Connect throws, so later addresses are not tried after a failure.
+        /// failed Connect moves on to the next address; if none connects, the last error is thrown.
         /// </summary>
         private static Socket ConnectSocket(string server, int port)
         {
@@ -228,14 +228,25 @@ namespace Obrotro.DeliveryAgentTests
             // determine as to which IP Address is of which version, the test fails.
             // The this change makes code to be agnostic to DNS & IP Address Settings       
             IPHostEntry hostEntry = Dns.GetHostEntry(server);
+            SocketException lastError = null;
             foreach (IPAddress address in hostEntry.AddressList)
             {
                 IPEndPoint ipe = new IPEndPoint(address, port);
                 Socket tempSocket =
                     new Socket(ipe.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                tempSocket.Connect(ipe);
+                try
+                {
+                    tempSocket.Connect(ipe);
+                }
+                catch (SocketException e)
+                {
+                    lastError = e;
+                    tempSocket.Close();
+                    continue;
+                }
                 if (tempSocket.Connected) { return tempSocket; }
             }
+            if (lastError != null) { throw lastError; }
             return null;
         }
 
