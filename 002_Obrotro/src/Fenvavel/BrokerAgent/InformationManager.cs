@@ -62,7 +62,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
         private const int DefaultHaAvailabilityPeriod = 30; //days
 
-        private const int DefaultHaListeningPeriod = 86400000;
+        private const int DefaultHaListeningPeriod = 24 * 60 * 60; //seconds, one day
 
         /// <summary>
         /// The value is in minutes, because CommandQueueCleanupTimePeriod uses
@@ -2042,10 +2042,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
             get
             {
                 Guid instanceIdGuid;
-                // This parses the cached m_VdaInstanceId field, not the VdaInstanceId property. It
-                // only produces a SID after VdaInstanceId has been read at least once. Until then
-                // it returns the last value computed, which is null at first.
-                if (Guid.TryParse(m_VdaInstanceId, out instanceIdGuid))
+                // This parses the VdaInstanceId property, which reads the registry if the id is
+                // not yet cached. If no valid id is found it returns the last value computed,
+                // which is null at first.
+                if (Guid.TryParse(VdaInstanceId, out instanceIdGuid))
                 {
                     m_VirtualSid = BrokerAgentUtilities.ComputerAccountVirtualSid.ToSid(instanceIdGuid);
                 }
