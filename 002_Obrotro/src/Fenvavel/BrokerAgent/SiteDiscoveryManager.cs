@@ -563,8 +563,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
             // FindFarmByGuid throws, the new provider is kept.
             try
             {
+                var newProvider = ADSupport.CreateProvider();
                 originalProvider = provider;
-                provider = ADSupport.CreateProvider();
+                provider = newProvider;
                 provider.FindFarmByGuid(farmBaseOu);
             }
             catch
