@@ -423,9 +423,15 @@ namespace Obrotro.Fma.Sdk.ServiceCore
         /// <returns>Machine UUID as a <see cref="Guid "/>.</returns>
         private Guid GetUuidOfLocalComputer()
         {
-            // FindThisComputerDn may return null, in which case FindObjectGuid throws
-            // ArgumentNullException.
-            return this.FindObjectGuid(FindThisComputerDn());
+            // FindThisComputerDn may return null or empty when this computer has no directory
+            // object, in which case Guid.Empty is returned.
+            string dn = FindThisComputerDn();
+            if (string.IsNullOrEmpty(dn))
+            {
+                return Guid.Empty;
+            }
+
+            return this.FindObjectGuid(dn);
         }
 
         /// <summary>
@@ -445,10 +451,14 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                 }
 
                 // BindToObject returns null when all three bind paths fail; the using statement
-                // accepts that, but RefreshCache would then throw NullReferenceException, which
-                // the COM catch does not handle.
+                // accepts that, and an empty guid is returned then.
                 using (DirectoryEntry entry = this.BindToObject(objectDn))
                 {
+                    if (entry == null)
+                    {
+                        return Guid.Empty;
+                    }
+
                     try
                     {
                         // RefreshCache loads the properties from the server, so a missing object
@@ -483,6 +493,11 @@ namespace Obrotro.Fma.Sdk.ServiceCore
 
                 using (DirectoryEntry entry = this.BindToObject(objectDn))
                 {
+                    if (entry == null)
+                    {
+                        return null;
+                    }
+
                     try
                     {
                         entry.RefreshCache();
@@ -512,6 +527,11 @@ namespace Obrotro.Fma.Sdk.ServiceCore
 
                 using (DirectoryEntry entry = this.BindToObject(objectDn))
                 {
+                    if (entry == null)
+                    {
+                        return null;
+                    }
+
                     try
                     {
                         entry.RefreshCache();
