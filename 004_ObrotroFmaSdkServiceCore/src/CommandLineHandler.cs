@@ -739,8 +739,9 @@ namespace Obrotro.Fma.Sdk.ServiceCore
             urls.ForEach(x => log.TraceMsg("{0}", x.IsSsl ? x.SslUrl : x.Url));
 
             // With no URLs, no HttpApi is opened and nothing is removed.
-            if (urls.Count > 0)
+            while (urls.Count > 0)
             {
+                var pending = urls;
                 var root = new List<ComponentUrl> { urls[0] };
                 urls.RemoveAt(0);
 
@@ -753,7 +754,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                     // it.
                     var probe = candidate.IsSsl ? candidate.SslUrl : candidate.Url + "/";
                     // Reassigning the list drops every URL that does not extend the chain. Those
-                    // URLs get no removal call in this run.
+                    // URLs are removed with a later chain.
                     urls = urls.Where(x => (x.IsSsl ? x.SslUrl : x.Url).StartsWith(probe, StringComparison.OrdinalIgnoreCase)).ToList();
                     if (urls.Count == 0)
                     {
@@ -774,6 +775,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                 {
                     Console.Error.WriteLine(Resources.RemoveUrlsFailed(e.Message));
                 }
+
+                urls = pending.Where(x => !root.Contains(x)).ToList();
             }
         }
 
