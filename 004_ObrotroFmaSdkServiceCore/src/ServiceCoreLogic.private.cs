@@ -269,16 +269,18 @@ namespace Obrotro.Fma.Sdk.ServiceCore
 
                         if (directLookups.ContainsKey(domainName))
                         {
-                            directLookups[domainName].ForEach((x) => { helper.Setter(x, helper.Selector(x), helper.Selector(x), Guid.Empty); });
-                            notFound.AddRange(directLookups[domainName]);
+                            var pendingDirect = directLookups[domainName].Where(x => !success.Contains(x) && !notFound.Contains(x)).ToList();
+                            pendingDirect.ForEach((x) => { helper.Setter(x, helper.Selector(x), helper.Selector(x), Guid.Empty); });
+                            notFound.AddRange(pendingDirect);
                         }
 
                         if (hintLookups.ContainsKey(domainName))
                         {
                             foreach (var host in hintLookups[domainName].Keys)
                             {
-                                hintLookups[domainName][host].ForEach((x) => { helper.Setter(x, helper.Selector(x), helper.Selector(x), Guid.Empty); });
-                                notFound.AddRange(hintLookups[domainName][host]);
+                                var pendingHint = hintLookups[domainName][host].Where(x => !success.Contains(x) && !notFound.Contains(x)).ToList();
+                                pendingHint.ForEach((x) => { helper.Setter(x, helper.Selector(x), helper.Selector(x), Guid.Empty); });
+                                notFound.AddRange(pendingHint);
                             }
                         }
 
