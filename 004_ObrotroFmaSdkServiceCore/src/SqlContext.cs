@@ -254,7 +254,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                 try
                 {
                     // ensure that the retry timer is not running
-                    retryConnectTimer = null;
+                    ClearRetryConnectTimer();
                     syncPoint = 0;
 
                     // initialize the data access layer to start connecting to the back-end database
