@@ -45,7 +45,7 @@ namespace Obrotro.UPM.Wmi
 
             // Only a failure of the final attempt is thrown. With maxAttempted 0, one failed call
             // throws.
-            if ((!wasFixed) && exceptions.Count > 0)
+            if (exceptions.Count > 0)
                 throw exceptions[0];
 
             return wasFixed;
