@@ -155,13 +155,13 @@ namespace Obrotro.Networking.WebSocket.Core
                         }
                     } while (m_queue.TryDequeue(out workItem));
                 } finally {
-                    // A positive remainder means items arrived after the last dequeue, so the same
-                    // thread keeps draining.
+                    // A positive remainder means items arrived after the last dequeue, so the worker
+                    // is queued again to keep draining.
                     if (Interlocked.Add(ref this.m_queueCount, removed) > 0) {
                         // Odds are this means someone has just queued to the pool again, but there's a chance we're now empty but someone just decremented count to 0.
                         // If we requeue, then it'll just exit immediately.  We don't want to cause anyone to wait forever so an unneeded submit is the
                         // cost of guaranteeing once per-item queuing of worker thread.
-                        QueueWorker(null);
+                        ThreadPool.UnsafeQueueUserWorkItem(m_queueWorker, null);
                     }
                 }
             } else if (s_refCount > 0) {
@@ -180,6 +180,10 @@ namespace Obrotro.Networking.WebSocket.Core
             lock (s_lock) {
                 // The shared instance is cleared when the last reference is released; the next
                 // GetInstance then creates a new one.
+                if (this != s_instance) {
+                    return;
+                }
+
                 if (--s_refCount == 0) {
                     s_instance = null;
                     Log.Core.TraceInformation(new TC(481, "Dispose", @"H:\work\cfdacfd537280cac\Library\Core\DispatchThreadPool.cs"), $"{nameof(StaticSerialDispatchThreadPool)}.Stop - [{{0}}, HashCode={{1}}]", this, GetHashCode());
