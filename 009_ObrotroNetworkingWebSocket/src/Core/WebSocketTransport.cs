@@ -144,7 +144,7 @@ namespace Obrotro.Networking.WebSocket.Core
                     {
                         success = false;
 
-                        if (this.m_receivePumpTask.Status >= TaskStatus.Running)
+                        if (!this.m_receivePumpTask.IsCompleted)
                         {
                             Task timeoutTask = StaticThreadPoolDeferredScheduler.Instance.Delay(timeoutTracker.TimeLeft);
 
@@ -160,6 +160,8 @@ namespace Obrotro.Networking.WebSocket.Core
                                 }
                             }
                         }
+
+                        success = this.m_receivePumpTask.IsCompleted;
                     }
                 }
             }
@@ -222,6 +224,9 @@ namespace Obrotro.Networking.WebSocket.Core
         /// <returns>Send task.</returns>
         private Task SendStreamSegmentsAsync(SegmentedStream sendStream, ArraySegment<byte>[] segments)
         {
+            IDispatchThreadPool sendQueueThreadPool = this.m_sendQueueThreadPool;
+            TaskScheduler sendScheduler = sendQueueThreadPool != null ? sendQueueThreadPool.TaskScheduler : TaskScheduler.Default;
+
             Task sendTask = this.m_webSocket.SendAsync(segments[0], sendStream.GetMessageType(), false, CancellationToken.None);
 
             int lastSegmentIndex = segments.Length - 1;
@@ -237,7 +242,7 @@ namespace Obrotro.Networking.WebSocket.Core
                     }, 
                     CancellationToken.None, 
                     TaskContinuationOptions.ExecuteSynchronously,
-                    this.m_sendQueueThreadPool.TaskScheduler).Unwrap();
+                    sendScheduler).Unwrap();
             }
 
             sendTask = sendTask.ContinueWith(
@@ -248,7 +253,7 @@ namespace Obrotro.Networking.WebSocket.Core
                     },
                     CancellationToken.None,
                     TaskContinuationOptions.ExecuteSynchronously,
-                    this.m_sendQueueThreadPool.TaskScheduler).Unwrap();
+                    sendScheduler).Unwrap();
 
             return sendTask;
         }
