@@ -181,6 +181,8 @@ namespace Obrotro.Networking.WebSocket.Datagram
                         throw (exceptions.Count == 1) ? exceptions[0] : new AggregateException(exceptions);
                     }
                 }
+            } else {
+                await base.InternalStopAsync(timeoutTracker.TimeLeft).ConfigureAwait(false);
             }
         }
     }
