@@ -2711,10 +2711,13 @@ namespace Obrotro.Networking.WebSocket.Hub
                   Interlocked.Exchange(ref m_connections, new RpcHubConnection[0]);
                }
 
-               m_sequencedTimer.DispatchAsync -= SequencedTimer_DispatchAsync;
+               if (m_sequencedTimer != null)
+               {
+                  m_sequencedTimer.DispatchAsync -= SequencedTimer_DispatchAsync;
+               }
                try
                {
-                  m_sequencedTimer.Dispose();
+                  m_sequencedTimer?.Dispose();
                }
                finally
                {
