@@ -446,7 +446,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 // is refused with 409 and the fixed description, and that refusal is how the peer
                 // knows its wakeup arrived. The timer is then scheduled at zero so this gateway's
                 // own client run connects back to that peer right away.
-                if (string.Compare(eventArgs.HostId, HostId, StringComparison.OrdinalIgnoreCase) < 0)
+                if (string.CompareOrdinal(eventArgs.HostId, HostId) < 0)
                 {
                     eventArgs.Reject(409, RpcGatewayServerAcceptConnectionRejectedDescription);
                     Log.Hub.TraceInformation(m_tcms, "RpcHubClient.OnServerAcceptConnectionAsync - Wakeup call received");
