@@ -148,6 +148,13 @@ namespace Obrotro.Networking.WebSocket.Hub
                 }
 
                 #region Start Server
+                RpcServer previousRpcServer = Interlocked.Exchange(ref m_rpcServer, null);
+
+                if (previousRpcServer != null)
+                {
+                    previousRpcServer.Dispose();
+                }
+
                 m_rpcServer = CreateInternalRpcServer();
                 m_rpcServer.SendTimeout =
                     m_options.SendTimeout;
