@@ -46,7 +46,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
             public void SetConnection(IDatagramHandler connection)
             {
-                m_connectionTcs.SetResult(connection);
+                m_connectionTcs.TrySetResult(connection);
             }
 
             bool IDatagramHandler.IsClient
@@ -79,8 +79,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 {
                     // Blocks the receiving thread until SetConnection runs. A datagram that
                     // arrives right after the accept packet therefore waits for the RpcConnection
-                    // to exist rather than being lost.
-                    m_connectionTcs.Task.Result.DatagramReceived(receiveStream);
+                    // to exist rather than being lost. If setup fails, the datagram is dropped.
+                    var connection = m_connectionTcs.Task.Result;
+                    if (connection != null) connection.DatagramReceived(receiveStream);
                 }
             }
 
@@ -91,8 +92,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 // handshake, which is reported as a rejection.
                 if (exceptionCaught == null)
                 {
-                    TrySetException(
-                        new ConnectionRejectedException("The server closed the connection."));
+                    DisconnectedException = new ConnectionRejectedException("The server closed the connection.");
+                    TrySetException(DisconnectedException);
                 }
                 else
                 {
@@ -732,10 +733,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
             }
 
             var transport = CreateTransport(webSocket);
+            ConnectHandler connectHandler = null;
 
             try
             {
-                var connectHandler = new ConnectHandler(this, receiveStream =>
+                connectHandler = new ConnectHandler(this, receiveStream =>
                 {
                     // ToText reads the stream to the end, so Position is reset to 0 or Decode
                     // would see an empty stream.
@@ -835,6 +837,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
             }
             catch (Exception exception)
             {
+                // Releases any datagram waiting in the connect handler, which then drops it.
+                connectHandler?.SetConnection(null);
+
                 // Disposal during the connect takes precedence over any other failure. The
                 // transport is closed with ClientDisposed and the caller gets
                 // ObjectDisposedException instead of the original exception.
@@ -1357,7 +1362,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
         #region Proxy Factory Accessors
         public IEnumerable<IRpcProxyFactory<object>> GetProxyFactories()
         {
-            return m_proxyFactories.Values.Select(factoryAndIndex => factoryAndIndex.Factory);
+            var proxyFactories = m_proxyFactories; // make a copy on the stack for thread safety, this value gets cleared on RestartAsync
+            if (proxyFactories == null) return Enumerable.Empty<IRpcProxyFactory<object>>();
+
+            return proxyFactories.Values.Select(factoryAndIndex => factoryAndIndex.Factory);
         }
 
         public IRpcProxyFactory<object> GetProxyFactory(string serviceId)
