@@ -880,6 +880,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         tcsContext.Request.MessageId, tcsContext.Request.ServiceId, tcsContext.Request.OperationId);
 
                 tcsContext.TrySetException(null, new TimeoutException(message));
+
+                // Only this handler is removed: ids start again after a restart, and the
+                // dictionary is null while stopped.
+                var resultHandlers = (ICollection<KeyValuePair<string, ResultHandlerBase>>)m_owner.m_resultHandlers;
+                resultHandlers?.Remove(new KeyValuePair<string, ResultHandlerBase>(tcsContext.Request.MessageId, tcsContext));
             }
             catch (Exception e)
             {
@@ -1362,11 +1367,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
                             rpcStream = new SendStream();
                             sendStream = rpcStream;
+                            segments = rpcStream.GetSegments();
 
                             unsafe
                             {
-                                // Note that this pins the segments of the discarded stream, not
-                                // the new rpcStream.
+                                // This pins the first segment of the new rpcStream.
                                 fixed (byte* pinned = &segments[0].Array[segments[0].Offset])
                                 {
                                     rpcStream.SetStartingPosition(m_webSocketTransport.InitForRpcPacket(pinned));
