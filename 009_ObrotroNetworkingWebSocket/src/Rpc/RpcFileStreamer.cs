@@ -394,7 +394,14 @@ namespace Obrotro.Networking.WebSocket.Rpc {
                                                 targetFilePath = pair.Key.Replace(Path.DirectorySeparatorChar, flattenChar);
                                             }
 
-                                            FileStream fileStream = new FileStream(Path.Combine(targetPath, targetFilePath), FileMode.Create,
+                                            string targetRoot = Path.GetFullPath(targetPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                                            string targetFullPath = Path.GetFullPath(Path.Combine(targetPath, targetFilePath));
+
+                                            if (!targetFullPath.StartsWith(targetRoot, StringComparison.OrdinalIgnoreCase)) {
+                                                throw new InvalidOperationException("The source key resolves outside the target path: " + pair.Key);
+                                            }
+
+                                            FileStream fileStream = new FileStream(targetFullPath, FileMode.Create,
                                                 FileAccess.Write, FileShare.ReadWrite, this.BufferSize, FileOptions.SequentialScan);
 
                                             TargetStreamWrapper wrapperStream = new TargetStreamWrapper(this, fileStream);
@@ -643,7 +650,7 @@ namespace Obrotro.Networking.WebSocket.Rpc {
                 });
             }
             else {
-                int subPathOffset = sourcePath.Length + 1;
+                int subPathOffset = sourcePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1;
                 streamingSources = fileInfos.Select(i => new RpcStreamingSource() {
                     Key = i.FullName.Substring(subPathOffset),
                     Properties = GetFileInfoProperties(i)
