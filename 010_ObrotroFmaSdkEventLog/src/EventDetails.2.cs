@@ -69,9 +69,18 @@ namespace Obrotro.Fma.Sdk.EventLog
 
         public EventLogEntryType EventType
         {
-            // Maps the descriptor level straight onto EventLogEntryType values; a level with no
-            // matching member still converts to an unnamed enum value.
-            get { return (EventLogEntryType) Enum.ToObject(typeof(EventLogEntryType), m_descriptor.Level); }
+            // Maps the descriptor level (critical, error, warning, other) onto EventLogEntryType
+            // members; levels without a closer match are reported as Information.
+            get
+            {
+                switch (m_descriptor.Level)
+                {
+                    case 1:
+                    case 2: return EventLogEntryType.Error;
+                    case 3: return EventLogEntryType.Warning;
+                    default: return EventLogEntryType.Information;
+                }
+            }
         }
 
         public DateTime Time
