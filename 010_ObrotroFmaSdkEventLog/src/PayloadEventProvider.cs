@@ -35,9 +35,9 @@ namespace Obrotro.Fma.Sdk.EventLog
 
                 if (argsLength == 0)
                 {
-                    // With no arguments this goes through the base overload, passing a two-element
-                    // object array as the payload.
-                    eventWritten = this.WriteEvent(ref eventDescriptor, new object[] { 0, null });
+                    // With no arguments this goes through the base overload, passing an empty
+                    // payload.
+                    eventWritten = this.WriteEvent(ref eventDescriptor, 0, IntPtr.Zero);
                 }
                 else
                 {
