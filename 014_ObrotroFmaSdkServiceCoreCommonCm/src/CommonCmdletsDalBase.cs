@@ -139,7 +139,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
         protected static Version DBValueToVersion(object version)
         {
-            return version != null ? new Version(version.ToString()) : null;
+            return version != null && version != DBNull.Value ? new Version(version.ToString()) : null;
         }
 
         public SqlReturnCode SetServiceConfigurationData(
