@@ -207,7 +207,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
             {
                 if (string.IsNullOrEmpty(sid))
                 {
-                    var computerSid = this.ad.CurrentComputerSid;
+                    var computerSid = this.ad != null ? this.ad.CurrentComputerSid : null;
                     if (computerSid == null)
                     {
                         this.log.TraceErr("Converting the CurrentComputer SID to Name failed.");
