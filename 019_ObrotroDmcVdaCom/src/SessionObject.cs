@@ -151,9 +151,9 @@ namespace Obrotro.Dmc.Vda.Com
             Log.TraceMsg("Enumerating Windows 8 apps");
             List<string> enumeratedMetroApps = new List<string>();
             IntPtr windowHandle = NativeMethods.FindWindow("Windows.UI.Core.CoreWindow", null);
-            // Only uncloaked CoreWindows are listed. The first cloaked or missing window ends the
-            // search, including inside the loop below.
-            if (windowHandle != IntPtr.Zero && !IsCloaked(windowHandle))
+            // Only uncloaked CoreWindows are listed. Cloaked windows are skipped, and the search
+            // ends when no further window is found.
+            if (windowHandle != IntPtr.Zero)
             {
                 StringBuilder sb = new StringBuilder(NativeMethods.GetWindowTextLength(windowHandle) + 1);
                 NativeMethods.GetWindowText(windowHandle, sb, sb.Capacity);
@@ -161,8 +161,11 @@ namespace Obrotro.Dmc.Vda.Com
                 // Metro entries leave processId and type at their defaults. Only desktop windows
                 // go through GetApplicationType.
                 ApplicationData currentApp = new ApplicationData { title = windowTitle, windowHandle = windowHandle, status = !NativeMethods.IsHungAppWindow(windowHandle), };
-                enumeratedMetroApps.Add(windowTitle);
-                this.runningTasks.Add(currentApp);
+                if (!IsCloaked(windowHandle))
+                {
+                    enumeratedMetroApps.Add(windowTitle);
+                    this.runningTasks.Add(currentApp);
+                }
 
                 do
                 {
@@ -182,10 +185,10 @@ namespace Obrotro.Dmc.Vda.Com
                             this.runningTasks.Add(currentApp);
                         }
                     }
-                    else
+                    else if (windowHandle == IntPtr.Zero)
                     {
-                        // The loop ends at the first cloaked window, or when FindWindowEx returns
-                        // zero, so uncloaked windows that come after a cloaked one are not listed.
+                        // The loop ends when FindWindowEx returns zero; cloaked windows are
+                        // skipped and the search goes on past them.
                         break;
                     }
                 }
@@ -356,8 +359,8 @@ namespace Obrotro.Dmc.Vda.Com
                         throw new Win32Exception();
                     }
 
-                    // The path buffer is given the reported size plus 100 bytes of margin.
-                    installDirectory = Marshal.AllocHGlobal(pathSize.ToInt32() + 100);
+                    // The path buffer is given the reported size in characters, as bytes, plus 100 bytes of margin.
+                    installDirectory = Marshal.AllocHGlobal(pathSize.ToInt32() * sizeof(char) + 100);
                     returnCode = NativeMethods.GetPackagePath(packageFullName, 0, ref pathSize, installDirectory);
                     if (returnCode != NativeMethods.ERROR_SUCCESS)
                     {
