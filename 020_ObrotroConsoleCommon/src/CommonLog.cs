@@ -183,6 +183,12 @@ namespace Obrotro.Console.Common
         /// </summary>
         internal static object[] FixNulls(object[] args)
         {
+            // A null array, such as a single null passed for params, becomes one placeholder.
+            if (args == null)
+            {
+                return new object[] { NullPlaceholder };
+            }
+
             // When no element is null, the caller's own array is returned, not a copy. Any null
             // element is replaced, not only strings.
             if (args.All(x => x != null))
