@@ -173,7 +173,7 @@ namespace Obrotro.Console.Common
 				// Where runs lazily inside this foreach, so each value added to the set filters
 				// later repeats. Case-insensitively, "A","a","B" gives "A","B", keeping the first
 				// spelling seen.
-				foreach (string valueAsString in list.Select(value => value.ToString()).Where(valueAsString => ! values.Contains(valueAsString)))
+				foreach (string valueAsString in list.Select(value => value == null ? CommonResources.EmptyField : value.ToString()).Where(valueAsString => ! values.Contains(valueAsString)))
 				{
 					removed.Add(valueAsString);
 					values.Add(valueAsString);
@@ -183,7 +183,7 @@ namespace Obrotro.Console.Common
 			}
 			else
 			{
-				comps = list.Select(x => x.ToString());
+				comps = list.Select(x => x == null ? CommonResources.EmptyField : x.ToString());
 			}
 		
 
