@@ -133,9 +133,9 @@ namespace Obrotro.Console.Common {
                         _includeLocationInfo = "1" == appSettings("LogLocation");
 
                         // The CDF-backed source module, which owns a recorder, is used only when a
-                        // CDF sink exists. Otherwise the plain module name is used and there is no
-                        // recorder.
-                        _baseSourceModule = logCDF
+                        // CDF sink exists and a CDF module GUID is known. Otherwise the plain
+                        // module name is used and there is no recorder.
+                        _baseSourceModule = (logCDF && cdfModuleGuid != null)
                                                 ? new LogSourceModule(cdfModuleName, cdfModuleGuid)
                                                 : new LogSourceModule(baseModuleName);
 
@@ -460,7 +460,7 @@ namespace Obrotro.Console.Common {
 
                 // If opening failed in the constructor, _theFile is null and this sink writes
                 // nothing.
-                lock (this) {
+                lock (KnownLogFiles) {
 
                     if (_theFile != null) {
 
