@@ -60,10 +60,12 @@ namespace Obrotro.Console.Common {
         public IProgressReporter CreateProgressInput(double progressWeight) {
             // A new input starts at value 0 with a maximum of 1, so adding one lowers the combined
             // fraction until it reports progress.
-            var child = new ProgressInput(this, progressWeight);
-            _progressSources.Add(child);
-            ProgressUpdated();
-            return child;
+            lock (_lockObject) {
+                var child = new ProgressInput(this, progressWeight);
+                _progressSources.Add(child);
+                ProgressUpdated();
+                return child;
+            }
         }
 
         /// <summary>
@@ -168,7 +170,9 @@ namespace Obrotro.Console.Common {
                     }
 
                     _isIndeterminate = value;
-                    _parent.ProgressUpdated();
+                    lock (_parent._lockObject) {
+                        _parent.ProgressUpdated();
+                    }
                 }
             }
 
@@ -181,7 +185,9 @@ namespace Obrotro.Console.Common {
                     }
 
                     _progressMaximum = value;
-                    _parent.ProgressUpdated();
+                    lock (_parent._lockObject) {
+                        _parent.ProgressUpdated();
+                    }
                 }
             }
 
