@@ -83,7 +83,7 @@ namespace Obrotro.Fma.Sdk.Dal {
     public string ConnectionString { get; private set; }
 
     public DALInvalidConnectionStringException(string connectionString, Exception inner)
-        : base(inner, "Invalid connection string: {0}", connectionString) {
+        : base("Invalid connection string", inner) {
       ConnectionString = connectionString;
     }
   }
