@@ -29,6 +29,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
         /// a row, such as Lock and then Lock again, produce only one callback.
         /// </summary>
         private static int _previousMessageParam;
+        private static int _previousSessionId;
         private readonly string[] _wfapiPaths = { @"\System32\Wfapi64.dll", @"\ICAService\Wfapi64.dll", @"\System32\Wfapi.dll", @"\ICAService\Wfapi.dll" };
         
         [DllImport("kernel32", SetLastError = true)]
@@ -72,9 +73,10 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                 if (message == WM_WTSSESSION_CHANGE)
                 {
                     var messageParam = wParam.ToInt32();
-                    if (messageParam != _previousMessageParam)
+                    if (messageParam != _previousMessageParam || lParam.ToInt32() != _previousSessionId)
                     {
                         _previousMessageParam = messageParam;
+                        _previousSessionId = lParam.ToInt32();
                         Logging.TraceInformation("DesktopLockDetection::WinProc() received WM_WTSSESSION_CHANGE messageParam {0}", messageParam);
                         // For this message, lParam carries the session id. Other event codes are
                         // ignored.
@@ -159,7 +161,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
         }
 
         /// <summary>
-        /// Returns true only if WFDisconnectSession returns 0. Any failure to find the library or
+        /// Returns true only if WFDisconnectSession returns nonzero. Any failure to find the library or
         /// the function gives false.
         /// </summary>
         public bool DisconnectSession(int sessionId)
@@ -239,7 +241,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                 var res = wfDisconnectSession(0 /*WF_CURRENT_SERVER_HANDLE */, sessionId, false);
                 Logging.TraceInformation("DesktopLockDetection::DisconnectSession WFDisconnectSessionCall returned {0}", res);
 
-                return res == 0;
+                return res != 0;
             }
             finally
             {
