@@ -59,7 +59,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
         {
             // The key names must match GetObjectData exactly, or deserialization fails.
             this.Code = (ErrorCodes)info.GetInt32("VirtualSmartcardException.ExceptionNumber");
-            this.Inserts = ((List<string>)info.GetValue("VirtualSmartcardException.Inserts", (typeof(List<string>)))).ToArray();
+            this.Inserts = new List<string>((IEnumerable<string>)info.GetValue("VirtualSmartcardException.Inserts", (typeof(IEnumerable<string>))));
         }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
