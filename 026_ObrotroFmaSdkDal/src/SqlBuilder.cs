@@ -357,7 +357,7 @@ namespace Obrotro.Fma.Sdk.Dal
                             throw new ArgumentException("Conflicting root schema names found");
                         }
                     }
-                    else if (!otherSchemas.Exists(s => s.Name == fragment.SchemaName))
+                    else if (fragment.SchemaName != rootSchema.Name && !otherSchemas.Exists(s => s.Name == fragment.SchemaName))
                     {
                         otherSchemas.Add(new Schema(fragment.SchemaName));
                     }
