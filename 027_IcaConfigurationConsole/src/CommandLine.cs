@@ -186,16 +186,16 @@ namespace IcaConfigurationConsole
         }
 
         /// <summary>
-        /// Each port switch is copied as given and defaults to false when absent, although the help
-        /// text states True as the default.
+        /// Each port switch is copied as given; when absent, the ports the help text documents as
+        /// True default to true and the others to false.
         /// </summary>
         private void CheckParams(MainDataModel model)
         {
-            model.ConfigurationData.EnableFirewallPorts = GetOptionParam(() => EnableBrokerPorts, false);
-            model.ConfigurationData.EnableUDPPorts = GetOptionParam(() => EnableUDPPorts, false);
-            model.ConfigurationData.EnableRealTimeTransport = GetOptionParam(() => EnableRealTimeTransport, false);
-            model.ConfigurationData.EnableSSLPort = GetOptionParam(() => EnableSSLPort, false);
-            model.ConfigurationData.EnableDTLSPort = GetOptionParam(() => EnableDTLSPort, false);
+            model.ConfigurationData.EnableFirewallPorts = GetOptionParam(() => EnableBrokerPorts, true);
+            model.ConfigurationData.EnableUDPPorts = GetOptionParam(() => EnableUDPPorts, true);
+            model.ConfigurationData.EnableRealTimeTransport = GetOptionParam(() => EnableRealTimeTransport, true);
+            model.ConfigurationData.EnableSSLPort = GetOptionParam(() => EnableSSLPort, true);
+            model.ConfigurationData.EnableDTLSPort = GetOptionParam(() => EnableDTLSPort, true);
             model.ConfigurationData.EnableFrameHawkPort = GetOptionParam(() => EnableFrameHawkPort, false);
             model.ConfigurationData.EnableUpsServerPort = GetOptionParam(() => EnableUpsServerPort, false);
             SetRemoteDesktopUsers(model);

@@ -60,9 +60,20 @@ namespace Obrotro.Tests.Part027
             Assert.Equal(expected, model.ExecutionMode);
             Assert.True(model.IsCommandLineExecution);
             Assert.True(model.ConfigurationData.EnableFirewallPorts && model.ConfigurationData.EnableUDPPorts);
-            Assert.False(model.ConfigurationData.EnableSSLPort || model.ConfigurationData.EnableRealTimeTransport);
+            Assert.False(model.ConfigurationData.EnableSSLPort);
+            Assert.True(model.ConfigurationData.EnableRealTimeTransport);
             Assert.False(model.AddUsersGroupToRemoteDesktopUserGroup);
             Assert.True(model.AddAuthenticatedUsersToRemoteDesktopUserGroup);
+        }
+
+        [Theory]
+        [InlineData("/ExecutionMode:configure")]
+        [InlineData("/ExecutionMode:Reconfigure")]
+        public void PortsWithoutSwitchesTakeTheHelpTextsDefaults(string mode)
+        {
+            var data = Model(mode).ConfigurationData;
+            Assert.True(data.EnableFirewallPorts && data.EnableUDPPorts && data.EnableRealTimeTransport && data.EnableSSLPort && data.EnableDTLSPort);
+            Assert.False(data.EnableFrameHawkPort || data.EnableUpsServerPort);
         }
 
         [Fact]
