@@ -425,15 +425,13 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets {
                                 System.Collections.Generic.IEnumerable<string> subData = null;
                                 if ((dictData != null)) {
                                     // Each entry becomes "key = value". A null value in the
-                                    // dictionary throws here, because ToString is called on it
-                                    // directly.
-                                    subData = (dictData.Keys.Cast<object>()).Select(k => (k.ToString() + (" = " + dictData[k].ToString())));
+                                    // dictionary gives an empty value text.
+                                    subData = (dictData.Keys.Cast<object>()).Select(k => (k.ToString() + (" = " + Convert.ToString(dictData[k]))));
                                 }
                                 else if (((enumData != null) 
                                             && !(rawData is string))) {
-                                    // A null element of the collection throws here, because
-                                    // ToString is called on each element.
-                                    subData = (enumData.Cast<object>()).Select(x => x.ToString());
+                                    // A null element of the collection gives an empty string.
+                                    subData = (enumData.Cast<object>()).Select(x => Convert.ToString(x));
                                 }
                                 
                                 // Collection items are joined with "; ". For example, keys x and y
