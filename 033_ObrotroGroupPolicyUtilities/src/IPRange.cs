@@ -54,8 +54,8 @@ namespace Obrotro.GroupPolicy.Utilities
             if (index != -1)
             {
                 // range is in IPv4 dash format. (e.g. 192.168.240.0 - 192.168.240.255)
-                var firstAddress = range.Substring(0, index);
-                var secondAddress = range.Substring(index + 1);
+                var firstAddress = range.Substring(0, index).Trim();
+                var secondAddress = range.Substring(index + 1).Trim();
 
                 ValidateIPv4(firstAddress, false);
                 ValidateIPv4(secondAddress, false);
