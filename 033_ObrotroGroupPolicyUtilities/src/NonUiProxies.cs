@@ -54,7 +54,7 @@ namespace Obrotro.GroupPolicy.Utilities
             // Any failure other than a too-small buffer is raised as an exception.
             if (lastError != ErrorInsufficientBuffer)
             {
-                Marshal.ThrowExceptionForHR(lastError);
+                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
                 Log.Tracer.TraceError($"NonUiProxies.cs-55 {lastError}");
                 return null;
             }
@@ -97,8 +97,8 @@ namespace Obrotro.GroupPolicy.Utilities
 
             int lastError;
 
-            // Looks up the untrimmed name, even though the form check used the trimmed key.
-            if (NativeMethods.LookupAccountName(null, name, sid, ref size1, group, ref size2, out _))
+            // Looks up the trimmed key that the form check used.
+            if (NativeMethods.LookupAccountName(null, key, sid, ref size1, group, ref size2, out _))
             {
                 var sidString = ConvertSidToString(sid);
 
@@ -117,7 +117,7 @@ namespace Obrotro.GroupPolicy.Utilities
             sid = new byte[size1];
             group.EnsureCapacity(size2);
 
-            if (NativeMethods.LookupAccountName(null, name, sid, ref size1, group, ref size2, out _))
+            if (NativeMethods.LookupAccountName(null, key, sid, ref size1, group, ref size2, out _))
             {
                 var sidString = ConvertSidToString(sid);
 
@@ -141,7 +141,7 @@ namespace Obrotro.GroupPolicy.Utilities
                 // Escapes characters that are special in an LDAP filter, then commas and equals
                 // signs, before building the Name filter.
                 var escapedName = name.Replace("\\", "\\5c").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
-                searcher = new DirectorySearcher {Filter = "(&(Name=" + escapedName.Replace(",", "\\,").Replace("=", "\\=") + ")" + "(objectcategory=organizationalUnit))"};
+                searcher = new DirectorySearcher {Filter = "(&(Name=" + escapedName.Replace(",", "\\2c").Replace("=", "\\3d") + ")" + "(objectcategory=organizationalUnit))"};
                 return searcher.FindAll()
                                .Cast<SearchResult>()
                                .Select(r => r.Path)
@@ -170,7 +170,7 @@ namespace Obrotro.GroupPolicy.Utilities
                 {
                     var lastError = Marshal.GetLastWin32Error();
                     Log.Tracer.TraceError($"NonUiProxies.cs-152 {lastError}");
-                    Marshal.ThrowExceptionForHR(lastError);
+                    throw new System.ComponentModel.Win32Exception(lastError);
                 }
 
                 length = NativeMethods.GetLengthSid(returnSid);
