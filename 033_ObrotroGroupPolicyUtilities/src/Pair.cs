@@ -32,9 +32,9 @@ namespace Obrotro.GroupPolicy.Utilities
 
         public override int GetHashCode()
         {
-            // Calls GetHashCode directly, so a null First or Second throws here even though Equals
+            // Uses the default comparers, so a null First or Second is hashed just as Equals
             // accepts it.
-            return First.GetHashCode() ^ Second.GetHashCode();
+            return EqualityComparer<TFirst>.Default.GetHashCode(First) ^ EqualityComparer<TSecond>.Default.GetHashCode(Second);
         }
 
         public static bool operator ==(Pair<TFirst, TSecond> left, Pair<TFirst, TSecond> right)
