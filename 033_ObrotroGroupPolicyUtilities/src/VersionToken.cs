@@ -131,9 +131,16 @@ namespace Obrotro.GroupPolicy.Utilities
 
         public override int GetHashCode()
         {
-            // Uses the BitArray object hashes, not their contents, so tokens that are equal can
-            // still hash differently.
-            return ScopeStorage.GetHashCode() ^ VersionStorage.GetHashCode();
+            // Combines the scope and version bits, so tokens that are equal hash alike.
+            var hash = 17;
+
+            for (var index = 0; index < MaxNumberOfVersions; index++)
+            {
+                hash = unchecked(hash * 31 + (ScopeStorage[index] ? 1 : 0));
+                hash = unchecked(hash * 31 + (VersionStorage[index] ? 1 : 0));
+            }
+
+            return hash;
         }
 
         /// <summary>
