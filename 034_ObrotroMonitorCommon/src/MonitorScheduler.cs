@@ -122,7 +122,7 @@ namespace Obrotro.Monitor.Common
                             ? MonitorVirtualSiteContextBase.MonitorVirtualSiteId 
                             : Guid.Empty,
                         Callback = callback,
-                        Interval = interval.TotalMilliseconds,
+                        Interval = Math.Max(interval.TotalMilliseconds, 1),
                         AutoReset = false,  // only wait for the first elapsed event.
                         Enabled = true
                     };
@@ -142,9 +142,8 @@ namespace Obrotro.Monitor.Common
                     // fires at once.
                     timer.Start();
 
-                    // callback.Target is null for a static method, so this throws; the catch below
-                    // then logs it and returns -1, even though the timer is already running.
-                    StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Task Scheduled: {0}.{1} in {2} seconds", callback.Target.ToString(), callback.Method.ToString(), timer.Interval / 1000);
+                    // callback.Target is null for a static method, so it is logged as an empty string.
+                    StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Task Scheduled: {0}.{1} in {2} seconds", Convert.ToString(callback.Target), callback.Method.ToString(), timer.Interval / 1000);
                 }
                 catch (Exception ex)
                 {
@@ -186,7 +185,7 @@ namespace Obrotro.Monitor.Common
                 }
                 if (timer != null)
                 {
-                    StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Removing scheduled item for {0} from the scheduler.", timer.Callback.Target.ToString());
+                    StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Removing scheduled item for {0} from the scheduler.", Convert.ToString(timer.Callback.Target));
                         
                     timer.Stop();
                     timer.Close();
@@ -233,19 +232,20 @@ namespace Obrotro.Monitor.Common
             int key;
             lock (TimerMap)
             {
-                // Example: after handing out Int32.MaxValue - 1, _Mapkey stays at MaxValue, and
-                // every later call tries key 0 and then scans upward.
+                // Example: after handing out Int32.MaxValue - 1, _Mapkey reaches MaxValue and wraps
+                // back to zero, so later calls scan upward from key 0.
                 if (_Mapkey != Int32.MaxValue)
                 {
                     key = _Mapkey++;
                 }
                 else
                 {
-                    key = 0;
+                    _Mapkey = 0;
+                    key = _Mapkey++;
                 }
                 // Skips keys still held by live timers; it loops forever if every non-negative int
                 // is in use.
-                for (; TimerMap.ContainsKey(key); key = (_Mapkey != Int32.MaxValue ? _Mapkey++ : 0))
+                for (; TimerMap.ContainsKey(key); key = (_Mapkey != Int32.MaxValue ? _Mapkey++ : (_Mapkey = 0)))
                 {
 
                 }
