@@ -192,9 +192,17 @@ namespace Obrotro.Monitor.Common
         /// <returns>New Collection of items purged from the queue.</returns>
         private Collection<T> GetQueuedData()
         {
-            // Swaps in an empty collection. Producers lock on the collection object, so one that
-            // took the lock before the swap may still be adding to the batch now being processed.
-            Collection<T> itemsToProcess = Interlocked.Exchange(ref _queue, new Collection<T>());
+            // Copies the items out and empties the queue under the same lock that producers take,
+            // so the batch being processed is never added to.
+            Collection<T> itemsToProcess = new Collection<T>();
+            lock (_queue)
+            {
+                foreach (T item in _queue)
+                {
+                    itemsToProcess.Add(item);
+                }
+                _queue.Clear();
+            }
             DataReadyEvent.Reset();
 
             return itemsToProcess;
