@@ -21,6 +21,7 @@ namespace Obrotro.Monitor.Pipeline.BaseClasses
 
         private TimeSpan schedulePeriod = new TimeSpan(0, DefaultNextCollectionOffset, 0);
         private Timer timer;
+        private bool isStarted;
         #endregion
 
         /// <summary>
@@ -45,10 +46,9 @@ namespace Obrotro.Monitor.Pipeline.BaseClasses
             set
             {
                 this.schedulePeriod = value;
-                if (this.timer != null)
+                if (this.timer != null && this.isStarted)
                 {
-                    // Changing the period while a timer exists fires a poll immediately, even if
-                    // the provider was stopped.
+                    // Changing the period while the provider is running fires a poll immediately.
                     this.timer.Change(new TimeSpan(0), value);
                 }
             }
@@ -79,6 +79,7 @@ namespace Obrotro.Monitor.Pipeline.BaseClasses
         public override void StartDataMonitor()
         {
             this.MessageLogger("Starting provider '{0}'.", this.Name);
+            this.isStarted = true;
             this.InitTimer();
             this.MessageLogger("Provider '{0}' successfully started.", this.Name);
         }
@@ -91,14 +92,15 @@ namespace Obrotro.Monitor.Pipeline.BaseClasses
             if (!this.isDisposed)
             {
                 this.MessageLogger("Stopping provider '{0}'.", this.Name);
-                // Throws if StopDataMonitor runs before StartDataMonitor has created the timer,
+                // No timer exists if StopDataMonitor runs before StartDataMonitor has created it,
                 // and that includes Provider.Dispose on a provider that never started.
-                if (!this.timer.Change(Timeout.Infinite, Timeout.Infinite))
+                if (this.timer != null && !this.timer.Change(Timeout.Infinite, Timeout.Infinite))
                 {
                     this.ErrorLogger("Unable to stop timer for provider '{0}'", this.Name);
                     return;
                 }
 
+                this.isStarted = false;
                 this.MessageLogger("Provider '{0}' successfully stopped.", this.Name);
             }
         }
