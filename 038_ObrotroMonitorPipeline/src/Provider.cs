@@ -162,8 +162,14 @@ namespace Obrotro.Monitor.Pipeline
         /// <param name="payload">The payload.</param>
         protected void SendData(IDataContainer payload)
         {
+            ProviderHandler handlers = this.sinkDelegates;
+            if (handlers == null)
+            {
+                return;
+            }
+
             // Let every single one of the sinks known about it.
-            foreach (Delegate subscriber in this.sinkDelegates.GetInvocationList())
+            foreach (Delegate subscriber in handlers.GetInvocationList())
             {
                 ProviderHandler sink = (ProviderHandler)subscriber;
                 // Each sink runs on its own thread-pool call, so one slow sink does not hold up
