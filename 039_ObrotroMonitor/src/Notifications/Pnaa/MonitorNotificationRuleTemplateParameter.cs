@@ -30,12 +30,15 @@ namespace Obrotro.Monitor.Notifications.Pnaa
             ValueType = source.ValueType;
         }
 
+        [DataMember]
         public string Id { get; set; }
 
+        [DataMember]
         public string CultureName { get; set; }
 
         private string _name;
 
+        [DataMember]
         public string Name
         {
             get { return _name; }
@@ -44,14 +47,17 @@ namespace Obrotro.Monitor.Notifications.Pnaa
 
         private string _description;
 
+        [DataMember]
         public string Description
         {
             get { return _description; }
             set { _description = value; }
         }
 
+        [DataMember]
         public RuleTemplateParameterValueType ValueType { get; set; }
 
+        [DataMember]
         public string Value { get; set; }
     }
 
