@@ -74,6 +74,9 @@ namespace Obrotro.Monitor.VdaPlugin
             // Deregister RegistrationEvent handler
             SessionNotifications.DeRegisterRegistrationEventHandler(sessionEventListener.OnVdaRegistration);
 
+            // Deregister ValidateSessionEvent handler
+            SessionNotifications.DeRegisterValidateSessionEventHandler(sessionEventListener.OnVdaValidateSession);
+
             PluginLog.TraceMsg("Session event handlers unregistered");
         }
     }
