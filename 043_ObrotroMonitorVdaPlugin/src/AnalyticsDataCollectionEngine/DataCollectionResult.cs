@@ -25,6 +25,7 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
 
         public static event VdaAnalyticsDataEventHandler VdaWmiDataCollected;
         private List<int> pushIntervals;
+        private readonly object queueLock = new object();
 
         /// <summary>
         /// Keyed by (type, interval). Static and Dynamic keys exist only for intervals passed to
@@ -50,18 +51,21 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
         /// </summary>
         public void InitializeQueues(List<int> pushIntervals)
         {
-            // This has to run before pushIntervals is replaced, because cleanup walks the old list
-            // to find the queues it must dispose.
-            CleanUpOldQueues();
-            this.pushIntervals = pushIntervals;
-            PluginLog.TraceEntryExit("In InitializeQueues");
-            foreach (var interval in pushIntervals)
+            lock (queueLock)
             {
-                PluginLog.TraceMsg("Creating Queue for Push Interval: {0}", interval);
-                PrimaryResultDataQueue.Add(new Tuple<PropertyType, int>(PropertyType.Dynamic, interval), new BlockingCollection<ClassInstanceQueryResult>());
-                PrimaryResultDataQueue.Add(new Tuple<PropertyType, int>(PropertyType.Static, interval), new BlockingCollection<ClassInstanceQueryResult>());
-                SecondaryResultQueue.Add(new Tuple<PropertyType, int>(PropertyType.Dynamic, interval), new BlockingCollection<ClassInstanceQueryResult>());
-                SecondaryResultQueue.Add(new Tuple<PropertyType, int>(PropertyType.Static, interval), new BlockingCollection<ClassInstanceQueryResult>());
+                // This has to run before pushIntervals is replaced, because cleanup walks the old list
+                // to find the queues it must dispose.
+                CleanUpOldQueues();
+                this.pushIntervals = pushIntervals;
+                PluginLog.TraceEntryExit("In InitializeQueues");
+                foreach (var interval in pushIntervals)
+                {
+                    PluginLog.TraceMsg("Creating Queue for Push Interval: {0}", interval);
+                    PrimaryResultDataQueue.Add(new Tuple<PropertyType, int>(PropertyType.Dynamic, interval), new BlockingCollection<ClassInstanceQueryResult>());
+                    PrimaryResultDataQueue.Add(new Tuple<PropertyType, int>(PropertyType.Static, interval), new BlockingCollection<ClassInstanceQueryResult>());
+                    SecondaryResultQueue.Add(new Tuple<PropertyType, int>(PropertyType.Dynamic, interval), new BlockingCollection<ClassInstanceQueryResult>());
+                    SecondaryResultQueue.Add(new Tuple<PropertyType, int>(PropertyType.Static, interval), new BlockingCollection<ClassInstanceQueryResult>());
+                }
             }
         }
 
@@ -211,20 +215,24 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
                 {
                     PluginLog.TraceEntryExit("PushData: Key is present in queue data type {0} PushInterval: {1}", type, pushInterval);
 
-                    // Completing the queue before taking the snapshot sends later FetchData
-                    // results to the secondary queue, so no entry is added while the array is
-                    // being built.
-                    PrimaryResultDataQueue[key].CompleteAdding();
+                    ClassInstanceQueryResult[] mLArray;
+                    lock (queueLock)
+                    {
+                        // Completing the queue before taking the snapshot sends later FetchData
+                        // results to the secondary queue, so no entry is added while the array is
+                        // being built.
+                        PrimaryResultDataQueue[key].CompleteAdding();
 
-                    //Convert ClassInstanceQueryResult to Array
-                    var mLArray = PrimaryResultDataQueue[key].ToArray();
+                        //Convert ClassInstanceQueryResult to Array
+                        mLArray = PrimaryResultDataQueue[key].ToArray();
 
-                    //After conversion of ClassInstanceQueryResult to Array, reset the queue
-                    ResetQueue(type, pushInterval, QueueType.Primary);
+                        //After conversion of ClassInstanceQueryResult to Array, reset the queue
+                        ResetQueue(type, pushInterval, QueueType.Primary);
 
-                    // Entries that reached the secondary queue during the snapshot go into the
-                    // fresh primary queue and are sent on the next push for this interval.
-                    CopyDataFromSecondaryQueue(type, pushInterval);
+                        // Entries that reached the secondary queue during the snapshot go into the
+                        // fresh primary queue and are sent on the next push for this interval.
+                        CopyDataFromSecondaryQueue(type, pushInterval);
+                    }
 
                     //Aggregate the Datapoints only in case of dynamic property
                     if (type == PropertyType.Dynamic)
@@ -259,13 +267,16 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
 
                 // A completed primary queue means a push is in progress, and TryAdd on it would
                 // fail. The result goes to the secondary queue instead.
-                if (PrimaryResultDataQueue[key].IsAddingCompleted)
+                lock (queueLock)
                 {
-                    addResult = SecondaryResultQueue[key].TryAdd(classInstance);
-                }
-                else
-                {
-                    addResult = PrimaryResultDataQueue[key].TryAdd(classInstance);
+                    if (PrimaryResultDataQueue[key].IsAddingCompleted)
+                    {
+                        addResult = SecondaryResultQueue[key].TryAdd(classInstance);
+                    }
+                    else
+                    {
+                        addResult = PrimaryResultDataQueue[key].TryAdd(classInstance);
+                    }
                 }
 
                 if (!addResult)
