@@ -145,9 +145,8 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
         {
             try
             {
-                // Watchers are stopped only after a successful start; otherwise they are left as
-                // they are.
-                if (WatcherStatus && WmiEventWatchers != null && WmiEventWatchers.Any())
+                // Watchers are stopped and disposed whether or not every one of them started.
+                if (WmiEventWatchers != null && WmiEventWatchers.Any())
                 {
                     foreach (var watcher in WmiEventWatchers)
                     {
