@@ -318,12 +318,22 @@ namespace Obrotro.Monitor.VdaPlugin
         {
             try
             {
-                // Only the event subscription is removed here; the simulation timer keeps running
-                // after stop.
+                // The event subscription is removed and the simulation timer, if any, is disposed
+                // here.
                 PluginLog.TraceErr("Stopping the Data Monitor for {0}", providerName);
 
                 // unregister this provider from the monitor analytics event
                 AnalyticsDataCollectionEngine.DataCollectionResult.VdaWmiDataCollected -= SendVdaWmiData;
+
+                // stop the simulation timer; StartDataMonitor creates a new one on restart.
+                lock (simulatorLock)
+                {
+                    if (simulatedDataCollection != null)
+                    {
+                        simulatedDataCollection.Dispose();
+                        simulatedDataCollection = null;
+                    }
+                }
             }
             catch (Exception ex)
             {
