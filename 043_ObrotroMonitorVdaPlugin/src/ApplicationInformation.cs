@@ -55,7 +55,9 @@ namespace Obrotro.Monitor.VdaPlugin
             }
 
             //This interface gives the list of all applications running in the particular session
-            return (ISessionObject)Marshal.GetObjectForIUnknown(ppvObject);
+            var sessionObject = (ISessionObject)Marshal.GetObjectForIUnknown(ppvObject);
+            Marshal.Release(ppvObject);
+            return sessionObject;
         }
 
         /// <summary>
