@@ -229,9 +229,16 @@ namespace Obrotro.Monitor.VdaPlugin
                 pushAppDataTimer = new Timer(
                     state =>
                     {
-                        processedFailures.AddRange(GenerateApplicationFailure());
-                        Push(FailurePayload);
-                        PluginLog.TraceMsg("ApplicationLaunchFailures pushing fault/error data simulation mode on");
+                        try
+                        {
+                            processedFailures.AddRange(GenerateApplicationFailure());
+                            Push(FailurePayload);
+                            PluginLog.TraceMsg("ApplicationLaunchFailures pushing fault/error data simulation mode on");
+                        }
+                        catch (Exception ex)
+                        {
+                            PluginLog.TraceMsg(FmaLog.SeverityLevel.Info, "{0} : push tick failed with exception {1}", PROVIDERNAME, ex.Message);
+                        }
                     },
                     null,
                     0,
@@ -277,9 +284,9 @@ namespace Obrotro.Monitor.VdaPlugin
                         );
                 }
 
-                // The watchers are not started here. They start only when IsFeatureEnabled changes
-                // to true, which happens through OnFeatureToggle after a registry change under the
-                // agent key.
+                // The watchers start when IsFeatureEnabled changes to true: OnFeatureToggle reads
+                // the switch once when the registry watcher is set up, and again after each
+                // registry change under the agent key.
                 InitializeRegistryWatcher();
 
                 processAppDataTimer = new Timer(
@@ -287,8 +294,15 @@ namespace Obrotro.Monitor.VdaPlugin
                     {
                         // Errors are drained before warnings on every tick, so within one payload
                         // all of a tick's errors come before its warnings.
-                        ProcessApplicationErrors();
-                        ProcessApplicationWarnings();                        
+                        try
+                        {
+                            ProcessApplicationErrors();
+                            ProcessApplicationWarnings();
+                        }
+                        catch (Exception ex)
+                        {
+                            PluginLog.TraceMsg(FmaLog.SeverityLevel.Info, "{0} : process tick failed with exception {1}", PROVIDERNAME, ex.Message);
+                        }
                     },
                     null,
                     0,
@@ -297,7 +311,14 @@ namespace Obrotro.Monitor.VdaPlugin
                 pushAppDataTimer = new Timer(
                     state =>
                     {
-                        Push(FailurePayload);
+                        try
+                        {
+                            Push(FailurePayload);
+                        }
+                        catch (Exception ex)
+                        {
+                            PluginLog.TraceMsg(FmaLog.SeverityLevel.Info, "{0} : push tick failed with exception {1}", PROVIDERNAME, ex.Message);
+                        }
                     },
                     null,
                     0,
@@ -308,7 +329,8 @@ namespace Obrotro.Monitor.VdaPlugin
 
         /// <summary>
         /// The queues are cleared before the timers and watchers are disposed. A tick or event that
-        /// is already running at that moment may still run against null collections.
+        /// is already running at that moment may still run against null collections; it catches
+        /// and logs the failure.
         /// </summary>
         public override void StopDataMonitor()
         {
@@ -360,6 +382,10 @@ namespace Obrotro.Monitor.VdaPlugin
                     // toggle value, not only changes to the toggle itself.
                     ralveVanKeyRegistryWatcher.RegistrySubtreeChanged += OnFeatureToggle;                    
                     ralveVanKeyRegistryWatcher.BeginWatching();
+
+                    // Read the current switch value once so an already enabled feature is active
+                    // without waiting for a registry change.
+                    OnFeatureToggle(this, EventArgs.Empty);
                 }
                 catch (Exception exception)
                 {
