@@ -124,8 +124,11 @@ namespace Obrotro.Monitor.VdaPlugin
             lock (EventWatcher.preparedSessions)
             {
                 isPresent = EventWatcher.preparedSessions.TryGetValue(sessionKey, out sessionDetail);
-                sessionDetail.isConsumed = true;
-                EventWatcher.preparedSessions[sessionId] = sessionDetail;
+                if (isPresent)
+                {
+                    sessionDetail.isConsumed = true;
+                    EventWatcher.preparedSessions[sessionKey] = sessionDetail;
+                }
             }
 
             if (isPresent)
