@@ -168,10 +168,15 @@ namespace Obrotro.Monitor.VdaPlugin
                     }
                 }
 
-                // The indexer throws KeyNotFoundException if PrepareSession was never called for
-                // this ID or its entry has already been removed. It is read here without the
-                // preparedSessions lock.
-                if (preparedSessions[sessionId].isConsumed == true)
+                // A session that was never prepared, or whose entry has already been removed, is
+                // treated as not consumed. The entry is read under the preparedSessions lock.
+                bool consumed;
+                lock (preparedSessions)
+                {
+                    PrepareSessionDetails prepared;
+                    consumed = preparedSessions.TryGetValue(sessionId, out prepared) && prepared.isConsumed == true;
+                }
+                if (consumed)
                 {
                     RemovePreparationTime(sessionId);
                 }
@@ -379,10 +384,13 @@ namespace Obrotro.Monitor.VdaPlugin
                                 }
                                 PluginLog.TraceMsg("Updating DesktopReady time for session {0}", sessionNumber);
                                 WatcherSessionDetails timings = null; // declare here as the code block is large.
-                                // allTimings is searched without its lock here, while AddSession
+                                // allTimings is searched under its lock here, as AddSession
                                 // and RemoveSession change it under that lock.
-                                timings = allTimings.Find(t => t.sessionNumber == sessionNumber);
-                                if (allTimings.Find(t => t.sessionNumber == sessionNumber) != null)
+                                lock (allTimings)
+                                {
+                                    timings = allTimings.Find(t => t.sessionNumber == sessionNumber);
+                                }
+                                if (timings != null)
                                 {
                                     // The domain comes from this process's environment, not from
                                     // the session, so a user from another domain ends up paired
