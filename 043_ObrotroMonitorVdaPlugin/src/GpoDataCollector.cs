@@ -107,8 +107,12 @@ namespace Obrotro.Monitor.VdaPlugin
                                                                             eventInstance.Id == AsyncCseCompletedMin ||
                                                                             eventInstance.Id == CseRetryToCompMin))
                                                                         .FirstOrDefault();
-                        // If an extension has no completion event, finalEvent is null and the
-                        // exception ends the whole collection, discarding records already added.
+                        // If an extension has no completion event yet, it is skipped and the
+                        // remaining extensions are still collected.
+                        if (finalEvent == null)
+                        {
+                            continue;
+                        }
                         record.ErrorCode = (uint)finalEvent.Properties[1].Value;
                         record.Time = (uint)finalEvent.Properties[0].Value;
                         // Event 5016 maps to Passed, 6016 to Error, and anything else, which can
