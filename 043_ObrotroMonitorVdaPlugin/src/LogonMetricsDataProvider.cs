@@ -216,6 +216,10 @@ namespace Obrotro.Monitor.VdaPlugin
                     // writes are absorbed by the change check in the IsFeatureEnabled setter.
                     ralveVanKeyRegistryWatcher.RegistrySubtreeChanged += OnFeatureToggle ;
                     ralveVanKeyRegistryWatcher.BeginWatching();
+
+                    // Read the current switch value once so an already enabled feature is active
+                    // without waiting for a registry change.
+                    OnFeatureToggle(this, EventArgs.Empty);
                 }
                 catch (Exception e)
                 {
