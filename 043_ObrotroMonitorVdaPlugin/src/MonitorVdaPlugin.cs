@@ -535,9 +535,9 @@ namespace Obrotro.Monitor.VdaPlugin
             PluginLog.TraceMsg("RestartVdaDataCollectionEngine called");
             try {
                 var newVersionRead = VdaDataCollectorAccessors.Settings.ConfigVersion;
-                // Throws when ConfigVersion is null. That is not caught here, because there is
-                // only a finally block.
-                if (newVersionRead.Count() > 0)
+                // A null or empty ConfigVersion takes the else branch, which only logs and skips
+                // the rebuild.
+                if (!string.IsNullOrEmpty(newVersionRead))
                 {
                     PluginLog.TraceMsg("ConfigVersion has got value {0}", newVersionRead);
                     // No rebuild happens before the engine has a version of its own. The
