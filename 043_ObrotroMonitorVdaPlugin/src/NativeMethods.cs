@@ -21,8 +21,13 @@ namespace Obrotro.Monitor.VdaPlugin
         public static extern int WTSEnumerateSessions(IntPtr serverHandle, [MarshalAs(UnmanagedType.U4)] int reserved, [MarshalAs(UnmanagedType.U4)] int version, ref IntPtr processInfoHandle, [MarshalAs(UnmanagedType.U4)] ref int count);
         [DllImport("wtsapi32.dll", SetLastError = true)]
         public static extern void WTSFreeMemory(IntPtr memoryHandle);
-        [DllImport("Shlwapi.dll")]
-        public static extern bool IsOS(ulong dwOS);
+        [DllImport("Shlwapi.dll", EntryPoint = "IsOS")]
+        private static extern bool IsOSNative(uint dwOS);
+
+        public static bool IsOS(ulong dwOS)
+        {
+            return IsOSNative(unchecked((uint)dwOS));
+        }
     }
 
     public enum Operationtype
