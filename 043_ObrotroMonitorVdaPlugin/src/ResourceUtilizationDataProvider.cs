@@ -81,7 +81,13 @@ namespace Obrotro.Monitor.VdaPlugin
                     this.machineDataPushTimer = new Timer(
                     (state) =>
                     {
-                        Push(this.machineDataProvider.Aggregate);
+                        lock (syncLock)
+                        {
+                            if (this.machineDataProvider != null)
+                            {
+                                Push(this.machineDataProvider.Aggregate);
+                            }
+                        }
                     }, null, 0, configSection.ResourcePushInterval * 1000);
                 }
                 else
@@ -96,7 +102,13 @@ namespace Obrotro.Monitor.VdaPlugin
                     this.processDataPushTimer = new Timer(
                     (state) =>
                     {
-                        Push(this.processDataProvider.Aggregate);
+                        lock (syncLock)
+                        {
+                            if (this.processDataProvider != null)
+                            {
+                                Push(this.processDataProvider.Aggregate);
+                            }
+                        }
                     }, null, 0, configSection.ProcessPushInterval * 1000);
                 }
                 else
@@ -116,7 +128,13 @@ namespace Obrotro.Monitor.VdaPlugin
                     this.iopsDataPushTimer = new Timer( 
                     (state) =>
                     {
-                        Push(this.iopsDataprovider.Aggregate);
+                        lock (syncLock)
+                        {
+                            if (this.iopsDataprovider != null)
+                            {
+                                Push(this.iopsDataprovider.Aggregate);
+                            }
+                        }
                     }, null, OffsetInMins *60*1000, configSection.DiskMetricsPushInterval * 1000);
                 }
                 else 
@@ -136,7 +154,7 @@ namespace Obrotro.Monitor.VdaPlugin
             lock (syncLock)
             {
                 // Each timer is disposed before its provider, so no new tick is queued for a
-                // provider about to go. A callback already running is not waited for.
+                // provider about to go. A callback takes the same lock and skips a released provider.
                 if (this.machineDataPushTimer != null)
                 {
                     this.machineDataPushTimer.Dispose();
