@@ -121,9 +121,9 @@ namespace Obrotro.Monitor.VdaPlugin
 
             if (CommandQueueSink.VdaRegistered)
             {
-                // Throws NullReferenceException if nothing has subscribed to RegistrationEvent.
+                // Does nothing if nothing has subscribed to RegistrationEvent.
                 // The sender is the listener and the event args are null.
-                RegistrationEvent(this, null);
+                RegistrationEvent?.Invoke(this, null);
             }
         }
 
