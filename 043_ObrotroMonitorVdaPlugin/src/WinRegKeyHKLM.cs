@@ -16,9 +16,10 @@ namespace Obrotro.Monitor.VdaPlugin
 
         public IWinRegKeyHKLM OpenSubKey(string name, bool writable)
         {
-            // Always opens from HKLM, whatever key this instance holds. A missing subkey still
-            // yields a wrapper, one holding null.
-            return new WinRegKeyHKLM(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(name, writable));
+            // Always opens from HKLM, whatever key this instance holds. A missing subkey yields
+            // null, as RegistryKey.OpenSubKey does.
+            var subKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(name, writable);
+            return subKey == null ? null : new WinRegKeyHKLM(subKey);
         }
 
         public object GetValue(string name)
