@@ -84,6 +84,7 @@ namespace Obrotro.Monitor.VdaPlugin
 
             // The feature counts as enabled until a registry read turns it off.
             SessionAutoReconnectFeatureEnabled = true;
+            InitializeFeatures();
 
             // An InvalidOperationException from the accessor initialization is ignored, so
             // construction goes on without it.
