@@ -481,9 +481,8 @@ namespace Obrotro.Fma.Sdk.InterServiceManager
             finally
             {
                 // The timer has a zero period and fires once. It is re-armed here after every run,
-                // even a failed one, and the interval is reset to 2 minutes, overriding any
-                // RefreshPeriod set earlier.
-                this.RefreshPeriod = TimeSpan.FromMinutes(2);
+                // even a failed one, using the currently configured RefreshPeriod.
+                this.RefreshPeriod = this.refreshPeriod;
             }
         }
 
