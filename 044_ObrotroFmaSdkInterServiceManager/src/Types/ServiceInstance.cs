@@ -197,16 +197,29 @@ namespace Obrotro.Fma.Sdk.InterServiceManager.Types
     }
 
     /// <summary>  
-    /// Compare ToString representation to compute HashCode.  
+    /// Combine the trimmed field values to compute HashCode.  
     /// </summary>  
     /// <param name="obj">A service instance</param>  
     /// <returns>Hash Code</returns>  
     public int GetHashCode(ServiceInstance obj)
     {
-      // The hash comes from the upper-cased ToString text, so equal instances that differ only in
-      // case still hash the same. ToString does not include ServiceType, so instances that differ
-      // only there hash the same yet are unequal.
-      return obj.ToString().ToUpperInvariant().GetHashCode();
+      // The hash comes from the trimmed, upper-cased field values, so equal instances that differ
+      // only in case or surrounding whitespace still hash the same.
+      return string.Join(
+            "\n",
+            new object[]
+            {
+              obj.ServiceGroupName?.Trim(),
+              obj.ServiceGroupUid,
+              obj.ServiceInstanceUid,
+              obj.Address?.Trim(),
+              obj.Binding?.Trim(),
+              obj.Version,
+              obj.ServiceAccount?.Trim(),
+              obj.ServiceAccountSid?.Trim(),
+              obj.InterfaceType?.Trim(),
+              obj.ServiceType?.Trim()
+            }).ToUpperInvariant().GetHashCode();
     }
   }
 }
