@@ -20,7 +20,7 @@ namespace Obrotro.Cam.ImageAnalysis.Internal
         /// <summary>
         /// A flag indicating whether the factory has been called.
         /// </summary>
-        private bool _factoryExecuted;
+        private volatile bool _factoryExecuted;
         
         /// <summary>
         /// The exception caused by the factory execution.
@@ -67,9 +67,8 @@ namespace Obrotro.Cam.ImageAnalysis.Internal
                     {
                         if (!_factoryExecuted)
                         {
-                            // The flag is set before the factory runs, so a throwing factory is
+                            // The flag is set once the factory has run, so a throwing factory is
                             // never retried; every later read rethrows the same stored exception.
-                            _factoryExecuted = true;
                             try
                             {
                                 _value = _factory();
@@ -79,6 +78,7 @@ namespace Obrotro.Cam.ImageAnalysis.Internal
                             {
                                 _factoryException = exception;
                             }
+                            _factoryExecuted = true;
                         }
                     }
                 }
