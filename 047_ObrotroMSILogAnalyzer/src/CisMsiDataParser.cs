@@ -142,7 +142,7 @@ namespace Obrotro.MSILogAnalyzer
             {
                 try
                 {
-                    dataBundle.MsiErrorCode = MsiLogAnalyzer.MsiErrorInfoInstance.GetHashCode();
+                    dataBundle.MsiErrorCode = MsiLogAnalyzer.MsiErrorInfoInstance.GetErrorCode();
                 }
                 catch (System.Exception )
                 {
