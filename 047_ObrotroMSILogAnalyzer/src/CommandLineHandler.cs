@@ -68,7 +68,7 @@ namespace Obrotro.MSILogAnalyzer
                 char[] charsToTrim = { '\\' };
                 // Trailing backslashes are trimmed so the subfolder names appended below don't
                 // give a doubled separator, e.g. "C:\logs\" becomes "C:\logs".
-                metainstallerlogfolder = metainstallerlogfolder.Trim(charsToTrim);
+                metainstallerlogfolder = (metainstallerlogfolder ?? "").TrimEnd(charsToTrim);
                 if (Directory.Exists(metainstallerlogfolder))
                 {
                     if (Directory.Exists(metainstallerlogfolder + @"\Obrotro\RalveVan Installer"))
