@@ -254,10 +254,10 @@ namespace Obrotro.MSILogAnalyzer
             
             // The last "LangId=" in the log decides the override culture. The value runs from just
             // after the 7 characters of "LangId=" up to the next comma, so "LangId=1031," yields
-            // "1031". This expects the log to contain "LangId=" with a comma somewhere after it.
+            // "1031". A log without "LangId=", or without a comma after it, yields an empty value.
             int lastossamp = fullContent.LastIndexOf("LangId=");
-            int comma = fullContent.IndexOf(',', lastossamp);
-            string langid = fullContent.Substring(lastossamp + 7, comma - lastossamp - 7);
+            int comma = lastossamp < 0 ? -1 : fullContent.IndexOf(',', lastossamp);
+            string langid = comma < 0 ? "" : fullContent.Substring(lastossamp + 7, comma - lastossamp - 7);
             int lid;
             CultureInfo AF = CultureInfo.CreateSpecificCulture("en");
             // A missing or non-numeric LangId keeps the English default set above.
@@ -930,16 +930,16 @@ namespace Obrotro.MSILogAnalyzer
                         MsiErrorInfoInstance.ActionObjectCategory = ObjectCategoryInstance;
                         if (MsiErrorInfoInstance.ActionObjectCategory == ObjectCategory.StackTrace)
                         {
-                            String unknownline = MsiErrorInfoInstance.UnknownMessages[k].Trim();
+                            String unknownline = k < MsiErrorInfoInstance.UnknownMessages.Count ? MsiErrorInfoInstance.UnknownMessages[k].Trim() : "";
                             // Frames are added until a line contains "End of inner exception stack
                             // trace" or starts with "---". Each frame loses its first word, for
                             // example "at Foo.Bar()" becomes "Foo.Bar()", and is appended after
                             // ';'.
-                            while (!unknownline.Contains("End of inner exception stack trace") && !(unknownline.Substring(0, 3).Contains("---")))
+                            while (k < MsiErrorInfoInstance.UnknownMessages.Count && !unknownline.Contains("End of inner exception stack trace") && !unknownline.StartsWith("---", StringComparison.Ordinal))
                             {
-                                if (!(unknownline.Substring(unknownline.Length - 3, 3).Contains("---")))
+                                if (!unknownline.EndsWith("---", StringComparison.Ordinal))
                                 {
-                                    MsiErrorInfoInstance.ActionObjectInfo = MsiErrorInfoInstance.ActionObjectInfo + ";" + unknownline.Substring((unknownline.IndexOf(" ", (1), StringComparison.CurrentCulture)) + 1);
+                                    MsiErrorInfoInstance.ActionObjectInfo = MsiErrorInfoInstance.ActionObjectInfo + ";" + unknownline.Substring((unknownline.IndexOf(" ", Math.Min(1, unknownline.Length), StringComparison.CurrentCulture)) + 1);
                                     if (((k + 1) < MsiErrorInfoInstance.UnknownMessages.Count))
                                     {
                                         unknownline = MsiErrorInfoInstance.UnknownMessages[k + 1].Trim();
