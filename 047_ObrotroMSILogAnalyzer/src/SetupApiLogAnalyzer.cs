@@ -60,9 +60,9 @@ namespace Obrotro.MSILogAnalyzer
                         DateTime endDateTime = DateTime.Parse(Util.FindToken(line, "Section end ", "."));
                         if (String.IsNullOrEmpty(actionStartDateTimeStr) == false)
                         {
-                            // Only the time of day is compared, so a section that ended on an
-                            // earlier day but later in the day does not stop the scan.
-                            if (TimeSpan.Compare(endDateTime.TimeOfDay, actionStartDateTime.TimeOfDay) < 0)
+                            // The full date and time are compared, so any section that ended
+                            // before the action started stops the scan.
+                            if (DateTime.Compare(endDateTime, actionStartDateTime) < 0)
                             {
                                 break;
 
