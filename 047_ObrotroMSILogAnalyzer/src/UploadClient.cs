@@ -106,7 +106,7 @@ namespace Obrotro.MSILogAnalyzer
                 Log.TraceMsg("Saving: FilePath=" + fileName);
 
                 // create dir if doesn't exist
-                if (!Directory.Exists(Path.GetDirectoryName(fileName)))
+                if (!String.IsNullOrEmpty(Path.GetDirectoryName(fileName)) && !Directory.Exists(Path.GetDirectoryName(fileName)))
                 {
                     // CreateDirectory creates every missing parent directory as well.
                     Directory.CreateDirectory(Path.GetDirectoryName(fileName));
