@@ -172,9 +172,8 @@ namespace Obrotro.MSILogAnalyzer
             }
             else
             {
-                // Throws when the name has neither ".MSI" nor ".EXE", because LastIndexOf returns
-                // -1.
-                componentBaseName = MSIName.Substring(0, MSIName.ToUpper().LastIndexOf(".EXE"));
+                // A name with neither ".MSI" nor ".EXE" is used whole.
+                componentBaseName = MSIName.Contains(".EXE") ? MSIName.Substring(0, MSIName.ToUpper().LastIndexOf(".EXE")) : MSIName;
 
             }//end File extension stripping
 
