@@ -28,16 +28,15 @@ namespace Obrotro.Monitor.HotfixInventory
         public override IEnumerable<IHotfixRecord> GetHotfixes()
         {
             TraceMsg("LegacyMspRegistryHotfixSoruce() retreiving hotfixes at {0} ({1} utc)", DateTime.Now.ToLongTimeString(), DateTime.UtcNow.ToLongTimeString());
-            // Both registry views are read so hotfixes are found whether they were registered from
-            // a 32-bit or a 64-bit installer.
+            // Both registry views are read on a 64-bit OS so hotfixes are found whether they were
+            // registered from a 32-bit or a 64-bit installer.
             List<IHotfixRecord> hotfixes32 = GetHotfixesFrom(RegistryView.Registry32);
-            List<IHotfixRecord> hotfixes64 = GetHotfixesFrom(RegistryView.Registry64);
+            List<IHotfixRecord> hotfixes64 = Environment.Is64BitOperatingSystem ? GetHotfixesFrom(RegistryView.Registry64) : new List<IHotfixRecord>();
 
             // toReturn and hotfixes32 are the same list, so the 64-bit records are added to the
             // returned list itself.
             List<IHotfixRecord> toReturn = hotfixes32;
-            // On a 32-bit OS both views can resolve to the same keys, so the same records may
-            // appear twice here.
+            // On a 32-bit OS both views resolve to the same keys, so only the 32-bit view is read.
             hotfixes32.AddRange(hotfixes64);
 
             TraceMsg("LegacyMspRegistryHotfixSoruce() Bdone at {0} ({1} utc)", DateTime.Now.ToLongTimeString(), DateTime.UtcNow.ToLongTimeString());
