@@ -27,9 +27,9 @@ namespace Obrotro.Monitor.HotfixInventory
             TraceMsg("LegacyRegistryHotfixSoruce() retreiving hotfixes at {0} ({1} utc)", DateTime.Now.ToLongTimeString(), DateTime.UtcNow.ToLongTimeString());
 
             // The 32-bit view is read first, so its records come first in the result. On a 32-bit
-            // OS both views can map to the same key, and then every hotfix appears twice.
+            // OS only the 32-bit view is read, since both views map to the same key there.
             List<IHotfixRecord> tmpHotfixes = GetHotfixesFrom(RegistryView.Registry32);
-            List<IHotfixRecord> hotfixes2 = GetHotfixesFrom(RegistryView.Registry64);
+            List<IHotfixRecord> hotfixes2 = Environment.Is64BitOperatingSystem ? GetHotfixesFrom(RegistryView.Registry64) : new List<IHotfixRecord>();
 
             // The result is the 32-bit list itself, extended in place with the 64-bit records.
             // Nothing de-duplicates a guid that is found in both views.
