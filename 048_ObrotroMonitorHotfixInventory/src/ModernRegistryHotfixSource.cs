@@ -29,7 +29,7 @@ namespace Obrotro.Monitor.HotfixInventory
             // The 32-bit records come first, then the 64-bit ones, appended in place. The same
             // guid may be reported once per view.
             List<IHotfixRecord> tmpHotfixes = GetHotfixesFrom(RegistryView.Registry32);
-            List<IHotfixRecord> hotfixes2 = GetHotfixesFrom(RegistryView.Registry64);
+            List<IHotfixRecord> hotfixes2 = Environment.Is64BitOperatingSystem ? GetHotfixesFrom(RegistryView.Registry64) : new List<IHotfixRecord>();
 
             hotfixes = tmpHotfixes;
             tmpHotfixes.AddRange(hotfixes2);
