@@ -51,7 +51,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
             get
             {
                 // In DualAdmin mode this always reads as empty, whatever was stored.
-                return _launchingMode == LaunchingMode.DualAdmin ? _applicationStartDetails : "";
+                return _launchingMode == LaunchingMode.DualAdmin ? "" : _applicationStartDetails;
             }
             private set
             {
