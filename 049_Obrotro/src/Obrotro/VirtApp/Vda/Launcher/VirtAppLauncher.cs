@@ -1168,14 +1168,14 @@ namespace Obrotro.VirtApp.Vda.Launcher
             // Only virtual processes in the current session, owned by the current user's SID, and
             // belonging to this package's id qualify. The package version is not compared.
             var results =
-                from p in SingleAdminHelper.VirtualProcesses
+                (from p in SingleAdminHelper.VirtualProcesses
                 where (Process.GetProcessById(p.ProcessId.Value).SessionId == sessionID &&
                     string.Compare(userSid, p.UserSid, true, CultureInfo.CurrentCulture) == 0 &&
                     p.PackageId.CompareTo(new Guid(appVApplication.PackageGuid)) == 0)
-                select Process.GetProcessById(p.ProcessId.Value);
+                select Process.GetProcessById(p.ProcessId.Value)).ToList();
 
             // Certain process names are synonymous with "AppV package is in use"
-            string[] problemProcessNames = { "VDARedirector.exe", "rundll32.exe" };
+            string[] problemProcessNames = { "VDARedirector", "rundll32" }; // ProcessName has no ".exe"
 
             // broken out like this to simplify use of LINQ syntax here ^^^^
             var terminateableProcesses = from p in results
