@@ -31,6 +31,7 @@ namespace Obrotro.AppDiskPlugin
         static private string _overallSnapshotStatus = "Not Started";
 
         static private Process _briveTorMetaDataProcess;
+        static private StringBuilder _briveTorMetaDataOutput;
         static private Process _osSnapshotProcess;
         static private Process _peDumperProcess;
         static private Process _peDotNumperProcess;
@@ -351,9 +352,15 @@ namespace Obrotro.AppDiskPlugin
                     }
                 }
 
-                // Standard output is read only after the process has exited, so ReadToEnd returns
-                // the whole captured output at once.
-                response.ErrorMessage += "Tool Output:" + Environment.NewLine + _briveTorMetaDataProcess.StandardOutput.ReadToEnd();
+                // Standard output is collected while the tool runs; WaitForExit lets the
+                // asynchronous reads finish so the whole captured output is available here.
+                _briveTorMetaDataProcess.WaitForExit();
+                string toolOutput;
+                lock (_briveTorMetaDataOutput)
+                {
+                    toolOutput = _briveTorMetaDataOutput.ToString();
+                }
+                response.ErrorMessage += "Tool Output:" + Environment.NewLine + toolOutput;
                 return response;
             }
         }
@@ -404,7 +411,21 @@ namespace Obrotro.AppDiskPlugin
                     }
                 };
 
+                var metaDataOutput = new StringBuilder();
+                _briveTorMetaDataOutput = metaDataOutput;
+                _briveTorMetaDataProcess.OutputDataReceived += (s, args) =>
+                {
+                    if (args.Data != null)
+                    {
+                        lock (metaDataOutput)
+                        {
+                            metaDataOutput.AppendLine(args.Data);
+                        }
+                    }
+                };
+
                 _briveTorMetaDataProcess.Start();
+                _briveTorMetaDataProcess.BeginOutputReadLine();
 
                 return new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.SUCCESS, "Process started", new byte[0]);
             }
@@ -756,6 +777,7 @@ namespace Obrotro.AppDiskPlugin
             try
             {
                 string tempFolderName = (string) e.Argument;
+                bool failed = false;
                 _overallSnapshotStatus = "Starting";
                 PluginLogFile.Log("Temp Folder is: " + tempFolderName);
                 
@@ -770,10 +792,11 @@ namespace Obrotro.AppDiskPlugin
                 _overallSnapshotStatus = "OSSnapshot Running";
                 _osSnapshotProcess.WaitForExit();
                 // A non-zero exit only sets "Failed"; the later steps still run and the end of the
-                // method overwrites the status with "Completed".
+                // method reports "Failed".
                 if (_osSnapshotProcess.ExitCode != 0)
                 {
                     _overallSnapshotStatus = "Failed";
+                    failed = true;
                     PluginLogFile.Log("OSSnapshot process exited with code: " + _osSnapshotProcess.ExitCode.ToString(CultureInfo.InvariantCulture));
                 }
 
@@ -794,19 +817,36 @@ namespace Obrotro.AppDiskPlugin
                     _peDumperProcess.StartInfo.RedirectStandardOutput = true;
                     _peDumperProcess.StartInfo.UseShellExecute = false;
                     PluginLogFile.Log("PEDumper Arguments: " + _peDumperProcess.StartInfo.Arguments);
+                    var peDumperError = new StringBuilder();
+                    _peDumperProcess.ErrorDataReceived += (s, args) =>
+                    {
+                        if (args.Data != null)
+                        {
+                            lock (peDumperError)
+                            {
+                                peDumperError.AppendLine(args.Data);
+                            }
+                        }
+                    };
                     _peDumperProcess.Start();
+                    _peDumperProcess.BeginErrorReadLine();
                     _overallSnapshotStatus = "PEDumper Running";
+                    string peDumperOutput = _peDumperProcess.StandardOutput.ReadToEnd();
                     _peDumperProcess.WaitForExit();
                     PluginLogFile.Log("PEDumper Finished");
                     if (_peDumperProcess.ExitCode != 0)
                     {
                         _overallSnapshotStatus = "Failed";
+                        failed = true;
                         PluginLogFile.Log("PEDumper process exited with code: " + _peDumperProcess.ExitCode.ToString(CultureInfo.InvariantCulture));
                     }
 
-                    // Both streams are read to the end only after WaitForExit, so they hold
-                    // whatever the tool wrote while it ran.
-                    PluginLogFile.Log(string.Empty + "Tool Output:" + Environment.NewLine + _peDumperProcess.StandardOutput.ReadToEnd() + " Tool Error Output:" + Environment.NewLine + _peDumperProcess.StandardError.ReadToEnd());
+                    string peDumperErrorText;
+                    lock (peDumperError)
+                    {
+                        peDumperErrorText = peDumperError.ToString();
+                    }
+                    PluginLogFile.Log(string.Empty + "Tool Output:" + Environment.NewLine + peDumperOutput + " Tool Error Output:" + Environment.NewLine + peDumperErrorText);
                 }
                 else
                 {
@@ -823,8 +863,21 @@ namespace Obrotro.AppDiskPlugin
                     _peDotNumperProcess.StartInfo.RedirectStandardOutput = true;
                     _peDotNumperProcess.StartInfo.UseShellExecute = false;
                     PluginLogFile.Log("PEDotNumper Arguments: " + _peDotNumperProcess.StartInfo.Arguments);
+                    var peDotNumperError = new StringBuilder();
+                    _peDotNumperProcess.ErrorDataReceived += (s, args) =>
+                    {
+                        if (args.Data != null)
+                        {
+                            lock (peDotNumperError)
+                            {
+                                peDotNumperError.AppendLine(args.Data);
+                            }
+                        }
+                    };
                     _peDotNumperProcess.Start();
+                    _peDotNumperProcess.BeginErrorReadLine();
                     _overallSnapshotStatus = "PEDotNumper Running";
+                    string peDotNumperOutput = _peDotNumperProcess.StandardOutput.ReadToEnd();
                     _peDotNumperProcess.WaitForExit();
                     PluginLogFile.Log("PEDotNumper finished");
                     // Unlike the earlier steps, a non-zero exit here is only logged and does not
@@ -834,16 +887,21 @@ namespace Obrotro.AppDiskPlugin
                         PluginLogFile.Log("PEDotNumper process exited with code: " + _peDotNumperProcess.ExitCode.ToString(CultureInfo.InvariantCulture));
                     }
 
-                    PluginLogFile.Log(string.Empty + "Tool Output:" + Environment.NewLine + _peDotNumperProcess.StandardOutput.ReadToEnd() + " Tool Error Output:" + Environment.NewLine + _peDotNumperProcess.StandardError.ReadToEnd());
+                    string peDotNumperErrorText;
+                    lock (peDotNumperError)
+                    {
+                        peDotNumperErrorText = peDotNumperError.ToString();
+                    }
+                    PluginLogFile.Log(string.Empty + "Tool Output:" + Environment.NewLine + peDotNumperOutput + " Tool Error Output:" + Environment.NewLine + peDotNumperErrorText);
                 }
                 else
                 {
                     PluginLogFile.Log(_peDotNumperTool + " could not be found.");
                 }
 
-                // Reached whenever no exception is thrown, so an earlier "Failed" from a non-zero
-                // exit code is replaced here.
-                _overallSnapshotStatus = "Completed";
+                // Reached whenever no exception is thrown; an earlier "Failed" from a non-zero
+                // exit code is kept here.
+                _overallSnapshotStatus = failed ? "Failed" : "Completed";
                 PluginLogFile.Log("Snapshot worker thread has completed.");
             }
             catch (Exception ex)
