@@ -68,7 +68,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         private LicenseServerComponent GetLSComponent()
         {
             // Caches the component in _lsComponent, which PageValidate relies on; PageValidate
-            // never calls this method itself, so the field is set only by the constructor's call.
+            // calls this method again when the field is still null.
             _lsComponent = InstallationEnvironment.Manager.GetComponent(typeof(LicenseServerComponent)) as LicenseServerComponent;
             if (_lsComponent == null)
             {
@@ -119,8 +119,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             {
                 NextButtonEnabled = true;
                 OnPropertyChanged(ref _callHomeChecked, value, () => CallHomeChecked);
-                OnPropertyChanged(ref _ceipChecked, !value, () => CeipChecked);
-                OnPropertyChanged(ref _neitherChecked, !value, () => NeitherChecked);
+                if (value)
+                {
+                    OnPropertyChanged(ref _ceipChecked, !value, () => CeipChecked);
+                    OnPropertyChanged(ref _neitherChecked, !value, () => NeitherChecked);
+                }
             }
         }
         public bool CeipChecked
@@ -130,8 +133,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             {
                 NextButtonEnabled = true;
                 OnPropertyChanged(ref _ceipChecked, value, () => CeipChecked);
-                OnPropertyChanged(ref _callHomeChecked, !value, () => CallHomeChecked);
-                OnPropertyChanged(ref _neitherChecked, !value, () => NeitherChecked);
+                if (value)
+                {
+                    OnPropertyChanged(ref _callHomeChecked, !value, () => CallHomeChecked);
+                    OnPropertyChanged(ref _neitherChecked, !value, () => NeitherChecked);
+                }
             }
         }
         public bool NeitherChecked
@@ -143,8 +149,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 // This order raises the notifications for the cleared options before the chosen
                 // one; the preference ends up the same either way, since only the option that
                 // turns true writes it.
-                OnPropertyChanged(ref _ceipChecked, !value, () => CeipChecked);
-                OnPropertyChanged(ref _callHomeChecked, !value, () => CallHomeChecked);
+                if (value)
+                {
+                    OnPropertyChanged(ref _ceipChecked, !value, () => CeipChecked);
+                    OnPropertyChanged(ref _callHomeChecked, !value, () => CallHomeChecked);
+                }
                 OnPropertyChanged(ref _neitherChecked, value, () => NeitherChecked);
             }
         }
@@ -180,7 +189,9 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             {
                 // Configuration runs only when a license server version is installed; otherwise
                 // moving on leaves it unconfigured.
-                if (_lsComponent.AVersionIsInstalled)
+                if (_lsComponent == null)
+                    GetLSComponent();
+                if (_lsComponent != null && _lsComponent.AVersionIsInstalled)
                 {
                     Log.TraceMsg("A version of LS is installed. Proceeding to configure");
                     _lsComponent.IsConfigured();
