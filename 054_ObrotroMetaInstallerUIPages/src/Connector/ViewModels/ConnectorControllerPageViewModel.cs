@@ -162,7 +162,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Connector.ViewModels
             CurrentRegistryBasedAddress.Address = CurrentRegistryBasedAddress.Address.Trim();
             lock (_testAddresslock)
             {
-                AddressViewModel a = CurrentRegistryBasedAddress;
+                AddressViewModel a = new AddressViewModel { Address = CurrentRegistryBasedAddress.Address };
+                CurrentRegistryBasedAddress.Testing = true;
                 a.TestSuccess = null;
                 a.TestOnAddSuccess = null;
                 a.Testing = true;
@@ -182,18 +183,18 @@ namespace Obrotro.MetaInstaller.UI.Pages.Connector.ViewModels
 
         private void TestAddressOnAddComplete(object sender, RunWorkerCompletedEventArgs e)
         {
-            // A null result falls back to clearing the entry box's Testing flag.
+            // The entry box's Testing flag is cleared; a null result adds nothing.
             var ret = e.Result as AddressViewModel;
+            CurrentRegistryBasedAddress.Testing = false;
             if (ret == null)
-                CurrentRegistryBasedAddress.Testing = false;
-            else
-                ret.Testing = false;
+                return;
+            ret.Testing = false;
 
-            // Add the tested 'CurrentRegistryBasedAddress' address to the registered sources list
+            // Add the tested address to the registered sources list
             RegistryBasedAddresses.Add(new AddressViewModel
             {
-                Address = CurrentRegistryBasedAddress.Address,
-                TestOnAddSuccess = CurrentRegistryBasedAddress.TestOnAddSuccess,
+                Address = ret.Address,
+                TestOnAddSuccess = ret.TestOnAddSuccess,
                 Index = RegistryBasedAddresses.Count + 1 
             });
 
@@ -213,6 +214,12 @@ namespace Obrotro.MetaInstaller.UI.Pages.Connector.ViewModels
             {
                 // Remaining entries keep their Index values; they are not renumbered.
                 RegistryBasedAddresses.Remove(obrotroController);
+
+                if (obrotroController.Editing)
+                {
+                    obrotroController.Editing = false;
+                    Editing = false;
+                }
 
                 if (RegistryBasedAddresses.Count == 0)
                 {
@@ -358,7 +365,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Connector.ViewModels
         {
             // Duplicates are checked case-insensitively against the trimmed entry, so "HOST" and "
             // host " match.
-            if ((ValidateAddress(CurrentRegistryBasedAddress.Address)) &&
+            if (!CurrentRegistryBasedAddress.Testing &&
+                (ValidateAddress(CurrentRegistryBasedAddress.Address)) &&
                 RegistryBasedAddresses.Where(address => address.Address.ToUpperInvariant() == CurrentRegistryBasedAddress.Address.Trim().ToUpperInvariant()).Count() == 0)
                 return true;
 
