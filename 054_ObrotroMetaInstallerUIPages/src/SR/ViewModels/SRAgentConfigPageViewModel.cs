@@ -539,11 +539,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
         {
             if (this.SRAgent != null)
             {
-                // The page shows only in install mode with the agent selected and a status other
-                // than NotInstalled.
+                // The page shows only in install mode with the agent selected and a status of
+                // NotInstalled.
                 return InstallationEnvironment.InstallationMode == InstallMode.Install
                        && this.SRAgent.IsSelected
-                       && !(this.SRAgent.ComponentGroup.InstallationStatus(false) ==
+                       && (this.SRAgent.ComponentGroup.InstallationStatus(false) ==
                             InstallState.NotInstalled);
             }
 
