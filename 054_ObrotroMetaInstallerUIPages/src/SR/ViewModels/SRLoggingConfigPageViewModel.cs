@@ -67,6 +67,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
                 RegisterOnPropertyChangedHandler(() => SRDataModel.SRDatabaseInstanceName, () =>
                 {
                     CurrentSRInstanceName.Address = SRDataModel.SRDatabaseInstanceName;
+                    CurrentSRLoggingDatabaseName.TestSuccess = null;
+                    NextButtonEnabled = false;
                 });
 
                 // Create and listen for changes to the logging option commands
@@ -177,6 +179,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
             if (string.Equals(e.PropertyName, ReflectionUtilities.GetPropertyName(() => address.Address)))
             {
                 SRLoggingDatabaseName = CurrentSRLoggingDatabaseName.Address;
+                CurrentSRLoggingDatabaseName.TestSuccess = null;
             }
 
             // TestSuccess null means untested, so Next stays off. Both a successful test and a
