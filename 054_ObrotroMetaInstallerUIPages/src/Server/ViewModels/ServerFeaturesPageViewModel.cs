@@ -92,9 +92,9 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             // Clears a preselected SQL choice that the user can no longer see or change, so it is
             // not installed silently.
             _sqlOption.IsSelected = _sqlOption.IsSelected && this.Enabled && _sqlOption.Visible;
-            // Unlike SQL, remote assistance keeps its selection if either the page is enabled or
-            // the option is visible.
-            _remoteAssistOption.IsSelected = _remoteAssistOption.IsSelected && (this.Enabled || _remoteAssistOption.Visible);
+            // Unlike SQL, remote assistance keeps its selection while the page is disabled, but
+            // a hidden option is cleared.
+            _remoteAssistOption.IsSelected = _remoteAssistOption.IsSelected && _remoteAssistOption.Visible;
 
             if (this.ControllerGroup != null)
             {
@@ -187,15 +187,15 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
         }
 
         /// <summary>
-        /// Only registered when the matching group is non-null, but reads both groups, so it
-        /// assumes both exist whenever it fires.
+        /// Only registered when the matching group is non-null; a missing group leaves its
+        /// option shown, as in the constructor.
         /// </summary>
         private void ComponentGroupSelectionChanged()
         {
-            _sqlOption.Visible = this.ControllerGroup.IsSelected && !_sqlComponent.AlreadyInstalled;
+            _sqlOption.Visible = this.ControllerGroup == null || (this.ControllerGroup.IsSelected && !_sqlComponent.AlreadyInstalled);
 
-            _remoteAssistOption.Visible = this.DirectorGroup.IsSelected && !_raComponent.AlreadyInstalled
-                                          && !CoreUtilities.IsServerCoreAndFeatureSupported;
+            _remoteAssistOption.Visible = this.DirectorGroup == null || (this.DirectorGroup.IsSelected && !_raComponent.AlreadyInstalled
+                                          && !CoreUtilities.IsServerCoreAndFeatureSupported);
 
             this.Enabled = this.GetPageState();
         }
@@ -271,7 +271,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
 
             // The low-memory warning is shown at most once, and only when moving forward with the
             // controller selected.
-            if (this.BaseDataModel.GetComponentViewModel<BrokerServicesComponentGroup>().IsSelected &&
+            if (this.ControllerGroup != null && this.ControllerGroup.IsSelected &&
                 !(this.LowMemoryCheckAlreadyPerformed == true) &&
                 action == WizardOperation.Next)
             {
