@@ -8,6 +8,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
     using System.Collections.ObjectModel;
     using System.Diagnostics;
     using System.Globalization;
+    using System.Runtime.InteropServices;
     using System.Text;
     using System.Windows;
     using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
@@ -120,13 +121,17 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
                 clipContent.Append(item.Number + " " + item.InstructionText + Environment.NewLine + Environment.NewLine);
             }
 
-            // Clipboard access can fail; only ArgumentException is caught here.
+            // Clipboard access can fail; ArgumentException and COMException are caught here.
             try
             {
                 Clipboard.Clear();
                 Clipboard.SetText(clipContent.ToString(), TextDataFormat.UnicodeText);
             }
             catch (ArgumentException ex)
+            {
+                Log.TraceException(ex);
+            }
+            catch (COMException ex)
             {
                 Log.TraceException(ex);
             }
