@@ -165,6 +165,9 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
 				}
 			}
 
+			if (_realTimeAudio != null)
+				_realTimeAudioSelection = _realTimeAudio.IsSelected;
+
 			return configOptions;
 		}
 
@@ -235,7 +238,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
                 }
             }
 
-			// Moving forward resets real-time audio to the value saved at the last validation. The
+			// Moving forward resets real-time audio to the value saved when the options were built or at the last validation. The
 			// match is on the firewall name, so it uses the base list rather than the static
 			// field.
 			if (action == WizardOperation.Next && InstallationEnvironment.InstallationMode != InstallMode.Server)
