@@ -250,10 +250,10 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
                 ClearAllOptionalComponents();
             }
 
-            // Defaults are applied only on a fresh install, on any move except Next, and only when
+            // Defaults are applied only on a fresh install, only when moving Next, and only when
             // the mode differs from the one recorded last time. Returning with the same mode keeps
             // what the user picked.
-            if (!InstallationEnvironment.Upgrading && action != WizardOperation.Next && IsNewEnvironmentMode)
+            if (!InstallationEnvironment.Upgrading && action == WizardOperation.Next && IsNewEnvironmentMode)
             {
                 // Turning optional components off initially as per design.
                 ClearAllOptionalComponents();
