@@ -52,7 +52,7 @@ namespace Obrotro.Euem.Sems.Plugins.Support
             {
                 base.Install(stateSaver);
 
-                var key = OpenOrCreateKey(OpenOrCreateKey(OpenOrCreateKey(OpenOrCreateKey(Registry.LocalMachine.OpenSubKey("SOFTWARE"), "Obrotro"), "Euem"), "Plugins"), "WmiPlugin");
+                var key = OpenOrCreateKey(OpenOrCreateKey(OpenOrCreateKey(OpenOrCreateKey(Registry.LocalMachine.OpenSubKey("SOFTWARE", true), "Obrotro"), "Euem"), "Plugins"), "WmiPlugin");
 
                 var asmLoc = new FileInfo(Assembly.GetExecutingAssembly().Location);
                 key.SetValue("AssemblyFile", asmLoc.FullName);
