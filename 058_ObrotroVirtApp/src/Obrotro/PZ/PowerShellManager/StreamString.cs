@@ -30,9 +30,11 @@ namespace Obrotro.PZ.PowerShellManager
             byte[] inBuffer1 = new byte[len];
             ReadFully(inBuffer1, len);
 
-            // Only the first two bytes count as the length, so a longer field, such as the
-            // four-byte one WriteString sends, is accepted.
-            short readlen = System.BitConverter.ToInt16(inBuffer1, 0);
+            // A field of four or more bytes, such as the one WriteString sends, holds an Int32
+            // length in its first four bytes; a shorter field holds an Int16 length.
+            int readlen = len >= sizeof(int)
+                ? System.BitConverter.ToInt32(inBuffer1, 0)
+                : System.BitConverter.ToInt16(inBuffer1, 0);
             if (readlen < 0)
                 throw new InvalidDataException("Invalid message length.");
             byte[] inBuffer = new byte[readlen];
