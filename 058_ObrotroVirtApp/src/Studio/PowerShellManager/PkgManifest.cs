@@ -197,7 +197,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                         iconLocation = XmlParser.GetEncodedPath(iconLocation);
                     }
                     iconStream = isUnc
-                        ? new FileStream(iconLocation, FileMode.Open)
+                        ? new FileStream(iconLocation, FileMode.Open, FileAccess.Read)
                         : ZipExtractor.Extract(m_appvFileLocation, iconLocation);
                     if (iconStream != null)
                     {
@@ -286,7 +286,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                                     {
                                         Logger.LogMessage("GetIcon #3", "GetIcon");
                                         Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Retrieving icon data stream from unc path '{0}'", iconLocation), "GetIcon");
-                                        iconStream = new FileStream(iconLocation, FileMode.Open);
+                                        iconStream = new FileStream(iconLocation, FileMode.Open, FileAccess.Read);
                                     }
                                     else
                                     {
@@ -344,7 +344,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                                 Logger.LogMessage("GetIcon #8", "GetIcon");
                                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Retrieving icon data stream from unc path '{0}'", targetPath), "GetIcon");
                                 streamPath = targetPath;
-                                iconStream = new FileStream(streamPath, FileMode.Open) { Position = 0L };
+                                iconStream = new FileStream(streamPath, FileMode.Open, FileAccess.Read) { Position = 0L };
                                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Length of stream is {0}", iconStream.Length), "GetIcon");
                                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Stream supports reading = {0}", iconStream.CanRead), "GetIcon");
                             }
