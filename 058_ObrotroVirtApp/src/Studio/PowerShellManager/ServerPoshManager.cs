@@ -106,9 +106,10 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                         throw new PowerShellException(string.Format(CultureInfo.InvariantCulture, @"Could not read PowerShell Remoting port from machine [ {0} ]", m_szAppvMgmtServer), e);
                     }
 
-                    //if URL is not set set it initially. otherwise keep using old one.
-                        if (m_uriMgmtServer == null)
+                    //if URL is not set or the server has changed, set it. otherwise keep using old one.
+                        if (m_uriMgmtServer == null || !string.Equals(m_uriMgmtServer.Host, m_szAppvMgmtServer, StringComparison.OrdinalIgnoreCase))
                     {
+                        CloseServerSession();
                         m_uriMgmtServer = new Uri(string.Format(CultureInfo.CurrentCulture, @"http://{0}:{1}/wsman", m_szAppvMgmtServer, m_PowerShellRemotingPort));
                         m_coninfoMgmtServer = new WSManConnectionInfo(m_uriMgmtServer);
                         m_rspaceMgmtServer = RunspaceFactory.CreateRunspace(m_coninfoMgmtServer);
@@ -392,7 +393,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
             Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Attempting to resolve host name aliases for '{0}'.", hostEntry.HostName), "RecurseHostNameResolution");
 
             // Otherwise, try and find an alias for the host name that will allow us to connect to power-shell remoting
-            foreach (var machineAlias in from ip in hostEntry.AddressList.Select(ip => Dns.GetHostEntry(ip).HostName).Distinct() select ip)
+            foreach (var machineAlias in from ip in hostEntry.AddressList.Select(ip => TryGetHostName(ip)).Where(name => name != null).Distinct() select ip)
             {
                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Aliased host name = '{0}'", machineAlias), "RecurseHostNameResolution");
 
@@ -421,6 +422,21 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
             // We could not find a suitable alias, so just return the name passed to this method.
             Logger.LogMessage(String.Format(CultureInfo.InvariantCulture, "No Suitable alias was found from the hostname '{0}'.", hostNameOrAlias), "RecurseHostNameResolution");
             return hostNameOrAlias;
+        }
+
+        /// <summary>
+        /// Returns the host name for an address, or null if it cannot be resolved.
+        /// </summary>
+        private static string TryGetHostName(IPAddress ip)
+        {
+            try
+            {
+                return Dns.GetHostEntry(ip).HostName;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                return null;
+            }
         }
 
         /// <summary>
@@ -721,6 +737,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 
                 const string SCRIPT = "(Get-AppVServerPackage |where {$_.Enabled -eq $true} |measure).count";
 
+                m_pshAppVServer.Commands.Clear();
                 m_pshAppVServer.AddScript(SCRIPT);
 
                 Collection<PSObject> PShObj = PowerShellInvoke();
@@ -779,6 +796,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 
             FileLogger.TraceMsg(string.Format(CultureInfo.InvariantCulture, @"GetAppVPackage:Looking for Package Guid {0} Package Id {1} ", packageGuid, packageServerId), Globals.ModuleName);
 
+            m_pshAppVServer.Commands.Clear();
             m_pshAppVServer.AddScript(poshScript);
 
             Collection<PSObject> psObjResult = PowerShellInvoke();
