@@ -67,6 +67,11 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                                 Logger.LogMessage("Slept for 1 second waiting for service to Start");
                                 sc.Refresh();
                                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Current SC status is {0}", sc.Status.ToString()));
+                                if (sc.Status == ServiceControllerStatus.Stopped)
+                                {
+                                    Logger.LogError("The service stopped before reaching the Running state.");
+                                    throw new InvalidOperationException("The service stopped before reaching the Running state.");
+                                }
                             }
 
                             break;
