@@ -32,16 +32,24 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
             try
             {
                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Extracting {0}", zipFile), "Extract");
-                // The archive is opened and left open so that the returned entry stream can still
-                // be read.
-                var extractedFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipFile);
-                foreach (ZipEntry aFile in extractedFile)
+                // The matching entry is copied into memory so that the archive can be closed
+                // before the stream is returned.
+                using (var extractedFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipFile))
                 {
-                    // Names are matched ignoring case and must include the full path inside the
-                    // archive. Directory entries are skipped, and the first match is returned.
-                    if (aFile.IsFile && (aFile.Name.Equals(fileToExtract, StringComparison.OrdinalIgnoreCase)))
+                    foreach (ZipEntry aFile in extractedFile)
                     {
-                        return extractedFile.GetInputStream(aFile);
+                        // Names are matched ignoring case and must include the full path inside the
+                        // archive. Directory entries are skipped, and the first match is returned.
+                        if (aFile.IsFile && (aFile.Name.Equals(fileToExtract, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            var entryStream = new MemoryStream();
+                            using (var inputStream = extractedFile.GetInputStream(aFile))
+                            {
+                                inputStream.CopyTo(entryStream);
+                            }
+                            entryStream.Position = 0;
+                            return entryStream;
+                        }
                     }
                 }
 
@@ -83,15 +91,17 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
             Logger.LogEntry("FileExists");
             try
             {
-                // The archive is only scanned here and is not closed.
-                var extractedFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipFile);
-                foreach (ZipEntry aFile in extractedFile)
+                // The archive is only scanned here and is closed afterwards.
+                using (var extractedFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipFile))
                 {
-                    // Uses the same matching rule as Extract, so FileExists returning true means
-                    // Extract will find that entry.
-                    if (aFile.IsFile && (aFile.Name.Equals(file, StringComparison.OrdinalIgnoreCase)))
+                    foreach (ZipEntry aFile in extractedFile)
                     {
-                        return true;
+                        // Uses the same matching rule as Extract, so FileExists returning true means
+                        // Extract will find that entry.
+                        if (aFile.IsFile && (aFile.Name.Equals(file, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            return true;
+                        }
                     }
                 }
 
