@@ -117,8 +117,8 @@ namespace Obrotro.VirtApp.Vda.Common
                         }
 
                         // Groups are looked up only when no user-specific file exists. That lookup
-                        // queries the directory once per call and can throw if the user is not
-                        // found there.
+                        // queries the directory once per call and yields no groups if the user is
+                        // not found there.
                         foreach (var group in getCurrentUserGroups())
                         {
                             matchingFile = userConfigCandidates.FirstOrDefault(c => Path.GetFileNameWithoutExtension(c.Name)
@@ -356,12 +356,17 @@ namespace Obrotro.VirtApp.Vda.Common
         private static Dictionary<SecurityIdentifier, NTAccount> getCurrentUserGroups()
         {
             // The user name is escaped so that characters with special meaning in LDAP filters
-            // cannot change the filter. FindOne returns null when no user is found, which makes
-            // the next line throw.
+            // cannot change the filter. FindOne returns null when no user is found, in which case
+            // no groups are returned.
             var searchFilter = new DirectorySearcher { Filter = string.Format(CultureInfo.CurrentCulture, "(&(objectClass=user)(sAMAccountName={0}))", EscapeLdapFilterValue(Environment.UserName)) };
 
             //Get the current user object information
-            var entry = searchFilter.FindOne().GetDirectoryEntry();
+            var result = searchFilter.FindOne();
+            if (result == null)
+            {
+                return new Dictionary<SecurityIdentifier, NTAccount>();
+            }
+            var entry = result.GetDirectoryEntry();
 
             //Load tokenGroups attribute
             entry.RefreshCache(new[] { "tokenGroups"} );
