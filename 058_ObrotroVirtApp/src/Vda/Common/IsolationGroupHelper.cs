@@ -643,7 +643,7 @@ namespace Obrotro.VirtApp.Vda.Common
                 // group, which is null for a group not yet on the VDA.
                 var newConnectionVersionId = NativeMethods.NewSequentialId();
                 // The display name is VdaName, or "Unnamed" when Name is empty.
-                var displayName = String.IsNullOrEmpty(isolationGroup.Name) ? "Unnamed" : isolationGroup.VdaName;
+                var displayName = String.IsNullOrEmpty(isolationGroup.Name) ? "Unnamed" : System.Security.SecurityElement.Escape(isolationGroup.VdaName);
 
                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Connection Group Id is {0}, Connection Group Version Id is {1}", groupId, newConnectionVersionId));
 
