@@ -375,7 +375,7 @@ namespace Obrotro.VirtApp.Vda.Common
 
             foreach (PSObject sidObject in sidObjects)
             {
-                var sid = sidObject.ToString();
+                var sid = sidObject.ToString().Trim();
                 // Skips blank lines and the "SID" column header. Returned values are trimmed.
                 if (!string.IsNullOrEmpty(sid) && !sid.Equals("SID", StringComparison.OrdinalIgnoreCase))
                 {
