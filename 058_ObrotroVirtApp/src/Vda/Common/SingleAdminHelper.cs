@@ -74,9 +74,10 @@ namespace Obrotro.VirtApp.Vda.Common {
             } catch (Exception ex) {
                 PowerShellManager.Logger.LogError(AsError(string.Format(CultureInfo.InvariantCulture, "Failed to remove package '{0}'", package.ApplicationName)), ex, null, additionalDataAppVLogger);
                 PrintPipeLineErrors(pipelineErrorsEncountered, package);
+                return false;
             }
-            // Also reached when the invoke throws: an exception is logged but still yields true,
-            // and only pipeline errors yield false.
+            // Reached only when the invoke completes without pipeline errors. An exception or
+            // pipeline errors yield false.
             return true;
         }
         /// <summary>
