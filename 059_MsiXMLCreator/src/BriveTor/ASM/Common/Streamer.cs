@@ -84,13 +84,18 @@ namespace BriveTor.ASM.Common
             {
                 int bytes_read = compress.Read( array, 0, initial_read_size );
                 output_data_length += bytes_read;
-
-                // A short first read is treated as the end of the data; GZipStream may return
-                // fewer bytes than asked before it reaches the end.
-                if( bytes_read < initial_read_size )
+                while( bytes_read != 0 && output_data_length < initial_read_size )
                 {
-                    var actual_array = new byte[bytes_read];
-                    System.Array.Copy( array, actual_array, bytes_read );
+                    bytes_read = compress.Read( array, output_data_length, initial_read_size - output_data_length );
+                    output_data_length += bytes_read;
+                }
+
+                // The first buffer is filled until it is full or the data ends; GZipStream may
+                // return fewer bytes than asked before it reaches the end.
+                if( output_data_length < initial_read_size )
+                {
+                    var actual_array = new byte[output_data_length];
+                    System.Array.Copy( array, actual_array, output_data_length );
                     array = actual_array;
                     length = array.Length;
                     return;
@@ -106,9 +111,14 @@ namespace BriveTor.ASM.Common
 
             using( var compress = new System.IO.Compression.GZipStream( new MemoryStream( gzipped_file_data ), System.IO.Compression.CompressionMode.Decompress ) )
             {
-                // A single Read may return fewer than output_data_length bytes, leaving the tail
-                // zeroed.
-                compress.Read( array, 0, output_data_length );
+                // A single Read may return fewer than output_data_length bytes, so read until
+                // the array is full.
+                int offset = 0;
+                int n;
+                while( offset < output_data_length && ( n = compress.Read( array, offset, output_data_length - offset ) ) != 0 )
+                {
+                    offset += n;
+                }
             }
 
             length = array.Length;
@@ -237,10 +247,11 @@ namespace BriveTor.ASM.Common
                     _output_streams[i].Flush();
                 }
 
-                // After a cancel, streaming stops without setting CompleteEvent, so a waiter on it
-                // blocks.
+                // After a cancel, streaming stops and CompleteEvent is set so a waiter on it
+                // is released.
                 if( _cancel_event.WaitOne( 0, true ) )
                 {
+                    CompleteEvent.Set();
                     return;
                 }
 
