@@ -79,7 +79,7 @@ namespace BriveTor.ASM.Tools.PEDotNumper
 			var assemplyname = assembly.MainModule.Name;
 			Dictionary<string, MethodDefinition> all_methods = new Dictionary<string, MethodDefinition>();
 			foreach (var module in modules) {				
-				foreach (var type in module.Types) {					
+				foreach (var type in module.GetTypes()) {					
 					foreach (var method in type.Methods) {
 						string type_name = method.DeclaringType.Name;
 						string method_name = method.ToString();
@@ -137,10 +137,10 @@ namespace BriveTor.ASM.Tools.PEDotNumper
 					isExactSpelling = aggregated_method.PInvokeInfo.IsNoMangle;
 					
 					//we need to handle multiple referneces to the same file				
-					ImportedFunction newfunction =  new ImportedFunction(doesPreserveSigs, 
+					ImportedFunction newfunction =  new ImportedFunction(isExactSpelling, 
 					                                                     charSet, 
 					                                                     entryPoint, 
-					                                                     isExactSpelling);
+					                                                     aggregated_method.PInvokeInfo.IsBestFitEnabled);
 					
 					// Library names are lowercased, so "Kernel32.dll" and "kernel32.dll" share one
 					// list. Repeated imports of the same function are all kept.
