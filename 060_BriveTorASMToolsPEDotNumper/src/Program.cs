@@ -162,7 +162,7 @@ namespace BriveTor.ASM.Tools.PEDotNumper
                     Match m_fragment = parameter_surround.Match(up_cmdline);
                     if (m_fragment.Success && m_fragment.Groups.Count > 0)
                     {
-                        assembly_pathfile = m_fragment.Groups[0].Value;
+                        assembly_pathfile = m_fragment.Groups[1].Value;
                     }
                 }
 
@@ -185,7 +185,7 @@ namespace BriveTor.ASM.Tools.PEDotNumper
                     Match m_fragment = parameter_surround.Match(up_cmdline);
                     if (m_fragment.Success && m_fragment.Groups.Count > 0)
                     {
-                        pe_dumper_output = m_fragment.Groups[0].Value;
+                        pe_dumper_output = m_fragment.Groups[1].Value;
                     }
                 }
 
@@ -208,7 +208,7 @@ namespace BriveTor.ASM.Tools.PEDotNumper
                     Match m_fragment = parameter_surround.Match(up_cmdline);
                     if (m_fragment.Success && m_fragment.Groups.Count > 0)
                     {
-                        pe_dotnumper_output = m_fragment.Groups[0].Value;
+                        pe_dotnumper_output = m_fragment.Groups[1].Value;
                     }
                 }
             }
@@ -527,7 +527,14 @@ namespace BriveTor.ASM.Tools.PEDotNumper
         {
             try
             {
-                AnalyseAssembly(xml_writer, pathfile);
+                StringBuilder buffered = new StringBuilder();
+                XmlWriterSettings fragment_settings = new XmlWriterSettings();
+                fragment_settings.ConformanceLevel = ConformanceLevel.Fragment;
+                using (XmlWriter fragment_writer = XmlWriter.Create(buffered, fragment_settings))
+                {
+                    AnalyseAssembly(fragment_writer, pathfile);
+                }
+                xml_writer.WriteRaw(buffered.ToString());
             }
             catch (Exception e)
             {
@@ -548,7 +555,7 @@ namespace BriveTor.ASM.Tools.PEDotNumper
             {
                 // A trial open with an empty body; a file that cannot be opened returns an empty
                 // result and starts no child process.
-                using (File.Open(pathfile, FileMode.Open))
+                using (File.Open(pathfile, FileMode.Open, FileAccess.Read))
                 {
                 }
                 // if we can't open it then we will probably not be able to manage it .... so skip it
@@ -725,14 +732,14 @@ namespace BriveTor.ASM.Tools.PEDotNumper
             assemdef = AssemblyDefinition.ReadAssembly(pathfile);
             List<string> managed = new List<string>();
             outgoingcalls.Clear();
-            foreach (TypeDefinition td in assemdef.MainModule.Types)
+            foreach (TypeDefinition td in assemdef.MainModule.GetTypes())
             {
                 foreach (MethodDefinition md in td.Methods)
                 {
                     AddUnique(managed, md.FullName);
                 }
             }
-            foreach (TypeDefinition td in assemdef.MainModule.Types)
+            foreach (TypeDefinition td in assemdef.MainModule.GetTypes())
             {
                 foreach (MethodDefinition md in td.Methods)
                 {
@@ -948,7 +955,7 @@ namespace BriveTor.ASM.Tools.PEDotNumper
         }
 
         /// <summary>
-        /// Writes straight into the main writer in this order: MethodCall elements, referenced
+        /// Writes into the given writer in this order: MethodCall elements, referenced
         /// assemblies, native imports, then the DotNet element with the packed assembly info and
         /// config.
         /// </summary>
@@ -978,16 +985,14 @@ namespace BriveTor.ASM.Tools.PEDotNumper
                     {
                         xml_writer.WriteStartElement("MethodCall" );
                         xml_writer.WriteAttributeString("name", CleanString(StripGenericTypeRef(method_name)));
-                        // WriteAttributeString escapes again, so escaped text here is encoded
-                        // twice in the output.
-                        xml_writer.WriteAttributeString("method_source", XmlEscape(CleanString(StripGenericTypeRef(method_source))));
+                        xml_writer.WriteAttributeString("method_source", CleanString(StripGenericTypeRef(method_source)));
                         int index = -1;
                         foreach (BriveTor.ASM.Tools.PEDotNumper.MethodParams.DotNetArgumentBase dna in dnm.Parameters)
                         {
                             xml_writer.WriteStartElement("parameter");
                             xml_writer.WriteAttributeString("index", (++index).ToString());
                             xml_writer.WriteAttributeString("type", dna.GetParamType());
-                            xml_writer.WriteValue(XmlEscape(dna.GetValueString()));
+                            xml_writer.WriteValue(dna.GetValueString());
                             xml_writer.WriteEndElement();
                         }
                         xml_writer.WriteEndElement();
