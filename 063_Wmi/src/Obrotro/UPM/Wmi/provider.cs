@@ -238,10 +238,10 @@ namespace Obrotro.UPM.Wmi
         /// This does not update the result and completion status.
         /// </summary>
         [ManagementBind]
-        public static Task GetInstance([ManagementName("TaskId")] UInt16 id)
+        public static Task GetInstance([ManagementName("TaskId")] UInt32 id)
         {
-            // The key is UInt32 but the id parameter is UInt16, so a task whose ID exceeds 65535
-            // can never be matched here. Returns null when no task has the ID.
+            // The id parameter matches the UInt32 key, so any task ID can be matched here.
+            // Returns null when no task has the ID.
             lock (tasks)
             {
                 return tasks.Find( t => t.TaskId == id );
