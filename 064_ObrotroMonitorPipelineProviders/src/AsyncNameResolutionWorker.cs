@@ -64,6 +64,11 @@ namespace Obrotro.Monitor.Pipeline.Providers
         private int _scheduleToken = MonitorScheduler.UninitializedToken;
 
         /// <summary>
+        /// Time at which the last completed name resolution run took its snapshot
+        /// </summary>
+        private DateTime _lastSelectTime = DateTime.MinValue;
+
+        /// <summary>
         /// default, no arg constructor
         /// </summary>
         public AsyncNameResolutionWorker()
@@ -202,13 +207,19 @@ namespace Obrotro.Monitor.Pipeline.Providers
                     StaticLogHelper<InfrastructureLogSourceFactory>.TraceErr("Host name resolution worker configured to force name resolution for unresolved IP addresses");
                 }
 
-                DateTime selectWindow = DateTime.UtcNow - TimeSpan.FromSeconds(windowPeriod);
+                DateTime selectNow = DateTime.UtcNow;
+                DateTime selectWindow = selectNow - TimeSpan.FromSeconds(windowPeriod);
+                if (_lastSelectTime != DateTime.MinValue && _lastSelectTime < selectWindow)
+                {
+                    selectWindow = _lastSelectTime;
+                }
                 // In normal mode only addresses whose name is null are picked, so a record already
                 // marked Unresolved is not retried. Forced mode also picks Unresolved names, so
                 // every earlier failure is retried each run. Both queries keep records created
-                // strictly within the last windowPeriod seconds, newest first, capped at
-                // maxRecords. For example, at 12:10:00 UTC only records after 12:05:00 qualify,
-                // and at most 1000 of them.
+                // strictly after selectWindow, which reaches back windowPeriod seconds or to the
+                // start of the last completed run if that is earlier, newest first, capped at
+                // maxRecords. For example, at 12:10:00 UTC after a run at 12:05:00, only records
+                // after 12:05:00 qualify, and at most 1000 of them.
                 var xs = _forceHostNameResolution
                     ? monitorContext.Set<Model.Connection>()
                             .Where(c => ((c.ConnectedViaIPAddress != null) && (c.ConnectedViaIPAddress != string.Empty) && (c.ConnectedViaIPAddress != "127.0.0.1") && ((c.ConnectedViaHostName == null) || (c.ConnectedViaHostName.Equals(dbUnresolved)))) ||
@@ -253,6 +264,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 // All updates in a run are saved together at the end. If an exception occurs
                 // earlier in the loop, none of the run's changes are saved.
                 monitorContext.SaveChanges();
+                _lastSelectTime = selectNow;
 
                 // Prepare for next run by clearing the current cache
                 IpCache.Clear();
