@@ -127,16 +127,16 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 StaticLogHelper<InfrastructureLogSourceFactory>.TraceErr("Full Poll: Failed with error, rerunning at next retry interval.  Exception: {0}", (object) ex.ToString());
                 flag1 = false;
             }
-            // Retries are scheduled with null state, so a retry of the initial poll is treated as
-            // a daily poll: on success it calls SetScheduleStartTime, and on failure its next
-            // retry goes to _permanentSheduleToken.
+            // Retries carry the state of the poll they repeat, so a retry of the initial poll stays
+            // an initial poll: on success it does not call SetScheduleStartTime, and on failure its
+            // next retry goes to _initScheduleToken.
             var flag2 = state != null && Convert.ToBoolean(state);
             // Checked after the poll so a stop during a long poll schedules nothing new.
             if (!this.Running)
                 return;
             if (!flag1)
             {
-                var num = MonitorScheduler.Instance.Schedule(this.PollData, null, this._defaultRetrySpan);
+                var num = MonitorScheduler.Instance.Schedule(this.PollData, state, this._defaultRetrySpan);
                 if (flag2)
                     this._initScheduleToken = num;
                 else
