@@ -38,11 +38,11 @@ namespace Obrotro.Monitor.Pipeline.Providers
 
         public static OpEventVersionInfo[] CreateMappings()
         {
-            // Both entries carry the same name and version, so the name alone does not tell which
+            // Each entry carries its own name, so the name tells which
             // factory builds the payload.
             return new[] {
                 new OpEventVersionInfo("McsCatalogImageUpdatedPayload", 1, McsCatalogImageUpdatedPayload.FromEvent),
-                new OpEventVersionInfo("McsCatalogImageUpdatedPayload", 1, McsMachineImageUpdatedPayload.FromEvent)
+                new OpEventVersionInfo("McsMachineImageUpdatedPayload", 1, McsMachineImageUpdatedPayload.FromEvent)
             };
         }
     }
