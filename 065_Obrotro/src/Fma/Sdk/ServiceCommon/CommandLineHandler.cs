@@ -342,8 +342,8 @@ namespace Obrotro.Fma.Sdk.ServiceCommon
             if (this.InstallSettings)
             {
                 // The config file is replaced by a fresh copy only when the loaded one defines
-                // services.
-                if (this.ConfigFile.AllServices().Any())
+                // no services.
+                if (!this.ConfigFile.AllServices().Any())
                 {
                     this.CreateInitialConfigFile();
 
