@@ -209,7 +209,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon
         {
             // Scheme comparison is ordinal and case-sensitive, so an address written with an
             // uppercase scheme such as "HTTP" is excluded.
-            return AllEndpoints().Where(e => e.Address.Scheme.Equals("http", StringComparison.Ordinal) || e.Address.Scheme.Equals("https", StringComparison.Ordinal));
+            return AllEndpoints().Where(e => e.Address.IsAbsoluteUri && (e.Address.Scheme.Equals("http", StringComparison.Ordinal) || e.Address.Scheme.Equals("https", StringComparison.Ordinal)));
         }
 
         /// <summary>
