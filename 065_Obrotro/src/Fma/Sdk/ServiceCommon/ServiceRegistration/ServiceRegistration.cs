@@ -252,7 +252,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.ServiceRegistration
                 foreach (Timer timer in _timers)
                 {
                     // Dispose does not wait for a callback that is already running, so OnHeartbeat
-                    // may still hold the backend lock while de-registration proceeds below.
+                    // may still hold the backend lock; de-registration below waits for that lock.
                     timer.Change(Timeout.Infinite, Timeout.Infinite);
                     timer.Dispose();
                 }
@@ -265,8 +265,12 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.ServiceRegistration
                         // A snapshot is taken before clearing, so DeRegister receives the
                         // registrations while the shared list is emptied. A failure on one backend
                         // is logged and does not stop the others.
-                        List<RegistrationResult> registrationResults = _registeredVirtualSiteIds[backend.Name].ToList();
-                        _registeredVirtualSiteIds[backend.Name].Clear();
+                        List<RegistrationResult> registrationResults;
+                        lock (_virtualSiteIdLocks[backend.Name])
+                        {
+                            registrationResults = _registeredVirtualSiteIds[backend.Name].ToList();
+                            _registeredVirtualSiteIds[backend.Name].Clear();
+                        }
                         backend.DeRegister(registrationResults);
                     }
                     catch (Exception ex)
@@ -322,7 +326,11 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.ServiceRegistration
         {
             var backend = param as IServiceRegistrationBackend;
             
-            object locker = _virtualSiteIdLocks[backend.Name];
+            object locker;
+            if (!_virtualSiteIdLocks.TryGetValue(backend.Name, out locker))
+            {
+                return;
+            }
             // TryEnter is non-blocking. If the previous tick for this backend is still running,
             // this tick is skipped rather than queued, so ticks for one backend never overlap.
             if (Monitor.TryEnter(locker))
