@@ -422,7 +422,17 @@ namespace Obrotro.Fma.Sdk.ServiceCommon
 
     private static void OnRefresh(object param)
     {
-        ManageVirtualSites();
+        try
+        {
+          ManageVirtualSites();
+        }
+        catch (Exception ex)
+        {
+          TC.Add("*Event");
+          TC.Add("ServiceName", ServiceName);
+          TC.Add("Exception", ex.Message);
+          TraceModule<SplunkTraceModuleInstaller>.TraceError("VirtualSiteManager.OnRefresh: Failed");
+        }
     }
 
     /// <summary>
