@@ -20,9 +20,16 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.VirtualSiteProvider
             this._serviceName = serviceName;
             this._primaryProvider = primaryProvider ?? throw new ArgumentNullException(nameof(primaryProvider));
             this._fallbackProvider = fallbackProvider ?? throw new ArgumentNullException(nameof(fallbackProvider));
+            this._primaryProvider.VirtualSitesChanged += this.OnInnerVirtualSitesChanged;
+            this._fallbackProvider.VirtualSitesChanged += this.OnInnerVirtualSitesChanged;
         }
 
         public event EventHandler<VirtualSiteProviderEventArgs> VirtualSitesChanged;
+
+        private void OnInnerVirtualSitesChanged(object sender, VirtualSiteProviderEventArgs e)
+        {
+            this.VirtualSitesChanged?.Invoke(this, e);
+        }
 
         public IReadOnlyCollection<IVirtualSiteDescriptor> VirtualSites()
         {
