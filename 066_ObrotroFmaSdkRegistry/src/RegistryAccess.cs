@@ -773,10 +773,10 @@ namespace Obrotro.Fma.Sdk.Registry
                         // Wakes Dispose, which waits on this lock after closing the key so the
                         // thread has stopped using it.
                         Monitor.Pulse(this.lockObject);
-                        if (foundRootKey)
+                        if (foundRootKey || this.disposing)
                         {
-                            // The field is kept after a plain disposal so Dispose sees the watcher
-                            // and waits for this pulse.
+                            // The field is cleared on every exit, so Dispose waits for this pulse
+                            // only while the watcher is still running.
                             this.watcher = null;
                         }
                     }
