@@ -26,6 +26,7 @@ namespace Obrotro.Monitor.Pipeline.Sinks
         #region Fields
 
         private List<IDataContainer> _dataQueue;
+        private readonly object _queueLock = new object();
         private readonly EventWaitHandle _newDataEvent;
         private readonly EventWaitHandle _exitEvent;
         private Thread _dataProcessingThread;
@@ -73,7 +74,7 @@ namespace Obrotro.Monitor.Pipeline.Sinks
         /// <param name="payload">Data to sink.</param>
         protected override void OnEvent(object sender, IDataContainer payload)
         {
-            lock (_dataQueue)
+            lock (_queueLock)
             {
                 _dataQueue.Add(payload);
                 _newDataEvent.Set();
@@ -121,7 +122,7 @@ namespace Obrotro.Monitor.Pipeline.Sinks
                 //
                 // Check queue for work, if any, swap in a new queue and take the current one for processing.
                 //
-                lock (_dataQueue)
+                lock (_queueLock)
                 {
                     if (_dataQueue.Count > 0)
                     {
