@@ -676,7 +676,7 @@ namespace Obrotro.Monitor.InterService
         /// <returns>True/False if the Fma DA Cloud Director is enabled/disabled</returns>
         public static bool IsFmaDACloudDirectorEnabled(string customerId, IVirtualSiteFeatureCheck mtFeatureCheck)
         {
-            return CheckCurrentSupport(FmaDACloudDirector);
+            return CheckCurrentSupport(FmaDACloudDirector, mtFeatureCheck);
         }
 
         /// <summary>
@@ -696,7 +696,7 @@ namespace Obrotro.Monitor.InterService
         /// <returns>True/False if the CloudAlerts feature is enabled/disabled</returns>
         public static bool IsCloudAlertsEnabled(string customerId, IVirtualSiteFeatureCheck mtFeatureCheck)
         {
-            return CheckCurrentSupport(CloudAlertIntegration);
+            return CheckCurrentSupport(CloudAlertIntegration, mtFeatureCheck);
         }
 
         /// <summary>
