@@ -159,7 +159,7 @@ namespace Obrotro.Monitor.InterService
         {
             // Any exception during a minimal query counts as no connection. The query's result is
             // discarded.
-            bool isConnected = true;
+            bool isConnected = _proxy != null;
 
             try
             {
