@@ -193,8 +193,8 @@ namespace Obrotro.Monitor.InterService
 
             //Perform an up-front check for what access me and my groups are allowed to have.
             var scopeGuids = GetScopes(scopeOperation);
-            // The broker returns a null outer array when no scopes are in use at all.
-            cachedBrokerObjects.IsScopeAll = scopeGuids == null;
+            // No scopes are in use when every per-operation list is null.
+            cachedBrokerObjects.IsScopeAll = scopeGuids == null || scopeGuids.All(scopes => scopes == null);
 
             //Define a list of lambdas to get the visible objects based on the enum type.
             //In the case of Catalogs and Desktop Groups, we can directly use the UUID as a key into the
@@ -341,7 +341,7 @@ namespace Obrotro.Monitor.InterService
 
                 //It's possible that scopes are defined for controllers, however the user's groups
                 //yield no applicable guids.
-                if (controllersObjects != null && controllersObjects.Length != 0)
+                if (controllersObjects == null || controllersObjects.Length != 0)
                 {
                     //Ignore scopes and just get all the controllers (but bear in mind they may not be the right version)
                     try
