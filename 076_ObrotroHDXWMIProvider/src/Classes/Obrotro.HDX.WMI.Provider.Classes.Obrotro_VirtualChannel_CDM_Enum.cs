@@ -68,7 +68,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                 sessionFound = true;
                 foreach (Session session in sessions)
                 {
-                    List<CDMSessionDriveInfo> drives = _sessions.GetDrivesForSession(session.ID);
+                    List<CDMSessionDriveInfo> drives = (_sessions != null) ? _sessions.GetDrivesForSession(session.ID) : null;
                     if (drives != null && drives.Count > 0)
                     {
                         foreach (CDMSessionDriveInfo drive in drives)
