@@ -138,9 +138,10 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                     Framehawk fh = new Framehawk(si);
                     if ((fh.Component != null) && (fh.Component.Monitors != null) && (fh.Component.Monitors.Count > 0))
                     {
+                        uint index = 0;
                         foreach (GfxCommonSessionMonitorInfo monitor in fh.Component.Monitors)
                         {
-                            yield return (new Obrotro_VirtualChannel_Framehawk_Enum(si, monitor.ID, fh));
+                            yield return (new Obrotro_VirtualChannel_Framehawk_Enum(si, index++, fh));
                         }
                     }
                     else
@@ -168,9 +169,10 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                 Framehawk fh = new Framehawk(si);
                 if ((fh.Component != null) && (fh.Component.Monitors != null) && (fh.Component.Monitors.Count > 0))
                 {
+                    uint index = 0;
                     foreach (GfxCommonSessionMonitorInfo monitor in fh.Component.Monitors)
                     {
-                        yield return (new Obrotro_VirtualChannel_Framehawk_Enum(si, monitor.ID, fh));
+                        yield return (new Obrotro_VirtualChannel_Framehawk_Enum(si, index++, fh));
                     }
                 }
                 else
@@ -191,9 +193,10 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                 Framehawk fh = new Framehawk(si);
                 if ((fh.Component != null) && (fh.Component.Monitors != null) && (fh.Component.Monitors.Count > 0))
                 {
+                    uint index = 0;
                     foreach (GfxCommonSessionMonitorInfo monitor in fh.Component.Monitors)
                     {
-                        yield return (new Obrotro_VirtualChannel_Framehawk_Enum(si, monitor.ID, fh));
+                        yield return (new Obrotro_VirtualChannel_Framehawk_Enum(si, index++, fh));
                     }
                 }
                 else
