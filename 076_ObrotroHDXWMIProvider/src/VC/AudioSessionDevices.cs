@@ -167,12 +167,13 @@ namespace Obrotro.HDX.WMI.Provider.VC
 
             // Unknown names are ignored, so fields absent from the string keep their default of
             // zero.
-            foreach (string param in wireFormatStr.Split(','))
+            foreach (string param in (wireFormatStr ?? string.Empty).Split(','))
             {
                 string[] token = param.Split('=');
 
-                // Each pair must contain '=', or token[1] throws and the exception propagates out
-                // of the session load.
+                // A pair without '=' carries no value and is skipped.
+                if (token.Length < 2)
+                    continue;
                 string value = token[1].Trim();
                 switch (token[0].Trim())
                 {
@@ -230,7 +231,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             int pos = sessionName.LastIndexOf(" ");
             if (pos > -1)
             {
-                string num = sessionName.Substring(pos + 1).Trim();
+                string num = sessionName.Substring(pos + 1).Trim().Trim('(', ')');
                 try
                 {
                     id = uint.Parse(num);
