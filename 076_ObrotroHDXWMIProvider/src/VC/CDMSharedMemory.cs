@@ -44,7 +44,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             public uint SequenceNumber;
             public uint SessionId;
             public UInt16 DriveCount;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 26, ArraySubType = UnmanagedType.LPStruct)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 26, ArraySubType = UnmanagedType.Struct)]
             public CTXCDM_DRIVE[] DriveInfo;
         }
         /// <summary>
@@ -161,15 +161,18 @@ namespace Obrotro.HDX.WMI.Provider.VC
             // The mapping starts with the header; the session records follow immediately after it.
             m_pvData = (CTXCDM_PERFDATA_HEADER)Marshal.PtrToStructure(pBuffer, this.m_pvData.GetType());
 
-            // Pointer arithmetic through ToInt32 assumes the view lies below the 32-bit address
-            // limit.
-            int intPtr = pBuffer.ToInt32() + Marshal.SizeOf(m_pvData);
-            // The offset is not advanced, so every pass reads the first record and only the last
-            // pass's result is returned.
+            // Pointer arithmetic through ToInt64 allows the view to lie anywhere in the address
+            // space.
+            long intPtr = pBuffer.ToInt64() + Marshal.SizeOf(m_pvData);
+            // The offset advances one record per pass; records of other sessions are skipped and
+            // the last matching record's result is returned.
             for (int i = 0; i < m_pvData.nEntries; ++i)
             {
                 CTXCDM_SESSION_PROPERTIES sessdata = new CTXCDM_SESSION_PROPERTIES();
                 sessdata = (CTXCDM_SESSION_PROPERTIES)(Marshal.PtrToStructure(new IntPtr(intPtr), sessdata.GetType()));
+                intPtr += Marshal.SizeOf(sessdata.GetType());
+                if (sessdata.SessionId != _sessionID)
+                    continue;
                 sess = new CDMSessionInfo();
                 sess.SessionID = _sessionID;
                 sess.DriveCount = sessdata.DriveCount;
