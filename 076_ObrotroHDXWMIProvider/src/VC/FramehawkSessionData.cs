@@ -60,7 +60,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             
             var Header = (CTXGFXCOMMON_PERFDATA_HEADER)Marshal.PtrToStructure(pBuffer, typeof(CTXGFXCOMMON_PERFDATA_HEADER));
 
-            int intPtr = pBuffer.ToInt32() + Marshal.SizeOf(Header);
+            long intPtr = pBuffer.ToInt64() + Marshal.SizeOf(Header);
             // Only the first entry is read; an empty header yields null.
             if (Header.nEntries > 0)
             {
