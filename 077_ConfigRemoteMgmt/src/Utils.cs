@@ -187,7 +187,7 @@ namespace ConfigRemoteMgmt
                 else if (!((newPermissionAce.AceType == AceType.AccessDenied) && (rawAcl[index].AceType == AceType.AccessDenied) && (!newPermissionAce.IsInherited) && (!rawAcl[index].IsInherited))
                     && (((newPermissionAce.AceType == AceType.AccessDenied) && (!newPermissionAce.IsInherited))
                     || (!((newPermissionAce.AceType == AceType.AccessAllowed) && (rawAcl[index].AceType == AceType.AccessAllowed) && (!newPermissionAce.IsInherited) && (!rawAcl[index].IsInherited))
-                    && ((newPermissionAce.AceType == AceType.AccessAllowed) && (!newPermissionAce.IsInherited)))))
+                    && ((newPermissionAce.AceType == AceType.AccessAllowed) && (!newPermissionAce.IsInherited) && !((rawAcl[index].AceType == AceType.AccessDenied) && (!rawAcl[index].IsInherited))))))
                 { 
                     break;
                 }
@@ -256,12 +256,14 @@ namespace ConfigRemoteMgmt
                 sInfo.RedirectStandardOutput = true;
                 sInfo.RedirectStandardError = true;
                 System.Diagnostics.Process winRMprocess = System.Diagnostics.Process.Start(sInfo);
-                // Stdout is redirected but never read, so very long output could fill the pipe and
-                // keep the process from exiting.
+                // Stdout is drained in the background and stderr is read before waiting, so long
+                // output cannot fill a pipe and keep the process from exiting.
+                winRMprocess.BeginOutputReadLine();
+                string errorOutput = winRMprocess.StandardError.ReadToEnd();
                 winRMprocess.WaitForExit();
                 if (winRMprocess.ExitCode != 0)
                 {
-                    Console.WriteLine(winRMprocess.StandardError.ReadToEnd());
+                    Console.WriteLine(errorOutput);
                     return false;
                 }
                 else
