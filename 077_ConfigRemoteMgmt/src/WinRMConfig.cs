@@ -80,10 +80,10 @@ namespace ConfigRemoteMgmt
                     var removeFromList = new List<string>();
                     removeFromList.AddRange(wmiNamespaces);
                     // Namespace permissions are changed only while the service is stopped. If the
-                    // stop fails, this step is skipped and true is still returned.
+                    // stop fails, this step is skipped and false is returned.
                     if (Utils.StopService("WinRM", WinRMConfig.ServiceTimeout))
                     {
-                        ConfigureUserAccessToWMINamespaces(Environment.MachineName, userOrgroupName, wmiNamespaces,
+                        var removed = ConfigureUserAccessToWMINamespaces(Environment.MachineName, userOrgroupName, wmiNamespaces,
                             removeFromList);
                         Utils.RefreshService("WinRM");
                         if (!Utils.StartService("WinRM", WinRMConfig.ServiceTimeout))
@@ -91,11 +91,12 @@ namespace ConfigRemoteMgmt
                             Console.WriteLine("Failed to start WinRM Service");
                             return false;
                         }
+                        return removed;
                     }
                 }
-                // Reached whenever the name is non-null and the restart did not fail, including
-                // when the service-level change was not made.
-                return true;
+                // Reached when the service-level change was not made or the service could not be
+                // stopped.
+                return false;
             }
             return false;
         }
@@ -118,12 +119,12 @@ namespace ConfigRemoteMgmt
         public static bool Configure(string userOrgroupName, bool IsUserNeedsTobeConfiguredForAllNamespaces)
         {
             bool restoreLocalAccountTokenFilterPolicy;
-            // The boolean result is not used. Only the out flag decides whether to go on.
-            EnableWinRMConfiguration(userOrgroupName, out restoreLocalAccountTokenFilterPolicy);
+            // Both the boolean result and the out flag decide whether to go on.
+            var enabled = EnableWinRMConfiguration(userOrgroupName, out restoreLocalAccountTokenFilterPolicy);
 
-            // The out flag is false only when the policy could not be restored. That is the one
-            // outcome that stops namespace configuration here.
-            if(!restoreLocalAccountTokenFilterPolicy) return false;
+            // The out flag is false only when the policy could not be restored. Either that or a
+            // failed setup stops namespace configuration here.
+            if(!enabled || !restoreLocalAccountTokenFilterPolicy) return false;
 
             if (userOrgroupName != null)
             {
@@ -185,9 +186,12 @@ namespace ConfigRemoteMgmt
                 // 3) stop winrm
                 if (userOrgroupName != null)
                 {
-                    // The result is not checked. A user that cannot be resolved still lets the
-                    // service, firewall and listener setup continue.
-                    ConfigureWinRMUserAtServiceLevel(userOrgroupName, ref localUserSidOrGroupSidString, false);
+                    // A user that cannot be resolved, or a failed root SDDL update, stops the
+                    // service, firewall and listener setup.
+                    if (!ConfigureWinRMUserAtServiceLevel(userOrgroupName, ref localUserSidOrGroupSidString, false))
+                    {
+                        return false;
+                    }
                 }
                 //Stop winrm if running and wait with timeout
                 if (Utils.StopService("WinRM", WinRMConfig.ServiceTimeout))
@@ -316,9 +320,11 @@ namespace ConfigRemoteMgmt
             process.StartInfo.CreateNoWindow = true;
             process.Start();
           
-            // Both redirected streams are read to the end before waiting for exit.
+            // Stdout is read in the background while stderr is read, so neither pipe can fill
+            // and block the process; both are read to the end before waiting for exit.
+            var outputTask = process.StandardOutput.ReadToEndAsync();
             String error = process.StandardError.ReadToEnd();  //Error stream buffer
-            String output = process.StandardOutput.ReadToEnd(); //Output stream buffer
+            String output = outputTask.Result; //Output stream buffer
             
             process.WaitForExit();
             //If successful then the execution would be 0
