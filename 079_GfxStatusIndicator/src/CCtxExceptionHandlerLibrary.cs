@@ -174,9 +174,9 @@ namespace GfxStatusIndicator
                         FileInfo value = new FileInfo(filePathInfo);
                         if (value.Exists)
                         {
-                            // The choice follows the operating system, not the process bitness, so
-                            // a 32-bit process on 64-bit Windows still picks the 64-bit DLL.
-                            string dllName = Environment.Is64BitOperatingSystem ? "CCtxExceptionHandler64.dll" : "CCtxExceptionHandler.dll";
+                            // The choice follows the process bitness, so a 32-bit process on
+                            // 64-bit Windows picks the 32-bit DLL.
+                            string dllName = Environment.Is64BitProcess ? "CCtxExceptionHandler64.dll" : "CCtxExceptionHandler.dll";
                             fullPath = new FileInfo(Path.Combine(value.Directory.FullName, dllName));
                             if (fullPath.Exists)
                             {
