@@ -208,6 +208,7 @@ namespace GfxStatusIndicator
             // Remove the locking. No policy set now. We can manually switch to
             // either mode.
             switchToPixelToolStripMenuItem.Checked = false;
+            switchToPixelToolStripMenuItem.Enabled = true;
         }
         private void SwitchToPixelToolStripMenuItemClick(object sender, EventArgs e)
         {
@@ -254,10 +255,10 @@ namespace GfxStatusIndicator
         public void CtxGraphicsPolicyEvent(Object sender, EventArrivedEventArgs e)
         {
             GfxStatusIndicatorTracer.Cdf.TraceMsg("Policy event triggered");
-            // When lossless is forced, the hotkey is left as is.
+            // When lossless is forced, the hotkey stays unregistered.
+            HotKeyManager.UnregisterHotKey(ParseHotKeys.hotKeyId);
             if (!IsAlwaysLosslessPolicyEnabled()) // No need to restore hot key if always lossless policy set
             {
-                HotKeyManager.UnregisterHotKey(ParseHotKeys.hotKeyId);
                 ParseHotKeys.hotKeyId = pHotKey.ConfigureShortcutKey();
             }
 
