@@ -88,7 +88,16 @@ namespace GfxStatusIndicator
                     }
                     else if (key.Length == 4 && (key.Contains("x") || key.Contains("X")))
                     { 
-                        int iVal = Convert.ToInt32(key, 16);
+                        int iVal;
+                        try
+                        {
+                            iVal = Convert.ToInt32(key, 16);
+                        }
+                        catch (FormatException)
+                        {
+                            GfxStatusIndicatorTracer.Cdf.TraceErr("Incorrect shortcut key configuration {0}", key);
+                            return null;
+                        }
                         // GetName returns null for a value with no Keys member, which then counts
                         // as an invalid key.
                         key = Enum.GetName(typeof(Keys), iVal);
