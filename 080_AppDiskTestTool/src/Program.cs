@@ -662,7 +662,9 @@ namespace AppDiskTestTool
                 {
                     throw new Exception(lResult.ToString());
                 }
-                return hkey;
+                int openedKey = hkey;
+                hkey = 0;
+                return openedKey;
             }
             finally
             {
