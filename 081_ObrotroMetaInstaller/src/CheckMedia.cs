@@ -106,9 +106,10 @@ namespace Obrotro.MetaInstaller
                         }
                         else
                         {
-                            // Only copy back result if it is to a new location - this will retain a computed default folder in the case that InstallationEnvironment.InstallRoot was used
-                            if (installMediaPath.Substring(0, 3) != folderDialog.SelectedPath)
-                                installMediaPath = folderDialog.SelectedPath;
+                            // Only copy back result if it is to a new location, or to the drive root when the media is there - this will retain a computed default folder in the case that InstallationEnvironment.InstallRoot was used
+                            string selectedPath = folderDialog.SelectedPath;
+                            if (installMediaPath.Substring(0, 3) != selectedPath || InstallationEnvironment.VerifyCDRoot(ref selectedPath, mediaType))
+                                installMediaPath = selectedPath;
                             // Iterate and check for the presens of the marker file
                         }
                     }
