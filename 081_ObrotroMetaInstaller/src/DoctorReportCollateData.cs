@@ -260,9 +260,9 @@ namespace Obrotro.MetaInstaller
                 var testDef = browserTest.Key;
                 var testResults = browserTest.Value;
 
-                // A test definition whose results are all NotRun is left out of the report. An
-                // empty result list is left out too, because Any returns false.
-                if (testResults.Any(x => x.ResultStatus != TestResultStatus.NotRun))
+                // A test definition with an empty result list is left out of the report, because
+                // Any returns false.
+                if (testResults.Any())
                 {
                     var results = testResults;
                     var description = testDef.Description;
