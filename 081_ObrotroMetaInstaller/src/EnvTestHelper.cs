@@ -1240,11 +1240,14 @@ namespace Obrotro.MetaInstaller
                                 {
                                     // The task is polled with no delay between polls until it
                                     // reports Finished or Cancelled. Any exception ends the loop,
-                                    // is only logged, and leaves the last task that was read in
-                                    // testTask.
+                                    // is logged and is rethrown.
                                     while (!checkTest)
                                     {
                                         testTask = CheckTaskAndUpdate(taskId, canceledCallback);
+                                        if (testTask == null)
+                                        {
+                                            return completeResults;
+                                        }
 
                                         if (updateProgress != null)
                                         {
@@ -1268,6 +1271,7 @@ namespace Obrotro.MetaInstaller
                                 catch(Exception e)
                                 {
                                     Log.TraceException(e);
+                                    throw;
                                 }
 
                                 foreach (var testDef in envTests)
