@@ -112,10 +112,10 @@ namespace Obrotro.Fma.Sdk.Utilities.Config
 
             Initialize();
 
-            ICollection<string> aclReservations = EnumerateUrlReservations();
-
             foreach (ComponentUrl componentUrl in inputUrls)
             {
+                ICollection<string> aclReservations = EnumerateUrlReservations();
+
                 // A component is processed if its plain URL is missing, or its secure URL is set
                 // and missing. Fully reserved components are left alone.
                 if (!aclReservations.Contains(componentUrl.Url) ||
@@ -125,10 +125,10 @@ namespace Obrotro.Fma.Sdk.Utilities.Config
                     // this can happen when a user changes a default url
                     foreach (string reservedUrl in aclReservations)
                     {
-                        // This is a substring test, so it also matches this component's own plain
+                        // This compares the whole path, so it also matches this component's own plain
                         // URL when only the secure one was missing. That reservation is removed
-                        // here and re-created below. An empty Path matches every reservation.
-                        if (reservedUrl.Contains(componentUrl.Path))
+                        // here and re-created below.
+                        if (string.Equals(UrlPath(reservedUrl), UrlPath(componentUrl.Url), StringComparison.OrdinalIgnoreCase))
                         {
                             // The loop walks the snapshot taken above. RemoveUrlReservation
                             // enumerates on its own, so removing here does not disturb this loop.
@@ -193,6 +193,13 @@ namespace Obrotro.Fma.Sdk.Utilities.Config
             }
 
             return reservationList;
+        }
+
+        private static string UrlPath(string url)
+        {
+            int scheme = url.IndexOf("://", StringComparison.Ordinal);
+            int slash = scheme < 0 ? -1 : url.IndexOf('/', scheme + 3);
+            return slash < 0 ? string.Empty : url.Substring(slash);
         }
 
         private static uint HttpInitialize()
