@@ -774,7 +774,12 @@ namespace Obrotro.MetaInstaller
                     }
                     else
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                        string directoryName = Path.GetDirectoryName(fileName);
+                        if (!string.IsNullOrEmpty(directoryName))
+                        {
+                            Directory.CreateDirectory(directoryName);
+                        }
+
                         this.theFile = File.CreateText(fileName);
                     }
                                       
