@@ -171,8 +171,8 @@ namespace Obrotro.MetaInstaller
                     m = new InstallationManager(ProductName.Server);
                 }
 
-                // Every edition is queried in turn; if any GetComponent returns null, the
-                // resulting exception is caught and the method reports false.
+                // Every edition is queried in turn; an edition whose GetComponent returns null
+                // counts as not installed.
                 ServerMetaInstallerComponent server = m.GetComponent<ServerMetaInstallerComponent>();
                 VdaMetaInstallerComponent vda = m.GetComponent<VdaMetaInstallerComponent>();
                 PrintServerMetaInstallerComponent printserver =
@@ -183,13 +183,13 @@ namespace Obrotro.MetaInstaller
                 SRMetaInstallerComponent sr = m.GetComponent<SRMetaInstallerComponent>();
                 ConnectorMetaInstallerComponent connector = m.GetComponent<ConnectorMetaInstallerComponent>();
 
-                return server.AVersionIsInstalled ||
-                       vda.AVersionIsInstalled ||
-                       printserver.AVersionIsInstalled ||
-                       usercred.AVersionIsInstalled ||
-                       remotepc.AVersionIsInstalled ||
-                       sr.AVersionIsInstalled ||
-                       connector.AVersionIsInstalled;
+                return server?.AVersionIsInstalled == true ||
+                       vda?.AVersionIsInstalled == true ||
+                       printserver?.AVersionIsInstalled == true ||
+                       usercred?.AVersionIsInstalled == true ||
+                       remotepc?.AVersionIsInstalled == true ||
+                       sr?.AVersionIsInstalled == true ||
+                       connector?.AVersionIsInstalled == true;
             }
             catch (Exception e)
             {
