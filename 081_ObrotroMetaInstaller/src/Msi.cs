@@ -360,7 +360,7 @@ namespace Obrotro.MetaInstaller
         {
             // Guid.ToString() yields the hyphenated form without braces. The braces are added
             // because upgrade codes are passed to Windows Installer in the braced form.
-            return Msi.IsUpgradeCodeInstalled("{" + upgradeCode.ToString() + "}", minVersion, maxVersion);
+            return Msi.IsUpgradeCodeInstalled("{" + upgradeCode.ToString().ToUpperInvariant() + "}", minVersion, maxVersion);
         }
 
         /// <summary>
