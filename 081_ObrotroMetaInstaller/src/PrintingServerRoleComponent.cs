@@ -179,9 +179,8 @@ namespace Obrotro.MetaInstaller
             var os = InstallationEnvironment.OSVersion;
             switch (os)
             {
-                // Windows Server 2016 is not listed, even though the DISM check has a branch for
-                // versions at or above it.
                 case OS.WindowsServer2012R2:
+                case OS.WindowsServer2016:
                 case OS.WindowsServer2019:
                 case OS.WindowsServer2022:
                     return true;
