@@ -62,7 +62,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
         }
 
         /// <summary>
-        /// If the configuration key is missing, this returns early and base.Remove is never called.
+        /// If the configuration key is missing, the registry cleanup is skipped and base.Remove still runs.
         /// </summary>
         public override void Remove(InstallationContext context)
         {
@@ -73,6 +73,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 if (regKey == null)
                 {
                     Log.TraceMsg(@"Sccm Registry key: '{0}' does not exist.",SccmRegKey);
+                    base.Remove(context);
                     return;
                 }
 
