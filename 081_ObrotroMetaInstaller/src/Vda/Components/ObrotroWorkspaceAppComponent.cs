@@ -38,8 +38,8 @@ namespace Obrotro.MetaInstaller.Vda.Components
 
         /// <summary>
         /// Counts as already installed only if the registered DisplayVersion is at least the media
-        /// file version. The comparison is an ordinal string compare, not a numeric one, so, for
-        /// example, "9.0" sorts after "10.0".
+        /// file version. Both are compared as numeric versions when they parse as such, otherwise
+        /// as an ordinal string compare.
         /// </summary>
         public override bool AlreadyInstalled
         {
@@ -49,6 +49,9 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 {
                     String regValue = (String) RegistryUtilities.GetRegValue(_uninstallRegKey, "DisplayVersion");
                     String cwaMediaVersion = GetCwaMediaVersion();
+                    Version installedVersion, mediaVersion;
+                    if (Version.TryParse(regValue, out installedVersion) && Version.TryParse(cwaMediaVersion, out mediaVersion))
+                        return installedVersion >= mediaVersion;
                     return String.Compare(regValue, cwaMediaVersion, StringComparison.OrdinalIgnoreCase) >= 0;
                 }
                 return false;
