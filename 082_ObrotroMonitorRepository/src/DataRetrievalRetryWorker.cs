@@ -110,6 +110,7 @@ namespace Obrotro.Monitor.Repository
             {
                 // The cast runs before the null test, so only a null state reaches the following
                 // line; a payload of another type throws and goes to the catch.
+                if (state is int) retryAttempt = (int)state;
                 HotfixRetryData<VdaHashKey> hashKeyList = (HotfixRetryData<VdaHashKey>)state;
                 retryAttempt = (state == null) ? 0 : hashKeyList.RetryAttempt;
                 var databasePresent = VirtualSiteManager.Initialized ? _virtualSiteContext.IsConnectionStringConfigured : DatabaseContext.IsConfigured;
@@ -139,10 +140,11 @@ namespace Obrotro.Monitor.Repository
                 if (retryAttempt < _defaultRetryCount)
                 {
                     retryAttempt++;
-                    // The retry is scheduled with only the integer count as state, and the cast
-                    // above fails on it, so each later retry ends in this catch until the count
-                    // reaches the limit.
-                    MonitorScheduler.Instance.Schedule(RetryVdaHotfixRetrieval, retryAttempt, _defaultRetrySpan);
+                    // The payload is scheduled again with the new count. A state without a payload
+                    // is scheduled as the bare count, which the start of this method reads.
+                    var retryData = state as HotfixRetryData<VdaHashKey>;
+                    if (retryData != null) retryData.RetryAttempt = retryAttempt;
+                    MonitorScheduler.Instance.Schedule(RetryVdaHotfixRetrieval, (object)retryData ?? retryAttempt, _defaultRetrySpan);
                 }
             }
 
@@ -159,6 +161,7 @@ namespace Obrotro.Monitor.Repository
             {
                 // As for machines: the cast precedes the null test, and a wrong payload type lands
                 // in the catch.
+                if (state is int) retryAttempt = (int)state;
                 HotfixRetryData<ControllerHotfixInfoPayload> hashKeyList = (HotfixRetryData<ControllerHotfixInfoPayload>)state;
                 retryAttempt = (state == null) ? 0 : hashKeyList.RetryAttempt;
 
@@ -186,9 +189,11 @@ namespace Obrotro.Monitor.Repository
                 if (retryAttempt < _defaultRetryCount)
                 {
                     retryAttempt++;
-                    // The retry state is the bare count rather than the payload, so these retries
-                    // only step the counter up to the limit.
-                    MonitorScheduler.Instance.Schedule(RetryControllerHotfixRetrieval, retryAttempt, _defaultRetrySpan);
+                    // As for machines: the payload is scheduled again with the new count, or the
+                    // bare count when there is no payload.
+                    var retryData = state as HotfixRetryData<ControllerHotfixInfoPayload>;
+                    if (retryData != null) retryData.RetryAttempt = retryAttempt;
+                    MonitorScheduler.Instance.Schedule(RetryControllerHotfixRetrieval, (object)retryData ?? retryAttempt, _defaultRetrySpan);
                 }
             }
 
