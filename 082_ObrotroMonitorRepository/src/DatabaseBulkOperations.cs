@@ -72,8 +72,7 @@ namespace Obrotro.Monitor.Repository
 
         private static void FillData<T>(IList<T> data, DataTable dt)
         {
-            // The cached table is shared per type, so rows from the previous insert are cleared
-            // before filling.
+            // Any rows already in the table are cleared before filling.
             dt.Rows.Clear();
             foreach (T row in data)
             {
@@ -106,7 +105,7 @@ namespace Obrotro.Monitor.Repository
 
             try
             {
-                DataTable dt = GetDataTable(typeof(T));
+                DataTable dt = GetDataTable(typeof(T)).Clone();
                 FillData<T>(data, dt);
 
                 if (checkAllConstraints && tableLock)
