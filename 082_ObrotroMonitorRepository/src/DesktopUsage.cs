@@ -4,15 +4,15 @@ using System.Data.Services.Common;
 namespace Obrotro.Monitor.Repository
 {
     /// <summary>
-    /// The key is the construction time, so result rows built in the same clock tick can share a
-    /// key.
+    /// The key is the construction time, moved forward by a millisecond when needed so that result
+    /// rows built in the same clock tick each get their own key.
     /// </summary>
     [DataServiceKey("Id")]
     public class DesktopUsage
     {
         public DesktopUsage ()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }
