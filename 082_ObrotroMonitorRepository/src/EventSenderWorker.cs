@@ -103,7 +103,7 @@ namespace Obrotro.Monitor.Repository
             SetStartupDelayTimeSpans(newConfig);
             // The event hub retry delay comes from its own retry setting.
             _defaultRetrySpan = TimeSpan.FromMinutes(newConfig.SyncMonitorDataToCasEventHubRetryMinutes);
-            _defaultRetrySpanForSync = TimeSpan.FromMinutes(newConfig.SyncDataToCasFrequencyInMinutes);
+            _defaultRetrySpanForSync = TimeSpan.FromMinutes(newConfig.SyncDataToCasRetryMinutes);
             // Every task shares the same retry limit. A value of 0 disables retries entirely.
             _defaultRetryCount = newConfig.DatabaseWorkerRetryCount;
             // The daily sync start hour is used only when it is later than the full poll hour.
@@ -159,6 +159,8 @@ namespace Obrotro.Monitor.Repository
             // lease listener above is registered again on each call, though.
             if (!Running)
             {
+                // Set before any task is queued, so a task with a zero startup delay sees it true.
+                Running = true;
                 StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("SyncMonitorDataToCasEventHub event scheduled");
                 _schedulingTokensEventHub[DataManagementTask.SyncMonitorDataToCasEventHub] = MonitorScheduler.Instance.Schedule(SendDbDataToCasEventHub, null, _defaultStartupDelayTimeSpans[DataManagementTask.SyncMonitorDataToCasEventHub]);
                 _schedulingTokensEventHub[DataManagementTask.SyncSessionDataToCas] = MonitorScheduler.Instance.Schedule(SyncSessionDataToCas, null, _defaultStartupDelayTimeSpans[DataManagementTask.SyncSessionDataToCas]);
@@ -166,7 +168,6 @@ namespace Obrotro.Monitor.Repository
                 _schedulingTokensEventHub[DataManagementTask.SyncApplicationDataToCas] = MonitorScheduler.Instance.Schedule(SyncApplicationDataToCas, null, _defaultStartupDelayTimeSpans[DataManagementTask.SyncApplicationDataToCas]);
                 _schedulingTokensEventHub[DataManagementTask.SyncHypervisorDataToCas] = MonitorScheduler.Instance.Schedule(SyncHypervisorDataToCas, null, _defaultStartupDelayTimeSpans[DataManagementTask.SyncHypervisorDataToCas]);
                 _schedulingTokensEventHub[DataManagementTask.SyncCatalogDataToCas] = MonitorScheduler.Instance.Schedule(SyncCatalogDataToCas, null, _defaultStartupDelayTimeSpans[DataManagementTask.SyncCatalogDataToCas]);
-                Running = true;
             }
         }
 
