@@ -28,17 +28,17 @@ namespace Obrotro.Monitor.Repository
                         if(null != pair)
                         {
                             #pragma warning disable S1066
-                            // Key names match case-sensitively here; a segment such as "field"
-                            // leaves Field unset.
-                            if("Field" == pair[0])
+                            // Key names match case-insensitively here; a segment such as "field"
+                            // sets Field.
+                            if(string.Equals("Field", pair[0], StringComparison.OrdinalIgnoreCase))
                             {
                                 this.Field = pair[1];
                             }
-                            else if("FieldType" == pair[0])
+                            else if(string.Equals("FieldType", pair[0], StringComparison.OrdinalIgnoreCase))
                             {
                                 this.FieldType = pair[1];
                             }
-                            else if("ComparisonType" == pair[0])
+                            else if(string.Equals("ComparisonType", pair[0], StringComparison.OrdinalIgnoreCase))
                             {
                                 this.ComparisonType = pair[1];
                             }
