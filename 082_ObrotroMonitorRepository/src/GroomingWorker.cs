@@ -187,6 +187,9 @@ namespace Obrotro.Monitor.Repository
             StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Starting the grooming service");
             if(!Running)
             {
+                // Set before any job is queued. The jobs check Running, so a job with a zero
+                // startup delay still sees it true.
+                Running = true;
                 /* Data Manager Grooming */
                 _schedulingTokens[DataManagementTask.GroomSessionsExecution] = MonitorScheduler.Instance.Schedule(GroomSessionData, null, _defaultStartupDelayTimeSpans[DataManagementTask.GroomSessionsExecution]);
                 _schedulingTokens[DataManagementTask.GroomLoadIndexesExecution] = MonitorScheduler.Instance.Schedule(GroomLoadIndexData, null, _defaultStartupDelayTimeSpans[DataManagementTask.GroomLoadIndexesExecution]);
@@ -216,9 +219,6 @@ namespace Obrotro.Monitor.Repository
                 _schedulingTokens[DataManagementTask.GroomApplicationProbeLog] = MonitorScheduler.Instance.Schedule(GroomApplicationProbeLogs, null, _defaultStartupDelayTimeSpans[DataManagementTask.GroomApplicationProbeLog]);
                 _schedulingTokens[DataManagementTask.GroomMachineSummary] = MonitorScheduler.Instance.Schedule(GroomMachineSummary, null, _defaultStartupDelayTimeSpans[DataManagementTask.GroomMachineSummary]);
                 _schedulingTokens[DataManagementTask.GroomSessionAutoReconnectsExecution] = MonitorScheduler.Instance.Schedule(GroomSessionAutoReconnects, null, _defaultStartupDelayTimeSpans[DataManagementTask.GroomSessionAutoReconnectsExecution]);
-                // Set after every job is queued. The jobs check Running, and the shortest delay is
-                // minutes, so no job can see it still false.
-                Running = true;
             }
         }
 
@@ -636,9 +636,9 @@ namespace Obrotro.Monitor.Repository
             int retry = state == null ? 0 : (int)state;
             try
             {
-                // This job checks the global database configuration only, even when virtual sites
-                // are initialised.
-                if(_leaseHeld && DatabaseContext.IsConfigured && Running)
+                // With virtual sites initialised, the site's own connection string must be set.
+                // Otherwise the global database configuration must be set.
+                if(_leaseHeld && (VirtualSiteManager.Initialized ? _virtualSiteContext.IsConnectionStringConfigured : DatabaseContext.IsConfigured) && Running)
                 {
                     using(var context = DatabaseContext.DatabaseContextCreator(_virtualSiteContext))
                     {
