@@ -157,7 +157,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 catch (EventSendException ex)
                 {
                     // Only error code 106 with HTTP 401 is retried; other EventSendExceptions are
-                    // swallowed and the batch is dropped.
+                    // logged and the batch is dropped.
                     if(ex.ErrorCode == 106 && ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
                         StaticLogHelper<DataProcessingLogSourceFactory>.TraceErr("Failed to send events {0}", ex.Message);
@@ -175,6 +175,10 @@ namespace Obrotro.Monitor.Repository.Helpers
                         {
                             StaticLogHelper<DataProcessingLogSourceFactory>.TraceErr("Unknown type: {0} to handle", typeof(T));
                         }
+                    }
+                    else
+                    {
+                        StaticLogHelper<DataProcessingLogSourceFactory>.TraceErr("Failed to send events {0}", ex.Message);
                     }
                 }
             }
