@@ -123,7 +123,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 // because the retry needs the site context to reach the broker.
                 if(!VirtualSiteManager.Initialized)
                 {
-                    MonitorScheduler.Instance.Schedule(DataRetrievalRetryWorker.Instance.RetryVdaHotfixRetrieval, hotfixRetryData, DataRetrievalRetryWorker.DefaultRetrySpan);
+                    MonitorScheduler.Instance.Schedule(DataRetrievalRetryWorker.Instance.RetryControllerHotfixRetrieval, hotfixRetryData, DataRetrievalRetryWorker.DefaultRetrySpan);
                 }
                 else
                 {
