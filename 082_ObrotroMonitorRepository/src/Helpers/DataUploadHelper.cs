@@ -734,15 +734,16 @@ namespace Obrotro.Monitor.Repository.Helpers
 
             int added = 0;
             int modified = 0;
-            // This is declared outside the loop. A session that assigns no connection keeps the
-            // value left by an earlier session in the same call, and that value is what the event
-            // payloads below read.
+            // This is declared outside the loop and reset for each session. A session that assigns
+            // no connection carries none in the event payloads below.
             Connection aggregatedOldCurrentConnection = null;
 
             #region Data Ingestion
 
             foreach (var session in sessions)
             {
+                aggregatedOldCurrentConnection = null;
+
                 // Sessions only need to know their key, not a full session object
                 Session dbSession = _context.Sessions.Find(session.SessionKey);
 
@@ -771,8 +772,9 @@ namespace Obrotro.Monitor.Repository.Helpers
                     // Start time of the session will be same as the logon start time of the first user, so it is only set once.
                     
                     dbSession.ConnectionState = session.ConnectionState;
-                    // The state change time is copied before the comparison below reads it. That
-                    // comparison therefore sees the incoming value on both sides.
+                    // The stored state change time is kept before it is overwritten, so the
+                    // comparison below sees the previous value.
+                    var oldConnectionStateChangeDate = dbSession.ConnectionStateChangeDate;
                     dbSession.ConnectionStateChangeDate = session.ConnectionStateChangeDate;
 
                     if (!dbSession.StartDate.HasValue)
@@ -806,7 +808,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                             // A later state change means either a disconnect of the current
                             // connection or a brand-new connection. A disconnect closes the
                             // current connection and adds nothing.
-                            if (session.ConnectionStateChangeDate > dbSession.ConnectionStateChangeDate)
+                            if (session.ConnectionStateChangeDate > oldConnectionStateChangeDate)
                             {
                                 if (session.ConnectionState == Convert.ToInt32(ConnectionState.Disconnected, CultureInfo.InvariantCulture))
                                 {
