@@ -330,16 +330,17 @@ namespace Obrotro.Monitor.Repository.Helpers
         }
 
         /// <summary>
-        /// SingleOrDefault throws if more than one logon metric exists for the session key. This
-        /// query goes to the database only, so a metric added earlier in the same batch and not yet
-        /// saved is not found, and a second one would be created.
+        /// SingleOrDefault throws if more than one logon metric exists for the session key. Tracked
+        /// metrics are searched first, so a metric added earlier in the same batch and not yet
+        /// saved is reused.
         /// </summary>
         public static LogOnMetric FindOrCreateLogOnMetric(DatabaseContext context, Guid sessionKey, String machineSid, DateTime creationDate)
         {
             StaticLogHelper<DataProcessingLogSourceFactory>.TraceMsg("Create or search for logon metric with sessionKey: {0}", sessionKey);
             
             //Attempt a search for the KEY
-            var logOnMetric = (from l in context.Set<LogOnMetric>()
+            var logOnMetric = context.LogOnMetrics.Local.FirstOrDefault(l => l.SessionKey == sessionKey)
+                              ?? (from l in context.Set<LogOnMetric>()
                 where l.SessionKey == sessionKey
                 select l).SingleOrDefault();
 
@@ -445,7 +446,8 @@ namespace Obrotro.Monitor.Repository.Helpers
                 // with no FailureEndDate, and the newest by CreatedDate wins.
                 lastMachineFaultState = context.MachineFailureLogs.Where(
                         log => log.Machine.Id == machineId && log.FailureEndDate == null)
-                    .OrderByDescending(log => log.CreatedDate).FirstOrDefault();
+                    .OrderByDescending(log => log.CreatedDate).AsEnumerable()
+                    .FirstOrDefault(log => !log.FailureEndDate.HasValue);
             }
 
             return lastMachineFaultState;
