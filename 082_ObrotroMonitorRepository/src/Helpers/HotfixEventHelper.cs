@@ -191,6 +191,8 @@ namespace Obrotro.Monitor.Repository.Helpers
             catch (Exception ex)
             {
                 StaticLogHelper<DataProcessingLogSourceFactory>.TraceErr("Error obtaining hotfix details for hash '{0}'. Error details: {1}", hashKey, ex.ToString());
+                isHotfixRetrievalSuccessful = false;
+                hotfixRecords = null;
             }
             
             return hotfixRecords;
@@ -316,6 +318,10 @@ namespace Obrotro.Monitor.Repository.Helpers
                     // Hash provided, but hotfix not found in event raised, retrieve hotfix and for that hash
                     // Find hotfix guids list, for the hash passed
                     hotfixGuids = FindOrCreateHotfixesForMachine(out isHotFixRetrievalSuccessful, dbContext, workerSid, hashKey, hotfixes);
+                    if (!isHotFixRetrievalSuccessful)
+                    {
+                        return;
+                    }
 
                     // Find if the machine exists?
                     var foundMachine = EventUploadHelper.FindOrCreateMachine(dbContext, workerSid, null, null, detectionTime, machineRole);
@@ -326,7 +332,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                         // machine's hotfix list.
                         foundMachine.Hash = hashKey;
 
-                        UpdateHotfixHistoryForMachine(dbContext, hotfixGuids, foundMachine);
+                        UpdateHotfixHistoryForMachine(dbContext, hotfixGuids ?? new List<Guid>(), foundMachine);
                     }
                     else
                     {
