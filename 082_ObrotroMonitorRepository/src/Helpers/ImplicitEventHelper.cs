@@ -175,9 +175,12 @@ namespace Obrotro.Monitor.Repository.Helpers
                     // matches the new state. Because dg is tracked, these assignments are also
                     // saved on the next SaveChanges.
                     Model.DesktopGroup dg = dbContext.DesktopGroups.Find(desktopGroupId);
-                    dg.IsInMaintenanceMode = isInMaintenanceMode;
-                    dg.ModifiedDate = eventTime;
-                    CasEventSenderHelper.SendToEventHub(dbContext.VirtualSiteContext, MonitorEventPayloadType.DeliveryGroupMaintenanceModeChanged, dg);
+                    if (dg != null)
+                    {
+                        dg.IsInMaintenanceMode = isInMaintenanceMode;
+                        dg.ModifiedDate = eventTime;
+                        CasEventSenderHelper.SendToEventHub(dbContext.VirtualSiteContext, MonitorEventPayloadType.DeliveryGroupMaintenanceModeChanged, dg);
+                    }
                 }
             }
             catch (InvalidCastException ex)
