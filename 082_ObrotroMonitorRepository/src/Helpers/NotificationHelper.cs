@@ -466,7 +466,11 @@ namespace Obrotro.Monitor.Repository.Helpers
             var alertLevelMessageLine = string.Format(
                 cultureInfo,
                 Properties.Resources.ResourceManager.GetString("TriggeredEmailContentAlertLevelTemplate", cultureInfo),
-                "Critical");
+                (
+                    notification.NotificationPriority == 0 ?
+                        Properties.Resources.ResourceManager.GetString("TriggeredEmailPriorityCritical") :
+                        Properties.Resources.ResourceManager.GetString("TriggeredEmailPriorityWarning")
+                ));
             body.AppendLine(alertLevelMessageLine);
             htmlBodyBuilder.Append(alertLevelMessageLine).Append("<br>");
 
