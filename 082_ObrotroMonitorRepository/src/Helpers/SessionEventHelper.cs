@@ -646,7 +646,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     if (user == null)
                     {
                         user = context.Users.Create();
-                        user.Sid = connection.Session.User.Sid;
+                        user.Sid = connection.Session.User?.Sid ?? AnonSid;
                         user.UserName = payload.UntrustedUserName;
                         user.FullName = payload.UntrustedUserFullName;
                         user.Upn = payload.UntrustedUpn;
@@ -1084,7 +1084,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             foreach (var key in dictSessionIdleTime.Keys)
             {
                 keyParameterNames[key] = "@p" + parameters.Count.ToString(CultureInfo.InvariantCulture);
-                parameters.Add(key);
+                parameters.Add(key.Replace("[", "").Replace("]", ""));
             }
 
             StringBuilder query = new StringBuilder();
@@ -1231,7 +1231,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     LaunchedViaIPAddress = connection.LaunchedViaIPAddress,
                     LaunchedViaHostName = connection.LaunchedViaHostName,
                     Protocol = connection.Protocol,
-                    FailureCategory = currentSession.Failure.Category,
+                    FailureCategory = currentSession.Failure?.Category ?? (int)FailureCategory.Unknown,
                     FailureCode = connFailureLog.ConnectionFailureEnumValue,
                     LogOnStartDate = (connection.LogOnStartDate != null) ? ((DateTime)connection.LogOnStartDate).ToString("o", CultureInfo.InvariantCulture) : "",
                     LogOnEndDate = (connection.LogOnEndDate != null) ? ((DateTime)connection.LogOnEndDate).ToString("o", CultureInfo.InvariantCulture) : "",
