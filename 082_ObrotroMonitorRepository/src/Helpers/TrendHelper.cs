@@ -71,7 +71,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             }
             else
             {
-                adjustedDate = new DateTime(date.Value.Year, date.Value.Month, date.Value.Day, MonitorConstants.IntervalZeroMinutes, intervalLength < MonitorConstants.MinutesInOneHour ? date.Value.Minute : MonitorConstants.IntervalZeroMinutes, MonitorConstants.IntervalZeroSeconds);
+                adjustedDate = new DateTime(date.Value.Year, date.Value.Month, date.Value.Day, intervalLength < MonitorConstants.MinutesInOneHour ? date.Value.Hour : MonitorConstants.IntervalZeroMinutes, intervalLength < MonitorConstants.MinutesInOneHour ? date.Value.Minute : MonitorConstants.IntervalZeroMinutes, MonitorConstants.IntervalZeroSeconds);
             }
 
             return adjustedDate;
