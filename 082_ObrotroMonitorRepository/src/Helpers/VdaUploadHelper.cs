@@ -560,6 +560,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 }
 
                 ILookup<string, int> dictProcess = null;
+                var newProcessKeys = new Dictionary<string, int>();
                 using (var context = DatabaseContext.DatabaseContextCreator(_context.VirtualSiteContext))
                 {
                     // This query is a coarse filter on machine, name and id together. The exact
@@ -603,9 +604,13 @@ namespace Obrotro.Monitor.Repository.Helpers
                                 int processkey = 0;
                                 // Processes already present in the preload are reused. Otherwise a
                                 // row is inserted and saved right away to obtain its generated
-                                // ProcessKey. That key is not added to dictProcess, so a later
-                                // sample with the same key inserts again.
-                                if (!dictProcess.Contains(dictKey))
+                                // ProcessKey. That key is kept in newProcessKeys, so a later
+                                // sample with the same key reuses it.
+                                if (newProcessKeys.ContainsKey(dictKey))
+                                {
+                                    processkey = newProcessKeys[dictKey];
+                                }
+                                else if (!dictProcess.Contains(dictKey))
                                 {
                                     pi = new ProcessInfo
                                     {
@@ -619,6 +624,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                                     pi = _context.Processes.Add(pi);
                                     _context.SaveChanges();
                                     processkey = pi.ProcessKey;
+                                    newProcessKeys[dictKey] = processkey;
                                 }
                                 else { processkey = dictProcess[dictKey].First(); }
 
@@ -780,6 +786,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     var machineId = machine.Id;
                     var machineName = machine.Name;
                     var desktopGroup = machine.DesktopGroup;
+                    addAppErrFaultCount++;
                     //Now we send fault/error payloads to both old DB schema and new Cloud Schema
                     foreach (var applicationFault in machineFaults.FailuresData)
                     {
