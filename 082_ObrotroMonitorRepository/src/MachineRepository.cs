@@ -101,10 +101,6 @@ namespace Obrotro.Monitor.Repository
             // when it sees -1.
             int sessSuport = sessionSupport != null ? (int)sessionSupport : -1;
 
-            // Granularity follows the query start date, so the count query reads the same summary
-            // resolution the site keeps for that age of data.
-            var granularity = TrendHelper.GetGranularity(queryStartDate, this.DatabaseContext.VirtualSiteContext);
-
             DateTime countQueryDate;
             var endSummaryDate = TrendHelper.GetLatestDateWithData(this.DatabaseContext.TaskLogs, DataManagementTask.FailureLogSummaryCollection, this.DatabaseContext.VirtualSiteContext);
             // The count date is taken from the collection task, while the Latest overload sets its
@@ -119,6 +115,10 @@ namespace Obrotro.Monitor.Repository
             {
                 countQueryDate = endSummaryDate;
             }
+
+            // Granularity follows the count query date, so the count query reads the same summary
+            // resolution the site keeps for that age of data.
+            var granularity = TrendHelper.GetGranularity(countQueryDate, this.DatabaseContext.VirtualSiteContext);
 
             // Every summary query goes through the delegated admin filter first, so counts only
             // cover machines this administrator may see.
