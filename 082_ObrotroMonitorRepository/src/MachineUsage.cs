@@ -4,14 +4,14 @@ using System.Data.Services.Common;
 namespace Obrotro.Monitor.Repository
 {
     /// <summary>
-    /// The key is the construction time, so rows built in the same tick can share a key.
+    /// The key is the construction time, moved forward by a millisecond when needed so each row has its own key.
     /// </summary>
     [DataServiceKey("Id")]
     public class MachineUsage
     {
         public MachineUsage ()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }
