@@ -27,7 +27,7 @@ namespace Obrotro.Monitor.Repository.Mappings
 
             // Processes link to their session through SessionId and to their machine through
             // MachineId.
-            this.HasRequired(r => r.Session)
+            this.HasOptional(r => r.Session)
                 .WithMany(m => m.Processes)
                 .HasForeignKey(g => g.SessionId);
 
