@@ -391,6 +391,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 if(exceptionsToThrow != null)
                     throw exceptionsToThrow.Count == 1 ? exceptionsToThrow[0] : new AggregateException(exceptionsToThrow);
             }
+            else
+            {
+                await base.InternalStopAsync(tracker.TimeLeft).ConfigureAwait(false);
+            }
         }
 
         // Use a private class that we can get rid of when we stop instead of keeping a reference to this RpcServer
