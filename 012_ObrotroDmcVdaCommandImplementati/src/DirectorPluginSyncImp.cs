@@ -1084,7 +1084,9 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
             }
             // A failed CreateInstance is only logged, and conversion of a zero pointer then
             // throws.
-            return (ISessionObject)Marshal.GetObjectForIUnknown(ppvObject);
+            var sessionObject = (ISessionObject)Marshal.GetObjectForIUnknown(ppvObject);
+            Marshal.Release(ppvObject);
+            return sessionObject;
         }
         #endregion
 

@@ -66,6 +66,11 @@ namespace System.Runtime.InteropServices
             return RealMarshal.GetObjectForIUnknown(pUnk);
         }
 
+        public static int Release(IntPtr pUnk)
+        {
+            return RealMarshal.Release(pUnk);
+        }
+
         /// <summary>The session object server's class factory.</summary>
         private sealed class SessionClassFactory : IClassFactory
         {
