@@ -8,8 +8,8 @@ using Microsoft.Win32;
 namespace Obrotro.Monitor.VdaPlugin
 {
     /// <summary>
-    /// Base for the usage providers. The feature flags start true and change only when the watched
-    /// VirtualDesktopAgent subtree raises a change event.
+    /// Base for the usage providers. The feature flags are read at construction and again when the
+    /// watched VirtualDesktopAgent subtree raises a change event.
     /// </summary>
     internal abstract class ResourceDataProvider : IDisposable
     {
@@ -57,6 +57,8 @@ namespace Obrotro.Monitor.VdaPlugin
             {
             }
 
+            InitializeFeatures();
+
             // Check for Feature Flag Registry Toggle
             bool registryPresent32 = RegistryUtilities.IsKeyAccessibleForReading(RegistryView.Registry32, VDA_REGISTRY);
             bool registryPresent64 = RegistryUtilities.IsKeyAccessibleForReading(RegistryView.Registry64, VDA_REGISTRY);
@@ -80,8 +82,8 @@ namespace Obrotro.Monitor.VdaPlugin
                 }
                 catch (Exception e)
                 {
-                    // A watcher failure is only logged. The flags then keep their initial true
-                    // values for the provider's lifetime.
+                    // A watcher failure is only logged. The flags then keep the values read above
+                    // for the provider's lifetime.
                     PluginLog.TraceErr("Error occured in watching Registry {0}", e.Message);
                 }
             }
