@@ -306,6 +306,10 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
                 this.SRDatabaseInstanceName = this.CurrentSRInstanceName.Address;
                 this.SRDatabaseName = this.CurrentSRDatabaseName.Address;
                 this.SRServerName = this.CurrentSRServerAddress.Address;
+                if (address != this.CurrentSRServerAddress)
+                {
+                    address.TestSuccess = null;
+                }
             }
 
             // TestSuccess is null before a test and while one runs, so Next stays off until both

@@ -98,7 +98,9 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
         {
             CurrentRegistryBasedAddress.Address = CurrentRegistryBasedAddress.Address.Trim();
             // verify that the address exists. If no address exists, show a error message
-            TestAddress(CurrentRegistryBasedAddress, TestAddressOnAddComplete);
+            // A copy is tested, so an edit of the entry box meanwhile is not stored with its result.
+            CurrentRegistryBasedAddress.Testing = true;
+            TestAddress(new AddressViewModel { Address = CurrentRegistryBasedAddress.Address }, TestAddressOnAddComplete);
         }
 
         /// <summary>
@@ -138,12 +140,14 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             {
                 // The new entry copies the test outcome into both flags, and its Index counts from
                 // 1 while the entry row uses 0 or -1.
+                var tested = recordAddress ?? CurrentRegistryBasedAddress;
+                CurrentRegistryBasedAddress.Testing = false;
                 RegistryBasedAddresses.Add(
                     new AddressViewModel
                     {
-                        Address = CurrentRegistryBasedAddress.Address,
-                        TestSuccess = CurrentRegistryBasedAddress.TestOnAddSuccess,
-                        TestOnAddSuccess = CurrentRegistryBasedAddress.TestOnAddSuccess,
+                        Address = tested.Address,
+                        TestSuccess = tested.TestOnAddSuccess,
+                        TestOnAddSuccess = tested.TestOnAddSuccess,
                         Index = RegistryBasedAddresses.Count + 1
                     });
                 CurrentRegistryBasedAddress.Index = -1;
@@ -166,6 +170,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Server.ViewModels
             if (selectedAddress != null)
             {
                 RegistryBasedAddresses.Remove(selectedAddress);
+                if (selectedAddress.Editing)
+                {
+                    selectedAddress.Editing = false;
+                    Editing = false;
+                }
                 if (RegistryBasedAddresses.Count == 0)
                 {
                     CurrentRegistryBasedAddress.Index = 0;
