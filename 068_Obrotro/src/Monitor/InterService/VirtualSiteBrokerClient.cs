@@ -106,7 +106,7 @@ namespace Obrotro.Monitor.InterService
         /// </summary>
         public bool CheckBrokerConnection()
         {
-            var output = true;
+            var output = _proxy != null;
 
             try
             {
