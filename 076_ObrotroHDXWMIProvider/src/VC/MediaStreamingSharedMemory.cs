@@ -323,8 +323,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
       MediaStreamSessionInfo ret = null;
 
       m_pvData = (CTXMEDIASTREAM_PERFDATA_HEADER)Marshal.PtrToStructure(pBuffer, m_pvData.GetType());
-      // The pointer is taken as 32 bits.
-      int pCurrent = (pBuffer.ToInt32() + Marshal.SizeOf(m_pvData));
+      long pCurrent = (pBuffer.ToInt64() + Marshal.SizeOf(m_pvData));
 
       if (m_pvData.nEntries > 0)
       {
