@@ -2307,9 +2307,9 @@ namespace Obrotro.MetaInstaller
             foundIncompatibleProduct = false;
             foreach (var product in this.incompatibleProducts)
             {
-                if (Msi.IsUpgradeCodeInstalled(product.UpgradeCode.ToString("B"), product.MinVersion, product.MaxVersion))
+                if (Msi.IsUpgradeCodeInstalled(product.UpgradeCode.ToString("B").ToUpperInvariant(), product.MinVersion, product.MaxVersion))
                 {
-                    var name = Msi.GetUpgradeCodeProperty(product.UpgradeCode.ToString("B"), Msi.ProductNameId);
+                    var name = Msi.GetUpgradeCodeProperty(product.UpgradeCode.ToString("B").ToUpperInvariant(), Msi.ProductNameId);
                     if (String.IsNullOrEmpty(name))
                     {
                         name = product.UpgradeCode.ToString();
