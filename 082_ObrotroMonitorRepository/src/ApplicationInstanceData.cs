@@ -8,9 +8,9 @@ namespace Obrotro.Monitor.Repository
     {
         public ApplicationInstanceData()
         {
-            // The key is the local creation time, so two instances created within the clock's
-            // resolution share a key.
-            this.Id = DateTime.Now;
+            // The key is the local creation time, moved on where needed so that two instances
+            // created within the clock's resolution each get their own key.
+            this.Id = ServiceKeyTime.Next();
         }
 
         public string ApplicationName { get; set; }

@@ -165,6 +165,10 @@ namespace Obrotro.Monitor.Repository
             // for every task. The listener registration above runs on each call regardless.
             if (!Running)
             {
+                // Running is set before any chain is scheduled. Each callback checks Running
+                // before rescheduling, so a callback with a zero startup delay still sees it true.
+                Running = true;
+
                 // Session activity record consolidation schedule
                 _schedulingTokens[DataManagementTask.ConsolidateSessions] =
                     MonitorScheduler.Instance.Schedule(
@@ -229,11 +233,6 @@ namespace Obrotro.Monitor.Repository
                     MonitorScheduler.Instance.Schedule(
                         ConsolidateMachineData,
                         null, firstRunSchedule - DateTime.UtcNow);
-
-                // Running is set only after every chain has been scheduled. Each callback checks
-                // Running before rescheduling, so a callback that fired earlier would not
-                // reschedule itself.
-                Running = true;
             }
         }
 

@@ -11,7 +11,7 @@ namespace Obrotro.Monitor.Repository
     {
         public DesktopUsageSummary ()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }

@@ -8,8 +8,8 @@ namespace Obrotro.Monitor.Repository
     {
         public MachineMetricsData()
         {
-            // The key is the local creation time, not the time of the measurement.
-            Id = DateTime.Now;
+            // The key is the local creation time (each row its own), not the time of the measurement.
+            Id = ServiceKeyTime.Next();
             // Alert counts start at zero until they are set.
             WarningAlerts = 0;
             CriticalAlerts = 0;

@@ -135,10 +135,10 @@ namespace Obrotro.Monitor.Repository
             // the lease listener above is registered again on each call.
             if (!Running)
             {
+                // Set before the task is queued, so a zero startup delay still sees it true.
+                Running = true;
                 _schedulingTokens[DataManagementTask.ProbeDesktopSync] = MonitorScheduler.Instance.Schedule(UpdateProbeDesktopData, null,
                     _defaultStartupDelayTimeSpans[DataManagementTask.ProbeDesktopSync]);
-               
-                Running = true;
             }
         }
 

@@ -8,8 +8,8 @@ namespace Obrotro.Monitor.Repository
     {
         public ProcessUtilizationData()
         {
-            // The key is the local creation time; rows for several processes can share it.
-            Id = DateTime.Now;
+            // The key is the local creation time, moved on where needed so that each row has its own.
+            Id = ServiceKeyTime.Next();
         }
 		
 		public DateTime Id { get; set; }

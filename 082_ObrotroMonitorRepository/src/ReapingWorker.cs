@@ -116,6 +116,8 @@ namespace Obrotro.Monitor.Repository
             // The guard prevents a second start from scheduling duplicate chains of runs.
             if (!Running)
             {
+                // Set before any task is queued, so a task with a zero startup delay sees it true.
+                Running = true;
                 // Each task is first scheduled after its staggered startup delay and keeps its
                 // token so StopWorker can cancel it. Configuration changes made after this point
                 // only affect later schedules.
@@ -126,7 +128,6 @@ namespace Obrotro.Monitor.Repository
                 _schedulingTokens[DataManagementTask.ReapHypervisorData] = MonitorScheduler.Instance.Schedule(ReapHypervisorData, null, _defaultStartupDelayTimeSpans[DataManagementTask.ReapHypervisorData]);
                 _schedulingTokens[DataManagementTask.ReapApplicationData] = MonitorScheduler.Instance.Schedule(ReapApplicationData, null, _defaultStartupDelayTimeSpans[DataManagementTask.ReapApplicationData]);
                 _schedulingTokens[DataManagementTask.ReapProbeEndpointData] = MonitorScheduler.Instance.Schedule(ReapProbeEndpointData, null, _defaultStartupDelayTimeSpans[DataManagementTask.ReapProbeEndpointData]);
-                Running = true;
             }
         }
 

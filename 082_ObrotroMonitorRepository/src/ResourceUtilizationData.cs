@@ -8,8 +8,8 @@ namespace Obrotro.Monitor.Repository
     {
         public ResourceUtilizationData()
         {
-            // The key is the local creation time, not the sample time; alert counts start at zero.
-            Id = DateTime.Now;
+            // The key is the local creation time (each row its own), not the sample time; alert counts start at zero.
+            Id = ServiceKeyTime.Next();
             WarningAlerts = 0;
             CriticalAlerts = 0;
         }

@@ -12,7 +12,7 @@ namespace Obrotro.Monitor.Repository
     {
         public SessionDetails()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }
@@ -44,7 +44,7 @@ namespace Obrotro.Monitor.Repository
     {
         public SessionAutoReconnectLog()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
         public DateTime Id { get; set; }
         public DateTime EventTimestamp { get; set; }

@@ -14,9 +14,9 @@ namespace Obrotro.Monitor.Repository
     {
         public UserApplicationUsageSummary()
         {
-            // Id only fills the DataServiceKey; DateTime.Now has limited resolution, so objects
-            // built in quick succession can share a key value.
-            Id = DateTime.Now;
+            // Id only fills the DataServiceKey; objects built in quick succession each get their
+            // own key value.
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }
@@ -41,7 +41,7 @@ namespace Obrotro.Monitor.Repository
     {
         public ApplicationUsageSummary()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }
@@ -78,7 +78,7 @@ namespace Obrotro.Monitor.Repository
     {
         public ApplicationUsage()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }
@@ -117,7 +117,7 @@ namespace Obrotro.Monitor.Repository
     {
         public LogOnDurationDetails()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         /// <summary>
@@ -204,7 +204,7 @@ namespace Obrotro.Monitor.Repository
     {
         public UserApplicationUsage()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }
@@ -234,7 +234,7 @@ namespace Obrotro.Monitor.Repository
     {
         public SpecificAppUsageTrendItems()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }
@@ -364,7 +364,7 @@ namespace Obrotro.Monitor.Repository
     {
         public UserDesktopUsageSummary()
         {
-            Id = DateTime.Now;
+            Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id { get; set; }

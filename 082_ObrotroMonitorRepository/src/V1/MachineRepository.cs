@@ -95,8 +95,6 @@ namespace Obrotro.Monitor.Repository.V1
             // it sees -1.
             var sessSuport = sessionSupport.HasValue ? (int)sessionSupport.Value : -1;
 
-            int granularity = TrendHelper.GetGranularity(queryStartDate, DatabaseContext.VirtualSiteContext);
-
             var latestDate = TrendHelper.GetLatestDateWithData(DatabaseContext.TaskLogs, DataManagementTask.TrendsSnapshot);
             DateTime countQueryDate;
             // The totals use the snapshot data at the end of the requested range. An end date at
@@ -110,6 +108,9 @@ namespace Obrotro.Monitor.Repository.V1
             {
                 countQueryDate = latestDate;
             }
+
+            // Granularity follows the count query date, whose summary resolution is the one read.
+            int granularity = TrendHelper.GetGranularity(countQueryDate, DatabaseContext.VirtualSiteContext);
 
             var fl = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.FailureLogSummaries)
                 .Where(machineFailure => machineFailure.Granularity == granularity)

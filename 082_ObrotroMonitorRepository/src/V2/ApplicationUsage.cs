@@ -12,9 +12,8 @@ namespace Obrotro.Monitor.Repository.V2
     {
         public ApplicationUsage()
         {
-            // Two instances made within the clock's resolution can get the same Id, so the key
-            // must not be relied on to be unique.
-            this.Id = DateTime.Now;
+            // Two instances made within the clock's resolution still get different Ids.
+            this.Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id

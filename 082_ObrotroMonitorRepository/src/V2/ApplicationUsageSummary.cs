@@ -12,7 +12,7 @@ namespace Obrotro.Monitor.Repository.V2
     {
         public ApplicationUsageSummary()
         {
-            this.Id = DateTime.Now;
+            this.Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id

@@ -12,7 +12,7 @@ namespace Obrotro.Monitor.Repository.V2
     {
         public UserApplicationUsage()
         {
-            this.Id = DateTime.Now;
+            this.Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id

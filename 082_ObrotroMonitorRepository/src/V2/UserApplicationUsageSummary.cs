@@ -11,7 +11,7 @@ namespace Obrotro.Monitor.Repository.V2
     {
         public UserApplicationUsageSummary()
         {
-            this.Id = DateTime.Now;
+            this.Id = ServiceKeyTime.Next();
         }
 
         public DateTime Id
