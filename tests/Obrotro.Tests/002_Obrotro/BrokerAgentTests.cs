@@ -20,9 +20,10 @@ namespace Obrotro.Tests.Part002
     {
         private const string AgentKey = @"Software\Obrotro\VirtualDesktopAgent";
         private const string PolicyKey = @"Software\Policies\Obrotro\VirtualDesktopAgent";
+        private const string WebSocketKey = @"SYSTEM\CurrentControlSet\Services\ObrotroBrokerAgent\WebSocket";
         private readonly string savedList = Path.Combine(AgentSupportMethods.PersistentDataLocation, "SavedListOfDdcsSids.xml");
         private readonly string adFile = Path.GetTempFileName();
-        private readonly PolicyValues keys = new PolicyValues().Keep(AgentKey, AgentKey + @"\State2", PolicyKey, @"Software\Policies\Obrotro", PolicyValues.FirewallService);
+        private readonly PolicyValues keys = new PolicyValues().Keep(AgentKey, AgentKey + @"\State2", PolicyKey, @"Software\Policies\Obrotro", PolicyValues.FirewallService, WebSocketKey);
         private readonly NewFolders folders = new NewFolders(AgentSupportMethods.PersistentDataLocation);
 
         public BrokerAgentTests()
@@ -72,6 +73,15 @@ namespace Obrotro.Tests.Part002
             InformationManager info = NewInformationManager();
             Assert.Equal("policy.invalid", info.HardCodedControllers);
             Assert.Equal(8082, info.HardCodedControllerPort);
+        }
+
+        /// <summary>In non-domain-joined mode the computer's SID is made from the agent's instance id.</summary>
+        [Fact]
+        public void NonDomainJoinedAgentHasTheSidOfItsInstanceId()
+        {
+            Set(WebSocketKey, "NonDomainJoinedMode", 1);
+            Set(WebSocketKey, "VdaHostId", "00000001-0002-0003-0400-000000000005");
+            Assert.Equal("S-1-5-21-1-196610-4-83886080", NewInformationManager().ComputerSID);
         }
 
         /// <summary>

@@ -55,6 +55,27 @@ namespace Obrotro.Tests.Part020
         }
 
         [Fact]
+        public void CommonLogWithoutACdfModuleOrSettingsTracesANullArgumentArray()
+        {
+            Directory.CreateDirectory(dir);
+            var configFile = Path.Combine(dir, "empty.config");
+            File.WriteAllText(configFile, "<?xml version=\"1.0\"?><configuration/>");
+            var config = ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = configFile }, ConfigurationUserLevel.None);
+
+            var log = new CommonLog(null, "Base020", config);
+            log.TraceMsg("hello {0}", "world");
+            log.TraceErr("hello {0}", (object[])null);
+        }
+
+        [Fact]
+        public void ValuesAsStringShowsNullAsTheEmptyField()
+        {
+            Assert.Equal("b, EmptyField", new object[] { "b", null, "b" }.ValuesAsString(true));
+            Assert.Equal("b, EmptyField, b", new object[] { "b", null, "b" }.ValuesAsString(false));
+        }
+
+        [Fact]
         public void ExceptionHelperUnwrapsAndDescribesExceptions()
         {
             var inner = new InvalidOperationException("inner text");

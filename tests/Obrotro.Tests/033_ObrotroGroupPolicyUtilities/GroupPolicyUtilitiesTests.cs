@@ -36,11 +36,21 @@ namespace Obrotro.Tests.Part033
             Assert.True((a | c).Match(c));
         }
 
+        [Fact]
+        public void EqualTokensAndPairsHoldingNullAreFoundInASet()
+        {
+            var tokens = new System.Collections.Generic.HashSet<VersionToken> { VersionTokenDecoder.CreateFromString(Token) };
+            Assert.True(tokens.Contains(VersionTokenDecoder.CreateFromString(Token)));
+            var pairs = new System.Collections.Generic.HashSet<Pair<string, string>> { new Pair<string, string>(null, "x") };
+            Assert.True(pairs.Contains(new Pair<string, string>(null, "x")));
+        }
+
         [Theory]
         [InlineData("192.168.240.37/20", "192.168.240.0", "192.168.255.255")]
         [InlineData("2001:db8::/32", "2001:db8::", "2001:db8:ffff:ffff:ffff:ffff:ffff:ffff")]
         [InlineData("fe80::1", "fe80::1", "fe80::1")]
         [InlineData("10.1.2.3-10.1.2.9", "10.1.2.3", "10.1.2.9")]
+        [InlineData("10.1.2.3 - 10.1.2.9", "10.1.2.3", "10.1.2.9")]
         [InlineData("10.1.2.*", "10.1.2.0", "10.1.2.255")]
         [InlineData("10.1.2.3", "10.1.2.3", "10.1.2.3")]
         public void IpRangesParse(string range, string start, string end)

@@ -200,5 +200,47 @@ namespace Obrotro.Tests.Part043
                 }
             }
         }
+
+        /// <summary>The logon of a session that no prepare notification announced is tracked all the same.</summary>
+        [Fact]
+        public void TheLogonOfASessionNotPrepared_IsTracked()
+        {
+            Guid key = Guid.NewGuid();
+            const string Sessions = @"Software\Obrotro\ICA\Session";
+            using (new PolicyValues().Set(Sessions + @"\CtxSessions", "{" + key + "}", "920").Set(Sessions + @"\920\Connection", "UserSid", "S-1-5-21-920"))
+            using (var trace = new TraceLines())
+            {
+                try
+                {
+                    new VdaSessionEventListener().OnLogon(new PluginSessionEventNotification { SessionKey = key });
+                    Assert.Contains("Skipped removing sessionId " + key, trace.ToString());
+                }
+                finally
+                {
+                    // The session ends, as at its logoff, so the next logon starts the event-log watcher again.
+                    typeof(EventWatcher).GetMethod("RemoveSession", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                        .Invoke(null, new object[] { key.ToString() });
+                }
+            }
+        }
+
+        private sealed class WmiProbe : WmiDataProvider
+        {
+            public WmiProbe() : base("WmiProbe", "EuemConfigSection") { }
+
+            public override void OnWmiEventData(object sender, System.Management.EventArrivedEventArgs eventArgs) { }
+        }
+
+        /// <summary>A feature switched off in the registry before a WMI provider is built is off from the start.</summary>
+        [Fact]
+        public void AFeatureSwitchedOffBeforehand_IsOffFromTheStart()
+        {
+            using (new PolicyValues().Set(@"SOFTWARE\Obrotro\VirtualDesktopAgent\FeatureToggle", "SessionAutoReconnect", 0))
+            {
+                var probe = new WmiProbe();
+                probe.Dispose();
+                Assert.False(probe.SessionAutoReconnectFeatureEnabled);
+            }
+        }
     }
 }

@@ -133,4 +133,15 @@ namespace Obrotro.Tests.Part044
             }
         }
     }
+
+    public class ServiceInstanceTests
+    {
+        /// <summary>Instances that differ only by whitespace around their texts are equal, so a set finds one by the other.</summary>
+        [Fact]
+        public void InstancesDifferingOnlyByWhitespace_AreFoundInASet()
+        {
+            var set = new System.Collections.Generic.HashSet<ServiceInstance> { new ServiceInstance { Address = "http://host/Config", Binding = "WSHttp" } };
+            Assert.True(set.Contains(new ServiceInstance { Address = " http://host/Config ", Binding = "WSHttp " }));
+        }
+    }
 }

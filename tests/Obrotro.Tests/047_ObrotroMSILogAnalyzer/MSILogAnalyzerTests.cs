@@ -86,6 +86,17 @@ namespace Obrotro.Tests.Part047
             Assert.Contains("Resolution: Refer to https://support.vendor.example/article/CTX229052", output);
         }
 
+        /// <summary>A failing log without a "Return value 3" line or a LangId entry keeps the English wording and is analysed.</summary>
+        [Fact]
+        public void FailedLogWithoutLangId_IsAnalysed()
+        {
+            Directory.CreateDirectory(dir);
+            string log = Path.Combine(dir, "nolangid.log");
+            File.WriteAllLines(log, Array.FindAll(File.ReadAllLines(Path.Combine(Data, "msi_failed.log")), l => !l.Contains("Return value 3")));
+
+            Assert.Contains("FailureErrorCode_text 1920", Run(Closed, Closed, "-msilogfile", log, "-upload", "no"));
+        }
+
         [Theory]
         [InlineData("0")]
         [InlineData("3010")]
@@ -126,6 +137,12 @@ namespace Obrotro.Tests.Part047
 
             Assert.Contains("Failing MSI Log file: MSI1234.txt", output);
             Assert.Contains("FailureErrorCode_text 1920", output);
+        }
+
+        [Fact]
+        public void MetaInstallerFolderOptionWithoutValue_SaysTheLogIsMissing()
+        {
+            Assert.Contains("RalveVan Installation.log not found", Run(Closed, Closed, "-metainstallerlogfolder"));
         }
 
         [Fact]

@@ -119,6 +119,33 @@ namespace Obrotro.Tests.Part054
         }
 
         [Fact]
+        public void ControllerPage_DeletingTheEntryBeingEdited_EndsTheEdit()
+        {
+            var page = new VdaControllerPageViewModel(null, NewModel());
+            page.EditCommand.Execute(page.RegistryBasedAddresses[0]);
+            page.DeleteCommand.Execute(page.RegistryBasedAddresses[0]);
+
+            Assert.True(page.EditCommand.CanExecute(page.RegistryBasedAddresses[0]));
+            Assert.True(page.NextButtonEnabled);
+        }
+
+        /// <summary>
+        /// The usage-data options act as radio buttons: the binding of the one left sets it false, which keeps the new
+        /// choice.
+        /// </summary>
+        [Fact]
+        public void LicenseServerTelemetryPage_KeepsTheChosenOption_WhenAnotherIsCleared()
+        {
+            var page = new LicenseServerComplianceViewModel(null, NewModel());
+            page.CallHomeChecked = true;
+            page.CeipChecked = true;
+            page.CallHomeChecked = false;
+
+            Assert.Equal(new[] { false, true, false }, new[] { page.CallHomeChecked, page.CeipChecked, page.NeitherChecked });
+            Assert.Equal(LicenseServerTelemetryData.Unidentified, InstallationEnvironment.UserPrefs.LicenseServerTelemetryData);
+        }
+
+        [Fact]
         public void ProgressPage_InstallsTheChosenGroupsThroughTheEngine_AndShowsEachGroupsProgress()
         {
             var (model, wizard) = RunWizardInstall();

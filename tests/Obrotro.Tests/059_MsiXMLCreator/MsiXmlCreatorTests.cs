@@ -67,6 +67,15 @@ namespace Obrotro.Tests.Part059
         }
 
         [Fact]
+        public void ACancelledStreamerSignalsItsEnd()
+        {
+            var streamer = new BriveTor.ASM.Common.Streamer(new StringReader("hello"), new StringWriter());
+            streamer.RequestCancel();
+            streamer.BeginStreaming();
+            Assert.True(streamer.CompleteEvent.WaitOne(10000));
+        }
+
+        [Fact]
         public void NoArgumentsPrintTheUsageAndReturnOne()
         {
             var console = System.Console.Out;

@@ -43,6 +43,8 @@ namespace Obrotro.Tests.Part060
             Assert.Contains(imports.Elements("MethodCall"), m => (string)m.Attribute("name") == "ReadAssembly(System.String)" && (string)m.Attribute("method_source") == "Mono.Cecil.AssemblyDefinition");
             Assert.Contains(imports.Elements("SourceFile"), s => (string)s.Attribute("name") == "Mono.Cecil" && ((string)s.Attribute("full_name")).StartsWith("Mono.Cecil, Version=0.11.6.0"));
             Assert.Equal("SetErrorMode", (string)imports.Elements("SourceFile").Single(s => (string)s.Attribute("name") == "kernel32.dll").Element("Import").Attribute("name"));
+            // A plain [DllImport]: neither exact spelling nor best-fit mapping.
+            Assert.Equal(new[] { "0", "0" }, new[] { "exact_spelling", "best_fit_mapping" }.Select(a => (string)imports.Descendants("Import").Single(i => (string)i.Attribute("name") == "SetErrorMode").Attribute(a)));
             Assert.Contains(file.Element("Exports").Elements("ExposedMethod"), m => (string)m.Attribute("name") == "CheckXmlString(System.String)");
             Assert.NotNull(imports.Element("DotNet").Element("Assembly"));
         }

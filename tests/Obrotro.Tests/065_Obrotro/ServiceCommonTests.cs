@@ -2,6 +2,7 @@ namespace Obrotro.Tests.Part065
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using Microsoft.Win32;
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
@@ -107,6 +108,33 @@ namespace Obrotro.Tests.Part065
                 Assert.True(provider.LookupScope(new[] { "Lab", "Nowhere" }, out ScopeReference[] scopes));
                 Assert.Equal("Lab", scopes[0].ScopeName);
                 Assert.Null(scopes[1]);
+            }
+        }
+    }
+
+    public class ConfigFileTests
+    {
+        /// <summary>
+        /// A service endpoint whose address is relative (it takes the base address) is not an HTTP address to reserve;
+        /// the HTTP endpoint beside it is listed, with its port.
+        /// </summary>
+        [Fact]
+        public void HttpEndpoints_LeaveOutARelativeAddress()
+        {
+            string exe = Path.Combine(Path.GetTempPath(), "configfile065-" + Guid.NewGuid().ToString("N") + ".exe");
+            File.WriteAllText(exe + ".config", "<?xml version=\"1.0\"?><configuration><system.serviceModel><services><service name=\"Svc\">"
+                + "<endpoint address=\"\" binding=\"netTcpBinding\" contract=\"ISvc\"/>"
+                + "<endpoint address=\"http://localhost:8080/Sdk\" binding=\"basicHttpBinding\" contract=\"ISdk\"/>"
+                + "</service></services></system.serviceModel></configuration>");
+            try
+            {
+                var config = new ConfigFile(exe);
+
+                Assert.Equal(new[] { 8080 }, config.AllHttpBasedEndpoints().Select(e => e.Address.Port));
+            }
+            finally
+            {
+                File.Delete(exe + ".config");
             }
         }
     }

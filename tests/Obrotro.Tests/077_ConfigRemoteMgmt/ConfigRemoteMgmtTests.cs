@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.AccessControl;
+using System.Security.Principal;
 using Microsoft.Win32;
 using NetFwTypeLib;
 using Obrotro.Tests.Accessors;
@@ -95,6 +97,24 @@ namespace Obrotro.Tests.Part077
 
             Assert.Equal(1, Main(args));
             Assert.Equal(0, Registry.GetValue(Policies, "LocalAccountTokenFilterPolicy", null));
+        }
+
+        // The WinRM user's allow entry is added to the root SDDL after its explicit denies, in canonical order.
+        [Fact]
+        public void WinRMUser_AllowEntryGoesAfterTheExplicitDenies()
+        {
+            const string Service = @"SOFTWARE\Microsoft\Windows\CurrentVersion\WSMAN\Service";
+            using (new PolicyValues().Set(Service, "rootSDDL", "O:BAG:BAD:P(D;;GA;;;S-1-5-21-1-2-3-1002)(A;;GA;;;BA)"))
+            {
+                Type utils = Assembly.Load("ConfigRemoteMgmt").GetType("ConfigRemoteMgmt.Utils");
+                var sddl = (string)utils.GetMethod("GetModifiedSDDL").Invoke(null, new object[] { @"HKEY_LOCAL_MACHINE\" + Service,
+                    AceFlags.None, AceQualifier.AccessAllowed, 0x10000000, new SecurityIdentifier("S-1-5-21-1-2-3-1001"), false });
+
+                RawAcl dacl = new RawSecurityDescriptor(sddl).DiscretionaryAcl;
+                Assert.Equal(new[] { "S-1-5-21-1-2-3-1002", "S-1-5-32-544", "S-1-5-21-1-2-3-1001" },
+                    Enumerable.Range(0, dacl.Count).Select(i => ((CommonAce)dacl[i]).SecurityIdentifier.Value));
+                Assert.Equal(AceQualifier.AccessDenied, ((CommonAce)dacl[0]).AceQualifier);
+            }
         }
 
         [Fact]

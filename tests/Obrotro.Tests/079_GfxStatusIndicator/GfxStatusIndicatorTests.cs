@@ -81,6 +81,7 @@ namespace Obrotro.Tests.Part079
         [InlineData("S=1,W=1,K=5", "D5", 12u)]
         [InlineData("A=0,K=0x77", "F8", 0u)]
         [InlineData("A=1,K=ab", null, 1u)]
+        [InlineData("A=1,K=0xZZ", null, 1u)]
         [InlineData("K=a,S", null, 0u)]
         public void HotKeySettingIsParsed(string setting, string key, uint modifiers)
         {

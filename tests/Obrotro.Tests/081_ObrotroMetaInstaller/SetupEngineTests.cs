@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Xml;
 using Obrotro.MetaInstaller;
 using Xunit;
 
@@ -92,6 +95,21 @@ namespace Obrotro.Tests.Part081
             {
                 VdaSetup.Run(InstallMode.Uninstall);
             }
+        }
+    }
+
+    public class SiteTestReportTests
+    {
+        [Fact]
+        public void ReportXml_ShowsATestThatWasNotRun()
+        {
+            var results = new Dictionary<TestDefinition, List<TestResult>>
+            {
+                { new TestDefinition { TestId = "Test_A", Description = "A" }, new List<TestResult> { new TestResult { TestId = "Test_A", ResultStatus = TestResultStatus.NotRun } } }
+            };
+            var doc = (XmlDocument)typeof(EnvTestHtmlReportHelper).GetMethod("CreateReportXml", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { results });
+
+            Assert.Equal("Test_A", ((XmlElement)doc.SelectSingleNode("/TestResultData/Test"))?.GetAttribute("shortName"));
         }
     }
 }
