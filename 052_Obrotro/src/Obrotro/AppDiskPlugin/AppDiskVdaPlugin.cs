@@ -355,12 +355,7 @@ namespace Obrotro.AppDiskPlugin
                 // Standard output is collected while the tool runs; WaitForExit lets the
                 // asynchronous reads finish so the whole captured output is available here.
                 _briveTorMetaDataProcess.WaitForExit();
-                string toolOutput;
-                lock (_briveTorMetaDataOutput)
-                {
-                    toolOutput = _briveTorMetaDataOutput.ToString();
-                }
-                response.ErrorMessage += "Tool Output:" + Environment.NewLine + toolOutput;
+                response.ErrorMessage += "Tool Output:" + Environment.NewLine + CollectedText(_briveTorMetaDataOutput);
                 return response;
             }
         }
@@ -411,18 +406,7 @@ namespace Obrotro.AppDiskPlugin
                     }
                 };
 
-                var metaDataOutput = new StringBuilder();
-                _briveTorMetaDataOutput = metaDataOutput;
-                _briveTorMetaDataProcess.OutputDataReceived += (s, args) =>
-                {
-                    if (args.Data != null)
-                    {
-                        lock (metaDataOutput)
-                        {
-                            metaDataOutput.AppendLine(args.Data);
-                        }
-                    }
-                };
+                _briveTorMetaDataOutput = CollectLines(handler => _briveTorMetaDataProcess.OutputDataReceived += handler);
 
                 _briveTorMetaDataProcess.Start();
                 _briveTorMetaDataProcess.BeginOutputReadLine();
@@ -768,6 +752,34 @@ namespace Obrotro.AppDiskPlugin
         }
 
         /// <summary>
+        /// Collects the lines a tool writes to a redirected stream while it runs; subscribe hands
+        /// the collecting handler to the stream's DataReceived event.
+        /// </summary>
+        private static StringBuilder CollectLines(Action<DataReceivedEventHandler> subscribe)
+        {
+            var lines = new StringBuilder();
+            subscribe((s, args) =>
+            {
+                if (args.Data != null)
+                {
+                    lock (lines)
+                    {
+                        lines.AppendLine(args.Data);
+                    }
+                }
+            });
+            return lines;
+        }
+
+        private static string CollectedText(StringBuilder lines)
+        {
+            lock (lines)
+            {
+                return lines.ToString();
+            }
+        }
+
+        /// <summary>
         /// Runs the snapshot tool, then PEDumper, then PEDotNumper in sequence, each waiting for
         /// the last, because each later step reads the file written by the step before it.
         /// </summary>
@@ -817,17 +829,7 @@ namespace Obrotro.AppDiskPlugin
                     _peDumperProcess.StartInfo.RedirectStandardOutput = true;
                     _peDumperProcess.StartInfo.UseShellExecute = false;
                     PluginLogFile.Log("PEDumper Arguments: " + _peDumperProcess.StartInfo.Arguments);
-                    var peDumperError = new StringBuilder();
-                    _peDumperProcess.ErrorDataReceived += (s, args) =>
-                    {
-                        if (args.Data != null)
-                        {
-                            lock (peDumperError)
-                            {
-                                peDumperError.AppendLine(args.Data);
-                            }
-                        }
-                    };
+                    var peDumperError = CollectLines(handler => _peDumperProcess.ErrorDataReceived += handler);
                     _peDumperProcess.Start();
                     _peDumperProcess.BeginErrorReadLine();
                     _overallSnapshotStatus = "PEDumper Running";
@@ -841,12 +843,7 @@ namespace Obrotro.AppDiskPlugin
                         PluginLogFile.Log("PEDumper process exited with code: " + _peDumperProcess.ExitCode.ToString(CultureInfo.InvariantCulture));
                     }
 
-                    string peDumperErrorText;
-                    lock (peDumperError)
-                    {
-                        peDumperErrorText = peDumperError.ToString();
-                    }
-                    PluginLogFile.Log(string.Empty + "Tool Output:" + Environment.NewLine + peDumperOutput + " Tool Error Output:" + Environment.NewLine + peDumperErrorText);
+                    PluginLogFile.Log(string.Empty + "Tool Output:" + Environment.NewLine + peDumperOutput + " Tool Error Output:" + Environment.NewLine + CollectedText(peDumperError));
                 }
                 else
                 {
@@ -863,17 +860,7 @@ namespace Obrotro.AppDiskPlugin
                     _peDotNumperProcess.StartInfo.RedirectStandardOutput = true;
                     _peDotNumperProcess.StartInfo.UseShellExecute = false;
                     PluginLogFile.Log("PEDotNumper Arguments: " + _peDotNumperProcess.StartInfo.Arguments);
-                    var peDotNumperError = new StringBuilder();
-                    _peDotNumperProcess.ErrorDataReceived += (s, args) =>
-                    {
-                        if (args.Data != null)
-                        {
-                            lock (peDotNumperError)
-                            {
-                                peDotNumperError.AppendLine(args.Data);
-                            }
-                        }
-                    };
+                    var peDotNumperError = CollectLines(handler => _peDotNumperProcess.ErrorDataReceived += handler);
                     _peDotNumperProcess.Start();
                     _peDotNumperProcess.BeginErrorReadLine();
                     _overallSnapshotStatus = "PEDotNumper Running";
@@ -887,12 +874,7 @@ namespace Obrotro.AppDiskPlugin
                         PluginLogFile.Log("PEDotNumper process exited with code: " + _peDotNumperProcess.ExitCode.ToString(CultureInfo.InvariantCulture));
                     }
 
-                    string peDotNumperErrorText;
-                    lock (peDotNumperError)
-                    {
-                        peDotNumperErrorText = peDotNumperError.ToString();
-                    }
-                    PluginLogFile.Log(string.Empty + "Tool Output:" + Environment.NewLine + peDotNumperOutput + " Tool Error Output:" + Environment.NewLine + peDotNumperErrorText);
+                    PluginLogFile.Log(string.Empty + "Tool Output:" + Environment.NewLine + peDotNumperOutput + " Tool Error Output:" + Environment.NewLine + CollectedText(peDotNumperError));
                 }
                 else
                 {
