@@ -2307,7 +2307,7 @@ namespace Obrotro.MetaInstaller
             foundIncompatibleProduct = false;
             foreach (var product in this.incompatibleProducts)
             {
-                if (Msi.IsUpgradeCodeInstalled(product.UpgradeCode.ToString("B").ToUpperInvariant(), product.MinVersion, product.MaxVersion))
+                if (Msi.IsUpgradeCodeInstalled(product.UpgradeCode, product.MinVersion, product.MaxVersion))
                 {
                     var name = Msi.GetUpgradeCodeProperty(product.UpgradeCode.ToString("B").ToUpperInvariant(), Msi.ProductNameId);
                     if (String.IsNullOrEmpty(name))
