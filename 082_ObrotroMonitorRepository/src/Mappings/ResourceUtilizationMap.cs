@@ -31,8 +31,8 @@ namespace Obrotro.Monitor.Repository.Mappings
             this.HasRequired(r => r.Machine)
                 .WithMany(m => m.ResourceUtilization)
                 .HasForeignKey(g => g.MachineId);
-            // DesktopGroupId is set optional above while this relationship is mapped as required.
-            this.HasRequired(r => r.DesktopGroup)
+            // DesktopGroupId is set optional above, so this relationship is mapped as optional.
+            this.HasOptional(r => r.DesktopGroup)
                 .WithMany(m => m.ResourceUtilization)
                 .HasForeignKey(g => g.DesktopGroupId);
 
