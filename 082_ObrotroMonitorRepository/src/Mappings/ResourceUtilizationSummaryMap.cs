@@ -35,12 +35,12 @@ namespace Obrotro.Monitor.Repository.Mappings
             this.Property(resourceUtilizationSummary => resourceUtilizationSummary.CreatedDate).IsRequired();
             this.Property(resourceUtilizationSummary => resourceUtilizationSummary.ModifiedDate).IsRequired();
             this.Property(resourceUtilizationSummary => resourceUtilizationSummary.MachineId).IsRequired();
-            // The column is declared optional while the relationship below is declared required;
+            // The column is declared optional and the relationship below is declared optional;
             // both settings target DesktopGroupId.
             this.Property(resourceUtilizationSummary => resourceUtilizationSummary.DesktopGroupId).IsOptional();
-            // This link is mapped with HasRequired even though the property above is marked
+            // This link is mapped with HasOptional, matching the property above, which is marked
             // optional.
-            this.HasRequired(resourceUtilizationSummary => resourceUtilizationSummary.DesktopGroup)
+            this.HasOptional(resourceUtilizationSummary => resourceUtilizationSummary.DesktopGroup)
                 .WithMany(m => m.ResourceUtilizationSummary)
                 .HasForeignKey(ma => ma.DesktopGroupId);
         }
