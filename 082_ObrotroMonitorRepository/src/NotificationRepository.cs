@@ -159,7 +159,7 @@ namespace Obrotro.Monitor.Repository
                     DatabaseContext.Entry(existingNotification).CurrentValues.SetValues(notifications);
                 }
                 // Otherwise it is a normal dismissal, if notification is opened mark it as dismissed.
-                else
+                else if (revive != true)
                 {
                     var notifications = new
                     {
