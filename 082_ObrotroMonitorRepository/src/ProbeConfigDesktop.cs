@@ -4,9 +4,9 @@ using System.Data.Services.Common;
 namespace Obrotro.Monitor.Repository
 {
     /// <summary>
-    /// The key names DesktopId, while the type has DesktopBrokerId.
+    /// The key is DesktopBrokerId.
     /// </summary>
-    [DataServiceKey("DesktopId")]
+    [DataServiceKey("DesktopBrokerId")]
     public class ProbeConfigDesktop
     {
         public ProbeConfigDesktop()
