@@ -63,7 +63,11 @@ namespace Obrotro.Monitor.Repository
                 var metric = connectionsRaw.FirstOrDefault();
 
                 // When the session passes the filter but has no first connection or no
-                // LogOnMetrics row, metric is null and the reads below throw.
+                // LogOnMetrics row, metric is null and an empty result is returned.
+                if (metric == null)
+                {
+                    return interactiveSessions.AsQueryable();
+                }
                 var sessionItems = new InteractiveSessionBreakdown()
                 {
                     SessionId = sessionKey,
