@@ -81,7 +81,7 @@ namespace Obrotro.Monitor.Repository
                 var logOnConnections = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Connections)
                     .Where(logonConnection =>
                         logonConnection.InteractiveEndDate >= startDate &&
-                        logonConnection.LogOnStartDate <= endDate &&
+                        (!endDate.HasValue || logonConnection.LogOnStartDate <= endDate) &&
                         logonConnection.InteractiveEndDate.HasValue &&
                         logonConnection.LogOnStartDate.HasValue &&
                         logonConnection.IsReconnect == false &&
