@@ -132,7 +132,8 @@ namespace Obrotro.Monitor.Repository
                 // filter also forces this join, so non-matching rows are removed.
                 if (columnsPerTable.ContainsKey(ObjectType.User) ||
                 columnsPerTable.ContainsKey(ObjectType.Machine) || columnsPerTable.ContainsKey(ObjectType.Connection) || columnsPerTable.ContainsKey(ObjectType.DesktopGroup) ||
-                columnsPerTable.ContainsKey(ObjectType.Session) || filtersPerTable.ContainsKey(ObjectType.Session))
+                columnsPerTable.ContainsKey(ObjectType.Session) || filtersPerTable.ContainsKey(ObjectType.Session) ||
+                filtersPerTable.ContainsKey(ObjectType.User) || filtersPerTable.ContainsKey(ObjectType.Machine) || filtersPerTable.ContainsKey(ObjectType.Connection))
                 query = GetTableJoinResult(query, ObjectType.Session, filtersPerTable);
 
                 // Each optional join runs when its table has a visible column or a filter. A
