@@ -163,7 +163,7 @@ namespace Obrotro.Monitor.Repository
                             OSType = result.OSType,
                             DeliveryGroupName = result.DeliveryGroupName,
                             SessionSupport = result.SessionSupport,
-                            ApplicationId = result.ApplicationId,
+                            ApplicationId = appInstance.ApplicationId,
                             ApplicationInstanceId = appInstance.Id,
                             SessionKey = appInstance.SessionKey,
                             CurrentConnectionId = result.CurrentConnectionId,
