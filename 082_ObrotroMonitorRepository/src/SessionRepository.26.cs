@@ -147,6 +147,7 @@ namespace Obrotro.Monitor.Repository
         /// <returns>The Number of sustained sessions and the time ,each for every minute</returns>
         public List<TrendItem> GetSustainedConnectionsTrend(TrendArgument argument)
         {
+            var failureCodes = ConnectionFailureReasonTypes.Types.Keys.ToList();
             var queryResult = (from summary in this.dbContext.MinutelySuccessfulConnectionDurations
                                where summary.SummaryMinute > argument.DateFrom &&
                                 summary.SummaryMinute <= argument.DateTo &&
@@ -159,7 +160,7 @@ namespace Obrotro.Monitor.Repository
                                    // ConnectionFailureReasonTypes.Types, and 0 when the code is
                                    // null or not listed.
                                    Date = summary.SummaryMinute,
-                                   Value = (summary.DurationSecs != null && summary.DurationSecs > 0) ? summary.DurationSecs : (summary.FailureCode == null || !ConnectionFailureReasonTypes.Types.ContainsKey(summary.FailureCode)) ? 0 : 1
+                                   Value = (summary.DurationSecs != null && summary.DurationSecs > 0) ? summary.DurationSecs : (summary.FailureCode == null || !failureCodes.Contains(summary.FailureCode)) ? 0 : 1
                                }).ToList();
             // Rows are already truncated to the minute here, so grouping by minute merges
             // same-minute rows. Any positive duration outweighs the 0 or 1 failure scores. For
