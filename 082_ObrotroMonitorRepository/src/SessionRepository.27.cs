@@ -70,7 +70,7 @@ namespace Obrotro.Monitor.Repository
                                                                    UniqueUserCount = sessCounts.Select(sess => new { sess.UserId }).Distinct().Count(),
                                                                    PeakUserCount = 1,
                                                                    AverageSessionCount = (timeFilter.Days > 0 && (QueryHelper.DatesUseDayTimeFilter(from, to) || QueryHelper.TimeFilterUseDayFilter(timeFilter)) ? sessCounts.Sum(sess => (int?)sess.SessionDuration) / timeFilter.Days : null) ?? 0,
-                                                                   AverageHoursPerDay = (sessCounts.Sum(sess => (int?)sess.TotalSessionHours)/(double?)(from != null && to != null ? timeFilter.Days : 1)) ?? 0,
+                                                                   AverageHoursPerDay = (sessCounts.Sum(sess => (int?)sess.TotalSessionHours)/(double?)(from != null && to != null && timeFilter.Days > 0 ? timeFilter.Days : 1)) ?? 0,
                                                                    DesktopGroup = new DesktopGroupDataTransfer() { Id = sessCounts.Key }
                                                                });
 
@@ -369,7 +369,7 @@ namespace Obrotro.Monitor.Repository
         {
             // The result stays an IQueryable, so each query built from it below runs against the
             // database separately.
-            IQueryable<LogOnDurationDetailsBreakdown> logOnBreakdowns = GetLogOnBreakDownDetails(from, to, useDayTimeFilter, desktopGroups);
+            IQueryable<LogOnDurationDetailsBreakdown> logOnBreakdowns = GetLogOnBreakDownDetails(from, to, useDayTimeFilter || QueryHelper.TimeFilterUseDayFilter(timeFilter), desktopGroups);
             IEnumerable<LogOnDurationTrendItem> logOnDurationDetails = Enumerable.Empty<LogOnDurationTrendItem>();
             if (useDayTimeFilter || QueryHelper.TimeFilterUseDayFilter(timeFilter))
             {
