@@ -842,7 +842,7 @@ namespace Obrotro.Monitor.Repository
 
             results.ForEach(eCount =>
             {
-                int? errorCode = Convert.ToInt32(eCount.Session.ErrorId);
+                int? errorCode = eCount.Session.ErrorId == null ? (int?)null : Convert.ToInt32(eCount.Session.ErrorId);
 
                 if (errorCode != null)
                 {
