@@ -129,12 +129,12 @@ namespace Obrotro.Monitor.Repository
 
 
             // A session counts at a time point when the point falls between its start and end
-            // inclusive. Sessions still open have a null EndDate, so the comparison is false and
-            // they add to no point. Users are counted distinctly, so one user with two sessions in
+            // inclusive. Sessions still open have a null EndDate and count at every point from
+            // their start. Users are counted distinctly, so one user with two sessions in
             // a group counts once per point.
             var clustered = (((System.Linq.Enumerable.Cast<dynamic>(from time in timeline
                                                                from sess in sessions
-                                                               where time >= sess.StartDate && time <= sess.EndDate
+                                                               where time >= sess.StartDate && (sess.EndDate == null || time <= sess.EndDate)
                                                                group sess by new { Time = time, DesktopGroupId = sess.DesktopGroup.Id, DesktopGroupName = sess.DesktopGroup.Name } into timeGroup
                                                                select new
                                                                {
