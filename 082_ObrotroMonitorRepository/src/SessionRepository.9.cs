@@ -142,7 +142,7 @@ namespace Obrotro.Monitor.Repository
         {
             // Checks the date range before any query runs.
             ValidationHelper.ValidateStartEndDates(startDate, endDate);
-            return GetConnectionFailureCountByType(startDate, endDate, ConnectionFailureType.Success);
+            return GetConnectionFailureCountByType(startDate, endDate, ConnectionFailureType.Undefined);
         }
 
     }
