@@ -103,7 +103,7 @@ namespace Obrotro.Monitor.Repository
             var sessionCountList = sessions.Select(sessionSummaryTime => new
             {
                 Minute = sessionSummaryTime.Key,
-                Count = sessionSummaryTime.Sum(x => x.ConnectedSessionCount)
+                Count = sessionSummaryTime.Sum(x => x.ConcurrentSessionCount)
             }).ToList().Select(x => new
             {
                 Minute = new DateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
