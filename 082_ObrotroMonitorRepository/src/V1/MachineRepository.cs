@@ -352,7 +352,7 @@ namespace Obrotro.Monitor.Repository.V1
             int granularity = TrendHelper.GetGranularity(summaryDate, DatabaseContext.VirtualSiteContext);
 
             // For count always find the latest date avaialble in the database
-            var countQueryDate = TrendHelper.AdjustTimelineDate(date, granularity);
+            var countQueryDate = TrendHelper.AdjustTimelineDate(summaryDate, granularity);
 
             var count = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.FailureLogSummaries)
                     .Where(machineFailure => machineFailure.SummaryDate == countQueryDate)
