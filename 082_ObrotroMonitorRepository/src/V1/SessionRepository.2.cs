@@ -42,8 +42,8 @@ namespace Obrotro.Monitor.Repository.V1
             DateTime queryStartDate = TrendHelper.GetQueryStartDate(startDate, granularity);
 
             TimeSpan timeSpan = queryEndDate - queryStartDate;
-            // Only whole days are counted; a partial day in the span is dropped.
-            int numOfDays = timeSpan.Days;
+            // The span is counted in days, including any partial day.
+            double numOfDays = timeSpan.TotalDays;
 
             List<int> sessionSupport = sessionSupportFilter.Cast<int>().ToList();
 
@@ -147,7 +147,7 @@ namespace Obrotro.Monitor.Repository.V1
                 UserId = sess.User.Id,
                 Duration = SqlFunctions.DateDiff("s",
                     (sess.StartDate < startDate ? startDate : sess.StartDate),
-                    (sess.EndDate.HasValue ? sess.EndDate : endDate)),
+                    (sess.EndDate.HasValue ? sess.EndDate : (endDate ?? DateTime.UtcNow))),
                 DesktopGroup = new DesktopGroupDataTransfer()
                 {
                     Id = sess.Machine.DesktopGroup == null ? Guid.Empty : sess.Machine.DesktopGroup.Id
