@@ -374,9 +374,9 @@ namespace Obrotro.Monitor.Repository.V2
 
             DateTime countQueryDate = TrendHelper.AdjustTimelineDate(date, granularity);
 
-            // Returns the largest single FailureCount among the matching rows, not their sum.
-            // DefaultIfEmpty(0) makes the result 0 when no rows match, instead of throwing on an
-            // empty Max.
+            // Returns the sum of FailureCount over the matching rows.
+            // DefaultIfEmpty(0) makes the result 0 when no rows match, instead of failing on an
+            // empty Sum.
             return DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.FailureLogSummaries)
                 .Where(machineFailure => machineFailure.SummaryDate == countQueryDate)
                 .Where(machineFailure => machineFailure.FailureCategory == (int)SummaryFailureCategory.Machine)
@@ -384,7 +384,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(machineFailure => machineFailure.FailureCode != (int)MachineFaultStateCode.FMSState_Completed)
                 .Where(machineFailure => machineFailure.FailureCode != (int)MachineFaultStateCode.FMSState_Undefined)
                 .Where(machineFailure => machineFailure.DesktopGroup.SessionSupport == sessSuport || sessSuport == -1)
-                .Select(machineFailure => machineFailure.FailureCount).DefaultIfEmpty(0).Max();
+                .Select(machineFailure => machineFailure.FailureCount).DefaultIfEmpty(0).Sum();
         }
 
         private IList<FailureLogSummary> LoadTrendData(DateTime startDate, DateTime endDate, int intervalLength, List<int> machineFailureTypes, List<int> sessionSupport, List<Guid> desktopGroups)
