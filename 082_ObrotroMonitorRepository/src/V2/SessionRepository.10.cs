@@ -78,7 +78,7 @@ namespace Obrotro.Monitor.Repository.V2
                 // This query only loads single connections before aggegating the info because the aggregate would consider a reconnects to be 'in one attempt' 
                 //          even though it may have happened hours after the initial logon.
                 var singleConnections = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Connections)
-                    .Where(logonConnection => logonConnection.InteractiveEndDate >= startDate && logonConnection.LogOnStartDate <= endDate)
+                    .Where(logonConnection => logonConnection.InteractiveEndDate >= startDate && (endDate == null || logonConnection.LogOnStartDate <= endDate))
                     .Where(logonConnection => logonConnection.InteractiveEndDate.HasValue)
                     .Where(logonConnection => logonConnection.LogOnStartDate.HasValue)
                     .Where(logonConnection => logonConnection.IsReconnect == false)
@@ -102,11 +102,13 @@ namespace Obrotro.Monitor.Repository.V2
 
                 // Each connection's start time is truncated to the same slot as the summary rows,
                 // so the keys can be joined to SummaryDate. The hour is kept only below daily
-                // granularity and the minute only below hourly. For example, 10:47 becomes 10:00
-                // at hourly granularity and 00:00 at daily granularity. DbFunctions.CreateDateTime
-                // returns a nullable DateTime, which is why the join casts SummaryDate to
-                // DateTime?.
-                var yVar = singleConnectionSummaries.GroupBy(x => DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, granularity < 1440 ? x.Date.Hour : 0, granularity < 60 ? x.Date.Minute : 0, 0))
+                // granularity and the minute only below hourly. At daily granularity the time is
+                // moved back by hourToQuery hours, truncated to the day and moved forward again,
+                // so it lands on the daily slot's start hour. For example, 10:47 becomes 10:00
+                // at hourly granularity and 00:00 at daily granularity when hourToQuery is 0.
+                // These DbFunctions return a nullable DateTime, which is why the join casts
+                // SummaryDate to DateTime?.
+                var yVar = singleConnectionSummaries.GroupBy(x => granularity < 1440 ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < 60 ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery))
                     .Select(intervalGroup => new
                     {
                         SummaryDate = intervalGroup.Key,
