@@ -48,7 +48,8 @@ namespace Obrotro.Monitor.Repository.V2
                 // Session start for each session mapped to interval
                 IEnumerable<DateTime> sessionINIntervals = (from c in session.Connections
                                                             where c.StartDate > start && c.StartDate < end && c.ConnectionTypeName == "ICA"
-                                                            select System.Data.Entity.DbFunctions.TruncateTime(DbFunctions.AddMinutes(c.StartDate, interval - 1)).
+                                                            select DbFunctions.AddMinutes(System.Data.Entity.DbFunctions.TruncateTime(c.StartDate),
+                                                                (DbFunctions.DiffMinutes(System.Data.Entity.DbFunctions.TruncateTime(c.StartDate), c.StartDate) / interval) * interval).
                                                             Value).Distinct();
 
                 
@@ -57,7 +58,7 @@ namespace Obrotro.Monitor.Repository.V2
                                       from connection in session.Connections
                                       where connection.StartDate != null &&
                                             connection.StartDate >= Time &&
-                                            connection.StartDate <= Time.AddMinutes(interval - 1) &&
+                                            connection.StartDate < Time.AddMinutes(interval) &&
                                             connection.ConnectionTypeName == "ICA" && connection.RemoteHostingMachine != null
                                       group connection.Id by Time into timeGroup
                                       select new
@@ -87,8 +88,8 @@ namespace Obrotro.Monitor.Repository.V2
         }
 
         /// <summary>
-        /// Same flow as the minute version, but the range check adds interval - 1 hours to the key.
-        /// The key itself has zero hours added before truncation.
+        /// Same flow as the minute version, but the key is the start hour rounded down to a
+        /// multiple of interval, and the range check spans interval hours from the key.
         /// </summary>
         public IList<TrendItem> GetHoursGranularity(Filter filter, int interval)
         {
@@ -100,7 +101,8 @@ namespace Obrotro.Monitor.Repository.V2
                 //Session start for each session mapped to interval
                 IEnumerable<DateTime> sessionINIntervals = (from c in session.Connections
                                                             where c.StartDate > start && c.StartDate < end && c.ConnectionTypeName == "ICA"
-                                                            select System.Data.Entity.DbFunctions.TruncateTime(DbFunctions.AddHours(c.StartDate, 1 - 1)).
+                                                            select DbFunctions.AddHours(System.Data.Entity.DbFunctions.TruncateTime(c.StartDate),
+                                                                (DbFunctions.DiffHours(System.Data.Entity.DbFunctions.TruncateTime(c.StartDate), c.StartDate) / interval) * interval).
                                                             Value).Distinct();
 
                 // For each unique interval count number of sessions started
@@ -108,13 +110,13 @@ namespace Obrotro.Monitor.Repository.V2
                                       from connection in session.Connections
                                       where
                                           connection.StartDate >= Time.ToLocalTime() &&
-                                          connection.StartDate <= Time.AddHours(interval - 1).ToLocalTime() &&
+                                          connection.StartDate < Time.AddHours(interval).ToLocalTime() &&
                                           connection.ConnectionTypeName == "ICA" &&
                                           connection.RemoteHostingMachine != null
                                       group connection.Id by Time into timeGroup
                                       select new
                                       {
-                                          // The key is the truncated midnight value. The DateTime
+                                          // The key is the start of the hour bucket. The DateTime
                                           // rebuild below only clears seconds.
                                           Minute = timeGroup.Key,
                                           Count = timeGroup.Distinct().Count()
@@ -137,7 +139,7 @@ namespace Obrotro.Monitor.Repository.V2
         }
 
         /// <summary>
-        /// Same flow as the hour version, with the bucket window spanning interval - 1 days from
+        /// Same flow as the hour version, with the bucket window spanning interval days from
         /// the truncated key.
         /// </summary>
         public IList<TrendItem> GetDaysGranularity(Filter filter, int interval)
@@ -158,7 +160,7 @@ namespace Obrotro.Monitor.Repository.V2
                                       from connection in session.Connections
                                       where
                                           connection.StartDate >= Time.ToLocalTime() &&
-                                          connection.StartDate <= Time.AddDays(interval - 1).ToLocalTime() &&
+                                          connection.StartDate < Time.AddDays(interval).ToLocalTime() &&
                                           connection.ConnectionTypeName == "ICA" &&
                                           connection.RemoteHostingMachine != null
                                       group connection.Id by Time into timeGroup
@@ -680,11 +682,10 @@ namespace Obrotro.Monitor.Repository.V2
         {
             using (var session = CreateSession())
             {
-                // The lower bound compares filter.From as given, while the upper bound is
-                // converted to UTC.
+                // Both bounds are converted to UTC.
                 var timedSessions = from sess in session.Connections
                                     let logonDate = System.Data.Entity.DbFunctions.TruncateTime(DbFunctions.AddMinutes(sess.StartDate, 1439))
-                                    where logonDate != null && logonDate > filter.From && logonDate <= filter.To.ToUniversalTime()
+                                    where logonDate != null && logonDate > filter.From.ToUniversalTime() && logonDate <= filter.To.ToUniversalTime()
                                     select new
                                     {
 
@@ -771,7 +772,7 @@ namespace Obrotro.Monitor.Repository.V2
                                 Time = c.Key.Time,
                                 DesktopGroup = c.Key.DesktopGroup,
                                 Machines = c.Select(x => x.Machines).FirstOrDefault(),
-                                Value = c.Select(x => x.Machines.Id).Count(),
+                                Value = c.Sum(x => x.Value),
                             }).ToLookup(x => x.DesktopGroup)
                               .SelectMany(x => x.Skip(0).Select(y => y)));
 
@@ -840,7 +841,7 @@ namespace Obrotro.Monitor.Repository.V2
 
         /// <summary>
         /// Counts successful ICA connections, those with no recorded failures, per interval bucket.
-        /// The bounds are shifted with ToLocalTime before comparing with EstablishmentDate.
+        /// The bounds are converted to UTC before comparing with EstablishmentDate.
         /// </summary>
         public IEnumerable<TrendItem> GetPeakConLicenseSukuUsers(Filter filter, int interval)
         {
@@ -852,7 +853,7 @@ namespace Obrotro.Monitor.Repository.V2
                 //Session start for each session mapped to interval
 
                 var sessionIntervals = from c in (from connection in session.Connections
-                                                    where connection.EstablishmentDate >= start.ToLocalTime() && connection.EstablishmentDate <= end.ToLocalTime() &&
+                                                    where connection.EstablishmentDate >= start.ToUniversalTime() && connection.EstablishmentDate <= end.ToUniversalTime() &&
                                                     connection.Failures.Count == 0 && connection.ConnectionTypeName == "ICA"
                                                     select new
                                                     {
@@ -915,7 +916,7 @@ namespace Obrotro.Monitor.Repository.V2
                                          from sess in session.Connections
                                          where sess.EstablishmentDate != null &&
                                          sess.EstablishmentDate >= c.Time.Value &&
-                                         sess.EstablishmentDate <= DbFunctions.AddDays(c.Time.Value, Interval - 1).Value
+                                         sess.EstablishmentDate < DbFunctions.AddDays(c.Time.Value, Interval).Value
                                          && sess.Failures.Count == 0 && sess.ConnectionTypeName == "ICA"  && sess.RemoteHostingMachine != null
                                          select new
                                          {
