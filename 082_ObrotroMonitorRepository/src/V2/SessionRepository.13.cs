@@ -1106,7 +1106,7 @@ namespace Obrotro.Monitor.Repository.V2
                                 sessGroup.Key.DesktopGroup != null
                                     ? new DesktopGroup {Id = (Guid) sessGroup.Key.DesktopGroup}
                                     : null,
-                            DesktopGroupId = (Guid) sessGroup.Key.DesktopGroup
+                            DesktopGroupId = sessGroup.Key.DesktopGroup ?? Guid.Empty
                         },
                         sessGroup.Key.Category
                     })
