@@ -220,7 +220,7 @@ namespace Obrotro.Monitor.Repository.V2
 
             // The query is deferred, and each projection and grouping below enumerates it again
             // from the database.
-            var averageLogonTimes = QueryLogOnSummary(this.LongLivedDataContext, queryStartDate, queryEndDate, granularity, hourToQuery, desktopGroupFilter, false, intervalLength, intervalOffset);
+            var averageLogonTimes = QueryLogOnSummary(this.LongLivedDataContext, queryStartDate, queryEndDate, granularity, hourToQuery, desktopGroupFilter, false, intervalLength, intervalOffset).Where(d => d.LogOnCount > 0);
 
             // Over-aggregate, to produce terminal results and then fold, to produce group-by-level trend items and child breakdowns
 
@@ -240,9 +240,8 @@ namespace Obrotro.Monitor.Repository.V2
             });
 
             // Each bucket's average is its total duration divided by its logon count, and the
-            // group value is the mean of those bucket averages, not a weighted overall average. A
-            // bucket with a zero logon count gives a division by zero, or NaN if the values are
-            // floating point.
+            // group value is the mean of those bucket averages, not a weighted overall average.
+            // Buckets with a zero logon count are left out before grouping.
             dayOfWeekAverages = from dGroup in over
                                 group dGroup by dGroup.Time.DayOfWeek into dGroup
                                 orderby dGroup.Key descending
@@ -392,7 +391,7 @@ namespace Obrotro.Monitor.Repository.V2
                                }
                            };
             // join with all years and get year groups function
-            var yearsJoined = from y in Enumerable.Range(2015, GetYearsElapsed(queryStartDate,queryEndDate))
+            var yearsJoined = from y in Enumerable.Range(queryStartDate.Year, queryEndDate.Year - queryStartDate.Year + 1)
                               join yg in yearAverages on y equals yg.GroupByDate into yearJoin
                               select new
                               {
@@ -739,7 +738,7 @@ namespace Obrotro.Monitor.Repository.V2
                     {
                         Id = y
                     },
-                    AverageHoursPerDay = sess.Average(x => (x.EndDate.Value).Subtract(x.StartDate).TotalSeconds) / 3600.0 / ((queryEndDate.Subtract(queryStartDate).Days)),
+                    AverageHoursPerDay = sess.Average(x => (x.EndDate.Value).Subtract(x.StartDate).TotalSeconds) / 3600.0 / (Math.Max(queryEndDate.Subtract(queryStartDate).Days, 1)),
                 });
             return results.ToList();
         }
@@ -942,7 +941,7 @@ namespace Obrotro.Monitor.Repository.V2
                 {
                     Id = y.DesktopGroupUid
                 },
-                AverageHoursPerDay = sess.Average(x => x.Duration.Value / 3600.0) / ((int)(queryEndDate.Subtract(queryStartDate).TotalDays)),
+                AverageHoursPerDay = sess.Average(x => x.Duration.Value / 3600.0) / Math.Max((int)(queryEndDate.Subtract(queryStartDate).TotalDays), 1),
             });
 
             return results.ToList();
