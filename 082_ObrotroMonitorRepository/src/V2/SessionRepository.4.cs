@@ -43,9 +43,11 @@ namespace Obrotro.Monitor.Repository.V2
             // Given the time range, what are the right start/end dates to query the DB?
             DateTime queryEndDate = TrendHelper.GetQueryEndDate(endDate, granularity);
             DateTime queryStartDate = TrendHelper.GetQueryStartDate((DateTime?)startDate, granularity);
-            // Whole days between the widened query bounds. This is the divisor for
-            // AverageHoursPerDay.
-            int numOfDays = (queryEndDate - queryStartDate).Days;
+            // Days between the widened query bounds, including any partial day. This is the
+            // divisor for AverageHoursPerDay.
+            double numOfDays = (queryEndDate - queryStartDate).TotalDays;
+            // Session durations end at the requested end, or at the current UTC time for an open-ended range.
+            DateTime durationEndDate = endDate ?? DateTime.UtcNow;
 
             // Convert session support mask
             var sessionSupport = sessionSupportFilter.Cast<int>().ToList();
@@ -151,8 +153,8 @@ namespace Obrotro.Monitor.Repository.V2
                     SessionKey = sess.SessionKey,
                     UserId = sess.User.Id,
                     Duration = SqlFunctions.DateDiff("s",
-                        (sess.StartDate < startDate) ? startDate : sess.StartDate,
-                        (sess.EndDate.HasValue) ? sess.EndDate : endDate),
+                        (sess.StartDate < startDate) ? startDate : ((sess.StartDate > durationEndDate) ? durationEndDate : sess.StartDate),
+                        (sess.EndDate.HasValue && sess.EndDate.Value < durationEndDate) ? sess.EndDate.Value : durationEndDate),
                     DesktopGroup = new DesktopGroupDataTransfer() { Id = (sess.Machine.DesktopGroup == null ? Guid.Empty : sess.Machine.DesktopGroup.Id) }
                 })
                     .ToList();
@@ -221,9 +223,9 @@ namespace Obrotro.Monitor.Repository.V2
                     DesktopGroup = new DesktopGroupDataTransfer { Id = sessGroup.Key.Id }
                 });
 
-            // Duration is in seconds and is clipped to the requested start. Example: 36000 seconds
-            // in total over numOfDays = 5 gives 10 hours / 5 = 2.0 hours per day. With numOfDays =
-            // 0 the double division does not throw; it yields Infinity or NaN.
+            // Duration is in seconds and is clipped to the requested range. Example: 36000 seconds
+            // in total over numOfDays = 5 gives 10 hours / 5 = 2.0 hours per day. numOfDays
+            // counts a partial day too, so a span under one day is not divided by zero.
             var durationQuery = sessionCountQuery
             .GroupBy(sess => new { Id = sess.DesktopGroup.Id })
             .Select(userGroup => new SessionSummary
@@ -252,6 +254,7 @@ namespace Obrotro.Monitor.Repository.V2
             .Select(unionGrouped => new
             {
                 AverageSessionCount = unionGrouped.Sum(x => x.AverageSessionCount),
+                PeakSessionCount = unionGrouped.Sum(x => x.PeakSessionCount),
                 AverageUserCount = unionGrouped.Sum(x => x.AverageUserCount),
                 UniqueUserCount = unionGrouped.Sum(x => x.UniqueUserCount),
                 PeakUserCount = unionGrouped.Sum(x => x.PeakUserCount),
@@ -275,6 +278,7 @@ namespace Obrotro.Monitor.Repository.V2
                     Name = diff.dg.Name
                 },
                 PeakUserCount = dgs == null ? 0 : dgs.PeakUserCount,
+                PeakSessionCount = dgs == null ? 0 : dgs.PeakSessionCount,
                 AverageSessionCount = dgs == null ? 0.0 : dgs.AverageSessionCount,
                 AverageUserCount = dgs == null ? 0.0 : dgs.AverageUserCount,
                 UniqueUserCount = dgs == null ? 0 : dgs.UniqueUserCount,
