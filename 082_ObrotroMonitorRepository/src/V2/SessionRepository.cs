@@ -76,7 +76,7 @@ namespace Obrotro.Monitor.Repository.V2
             // tick arithmetic of the bucket key then run in memory, as those DateTime operations
             // are not translated by Entity Framework.
             var sessionTrendData = sessionSummaries
-                .Select(sessionSummaryTime => new { Minute = sessionSummaryTime.Key, Count = sessionSummaryTime.Sum(x => x.ConnectedSessionCount) })
+                .Select(sessionSummaryTime => new { Minute = sessionSummaryTime.Key, Count = sessionSummaryTime.Sum(x => x.ConcurrentSessionCount) })
                 .ToList()
                 .Select(x => new { Minute = new DateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0), Count = x.Count })
                 .ToList()
