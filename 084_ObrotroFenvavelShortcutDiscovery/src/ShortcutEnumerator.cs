@@ -74,18 +74,18 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                 // dedupe from display names ...
                 List<StartMenuShortcut> distinctApps = apps.ToList();
                 Dictionary<string, int> keyValuePairs = new Dictionary<string, int>();
-                // Walking backwards keeps the earlier item when display names repeat, and with
+                // Walking forwards keeps the earlier item when display names repeat, and with
                 // start-menu shortcuts placed before cached packages a shortcut wins over a
-                // package of the same name. Removing while going backwards also leaves the lower
-                // indexes still to be visited unchanged.
-                for (int i = distinctApps.Count() - 1; i >= 0; i--)
+                // package of the same name. The index steps back after a removal so the next
+                // item is not skipped.
+                for (int i = 0; i < distinctApps.Count; i++)
                 {
                     // The comparison is ordinal and case sensitive, so names that differ only in
                     // case are both kept. A null display name would throw here, because a
                     // dictionary key cannot be null.
                     if(keyValuePairs.ContainsKey(distinctApps[i].DisplayName))
                     {
-                        distinctApps.RemoveAt(i);
+                        distinctApps.RemoveAt(i--);
                     }
                     else
                     {
@@ -511,11 +511,11 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                     countDiscovered = packageFiles.Count();
                     foreach(string packageFile in packageFiles)
                     {
-                        // Reading the file happens outside the try, so an IO error here ends the
-                        // whole discovery instead of skipping just this file.
-                        string jsonText = File.ReadAllText(Path.Combine(uwaPathDetails, packageFile));
+                        // Reading the file happens inside the try, so an IO error here skips just
+                        // this file.
                         try
                         {
+                            string jsonText = File.ReadAllText(Path.Combine(uwaPathDetails, packageFile));
                             ObrotroUWAPackage package = JsonConvert.DeserializeObject<ObrotroUWAPackage>(jsonText);
 
                             if (package != null)
@@ -603,9 +603,9 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                         IEnumerable<string> packageFiles = Directory.EnumerateFiles(uwaPathDetails);
                         foreach (string packageFile in packageFiles)
                         {
-                            string jsonText = File.ReadAllText(Path.Combine(uwaPathDetails, packageFile));
                             try
                             {
+                                string jsonText = File.ReadAllText(Path.Combine(uwaPathDetails, packageFile));
                                 ObrotroUWAPackage package = JsonConvert.DeserializeObject<ObrotroUWAPackage>(jsonText);
 
                                 if (package != null)            // its a valid UWA file
