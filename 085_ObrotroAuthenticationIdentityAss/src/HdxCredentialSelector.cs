@@ -454,6 +454,7 @@ namespace Obrotro.Authentication.IdentityAssertion
 					}
 				} catch (Exception e) {
 					TraceError("HdxCredentialSelector::GetHdxCertificateLogonReference() Error contacting User Credential Service at: {0} [Error: {1} {2}]", UcsAddress, e.Message, e.StackTrace);
+					throw;
 				} finally {
 					if (connection != null) {
 						try {
