@@ -904,7 +904,7 @@ namespace Obrotro.Monitor.Repository.V2
             {
                 //Session start for each session mapped to interval
                 var sessionIntervals = from c in (from connection in session.Connections
-                                                  where connection.EstablishmentDate >= start.ToLocalTime() && connection.EstablishmentDate <= end.ToLocalTime() &&
+                                                  where connection.EstablishmentDate >= start.ToUniversalTime() && connection.EstablishmentDate <= end.ToUniversalTime() &&
                                                   connection.Failures.Count == 0 && connection.ConnectionTypeName == "ICA"
                                                   select new
                                                   {
