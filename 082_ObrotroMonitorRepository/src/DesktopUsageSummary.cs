@@ -4,7 +4,7 @@ using System.Data.Services.Common;
 namespace Obrotro.Monitor.Repository
 {
     /// <summary>
-    /// The key is the construction time, so instances made in the same tick can collide.
+    /// The key is the construction time, moved forward by a millisecond when needed so each row has its own key.
     /// </summary>
     [DataServiceKey("Id")]
     public class DesktopUsageSummary

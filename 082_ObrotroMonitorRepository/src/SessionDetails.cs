@@ -4,8 +4,8 @@ using System.Data.Services.Common;
 namespace Obrotro.Monitor.Repository
 {
     /// <summary>
-    /// The key is the creation time rather than a stable identity, so two rows made in the same
-    /// clock tick share a key.
+    /// The key is the creation time rather than a stable identity, moved forward by a millisecond
+    /// when needed so that two rows made in the same clock tick each get their own key.
     /// </summary>
     [DataServiceKey("Id")]
     public class SessionDetails

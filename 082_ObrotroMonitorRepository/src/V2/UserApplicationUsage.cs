@@ -5,7 +5,7 @@ namespace Obrotro.Monitor.Repository.V2
 {
     /// <summary>
     /// Id is the creation time and is only used as the data service key. Instances made at the same
-    /// moment can share it.
+    /// moment still each get their own key.
     /// </summary>
     [DataServiceKey("Id")]
     public class UserApplicationUsage
