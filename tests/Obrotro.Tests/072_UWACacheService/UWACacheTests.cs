@@ -158,6 +158,37 @@ namespace Obrotro.Tests.Part072
             }
         }
 
+        // A cached file that the service holds open while it rewrites it is skipped; the other cached apps are still read.
+        [Fact]
+        public void TheBrokerAgentSkipsACacheFileThatIsLocked()
+        {
+            string programFiles = Path.Combine(Path.GetTempPath(), "pf86_" + Guid.NewGuid().ToString("N"));
+            string details = Path.Combine(programFiles, "Obrotro", "UWACacheService", "Cache", "Details");
+            Directory.CreateDirectory(details);
+            var values = new PolicyValues().Set(@"Software\Microsoft\Windows\CurrentVersion", "ProgramFilesDir (x86)", programFiles)
+                .Set(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", "Common Desktop", programFiles);
+            foreach (string app in new[] { "Notes", "Paint" })
+            {
+                File.WriteAllText(Path.Combine(details, app + ".json"), JsonConvert.SerializeObject(
+                    new ObrotroUWAPackage { ObrotroUWAVersion = "1", UserAppModelId = "Fabrikam." + app + "_m4vb1t0q3k2s8!App", DisplayName = app }));
+            }
+            try
+            {
+                using (new FileStream(Path.Combine(details, "Notes.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                    var shortcuts = ((IEnumerable<StartMenuShortcut>)typeof(ShortcutEnumerator)
+                        .GetMethod("DiscoverUWA", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null)).ToList();
+                    Assert.Equal(new[] { "UniversalApp Fabrikam.Paint_m4vb1t0q3k2s8!App " }, shortcuts.Select(s => s.CommandLineArguments));
+                    Assert.False(ShortcutEnumerator.IsShortcutPathValid("Fabrikam.Games_m4vb1t0q3k2s8!AppUWAHint"));
+                }
+            }
+            finally
+            {
+                values.Dispose();
+                Directory.Delete(programFiles, true);
+            }
+        }
+
         // The service's TCP endpoint and the stand-ins run beside it (the Broker where the Configuration Service's data
         // registers it, the FAS server at its Address) each listen on a port of their own.
         [Fact]
