@@ -109,8 +109,8 @@ namespace Obrotro.Monitor.Repository.V2
                 var sessionSummary = (from Time in sessionINIntervals
                                       from connection in session.Connections
                                       where
-                                          connection.StartDate >= Time.ToLocalTime() &&
-                                          connection.StartDate < Time.AddHours(interval).ToLocalTime() &&
+                                          connection.StartDate >= Time &&
+                                          connection.StartDate < Time.AddHours(interval) &&
                                           connection.ConnectionTypeName == "ICA" &&
                                           connection.RemoteHostingMachine != null
                                       group connection.Id by Time into timeGroup
@@ -159,8 +159,8 @@ namespace Obrotro.Monitor.Repository.V2
                 var sessionSummary = (from Time in sessionINIntervals
                                       from connection in session.Connections
                                       where
-                                          connection.StartDate >= Time.ToLocalTime() &&
-                                          connection.StartDate < Time.AddDays(interval).ToLocalTime() &&
+                                          connection.StartDate >= Time &&
+                                          connection.StartDate < Time.AddDays(interval) &&
                                           connection.ConnectionTypeName == "ICA" &&
                                           connection.RemoteHostingMachine != null
                                       group connection.Id by Time into timeGroup
