@@ -75,7 +75,7 @@ namespace Obrotro.Monitor.Repository.V1
             // the seconds can be dropped and the tick-based grouping below can run, since that key
             // lambda runs only in memory.
             var trendsGroupedAndTimeShifted = query
-                .Select(sessionSummaryTime => new { Minute = sessionSummaryTime.Key, Count = sessionSummaryTime.Sum(x => x.ConnectedSessionCount) })
+                .Select(sessionSummaryTime => new { Minute = sessionSummaryTime.Key, Count = sessionSummaryTime.Sum(x => x.ConcurrentSessionCount) })
                 .ToList()
                 .Select(x => new { Minute = new DateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0), x.Count }) //Reduce to minute trends
                 .ToList()
