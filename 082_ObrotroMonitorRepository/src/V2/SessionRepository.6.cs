@@ -123,7 +123,7 @@ namespace Obrotro.Monitor.Repository.V2
             // Dates are checked before any query runs.
             ValidationHelper.ValidateStartEndDates(startDate, endDate);
 
-            return GetConnectionFailureCountByType(startDate, endDate, ConnectionFailureType.AllConnectionFailures);
+            return GetConnectionFailureCountByType(startDate, endDate, ConnectionFailureType.None);
         }
 
         private int GetConnectionFailureCountByType(DateTime startDate, DateTime? endDate, ConnectionFailureType failureCode)
