@@ -44,6 +44,8 @@ namespace Obrotro.Monitor.Repository.V1
             TimeSpan timeSpan = queryEndDate - queryStartDate;
             // The span is counted in days, including any partial day.
             double numOfDays = timeSpan.TotalDays;
+            // Session durations end at the requested end, or at the current UTC time for an open-ended range.
+            DateTime durationEndDate = endDate ?? DateTime.UtcNow;
 
             List<int> sessionSupport = sessionSupportFilter.Cast<int>().ToList();
 
@@ -146,8 +148,8 @@ namespace Obrotro.Monitor.Repository.V1
                 sess.SessionKey,
                 UserId = sess.User.Id,
                 Duration = SqlFunctions.DateDiff("s",
-                    (sess.StartDate < startDate ? startDate : sess.StartDate),
-                    (sess.EndDate.HasValue ? sess.EndDate : (endDate ?? DateTime.UtcNow))),
+                    (sess.StartDate < startDate ? startDate : (sess.StartDate > durationEndDate ? durationEndDate : sess.StartDate)),
+                    (sess.EndDate.HasValue && sess.EndDate.Value < durationEndDate ? sess.EndDate.Value : durationEndDate)),
                 DesktopGroup = new DesktopGroupDataTransfer()
                 {
                     Id = sess.Machine.DesktopGroup == null ? Guid.Empty : sess.Machine.DesktopGroup.Id
