@@ -55,7 +55,7 @@ namespace Obrotro.Monitor.Repository.V1
             {
 
                 var breakdown = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Connections)
-                    .Where(logonConnection => logonConnection.LogOnEndDate >= startDate && logonConnection.LogOnStartDate <= endDate)
+                    .Where(logonConnection => logonConnection.LogOnEndDate >= startDate && (endDate == null || logonConnection.LogOnStartDate <= endDate))
                     .Where(logonConnection => logonConnection.LogOnEndDate.HasValue)
                     .Where(logonConnection => logonConnection.LogOnStartDate.HasValue)
                     .Where(logonConnection => logonConnection.IsReconnect == false && logonConnection.Session.LifecycleState != (int)SessionState.Ended && logonConnection.Session.LifecycleState != (int)SessionState.Disconnected)
@@ -76,9 +76,9 @@ namespace Obrotro.Monitor.Repository.V1
 
                 // Connections are bucketed to the same width as the summaries so their keys can
                 // match SummaryDate in the join below: below 60 the key keeps the minute, below
-                // 1440 the hour, otherwise midnight. For example 14:37 becomes 14:37:00, 14:00:00
-                // or 00:00:00.
-                var query2 = breakdown.GroupBy(x => DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, granularity < 1440 ? x.Date.Hour : 0, granularity < 60 ? x.Date.Minute : 0, 0)).Select(
+                // 1440 the hour, otherwise the start of the day counted from hourToQuery. For
+                // example 14:37 becomes 14:37:00, 14:00:00 or, with hourToQuery 0, 00:00:00.
+                var query2 = breakdown.GroupBy(x => granularity < 1440 ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < 60 ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery)).Select(
                 intervalGroup => new
                 {
                     SummaryDate = intervalGroup.Key,
