@@ -96,7 +96,7 @@ namespace Obrotro.Monitor.Repository
             var countQueryDate = date.HasValue ? date.Value : TrendHelper.GetLatestDateWithData
                                         (this.DatabaseContext.TaskLogs, DataManagementTask.UpdateSummaryUnused, this.DatabaseContext.VirtualSiteContext);
             var granularity = TrendHelper.GetGranularity(countQueryDate, this.DatabaseContext.VirtualSiteContext);
-            countQueryDate = TrendHelper.AdjustTimelineDate(date, granularity);
+            countQueryDate = TrendHelper.AdjustTimelineDate(countQueryDate, granularity);
 
             // The result is the largest single summary row, not a sum across rows.
             // DefaultIfEmpty(0) makes an empty match return 0 instead of Max failing on an empty

@@ -372,7 +372,7 @@ namespace Obrotro.Monitor.Repository.V2
 
             var granularity = TrendHelper.GetGranularity(querydate, this.DatabaseContext.VirtualSiteContext);
 
-            DateTime countQueryDate = TrendHelper.AdjustTimelineDate(date, granularity);
+            DateTime countQueryDate = TrendHelper.AdjustTimelineDate(querydate, granularity);
 
             // Returns the sum of FailureCount over the matching rows.
             // DefaultIfEmpty(0) makes the result 0 when no rows match, instead of failing on an
