@@ -98,9 +98,9 @@ namespace Obrotro.Monitor.Repository
             var granularity = TrendHelper.GetGranularity(countQueryDate, this.DatabaseContext.VirtualSiteContext);
             countQueryDate = TrendHelper.AdjustTimelineDate(countQueryDate, granularity);
 
-            // The result is the largest single summary row, not a sum across rows.
-            // DefaultIfEmpty(0) makes an empty match return 0 instead of Max failing on an empty
-            // sequence.
+            // The result is the sum of FailureCount over the matching rows.
+            // DefaultIfEmpty(0) makes an empty match return 0 instead of failing on an empty
+            // Sum.
             var count = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.FailureLogSummaries)
                 .Where(machineFailure => machineFailure.SummaryDate == countQueryDate)
                 .Where(machineFailure => machineFailure.FailureCategory == (int)FailureCategoryCode.MachineFailure)
@@ -108,7 +108,7 @@ namespace Obrotro.Monitor.Repository
                 .Where(machineFailure => machineFailure.FailureCode != (int)MachineFaultStateCode.Unregistered)
                 .Where(machineFailure => machineFailure.FailureCode != (int)MachineFaultStateCode.None)
                 .Where(machineFailure => machineFailure.DesktopGroup.SessionSupport == sessSuport || sessSuport == -1)
-                .Select(machineFailure => machineFailure.FailureCount).DefaultIfEmpty(0).Max();
+                .Select(machineFailure => machineFailure.FailureCount).DefaultIfEmpty(0).Sum();
             return count;
         }
         

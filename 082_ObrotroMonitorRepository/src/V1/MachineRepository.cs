@@ -330,8 +330,8 @@ namespace Obrotro.Monitor.Repository.V1
         }
 
         /// <summary>
-        /// Returns the largest single summary-row failure count at the chosen point, not a sum
-        /// across rows. When no date is given, the newest trend summary date is used.
+        /// Returns the sum of the summary-row failure counts at the chosen point. When no date
+        /// is given, the newest trend summary date is used.
         /// </summary>
         public int GetMachineFailureCount(DateTime? date, SessionSupportCode? sessionSupport)
         {
@@ -361,7 +361,7 @@ namespace Obrotro.Monitor.Repository.V1
                     .Where(machineFailure => machineFailure.FailureCode != (int)MachineFaultStateCode.Unknown)
                     .Where(machineFailure => machineFailure.FailureCode != (int)MachineFaultStateCode.NotFaulted)
                     .Where(machineFailure => machineFailure.DesktopGroup.SessionSupport == sessSuport || sessSuport == -1)
-                    .Select(machineFailure => machineFailure.FailureCount).DefaultIfEmpty(0).Max();
+                    .Select(machineFailure => machineFailure.FailureCount).DefaultIfEmpty(0).Sum();
             return count;
         }
 
