@@ -44,7 +44,10 @@ namespace Obrotro.Monitor.Repository
             DateTime queryStartDate = TrendHelper.GetQueryStartDate(startDate, granularity);
 
             //Global Values
-            var numOfDays = (queryEndDate - queryStartDate).Days;
+            // Days between the widened query bounds, including any partial day.
+            var numOfDays = (queryEndDate - queryStartDate).TotalDays;
+            // Session durations end at the requested end, or at the current UTC time for an open-ended range.
+            DateTime durationEndDate = endDate ?? DateTime.UtcNow;
 
             // An empty support filter matches every session support type in both queries.
             List<int> sessionSupport = sessionSupportFilter.Cast<int>().ToList();
@@ -115,7 +118,7 @@ namespace Obrotro.Monitor.Repository
                     EndDate = sess.EndDate,
                     SessionKey = sess.SessionKey,
                     UserId = sess.User.Id,
-                    Duration = SqlFunctions.DateDiff("s", sess.StartDate < startDate ? startDate : sess.StartDate, sess.EndDate.HasValue ? sess.EndDate : endDate),
+                    Duration = SqlFunctions.DateDiff("s", sess.StartDate < startDate ? startDate : (sess.StartDate > durationEndDate ? durationEndDate : sess.StartDate), sess.EndDate.HasValue && sess.EndDate.Value < durationEndDate ? sess.EndDate.Value : durationEndDate),
                     DesktopGroup = new DesktopGroupDataTransfer
                     {
                         Id = sess.Machine.DesktopGroup == null ? Guid.Empty : sess.Machine.DesktopGroup.Id,

@@ -167,7 +167,7 @@ namespace Obrotro.Monitor.Repository
         /// The mean number of sessions running at once: the seconds of the group's sessions over the seconds of the
         /// queried days.
         /// </summary>
-        private static SessionSummary GetTotalDurationSummary(Guid desktopGroupId, IEnumerable<dynamic> sessions, int numOfDays)
+        private static SessionSummary GetTotalDurationSummary(Guid desktopGroupId, IEnumerable<dynamic> sessions, double numOfDays)
         {
             return new SessionSummary
             {
