@@ -123,13 +123,13 @@ namespace Obrotro.Monitor.Repository
 
                 // Group the connections into the same intervals as the summaries (hour or day, depending on granularity)
                 var intervalAverages = fastLogonConnections
-                    .GroupBy(x => DbFunctions.CreateDateTime(
+                    .GroupBy(x => granularity < 1440 ? DbFunctions.CreateDateTime(
                         x.Date.Year,
                         x.Date.Month,
                         x.Date.Day,
-                        granularity < 1440 ? x.Date.Hour : 0,
+                        x.Date.Hour,
                         granularity < 60 ? x.Date.Minute : 0,
-                        0))
+                        0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery))
                     .Select(intervalGroup => new
                     {
                         SummaryDate = intervalGroup.Key,
