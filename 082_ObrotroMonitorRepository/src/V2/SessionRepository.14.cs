@@ -1307,14 +1307,5 @@ namespace Obrotro.Monitor.Repository.V2
         }
         #endregion
         #endregion
-
-        /// <summary>
-        /// Counts whole 365-day periods, ignoring leap days. For example, 729 days gives 1 and 730
-        /// days gives 2.
-        /// </summary>
-        private int GetYearsElapsed(DateTime queryStartDate, DateTime queryEndDate)
-        {
-            return ((int)(queryEndDate - queryStartDate).TotalDays / 365) ;
-        }
     }
 }
