@@ -52,7 +52,7 @@ namespace Obrotro.MetaInstaller
         private const string MediaIdFileNameFormat = "MediaId_{0}_{1}";
 
         /// <summary>
-        /// [T-64352] Determines type of media - full or upgrade
+        /// Determines type of media - full or upgrade
         /// </summary>
         private static MediaType mediaType = MediaType.Unknown;
 
@@ -448,7 +448,7 @@ namespace Obrotro.MetaInstaller
         }
 
         /// <summary>
-        /// [T-64352] Returns or sets the type of media we're running on - full install or upgrade
+        /// Returns or sets the type of media we're running on - full install or upgrade
         /// </summary>
         public static MediaType MediaType
         {
@@ -461,7 +461,7 @@ namespace Obrotro.MetaInstaller
         }
 
         /// <summary>
-        /// [LC-994] Verifies that the path points to the media type (upgrade or full) that is currently being tested for
+        /// Verifies that the path points to the media type (upgrade or full) that is currently being tested for
         /// </summary>
         /// <param name="path">The path to check</param>
         /// <returns>True if the path exists</returns>
@@ -470,7 +470,7 @@ namespace Obrotro.MetaInstaller
             return VerifyCDRoot(ref path, null);
         }
         /// <summary>
-        /// [T-64352] Verifies that the path points to the media type (upgrade or full) that is currently being tested for
+        /// Verifies that the path points to the media type (upgrade or full) that is currently being tested for
         /// </summary>
         /// <param name="path">The path to check</param>
         /// <param name="expectedType">The expected MediaType MediaType; if null will accept any MediaType.</param>
@@ -485,7 +485,7 @@ namespace Obrotro.MetaInstaller
             if (MediaType == MediaType.Unknown)
             {
                 // Uncertain what MediaType we're looking to validate. Try all known formats in order 
-                // of increasing cost and return success for the first match. [LC-994]
+                // of increasing cost and return success for the first match.
 
                 Log.TraceMsg("{0}: Media type not yet determined", method.Name);
 
@@ -539,7 +539,7 @@ namespace Obrotro.MetaInstaller
         /// <returns>True for valid media</returns>
         [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope",
             Justification = "The unit manages the life-span of the shell.")]
-        /// <remarks>[LC-994] Rewrote this in a way that minimizes the amount of potential problems caused by assuming a certain path structure</remarks>
+        /// <remarks>Rewrote this in a way that minimizes the amount of potential problems caused by assuming a certain path structure</remarks>
         private static bool VerifyCDRoot(ref string path, ref string mediaIdFile)
         {
             MethodBase method = MethodBase.GetCurrentMethod();

@@ -1641,7 +1641,7 @@ namespace Obrotro.MetaInstaller
                 {
                     ret[component] = group;
 
-                    //MSIB-1990: prerequisites are easy to add this way since they are in the list at the time of creation
+                    //Prerequisites are easy to add this way since they are in the list at the time of creation
                     //but dependencies are added later by the component itself.
                     //Because of that, this will work everywhere but where component.Dependencies is accessed before component.AllDependencies
                     //The main issue case for that is the AlwaysOnComputerGroupComponent, which accesses Dependencies in Initialize.
@@ -1795,7 +1795,7 @@ namespace Obrotro.MetaInstaller
                 {
                     #region PREREQ INCLUSION
 
-                    // MSIB-387 Check the user prefs to see if we want to include the prereq
+                    // Check the user prefs to see if we want to include the prereq
                     bool includePrereq = true;
 
                     // The SQL Express and Remote Assistance prerequisites can be switched off

@@ -898,7 +898,7 @@ namespace Obrotro.MetaInstaller
             }
             else
             {
-                // Check LS compatibility, and fail if we can't install Platinum license (CA-353107)
+                // Check LS compatibility, and fail if we can't install Platinum license
                 if (!InstallationEnvironment.LicenseServerData.CheckLicenseServerCompatibility())
                 {
                     Log.TraceErr(Resources.ExpressLicenseCausesAbort);
@@ -1296,7 +1296,7 @@ namespace Obrotro.MetaInstaller
                  ? InstallationEnvironment.AvailableInstallationGroups
                  : InstallationEnvironment.UserPrefs.PreselectedComponents);
 
-			// CA-219046: CHECK FOR BOGUS ENVIRONMENT CONFIGURATION
+			// CHECK FOR BOGUS ENVIRONMENT CONFIGURATION
 	        var warnings = new List<string>();
 	        selectedComponentsGroup.ForEach(g => warnings.AddRange(g.CheckForEnvironmentIssues()));
 	        if (warnings.Any())

@@ -37,7 +37,7 @@ namespace Obrotro.MetaInstaller.Server.Components
                 // On top of that, inside one given installatino, only one upgradecode is possible (its value
                 // being the one of the architecture it runs on), so just use this technique to return one
                 // value or the other whether we're on x86 or x64 respectively.
-                // CTXIT-10451 XD MI upgrade from RC to FP fails.
+                // Otherwise an XD MI upgrade from RC to FP fails.
                 if (!InstallationEnvironment.IsX64())
                 {
                     return new Collection<string> {"{0F227A0A-0563-4A29-8A48-B20B07AD9AE3}"};

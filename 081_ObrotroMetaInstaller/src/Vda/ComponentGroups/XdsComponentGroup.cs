@@ -185,7 +185,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
                                 Components.Add(Manager.GetComponent(typeof(UplComponent)));  // never installed before
                         }
                     } else
-                        if (!upgradingInSilentMode)  //individual components have already been calculated in upgrade silent mode //CAXA-16548
+                        if (!upgradingInSilentMode)  //individual components have already been calculated in upgrade silent mode
                         {
                             // In quiet or other non-normal modes, the image type decides the
                             // defaults. MCS forces UPM, the UPM plugin, MPS and supportability
@@ -274,7 +274,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
         /// ignoring case, and sets its UserPrefs flag to match. UPL is skipped in Ddc mode and on
         /// non-x64 machines.
         /// </summary>
-        public void AddIncludeAdditionalComponents()  //CAXA-16609
+        public void AddIncludeAdditionalComponents()
         {
             if(InstallationEnvironment.UserPrefs.IncludeAdditionalComponentsList.Contains(InstallationEnvironment.Manager.GetComponent(typeof(APPvComponent)).Name, StringComparer.OrdinalIgnoreCase))
             {
@@ -288,7 +288,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
                 InstallationEnvironment.UserPrefs.OptionalComponentUpmComponent = true;
             }
 
-            if (InstallationEnvironment.UserPrefs.IncludeAdditionalComponentsList.Contains(InstallationEnvironment.Manager.GetComponent(typeof(UpmVdaPluginComponent)).Name, StringComparer.OrdinalIgnoreCase))  //CAXA-16723
+            if (InstallationEnvironment.UserPrefs.IncludeAdditionalComponentsList.Contains(InstallationEnvironment.Manager.GetComponent(typeof(UpmVdaPluginComponent)).Name, StringComparer.OrdinalIgnoreCase))
             {
                 Components.Add(Manager.GetComponent(typeof(UpmVdaPluginComponent)));
                 InstallationEnvironment.UserPrefs.OptionalComponentUpmVdaPluginComponent = true;
@@ -303,7 +303,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
 
             // UPL can be requested by name and still be left out, either in Ddc mode or on a
             // 32-bit OS.
-            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode != VdaEnvironment.EndUser && InstallationEnvironment.UserPrefs.IncludeAdditionalComponentsList.Contains(InstallationEnvironment.Manager.GetComponent(typeof(UplComponent)).Name, StringComparer.OrdinalIgnoreCase)) //CAXA-17054
+            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode != VdaEnvironment.EndUser && InstallationEnvironment.UserPrefs.IncludeAdditionalComponentsList.Contains(InstallationEnvironment.Manager.GetComponent(typeof(UplComponent)).Name, StringComparer.OrdinalIgnoreCase))
             {
                 if (InstallationEnvironment.IsX64())
                 {
