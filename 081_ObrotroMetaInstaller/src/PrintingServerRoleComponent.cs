@@ -294,7 +294,7 @@ namespace Obrotro.MetaInstaller
             var rval = CoreUtilities.RunProcessSync(Dism, parameterList);
             // 3010 is the Windows "success, reboot required" code; it is recorded as an immediate
             // reboot and treated as success.
-            if (3010 == rval)
+            if (Constants.SUCCESS_REBOOT_REQUIRED == rval)
             {
                 context.RecordRebootEvent(RebootLevel.ImmediateReboot, Name);
                 rval = 0;
@@ -328,7 +328,7 @@ namespace Obrotro.MetaInstaller
                 return rval;
             }
             // Here the reboot case is 1641 instead of DISM's 3010.
-            if (1641 == rval)
+            if ((int)ErrorCode.ERROR_SUCCESS_REBOOT_INITIATED == rval)
             {
                 context.RecordRebootEvent(RebootLevel.ImmediateReboot, Name);
                 rval = 0;

@@ -152,7 +152,7 @@ namespace Obrotro.MetaInstaller
 
                 // 3010 means success with a reboot pending. Telemetry keeps 3010 as the return
                 // code while the step itself counts as success.
-                if (3010 == rval)
+                if (Constants.SUCCESS_REBOOT_REQUIRED == rval)
                 {
                     context.RecordRebootEvent(RebootLevel.ImmediateReboot, Name);
                     rval = 0;

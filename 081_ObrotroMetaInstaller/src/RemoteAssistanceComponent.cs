@@ -131,7 +131,7 @@ namespace Obrotro.MetaInstaller
                     throw;
                 }
 
-                if (3010 == rval)
+                if (Constants.SUCCESS_REBOOT_REQUIRED == rval)
                 {
                     context.RecordRebootEvent(RebootLevel.ImmediateReboot, Name);
                     rval = 0;

@@ -141,7 +141,7 @@ namespace Obrotro.MetaInstaller.ComponentBase
 
             // 3010 means success with a reboot needed: a reboot is recorded and the code is
             // treated as success.
-            if (iValReturned == 3010)
+            if (iValReturned == Constants.SUCCESS_REBOOT_REQUIRED)
             {
                 context.RecordRebootEvent(RebootLevel.ImmediateReboot, Name);
                 iValReturned = 0;

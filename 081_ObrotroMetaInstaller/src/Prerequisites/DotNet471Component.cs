@@ -198,7 +198,7 @@ namespace Obrotro.MetaInstaller.Prerequisites
                 {
                     // Counting a zero exit on Windows 7 as 3010 makes it record a reboot like the
                     // other reboot codes.
-                    returnCode = 3010;
+                    returnCode = Constants.SUCCESS_REBOOT_REQUIRED;
                 }
 
                 switch (returnCode)
@@ -210,8 +210,8 @@ namespace Obrotro.MetaInstaller.Prerequisites
                     // 3010 and 1641 are the standard Windows installer codes meaning a reboot is
                     // needed; both are recorded as an immediate reboot and then treated as
                     // success.
-                    case 3010:
-                    case 1641:
+                    case Constants.SUCCESS_REBOOT_REQUIRED:
+                    case (int)ErrorCode.ERROR_SUCCESS_REBOOT_INITIATED:
                         // Success, reboot required.
                         pkgEvent.Succeeded = InstallationManager.DotNetInstalled = true;
                         // Recording a reboot event.

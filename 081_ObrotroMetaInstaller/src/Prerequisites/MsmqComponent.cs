@@ -138,7 +138,7 @@ namespace Obrotro.MetaInstaller.Prerequisites
                 }
 
                 // A reboot is recorded and the install goes on without failing.
-                if (3010 == result)
+                if (Constants.SUCCESS_REBOOT_REQUIRED == result)
                 {
                     // ignore if we had pending reboot to install MSMQ and continue with out core install 
                     context.RecordRebootEvent(RebootLevel.ImmediateReboot, Name);

@@ -616,7 +616,7 @@ namespace Obrotro.MetaInstaller.Prerequisites
             }
 
             // We may have received a reboot error code, this is still fine.
-            if (installResult == 3010 || (installResult & 0xFFFF) == 3010)
+            if (installResult == Constants.SUCCESS_REBOOT_REQUIRED || (installResult & 0xFFFF) == Constants.SUCCESS_REBOOT_REQUIRED)
             {
                 // 3010 means success pending reboot; the low 16 bits are also checked in case it
                 // is wrapped in a larger code, such as 0x00010BC2 whose low word is 3010.

@@ -289,7 +289,7 @@ namespace Obrotro.MetaInstaller.Server.Components
 
             // Exit code 3010 means a reboot is required; this is treated as success once the
             // reboot is recorded.
-            if (3010 == exitCode)
+            if (Constants.SUCCESS_REBOOT_REQUIRED == exitCode)
             {
                 // Exit code 3010 indicates that an immediate reboot is required.
                 context.RecordRebootEvent(RebootLevel.ImmediateReboot, Name);

@@ -104,7 +104,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
             {
                 Log.TraceMsg("Obrotro Workspace App installed successfully");
             }
-            else if(resultCode == 3010)
+            else if(resultCode == Constants.SUCCESS_REBOOT_REQUIRED)
             {
                 context.RecordRebootEvent(RebootLevel.LazyReboot, Name);
                 Log.TraceMsg("Obrotro Workspace App has installed and requested reboot to complete installation.");
