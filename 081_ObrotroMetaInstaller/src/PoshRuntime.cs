@@ -46,8 +46,7 @@ namespace Obrotro.MetaInstaller
                 if (val != null)
                 {
                     // An item that is not an ErrorRecord adds a null entry to the list.
-                    var champ = val.BaseObject as ErrorRecord;
-                    _errors.Add(champ);
+                    _errors.Add(val.BaseObject as ErrorRecord);
                 }
             }
 
