@@ -2034,7 +2034,7 @@ namespace Obrotro.MetaInstaller
             }
             catch (Exception ex)
             {
-                var flag = false;
+                var retrySucceeded = false;
                 // Telemetry components get up to two more attempts, each after a 300000 ms (5
                 // minute) wait, so a failure can add 10 minutes. The last exception is the one
                 // recorded.
@@ -2055,19 +2055,19 @@ namespace Obrotro.MetaInstaller
                                 component.Install(installContext);
                             }
 
-                            flag = true;
+                            retrySucceeded = true;
                         }
                         catch (Exception exp)
                         {
-                            flag = false;
+                            retrySucceeded = false;
                             ex = exp;
                         }
 
-                    } while (!flag && count <= 2);
+                    } while (!retrySucceeded && count <= 2);
                     #endregion
                 }
 
-                if (!flag)
+                if (!retrySucceeded)
                 {
                     Log.TraceErr("{0}: Failed to install component '{1}'. {2}", method.Name, component.Name, ex.Message);
                     installContext.RecordInstallFailure(ex);
