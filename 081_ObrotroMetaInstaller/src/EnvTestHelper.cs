@@ -803,7 +803,7 @@ namespace Obrotro.MetaInstaller
                                             if (test != null)
                                             {
                                                 List<PropertyInfo> testprops = test.GetType().GetProperties().ToList();
-                                                TestComponent testComponents1 = new TestComponent() {
+                                                TestComponent testComponent = new TestComponent() {
                                                     TestId = testprops.FirstOrDefault(p => p.Name == "TestId")?.GetValue(test)?.ToString() ?? string.Empty,
                                                     TestComponentStartTime = testprops.FirstOrDefault(p => p.Name == "TestComponentStartTime")?.GetValue(test)?.ToString() ?? string.Empty,
                                                     TestComponentEndTime = testprops.FirstOrDefault(p => p.Name == "TestComponentEndTime")?.GetValue(test)?.ToString() ?? string.Empty,
@@ -822,7 +822,7 @@ namespace Obrotro.MetaInstaller
                                                         {
                                                             List<PropertyInfo> testresultprops = testresult.GetType().GetProperties().ToList();
 
-                                                            testComponents1.TestComponentResults.Add(new TestComponentResult()
+                                                            testComponent.TestComponentResults.Add(new TestComponentResult()
                                                             {
                                                                 Severity = testresultprops.FirstOrDefault(p => p.Name == "Severity")?.GetValue(testresult)?.ToString() ?? string.Empty,
                                                                 Action = testresultprops.FirstOrDefault(p => p.Name == "Action")?.GetValue(testresult)?.ToString() ?? string.Empty,
@@ -834,7 +834,7 @@ namespace Obrotro.MetaInstaller
                                                     }
                                                 }
 
-                                                item.TestComponents.Add(testComponents1);
+                                                item.TestComponents.Add(testComponent);
                                             }
                                         }
                                     }
@@ -1033,9 +1033,9 @@ namespace Obrotro.MetaInstaller
 
                                 // This looks for controllers that no component targets, matching
                                 // exact DNS-name strings from UpdateControllerInfo.
-                                var tmp = Controllers.Where(p => !failedTest.TestComponents.Any(p2 => p2.TestComponentTarget == p)).ToList();
+                                var controllersNotRun = Controllers.Where(p => !failedTest.TestComponents.Any(p2 => p2.TestComponentTarget == p)).ToList();
                                 {
-                                    foreach (var controller in tmp)
+                                    foreach (var controller in controllersNotRun)
                                     {
                                         Log.TraceMsg("Tests {0} cloud not be run on the controller {1}",failedTest.TestId, controller);
                                         List<PropertyInfo> propertyInfos = testcomp.GetType().GetProperties().ToList();

@@ -1179,20 +1179,20 @@ namespace Obrotro.MetaInstaller
                 if (!string.IsNullOrEmpty(InstallationEnvironment.UserPrefs.PostInstallTask))
                 {
                     // Extract the command-line into the command + list of parameters
-                    string tempStr = InstallationEnvironment.UserPrefs.PostInstallTask;
+                    string postInstallTask = InstallationEnvironment.UserPrefs.PostInstallTask;
                     string command, parameters;
 
                     // The task is split at the first space, so a command path containing spaces is
                     // cut short; a task with no space runs with no arguments.
-                    int space = tempStr.IndexOf(' ');
+                    int space = postInstallTask.IndexOf(' ');
                     if (-1 != space)
                     {
-                        command = tempStr.Substring(0, space);
-                        parameters = tempStr.Substring(space + 1);
+                        command = postInstallTask.Substring(0, space);
+                        parameters = postInstallTask.Substring(space + 1);
                     }
                     else
                     {
-                        command = tempStr;
+                        command = postInstallTask;
                         parameters = string.Empty;
                     }
 
@@ -1231,10 +1231,10 @@ namespace Obrotro.MetaInstaller
                     }
                 }
             }
-            catch (Exception lpiex)
+            catch (Exception ex)
             {
                 // do nothing in case this fails, not fatal
-                Log.TraceErr("Error {0} while trying to run post-install task", lpiex.Message);
+                Log.TraceErr("Error {0} while trying to run post-install task", ex.Message);
             }
         }
 

@@ -18,10 +18,10 @@ namespace Obrotro.MetaInstaller.Analytics
         /// </summary>
         public static int GetSendExperienceMetrics(){
             var res = 1;
-            var tmp = RegistryUtilities.GetRegValue(MetaInstallerRegistryKey, SendExperienceMetricsIdKey);
+            var regValue = RegistryUtilities.GetRegValue(MetaInstallerRegistryKey, SendExperienceMetricsIdKey);
             try
             {
-                res = (int)(tmp ?? 1);
+                res = (int)(regValue ?? 1);
             } catch(Exception){}
             return res;
         }
