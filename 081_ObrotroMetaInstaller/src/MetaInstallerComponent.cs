@@ -618,8 +618,8 @@ namespace Obrotro.MetaInstaller
 
             using (RegistryKey metaInstallerARPRegistryKey = Registry.LocalMachine.CreateSubKey(ArpRegistryKeyPath))
             {
-                metaInstallerARPRegistryKey.SetValue("DisplayIcon", (object)uninstallStringOnly, RegistryValueKind.String);
-                metaInstallerARPRegistryKey.SetValue("DisplayName", (object)Manager.ProductName.MetaInstallerArpName, RegistryValueKind.String);
+                metaInstallerARPRegistryKey.SetValue("DisplayIcon", uninstallStringOnly, RegistryValueKind.String);
+                metaInstallerARPRegistryKey.SetValue("DisplayName", Manager.ProductName.MetaInstallerArpName, RegistryValueKind.String);
 
                 try
                 {
@@ -630,28 +630,28 @@ namespace Obrotro.MetaInstaller
                     string minor = version.Minor.ToString(CultureInfo.CurrentCulture);
                     string build = version.Build.ToString(CultureInfo.CurrentCulture);
                     string revision = version.Revision.ToString(CultureInfo.CurrentCulture);
-                    metaInstallerARPRegistryKey.SetValue("DisplayVersion", (object)(major + "." + minor + "." + build + "." + revision), RegistryValueKind.String);
+                    metaInstallerARPRegistryKey.SetValue("DisplayVersion", major + "." + minor + "." + build + "." + revision, RegistryValueKind.String);
                     metaInstallerARPRegistryKey.SetValue("VersionMajor", Convert.ToInt32(major), RegistryValueKind.DWord);
                     metaInstallerARPRegistryKey.SetValue("VersionMinor", Convert.ToInt32(minor), RegistryValueKind.DWord);
-                    metaInstallerARPRegistryKey.SetValue("HelpLink", (object)supportUrl, RegistryValueKind.String);
+                    metaInstallerARPRegistryKey.SetValue("HelpLink", supportUrl, RegistryValueKind.String);
 
                     // ModifyPath is written only when modify is allowed; NoModify is always
                     // written explicitly as 0 or 1.
                     if (this.ArpNoModify)
                     {
-                        metaInstallerARPRegistryKey.SetValue("NoModify", (object)1, RegistryValueKind.DWord);
+                        metaInstallerARPRegistryKey.SetValue("NoModify", 1, RegistryValueKind.DWord);
                     }
                     else
                     {
-                        metaInstallerARPRegistryKey.SetValue("ModifyPath", (object)modifyString, RegistryValueKind.String);
-                        metaInstallerARPRegistryKey.SetValue("NoModify", (object)0, RegistryValueKind.DWord);
+                        metaInstallerARPRegistryKey.SetValue("ModifyPath", modifyString, RegistryValueKind.String);
+                        metaInstallerARPRegistryKey.SetValue("NoModify", 0, RegistryValueKind.DWord);
                     }
 
-                    metaInstallerARPRegistryKey.SetValue("NoRemove", (object)0, RegistryValueKind.DWord);
-                    metaInstallerARPRegistryKey.SetValue("NoRepair", (object)1, RegistryValueKind.DWord);
-                    metaInstallerARPRegistryKey.SetValue("Publisher", (object)publisher, RegistryValueKind.String);
-                    metaInstallerARPRegistryKey.SetValue("UninstallString", (object)uninstallString, RegistryValueKind.String);
-                    metaInstallerARPRegistryKey.SetValue("URLInfoAbout", (object)publisherUrl, RegistryValueKind.String);
+                    metaInstallerARPRegistryKey.SetValue("NoRemove", 0, RegistryValueKind.DWord);
+                    metaInstallerARPRegistryKey.SetValue("NoRepair", 1, RegistryValueKind.DWord);
+                    metaInstallerARPRegistryKey.SetValue("Publisher", publisher, RegistryValueKind.String);
+                    metaInstallerARPRegistryKey.SetValue("UninstallString", uninstallString, RegistryValueKind.String);
+                    metaInstallerARPRegistryKey.SetValue("URLInfoAbout", publisherUrl, RegistryValueKind.String);
                 }
                 catch (Exception e)
                 {

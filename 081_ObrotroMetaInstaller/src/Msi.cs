@@ -295,7 +295,7 @@ namespace Obrotro.MetaInstaller
             do
             {
                 // Get the next product
-                productCode = EnumRelatedProducts(upgradeCode, (uint)index);
+                productCode = EnumRelatedProducts(upgradeCode, index);
                 if (productCode != null)
                 {
                     // index advances only while products are returned. A null ends both the loop
@@ -333,7 +333,7 @@ namespace Obrotro.MetaInstaller
             do
             {
                 // Get the next product
-                _productCode = EnumRelatedProducts(upgradeCode, (uint)index);
+                _productCode = EnumRelatedProducts(upgradeCode, index);
                 if (_productCode != null)
                 {
                     index++; // Increment the index
@@ -378,7 +378,7 @@ namespace Obrotro.MetaInstaller
             do
             {
                 // Get the next product
-                productCode = EnumRelatedProducts(upgradeCode, (uint)index);
+                productCode = EnumRelatedProducts(upgradeCode, index);
                 if (productCode != null)
                 {
                     index++; // Increment the index
@@ -488,7 +488,7 @@ namespace Obrotro.MetaInstaller
                 true);
 
             // LastError keeps the raw msiexec exit code whether or not the install succeeded.
-            context.LastError = (int) exitCode;
+            context.LastError = exitCode;
 
             // Reboot-required and reboot-initiated codes count as success, and they also record a
             // lazy reboot below.
@@ -834,7 +834,7 @@ namespace Obrotro.MetaInstaller
             // Loop through each item returned by MSI and remove it
             do
             {
-                productCode = Msi.EnumRelatedProducts(upgradeCode, (uint)index);
+                productCode = Msi.EnumRelatedProducts(upgradeCode, index);
                 if (productCode != null)
                 {
                     RemoveProduct(context, productCode, parameters, msiPath);

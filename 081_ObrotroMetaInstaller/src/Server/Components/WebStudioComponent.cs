@@ -50,7 +50,7 @@ namespace Obrotro.MetaInstaller.Server.Components
         /// </summary>
         protected override void InitializeDependencies()
         {
-            Dependencies.Add((IInstallableComponent)Manager.GetComponent<IisComponent>());
+            Dependencies.Add(Manager.GetComponent<IisComponent>());
         }
 
         /// <summary>
