@@ -272,8 +272,7 @@ namespace Obrotro.MetaInstaller
                 }
                 else
                 {
-                    // E_INVALIDARG
-                    if (hresult == 0x80070057)
+                    if (hresult == UnsafeNativeMethods.E_INVALIDARG)
                     {
                         throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "The requested Guid ({0}) is either invalid or the requested folder is not applicable on this machine.", knownFolderId));
                     }
