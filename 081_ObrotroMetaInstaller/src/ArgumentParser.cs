@@ -342,7 +342,7 @@ namespace Obrotro.MetaInstaller
 
         private void ShowHelp(string prefix, MessageBoxIcon icon)
         {
-			string s = string.Empty;
+			string groupNames = string.Empty;
             MetaInstallerApplication.HideSplashScreen();
 
             int i = 0;
@@ -351,9 +351,9 @@ namespace Obrotro.MetaInstaller
             {
                 // Builds a comma-separated list with no trailing comma, for example "A,B,C" for
                 // three groups.
-                s += group.CommandLineName.ToUpper(CultureInfo.InvariantCulture) + (++i == argToGroupMap.Count ? String.Empty : ",");
+                groupNames += group.CommandLineName.ToUpper(CultureInfo.InvariantCulture) + (++i == argToGroupMap.Count ? String.Empty : ",");
             }
-            string helpText = GetCommandLineHelp(prefix, s);
+            string helpText = GetCommandLineHelp(prefix, groupNames);
 
            
             // Quiet mode has no dialog, so the RTF help is turned into plain text and written to

@@ -577,18 +577,18 @@ namespace Obrotro.MetaInstaller
                 // on the caller. A wrapper that adds an extra hop, such as the one-argument
                 // overload or DebugMsg(object), reports its own file instead.
                 StackTrace st = new StackTrace(3, true);
-                StackFrame status = st.GetFrame(0);
-                string filename = status.GetFileName();
+                StackFrame frame = st.GetFrame(0);
+                string filename = frame.GetFileName();
                 
                 if (!string.IsNullOrEmpty(filename))
                 {
                     // The file name is left-aligned in a 30-character field and the line number in
                     // 5 characters, so log columns line up.
-                    sb.AppendFormat(CultureInfo.InvariantCulture, "{0, -30} ", Path.GetFileName(status.GetFileName()));
+                    sb.AppendFormat(CultureInfo.InvariantCulture, "{0, -30} ", Path.GetFileName(frame.GetFileName()));
 
-                    if (status.GetFileLineNumber() > 0)
+                    if (frame.GetFileLineNumber() > 0)
                     {
-                        sb.AppendFormat(CultureInfo.InvariantCulture, "L{0, -5} ", status.GetFileLineNumber());
+                        sb.AppendFormat(CultureInfo.InvariantCulture, "L{0, -5} ", frame.GetFileLineNumber());
                     }
                 }
             }
