@@ -966,7 +966,7 @@ namespace Obrotro.MetaInstaller
                             Log.TraceException(ex);
                         }
 
-                        SiteUpgradeStatus install = EnvTestHelper.GetSiteUpgradeStatus();
+                        SiteUpgradeStatus siteUpgradeStatus = EnvTestHelper.GetSiteUpgradeStatus();
 
                         if (tempTestResults != null && tempTestResults.Any())
                         {
@@ -999,12 +999,12 @@ namespace Obrotro.MetaInstaller
                                     SiteUpgradeController.SetTestResult("Ignore");
                                     SiteUpgradeController.SetIgnoreReason("IgnoreFlagSet");
                                 }
-                                else if (install == SiteUpgradeStatus.Upgraded)
+                                else if (siteUpgradeStatus == SiteUpgradeStatus.Upgraded)
                                 {
                                     Log.TraceMsg("Failed site tests are ignored because one of the controllers is already upgraded.");
                                     SiteUpgradeController.SetIgnoreReason("AlreadyUpgraded");
                                 }
-                                else if(install == SiteUpgradeStatus.PermissionDenied)
+                                else if(siteUpgradeStatus == SiteUpgradeStatus.PermissionDenied)
                                 {
                                     Log.TraceMsg("Not Enough Permissions to run one or more site tests.");
                                     SiteUpgradeController.SetIgnoreReason("PermissionDenied");
@@ -1022,7 +1022,7 @@ namespace Obrotro.MetaInstaller
                         else
                         {
                             // Checking if any of the controllers in the site has already been upgraded
-                            if (install == SiteUpgradeStatus.Upgraded)
+                            if (siteUpgradeStatus == SiteUpgradeStatus.Upgraded)
                             {
                                 Log.TraceMsg("Site tests were not run.");
                                 SiteUpgradeController.SetTestResult("Ignore");
@@ -1030,7 +1030,7 @@ namespace Obrotro.MetaInstaller
                                 SiteUpgradeController.SetTestResultMetrics(0,0,0,0,0);
                             }
                             // Checking if local user logged in has required site permissions
-                            else if (install == SiteUpgradeStatus.PermissionDenied)
+                            else if (siteUpgradeStatus == SiteUpgradeStatus.PermissionDenied)
                             {
                                 Log.TraceMsg("Not Enough Permissions to run one or more site tests.");
                                 SiteUpgradeController.SetTestResult("Fail");
@@ -1038,7 +1038,7 @@ namespace Obrotro.MetaInstaller
                                 SiteUpgradeController.SetTestResultMetrics(0, 0, 0, 0, 0);
                             }
                             // Checking if services were disabled on the controller
-                            else if (install == SiteUpgradeStatus.ServiceNotRunning)
+                            else if (siteUpgradeStatus == SiteUpgradeStatus.ServiceNotRunning)
                             {
                                 
                                     Log.TraceMsg("ObrotroConfigService or ObrotroEnvTestService or ObrotroDelegatedAdmin service is not running. Kindly start the services and retry again.");
@@ -1078,8 +1078,8 @@ namespace Obrotro.MetaInstaller
                         }
 
                         // Upload Telemetry out after each site upgrade install
-                        install = EnvTestHelper.GetSiteUpgradeStatus();
-                        if (install != SiteUpgradeStatus.Upgraded)
+                        siteUpgradeStatus = EnvTestHelper.GetSiteUpgradeStatus();
+                        if (siteUpgradeStatus != SiteUpgradeStatus.Upgraded)
                         {
                             try
                             {
@@ -1091,7 +1091,7 @@ namespace Obrotro.MetaInstaller
                             }
                         }
 
-                        if ((!InstallationEnvironment.UserPrefs.IgnoreSiteTestFailure) && ((install != SiteUpgradeStatus.Upgraded) && !SiteUpgradeController.IsPass()))
+                        if ((!InstallationEnvironment.UserPrefs.IgnoreSiteTestFailure) && ((siteUpgradeStatus != SiteUpgradeStatus.Upgraded) && !SiteUpgradeController.IsPass()))
                         {
                             Log.TraceMsg("Site Tests failed. Terminating");
                             // Terminate 
