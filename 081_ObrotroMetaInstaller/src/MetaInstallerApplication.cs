@@ -1393,7 +1393,7 @@ namespace Obrotro.MetaInstaller
             }
         }
 
-        protected virtual void Dispose(bool d)
+        protected virtual void Dispose(bool disposing)
         {
             // The flag makes Dispose run its cleanup only once.
             if (_needsDisposing)

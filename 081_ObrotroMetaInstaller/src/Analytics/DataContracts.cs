@@ -301,15 +301,15 @@ namespace Obrotro.MetaInstaller.Analytics
         /// <summary>
         /// Creates a new reboot event
         /// </summary>
-        /// <param name="sg">Guid of the parent session</param>
+        /// <param name="sessionGuid">Guid of the parent session</param>
         /// <param name="code">Enumerated value marking the action taken at the event</param>
-        public RebootEvent(Guid sg, InstallResult code = InstallResult.Success)
+        public RebootEvent(Guid sessionGuid, InstallResult code = InstallResult.Success)
         {
             // "G" stores the enum name, for example "Success", and ReturnCode stores its numeric
             // value.
             Action = code.ToString("G");
             ReturnCode = (int)code;
-            SessionGuid = sg;
+            SessionGuid = sessionGuid;
             Start = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
         }
 
@@ -424,11 +424,11 @@ namespace Obrotro.MetaInstaller.Analytics
         [DataMember(Name = "rMsg")]
         public string ReturnMsg { get; set; }
 
-        public PkgEvent(Guid sg, InstallResult code = InstallResult.Success)
+        public PkgEvent(Guid sessionGuid, InstallResult code = InstallResult.Success)
         {
             Action = code.ToString("G");
             ReturnCode = (int)code;
-            SessionGuid = sg;
+            SessionGuid = sessionGuid;
             Start = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
         }
 
