@@ -103,8 +103,7 @@ namespace Obrotro.MetaInstaller.Analytics
             {
                 throw new ArgumentException("Analytics.Utils.GetHexChar requires 4 params!");
             }
-            int num = GetFlag(bflags[0], 1) | GetFlag(bflags[1], 2) | GetFlag(bflags[2], 4) | GetFlag(bflags[3], 8);
-            return HexChar[num];
+            return HexChar[GetFlag(bflags[0], 1) | GetFlag(bflags[1], 2) | GetFlag(bflags[2], 4) | GetFlag(bflags[3], 8)];
         }
 
         public const string MetaInstallerNamespaceId = "B612EB9E-088D-4FBB-9AF5-8BB47137621C";
