@@ -162,12 +162,12 @@ namespace Obrotro.MetaInstaller
             MethodBase thisMethod = MethodBase.GetCurrentMethod();
 
             bool result;
-            Mutex m = null;
+            Mutex autoRunMutex = null;
             try
             {
                 // The named global mutex is held for the whole search so that opening folders does
                 // not start the media's autorun installer.
-                m = new Mutex(true, AutoRunMetaInstallerMutex, out result);
+                autoRunMutex = new Mutex(true, AutoRunMetaInstallerMutex, out result);
             }
             catch (Exception e)
             {
@@ -207,13 +207,13 @@ namespace Obrotro.MetaInstaller
             finally
             {
                 // The mutex is released and closed whether the search succeeded, failed or threw.
-                if (m != null)
+                if (autoRunMutex != null)
                 {
                     try
                     {
-                        m.ReleaseMutex();
-                        m.Close();
-                        m = null;
+                        autoRunMutex.ReleaseMutex();
+                        autoRunMutex.Close();
+                        autoRunMutex = null;
                     }
                     catch (Exception e)
                     {

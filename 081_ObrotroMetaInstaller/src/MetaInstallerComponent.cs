@@ -155,12 +155,12 @@ namespace Obrotro.MetaInstaller
         {
             try
             {
-                InstallationManager m = InstallationEnvironment.Manager;
+                InstallationManager manager = InstallationEnvironment.Manager;
                 // A manager already in use is consulted first, and its own component can give a
                 // quick true.
-                if (m != null)
+                if (manager != null)
                 {
-                    if (m.GetComponent<MetaInstallerComponent>().AVersionIsInstalled)
+                    if (manager.GetComponent<MetaInstallerComponent>().AVersionIsInstalled)
                     {
                         return true;
                     }
@@ -168,20 +168,20 @@ namespace Obrotro.MetaInstaller
                 else
                 {
                     // If there's no manager, it must make a fake to make this test; again, not common
-                    m = new InstallationManager(ProductName.Server);
+                    manager = new InstallationManager(ProductName.Server);
                 }
 
                 // Every edition is queried in turn; an edition whose GetComponent returns null
                 // counts as not installed.
-                ServerMetaInstallerComponent server = m.GetComponent<ServerMetaInstallerComponent>();
-                VdaMetaInstallerComponent vda = m.GetComponent<VdaMetaInstallerComponent>();
+                ServerMetaInstallerComponent server = manager.GetComponent<ServerMetaInstallerComponent>();
+                VdaMetaInstallerComponent vda = manager.GetComponent<VdaMetaInstallerComponent>();
                 PrintServerMetaInstallerComponent printserver =
-                    m.GetComponent<PrintServerMetaInstallerComponent>();
+                    manager.GetComponent<PrintServerMetaInstallerComponent>();
                 UserCredentialMetaInstallerComponent usercred =
-                    m.GetComponent<UserCredentialMetaInstallerComponent>();
-                RemotePCMetaInstallerComponent remotepc = m.GetComponent<RemotePCMetaInstallerComponent>();
-                SRMetaInstallerComponent sr = m.GetComponent<SRMetaInstallerComponent>();
-                ConnectorMetaInstallerComponent connector = m.GetComponent<ConnectorMetaInstallerComponent>();
+                    manager.GetComponent<UserCredentialMetaInstallerComponent>();
+                RemotePCMetaInstallerComponent remotepc = manager.GetComponent<RemotePCMetaInstallerComponent>();
+                SRMetaInstallerComponent sr = manager.GetComponent<SRMetaInstallerComponent>();
+                ConnectorMetaInstallerComponent connector = manager.GetComponent<ConnectorMetaInstallerComponent>();
 
                 return server?.AVersionIsInstalled == true ||
                        vda?.AVersionIsInstalled == true ||
