@@ -363,7 +363,7 @@ namespace Obrotro.MetaInstaller.Server.Components
         /// <param name="value">The name of the value to read.</param>
         /// <param name="defaultValue">The value used when the value is not present.</param>
         /// <returns>True if the value is anything other than 0</returns>
-        private static bool BreakPoint(RegistryKey key, string value, int defaultValue)
+        private static bool IsFeatureValueSet(RegistryKey key, string value, int defaultValue)
         {
             // A missing value falls back to the default; a value that is not an integer throws
             // InvalidCastException.
@@ -494,33 +494,33 @@ namespace Obrotro.MetaInstaller.Server.Components
 
                             // Every feature value must be non-zero; the first zero stops the check
                             // and is logged.
-                            eligible = BreakPoint(iis_key, iis7WebServer, 0) &&
-                                BreakPoint(iis_key, iis7StaticContent, 0) &&
-                                BreakPoint(iis_key, iis7DefaultDocument, 0) &&
-                                BreakPoint(iis_key, iis7DirectoryBrowse, 0) &&
-                                BreakPoint(iis_key, iis7HttpRedirection, 0) &&
-                                BreakPoint(iis_key, iis7HttpErrors, 0) &&
-                                BreakPoint(iis_key, iis7AspNet, 0) &&
-                                BreakPoint(iis_key, iis7Asp, 0) &&
-                                BreakPoint(iis_key, iis7NetFxExtensibility, 0) &&
-                                BreakPoint(iis_key, iis7Cgi, 0) &&
-                                BreakPoint(iis_key, iis7IsapiExtensions, 0) &&
-                                BreakPoint(iis_key, iis7IsapiFilter, 0) &&
-                                BreakPoint(iis_key, iis7ServerSideInclude, 0) &&
-                                BreakPoint(iis_key, iis7Logging, 0) &&
-                                BreakPoint(iis_key, iis7Tracing, 0) &&
-                                BreakPoint(iis_key, iis7CompressionDynamic, 0) &&
-                                BreakPoint(iis_key, iis7CompressionStatic, 0) &&
-                                BreakPoint(iis_key, iis7ManagementConsole, 0) &&
-                                BreakPoint(iis_key, iis7Metabase, 0) &&
-                                BreakPoint(iis_key, iis7Iis6WmiCompatibility, 0) &&
-                                BreakPoint(iis_key, iis7ProcessModel, 0) &&
-                                BreakPoint(iis_key, iis7NetFxEnvironment, 0) &&
-                                BreakPoint(iis_key, iis7WasConfigApi, 0) &&
-                                BreakPoint(iis_key, iis7BasicAuthentication, 0) &&
-                                BreakPoint(iis_key, iis7WindowsAuthentication, 0) &&
-                                BreakPoint(iis_key, iis7RequestFiltering, 0) &&
-                                BreakPoint(iis_key, iis7IPSecurity, 0);
+                            eligible = IsFeatureValueSet(iis_key, iis7WebServer, 0) &&
+                                IsFeatureValueSet(iis_key, iis7StaticContent, 0) &&
+                                IsFeatureValueSet(iis_key, iis7DefaultDocument, 0) &&
+                                IsFeatureValueSet(iis_key, iis7DirectoryBrowse, 0) &&
+                                IsFeatureValueSet(iis_key, iis7HttpRedirection, 0) &&
+                                IsFeatureValueSet(iis_key, iis7HttpErrors, 0) &&
+                                IsFeatureValueSet(iis_key, iis7AspNet, 0) &&
+                                IsFeatureValueSet(iis_key, iis7Asp, 0) &&
+                                IsFeatureValueSet(iis_key, iis7NetFxExtensibility, 0) &&
+                                IsFeatureValueSet(iis_key, iis7Cgi, 0) &&
+                                IsFeatureValueSet(iis_key, iis7IsapiExtensions, 0) &&
+                                IsFeatureValueSet(iis_key, iis7IsapiFilter, 0) &&
+                                IsFeatureValueSet(iis_key, iis7ServerSideInclude, 0) &&
+                                IsFeatureValueSet(iis_key, iis7Logging, 0) &&
+                                IsFeatureValueSet(iis_key, iis7Tracing, 0) &&
+                                IsFeatureValueSet(iis_key, iis7CompressionDynamic, 0) &&
+                                IsFeatureValueSet(iis_key, iis7CompressionStatic, 0) &&
+                                IsFeatureValueSet(iis_key, iis7ManagementConsole, 0) &&
+                                IsFeatureValueSet(iis_key, iis7Metabase, 0) &&
+                                IsFeatureValueSet(iis_key, iis7Iis6WmiCompatibility, 0) &&
+                                IsFeatureValueSet(iis_key, iis7ProcessModel, 0) &&
+                                IsFeatureValueSet(iis_key, iis7NetFxEnvironment, 0) &&
+                                IsFeatureValueSet(iis_key, iis7WasConfigApi, 0) &&
+                                IsFeatureValueSet(iis_key, iis7BasicAuthentication, 0) &&
+                                IsFeatureValueSet(iis_key, iis7WindowsAuthentication, 0) &&
+                                IsFeatureValueSet(iis_key, iis7RequestFiltering, 0) &&
+                                IsFeatureValueSet(iis_key, iis7IPSecurity, 0);
                         }
                         else
                         {
