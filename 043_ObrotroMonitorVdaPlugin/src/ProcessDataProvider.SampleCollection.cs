@@ -388,7 +388,6 @@ namespace Obrotro.Monitor.VdaPlugin
         /// </summary>
         private void WriteSimulationData()
         {
-            // ref: TFS-888968
             // if the simulation file exists, do not attempt to recreate it
             if (!File.Exists(simulationDataFile))
             {
