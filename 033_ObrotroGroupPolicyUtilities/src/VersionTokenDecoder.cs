@@ -345,7 +345,7 @@ namespace Obrotro.GroupPolicy.Utilities
             Log.Tracer.TraceEntry("VersionTokenDecoder.cs-249 " + metadata);
             // Set only by an S= entry. It records that scopes were listed, which turns off the
             // all-scopes default.
-            var wildcardFound = false;
+            var scopeListed = false;
             foreach (string semicolonSeperatedMetadataValue in metadata.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 Label basestring;
@@ -389,7 +389,7 @@ namespace Obrotro.GroupPolicy.Utilities
                             Log.Tracer.TraceError($"VersionTokenDecoder.cs-287 {basestring.sub.Length}");
                             throw new ArgumentException("unable to parse '" + semicolonSeperatedMetadataValue + "'", "metadata");
                         }
-                        wildcardFound = true;
+                        scopeListed = true;
 
                         foreach (var scope in Scopes)
                         {
@@ -423,7 +423,7 @@ namespace Obrotro.GroupPolicy.Utilities
                 }
             }
 
-            if (wildcardFound)
+            if (scopeListed)
             {
                 Log.Tracer.TraceExit("VersionTokenDecoder.cs-321");
                 return;
