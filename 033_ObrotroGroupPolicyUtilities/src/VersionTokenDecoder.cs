@@ -348,22 +348,22 @@ namespace Obrotro.GroupPolicy.Utilities
             var scopeListed = false;
             foreach (string semicolonSeperatedMetadataValue in metadata.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                Label basestring;
-                basestring.sub = semicolonSeperatedMetadataValue.Substring(2).Split(',');
+                EntryFields entry;
+                entry.values = semicolonSeperatedMetadataValue.Substring(2).Split(',');
                 switch (semicolonSeperatedMetadataValue.Substring(0, 2))
                 {
                     // Fields are product, minimum, maximum and edition. "P=XD,7.6,7.12,M" selects
                     // multi-session 7.6, 7.7, 7.8, 7.9, 7.11 and 7.12.
                     case "P=": // Product. P=XA,6.5
-                        if (basestring.sub.Length < 1 || basestring.sub.Length > 4)
+                        if (entry.values.Length < 1 || entry.values.Length > 4)
                         {
-                            Log.Tracer.TraceError($"VersionTokenDecoder.cs-264 {basestring.sub.Length}");
+                            Log.Tracer.TraceError($"VersionTokenDecoder.cs-264 {entry.values.Length}");
                             throw new ArgumentException("unable to parse '" + semicolonSeperatedMetadataValue + "'", "metadata");
                         }
                         WildcardState wildcard;
                         // Only a lone "*" is a wildcard and selects every version. "P=*,7.0"
                         // compares "*" as a product name and matches nothing.
-                        wildcard.isWildcard = basestring.sub.Length == 1 && basestring.sub[0] == "*";
+                        wildcard.isWildcard = entry.values.Length == 1 && entry.values[0] == "*";
                         foreach (var product in Products)
                         {
                             foreach (var productVersion in product.ProductVersions)
@@ -372,10 +372,10 @@ namespace Obrotro.GroupPolicy.Utilities
                                 // chain short-circuits, so the bounds are parsed only for the
                                 // named product. A bound that Version cannot parse throws.
                                 productVersion.IsSelected |=
-                                    WildcardTestV1(product, ref basestring, ref wildcard) &&
-                                    CompareVersionAboveMinimum(productVersion, ref basestring, ref wildcard) &&
-                                    CompareVersionBelowMaximum(productVersion, ref basestring, ref wildcard) &&
-                                    TestWindowsEdition(productVersion.WindowsEdition, ref basestring, ref wildcard);
+                                    WildcardTestV1(product, ref entry, ref wildcard) &&
+                                    CompareVersionAboveMinimum(productVersion, ref entry, ref wildcard) &&
+                                    CompareVersionBelowMaximum(productVersion, ref entry, ref wildcard) &&
+                                    TestWindowsEdition(productVersion.WindowsEdition, ref entry, ref wildcard);
                             }
                         }
 
@@ -384,16 +384,16 @@ namespace Obrotro.GroupPolicy.Utilities
                     case "S=": // Scope.  S=ConfigSlot
                         // Exactly one name is allowed. An unknown name selects nothing but still
                         // suppresses the all-scopes default.
-                        if( basestring.sub.Length != 1 )
+                        if( entry.values.Length != 1 )
                         {
-                            Log.Tracer.TraceError($"VersionTokenDecoder.cs-287 {basestring.sub.Length}");
+                            Log.Tracer.TraceError($"VersionTokenDecoder.cs-287 {entry.values.Length}");
                             throw new ArgumentException("unable to parse '" + semicolonSeperatedMetadataValue + "'", "metadata");
                         }
                         scopeListed = true;
 
                         foreach (var scope in Scopes)
                         {
-                            scope.IsSelected |= TestScope(scope, ref basestring);
+                            scope.IsSelected |= TestScope(scope, ref entry);
                         }
 
                         break;
@@ -401,16 +401,16 @@ namespace Obrotro.GroupPolicy.Utilities
                     case "G=": // general: G=name,r
                         // Takes a name and an optional second field. An empty name is accepted and
                         // gets an index of its own.
-                        if (basestring.sub.Length > 2)
+                        if (entry.values.Length > 2)
                         {
-                            Log.Tracer.TraceError($"VersionTokenDecoder.cs-303 {basestring.sub.Length}");
+                            Log.Tracer.TraceError($"VersionTokenDecoder.cs-303 {entry.values.Length}");
                             throw new ArgumentException("unable to parse '" + semicolonSeperatedMetadataValue + "'", "metadata");
                         }
                         int index;
-                        if ( !AccessMasks.TryGetValue( basestring.sub[0], out index ) )
+                        if ( !AccessMasks.TryGetValue( entry.values[0], out index ) )
                         {
                             index = NextAccessMask++;
-                            AccessMasks[basestring.sub[0]] = index;
+                            AccessMasks[entry.values[0]] = index;
                         }
                         // Read access is always granted. Write access is granted unless the second
                         // field is "r" in any case, so "G=name,r" is read-only while "G=name" and
@@ -418,7 +418,7 @@ namespace Obrotro.GroupPolicy.Utilities
                         SupportedVersions.ReadAccessStorage[index] = true;
 
                         SupportedVersions.WriteAccessStorage[index] = 
-                            ( basestring.sub.Length != 2 ) || ( StringComparer.OrdinalIgnoreCase.Compare(basestring.sub[1], "r") != 0 );
+                            ( entry.values.Length != 2 ) || ( StringComparer.OrdinalIgnoreCase.Compare(entry.values[1], "r") != 0 );
                         break;
                 }
             }
@@ -437,7 +437,7 @@ namespace Obrotro.GroupPolicy.Utilities
             Log.Tracer.TraceExit("VersionTokenDecoder.cs-330");
         }
 
-        private struct Label { public string[] sub; }
+        private struct EntryFields { public string[] values; }
 
         private struct WildcardState { public bool isWildcard; }
 
@@ -452,33 +452,33 @@ namespace Obrotro.GroupPolicy.Utilities
             }
         }
 
-        private static bool TestScope(VersionTokenScope s, ref Label b)
+        private static bool TestScope(VersionTokenScope s, ref EntryFields b)
         {
-            return s.ShortName == b.sub[0];
+            return s.ShortName == b.values[0];
         }
 
-        private static bool WildcardTestV1(VersionTokenProduct p, ref Label b, ref WildcardState c)
+        private static bool WildcardTestV1(VersionTokenProduct p, ref EntryFields b, ref WildcardState c)
         {
-            return c.isWildcard || p.ShortName == b.sub[0];
+            return c.isWildcard || p.ShortName == b.values[0];
         }
 
-        private static bool CompareVersionAboveMinimum(VersionTokenProductVersion v, ref Label b, ref WildcardState c)
+        private static bool CompareVersionAboveMinimum(VersionTokenProductVersion v, ref EntryFields b, ref WildcardState c)
         {
             // A missing, empty or "*" minimum means there is no lower bound.
-            return c.isWildcard || ( b.sub.Length < 2 ) || string.IsNullOrEmpty(b.sub[1]) || b.sub[1] == "*" || v.Version >= new Version(b.sub[1]);
+            return c.isWildcard || ( b.values.Length < 2 ) || string.IsNullOrEmpty(b.values[1]) || b.values[1] == "*" || v.Version >= new Version(b.values[1]);
         }
 
-        private static bool CompareVersionBelowMaximum(VersionTokenProductVersion v, ref Label b, ref WildcardState c)
+        private static bool CompareVersionBelowMaximum(VersionTokenProductVersion v, ref EntryFields b, ref WildcardState c)
         {
-            return c.isWildcard || (b.sub.Length < 3) || string.IsNullOrEmpty(b.sub[2]) || b.sub[2] == "*" || v.Version <= new Version(b.sub[2]);
+            return c.isWildcard || (b.values.Length < 3) || string.IsNullOrEmpty(b.values[2]) || b.values[2] == "*" || v.Version <= new Version(b.values[2]);
         }
 
-        private static bool TestWindowsEdition(VersionTokenWindowsEdition s, ref Label b, ref WildcardState c)
+        private static bool TestWindowsEdition(VersionTokenWindowsEdition s, ref EntryFields b, ref WildcardState c)
         {
             // A missing or "*" edition matches all editions. Otherwise Equals treats Both as
             // matching anything, so versions below 7.0 match any edition filter. "P=XD,5.0,7.0,S"
             // selects 5.0, 5.2, 5.6 and single-session 7.0.
-            return c.isWildcard || ( b.sub.Length < 4 ) || b.sub[3] == "*" || s.Equals(new VersionTokenWindowsEdition(b.sub[3]));
+            return c.isWildcard || ( b.values.Length < 4 ) || b.values[3] == "*" || s.Equals(new VersionTokenWindowsEdition(b.values[3]));
         }
     }
 }
