@@ -39,10 +39,10 @@ namespace Obrotro.GroupPolicy.Utilities
 
             // The first call uses the default capacities and, when they are too small, reports the
             // sizes it needs.
-            var size1 = name.Capacity;
-            var size2 = group.Capacity;
+            var nameSize = name.Capacity;
+            var groupSize = group.Capacity;
 
-            if (NativeMethods.LookupAccountSid(null, sidBytes, name, ref size1, group, ref size2, out var _))
+            if (NativeMethods.LookupAccountSid(null, sidBytes, name, ref nameSize, group, ref groupSize, out var _))
             {
                 Log.Tracer.TraceExit($"NonUiProxies.cs-47 {group}\\{name}");
                 // The result is domain\name.
@@ -60,10 +60,10 @@ namespace Obrotro.GroupPolicy.Utilities
             }
 
             // Grows the buffers to the reported sizes before the single retry.
-            name.EnsureCapacity(size1);
-            group.EnsureCapacity(size2);
+            name.EnsureCapacity(nameSize);
+            group.EnsureCapacity(groupSize);
 
-            if (NativeMethods.LookupAccountSid(null, sidBytes, name, ref size1, group, ref size2, out var _))
+            if (NativeMethods.LookupAccountSid(null, sidBytes, name, ref nameSize, group, ref groupSize, out var _))
             {
                 Log.Tracer.TraceExit($"NonUiProxies.cs-63 {group}\\{name}");
                 return group + @"\" + name;
@@ -92,13 +92,13 @@ namespace Obrotro.GroupPolicy.Utilities
             var sid = new byte[0];
             var group = new StringBuilder();
 
-            var size1 = sid.Length;
-            var size2 = group.Capacity;
+            var sidSize = sid.Length;
+            var groupSize = group.Capacity;
 
             int lastError;
 
             // Looks up the trimmed key that the form check used.
-            if (NativeMethods.LookupAccountName(null, key, sid, ref size1, group, ref size2, out _))
+            if (NativeMethods.LookupAccountName(null, key, sid, ref sidSize, group, ref groupSize, out _))
             {
                 var sidString = ConvertSidToString(sid);
 
@@ -114,10 +114,10 @@ namespace Obrotro.GroupPolicy.Utilities
                 return null;
             }
 
-            sid = new byte[size1];
-            group.EnsureCapacity(size2);
+            sid = new byte[sidSize];
+            group.EnsureCapacity(groupSize);
 
-            if (NativeMethods.LookupAccountName(null, key, sid, ref size1, group, ref size2, out _))
+            if (NativeMethods.LookupAccountName(null, key, sid, ref sidSize, group, ref groupSize, out _))
             {
                 var sidString = ConvertSidToString(sid);
 
