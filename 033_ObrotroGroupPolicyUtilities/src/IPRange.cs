@@ -65,15 +65,15 @@ namespace Obrotro.GroupPolicy.Utilities
 
                 // Compares octets from left to right and stops at the first one that differs, so
                 // the start must not be above the end.
-                for (var index2 = 0; index2 < 4; index2++)
+                for (var octet = 0; octet < 4; octet++)
                 {
-                    if (start[index2] > end[index2])
+                    if (start[octet] > end[octet])
                     {
-                        Log.Tracer.TraceExit($"IPRange.cs-70 {start[index2]} > {end[index2]}");
+                        Log.Tracer.TraceExit($"IPRange.cs-70 {start[octet]} > {end[octet]}");
                         throw new ArgumentException(Resources.ClientIPErrorBadRange);
                     }
 
-                    if (start[index2] < end[index2])
+                    if (start[octet] < end[octet])
                     {
                         break;
                     }
@@ -81,11 +81,11 @@ namespace Obrotro.GroupPolicy.Utilities
 
                 // Any difference in the first three octets is rejected, so a dash range may only
                 // vary in the last octet.
-                for (var index2 = 0; index2 < 3; index2++)
+                for (var octet = 0; octet < 3; octet++)
                 {
-                    if (start[index2] < end[index2])
+                    if (start[octet] < end[octet])
                     {
-                        Log.Tracer.TraceExit($"IPRange.cs-83 {start[index2]} < {end[index2]}");
+                        Log.Tracer.TraceExit($"IPRange.cs-83 {start[octet]} < {end[octet]}");
                         throw new ArgumentException(Resources.ClientIPWarning);
                     }
                 }
