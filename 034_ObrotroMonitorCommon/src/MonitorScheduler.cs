@@ -74,7 +74,7 @@ namespace Obrotro.Monitor.Common
         public int Schedule(TimerCallback callback, Object state, DateTime when)
         {
             // Stays -1 when the wake-up time is not in the future.
-            var token = -1;
+            var token = UninitializedToken;
 
             var span = when - DateTime.Now;
             // A wake-up time equal to now or in the past is rejected, not run at once.
@@ -85,7 +85,7 @@ namespace Obrotro.Monitor.Common
             else
             {
                 StaticLogHelper<InfrastructureLogSourceFactory>.TraceErr("Unable to schedule task. Requested wake-up time occurs in the past.");
-                token = -1;
+                token = UninitializedToken;
             }
 
             return token;
@@ -101,7 +101,7 @@ namespace Obrotro.Monitor.Common
         /// </returns>
         public int Schedule(TimerCallback callback, Object state, TimeSpan interval)
         {
-            var token = -1;
+            var token = UninitializedToken;
 
             // A zero interval is accepted here, unlike the DateTime overload, which rejects a span
             // of zero.
@@ -148,7 +148,7 @@ namespace Obrotro.Monitor.Common
                 catch (Exception ex)
                 {
                     StaticLogHelper<InfrastructureLogSourceFactory>.TraceErr("Error scheduling task. {0} Exception: {1}", ex.ToString(), ex.InnerException != null ? ex.InnerException.ToString() : string.Empty);
-                    token = -1;
+                    token = UninitializedToken;
                 }
             }
             else
