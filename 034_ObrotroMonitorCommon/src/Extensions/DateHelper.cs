@@ -18,13 +18,13 @@ namespace Obrotro.Monitor.Common.Extensions
             // The epoch string is parsed with the current culture, then shifted to local time, so
             // the result is milliseconds since the epoch measured in local time. The input is not
             // converted, so its Kind decides what this means.
-            DateTime date1 = DateTime.Parse("1/1/1970");
-            date1 = date1.ToLocalTime();
-            var baseDate = new TimeSpan(date1.Ticks);
-            DateTime date2 = dateTime.Subtract(baseDate);
+            DateTime epoch = DateTime.Parse("1/1/1970");
+            epoch = epoch.ToLocalTime();
+            var baseDate = new TimeSpan(epoch.Ticks);
+            DateTime sinceEpoch = dateTime.Subtract(baseDate);
             // Ticks are 100 ns, so dividing by 10000 gives milliseconds. Integer division
             // truncates toward zero, so dates before the epoch round toward it.
-            return "/Date(" + (date2.Ticks / 10000) + ")/";
+            return "/Date(" + (sinceEpoch.Ticks / 10000) + ")/";
         }
 
         /// <summary>
@@ -45,13 +45,13 @@ namespace Obrotro.Monitor.Common.Extensions
         /// <returns></returns>
         public static long ToJavaScriptTicks(this DateTime dateTime)
         {
-            DateTime date1 = new DateTime(1970, 1, 1);
-            date1 = date1.ToLocalTime();
-            var baseDate = new TimeSpan(date1.Ticks);
-            DateTime date2 = dateTime.Subtract(baseDate);
+            DateTime epoch = new DateTime(1970, 1, 1);
+            epoch = epoch.ToLocalTime();
+            var baseDate = new TimeSpan(epoch.Ticks);
+            DateTime sinceEpoch = dateTime.Subtract(baseDate);
             // Math.Floor rounds negative values down, so for dates before the epoch this can
             // differ by one from ToJsonString. For example, -1.5 ms gives -2 here and -1 there.
-            return (long)Math.Floor(date2.Ticks / 10000d);
+            return (long)Math.Floor(sinceEpoch.Ticks / 10000d);
         }
 
         /// <summary>
