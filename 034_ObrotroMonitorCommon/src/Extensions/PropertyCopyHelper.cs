@@ -66,12 +66,12 @@ namespace Obrotro.Monitor.Common.Extensions
                 foreach (var item in source)
                 {
                     // Keys that do not match a property name are ignored and are not counted.
-                    PropertyInfo sourceProperty = targetProperties.FirstOrDefault(prop => prop.Name == item.Key);
-                    if (null != sourceProperty)
+                    PropertyInfo targetProperty = targetProperties.FirstOrDefault(prop => prop.Name == item.Key);
+                    if (null != targetProperty)
                     {
                         // Each string is converted with the invariant culture. FormatException and
                         // OverflowException are not caught and will propagate to the caller.
-                        sourceProperty.SetValue(target, Convert.ChangeType(item.Value, sourceProperty.PropertyType, CultureInfo.InvariantCulture), null);
+                        targetProperty.SetValue(target, Convert.ChangeType(item.Value, targetProperty.PropertyType, CultureInfo.InvariantCulture), null);
                         numberOfPropertyCopies++;
                     }
                 }
