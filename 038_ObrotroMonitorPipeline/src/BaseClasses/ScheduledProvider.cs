@@ -119,7 +119,7 @@ namespace Obrotro.Monitor.Pipeline.BaseClasses
             if (this.timer == null)
             {
                 // A due time of zero runs the first poll immediately on a thread-pool thread.
-                this.timer = new Timer(new TimerCallback(this.TimerProc), (object)this, new TimeSpan(0), this.SchedulePeriod);
+                this.timer = new Timer(new TimerCallback(this.TimerProc), this, new TimeSpan(0), this.SchedulePeriod);
             }
             else
             {
