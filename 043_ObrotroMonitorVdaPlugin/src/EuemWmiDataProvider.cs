@@ -162,7 +162,7 @@ namespace Obrotro.Monitor.VdaPlugin
                     {
                         var hdxStart = CalculateHDXStartupDateTime(instance);
 
-                        var ustart = new VdaCommands.VdaEuemLogonClientStartup()
+                        var clientStartup = new VdaCommands.VdaEuemLogonClientStartup()
                         {
                             SessionId = sessionId,
                             SessionKey = Guid.Empty,
@@ -170,7 +170,7 @@ namespace Obrotro.Monitor.VdaPlugin
                             COCD = uint.Parse(instance.GetPropertyValue("COCD").ToString()),
                             Urgent = ((VdaCommands.VdaEventPayload.PayloadFlags)_payloadConfigSection.VdaEuemLogonClientStartup & VdaCommands.VdaEventPayload.PayloadFlags.Urgent) == VdaCommands.VdaEventPayload.PayloadFlags.Urgent
                         };
-                        euemData.Payloads.Add(ustart);
+                        euemData.Payloads.Add(clientStartup);
                         PluginLog.TraceMsg("{0} received ClientStartup payload", WmiDataProviderName);
                     }
                 }
@@ -191,7 +191,7 @@ namespace Obrotro.Monitor.VdaPlugin
                             vdaStart = null;
                         }
 
-                        var uend = new VdaCommands.VdaEuemLogonServerStartup()
+                        var serverStartup = new VdaCommands.VdaEuemLogonServerStartup()
                         {
                             SessionId = sessionId,
                             SessionKey = Guid.Empty,
@@ -201,7 +201,7 @@ namespace Obrotro.Monitor.VdaPlugin
                             COSD = uint.Parse(instance.GetPropertyValue("COSD").ToString()),
                             Urgent = ((VdaCommands.VdaEventPayload.PayloadFlags)_payloadConfigSection.VdaEuemLogonServerStartup & VdaCommands.VdaEventPayload.PayloadFlags.Urgent) == VdaCommands.VdaEventPayload.PayloadFlags.Urgent
                         };
-                        euemData.Payloads.Add(uend);
+                        euemData.Payloads.Add(serverStartup);
                         PluginLog.TraceMsg("{0} received ServerStartup payload", WmiDataProviderName);
                     }
                 }
