@@ -117,7 +117,7 @@ namespace Obrotro.Monitor.VdaPlugin
                 }
 
                 //start IOPs metrics data collection
-                int OffsetInMins = Int32.Parse(60.ToString()) - DateTime.UtcNow.Minute;
+                int OffsetInMins = 60 - DateTime.UtcNow.Minute;
                 this.iopsDataprovider = new DiskOperationsDataProvider(configSection);
                 if (this.iopsDataprovider.IsInitialized) 
                 {
