@@ -25,7 +25,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		public static BrokerRebootRequestPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			var payload = new BrokerRebootRequestPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),

@@ -44,7 +44,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
         public static BrokerRegistrationEndedPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			var payload = new BrokerRegistrationEndedPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),

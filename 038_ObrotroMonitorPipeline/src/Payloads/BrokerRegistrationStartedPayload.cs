@@ -21,7 +21,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		public static BrokerRegistrationStartedPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			var payload = new BrokerRegistrationStartedPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),

@@ -23,7 +23,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		public static BrokerSessionAuditPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			var payload = new BrokerSessionAuditPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),

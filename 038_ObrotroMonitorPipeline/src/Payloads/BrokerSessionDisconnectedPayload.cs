@@ -24,7 +24,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		public static BrokerSessionDisconnectedPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			var payload = new BrokerSessionDisconnectedPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),

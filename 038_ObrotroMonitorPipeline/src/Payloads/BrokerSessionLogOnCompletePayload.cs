@@ -21,7 +21,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		public static BrokerSessionLogOnCompletePayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>) eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			var payload = new BrokerSessionLogOnCompletePayload
 			{
 				EventTime = ((DateTime) properties[0].Value).ToUniversalTime(),

@@ -36,7 +36,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		public static BrokerSessionLogOnPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			var payload = new BrokerSessionLogOnPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),

@@ -26,7 +26,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		public static BrokerSessionLogOnTrustedUserPayload FromEvent(object obj, IVirtualSiteFeatureCheck virtualSiteFeatureCheck)
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			var payload = new BrokerSessionLogOnTrustedUserPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),

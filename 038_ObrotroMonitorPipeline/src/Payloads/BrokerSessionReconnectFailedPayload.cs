@@ -62,7 +62,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			BrokerSessionReconnectFailedPayload payload = null;
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			payload = new BrokerSessionReconnectFailedPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),

@@ -62,7 +62,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			BrokerSessionReconnectPayload payload = null;
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
-			var properties = ((IList<EventProperty>)eventArgs.EventRecord.Properties);
+			var properties = eventArgs.EventRecord.Properties;
 			payload = new BrokerSessionReconnectPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),
