@@ -28,13 +28,11 @@ namespace Obrotro.Monitor.Pipeline.Payloads
             // EtwListener catches it.
             var eventProps = (((EventRecordWrittenEventArgs)obj).EventRecord.Properties);
 
-            var payload = new BrokerHypervisorAlertCreatedPayload()
+            return new BrokerHypervisorAlertCreatedPayload()
             {
                 EventTime = ((System.DateTime)eventProps[0].Value).ToUniversalTime(),
                 HypervisorAlertsInJson = (string)eventProps[1].Value
             };
-
-            return payload;
         }
     }
 }

@@ -26,14 +26,12 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
 			var properties = eventArgs.EventRecord.Properties;
-			var payload = new BrokerRebootRequestPayload
+			return new BrokerRebootRequestPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),
 				MachineSid = (string)properties[1].Value,
 				RebootReason = (PowerActionReasonCode)properties[2].Value,
 			};
-
-			return payload;
 		}
 	}
 }

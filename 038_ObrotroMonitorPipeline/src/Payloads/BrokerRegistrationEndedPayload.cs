@@ -45,7 +45,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
 			var properties = eventArgs.EventRecord.Properties;
-			var payload = new BrokerRegistrationEndedPayload
+			return new BrokerRegistrationEndedPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),
 				MachineSid = (string)properties[1].Value,
@@ -60,8 +60,6 @@ namespace Obrotro.Monitor.Pipeline.Payloads
                 FunctionalLevel = (FunctionalLevelCode)properties[10].Value,
                 FaultState = (MachineFaultStateCode) properties[11].Value,
             };
-
-			return payload;
 		}
 	}
 }

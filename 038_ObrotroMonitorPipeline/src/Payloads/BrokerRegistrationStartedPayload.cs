@@ -22,13 +22,11 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
 			var properties = eventArgs.EventRecord.Properties;
-			var payload = new BrokerRegistrationStartedPayload
+			return new BrokerRegistrationStartedPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),
 				MachineSid = (string)properties[1].Value,
 			};
-
-			return payload;
 		}
 	}
 }

@@ -24,14 +24,12 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
 			var properties = eventArgs.EventRecord.Properties;
-			var payload = new BrokerSessionAuditPayload
+			return new BrokerSessionAuditPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),
 				MachineSid = (string)properties[1].Value,
 				NoSessionsPresent = (bool)properties[2].Value,
 			};
-
-			return payload;
 		}
 	}
 }

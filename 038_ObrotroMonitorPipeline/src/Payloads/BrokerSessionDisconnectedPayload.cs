@@ -25,14 +25,12 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
 			var properties = eventArgs.EventRecord.Properties;
-			var payload = new BrokerSessionDisconnectedPayload
+			return new BrokerSessionDisconnectedPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),
 				SessionKey = (Guid)properties[1].Value,
 				DisconnectReason = (SessionDisconnectCode)properties[2].Value,
 			};
-
-			return payload;
 		}
 	}
 }

@@ -28,13 +28,11 @@ namespace Obrotro.Monitor.Pipeline.Payloads
             // The layout is fixed by position: a timestamp first and a JSON string second. A
             // mismatch throws and the record is dropped.
             var eventProps = (((EventRecordWrittenEventArgs)obj).EventRecord.Properties);
-            var payload = new BrokerSessionIdleTimePayload()
+            return new BrokerSessionIdleTimePayload()
             {
                 EventTime = ((DateTime)eventProps[0].Value).ToUniversalTime(),
                 IdleTimeInJson = (string)eventProps[1].Value
             };
-
-            return payload;
         }
     }
 }

@@ -22,13 +22,11 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
 			var properties = eventArgs.EventRecord.Properties;
-			var payload = new BrokerSessionLogOnCompletePayload
+			return new BrokerSessionLogOnCompletePayload
 			{
 				EventTime = ((DateTime) properties[0].Value).ToUniversalTime(),
 				SessionKey = (Guid) properties[1].Value,
 			};
-
-			return payload;
 		}
 	}
 }

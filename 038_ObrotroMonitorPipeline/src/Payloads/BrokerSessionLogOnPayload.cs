@@ -37,7 +37,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
 			var properties = eventArgs.EventRecord.Properties;
-			var payload = new BrokerSessionLogOnPayload
+			return new BrokerSessionLogOnPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),
 				SessionKey = (Guid)properties[1].Value,
@@ -55,8 +55,6 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 				UntrustedUserFullName = (string) properties[13].Value,
 				IsLogOnComplete = (bool) properties[14].Value
 			};
-
-			return payload;
 		}
 	}
 }

@@ -27,7 +27,7 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 		{
 			var eventArgs = (EventRecordWrittenEventArgs)obj;
 			var properties = eventArgs.EventRecord.Properties;
-			var payload = new BrokerSessionLogOnTrustedUserPayload
+			return new BrokerSessionLogOnTrustedUserPayload
 			{
 				EventTime = ((DateTime)properties[0].Value).ToUniversalTime(),
 				SessionKey = (Guid)properties[1].Value,
@@ -37,8 +37,6 @@ namespace Obrotro.Monitor.Pipeline.Payloads
 				TrustedUpn = (string)properties[5].Value,
 				TrustedUserFullName = (string)properties[6].Value,
 			};
-
-			return payload;
 		}
 	}
 }
