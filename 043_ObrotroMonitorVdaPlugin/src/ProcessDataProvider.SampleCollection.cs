@@ -509,14 +509,12 @@ namespace Obrotro.Monitor.VdaPlugin
 
                     // The timestamp is truncated to the whole minute in UTC, so 10:42:37 becomes
                     // 10:42:00.
-                    VdaEventPayload payload = new VdaProcessData
+                    return new VdaProcessData
                     {
                         Now = new DateTime(currentTime.Year, currentTime.Month, currentTime.Day, 
                                            currentTime.Hour, currentTime.Minute, 0, 0),
                         ProcessInfo = MergeProcessData(topCPU, topMemory)
                     };
-
-                    return payload;
                 }
                 catch (Exception ex)
                 {
