@@ -257,8 +257,7 @@ namespace Obrotro.Monitor.VdaPlugin
 
                     // The counter sums usage over all cores. A process fully using 2 of 8 cores
                     // reads 200, which becomes 25. The integer cast truncates.
-                    int pCPU = (int)(cpuPercent / Environment.ProcessorCount);
-                    pd.PercentCPU = pCPU;
+                    pd.PercentCPU = (int)(cpuPercent / Environment.ProcessorCount);
                     // Add throws on a repeated PID, and that aborts the whole snapshot through the
                     // outer catch.
                     procData.Add(pd.ProcessID, pd);
