@@ -454,10 +454,10 @@ namespace Obrotro.Monitor.VdaPlugin
                 // Deserialize the file being used for simulation input
                 using (var pDataStream = new FileStream(simulationDataFile, FileMode.Open, FileAccess.Read))
                 {
-                    var nMetrics = pDataSerializer.Deserialize(pDataStream) as List<ProcessData>;
-                    if (nMetrics != null)
+                    var recordedSamples = pDataSerializer.Deserialize(pDataStream) as List<ProcessData>;
+                    if (recordedSamples != null)
                     {
-                        foreach (var metric in nMetrics)
+                        foreach (var metric in recordedSamples)
                         {
                             string key = GetProcessKey(metric);
 
