@@ -573,7 +573,7 @@ namespace Obrotro.Monitor.VdaPlugin
         {
             // ToDictionary throws on a duplicate key. Keys within one averaged list are unique,
             // because they come from the buffer's keys.
-            var res = p1.ToDictionary(pd1 => GetProcessKey(pd1), pd1 => pd1);
+            var merged = p1.ToDictionary(pd1 => GetProcessKey(pd1), pd1 => pd1);
             
             foreach (var pd2 in p2)
             {
@@ -582,13 +582,13 @@ namespace Obrotro.Monitor.VdaPlugin
                     continue;
                 }
                 var key  = GetProcessKey(pd2);
-                if (!res.ContainsKey(key))
+                if (!merged.ContainsKey(key))
                 {
-                    res.Add(key, pd2);
+                    merged.Add(key, pd2);
                 }
             }
 
-            return res.Values.ToList();
+            return merged.Values.ToList();
         }
 
         // The members below deal with Disposing and finalization of the provider
