@@ -73,7 +73,7 @@ namespace Obrotro.Monitor.VdaPlugin
                     }
 
                     // Ids are numbered from 1 in the order the start events are returned.
-                    uint iterator = 1;
+                    uint recordId = 1;
                     foreach (var eventInstance in activityIdEvent)
                     {
                         if (eventInstance.Id == CseProcessingInterval)
@@ -85,12 +85,12 @@ namespace Obrotro.Monitor.VdaPlugin
                                 new List<string>(eventInstance.Properties[5].Value.ToString().Split(new[] {'\n'}));
                             var gpoCseRecord = new GPORecord()
                             {
-                                Id = iterator,
+                                Id = recordId,
                                 CseName = eventInstance.Properties[1].Value.ToString(),
                                 Description = description
                             };
                             gpoDataCollection.Add(gpoCseRecord);
-                            iterator++;
+                            recordId++;
                         }
                     }
 
