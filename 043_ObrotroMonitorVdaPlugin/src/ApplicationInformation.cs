@@ -46,12 +46,12 @@ namespace Obrotro.Monitor.VdaPlugin
 
             // The interface id passed to CreateInstance is the IUnknown id, so the returned
             // pointer is wrapped with GetObjectForIUnknown below.
-            var res = ((IClassFactory)Marshal.BindToMoniker(String.Format(CultureInfo.InvariantCulture, displayName, windowsSessionId, CLSID))).CreateInstance(IntPtr.Zero, ref guidIClassFactory, out ppvObject);
+            var hresult = ((IClassFactory)Marshal.BindToMoniker(String.Format(CultureInfo.InvariantCulture, displayName, windowsSessionId, CLSID))).CreateInstance(IntPtr.Zero, ref guidIClassFactory, out ppvObject);
 
             // A failure is only logged; execution still continues and wraps ppvObject.
-            if (res != 0)
+            if (hresult != 0)
             {
-                PluginLog.TraceErr("GetSessionObject failed with error:{0}", res);
+                PluginLog.TraceErr("GetSessionObject failed with error:{0}", hresult);
             }
 
             //This interface gives the list of all applications running in the particular session
