@@ -351,7 +351,7 @@ namespace Obrotro.Monitor.VdaPlugin
         /// <summary>
         /// Flag to enable the simulation mode.
         /// </summary>
-        [ConfigurationProperty("SimulationMode", IsRequired = false, DefaultValue = 0)]
+        [ConfigurationProperty("SimulationMode", IsRequired = false, DefaultValue = SimModes.Off)]
         public int SimulationMode
         {
             get

@@ -120,7 +120,7 @@ namespace Obrotro.Monitor.VdaPlugin
         /// <summary>
         /// Flag to enable the simulation mode for application faults (Failure and Warning)
         /// </summary>
-        [ConfigurationProperty("SimulationMode", IsRequired = false, DefaultValue = 0)]
+        [ConfigurationProperty("SimulationMode", IsRequired = false, DefaultValue = SimModes.Off)]
         public int SimulationMode
         {
             get

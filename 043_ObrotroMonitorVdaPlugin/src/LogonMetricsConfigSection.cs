@@ -7,7 +7,7 @@ namespace Obrotro.Monitor.VdaPlugin
     /// </summary>
     public class LogonMetricsConfigSection : ConfigurationSection
     {
-        [ConfigurationProperty("SimulationMode", IsRequired = false, DefaultValue = 0)]
+        [ConfigurationProperty("SimulationMode", IsRequired = false, DefaultValue = SimModes.Off)]
         public int SimulationMode => (int)this["SimulationMode"];
     }
 }

@@ -219,7 +219,7 @@ namespace Obrotro.Monitor.VdaPlugin
         /// <summary>
         /// the simulation mode
         /// </summary>
-        [ConfigurationProperty("SimulationMode", IsRequired = false, DefaultValue = 0)]
+        [ConfigurationProperty("SimulationMode", IsRequired = false, DefaultValue = SimModes.Off)]
         public int SimulationMode 
         {
             get
