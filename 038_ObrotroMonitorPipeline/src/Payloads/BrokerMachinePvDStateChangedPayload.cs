@@ -5,7 +5,6 @@ using System.Linq;
 using Obrotro.Monitor.InterService;
 using Obrotro.Monitor.Pipeline.BaseClasses;
 using Obrotro.Fma.Monitor.BrokerCodes;
-using Obrotro.Fma.Monitor.BrokerCodes;
 
 namespace Obrotro.Monitor.Pipeline.Payloads
 {
