@@ -633,14 +633,14 @@ namespace Obrotro.Monitor.VdaPlugin
                             }
                         }
 
-                        foreach (ConfigData configData1 in configDataInfoDictionary.Values)
+                        foreach (ConfigData configEntry in configDataInfoDictionary.Values)
                         {
-                            PluginLog.TraceMsg("Adding push interval: {0}", configData1.PushInterval);
+                            PluginLog.TraceMsg("Adding push interval: {0}", configEntry.PushInterval);
                             // Each distinct push interval gets one queue. For example, push
                             // intervals 60, 60 and 300 give two queues.
-                            if (!pushIntervals.Contains(configData1.PushInterval))
+                            if (!pushIntervals.Contains(configEntry.PushInterval))
                             {
-                                pushIntervals.Add(configData1.PushInterval);
+                                pushIntervals.Add(configEntry.PushInterval);
                             }
                         }
                     }
