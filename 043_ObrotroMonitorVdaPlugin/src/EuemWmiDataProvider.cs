@@ -295,8 +295,8 @@ namespace Obrotro.Monitor.VdaPlugin
                             {
                                 EventWatcher.OnUxEuemDataCollected(euemStartUpData);
                             }
-                            UxEuemDataEventArgs tempstart;
-                            EuemReconnectData.TryRemove(sessionId, out tempstart);
+                            UxEuemDataEventArgs removedPair;
+                            EuemReconnectData.TryRemove(sessionId, out removedPair);
                         }
                         else
                         {
@@ -329,8 +329,8 @@ namespace Obrotro.Monitor.VdaPlugin
                             {
                                 EventWatcher.OnUxEuemDataCollected(euemStartUpData);
                             }                            
-                            UxEuemDataEventArgs tempstart;
-                            EuemReconnectData.TryRemove(sessionId, out tempstart);
+                            UxEuemDataEventArgs removedPair;
+                            EuemReconnectData.TryRemove(sessionId, out removedPair);
                         }
                         else
                         {
