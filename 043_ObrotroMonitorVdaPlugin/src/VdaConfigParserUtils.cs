@@ -344,9 +344,9 @@ namespace Obrotro.Monitor.VdaPlugin
             {
                 // The management class is disposed after its property names have been read. A
                 // ManagementException here means the namespace or class could not be bound.
-                using (IWindowManagementObject pvs_class = UnityDependencies.Default.Resolve<IWindowManagementObject>().GetManagementClass(nameSpace, className))
+                using (IWindowManagementObject managementClass = UnityDependencies.Default.Resolve<IWindowManagementObject>().GetManagementClass(nameSpace, className))
                 {
-                    List<String> propertyDataCollection = pvs_class.GetProperties();
+                    List<String> propertyDataCollection = managementClass.GetProperties();
                     // Property ids need to be unique only within this one class.
                     List<int> propertyIdList = new List<int>();
                     foreach (string propName in strProperties)
