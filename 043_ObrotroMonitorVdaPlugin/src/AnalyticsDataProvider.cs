@@ -221,7 +221,7 @@ namespace Obrotro.Monitor.VdaPlugin
                             // Each item must be a JSON string: the cast to List<object> throws if
                             // PushIntervalResult is another type, and a non-string element throws
                             // on the foreach conversion. Both are caught below and logged only.
-                            foreach (string pushIntervalResult in (List<object>)(vdawmipayload.PushIntervalResult))
+                            foreach (string pushIntervalResult in vdawmipayload.PushIntervalResult)
                             {
                                 // The strings are parsed into JObjects so that the dump file holds
                                 // nested JSON rather than escaped strings.
