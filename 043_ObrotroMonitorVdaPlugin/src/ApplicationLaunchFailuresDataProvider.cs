@@ -487,7 +487,7 @@ namespace Obrotro.Monitor.VdaPlugin
 
             // Only bit 0 of the configured flags is checked, and it decides whether the payload is
             // urgent. For example, a flag value of 3 is urgent and a value of 2 is not.
-            data.Urgent = ((int)flags & 1) == 1;
+            data.Urgent = (flags & VdaEventPayload.PayloadFlags.Urgent) == VdaEventPayload.PayloadFlags.Urgent;
 
             PluginLog.TraceMsg(FmaLog.SeverityLevel.Info, "{0}: {1} data put on the pipeline", PROVIDERNAME, data.GetType().ToString());
 
