@@ -43,9 +43,9 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
         public bool StartWorkers()
         {
             collectionTimer = new List<Timer>();
-            foreach (KeyValuePair<int, WmiDataCollector> senderList in collectorLists)
+            foreach (KeyValuePair<int, WmiDataCollector> collectorEntry in collectorLists)
             {
-                collectionTimer.Add(new Timer(senderList.Key));
+                collectionTimer.Add(new Timer(collectorEntry.Key));
             }
             return StartTimers();
         }

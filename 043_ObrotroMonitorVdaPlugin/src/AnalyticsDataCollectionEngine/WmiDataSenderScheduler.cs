@@ -42,10 +42,10 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
         public bool StartWorkers()
         {
             pushTimer = new List<Timer>();
-            foreach (KeyValuePair<int, WmiDataSender> senderList in senderLists)
+            foreach (KeyValuePair<int, WmiDataSender> senderEntry in senderLists)
             {
                 // Timer(double) takes milliseconds, so a key of 60000 gives a one-minute timer.
-                pushTimer.Add(new Timer(senderList.Key));
+                pushTimer.Add(new Timer(senderEntry.Key));
             }
             return StartTimers();
         }
