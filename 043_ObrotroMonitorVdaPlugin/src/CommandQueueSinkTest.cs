@@ -36,12 +36,12 @@ namespace Obrotro.Monitor.VdaPlugin
                     lock (eventLockObject)
                     {
                         //split data : sessions from others
-                        IEnumerable<VdaSessionPayload> codSessionsData = container.Payloads.OfType<VdaSessionPayload>();
+                        IEnumerable<VdaSessionPayload> sessionPayloads = container.Payloads.OfType<VdaSessionPayload>();
                         // Except also drops duplicates, so a payload listed twice is checked once.
-                        IEnumerable<VdaEventPayload> codOtherData = container.Payloads.Except(codSessionsData);
+                        IEnumerable<VdaEventPayload> otherPayloads = container.Payloads.Except(sessionPayloads);
 
 
-                        foreach (VdaSessionPayload data in codSessionsData)
+                        foreach (VdaSessionPayload data in sessionPayloads)
                         {
                             string sessionId = data.SessionId;
 
@@ -74,7 +74,7 @@ namespace Obrotro.Monitor.VdaPlugin
                         }
 
                         // Non-session payloads are only checked and logged; none is cached.
-                        foreach (VdaEventPayload data in codOtherData)
+                        foreach (VdaEventPayload data in otherPayloads)
                         {
                             VdaEventPayload dataTest = VdaEventPayload.StringToVdaPayload(data.VdaPayloadToString());
 
