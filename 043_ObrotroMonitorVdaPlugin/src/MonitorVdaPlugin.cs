@@ -192,10 +192,10 @@ namespace Obrotro.Monitor.VdaPlugin
                 this._canRestart = Interlocked.Decrement(ref this._canRestart);
 
                 // We need to restart in a thread in order to receive the Stop event from the pluginholder.
-                Thread newRestartThread = new Thread(this.RestartPlugin);
+                Thread restartThread = new Thread(this.RestartPlugin);
                 // RestartPlugin takes the start/stop lock, so it runs on its own thread rather
                 // than blocking the thread that reported the failure.
-                newRestartThread.Start();
+                restartThread.Start();
             }
             else
             {
@@ -203,8 +203,8 @@ namespace Obrotro.Monitor.VdaPlugin
                 PluginLog.TraceMsg("MonitorVdaPlugin stopping ...");
                 // Stop takes the same lock as Start. Running it on a new thread avoids waiting on
                 // that lock from inside the failing Start call.
-                Thread newRestartThread = new Thread(this.Stop);
-                newRestartThread.Start();
+                Thread stopThread = new Thread(this.Stop);
+                stopThread.Start();
             }
         }
 
