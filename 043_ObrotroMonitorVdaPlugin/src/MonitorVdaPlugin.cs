@@ -450,10 +450,10 @@ namespace Obrotro.Monitor.VdaPlugin
                 try
                 {
                     //Below state is to be used based on the platform architecture
-                    RegistryView stateOfTheProcess = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+                    RegistryView registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
                     // The watched view follows the operating system's bitness, even if only the
                     // other view's key was found above.
-                    this.vdaPolicyEnableRegistryWatcher = new RegistryWatcher(PluginLog.Instance, stateOfTheProcess, RegistryHive.LocalMachine, VDA_POLICY_PATH);
+                    this.vdaPolicyEnableRegistryWatcher = new RegistryWatcher(PluginLog.Instance, registryView, RegistryHive.LocalMachine, VDA_POLICY_PATH);
                     PluginLog.TraceMsg("Registry watcher initialized for {0} ", VDA_POLICY_PATH);
                     this.vdaPolicyEnableRegistryWatcher.RegistrySubtreeChanged += OnPolicyToggle;
                     this.vdaPolicyEnableRegistryWatcher.BeginWatching();
