@@ -117,7 +117,7 @@ namespace Obrotro.Monitor.VdaPlugin
             PluginLog.TraceMsg("OnVdaRegistration: [RegistrationEvent=" + registrationNotification.RegistrationEvent + "]");
 
             // Any event other than 'on' marks the agent as unregistered.
-            CommandQueueSink.VdaRegistered = registrationNotification.RegistrationEvent == PluginRegistrationEvent.Registered ? true : false;
+            CommandQueueSink.VdaRegistered = registrationNotification.RegistrationEvent == PluginRegistrationEvent.Registered;
 
             if (CommandQueueSink.VdaRegistered)
             {
