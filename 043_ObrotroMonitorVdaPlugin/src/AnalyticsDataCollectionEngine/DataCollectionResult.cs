@@ -215,7 +215,7 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
                 {
                     PluginLog.TraceEntryExit("PushData: Key is present in queue data type {0} PushInterval: {1}", type, pushInterval);
 
-                    ClassInstanceQueryResult[] mLArray;
+                    ClassInstanceQueryResult[] queuedResults;
                     lock (queueLock)
                     {
                         // Completing the queue before taking the snapshot sends later FetchData
@@ -224,7 +224,7 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
                         PrimaryResultDataQueue[key].CompleteAdding();
 
                         //Convert ClassInstanceQueryResult to Array
-                        mLArray = PrimaryResultDataQueue[key].ToArray();
+                        queuedResults = PrimaryResultDataQueue[key].ToArray();
 
                         //After conversion of ClassInstanceQueryResult to Array, reset the queue
                         ResetQueue(type, pushInterval, QueueType.Primary);
@@ -238,12 +238,12 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
                     if (type == PropertyType.Dynamic)
                     {
                         // Only Dynamic values are averaged; Static snapshots are sent as they are.
-                        var mdataAggregatedWithAVG = DataAggregator.Instance.GetAggregatedData(mLArray);
-                        SendResultPayload(mdataAggregatedWithAVG);
+                        var aggregatedResults = DataAggregator.Instance.GetAggregatedData(queuedResults);
+                        SendResultPayload(aggregatedResults);
                     }
                     else
                     {
-                        SendResultPayload(mLArray);
+                        SendResultPayload(queuedResults);
                     }
                      return true;
 
