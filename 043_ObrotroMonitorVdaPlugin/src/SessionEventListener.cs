@@ -27,7 +27,7 @@ namespace Obrotro.Monitor.VdaPlugin
         {
         }
 
-        public virtual void OnPrepareSession(PluginPrepareSessionEventNotification prepareSessioNotification)
+        public virtual void OnPrepareSession(PluginPrepareSessionEventNotification prepareSessionNotification)
         {
         }
 
@@ -55,7 +55,7 @@ namespace Obrotro.Monitor.VdaPlugin
         {
         }
 
-        public virtual void OnVdaRegistration(PluginRegistrationEventNotification registrationHandler)
+        public virtual void OnVdaRegistration(PluginRegistrationEventNotification registrationNotification)
         {
         }
 
