@@ -106,22 +106,22 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
                 {
                     // Stays 0 when neither object is given, so every property is then recorded
                     // with value 0.
-                    dynamic strValue = 0;
+                    dynamic propertyValue = 0;
                     if (mgmtBaseObject != null)
                     {
-                        strValue = mgmtBaseObject[property.Name];
+                        propertyValue = mgmtBaseObject[property.Name];
                     }
                     else if (WmiObject != null)
                     {
-                        strValue = WmiObject.GetPropertyValue(property.Name);
+                        propertyValue = WmiObject.GetPropertyValue(property.Name);
                     }
 
-                    PluginLog.TraceMsg("Property for {0}:{1} ->{2}", property.Name, strValue, classobj.ClassName);
+                    PluginLog.TraceMsg("Property for {0}:{1} ->{2}", property.Name, propertyValue, classobj.ClassName);
 
                     var newProperty = new ClassProperty()
                     {
                         Id = property.Id,
-                        Val = strValue
+                        Val = propertyValue
                     };
                     switch (property.Type)
                     {
@@ -141,7 +141,7 @@ namespace Obrotro.Monitor.VdaPlugin.AnalyticsDataCollectionEngine
                             // Key values are joined in property order with a trailing colon; for
                             // example "a" and "b" give "a:b:", and the trailing colon is trimmed
                             // further down.
-                            PrimaryKey = PrimaryKey + Convert.ToString(strValue) + ":";
+                            PrimaryKey = PrimaryKey + Convert.ToString(propertyValue) + ":";
                             break;
                     }
                 }
