@@ -74,16 +74,15 @@ namespace Obrotro.Monitor.Common
                 MonitorVirtualSiteContextBase.MonitorVirtualSiteId = virtualSiteId;
             }
 
-            var timeElapsed = false;        // Set to true if the data ready event was signaled
+            var dataSignalled = false;        // Set to true if the data ready event was signaled
             var readyCancelled = false;     // Set to true it he ReadyEvent was cancelled.
             var lastProcessTime = DateTime.UtcNow;
             while (true)
             {
                 try
                 {
-                    // Returns true when AddToQueue has signalled and false on timeout, so despite
-                    // its name timeElapsed means data arrived.
-                    timeElapsed = DataReadyEvent.Wait(CheckPeriod, stopToken);
+                    // Returns true when AddToQueue has signalled and false on timeout.
+                    dataSignalled = DataReadyEvent.Wait(CheckPeriod, stopToken);
                 }
                 catch (OperationCanceledException)
                 {
@@ -110,11 +109,11 @@ namespace Obrotro.Monitor.Common
                 try
                 {
                     // Don't process unless We've hit the time OR max  count elapse limit
-                    if ((timeElapsed && (dataCount >= MaxQueueItemsBeforeProcessing || (DateTime.UtcNow - lastProcessTime) >= CheckPeriod))
-                        || (!timeElapsed && dataCount > 0))
+                    if ((dataSignalled && (dataCount >= MaxQueueItemsBeforeProcessing || (DateTime.UtcNow - lastProcessTime) >= CheckPeriod))
+                        || (!dataSignalled && dataCount > 0))
                     {
                         LogInfo("Processing Data in queue. Reason: {0}, Count:{1}, Type:{2}",
-                                timeElapsed && dataCount >= MaxQueueItemsBeforeProcessing ? "Max queued items threshold was reached." : "Max time threshold has been reached",
+                                dataSignalled && dataCount >= MaxQueueItemsBeforeProcessing ? "Max queued items threshold was reached." : "Max time threshold has been reached",
                                 dataCount,
                                 typeof(T).ToString());
                         // ProcessData runs outside the queue lock, so producers are not blocked
