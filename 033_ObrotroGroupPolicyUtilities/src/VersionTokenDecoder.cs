@@ -348,7 +348,7 @@ namespace Obrotro.GroupPolicy.Utilities
             var scopeListed = false;
             foreach (string semicolonSeperatedMetadataValue in metadata.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                EntryFields entry;
+                Label entry;
                 entry.values = semicolonSeperatedMetadataValue.Substring(2).Split(',');
                 switch (semicolonSeperatedMetadataValue.Substring(0, 2))
                 {
@@ -437,7 +437,7 @@ namespace Obrotro.GroupPolicy.Utilities
             Log.Tracer.TraceExit("VersionTokenDecoder.cs-330");
         }
 
-        private struct EntryFields { public string[] values; }
+        private struct Label { public string[] values; }
 
         private struct WildcardState { public bool isWildcard; }
 
@@ -452,28 +452,28 @@ namespace Obrotro.GroupPolicy.Utilities
             }
         }
 
-        private static bool TestScope(VersionTokenScope s, ref EntryFields b)
+        private static bool TestScope(VersionTokenScope s, ref Label b)
         {
             return s.ShortName == b.values[0];
         }
 
-        private static bool WildcardTestV1(VersionTokenProduct p, ref EntryFields b, ref WildcardState c)
+        private static bool WildcardTestV1(VersionTokenProduct p, ref Label b, ref WildcardState c)
         {
             return c.isWildcard || p.ShortName == b.values[0];
         }
 
-        private static bool CompareVersionAboveMinimum(VersionTokenProductVersion v, ref EntryFields b, ref WildcardState c)
+        private static bool CompareVersionAboveMinimum(VersionTokenProductVersion v, ref Label b, ref WildcardState c)
         {
             // A missing, empty or "*" minimum means there is no lower bound.
             return c.isWildcard || ( b.values.Length < 2 ) || string.IsNullOrEmpty(b.values[1]) || b.values[1] == "*" || v.Version >= new Version(b.values[1]);
         }
 
-        private static bool CompareVersionBelowMaximum(VersionTokenProductVersion v, ref EntryFields b, ref WildcardState c)
+        private static bool CompareVersionBelowMaximum(VersionTokenProductVersion v, ref Label b, ref WildcardState c)
         {
             return c.isWildcard || (b.values.Length < 3) || string.IsNullOrEmpty(b.values[2]) || b.values[2] == "*" || v.Version <= new Version(b.values[2]);
         }
 
-        private static bool TestWindowsEdition(VersionTokenWindowsEdition s, ref EntryFields b, ref WildcardState c)
+        private static bool TestWindowsEdition(VersionTokenWindowsEdition s, ref Label b, ref WildcardState c)
         {
             // A missing or "*" edition matches all editions. Otherwise Equals treats Both as
             // matching anything, so versions below 7.0 match any edition filter. "P=XD,5.0,7.0,S"
