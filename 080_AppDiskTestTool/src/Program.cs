@@ -82,23 +82,23 @@ namespace AppDiskTestTool
                 string layerLocation;
                 // Open receives either a Guid or a string. Through dynamic, the overload is chosen
                 // at run time from the actual type.
-                dynamic obj;
+                dynamic pathOrVolumeGuid;
                 Guid guid;
                 // Folder names under the Volumes directory that parse as a GUID use the metadata
                 // path. Format "B" writes the braced form, e.g. "{0a1b...}". Any other name is
                 // treated as a drive letter.
                 if (Guid.TryParse(DriveLetter, out guid))
                 {
-                    obj = guid;
+                    pathOrVolumeGuid = guid;
                     layerLocation = Path.Combine(appDiskDir, guid.ToString("B"), "MetaData\\Settings\\LayerDef\\");
                 }
                 else
                 {
                     layerLocation = DriveLetter + @"\ObrotroPvD\Settings\LayerDef\";
-                    obj = DriveLetter;
+                    pathOrVolumeGuid = DriveLetter;
                 }
                 Console.WriteLine("Layer path: " + layerLocation);
-                using (AppDiskDNA.AppDisk adl = AppDiskDNA.AppDisk.Open(obj))
+                using (AppDiskDNA.AppDisk adl = AppDiskDNA.AppDisk.Open(pathOrVolumeGuid))
                 {
                     if (adl == null)
                     {
@@ -627,14 +627,14 @@ namespace AppDiskTestTool
                 // lpcbData is a byte count, while the StringBuilder capacity is counted in
                 // characters.
                 uint lpcbData = 1024;
-                StringBuilder AgeBuffer = new StringBuilder(1024);
+                StringBuilder valueBuffer = new StringBuilder(1024);
                 // Only ERROR_FILE_NOT_FOUND maps to null. Any other return code still returns
                 // whatever the buffer holds.
-                if (RegistryWOW6432.RegQueryValueEx(hkey, inPropertyName, 0, ref lpType, AgeBuffer, ref lpcbData) == ERROR_FILE_NOT_FOUND)
+                if (RegistryWOW6432.RegQueryValueEx(hkey, inPropertyName, 0, ref lpType, valueBuffer, ref lpcbData) == ERROR_FILE_NOT_FOUND)
                 {
                     return null;
                 }
-                return AgeBuffer.ToString();
+                return valueBuffer.ToString();
             }
             finally
             {
@@ -646,18 +646,18 @@ namespace AppDiskTestTool
         public static int OpenSubKey(UIntPtr inHive, String inKeyName, String is32or64 = "64")
         {
             int hkey = 0;
-            RegSAM WOW64_is32or64;
+            RegSAM registryView;
             if (is32or64.CompareTo("64") == 0)
             {
-                WOW64_is32or64 = RegSAM.WOW64_64Key;
+                registryView = RegSAM.WOW64_64Key;
             }
             else
             {
-                WOW64_is32or64 = RegSAM.WOW64_32Key;
+                registryView = RegSAM.WOW64_32Key;
             }
             try
             {
-                uint lResult = RegOpenKeyEx(RegHive.HKEY_LOCAL_MACHINE, inKeyName, 0, ((int)RegSAM.QueryValue) | (int)WOW64_is32or64, out hkey);
+                uint lResult = RegOpenKeyEx(RegHive.HKEY_LOCAL_MACHINE, inKeyName, 0, ((int)RegSAM.QueryValue) | (int)registryView, out hkey);
                 if (lResult != 0)
                 {
                     throw new Exception(lResult.ToString());
@@ -696,8 +696,8 @@ namespace AppDiskTestTool
             XmlElement root = xmlDoc.DocumentElement;
             xmlDoc.InsertBefore(xmldecl, root);
 
-            XmlElement urlElement = xmlDoc.CreateElement("AppDisk");
-            xmlDoc.AppendChild(urlElement);
+            XmlElement appDiskElement = xmlDoc.CreateElement("AppDisk");
+            xmlDoc.AppendChild(appDiskElement);
 
             // Create node for support
             xmlAccDenied = xmlDoc.CreateElement("AccessDenied");
