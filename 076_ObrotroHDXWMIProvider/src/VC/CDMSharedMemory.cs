@@ -109,16 +109,16 @@ namespace Obrotro.HDX.WMI.Provider.VC
             System.Text.StringBuilder fullname = new System.Text.StringBuilder(SharedMemName);
             ntdll.OBJECT_ATTRIBUTES objAttributes = new ntdll.OBJECT_ATTRIBUTES(fullname.ToString(), 128);
 
-            UInt32 sta = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes);
-            if (0 != sta)
+            UInt32 status = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes);
+            if (0 != status)
             {
                 SharedMemName = string.Format(@"\BaseNamedObjects\CtxCdmDiagnosticData");
                 fullname.Clear();
                 fullname.Append(SharedMemName);
                 ntdll.OBJECT_ATTRIBUTES objAttributes1 = new ntdll.OBJECT_ATTRIBUTES(fullname.ToString(), 128);
 
-                sta = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes1);
-                if (0 != sta)
+                status = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes1);
+                if (0 != status)
                 {
                     Marshal.GetLastWin32Error();
                     return false;
@@ -163,14 +163,14 @@ namespace Obrotro.HDX.WMI.Provider.VC
 
             // Pointer arithmetic through ToInt64 allows the view to lie anywhere in the address
             // space.
-            long intPtr = pBuffer.ToInt64() + Marshal.SizeOf(m_pvData);
+            long recordAddress = pBuffer.ToInt64() + Marshal.SizeOf(m_pvData);
             // The offset advances one record per pass; records of other sessions are skipped and
             // the last matching record's result is returned.
             for (int i = 0; i < m_pvData.nEntries; ++i)
             {
                 CTXCDM_SESSION_PROPERTIES sessdata = new CTXCDM_SESSION_PROPERTIES();
-                sessdata = (CTXCDM_SESSION_PROPERTIES)(Marshal.PtrToStructure(new IntPtr(intPtr), sessdata.GetType()));
-                intPtr += Marshal.SizeOf(sessdata.GetType());
+                sessdata = (CTXCDM_SESSION_PROPERTIES)(Marshal.PtrToStructure(new IntPtr(recordAddress), sessdata.GetType()));
+                recordAddress += Marshal.SizeOf(sessdata.GetType());
                 if (sessdata.SessionId != _sessionID)
                     continue;
                 sess = new CDMSessionInfo();
@@ -180,53 +180,53 @@ namespace Obrotro.HDX.WMI.Provider.VC
                 uint driveid = 0;
                 // Client name is used in every label; "CLIENT" stands in when the session has
                 // none.
-                var ecp = new Obrotro.Ica.SessionParametersAccessors((int)_sessionID);
-                string clientname = ecp.ClientName;
+                var sessionParameters = new Obrotro.Ica.SessionParametersAccessors((int)_sessionID);
+                string clientname = sessionParameters.ClientName;
                 if (clientname == null)
                     clientname = "CLIENT";
                 while (n < sessdata.DriveCount)
                 {
-                    CDMSessionDriveInfo req = new CDMSessionDriveInfo();
+                    CDMSessionDriveInfo drive = new CDMSessionDriveInfo();
                     // DriveCount comes from shared memory; the DriveInfo array holds 26 entries.
                     CTXCDM_DRIVE driveInfo = sessdata.DriveInfo[n];
                     // IDs are sequential over kept drives only, so skipped drives leave no gaps.
-                    req.ID = driveid; ;
-                    req.IsValid = true;
+                    drive.ID = driveid; ;
+                    drive.IsValid = true;
                     // The drive ID holds the letter's character code, so 'C' gives "C:".
-                    req.NameOnClient = string.Format("{0}:", (Char)driveInfo.ID);
+                    drive.NameOnClient = string.Format("{0}:", (Char)driveInfo.ID);
                     
                     // Fixed wins over every other flag, then USB, then removable plus CD-ROM
                     // together, then remote, then removable alone.
                     if ((driveInfo.Flags & (ushort)CdmDriveFlags.CDM_FIXED) == (ushort)(CdmDriveFlags.CDM_FIXED))
                     {
-                        req.Type = System.IO.DriveType.Fixed.ToString();
-                        req.VolumeLabel = "Local Disk";
+                        drive.Type = System.IO.DriveType.Fixed.ToString();
+                        drive.VolumeLabel = "Local Disk";
                     }
                     else
                     if ((driveInfo.Flags & (ushort)(CdmDriveFlags.CDM_USB)) == (ushort)(CdmDriveFlags.CDM_USB))
                     {
-                        req.Type = System.IO.DriveType.Removable.ToString();
-                        req.VolumeLabel = "Removable Disk";
+                        drive.Type = System.IO.DriveType.Removable.ToString();
+                        drive.VolumeLabel = "Removable Disk";
                     }
                     else
                     if ((driveInfo.Flags & ((ushort)CdmDriveFlags.CDM_REMOVEABLE |
                                             (ushort)CdmDriveFlags.CDM_CDROM)) == ((ushort)CdmDriveFlags.CDM_REMOVEABLE |
                                             (ushort)CdmDriveFlags.CDM_CDROM))
                     {
-                        req.Type = System.IO.DriveType.CDRom.ToString();
-                        req.VolumeLabel = "CD/DVD Drive";
+                        drive.Type = System.IO.DriveType.CDRom.ToString();
+                        drive.VolumeLabel = "CD/DVD Drive";
                     }
                     else
                     if ((driveInfo.Flags & (ushort)CdmDriveFlags.CDM_REMOTE) == (ushort)CdmDriveFlags.CDM_REMOTE)
                     {
-                        req.Type = System.IO.DriveType.Network.ToString();
-                        req.VolumeLabel = "Network Drive";
+                        drive.Type = System.IO.DriveType.Network.ToString();
+                        drive.VolumeLabel = "Network Drive";
                     }
                     else
                     if ((driveInfo.Flags & (ushort)CdmDriveFlags.CDM_REMOVEABLE) == (ushort)CdmDriveFlags.CDM_REMOVEABLE)
                     {
-                        req.Type = System.IO.DriveType.Removable.ToString();
-                        req.VolumeLabel = "Floppy Disk";
+                        drive.Type = System.IO.DriveType.Removable.ToString();
+                        drive.VolumeLabel = "Floppy Disk";
                     }
                     else
                     {
@@ -235,8 +235,8 @@ namespace Obrotro.HDX.WMI.Provider.VC
                         continue; //unsupported CDM file system type...
                     }
                     // For example "Local Disk (C: on CLIENT)".
-                    req.VolumeLabel = string.Format("{0} ({1} on {2})", req.VolumeLabel, req.NameOnClient, clientname);
-                    sess.Drives.Add(req);
+                    drive.VolumeLabel = string.Format("{0} ({1} on {2})", drive.VolumeLabel, drive.NameOnClient, clientname);
+                    sess.Drives.Add(drive);
                     driveid++;
                     n++;
                 }

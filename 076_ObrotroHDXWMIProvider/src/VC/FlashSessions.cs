@@ -137,15 +137,15 @@ namespace Obrotro.HDX.WMI.Provider.VC
         /// <returns></returns>
         public int GetNumSubChannels(uint sessionID, uint channel)
         {
-            int num = 0;
+            int subChannelCount = 0;
             FlashSessionInfo session = null;
             key _key = new key(sessionID, channel);
 
             if (_sessions.TryGetValue(_key, out session) && (session != null))
             {
-                num = session.NumSubChannels;
+                subChannelCount = session.NumSubChannels;
             }
-            return num;
+            return subChannelCount;
         }
 
         /// <summary>
@@ -154,15 +154,15 @@ namespace Obrotro.HDX.WMI.Provider.VC
         /// </summary>
         public uint GetHDXFlashVersion(uint sessionID, uint channel)
         {
-            uint NumSubChannels = 0;
+            uint flashVersion = 0;
             FlashSessionInfo session = null;
             key _key = new key(sessionID, channel);
 
             if (_sessions.TryGetValue(_key, out session) && (session != null))
             {
-                NumSubChannels = session.HDXFlashVersion;
+                flashVersion = session.HDXFlashVersion;
             }
-            return NumSubChannels;
+            return flashVersion;
         }
 
         public uint GetScriptingCallsBrowserToFlashPlayer(uint sessionID, uint channel)

@@ -60,12 +60,12 @@ namespace Obrotro.HDX.WMI.Provider.VC
             
             var Header = (CTXGFXCOMMON_PERFDATA_HEADER)Marshal.PtrToStructure(pBuffer, typeof(CTXGFXCOMMON_PERFDATA_HEADER));
 
-            long intPtr = pBuffer.ToInt64() + Marshal.SizeOf(Header);
+            long recordAddress = pBuffer.ToInt64() + Marshal.SizeOf(Header);
             // Only the first entry is read; an empty header yields null.
             if (Header.nEntries > 0)
             {
                 CTXFRAMEHAWK_SESSION_PROPERTIES sessdata = new CTXFRAMEHAWK_SESSION_PROPERTIES();
-                sessdata = (CTXFRAMEHAWK_SESSION_PROPERTIES)(Marshal.PtrToStructure(new IntPtr(intPtr), sessdata.GetType()));
+                sessdata = (CTXFRAMEHAWK_SESSION_PROPERTIES)(Marshal.PtrToStructure(new IntPtr(recordAddress), sessdata.GetType()));
                 sess = new FramehawkSessionInfo();
                 sess.SessionID = this._sessionID;
                 sess.Enabled = (sessdata.Started == true) ? true : false;

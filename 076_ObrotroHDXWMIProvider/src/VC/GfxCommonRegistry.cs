@@ -25,14 +25,14 @@ namespace Obrotro.HDX.WMI.Provider.VC
                     // The third piece of the device ID, split on backslash, underscore and
                     // ampersand, is the vendor ID; it is padded with four zeros to compare with
                     // the hex form of the IdVendor values.
-                    var inf = info["PNPDeviceID"].ToString().Split(delimiters, StringSplitOptions.None)[2].ToString();
-                    inf = "0000" + inf;
-                    trace.Log("DeviceID is {0}", inf.ToString());
-                    if (inf == IdVendor.VenIdNvidia.ToString("X"))
+                    var vendorId = info["PNPDeviceID"].ToString().Split(delimiters, StringSplitOptions.None)[2].ToString();
+                    vendorId = "0000" + vendorId;
+                    trace.Log("DeviceID is {0}", vendorId.ToString());
+                    if (vendorId == IdVendor.VenIdNvidia.ToString("X"))
                         return "Nvidia";                         
-                    if (inf == IdVendor.VenIdAmd.ToString("X"))
+                    if (vendorId == IdVendor.VenIdAmd.ToString("X"))
                         return "AMD";
-                    if (inf == IdVendor.VenIdIntel.ToString("X"))
+                    if (vendorId == IdVendor.VenIdIntel.ToString("X"))
                         return "Intel";
                 }
             }

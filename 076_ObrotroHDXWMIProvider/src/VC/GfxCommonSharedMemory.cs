@@ -100,16 +100,16 @@ namespace Obrotro.HDX.WMI.Provider.VC
             System.Text.StringBuilder fullname = new System.Text.StringBuilder(SharedMemName);
             ntdll.OBJECT_ATTRIBUTES objAttributes = new ntdll.OBJECT_ATTRIBUTES(fullname.ToString(), 128);
 
-            UInt32 sta = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes);
-            if (0 != sta)
+            UInt32 status = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes);
+            if (0 != status)
             {
                 SharedMemName = string.Format(@"\BaseNamedObjects\{0}", _sharedMemName);
                 fullname.Clear();
                 fullname.Append(SharedMemName);
                 ntdll.OBJECT_ATTRIBUTES objAttributes1 = new ntdll.OBJECT_ATTRIBUTES(fullname.ToString(), 128);
 
-                sta = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes1);
-                if (0 != sta)
+                status = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes1);
+                if (0 != status)
                 {
                     Marshal.GetLastWin32Error();
                     return false;

@@ -82,8 +82,8 @@ namespace Obrotro.HDX.WMI.Provider.VC
             System.Text.StringBuilder fullname = new System.Text.StringBuilder(SharedMemName);
             ntdll.OBJECT_ATTRIBUTES objAttributes = new ntdll.OBJECT_ATTRIBUTES(fullname.ToString(), 128);
 
-            UInt32 sta = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes);
-            if (0 != sta)
+            UInt32 status = ntdll.NtOpenSection(out hHandle, desiredAccess, ref objAttributes);
+            if (0 != status)
             {
                 int lastError = Marshal.GetLastWin32Error();
                 throw new Exception(string.Format("Attach error {0}", lastError));

@@ -311,10 +311,10 @@ namespace Obrotro.HDX.WMI.Provider.VC
                         //
                         // Binding the virtual channel
                         //
-                        UInt32 VirtualBoundctl = IOCTL_ICA_VIRTUAL_BOUND();
+                        UInt32 ioControlCode = IOCTL_ICA_VIRTUAL_BOUND();
                         UInt32 BytesReturned = 0;
                         // The channel must be bound before its priority can be queried.
-                        deviceIoControlResult = Kernel32.DeviceIoControl(vcFileHandle, VirtualBoundctl, IntPtr.Zero, 0, IntPtr.Zero, 0, ref BytesReturned, IntPtr.Zero);
+                        deviceIoControlResult = Kernel32.DeviceIoControl(vcFileHandle, ioControlCode, IntPtr.Zero, 0, IntPtr.Zero, 0, ref BytesReturned, IntPtr.Zero);
                         if (!deviceIoControlResult)
                         {
                             throw new Exception(vcName + " virtual bound failed: " + Marshal.GetLastWin32Error());
@@ -344,7 +344,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
                         UInt32 bufferOutSize = (UInt32)structSize;
 
                         // do the same for the IOCTL....
-                        VirtualBoundctl = IOCTL_ICA_STACK_QUERY_VC_PRIORITY();
+                        ioControlCode = IOCTL_ICA_STACK_QUERY_VC_PRIORITY();
                         BytesReturned = 0;
 
                         // Allocate the buffer structure and copy the new data in
@@ -357,7 +357,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
                         Marshal.StructureToPtr(vcPriorityStruct, pInStruct, false);
 
                         // Try the IOCTL
-                        deviceIoControlResult = Kernel32.DeviceIoControl(vcFileHandle, VirtualBoundctl, pInStruct, bufferInSize, pOutStruct, bufferOutSize, ref BytesReturned, IntPtr.Zero);
+                        deviceIoControlResult = Kernel32.DeviceIoControl(vcFileHandle, ioControlCode, pInStruct, bufferInSize, pOutStruct, bufferOutSize, ref BytesReturned, IntPtr.Zero);
                         if (!deviceIoControlResult)
                         {
                             throw new Exception("Query VC Priority failed: " + Marshal.GetLastWin32Error());
