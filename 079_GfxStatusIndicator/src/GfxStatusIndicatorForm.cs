@@ -84,8 +84,8 @@ namespace GfxStatusIndicator
         {
             // The WMI values are read again each time the menu opens, so the items show the
             // current state rather than a cached one.
-            WMIQuery param = new WMIQuery();
-            param.ReadWmi();
+            WMIQuery wmiQuery = new WMIQuery();
+            wmiQuery.ReadWmi();
             graphicsModeToolStripMenuItem.Text = graphicsMode;
             graphicsModeToolStripMenuItem.Enabled = false;
             vIdeoCodecToolStripMenuItem.Text = Resources.Video_Codec + ": " + videoCodecType;

@@ -36,16 +36,16 @@ namespace GfxStatusIndicator
                     return;
                 }
                 EnableDisconnectEvent();
-                IntPtr preFlag = IntPtr.Zero;
-                NotifyArea nf = new NotifyArea();
-                preFlag = nf.GetNotifyAreaTrayHandle();
+                IntPtr trayHandle = IntPtr.Zero;
+                NotifyArea notifyArea = new NotifyArea();
+                trayHandle = notifyArea.GetNotifyAreaTrayHandle();
                 // The tray may not exist yet early in logon, so this polls every 2 seconds until
                 // the notification area handle appears.
-                while (preFlag == IntPtr.Zero)
+                while (trayHandle == IntPtr.Zero)
                 {
                     GfxStatusIndicatorTracer.Cdf.TraceMsg("Sleeping for 5seconds. Waiting for notification area handle");
                     Thread.Sleep(2000);
-                    preFlag = nf.GetNotifyAreaTrayHandle();
+                    trayHandle = notifyArea.GetNotifyAreaTrayHandle();
                 }
                 string preferredLanguage = GetUserPreferredLanguage();
                 if (preferredLanguage == null)
@@ -101,11 +101,11 @@ namespace GfxStatusIndicator
             // Get user Preferred system language setting
             string usersid = sessionparameterAccessor.UserSid.ToString();
             string key = usersid + @"\Control Panel\International\";
-            RegistryKey HKEY_USERS = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Default);
+            RegistryKey usersHive = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Default);
             try
             {
-                RegistryKey userPrefergedLanguage = HKEY_USERS.OpenSubKey(key);
-                preflanguage = (string)userPrefergedLanguage.GetValue("LocaleName");
+                RegistryKey internationalKey = usersHive.OpenSubKey(key);
+                preflanguage = (string)internationalKey.GetValue("LocaleName");
             }
             catch (Exception e1)
             {

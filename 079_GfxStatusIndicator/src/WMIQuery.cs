@@ -18,7 +18,7 @@ namespace GfxStatusIndicator
         {
             string sQuery = string.Format("SELECT * FROM Obrotro_VirtualChannel_Thinwire_enum where sessionid={0}",
                 Program.sessionID);
-            ManagementObjectSearcher vMs = new ManagementObjectSearcher("root\\obrotro\\hdx", sQuery,
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\obrotro\\hdx", sQuery,
                 new EnumerationOptions(null, TimeSpan.MaxValue, 1, true, false, true, true, false, true, true));
             List<string> tempStore = new List<string>();
             String lossySwitch = null;
@@ -31,7 +31,7 @@ namespace GfxStatusIndicator
             GfxStatusIndicatorForm.visualQuality = null;
             try
             {
-                foreach (ManagementObject oReturn in vMs.Get())
+                foreach (ManagementObject oReturn in searcher.Get())
                 {
                         // ToString on a missing property throws, and the catch below then shows
                         // every field as Unknown.
