@@ -42,7 +42,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
                 WebBrowserRedirection = multimediaPolicy.WebBrowserRedirection;
                 MSTeamsRedirection = multimediaPolicy.MSTeamsRedirection;
                 // Check seperate reg for legacy RTMU policy value
-                EnableWebrtc = LoadWebrtRegConfigc();
+                EnableWebrtc = LoadWebrtcRegConfig();
             }
             #endregion
             #region Private members
@@ -50,7 +50,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             /// Check whether legacy RTMU feature is enabled via local registry
             /// </summary>
             /// <returns>true if the feature is enabled</returns>
-            private bool LoadWebrtRegConfigc()
+            private bool LoadWebrtcRegConfig()
             {
                 bool isWebrtcEnabled = false;
                 string keyPath = @"Software\Obrotro\HDXMediaStream\";
