@@ -62,7 +62,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             {
                 // Count() forces the lazy query to run, so every shortcut file is opened once for
                 // this trace and again each time the result is enumerated later.
-                BrokerAgentShortcutEnumeratorLog.TraceMsg("ShortcutEnumerator.ExecuteInternal found {0} shortcuts ", (int)appLinks.Count());
+                BrokerAgentShortcutEnumeratorLog.TraceMsg("ShortcutEnumerator.ExecuteInternal found {0} shortcuts ", appLinks.Count());
             }
 
             // queried for UWA

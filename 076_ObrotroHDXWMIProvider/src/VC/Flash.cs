@@ -115,11 +115,11 @@ namespace Obrotro.HDX.WMI.Provider.VC
                 NumSubChannels = (sessions != null) ? sessions.GetNumSubChannels(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : 0;
                 // If an entry is found, this equals _VCFound, because the lookup key already
                 // includes the version. Otherwise it is 0.
-                HDXFlashVersion = (sessions != null) ? (uint)sessions.GetHDXFlashVersion(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (uint)0;
-                ScriptingCallsBrowserToFlashPlayer = (sessions != null) ? (uint)sessions.GetScriptingCallsBrowserToFlashPlayer(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (uint)0;
-                ScriptingCallsFlashPlayerToBrowser = (sessions != null) ? (uint)sessions.GetScriptingCallsFlashPlayerToBrowser(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (uint)0;
-                SscfFetches = (sessions != null) ? (uint)sessions.GetSscfFetches(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (uint)0;
-                SscfBytes = (sessions != null) ? (ulong)sessions.GetSscfBytes(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (ulong)0;
+                HDXFlashVersion = (sessions != null) ? sessions.GetHDXFlashVersion(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (uint)0;
+                ScriptingCallsBrowserToFlashPlayer = (sessions != null) ? sessions.GetScriptingCallsBrowserToFlashPlayer(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (uint)0;
+                ScriptingCallsFlashPlayerToBrowser = (sessions != null) ? sessions.GetScriptingCallsFlashPlayerToBrowser(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (uint)0;
+                SscfFetches = (sessions != null) ? sessions.GetSscfFetches(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (uint)0;
+                SscfBytes = (sessions != null) ? sessions.GetSscfBytes(sessionIdentifier.ID.GetValueOrDefault(), this._VCFound) : (ulong)0;
                 // The client version and blacklist are looked up by session only, without the
                 // channel, so they may come from an entry of another HDX Flash version.
                 ClientFlashVersion = (sessions != null) ? sessions.GetClientFlashVersion(sessionIdentifier.ID.GetValueOrDefault()) : null;

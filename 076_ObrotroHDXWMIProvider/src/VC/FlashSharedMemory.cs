@@ -89,7 +89,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
                 Kernel32.FileMapAccess.FileMapRead,
                 0,
                 0,
-                (uint)dwBytesToMap);
+                dwBytesToMap);
         }
 
         public void Detach()

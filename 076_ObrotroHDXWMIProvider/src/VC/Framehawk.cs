@@ -83,7 +83,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             try
             {
                 // A session with no ID is treated as session 0.
-                Init("Framehawk", "CTXLFP", sessionId: (uint)(sessionIdentifier.ID ?? 0));
+                Init("Framehawk", "CTXLFP", sessionId: sessionIdentifier.ID ?? 0);
             }
             catch (Exception ex)
             {
@@ -97,7 +97,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             {
                 try
                 {
-                    Component.Load((uint)(sessionIdentifier.ID ?? 0), vcName: "CTXLFP");
+                    Component.Load(sessionIdentifier.ID ?? 0, vcName: "CTXLFP");
                 }
                 catch (Exception ex)
                 {

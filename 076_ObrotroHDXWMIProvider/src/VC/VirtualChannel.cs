@@ -338,7 +338,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
                         }
 
                         // Calculate the size of the structure
-                        Int32 structSize = (Int32)Marshal.SizeOf(vcPriorityStruct);
+                        Int32 structSize = Marshal.SizeOf(vcPriorityStruct);
                         // setup the buffer sizes
                         UInt32 bufferInSize = (UInt32)structSize;
                         UInt32 bufferOutSize = (UInt32)structSize;
