@@ -57,7 +57,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             /// SizeConst must stay at 64 to match the writer's layout; the monitor loop in GetData
             /// relies on the same bound.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = FixedMaxMonitors)]
             public GfxMonitor[] Monitor;
 
         }
@@ -419,7 +419,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
                 dataItem.Capabilities.LossTolerantContext = sessionProps.Capabilities.LossTolerantContext;
 
                 // Process session-specific monitor data...
-                for (uint i = 0; i < sessionProps.NumMonitors && i < 64; i++)
+                for (uint i = 0; i < sessionProps.NumMonitors && i < FixedMaxMonitors; i++)
                 {
                     // The loop index is passed as the monitor number, so monitor entries are
                     // numbered by their position in the array, starting at 0.
