@@ -73,7 +73,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
 
                 // dedupe from display names ...
                 List<StartMenuShortcut> distinctApps = apps.ToList();
-                Dictionary<string, int> keyValuePairs = new Dictionary<string, int>();
+                Dictionary<string, int> seenDisplayNames = new Dictionary<string, int>();
                 // Walking forwards keeps the earlier item when display names repeat, and with
                 // start-menu shortcuts placed before cached packages a shortcut wins over a
                 // package of the same name. The index steps back after a removal so the next
@@ -83,13 +83,13 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                     // The comparison is ordinal and case sensitive, so names that differ only in
                     // case are both kept. A null display name would throw here, because a
                     // dictionary key cannot be null.
-                    if(keyValuePairs.ContainsKey(distinctApps[i].DisplayName))
+                    if(seenDisplayNames.ContainsKey(distinctApps[i].DisplayName))
                     {
                         distinctApps.RemoveAt(i--);
                     }
                     else
                     {
-                        keyValuePairs.Add(distinctApps[i].DisplayName, 1);
+                        seenDisplayNames.Add(distinctApps[i].DisplayName, 1);
                     }
                 }
 
@@ -169,10 +169,10 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                 return null;
             }
 
-            Shortcut s;
+            Shortcut shortcut;
             try
             {
-                s = new Shortcut(shortcutFile.FullName);
+                shortcut = new Shortcut(shortcutFile.FullName);
             }
             catch (Exception exception)
             {
@@ -185,7 +185,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
 
             // Only shortcuts whose target exists and ends in .exe are kept. A null target, an
             // empty target or a target that has gone missing is dropped here.
-            if (!IsExecutable(s.TargetPath))
+            if (!IsExecutable(shortcut.TargetPath))
             {
                 if (BrokerAgentShortcutEnumeratorLog.IsEnabled)
                 {
@@ -197,12 +197,12 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             var discoveredShortcut = new StartMenuShortcut
             {
                 // the resolve or GetTarget methods return a null in there error case
-                CommandLineArguments = s.Arguments ?? String.Empty,
-                CommandLineExecutable = s.TargetPath ?? String.Empty,
-                Description = s.Description ?? String.Empty,
+                CommandLineArguments = shortcut.Arguments ?? String.Empty,
+                CommandLineExecutable = shortcut.TargetPath ?? String.Empty,
+                Description = shortcut.Description ?? String.Empty,
                 DisplayName = GetName(shortcutFile),
                 ShortcutPath = shortcutFile.FullName,
-                WorkingDirectory = s.WorkingDirectory ?? String.Empty
+                WorkingDirectory = shortcut.WorkingDirectory ?? String.Empty
             };
 
             if (BrokerAgentShortcutEnumeratorLog.IsEnabled)
@@ -333,13 +333,13 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             return shortcutFile.DirectoryName != null && shortcutFile.DirectoryName.StartsWith(StartupPath, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static string ReadReceiverRegistryDetails(RegistryHive regisrtyRoot, string registryPath, string regKey)
+        private static string ReadReceiverRegistryDetails(RegistryHive registryRoot, string registryPath, string regKey)
         {
             try
             {
                 // Only the 32-bit registry view is read. The base key is never disposed; only the
                 // subkey is.
-                using (RegistryKey rk = RegistryKey.OpenBaseKey(regisrtyRoot, RegistryView.Registry32).OpenSubKey(registryPath))
+                using (RegistryKey rk = RegistryKey.OpenBaseKey(registryRoot, RegistryView.Registry32).OpenSubKey(registryPath))
                 {
                     if (rk != null)
                     {
@@ -460,7 +460,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
         /// Invokes CacheService to refresh icons on per user basis
         /// </summary>
         /// <returns>true if successfully refreshes icons list and caches it per user</returns>
-        private static bool RefreshUWAAppIconCash()
+        private static bool RefreshUWAAppIconCache()
         {
             try
             {
@@ -494,11 +494,11 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             int countDiscovered = 0;
             // The return value is ignored, so packages are still read from the existing cache when
             // the refresh fails.
-            RefreshUWAAppIconCash(); // provide the brokerage with current icons
+            RefreshUWAAppIconCache(); // provide the brokerage with current icons
 
             // get folder of UWAcache service
-            string systemDrivePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Obrotro");
-            string uwaPath = Path.Combine(systemDrivePath, "UWACacheService", "Cache");
+            string productFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Obrotro");
+            string uwaPath = Path.Combine(productFolderPath, "UWACacheService", "Cache");
 
             if(Directory.Exists(uwaPath))
             {
@@ -592,8 +592,8 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             if(Shortcut.IsUWAShortcut(shortcutPath))         // could this a UWA shortcut
             {
                 // get folder of UWAcache service
-                string systemDrivePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Obrotro");
-                string uwaPath = Path.Combine(systemDrivePath, "UWACacheService", "Cache");
+                string productFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Obrotro");
+                string uwaPath = Path.Combine(productFolderPath, "UWACacheService", "Cache");
 
                 if (Directory.Exists(uwaPath))
                 {
