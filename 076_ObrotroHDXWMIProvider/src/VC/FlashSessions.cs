@@ -62,13 +62,12 @@ namespace Obrotro.HDX.WMI.Provider.VC
                         foreach (FlashSharedMemory.CTXFLASH_SESSION_PROPERTIES sp in sessionProps)
                         {
                             //only record in used Flash session
-                            FlashSharedMemory.CTXFLASH_SESSION_PROPERTIES m_sp = sp;
                             // Slots that are not marked in use are skipped, so freed sessions are
                             // never reported.
-                            if (m_sp.bInUse == 1)
+                            if (sp.bInUse == 1)
                             {
                                 FlashSessionInfo _session = null;
-                                key _key = new key(m_sp.SessionId, m_sp.hdxFlashVersion);
+                                key _key = new key(sp.SessionId, sp.hdxFlashVersion);
 
                                 // When shared memory holds two in-use slots with the same session
                                 // and version, the first one wins and later ones are ignored.
@@ -76,21 +75,21 @@ namespace Obrotro.HDX.WMI.Provider.VC
                                 {
                                     _session = new FlashSessionInfo()
                                     {
-                                        SessionID = m_sp.SessionId,
-                                        NumSubChannels = m_sp.numSubChannels,
-                                        HDXFlashVersion = m_sp.hdxFlashVersion,
+                                        SessionID = sp.SessionId,
+                                        NumSubChannels = sp.numSubChannels,
+                                        HDXFlashVersion = sp.hdxFlashVersion,
 
-                                        ScriptingCallsBrowserToFlashPlayer = m_sp.scriptingCallsBrowserToFlashPlayer,
-                                        ScriptingCallsFlashPlayerToBrowser = m_sp.scriptingCallsFlashPlayerToBrowser,
+                                        ScriptingCallsBrowserToFlashPlayer = sp.scriptingCallsBrowserToFlashPlayer,
+                                        ScriptingCallsFlashPlayerToBrowser = sp.scriptingCallsFlashPlayerToBrowser,
 
-                                        SscfFetches = m_sp.sscfFetches,
-                                        SscfBytes = m_sp.sscfBytes,
+                                        SscfFetches = sp.sscfFetches,
+                                        SscfBytes = sp.sscfBytes,
 
                                         ClientFlashVersion = new Version(
-                                                                            (int)m_sp.clientFlashPlayerVersion.major,
-                                                                            (int)m_sp.clientFlashPlayerVersion.minor,
-                                                                            (int)m_sp.clientFlashPlayerVersion.build, 
-                                                                            (int)m_sp.clientFlashPlayerVersion.revision).ToString()
+                                                                            (int)sp.clientFlashPlayerVersion.major,
+                                                                            (int)sp.clientFlashPlayerVersion.minor,
+                                                                            (int)sp.clientFlashPlayerVersion.build, 
+                                                                            (int)sp.clientFlashPlayerVersion.revision).ToString()
 
 
                                     };
@@ -98,11 +97,11 @@ namespace Obrotro.HDX.WMI.Provider.VC
                                     // The dynamic blacklist needs the user's SID, so it is read
                                     // only when the session is known to the session list.
                                     // Otherwise DynamicBlackList stays null.
-                                    Session s = Sessions.Instance.GetSession(m_sp.SessionId);
+                                    Session s = Sessions.Instance.GetSession(sp.SessionId);
                                     if (s != null)
                                     {
                                         FlashRegistry registry = new FlashRegistry();
-                                        List<string> URLList = registry.GetData(m_sp.SessionId, s.UserSID);
+                                        List<string> URLList = registry.GetData(sp.SessionId, s.UserSID);
                                         if (URLList != null)
                                         {
                                             _session.DynamicBlackList = URLList.ToArray();
