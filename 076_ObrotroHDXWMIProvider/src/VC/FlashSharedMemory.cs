@@ -134,18 +134,18 @@ namespace Obrotro.HDX.WMI.Provider.VC
             {
                 // Records start right after the header. Example: record i is at base + 12 + 48 *
                 // i.
-                long pTempBuffer = ((IntPtr)pBuffer).ToInt64() + Marshal.SizeOf(_pvData);
+                long recordAddress = pBuffer.ToInt64() + Marshal.SizeOf(_pvData);
                 for (int i = 0; i < _pvData.nEntries; i++)
                 {
-                    CTXFLASH_SESSION_PROPERTIES m;
-                    m = new CTXFLASH_SESSION_PROPERTIES();
-                    m = (CTXFLASH_SESSION_PROPERTIES)Marshal.PtrToStructure(new IntPtr(pTempBuffer), m.GetType());
-                    pTempBuffer += Marshal.SizeOf(m);
-                    _lSessionProperties.Add(m);
+                    CTXFLASH_SESSION_PROPERTIES sessionProperties;
+                    sessionProperties = new CTXFLASH_SESSION_PROPERTIES();
+                    sessionProperties = (CTXFLASH_SESSION_PROPERTIES)Marshal.PtrToStructure(new IntPtr(recordAddress), sessionProperties.GetType());
+                    recordAddress += Marshal.SizeOf(sessionProperties);
+                    _lSessionProperties.Add(sessionProperties);
 
                     // The active index is the first slot that is in use and has a nonzero version.
                     // Later matches do not replace it.
-                    if ((m.bInUse == 1) && (m.hdxFlashVersion > 0) && (_activeSessionIndex < 0))
+                    if ((sessionProperties.bInUse == 1) && (sessionProperties.hdxFlashVersion > 0) && (_activeSessionIndex < 0))
                     {
                         _activeSessionIndex = i;
                     }
