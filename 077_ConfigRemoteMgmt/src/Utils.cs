@@ -412,8 +412,8 @@ namespace ConfigRemoteMgmt
                 NewGroup.Properties["description"].Add(groupDescription);
                 NewGroup.CommitChanges();
 
-                const string wsmanGroup = "Performance Monitor Users";
-                DirectoryEntry perMonUsersGroup = localMachine.Children.Find(wsmanGroup, "group");
+                const string perfMonUsersGroupName = "Performance Monitor Users";
+                DirectoryEntry perMonUsersGroup = localMachine.Children.Find(perfMonUsersGroupName, "group");
                 if (perMonUsersGroup != null)
                 {
                     perMonUsersGroup.Invoke("Add", new object[] { NewGroup.Path.ToString() });
