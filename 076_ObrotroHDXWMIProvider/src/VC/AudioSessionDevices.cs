@@ -492,15 +492,15 @@ namespace Obrotro.HDX.WMI.Provider.VC
             // The block starts with a header giving the entry count, followed directly by that
             // many session records packed back to back.
             m_pvData = (CTXAUDIO_PERFDATA_HEADER)Marshal.PtrToStructure(pBuffer, m_pvData.GetType());
-            IntPtr temp = IntPtr.Add(pBuffer, Marshal.SizeOf(m_pvData));
+            IntPtr recordAddress = IntPtr.Add(pBuffer, Marshal.SizeOf(m_pvData));
 
             for (int j = 0; j < m_pvData.nEntries; j++)
             {
                 CTXAUDIO_SESSION_PROPERTIES data = new CTXAUDIO_SESSION_PROPERTIES();
-                data = (CTXAUDIO_SESSION_PROPERTIES)Marshal.PtrToStructure(temp, data.GetType());
+                data = (CTXAUDIO_SESSION_PROPERTIES)Marshal.PtrToStructure(recordAddress, data.GetType());
                 // Advances by the managed size of the record, which must match the native layout
                 // exactly or every later record is misread.
-                temp = IntPtr.Add(temp, Marshal.SizeOf(data));
+                recordAddress = IntPtr.Add(recordAddress, Marshal.SizeOf(data));
 
                 AudioSessionInfo session = new AudioSessionInfo();
                 // In-use entries in an xd session take the current session's ID rather than the ID

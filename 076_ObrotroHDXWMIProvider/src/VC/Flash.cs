@@ -429,37 +429,37 @@ namespace Obrotro.HDX.WMI.Provider.VC
             /// </summary>
             public void Load(uint sessionID)
             {
-                Obrotro.GroupPolicy.GpfxObjects.MultiMediaAccessors rkVc = new GroupPolicy.GpfxObjects.MultiMediaAccessors((int)sessionID);
+                Obrotro.GroupPolicy.GpfxObjects.MultiMediaAccessors multimediaPolicy = new GroupPolicy.GpfxObjects.MultiMediaAccessors((int)sessionID);
 
 
-                LatencyThreshold = rkVc.HDXFlashLatencyThreshold;
-                Enabled = rkVc.HDXFlashEnable;
-                EnableLogging = rkVc.HDXFlashEnableLogging;
+                LatencyThreshold = multimediaPolicy.HDXFlashLatencyThreshold;
+                Enabled = multimediaPolicy.HDXFlashEnable;
+                EnableLogging = multimediaPolicy.HDXFlashEnableLogging;
                 _serverSideContentFetchingURLs.Clear();
 
-                foreach (string url in rkVc.HDXFlashServerSideContentFetchingWhitelist)
+                foreach (string url in multimediaPolicy.HDXFlashServerSideContentFetchingWhitelist)
                 {
                     _serverSideContentFetchingURLs.Add(url);
                 }
 
-                IntelligentFallback = rkVc.HDXFlashIntelligentFallback;
+                IntelligentFallback = multimediaPolicy.HDXFlashIntelligentFallback;
 
                 _UrlColorList.Clear();
 
-                foreach (string url in rkVc.HDXFlashUrlColorList)
+                foreach (string url in multimediaPolicy.HDXFlashUrlColorList)
                 {
                     _UrlColorList.Add(url);
                 }
 
                 _UrlCompatibilityList.Clear();
 
-                foreach (string url in rkVc.HDXFlashUrlCompatibilityList)
+                foreach (string url in multimediaPolicy.HDXFlashUrlCompatibilityList)
                 {
                     _UrlCompatibilityList.Add(url);
                 }
 
                 // Stores the policy value's ToString text, not the value itself.
-                DefaultBehavior = rkVc.HDXFlashDefaultBehavior.ToString();
+                DefaultBehavior = multimediaPolicy.HDXFlashDefaultBehavior.ToString();
             }
         }
     }

@@ -220,16 +220,16 @@ namespace Obrotro.HDX.WMI.Provider.VC
             /// </summary>
             public void Load(uint sessionID)
             {
-                Obrotro.GroupPolicy.GpfxObjects.VirtualChannelAccessors rkVc =
+                Obrotro.GroupPolicy.GpfxObjects.VirtualChannelAccessors virtualChannelPolicy =
                     new GroupPolicy.GpfxObjects.VirtualChannelAccessors((int)sessionID);
 
-                LimitBw = rkVc.LimitRAVEBw;
-                LimitBwPercent = rkVc.LimitRAVEBwPercent;
+                LimitBw = virtualChannelPolicy.LimitRAVEBw;
+                LimitBwPercent = virtualChannelPolicy.LimitRAVEBwPercent;
 
-                Obrotro.GroupPolicy.GpfxObjects.MultiMediaAccessors rkMM =
+                Obrotro.GroupPolicy.GpfxObjects.MultiMediaAccessors multimediaPolicy =
                     new Obrotro.GroupPolicy.GpfxObjects.MultiMediaAccessors((int)sessionID);
-                EnableRAVE = rkMM.EnableRAVE;
-                RAVEBufferSize = rkMM.RAVEBufferSize;
+                EnableRAVE = multimediaPolicy.EnableRAVE;
+                RAVEBufferSize = multimediaPolicy.RAVEBufferSize;
             }
         }
 
