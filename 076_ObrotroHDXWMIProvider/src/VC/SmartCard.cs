@@ -60,9 +60,8 @@ namespace Obrotro.HDX.WMI.Provider.VC
     {
       get
       {
-        VirtualChannelActivity? s = VirtualChannelActivity.Unknown;
         if (_sessionInfo == null)
-          return s;
+          return VirtualChannelActivity.Unknown;
         if (_sessionInfo.Readers == null || _sessionInfo.Readers.Length == 0)
           return VirtualChannelActivity.Inactive;
         return VirtualChannelActivity.Active;
