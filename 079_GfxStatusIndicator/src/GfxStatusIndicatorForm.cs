@@ -118,7 +118,7 @@ namespace GfxStatusIndicator
             //Listen to the hotkey press from the keyboard
             HotKeyManager.HotKeyPressed += new EventHandler<HotKeyEventArgs>(HotKeyManagerHotKeyPressed);
             
-            pHotKey.RegistryPathListner(HOTKEY_PATH, hklmHotkey, pHotKey. RegHandleEvent);
+            pHotKey.RegistryPathListener(HOTKEY_PATH, hklmHotkey, pHotKey. RegHandleEvent);
 
             // The name carries the session ID, so each session's tool waits on its own stop event.
             string disconnectSessionEventName = "Global\\CTX_PICA_STOP_LLINDICATOR_" + Program.sessionID;
@@ -135,9 +135,9 @@ namespace GfxStatusIndicator
                 GfxStatusIndicatorTracer.Cdf.TraceErr(ex.Message);
             }
             string pathName = $"Software\\Policies\\Obrotro\\{Program.sessionID}\\User\\GraphicsPolicies";
-            pHotKey.RegistryPathListner(pathName, "VisualQuality", CtxGraphicsPolicyEvent);
+            pHotKey.RegistryPathListener(pathName, "VisualQuality", CtxGraphicsPolicyEvent);
 
-            pHotKey.RegistryPathListner(APOLLO_LLINDICATOR_REG_KEY, llIndicatorRegName, LlIndicatorRegEvent);
+            pHotKey.RegistryPathListener(APOLLO_LLINDICATOR_REG_KEY, llIndicatorRegName, LlIndicatorRegEvent);
 
             // Create a separate thread which waits for the session disconnect event and close the tool
             Thread thread = new Thread(Disconnect);

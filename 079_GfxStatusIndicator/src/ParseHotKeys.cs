@@ -36,41 +36,41 @@ namespace GfxStatusIndicator
             // the value changes.
             iHotKeyModifier = 0;
             string key = null;
-            string[] KV = null;
-            KV = regValue.Split(',');
-            foreach (String hkey in KV)
+            string[] pairs = null;
+            pairs = regValue.Split(',');
+            foreach (String pair in pairs)
             {
                
                 // The shortest usable entry is three characters, such as "K=a". Spaces around '='
                 // are not trimmed, so "A = 1" fails the "A" comparison below.
-                if (hkey.Length < 3)
+                if (pair.Length < 3)
                 {
-                    GfxStatusIndicatorTracer.Cdf.TraceErr("Incorrect shortcut key configuration {0}", hkey);
+                    GfxStatusIndicatorTracer.Cdf.TraceErr("Incorrect shortcut key configuration {0}", pair);
                     return null;
                 }
                    
-                string[] Key = hkey.Split('=');
-                // An entry with no '=' and a length of at least 3 leaves Key with one element, so
-                // Key[1] throws here.
-                if (Key[0].ToUpperInvariant() == "A" && Key[1] == "1")
+                string[] parts = pair.Split('=');
+                // An entry with no '=' and a length of at least 3 leaves parts with one element, so
+                // parts[1] throws here.
+                if (parts[0].ToUpperInvariant() == "A" && parts[1] == "1")
                 {
                     iHotKeyModifier |= (uint)KeyModifiers.Alt;
                 }
-                if (Key[0].ToUpperInvariant() == "C" && Key[1] == "1")
+                if (parts[0].ToUpperInvariant() == "C" && parts[1] == "1")
                 {
                     iHotKeyModifier |= (uint)KeyModifiers.Control;
                 }
-                if (Key[0].ToUpperInvariant() == "S" && Key[1] == "1")
+                if (parts[0].ToUpperInvariant() == "S" && parts[1] == "1")
                 {
                     iHotKeyModifier |= (uint)KeyModifiers.Shift;
                 }
-                if (Key[0].ToUpperInvariant() == "W" && Key[1] == "1")
+                if (parts[0].ToUpperInvariant() == "W" && parts[1] == "1")
                 {
                     iHotKeyModifier |= (uint)KeyModifiers.Windows;
                 }
-                if (Key[0].ToUpperInvariant() == "K")
+                if (parts[0].ToUpperInvariant() == "K")
                 {
-                    key = Key[1];
+                    key = parts[1];
                     // A single digit or letter is mapped to its Keys name. For example "5" becomes
                     // "D5" and "a" becomes "A".
                     if (key.Length == 1)
@@ -82,16 +82,16 @@ namespace GfxStatusIndicator
                         }
                         else if (key.All(char.IsLetter))
                         {
-                            key = Key[1].ToUpperInvariant(); // converts to virtual key values. Applies only for Digit and Letters. Refer to Keys enum for virtual key codes 
+                            key = parts[1].ToUpperInvariant(); // converts to virtual key values. Applies only for Digit and Letters. Refer to Keys enum for virtual key codes 
                         }
                         else{ return null; }
                     }
                     else if (key.Length == 4 && (key.Contains("x") || key.Contains("X")))
                     { 
-                        int iVal;
+                        int keyCode;
                         try
                         {
-                            iVal = Convert.ToInt32(key, 16);
+                            keyCode = Convert.ToInt32(key, 16);
                         }
                         catch (FormatException)
                         {
@@ -100,7 +100,7 @@ namespace GfxStatusIndicator
                         }
                         // GetName returns null for a value with no Keys member, which then counts
                         // as an invalid key.
-                        key = Enum.GetName(typeof(Keys), iVal);
+                        key = Enum.GetName(typeof(Keys), keyCode);
                     }
                     else{ return null; }
                 }
@@ -136,7 +136,7 @@ namespace GfxStatusIndicator
         /// Watches one HKLM value through WMI and calls regdelegate on each change. Backslashes and
         /// quotes are escaped because WQL string literals treat them as special.
         /// </summary>
-        public void RegistryPathListner(string regPath, string regValue, RegDelegate regdelegate)
+        public void RegistryPathListener(string regPath, string regValue, RegDelegate regdelegate)
         {
             try
             {
