@@ -231,10 +231,10 @@ namespace Obrotro.HDX.WMI.Provider.VC
             int pos = sessionName.LastIndexOf(" ");
             if (pos > -1)
             {
-                string num = sessionName.Substring(pos + 1).Trim().Trim('(', ')');
+                string idText = sessionName.Substring(pos + 1).Trim().Trim('(', ')');
                 try
                 {
-                    id = uint.Parse(num);
+                    id = uint.Parse(idText);
                 }
                 catch (Exception ex)
                 {
