@@ -70,7 +70,7 @@ namespace Obrotro.Fma.Sdk.EventLog
         const string c_cleanUpEventLogWorkItemKey = "CLEAN UP STALE EVENT GROUP";
 
         /// <summary>
-        /// The sweep itself passes TimeSpan.FromDays(1) directly rather than using this constant.
+        /// Days between two sweeps of stale dynamic groups.
         /// </summary>
         const int c_staleDynamicGroupClearIntervalInDay = 1;
 
@@ -727,7 +727,7 @@ namespace Obrotro.Fma.Sdk.EventLog
             // work item.
             TimedEventLogWorkItem workItem =
                 new TimedEventLogWorkItem(c_cleanUpEventLogWorkItemKey,
-                    now + TimeSpan.FromDays(1), RemoveStaleDynamicGroup);
+                    now + TimeSpan.FromDays(c_staleDynamicGroupClearIntervalInDay), RemoveStaleDynamicGroup);
 
             manager.AddOrUpdateTimedWorkItem(workItem);
 
