@@ -200,7 +200,7 @@ public class TimedEventLogWorkItemManager
             // timeout, so the wait becomes infinite until woken.
             if (timeToSleep.TotalMilliseconds > Int32.MaxValue)
             {
-                msTimeToSleep = -1;
+                msTimeToSleep = Timeout.Infinite;
             }
             else
             {
