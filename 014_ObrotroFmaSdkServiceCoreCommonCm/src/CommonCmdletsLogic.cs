@@ -1011,7 +1011,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             dataStore = this.CheckDataStoreParameter(dataStore);
 
-            script = ((ISqlDataStore)this.dal).GetSchemaUpdateScript(this.constants.ServiceInstanceName, databaseName, targetVersion, dataStore, out needsExclusive, out canUndo);
+            script = this.dal.GetSchemaUpdateScript(this.constants.ServiceInstanceName, databaseName, targetVersion, dataStore, out needsExclusive, out canUndo);
             return ReturnRecord.CreateRecord(ReturnCode.NoError);
         }
 
@@ -1024,7 +1024,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
             try
             {
-                versions = ((ISqlDataStore)this.dal).GetPossibleDBVersions(includeCurrent, includeUpgrades, includeDowngrades, includeUnreachable, dataStore);
+                versions = this.dal.GetPossibleDBVersions(includeCurrent, includeUpgrades, includeDowngrades, includeUnreachable, dataStore);
             }
             catch (DALException x)
             {
@@ -1175,7 +1175,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
                 return ServiceStatus.DalUninitialized;
             }
 
-            return ((ISqlDataStore)this.dal).GetDalStatus(dataStore, out errorData);
+            return this.dal.GetDalStatus(dataStore, out errorData);
         }
 
         private string CheckDataStoreParameter(string dataStore)

@@ -22,42 +22,42 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
         protected T InvokeDalWithErrorHandling<T>(ref ReturnRecord returnRecord, Func<T> operation, T fallback)
         {
-            return ((ISqlOperations)dal).InvokeDalWithErrorHandling(out returnRecord, operation, fallback);
+            return dal.InvokeDalWithErrorHandling(out returnRecord, operation, fallback);
         }
         
         public ReturnRecord CommonGetLogic(string operationName, IDictionary<string, object> arguments, string groupByProperty, Guid[] gettableScopeIds, int skip, int maximumResultCount, bool returnTotalAvailableResultCount, out int totalAvailableResultCount, out object[] records)
         {
-            return ((ICommonGetDal)dal).CommonGetLogic(operationName, arguments, groupByProperty, gettableScopeIds, skip, maximumResultCount, returnTotalAvailableResultCount, out totalAvailableResultCount, out records);
+            return dal.CommonGetLogic(operationName, arguments, groupByProperty, gettableScopeIds, skip, maximumResultCount, returnTotalAvailableResultCount, out totalAvailableResultCount, out records);
         }
 
         public ReturnRecord CommonGetLogic(string operationName, IDictionary<string, object> arguments, string groupByProperty, Guid[] gettableScopeIds, int skip, int maximumResultCount, bool returnTotalAvailableResultCount, object[] extensionData, out int totalAvailableResultCount, out object[] records)
         {
-            return ((ICommonGetDal)dal).CommonGetLogic(operationName, arguments, groupByProperty, gettableScopeIds, skip, maximumResultCount, returnTotalAvailableResultCount, extensionData, out totalAvailableResultCount, out records);
+            return dal.CommonGetLogic(operationName, arguments, groupByProperty, gettableScopeIds, skip, maximumResultCount, returnTotalAvailableResultCount, extensionData, out totalAvailableResultCount, out records);
         }
 
         #region ISqlSession Members
 
         public bool IsActive
         {
-            get { return ((ISqlSession)dal).IsActive; }
+            get { return dal.IsActive; }
         }
 
         public event EventHandler<EventArgs> DalStarted
         {
-            add { ((ISqlSession)dal).DalStarted += value; }
-            remove { ((ISqlSession)dal).DalStarted -= value; }
+            add { dal.DalStarted += value; }
+            remove { dal.DalStarted -= value; }
         }
 
         public event EventHandler<DalStoppedEventArgs> DalStopped
         {
-            add { ((ISqlSession)dal).DalStopped += value; }
-            remove { ((ISqlSession)dal).DalStopped -= value; }
+            add { dal.DalStopped += value; }
+            remove { dal.DalStopped -= value; }
         }
 
         public event EventHandler<EventArgs> DalHeartbeat
         {
-            add { ((ISqlSession)dal).DalHeartbeat += value; }
-            remove { ((ISqlSession)dal).DalHeartbeat -= value; }
+            add { dal.DalHeartbeat += value; }
+            remove { dal.DalHeartbeat -= value; }
         }
 
         #endregion
@@ -66,22 +66,22 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
         public Sdk.Utilities.Service.ServiceStatus GetDalStatus(string dataStore, out Dictionary<string, string> errorData)
         {
-            return ((ISqlDataStore)dal).GetDalStatus(dataStore, out errorData);
+            return dal.GetDalStatus(dataStore, out errorData);
         }
 
         public Sdk.Utilities.Service.ServiceStatus TestDalConnection(string connectionString, string dataStore, bool returnExtraDatabaseData, out Dictionary<string, string> extraData)
         {
-            return ((ISqlDataStore)dal).TestDalConnection(connectionString, dataStore, returnExtraDatabaseData, out extraData);
+            return dal.TestDalConnection(connectionString, dataStore, returnExtraDatabaseData, out extraData);
         }
 
         public Version[] GetPossibleDBVersions(bool includeCurrent, bool includeUpgrades, bool includeDowngrades, bool includeUnreachable, string dataStore)
         {
-            return ((ISqlDataStore)dal).GetPossibleDBVersions(includeCurrent, includeUpgrades, includeDowngrades, includeUnreachable, dataStore);
+            return dal.GetPossibleDBVersions(includeCurrent, includeUpgrades, includeDowngrades, includeUnreachable, dataStore);
         }
 
         public string GetSchemaUpdateScript(string serviceInstanceName, string databaseName, Version targetVersion, string dataStore, out bool needsExclusive, out bool canUndo)
         {
-            return ((ISqlDataStore)dal).GetSchemaUpdateScript(serviceInstanceName, databaseName, targetVersion, dataStore, out needsExclusive, out canUndo);
+            return dal.GetSchemaUpdateScript(serviceInstanceName, databaseName, targetVersion, dataStore, out needsExclusive, out canUndo);
         }
 
         #endregion
@@ -90,13 +90,13 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
         public event EventHandler<EventArgs> ServiceGroupMembershipReset
         {
-            add { ((IRegistrationDal)dal).ServiceGroupMembershipReset += value; }
-            remove { ((IRegistrationDal)dal).ServiceGroupMembershipReset -= value; }
+            add { dal.ServiceGroupMembershipReset += value; }
+            remove { dal.ServiceGroupMembershipReset -= value; }
         }
 
         public void OnServiceGroupMembershipReset()
         {
-            ((IRegistrationDal)dal).OnServiceGroupMembershipReset();
+            dal.OnServiceGroupMembershipReset();
         }
 
         #endregion
@@ -108,8 +108,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             ServiceConfigurationData oldDataValue = null;
             ServiceConfigurationData newDataValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).SetServiceConfigurationData(name, value, out oldDataValue, out newDataValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.SetServiceConfigurationData(name, value, out oldDataValue, out newDataValue),
                 default(SqlReturnCode));
             oldData = oldDataValue;
             newData = newDataValue;
@@ -120,8 +120,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode RemoveServiceConfigurationData(out ReturnRecord returnRecord, string name, out ServiceConfigurationData oldData)
         {
             ServiceConfigurationData oldDataValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).RemoveServiceConfigurationData(name, out oldDataValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.RemoveServiceConfigurationData(name, out oldDataValue),
                 default(SqlReturnCode));
             oldData = oldDataValue;
             return result;
@@ -131,8 +131,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode DataStoreGetConfiguration(out ReturnRecord returnRecord, string dataStore, out string connectionString)
         {
             string connectionStringValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).DataStoreGetConfiguration(dataStore, out connectionStringValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.DataStoreGetConfiguration(dataStore, out connectionStringValue),
                 default(SqlReturnCode));
             connectionString = connectionStringValue;
             return result;
@@ -141,8 +141,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         [GeneratedCode("GenerateDalWrapper", "7.24.10000.0")]
         public virtual SqlReturnCode DataStoreSetConfiguration(out ReturnRecord returnRecord, string dataStore, string connectionString)
         {
-            return ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).DataStoreSetConfiguration(dataStore, connectionString),
+            return dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.DataStoreSetConfiguration(dataStore, connectionString),
                 default(SqlReturnCode));
         }
 
@@ -151,8 +151,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             Metadata oldMetadataValue = null;
             Metadata newMetadataValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ServiceSetMetadata(objectId, objectName, name, value, allowUpdate, out oldMetadataValue, out newMetadataValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.ServiceSetMetadata(objectId, objectName, name, value, allowUpdate, out oldMetadataValue, out newMetadataValue),
                 default(SqlReturnCode));
             oldMetadata = oldMetadataValue;
             newMetadata = newMetadataValue;
@@ -163,8 +163,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode ServiceRemoveMetadata(out ReturnRecord returnRecord, Guid objectId, string objectName, string name, out Metadata oldMetadata)
         {
             Metadata oldMetadataValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ServiceRemoveMetadata(objectId, objectName, name, out oldMetadataValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.ServiceRemoveMetadata(objectId, objectName, name, out oldMetadataValue),
                 default(SqlReturnCode));
             oldMetadata = oldMetadataValue;
             return result;
@@ -174,8 +174,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode ServiceGetMetadata(out ReturnRecord returnRecord, Guid objectId, string objectName, out Metadata[] results)
         {
             Metadata[] resultsValue = new Metadata[0];
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ServiceGetMetadata(objectId, objectName, out resultsValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.ServiceGetMetadata(objectId, objectName, out resultsValue),
                 default(SqlReturnCode));
             results = resultsValue;
             return result;
@@ -184,16 +184,16 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         [GeneratedCode("GenerateDalWrapper", "7.24.10000.0")]
         public virtual void ConfigurationServiceLocationReset(out ReturnRecord returnRecord, IEnumerable<ServiceInstance> serviceInstances)
         {
-            ((ISqlOperations)dal).InvokeDalWithErrorHandlingVoid(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ConfigurationServiceLocationReset(serviceInstances));
+            dal.InvokeDalWithErrorHandlingVoid(out returnRecord,
+                () => dal.ConfigurationServiceLocationReset(serviceInstances));
         }
 
         [GeneratedCode("GenerateDalWrapper", "7.24.10000.0")]
         public virtual SqlReturnCode ConfigurationServiceLocationGetLocations(out ReturnRecord returnRecord, out ServiceInstance[] configServiceInstances)
         {
             ServiceInstance[] configServiceInstancesValue = new ServiceInstance[0];
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ConfigurationServiceLocationGetLocations(out configServiceInstancesValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.ConfigurationServiceLocationGetLocations(out configServiceInstancesValue),
                 default(SqlReturnCode));
             configServiceInstances = configServiceInstancesValue;
             return result;
@@ -204,8 +204,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             string serviceGroupNameValue = null;
             Guid serviceGroupIdentifierValue = default(Guid);
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ServiceGroupDetailsGetDetails(out serviceGroupNameValue, out serviceGroupIdentifierValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.ServiceGroupDetailsGetDetails(out serviceGroupNameValue, out serviceGroupIdentifierValue),
                 default(SqlReturnCode));
             serviceGroupName = serviceGroupNameValue;
             serviceGroupIdentifier = serviceGroupIdentifierValue;
@@ -215,8 +215,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         [GeneratedCode("GenerateDalWrapper", "7.24.10000.0")]
         public virtual SqlReturnCode ServiceGroupDetailsSetConfigServiceGroup(out ReturnRecord returnRecord, Guid configServiceGroupIdentifier)
         {
-            return ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ServiceGroupDetailsSetConfigServiceGroup(configServiceGroupIdentifier),
+            return dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.ServiceGroupDetailsSetConfigServiceGroup(configServiceGroupIdentifier),
                 default(SqlReturnCode));
         }
 
@@ -224,8 +224,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode ServiceGroupDetailsGetConfigServiceGroup(out ReturnRecord returnRecord, out Guid? configServiceGroupIdentifier)
         {
             Guid? configServiceGroupIdentifierValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ServiceGroupDetailsGetConfigServiceGroup(out configServiceGroupIdentifierValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.ServiceGroupDetailsGetConfigServiceGroup(out configServiceGroupIdentifierValue),
                 default(SqlReturnCode));
             configServiceGroupIdentifier = configServiceGroupIdentifierValue;
             return result;
@@ -234,8 +234,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         [GeneratedCode("GenerateDalWrapper", "7.24.10000.0")]
         public virtual SqlReturnCode ServiceGroupDetailsSetCompletedRegistration(out ReturnRecord returnRecord, bool completedRegistration)
         {
-            return ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ServiceGroupDetailsSetCompletedRegistration(completedRegistration),
+            return dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.ServiceGroupDetailsSetCompletedRegistration(completedRegistration),
                 default(SqlReturnCode));
         }
 
@@ -243,8 +243,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode ServiceGroupDetailsGetCompletedRegistration(out ReturnRecord returnRecord, out bool completedRegistration)
         {
             bool completedRegistrationValue = false;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).ServiceGroupDetailsGetCompletedRegistration(out completedRegistrationValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.ServiceGroupDetailsGetCompletedRegistration(out completedRegistrationValue),
                 default(SqlReturnCode));
             completedRegistration = completedRegistrationValue;
             return result;
@@ -255,8 +255,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             string implementationValue = null;
             int notificationValue = 0;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).TaskGetTaskLevelState(taskId, out implementationValue, out notificationValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.TaskGetTaskLevelState(taskId, out implementationValue, out notificationValue),
                 default(SqlReturnCode));
             implementation = implementationValue;
             notification = notificationValue;
@@ -266,8 +266,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         [GeneratedCode("GenerateDalWrapper", "7.24.10000.0")]
         public virtual SqlReturnCode TaskSetNotification(out ReturnRecord returnRecord, Guid taskId, int notification)
         {
-            return ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).TaskSetNotification(taskId, notification),
+            return dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.TaskSetNotification(taskId, notification),
                 default(SqlReturnCode));
         }
 
@@ -276,8 +276,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             Metadata oldMetadataValue = null;
             Metadata newMetadataValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).TaskSetMetadata(objectId, objectName, name, value, allowUpdate, out oldMetadataValue, out newMetadataValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.TaskSetMetadata(objectId, objectName, name, value, allowUpdate, out oldMetadataValue, out newMetadataValue),
                 default(SqlReturnCode));
             oldMetadata = oldMetadataValue;
             newMetadata = newMetadataValue;
@@ -288,8 +288,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode TaskRemoveMetadata(out ReturnRecord returnRecord, Guid objectId, string objectName, string name, out Metadata oldMetadata)
         {
             Metadata oldMetadataValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).TaskRemoveMetadata(objectId, objectName, name, out oldMetadataValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.TaskRemoveMetadata(objectId, objectName, name, out oldMetadataValue),
                 default(SqlReturnCode));
             oldMetadata = oldMetadataValue;
             return result;
@@ -299,8 +299,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode TaskGetMetadata(out ReturnRecord returnRecord, Guid objectId, string objectName, out Metadata[] results)
         {
             Metadata[] resultsValue = new Metadata[0];
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).TaskGetMetadata(objectId, objectName, out resultsValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.TaskGetMetadata(objectId, objectName, out resultsValue),
                 default(SqlReturnCode));
             results = resultsValue;
             return result;
@@ -311,8 +311,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             Metadata oldMetadataValue = null;
             Metadata newMetadataValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).WorkflowSetMetadata(objectId, objectName, name, value, allowUpdate, out oldMetadataValue, out newMetadataValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.WorkflowSetMetadata(objectId, objectName, name, value, allowUpdate, out oldMetadataValue, out newMetadataValue),
                 default(SqlReturnCode));
             oldMetadata = oldMetadataValue;
             newMetadata = newMetadataValue;
@@ -323,8 +323,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode WorkflowRemoveMetadata(out ReturnRecord returnRecord, Guid objectId, string objectName, string name, out Metadata oldMetadata)
         {
             Metadata oldMetadataValue = null;
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).WorkflowRemoveMetadata(objectId, objectName, name, out oldMetadataValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.WorkflowRemoveMetadata(objectId, objectName, name, out oldMetadataValue),
                 default(SqlReturnCode));
             oldMetadata = oldMetadataValue;
             return result;
@@ -334,8 +334,8 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         public virtual SqlReturnCode WorkflowGetMetadata(out ReturnRecord returnRecord, Guid objectId, string objectName, out Metadata[] results)
         {
             Metadata[] resultsValue = new Metadata[0];
-            var result = ((ISqlOperations)dal).InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
-                () => ((ICommonCmdletsDalBase)dal).WorkflowGetMetadata(objectId, objectName, out resultsValue),
+            var result = dal.InvokeDalWithErrorHandling<SqlReturnCode>(out returnRecord,
+                () => dal.WorkflowGetMetadata(objectId, objectName, out resultsValue),
                 default(SqlReturnCode));
             results = resultsValue;
             return result;
