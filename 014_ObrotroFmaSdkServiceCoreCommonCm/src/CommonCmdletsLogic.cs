@@ -63,14 +63,14 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
             // Keys are indexed, e.g. objectIds[0], objectIds[1], and properties[k]; the final
             // ToDictionary throws if a property key makes two keys equal, e.g. "objectName" cannot
             // clash but duplicate generated keys would.
-            Dictionary<string, object> dict1 = objectIds.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"objectIds[{x.Index}]", x => (object)x.Item);
-            Dictionary<string, object> dict2 = properties.ToDictionary(x => "properties[" + x.Key + "]", x => (object)x.Value);
-            var dict3 = new Dictionary<string, object>
+            Dictionary<string, object> objectIdParameters = objectIds.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"objectIds[{x.Index}]", x => (object)x.Item);
+            Dictionary<string, object> propertyParameters = properties.ToDictionary(x => "properties[" + x.Key + "]", x => (object)x.Value);
+            var otherParameters = new Dictionary<string, object>
             {
                 { "objectName", objectName },
                 { "allowUpdate", allowUpdate }
             };
-            var parameters = new[] { dict1, dict2, dict3 }.SelectMany(dict => dict).ToDictionary(pair => pair.Key, pair => pair.Value);
+            var parameters = new[] { objectIdParameters, propertyParameters, otherParameters }.SelectMany(dict => dict).ToDictionary(pair => pair.Key, pair => pair.Value);
 
             var llop = new LowLevelOperationInfo
             {
@@ -151,10 +151,10 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
         public ILowLevelOperationScope StartLoggingRemoveTaskMetadata(Guid[] objectIds, string objectName, Dictionary<string, string> properties, Guid? loggingId)
         {
-            Dictionary<string, object> dict1 = objectIds.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"objectIds[{x.Index}]", x => (object)x.Item);
-            Dictionary<string, object> dict2 = properties.ToDictionary(x => "properties[" + x.Key + "]", x => (object)x.Value);
-            var dict3 = new Dictionary<string, object> {{ "objectName", objectName }};
-            var parameters = new[] { dict1, dict2, dict3 }.SelectMany(dict => dict).ToDictionary(pair => pair.Key, pair => pair.Value);
+            Dictionary<string, object> objectIdParameters = objectIds.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"objectIds[{x.Index}]", x => (object)x.Item);
+            Dictionary<string, object> propertyParameters = properties.ToDictionary(x => "properties[" + x.Key + "]", x => (object)x.Value);
+            var otherParameters = new Dictionary<string, object> {{ "objectName", objectName }};
+            var parameters = new[] { objectIdParameters, propertyParameters, otherParameters }.SelectMany(dict => dict).ToDictionary(pair => pair.Key, pair => pair.Value);
 
             var llop = new LowLevelOperationInfo
             {
@@ -898,12 +898,12 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
                 }
 
                 connection.ConnectionString = connectionString;
-                bool result2 = this.Delegation(nameof(CommonCmdletsLogic) + "." + nameof(SetDBConnection), () =>
+                bool saved = this.Delegation(nameof(CommonCmdletsLogic) + "." + nameof(SetDBConnection), () =>
                 {
                     return connection.Save();
                 });
 
-                if (!result2)
+                if (!saved)
                 {
                     // The old string is put back after a failed save, so the in-memory connection
                     // matches what was stored.
@@ -917,10 +917,10 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
                         Text = () => Logging.Resources.SetOperationDetails("SetDBConnection", "ConnectionString", prevConnectionString, connectionString),
                         PreviousValue = prevConnectionString,
                         NewValue = connectionString,
-                        IsSuccessful= result2,
+                        IsSuccessful= saved,
                     });
                 }
-                return (result = ReturnRecord.CreateRecord(result2 ? ReturnCode.NoError : ReturnCode.DatabaseOperationFailed));
+                return (result = ReturnRecord.CreateRecord(saved ? ReturnCode.NoError : ReturnCode.DatabaseOperationFailed));
             }
             catch (InvalidBearerTokenException x)
             {
@@ -963,13 +963,13 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
                 }
                 else
                 {
-                    var t = this.Delegation(nameof(CommonCmdletsLogic) + "." + nameof(TestDBConnection), () =>
+                    var statusAndData = this.Delegation(nameof(CommonCmdletsLogic) + "." + nameof(TestDBConnection), () =>
                     {
                         var stat = this.dal.TestDalConnection(connectionString, dataStore, returnExtraDatabaseData, out var data);
                         return Tuple.Create(stat, data);
                     });
-                    status = t.Item1;
-                    extraData = t.Item2;
+                    status = statusAndData.Item1;
+                    extraData = statusAndData.Item2;
                     // A working connection with an uninitialised schema gives
                     // DatabaseUninitialized, so callers can offer schema creation.
                     return ReturnRecord.CreateRecord(status == ServiceStatus.ConnectionStringSucceededButSchemaUninitialized ? ReturnCode.DatabaseUninitialized : ReturnCode.NoError);
@@ -1221,14 +1221,14 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
         public ILowLevelOperationScope StartLoggingSetServiceMetadata(Guid[] objectIds, string objectName, Dictionary<string, string> properties, bool allowUpdate, Guid? loggingId)
         {
-            Dictionary<string, object> dict1 = objectIds.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"objectIds[{x.Index}]", x => (object)x.Item);
-            Dictionary<string, object> dict2 = properties.ToDictionary(x => "properties[" + x.Key + "]", x => (object)x.Value);
-            var dict3 = new Dictionary<string, object>
+            Dictionary<string, object> objectIdParameters = objectIds.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"objectIds[{x.Index}]", x => (object)x.Item);
+            Dictionary<string, object> propertyParameters = properties.ToDictionary(x => "properties[" + x.Key + "]", x => (object)x.Value);
+            var otherParameters = new Dictionary<string, object>
             {
                 { "objectName", objectName },
                 { "allowUpdate", allowUpdate }
             };
-            var parameters = new[] { dict1, dict2, dict3 }.SelectMany(dict => dict).ToDictionary(pair => pair.Key, pair => pair.Value);
+            var parameters = new[] { objectIdParameters, propertyParameters, otherParameters }.SelectMany(dict => dict).ToDictionary(pair => pair.Key, pair => pair.Value);
 
             var llop = new LowLevelOperationInfo
             {
@@ -1299,10 +1299,10 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
         public ILowLevelOperationScope StartLoggingRemoveServiceMetadata(Guid[] objectIds, string objectName, Dictionary<string, string> properties, Guid? loggingId)
         {
-            Dictionary<string, object> dict1 = objectIds.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"objectIds[{x.Index}]", x => (object)x.Item);
-            Dictionary<string, object> dict2 = properties.ToDictionary(x => "properties[" + x.Key + "]", x => (object)x.Value);
-            var dict3 = new Dictionary<string, object> {{ "objectName", objectName }};
-            var parameters = new[] { dict1, dict2, dict3 }.SelectMany(dict => dict).ToDictionary(pair => pair.Key, pair => pair.Value);
+            Dictionary<string, object> objectIdParameters = objectIds.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"objectIds[{x.Index}]", x => (object)x.Item);
+            Dictionary<string, object> propertyParameters = properties.ToDictionary(x => "properties[" + x.Key + "]", x => (object)x.Value);
+            var otherParameters = new Dictionary<string, object> {{ "objectName", objectName }};
+            var parameters = new[] { objectIdParameters, propertyParameters, otherParameters }.SelectMany(dict => dict).ToDictionary(pair => pair.Key, pair => pair.Value);
 
             LowLevelOperationInfo llop = new LowLevelOperationInfo
             {
@@ -1386,13 +1386,13 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
         public ILowLevelOperationScope StartLoggingResetServiceGroupMembership(ServiceInstance[] configInterServiceInstance, Guid? loggingId)
         {
-            Dictionary<string, object> dict1 = configInterServiceInstance.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"configInterServiceInstance[{x.Index}]", x => (object)x.Item);
+            Dictionary<string, object> parameters = configInterServiceInstance.Select((x, i) => new { Item = x, Index = i }).ToDictionary(x => $"configInterServiceInstance[{x.Index}]", x => (object)x.Item);
 
             var llop = new LowLevelOperationInfo
             {
                 HighLevelOperationUid = loggingId,
                 Text = () => Logging.Resources.ResetServiceGroupMembership,
-                Parameters = dict1,
+                Parameters = parameters,
                 TargetTypes = new[] { "ServiceInstance" },
             };
             SetLowLevelOperationCallerInfo(llop);
