@@ -587,12 +587,12 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
                     // Add support for pre-Merlin SP1 databases
                     if (!SchemaInfo.Features.Contains(SchemaProvider.MerlinCloudGuid))
                     {
-                        var ret = this.dal.ServiceGetMetadata(out var ret2, service.ServiceHostId, null, out var metadata);
-                        if (ret2 != null)
+                        var sqlResult = this.dal.ServiceGetMetadata(out var retRecord, service.ServiceHostId, null, out var metadata);
+                        if (retRecord != null)
                         {
                             this.log.TraceErr("Getting metadata for service with id {0} failed with error {1}",
-                                              service.ServiceHostId, ret2.ReturnValue);
-                            throw new InvalidOperationException(ret2.ReturnValue);
+                                              service.ServiceHostId, retRecord.ReturnValue);
+                            throw new InvalidOperationException(retRecord.ReturnValue);
                         }
 
                         // ToDictionary throws if two metadata entries share a property name.
@@ -679,13 +679,13 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             using (new MethodLogger(nameof(CommonCmdletsLogic) + "." + nameof(SetServiceConfigurationData)))
             {
-                var ret = this.dal.SetServiceConfigurationData(out var ret2, name, value, out var oldData, out var newData);
+                var sqlResult = this.dal.SetServiceConfigurationData(out var retRecord, name, value, out var oldData, out var newData);
 
-                if (ret2 != null)
+                if (retRecord != null)
                 {
-                    this.log.TraceErr("Setting service configuration data failed with error {0}", ret2.ReturnValue);
+                    this.log.TraceErr("Setting service configuration data failed with error {0}", retRecord.ReturnValue);
                     result = null;
-                    return ret2;
+                    return retRecord;
                 }
 
                 // A result is returned and a change logged only when the data layer reports both
@@ -733,12 +733,12 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         {
             using (new MethodLogger(nameof(CommonCmdletsLogic) + "." + nameof(RemoveServiceConfigurationData)))
             {
-                var ret = this.dal.RemoveServiceConfigurationData(out var ret2, name, out var oldData);
+                var sqlResult = this.dal.RemoveServiceConfigurationData(out var retRecord, name, out var oldData);
 
-                if (ret2 != null)
+                if (retRecord != null)
                 {
-                    this.log.TraceErr("Removing service configuration data failed with error {0}", ret2.ReturnValue);
-                    return ret2;
+                    this.log.TraceErr("Removing service configuration data failed with error {0}", retRecord.ReturnValue);
+                    return retRecord;
                 }
 
                 if (oldData != null)
@@ -1422,7 +1422,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
 
                         // The out record is reused here; the earlier result was already handled
                         // above, so overwriting it is fine.
-                        var ret2 = this.dal.ServiceGroupDetailsSetCompletedRegistration(out ret, true);
+                        var sqlResult = this.dal.ServiceGroupDetailsSetCompletedRegistration(out ret, true);
                         if (ret != null)
                         {
                             this.log.TraceErr("ServiceGroupDetailsSetCompletedRegistration failed with error {0}", ret.ReturnValue);
