@@ -920,21 +920,21 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
             var errorRecords = new List<ErrorRecord>();
             if (pipeline.Error.Count > 0)
             {
-                foreach (var obj in pipeline.Error.ReadToEnd())
+                foreach (var error in pipeline.Error.ReadToEnd())
                 {
-                    var psObject = obj as PSObject;
-                    if (psObject?.BaseObject is ErrorRecord base_)
+                    var psObject = error as PSObject;
+                    if (psObject?.BaseObject is ErrorRecord errorRecord)
                     {
                         Logger.LogError(
                                                string.Format(
                                                    CultureInfo.CurrentCulture,
                                                    "Error encountered in Pipeline invocation: {0} FullyQualifiedErrorId={1} ",
-                                                   base_.ErrorDetails,
-                                                   base_.FullyQualifiedErrorId),
+                                                   errorRecord.ErrorDetails,
+                                                   errorRecord.FullyQualifiedErrorId),
                                                null,
                                                nameof(PrintAnyPipelineErrorsAndThrowFirst));
 
-                        errorRecords.Add(base_);
+                        errorRecords.Add(errorRecord);
                     }
                 }
             }
