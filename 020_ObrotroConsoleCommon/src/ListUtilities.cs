@@ -647,11 +647,11 @@ namespace Obrotro.Console.Common
 			{
 				foreach (var item in items)
 				{
-					object obj;
+					object connectedObject;
 					// Items that were never entered get null as their stored object.
-					_entered.TryGetValue(item, out obj);
+					_entered.TryGetValue(item, out connectedObject);
 					if (_disconnectAction != null)
-						_disconnectAction(item, obj);
+						_disconnectAction(item, connectedObject);
 					_entered.Remove(item);
 				}
 			}
