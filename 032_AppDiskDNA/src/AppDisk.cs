@@ -622,12 +622,12 @@ namespace AppDiskDNA
         /// </summary>
         public static AppDisk Open(String appDiskPath)
         {
-            AppDisk obj = new AppDisk(appDiskPath);
+            AppDisk appDisk = new AppDisk(appDiskPath);
 
-            if (obj.AppDiskMetadataInfo == null || obj.AppDiskMetadataInfo.ProtocolVersion == 0)
+            if (appDisk.AppDiskMetadataInfo == null || appDisk.AppDiskMetadataInfo.ProtocolVersion == 0)
                 return null;
 
-            return obj;
+            return appDisk;
         }
 
         /// <summary>
@@ -636,10 +636,10 @@ namespace AppDiskDNA
         /// </summary>
         public static AppDisk Open(Guid volumeGuid)
         {
-            AppDisk obj = Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro", "AppDisks", "Volumes", volumeGuid.ToString("B"), "MetaData"));
-            if (obj != null)
-                obj.VolumeLayout = true;
-            return obj;
+            AppDisk appDisk = Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro", "AppDisks", "Volumes", volumeGuid.ToString("B"), "MetaData"));
+            if (appDisk != null)
+                appDisk.VolumeLayout = true;
+            return appDisk;
         }
 
         /// <summary>
