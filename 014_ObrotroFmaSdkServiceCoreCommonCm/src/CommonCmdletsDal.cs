@@ -103,8 +103,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         /// <returns>Return record status</returns>
         protected virtual ReturnRecord CommonGetLogicDispatcher(string operationName, IDictionary<string, object> arguments, string groupByProperty, Guid[] gettableScopeIds, int skip, int maximumResultCount, bool returnTotalAvailableResultCount, object[] extensionData, out int totalAvailableResultCount, out object[] records)
         {
-            var returnRecord = CommonGetLogicDefault(operationName, arguments, groupByProperty, gettableScopeIds, skip, maximumResultCount, returnTotalAvailableResultCount, out totalAvailableResultCount, out records);
-            return returnRecord;
+            return CommonGetLogicDefault(operationName, arguments, groupByProperty, gettableScopeIds, skip, maximumResultCount, returnTotalAvailableResultCount, out totalAvailableResultCount, out records);
         }
 
         /// <summary>
