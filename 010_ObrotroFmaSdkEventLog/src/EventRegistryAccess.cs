@@ -59,11 +59,9 @@ namespace Obrotro.Fma.Sdk.EventLog
             // minute to apply.
             Int32 unsuppressQuietDuration = (Int32)baseAccess.ReadValue(MakePath(groupName, "UnsuppressQuietDurationMinutes"), RegistryAccessCacheSetting.OneMinuteCache, defaultRemoveSuppressQuietDurationMinutes);
 
-            TimeBasedSuppressConfig throttle = new TimeBasedSuppressConfig(
+            return new TimeBasedSuppressConfig(
                 suppressThresholdCount, TimeSpan.FromMinutes(thresholdWindowDuration),
                  TimeSpan.FromMinutes(unsuppressQuietDuration));
-
-            return throttle;
         }
     }
 }
