@@ -110,13 +110,11 @@ namespace Obrotro.Console.Common
         {
             try
             {
-                string processedAddress =
+                return
                     new Uri(address.Contains(Uri.SchemeDelimiter)
                                 ? address
                                 : string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", Uri.UriSchemeHttp, Uri.SchemeDelimiter, address))
                         .DnsSafeHost;
-
-                return processedAddress;
             }
             catch (Exception exception)
             {
