@@ -22,7 +22,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore.CommonCmdlets
         private readonly IRegistrySettings registry;
 
         public SiteDataStoreConnection(string serviceName, IDictionary<string, ISchemaDefinition> schemaDefinitions)
-            : this(serviceName, schemaDefinitions, (IRegistrySettings)TypeResolver<IRegistry>.Instance, TypeResolver<IDalWrapper>.Instance)
+            : this(serviceName, schemaDefinitions, TypeResolver<IRegistry>.Instance, TypeResolver<IDalWrapper>.Instance)
         {
         }
 
