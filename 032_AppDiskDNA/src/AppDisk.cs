@@ -271,7 +271,7 @@ namespace AppDiskDNA
                                     // Joins the two 32-bit halves. The low half goes through uint
                                     // so that it does not sign-extend into the high half: high 1
                                     // with low 0x80000000 gives 0x180000000.
-                                    Int64 fileSize = (Int64)(((long)highInt << 32) | (uint)lowInt);
+                                    Int64 fileSize = ((long)highInt << 32) | (uint)lowInt;
 
                                     // The full path is the folder name followed directly by the
                                     // file name, so the folder name is expected to end with its
@@ -309,7 +309,7 @@ namespace AppDiskDNA
                                     if (nameOffset > RegValInfo.RegValData.Buffer.Length)
                                         throw new InvalidDataException();
 
-                                    int nameSize = (int)RegValInfo.RegValData.Buffer.Length - nameOffset;
+                                    int nameSize = RegValInfo.RegValData.Buffer.Length - nameOffset;
 
                                     byte[] valName = new byte[nameSize];
                                     Buffer.BlockCopy(RegValInfo.RegValData.Buffer, nameOffset, valName, 0, nameSize);
@@ -413,7 +413,7 @@ namespace AppDiskDNA
                                     String strFileName = Encoding.Unicode.GetString(FileInfo.FileName).TrimEnd('\0');
                                     UInt32 highInt = FileInfo.Win32FileData.FileSizeHigh;
                                     int lowInt = (int)FileInfo.Win32FileData.FileSizeLow;
-                                    Int64 fileSize = (Int64)(((long)highInt << 32) | (uint)lowInt);
+                                    Int64 fileSize = ((long)highInt << 32) | (uint)lowInt;
 
                                     AppDiskFileInfo item = new AppDiskFileInfo(strFileName, containerName, containerName + strFileName, fileSize, fileState);
                                     AppDiskFiles.Add(item);
@@ -443,7 +443,7 @@ namespace AppDiskDNA
                                     if (nameOffset > RegValInfo.Buffer.Length)
                                         throw new InvalidDataException();
 
-                                    int nameSize = (int)RegValInfo.Buffer.Length - nameOffset;
+                                    int nameSize = RegValInfo.Buffer.Length - nameOffset;
 
                                     byte[] valName = new byte[nameSize];
                                     Buffer.BlockCopy(RegValInfo.Buffer, nameOffset, valName, 0, nameSize);
@@ -659,7 +659,7 @@ namespace AppDiskDNA
         /// </summary>
         public List<AppDiskFileInfo> EnumerateFiles()
         {
-            if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+            if (AppDiskMetadataInfo.ProtocolVersion == 2)
             {
                 SetFSContext(FS_INVENTORY_FILENAME_NEW);
                 EnumerateNodes();
@@ -683,7 +683,7 @@ namespace AppDiskDNA
 
             if ((hives & (int)hiveType.HT_REG_USER) != 0)
             {
-                if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+                if (AppDiskMetadataInfo.ProtocolVersion == 2)
                 {
                     SetRegContext(REG_USERHIVE_FILENAME_NEW);
                     EnumerateNodes();
@@ -699,7 +699,7 @@ namespace AppDiskDNA
 
             if ((hives & (int)hiveType.HT_REG_SECURITY) != 0)
             {
-                if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+                if (AppDiskMetadataInfo.ProtocolVersion == 2)
                 {
                     SetRegContext(REG_SECURITYHIVE_FILENAME_NEW);
                     EnumerateNodes();
@@ -715,7 +715,7 @@ namespace AppDiskDNA
 
             if ((hives & (int)hiveType.HT_REG_SAM) != 0)
             {
-                if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+                if (AppDiskMetadataInfo.ProtocolVersion == 2)
                 {
                     SetRegContext(REG_SAMHIVE_FILENAME_NEW);
                     EnumerateNodes();
@@ -731,7 +731,7 @@ namespace AppDiskDNA
 
             if ((hives & (int)hiveType.HT_REG_SYSTEM) != 0)
             {
-                if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+                if (AppDiskMetadataInfo.ProtocolVersion == 2)
                 {
                     SetRegContext(REG_SYSTEMHIVE_FILENAME_NEW);
                     EnumerateNodes();
@@ -747,7 +747,7 @@ namespace AppDiskDNA
 
             if ((hives & (int)hiveType.HT_REG_SCHEMA) != 0)
             {
-                if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+                if (AppDiskMetadataInfo.ProtocolVersion == 2)
                 {
                     SetRegContext(REG_SCHEMAHIVE_FILENAME_NEW);
                     EnumerateNodes();
@@ -763,7 +763,7 @@ namespace AppDiskDNA
 
             if ((hives & (int)hiveType.HT_REG_COMPONENTS) != 0)
             {
-                if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+                if (AppDiskMetadataInfo.ProtocolVersion == 2)
                 {
                     SetRegContext(REG_COMPONENTSHIVE_FILENAME_NEW);
                     EnumerateNodes();
@@ -779,7 +779,7 @@ namespace AppDiskDNA
 
             if ((hives & (int)hiveType.HT_REG_DEFAULT) != 0)
             {
-                if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+                if (AppDiskMetadataInfo.ProtocolVersion == 2)
                 {
                     SetRegContext(REG_DEFAULTHIVE_FILENAME_NEW);
                     EnumerateNodes();
@@ -795,7 +795,7 @@ namespace AppDiskDNA
 
             if ((hives & (int)hiveType.HT_REG_S19) != 0)
             {
-                if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+                if (AppDiskMetadataInfo.ProtocolVersion == 2)
                 {
                     SetRegContext(REG_S19HIVE_FILENAME_NEW);
                     EnumerateNodes();
@@ -811,7 +811,7 @@ namespace AppDiskDNA
 
             if ((hives & (int)hiveType.HT_REG_S20) != 0)
             {
-                if ((int)AppDiskMetadataInfo.ProtocolVersion == 2)
+                if (AppDiskMetadataInfo.ProtocolVersion == 2)
                 {
                     SetRegContext(REG_S20HIVE_FILENAME_NEW);
                     EnumerateNodes();
