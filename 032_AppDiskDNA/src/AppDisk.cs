@@ -97,7 +97,7 @@ namespace AppDiskDNA
         /// </summary>
         private void SetFSContext(String invPath)
         {
-            AppDiskInvContext.InvType = 0;
+            AppDiskInvContext.InvType = (int)InventoryTypes.INV_FS;
             AppDiskInvContext.InvPath = VolumeLayout ? invPath.Replace(@"\ObrotroPvD", "") : invPath;
 
             AppDiskFiles.Clear();
