@@ -559,8 +559,7 @@ namespace Obrotro.Console.Common
 			// When the collection raises CollectionChanged, the handler is what keeps this
 			// instance alive. Otherwise the current items are connected once and nothing more
 			// happens.
-			var co = new CollectionAction<T>(collection, connectAction, disconnectAction);
-			co.Connect();
+			new CollectionAction<T>(collection, connectAction, disconnectAction).Connect();
 		}
 
 		private class CollectionAction<T>

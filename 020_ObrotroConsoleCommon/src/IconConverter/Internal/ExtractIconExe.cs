@@ -354,8 +354,7 @@ namespace Obrotro.Console.Common.IconConverter.Internal
                         //Read them from the RT_ICON - ResIcon isnt required as we build that from the table
                         foreach (var icon in Icons)
                         {
-                            var icon1 = icon;
-                            var resIcon = iconResources.FirstOrDefault(res => res.Name == icon1.Id);
+                            var resIcon = iconResources.FirstOrDefault(res => res.Name == icon.Id);
                             if (resIcon == null)
                             {
                                 return;
@@ -365,8 +364,7 @@ namespace Obrotro.Console.Common.IconConverter.Internal
                             reader.MoveTo(resIcon.OffsetToData);
 
                             var remaining = Math.Max(0L, reader.BaseStream.Length - reader.BaseStream.Position);
-                            var arr = reader.ReadBytes((int)Math.Min(icon.Length, remaining));
-                            bw.Write(arr);
+                            bw.Write(reader.ReadBytes((int)Math.Min(icon.Length, remaining)));
                         }
                     }
                     icos.Add(ms.ToArray());
