@@ -635,9 +635,9 @@ namespace UWACacheGeneratorHelper
 
                                 using (var ms = new MemoryStream())
                                 {
-                                    var encoder1 = new PngBitmapEncoder();
-                                    encoder1.Frames.Add(frame);
-                                    encoder1.Save(ms);
+                                    var encoder = new PngBitmapEncoder();
+                                    encoder.Frames.Add(frame);
+                                    encoder.Save(ms);
 
                                     iconWriter.Seek(6 + index * 16, SeekOrigin.Begin);
                                     iconWriter.Write((byte)(frame.Width));
