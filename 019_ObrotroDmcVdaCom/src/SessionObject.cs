@@ -1292,12 +1292,12 @@ namespace Obrotro.Dmc.Vda.Com
 
             int accBufSize = 0;
             int domainBufSize = 0;
-            SID_NAME_USE category2 = 0;
+            SID_NAME_USE foundCategory = 0;
 
             // The first call uses zero-length buffers to learn the sizes it needs.
             // ERROR_INSUFFICIENT_BUFFER is the expected result and is treated as a success, so the
             // second call goes ahead.
-            bool retVal = NativeMethods.LookupAccountSid(null, SID, accBuf, ref accBufSize, domainBuf, ref domainBufSize, ref category2);
+            bool retVal = NativeMethods.LookupAccountSid(null, SID, accBuf, ref accBufSize, domainBuf, ref domainBufSize, ref foundCategory);
             if (!retVal && (Marshal.GetLastWin32Error() == NativeMethods.ERROR_INSUFFICIENT_BUFFER))
             {
                 retVal = true;
@@ -1309,12 +1309,12 @@ namespace Obrotro.Dmc.Vda.Com
                 // second call. The ref outputs are written only when that second call succeeds.
                 accBuf = new StringBuilder(accBufSize);
                 domainBuf = new StringBuilder(domainBufSize);
-                retVal = NativeMethods.LookupAccountSid(null, SID, accBuf, ref accBufSize, domainBuf, ref domainBufSize, ref category2);
+                retVal = NativeMethods.LookupAccountSid(null, SID, accBuf, ref accBufSize, domainBuf, ref domainBufSize, ref foundCategory);
                 if (retVal)
                 {
                     account = accBuf.ToString();
                     domain = domainBuf.ToString();
-                    category = category2;
+                    category = foundCategory;
                 }
             }
 
