@@ -322,7 +322,7 @@ namespace Obrotro.Console.Common.IconConverter.Internal
                         var Icons = new List<ResourceInfo>(numberOfIcons);
 
                         //The first image follows the 6 byte header and one 16 byte entry per icon
-                        uint imageOffset = 6 + (SizeOf_IMAGE_RESOURCE_DIRECTORY * numberOfIcons);
+                        uint imageOffset = IconDir.Size + (SizeOf_IMAGE_RESOURCE_DIRECTORY * numberOfIcons);
 
                         for (int i = 0; i < numberOfIcons; ++i)
                         {

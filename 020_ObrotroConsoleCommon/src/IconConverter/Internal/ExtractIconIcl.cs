@@ -145,7 +145,7 @@ namespace Obrotro.Console.Common.IconConverter.Internal
 
                     var iconInfos = new List<ResourceInfo>(numberOfIcons);
 
-                    var pos = 6 + 16 * numberOfIcons;
+                    var pos = IconDir.Size + IconDirEntry.Size * numberOfIcons;
                     //Read one header at a time and write it out with the adjusted ICO file reference
                     for (int i = 0; i < numberOfIcons; i++)
                     {
