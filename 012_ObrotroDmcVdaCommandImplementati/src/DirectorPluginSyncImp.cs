@@ -927,16 +927,14 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
 
         private static bool IsBreakdownDurationValid(string metricType, DateTime startDate, DateTime endDate)
         {
-            // The name says milliseconds, but the value is compared with TotalMinutes, so the
-            // limit is 60 minutes.
-            const int SixtyMinutesOrOneHourInMilliSeconds = 60;
+            const int SixtyMinutesOrOneHourInMinutes = 60;
 
             // Spans are valid only when ordered, both ends parsed, and the gap is at most 60
             // minutes; for example 10:00 to 10:45 passes and 10:00 to 11:30 fails.
             if ((startDate.CompareTo(endDate) <= 0)
                         && (startDate.Year != DateTime.MinValue.Year)
                         && (endDate.Year != DateTime.MinValue.Year)
-                        && ((endDate - startDate).TotalMinutes <= SixtyMinutesOrOneHourInMilliSeconds))
+                        && ((endDate - startDate).TotalMinutes <= SixtyMinutesOrOneHourInMinutes))
             {
                 return true;
             }
