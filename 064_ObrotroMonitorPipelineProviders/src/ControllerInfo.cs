@@ -61,9 +61,9 @@ namespace Obrotro.Monitor.Pipeline.Providers
         /// </summary>
         private void GetControllerInfoInt(object retriesLeftIn)
         {
-            var num = (int) retriesLeftIn;
-            var flag = false;
-            Dictionary<string, object>[] objArray = null;
+            var retriesLeft = (int) retriesLeftIn;
+            var succeeded = false;
+            Dictionary<string, object>[] controllers = null;
             try
             {
                 var activeDirectoryProvider = ActiveDirectoryProvider.CreateInstance();
@@ -72,12 +72,12 @@ namespace Obrotro.Monitor.Pipeline.Providers
                     var securityIdentifier = activeDirectoryProvider.FindThisComputerSid();
                     if (VirtualSiteManager.Initialized)
                     {
-                        objArray = ((VirtualSiteBrokerClient)this._virtualSiteContext.VirtualSiteBrokerClient).GetBrokerObjects("Controller",
+                        controllers = ((VirtualSiteBrokerClient)this._virtualSiteContext.VirtualSiteBrokerClient).GetBrokerObjects("Controller",
                             new[] {securityIdentifier.Value}, "SID", _properties, false);
                     }
                     else
                     {
-                        objArray = BrokerClient.GetBrokerObjects("Controller", new[] {securityIdentifier.Value}, "SID",
+                        controllers = BrokerClient.GetBrokerObjects("Controller", new[] {securityIdentifier.Value}, "SID",
                             _properties, false);
                     }
                 }
@@ -97,13 +97,13 @@ namespace Obrotro.Monitor.Pipeline.Providers
                     }
 
                     // No retry is scheduled from here; the retry decision is made after the try
-                    // block from flag and num.
-                    flag = false;
+                    // block from succeeded and retriesLeft.
+                    succeeded = false;
                 }
 
                 // An empty broker result counts as a failure and is retried like an exception.
-                if (objArray != null && objArray.Length != 0)
-                    flag = true;
+                if (controllers != null && controllers.Length != 0)
+                    succeeded = true;
             }
             catch (Exception ex)
             {
@@ -120,12 +120,12 @@ namespace Obrotro.Monitor.Pipeline.Providers
                         "Error contacting broker to get controller info. Message: {0}. Trying in {1} minutes.",
                         (object) ex.ToString(), MonitorSystemConfiguration.GetInstance().HotfixRetrySpanMinutes);
                 }
-                flag = false;
+                succeeded = false;
             }
 
             // Example: with HotfixRetryCount 3, calls run with 3, 2, 1 and 0; the call with 0 that
             // fails gives up, so there are at most four attempts.
-            if (!flag && num > 0)
+            if (!succeeded && retriesLeft > 0)
             {
                 if (VirtualSiteManager.Initialized)
                 {
@@ -133,16 +133,16 @@ namespace Obrotro.Monitor.Pipeline.Providers
                     var timeSpan =
                         TimeSpan.FromMinutes(monitorSystemConfiguration.HotfixRetrySpanMinutes);
                     // Predecrement so the next attempt receives one fewer retry.
-                    MonitorScheduler.Instance.Schedule(this.GetControllerInfoInt, --num, timeSpan);
+                    MonitorScheduler.Instance.Schedule(this.GetControllerInfoInt, --retriesLeft, timeSpan);
                 }
                 else
                 {
                     var timeSpan =
                         TimeSpan.FromMinutes((double) MonitorSystemConfiguration.GetInstance().HotfixRetrySpanMinutes);
-                    MonitorScheduler.Instance.Schedule(this.GetControllerInfoInt, --num, timeSpan);
+                    MonitorScheduler.Instance.Schedule(this.GetControllerInfoInt, --retriesLeft, timeSpan);
                 }
             }
-            else if (!flag)
+            else if (!succeeded)
             {
                 if (VirtualSiteManager.Initialized)
                 {
@@ -161,13 +161,13 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 TypeResolver<IMonitorEvents>.Instance.RaiseBrokerCallFailed("Controller Machine Details");
             }
 
-            if (!flag || objArray == null || objArray.Length == 0)
+            if (!succeeded || controllers == null || controllers.Length == 0)
                 return;
             // Only the first match is used; each named property must be present with the cast
             // type, or the cast throws outside the try block.
-            var dictionary = objArray[0];
-            this._infoSender((string) dictionary["MachineName"], (string) dictionary["DNSName"],
-                (string) dictionary["OSType"], (string) dictionary["SID"], (Guid) dictionary["UUID"]);
+            var controller = controllers[0];
+            this._infoSender((string) controller["MachineName"], (string) controller["DNSName"],
+                (string) controller["OSType"], (string) controller["SID"], (Guid) controller["UUID"]);
         }
     }
 }

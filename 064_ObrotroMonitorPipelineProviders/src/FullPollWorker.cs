@@ -114,7 +114,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
         /// </summary>
         private void PollData(object state)
         {
-            var flag1 = true;
+            var pollSucceeded = true;
             try
             {
                 // Skipping because of no lease or stopped counts as success, so no retry is
@@ -125,24 +125,24 @@ namespace Obrotro.Monitor.Pipeline.Providers
             catch (Exception ex)
             {
                 StaticLogHelper<InfrastructureLogSourceFactory>.TraceErr("Full Poll: Failed with error, rerunning at next retry interval.  Exception: {0}", (object) ex.ToString());
-                flag1 = false;
+                pollSucceeded = false;
             }
             // Retries carry the state of the poll they repeat, so a retry of the initial poll stays
             // an initial poll: on success it does not call SetScheduleStartTime, and on failure its
             // next retry goes to _initScheduleToken.
-            var flag2 = state != null && Convert.ToBoolean(state);
+            var isInitialPoll = state != null && Convert.ToBoolean(state);
             // Checked after the poll so a stop during a long poll schedules nothing new.
             if (!this.Running)
                 return;
-            if (!flag1)
+            if (!pollSucceeded)
             {
-                var num = MonitorScheduler.Instance.Schedule(this.PollData, state, this._defaultRetrySpan);
-                if (flag2)
-                    this._initScheduleToken = num;
+                var retryToken = MonitorScheduler.Instance.Schedule(this.PollData, state, this._defaultRetrySpan);
+                if (isInitialPoll)
+                    this._initScheduleToken = retryToken;
                 else
-                    this._permanentSheduleToken = num;
+                    this._permanentSheduleToken = retryToken;
             }
-            else if (!flag2)
+            else if (!isInitialPoll)
             {
                 // A successful daily poll schedules the next one; this is the only place that
                 // chains one day to the next.
