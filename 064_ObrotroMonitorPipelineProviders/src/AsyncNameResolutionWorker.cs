@@ -220,7 +220,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 // start of the last completed run if that is earlier, newest first, capped at
                 // maxRecords. For example, at 12:10:00 UTC after a run at 12:05:00, only records
                 // after 12:05:00 qualify, and at most 1000 of them.
-                var xs = _forceHostNameResolution
+                var connections = _forceHostNameResolution
                     ? monitorContext.Set<Model.Connection>()
                             .Where(c => ((c.ConnectedViaIPAddress != null) && (c.ConnectedViaIPAddress != string.Empty) && (c.ConnectedViaIPAddress != "127.0.0.1") && ((c.ConnectedViaHostName == null) || (c.ConnectedViaHostName.Equals(dbUnresolved)))) ||
                                         ((c.LaunchedViaIPAddress != null) && (c.LaunchedViaIPAddress != string.Empty) && (c.LaunchedViaIPAddress != "127.0.0.1") && ((c.LaunchedViaHostName == null) || (c.LaunchedViaHostName.Equals(dbUnresolved)))) ||
@@ -236,7 +236,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
                             .OrderByDescending(c => c.CreatedDate)
                             .Take(maxRecords)
                     ;
-                foreach (var connectionRecord in xs)
+                foreach (var connectionRecord in connections)
                 {
                     // The cache is shared across all records in a run, so each distinct address is
                     // looked up at most once per run. Loopback and empty addresses are never

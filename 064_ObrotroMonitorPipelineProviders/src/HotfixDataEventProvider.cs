@@ -266,13 +266,13 @@ namespace Obrotro.Monitor.Pipeline.Providers
             if (!string.IsNullOrWhiteSpace(MachineSid) && _hotfixInfo != null)
             {
                 var hotfixData = _hotfixInfo.GetHotfixes();
-                var theArray = hotfixData as IHotfixRecord[] ?? hotfixData.ToArray();
+                var hotfixRecords = hotfixData as IHotfixRecord[] ?? hotfixData.ToArray();
                 // An empty hotfix list is still sent, with an empty hash.
                 var hash = string.Empty;
-                if (theArray.Any())
-                    hash = _hotfixInfo.ComputeHash(theArray);
+                if (hotfixRecords.Any())
+                    hash = _hotfixInfo.ComputeHash(hotfixRecords);
 
-                SendControllerHotfixInfo(hash, theArray);
+                SendControllerHotfixInfo(hash, hotfixRecords);
             }
         }
 

@@ -92,9 +92,9 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 foreach (Dictionary<string, object> dict in pollData)
                 {
                     // Each polled type needs a public parameterless constructor.
-                    PollableType obj = (PollableType)Activator.CreateInstance(pollType);
-                    obj.PopulateBrokerProperties(dict);
-                    objectList.Add(obj);
+                    PollableType polledObject = (PollableType)Activator.CreateInstance(pollType);
+                    polledObject.PopulateBrokerProperties(dict);
+                    objectList.Add(polledObject);
                 }
             }
         }

@@ -100,7 +100,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
         /// </summary>
         private void PollData(object state)
         {
-            bool toggle = true;
+            bool pollSucceeded = true;
 
             try
             {
@@ -114,12 +114,12 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 StaticLogHelper<InfrastructureLogSourceFactory>.TraceErr("Resolution Poll: Failed with error, rerunning at next retry interval.  Exception: {0}", error.ToString());
                 // Any uncaught failure switches the next run to the shorter retry span, five
                 // minutes by default instead of two hours.
-                toggle = false;
+                pollSucceeded = false;
             }
 
             if (Running)
             {
-                if (toggle == false)
+                if (pollSucceeded == false)
                 {
                     _scheduleToken = MonitorScheduler.Instance.Schedule(this.PollData, null, _defaultRetrySpan);
                 }

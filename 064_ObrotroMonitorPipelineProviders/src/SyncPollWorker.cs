@@ -83,7 +83,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
         /// </summary>
         private void PollData(object state)
         {
-            bool toggle = true;
+            bool pollSucceeded = true;
 
             try
             {
@@ -93,12 +93,12 @@ namespace Obrotro.Monitor.Pipeline.Providers
             catch (Exception error)
             {
                 StaticLogHelper<InfrastructureLogSourceFactory>.TraceErr("Sync Poll: Failed with error, rerunning at next retry interval.  Exception: {0}", error.ToString());
-                toggle = false;
+                pollSucceeded = false;
             }
 
             if (Running)
             {
-                if (toggle == false)
+                if (pollSucceeded == false)
                 {
                     _scheduleToken = MonitorScheduler.Instance.Schedule(this.PollData, null, _defaultRetrySpan);
                 }

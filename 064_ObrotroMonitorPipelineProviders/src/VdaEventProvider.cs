@@ -44,18 +44,18 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 {
                     VdaListener = new VdaEventListener(this, MessageLogger, ErrorLogger);
                 }
-                catch (Exception lze)
+                catch (Exception ex)
                 {
                     // Without an error logger a construction failure is swallowed with no trace.
                     if (ErrorLogger != null)
                     {
-                        string msg = string.Format(CultureInfo.InvariantCulture, "Error initializing Vda Event Provider: {0}.", lze.Message);
-                        if (lze.InnerException != null)
+                        string msg = string.Format(CultureInfo.InvariantCulture, "Error initializing Vda Event Provider: {0}.", ex.Message);
+                        if (ex.InnerException != null)
                         {
                             // GetBaseException walks to the innermost exception, so for nested
                             // failures this reports the root cause rather than just the immediate
                             // inner one.
-                            msg += string.Format(CultureInfo.InvariantCulture, " Inner Error: {0}", lze.GetBaseException().Message);
+                            msg += string.Format(CultureInfo.InvariantCulture, " Inner Error: {0}", ex.GetBaseException().Message);
                         }
 
                         ErrorLogger("{0}", msg);

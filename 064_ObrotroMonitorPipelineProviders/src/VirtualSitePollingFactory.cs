@@ -62,12 +62,12 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 // This is the batch size. With 250 ids and a size of 100, three polls cover
                 // indexes 0-99, 100-199 and 200-249. If the size is zero or less, skipIndex never
                 // advances and the loop does not end.
-                int index = myVirtualSiteContext.MonitorSystemConfiguration.MaxItemsPerBrokerPoll;
+                int batchSize = myVirtualSiteContext.MonitorSystemConfiguration.MaxItemsPerBrokerPoll;
                 int skipIndex = 0;
                 while (skipIndex < ids.Length)
                 {
-                    StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Polling broker for {0} - starting index {1}, requested {2} out of {3}.", pollType.ToString(), skipIndex, index, ids.Length);
-                    var pollIds = ids.Skip(skipIndex).Take(index).ToArray();
+                    StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Polling broker for {0} - starting index {1}, requested {2} out of {3}.", pollType.ToString(), skipIndex, batchSize, ids.Length);
+                    var pollIds = ids.Skip(skipIndex).Take(batchSize).ToArray();
                     PollAndPopulateBrokerObjects(pollObject, pollType, objectList, pollIds, brokerProperties);
                     // Cancellation is checked only after a batch has been polled, so a batch that
                     // is in flight always finishes. Results gathered so far are returned rather
@@ -77,7 +77,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
                         StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Broker polling was cancelled. Stopping poll");
                         break;
                     }
-                    skipIndex += index;                                        
+                    skipIndex += batchSize;                                        
                 }                
             }
             else
