@@ -91,7 +91,7 @@ namespace AppLaunch
                     UWALauncher.CdfModules.UWATracer.Cdf.TraceMsg("Caught exception {0} ", e.ToString());
                     start = false;
                     // Only these four error codes are retried, each after a one second pause.
-                    if (e.ErrorCode == (Int32)ErrorPkgNotFound || e.ErrorCode == (Int32)ErrorAppMachineNotFound || e.ErrorCode == (Int32)ErrorPkgNotInstalled || e.ErrorCode == (Int32)ErrorDllNotFound)
+                    if (e.ErrorCode == ErrorPkgNotFound || e.ErrorCode == ErrorAppMachineNotFound || e.ErrorCode == ErrorPkgNotInstalled || e.ErrorCode == ErrorDllNotFound)
                     {
                         numberOfRetriesCOMException++;
                         UWALauncher.CdfModules.UWATracer.Cdf.TraceMsg("will retry again");
