@@ -93,14 +93,14 @@ namespace AppLaunch {
 
             // WM_COPYDATA copies the data into the receiving process, so these buffers can be
             // freed as soon as the call returns.
-            IntPtr piTaskbarInfo = Marshal.AllocCoTaskMem(Marshal.SizeOf<UniversalAppInfo>(appInfo));
-            Marshal.StructureToPtr<UniversalAppInfo>(appInfo, piTaskbarInfo, false);
+            IntPtr appInfoBuffer = Marshal.AllocCoTaskMem(Marshal.SizeOf<UniversalAppInfo>(appInfo));
+            Marshal.StructureToPtr<UniversalAppInfo>(appInfo, appInfoBuffer, false);
             // This second copy is never sent; it is freed at the end like the other buffers.
-            var ip = IntPtrAlloc<UniversalAppInfo>(appInfo);
+            var appInfoCopy = IntPtrAlloc<UniversalAppInfo>(appInfo);
 
             COPYDATASTRUCT cd = new COPYDATASTRUCT();
             cd.dwData = (IntPtr)TWI_M_CMD_WINDOW_ADD_GROUPID;
-            cd.lpData = piTaskbarInfo;
+            cd.lpData = appInfoBuffer;
             cd.cbData = Marshal.SizeOf<UniversalAppInfo>(appInfo);
 
             // lParam must point to a COPYDATASTRUCT in unmanaged memory, so the struct is
@@ -113,8 +113,8 @@ namespace AppLaunch {
             // mark AppUserModelId as an application
             SendMessageTimeout(hwnd, WM_COPYDATA, IntPtr.Zero, lParam, SendMessageTimeoutFlags.SMTO_NORMAL, 1000, out retVal);
             Marshal.FreeCoTaskMem(lParam);
-            Marshal.FreeCoTaskMem(piTaskbarInfo);
-            IntPtrFree(ref ip);
+            Marshal.FreeCoTaskMem(appInfoBuffer);
+            IntPtrFree(ref appInfoCopy);
         }
 
         private const Int32 WM_GROUPID = 0x0400 + 1;
