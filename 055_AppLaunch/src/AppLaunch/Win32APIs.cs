@@ -117,7 +117,7 @@ namespace AppLaunch {
             IntPtrFree(ref appInfoCopy);
         }
 
-        private const Int32 WM_GROUPID = 0x0400 + 1;
+        private const Int32 WM_GROUPID = WM_USER + 1;
         public const Int32 WM_COPYDATA = 0x4a;
         public const string SEAMLESS_WINDOW = "Seamless Host Agent - user mode support";
     }
