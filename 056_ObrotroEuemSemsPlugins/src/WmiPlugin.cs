@@ -260,17 +260,17 @@ namespace Obrotro.Euem.Sems.Plugins
 
         internal void SemsApplicationLaunchEvent(object source, SemsApplicationLaunchEventArgs evt)
         {
-            var al = Repository.GetSessionMetric<Obrotro_Euem_ApplicationLaunch>(evt.SessionId);
-            al.CreateProcessTime = evt.CreateProcessTime ?? new DateTime();
-            al.IdleDetectedTime = evt.IdleDetectedTime;
-            al.LaunchId = evt.LaunchId;
-            al.LaunchRequestTime = evt.LaunchRequestTime ?? new DateTime();
-            al.ProcId = evt.ProcessId;
-            al.ProcessPath = evt.ProcessPath;
-            al.PublishedApplicationName = evt.PublishedApplicationName;
-            al.Timestamp = evt.Timestamp;
+            var launch = Repository.GetSessionMetric<Obrotro_Euem_ApplicationLaunch>(evt.SessionId);
+            launch.CreateProcessTime = evt.CreateProcessTime ?? new DateTime();
+            launch.IdleDetectedTime = evt.IdleDetectedTime;
+            launch.LaunchId = evt.LaunchId;
+            launch.LaunchRequestTime = evt.LaunchRequestTime ?? new DateTime();
+            launch.ProcId = evt.ProcessId;
+            launch.ProcessPath = evt.ProcessPath;
+            launch.PublishedApplicationName = evt.PublishedApplicationName;
+            launch.Timestamp = evt.Timestamp;
 
-            Repository.UpdateSessionMetric(al);
+            Repository.UpdateSessionMetric(launch);
             FireWmiEvent(evt.SessionId, EuemUpdateType.ApplicationLaunch);
         }
 
@@ -281,7 +281,7 @@ namespace Obrotro.Euem.Sems.Plugins
         /// </summary>
         internal void SemsUnresponsiveApplicationEvent(object source, SemsUnresponsiveApplicationEventArgs evt)
         {
-            var ua = Repository.GetSessionMetric<Obrotro_Euem_UnresponsiveApplication>(evt.SessionId);
+            var unresponsive = Repository.GetSessionMetric<Obrotro_Euem_UnresponsiveApplication>(evt.SessionId);
             var paths = new System.Text.StringBuilder();
             foreach (var pth in evt.ProcessPaths)
             {
@@ -291,13 +291,13 @@ namespace Obrotro.Euem.Sems.Plugins
                 }
                 paths.Append(pth);
             }
-            ua.ProcessPaths = paths.ToString();
-            ua.Timestamp = evt.Timestamp;
-            ua.UnresponsiveState = evt.State.ToString();
-            ua.WindowCookie = evt.WindowCookie;
-            ua.WindowTitle = evt.WindowTitle;
+            unresponsive.ProcessPaths = paths.ToString();
+            unresponsive.Timestamp = evt.Timestamp;
+            unresponsive.UnresponsiveState = evt.State.ToString();
+            unresponsive.WindowCookie = evt.WindowCookie;
+            unresponsive.WindowTitle = evt.WindowTitle;
 
-            Repository.UpdateSessionMetric(ua);
+            Repository.UpdateSessionMetric(unresponsive);
             FireWmiEvent(evt.SessionId, EuemUpdateType.UnresponsiveApplication);
 
         }
@@ -308,10 +308,10 @@ namespace Obrotro.Euem.Sems.Plugins
         /// </summary>
         private void FireWmiEvent(uint sessionId, EuemUpdateType type)
         {
-            var m = new Obrotro_Euem_Updated();
-            m.SessionId = sessionId;
-            m.UpdateType = (uint)type;
-            EventLauncher.Fire(m);
+            var updated = new Obrotro_Euem_Updated();
+            updated.SessionId = sessionId;
+            updated.UpdateType = (uint)type;
+            EventLauncher.Fire(updated);
         }
 
         /// <summary>

@@ -24,13 +24,13 @@ namespace Obrotro.Euem.Sems.Plugins.Support
         /// </summary>
         private static RegistryKey OpenOrCreateKey(RegistryKey parentKey, string name)
         {
-            RegistryKey sk = parentKey.OpenSubKey(name, true);
+            RegistryKey subKey = parentKey.OpenSubKey(name, true);
 
-            if (null == sk)
+            if (null == subKey)
             {
-                sk = parentKey.CreateSubKey(name);
+                subKey = parentKey.CreateSubKey(name);
 
-                if (null == sk)
+                if (null == subKey)
                 {
                     throw new System.InvalidOperationException(string.Format("Failed to create subkey '{0}\\{1}'", 
                         parentKey.Name, name));
@@ -38,7 +38,7 @@ namespace Obrotro.Euem.Sems.Plugins.Support
             }
             parentKey.Close();
 
-            return sk;
+            return subKey;
         }
 
         /// <summary>
