@@ -438,11 +438,11 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                                     if (xElFtaShellCommand != null)
                                     {
                                         var ftaAppIds = new List<string>();
-                                        foreach (var fta4 in xElFtaShellCommand)
+                                        foreach (var shellCommand in xElFtaShellCommand)
                                         {
-                                            if (fta4.Element(m_xmlns + "ApplicationId") != null)
+                                            if (shellCommand.Element(m_xmlns + "ApplicationId") != null)
                                             {
-                                                string ftaAppId = fta4.Element(m_xmlns + "ApplicationId").Value;
+                                                string ftaAppId = shellCommand.Element(m_xmlns + "ApplicationId").Value;
                                                 ftaAppIds.Add(ftaAppId);
                                             }
                                         }
