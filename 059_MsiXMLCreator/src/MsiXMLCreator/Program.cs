@@ -42,9 +42,9 @@ namespace MsiXMLCreator
 
             foreach( object[] tableEntry in MsiXMLCreator.MSISchemaDefinition._valid_schema )
             {
-                var talbeData = new DataTable( (string)tableEntry[0] );
+                var tableData = new DataTable( (string)tableEntry[0] );
 
-                talbeData.ExtendedProperties.Add( "Mandatory", tableEntry[1] );
+                tableData.ExtendedProperties.Add( "Mandatory", tableEntry[1] );
 
                 var primary_key = new System.Collections.Generic.List<DataColumn>();
 
@@ -63,7 +63,7 @@ namespace MsiXMLCreator
                     col.ExtendedProperties.Add( "Mandatory", colEntry[4] );
                     col.ExtendedProperties.Add( "Included", colEntry[5] );
 
-                    talbeData.Columns.Add( col );
+                    tableData.Columns.Add( col );
 
                     if( (bool)colEntry[6] )
                         primary_key.Add( col );
@@ -75,12 +75,12 @@ namespace MsiXMLCreator
                 for( int i = 0; i < primary_key.Count; ++i )
                 { primary_key_array[i] = primary_key[i]; }
 
-                talbeData.PrimaryKey = primary_key_array;
+                tableData.PrimaryKey = primary_key_array;
                 // Case-sensitive keys keep "Foo" and "foo" as distinct rows, matching how the
                 // tables key their entries.
-                talbeData.CaseSensitive = true;
+                tableData.CaseSensitive = true;
 
-                schema_dataset.Tables.Add( talbeData );
+                schema_dataset.Tables.Add( tableData );
             }
 
             return schema_dataset;
@@ -124,31 +124,31 @@ namespace MsiXMLCreator
         {
             var registry_table = msi_data.Tables["Registry"];
 
-            var apd = AppDisk.Open( appdiskpath );
+            var appDisk = AppDisk.Open( appdiskpath );
             // 511 is passed as-is to the enumeration call.
-            foreach( var v in apd.EnumerateRegistryValues( 511 ) )
+            foreach( var registryValue in appDisk.EnumerateRegistryValues( 511 ) )
             {
                  var record = registry_table.NewRow();
                 // The Registry key column must be unique, so the global counter is appended rather
                 // than the key path.
                 record["Registry"] = "HKEY_LOCAL_MACHINE" + _regcount;
                 record["Root"] = 2;//HKEY_LOCAL_MACHINE
-                record["Key"] = "SOFTWARE\\" + v.Key;
-                record["Name"] = v.Name;
+                record["Key"] = "SOFTWARE\\" + registryValue.Key;
+                record["Name"] = registryValue.Name;
 
-                if( v.Value == null )
+                if( registryValue.Value == null )
                 {
                     record["Value"] = string.Empty;
                 }
-                else if( (int)v.ValueType == 3 )//REG_BINARY
+                else if( (int)registryValue.ValueType == 3 )//REG_BINARY
                 {
                     // Binary values use the "#x" hex form, so bytes {0x0A, 0xFF} become "#x0AFF";
                     // a null array falls back to an empty byte array, producing just "#x".
-                    record["Value"] = "#x" + BitConverter.ToString( v.Value as byte[] ?? new byte[] { } ).Replace( "-", string.Empty );
+                    record["Value"] = "#x" + BitConverter.ToString( registryValue.Value as byte[] ?? new byte[] { } ).Replace( "-", string.Empty );
                 }
                 else
                 {
-                    record["Value"] = v.Value;
+                    record["Value"] = registryValue.Value;
                 }
 
                 record["Component_"] = "HKEY_LOCAL_MACHINE_32";
@@ -195,13 +195,13 @@ namespace MsiXMLCreator
         static bool IsDriverRegistered( string filename )
         {
             string key = @"SYSTEM\CurrentControlSet\Services";
-            Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( key );
-            string[] subkeyNames = rk.GetSubKeyNames();
+            Microsoft.Win32.RegistryKey servicesKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey( key );
+            string[] subkeyNames = servicesKey.GetSubKeyNames();
             foreach( string skName in subkeyNames )
             {
                 string subKeyPath = System.IO.Path.Combine( key, skName );
-                Microsoft.Win32.RegistryKey rk2 = rk.OpenSubKey( skName );
-                object val = rk2.GetValue( "ImagePath" );
+                Microsoft.Win32.RegistryKey serviceKey = servicesKey.OpenSubKey( skName );
+                object val = serviceKey.GetValue( "ImagePath" );
                 if( val != null )
                 {
                     // ToUpper uses the current culture, so under some cultures letters such as "i"
@@ -234,10 +234,10 @@ namespace MsiXMLCreator
 
             // ProductVersion is added once per call, and the Property table's key is Property, so
             // calling this twice on one DataSet throws on this Add.
-            DataRow record00 = Property.NewRow();
-            record00["Property"] = "ProductVersion";
-            record00["Value"] = "1.0.0.0";
-            Property.Rows.Add( record00 );
+            DataRow productVersionRecord = Property.NewRow();
+            productVersionRecord["Property"] = "ProductVersion";
+            productVersionRecord["Value"] = "1.0.0.0";
+            Property.Rows.Add( productVersionRecord );
 
             // Counts how many times each bare file name has been seen. The first copy keeps its
             // plain name and later copies get "name1", "name2", so the File and Component keys
@@ -260,7 +260,7 @@ namespace MsiXMLCreator
                     //Add to file
                     DataRow record = File.NewRow();
                     //Add to component table
-                    DataRow record2 = Component.NewRow();
+                    DataRow componentRecord = Component.NewRow();
 
                     string filename_fullpath_new = "";
 
@@ -272,10 +272,10 @@ namespace MsiXMLCreator
                         filename_fullpath_new = filename;
                         record["Component_"] = Path.GetFileName( filename );  //primary
                         //For component
-                        record2["Component"] = Path.GetFileName( filename );
-                        record2["ComponentId"] = Guid.NewGuid().ToString();
-                        record2["Directory_"] = Path.GetFileName( filename );
-                        record2["KeyPath"] = Path.GetFileName( filename );
+                        componentRecord["Component"] = Path.GetFileName( filename );
+                        componentRecord["ComponentId"] = Guid.NewGuid().ToString();
+                        componentRecord["Directory_"] = Path.GetFileName( filename );
+                        componentRecord["KeyPath"] = Path.GetFileName( filename );
 
                         duplicate_file_list.Add( Path.GetFileName( filename ), 1 );
                     }
@@ -291,10 +291,10 @@ namespace MsiXMLCreator
                         record["Component_"] = Path.GetFileName( filename ) + duplicate_file_list[Path.GetFileName( filename )];  //primary
 
                         //For component
-                        record2["Component"] = Path.GetFileName( filename ) + duplicate_file_list[Path.GetFileName( filename )];
-                        record2["ComponentId"] = Guid.NewGuid().ToString();
-                        record2["Directory_"] = Path.GetFileName( filename ) + duplicate_file_list[Path.GetFileName( filename )];
-                        record2["KeyPath"] = Path.GetFileName( filename ) + duplicate_file_list[Path.GetFileName( filename )];
+                        componentRecord["Component"] = Path.GetFileName( filename ) + duplicate_file_list[Path.GetFileName( filename )];
+                        componentRecord["ComponentId"] = Guid.NewGuid().ToString();
+                        componentRecord["Directory_"] = Path.GetFileName( filename ) + duplicate_file_list[Path.GetFileName( filename )];
+                        componentRecord["KeyPath"] = Path.GetFileName( filename ) + duplicate_file_list[Path.GetFileName( filename )];
 
                         int current_set = duplicate_file_list[Path.GetFileName( filename )];
 
@@ -315,30 +315,30 @@ namespace MsiXMLCreator
 
                     for( int i = 0; i < split.Length; i++ )
                     {
-                        DataRow record3 = Directory.NewRow();
+                        DataRow directoryRecord = Directory.NewRow();
                         // Each segment's parent is the previous segment by name, not by full path,
                         // so folders with the same name under different parents share one row, and
                         // the first parent seen wins.
                         if( i > 0 )
                         {
-                            record3["Directory"] = split[i];  //Primary
-                            record3["Directory_Parent"] = split[i - 1];
-                            record3["DefaultDir"] = split[i];
+                            directoryRecord["Directory"] = split[i];  //Primary
+                            directoryRecord["Directory_Parent"] = split[i - 1];
+                            directoryRecord["DefaultDir"] = split[i];
                         }
                         else
                         {
-                            record3["Directory"] = split[i];  //Primary
-                            record3["Directory_Parent"] = "";
-                            record3["DefaultDir"] = split[i];
+                            directoryRecord["Directory"] = split[i];  //Primary
+                            directoryRecord["Directory_Parent"] = "";
+                            directoryRecord["DefaultDir"] = split[i];
                         }
 
                         if( dup_folder_check.ContainsKey( split[i] ) == false )
                         {
                             // Rows.Contains with one value assumes Directory's primary key is a
                             // single column.
-                            if( Directory.Rows.Contains( record3.ItemArray[0] ) == false )
+                            if( Directory.Rows.Contains( directoryRecord.ItemArray[0] ) == false )
                             {
-                                Directory.Rows.Add( record3 );
+                                Directory.Rows.Add( directoryRecord );
 
                                 dup_folder_check.Add( split[i], split[i] );
                             }
@@ -363,12 +363,12 @@ namespace MsiXMLCreator
                     // Unreadable files get an empty hash rather than failing the row.
                     record["file_hash"] = ComputeHash( filename );
 
-                    record2["Attributes"] = 0;
-                    record2["Condition"] = "AppDisk";
+                    componentRecord["Attributes"] = 0;
+                    componentRecord["Condition"] = "AppDisk";
 
                     // The component row is added before the file row, so if File.Rows.Add then
                     // fails silently the component is kept without its file.
-                    Component.Rows.Add( record2 );
+                    Component.Rows.Add( componentRecord );
 
                     try
                     {
@@ -461,8 +461,8 @@ namespace MsiXMLCreator
         {
             var nonfatalexceptions = new List<Exception>();
 
-            var apd = AppDisk.Open( appdiskpath );
-            var FileList = apd.EnumerateFiles();
+            var appDisk = AppDisk.Open( appdiskpath );
+            var FileList = appDisk.EnumerateFiles();
             if( FileList == null )
                 throw new InvalidOperationException( "Unable to enumerate mounted AppDisk file details" );
 
@@ -520,8 +520,8 @@ namespace MsiXMLCreator
         private static void EnumerateMountedAppDisk( string appdiskpath, List<string> outputfilelist )
         {
             var nonfatalexceptions = new List<Exception>();
-            var apd = AppDisk.Open( appdiskpath );
-            var FileList = apd.EnumerateFiles();
+            var appDisk = AppDisk.Open( appdiskpath );
+            var FileList = appDisk.EnumerateFiles();
             if( FileList == null )
                 throw new InvalidOperationException( "Unable to enumerate mounted AppDisk files" );
 
@@ -653,12 +653,12 @@ namespace MsiXMLCreator
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.StandardOutputEncoding = System.Text.Encoding.UTF8;
 
-            var sw0 = new StreamWriter( PathExtensions.Combine( settings.OutputPath, PEDETAILSXMLFILE ) );
+            var peDetailsWriter = new StreamWriter( PathExtensions.Combine( settings.OutputPath, PEDETAILSXMLFILE ) );
 
             p.Start();
             p.BeginErrorReadLine();
 
-            var dotnetcheckoutputstreamer = new Streamer( p.StandardOutput, sw0 );
+            var dotnetcheckoutputstreamer = new Streamer( p.StandardOutput, peDetailsWriter );
             dotnetcheckoutputstreamer.BeginStreaming();
 
             // Signals when stdout reaches end of stream or streaming fails, not on process exit;
@@ -668,7 +668,7 @@ namespace MsiXMLCreator
             // After a streaming error, PEDetails.xml may be partial and is still compressed.
             if( dotnetcheckoutputstreamer.Error != null ) Console.WriteLine( "!!!PE Dumper analysis failed to stream between processes: " + dotnetcheckoutputstreamer.Error );
 
-            sw0.Close();
+            peDetailsWriter.Close();
             Console.WriteLine( "Compressing..." );
             Compression.Compress( PathExtensions.Combine( settings.OutputPath, PEDETAILSXMLFILE ), PathExtensions.Combine( settings.OutputPath, PEDETAILSXMLFILE + ".gz" ) );
 
