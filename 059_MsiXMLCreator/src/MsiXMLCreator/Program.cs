@@ -140,7 +140,7 @@ namespace MsiXMLCreator
                 {
                     record["Value"] = string.Empty;
                 }
-                else if( (int)registryValue.ValueType == 3 )//REG_BINARY
+                else if( registryValue.ValueType == AppDiskRegistryValueInfo.AppDiskRegistryValueType.RegBinary )//REG_BINARY
                 {
                     // Binary values use the "#x" hex form, so bytes {0x0A, 0xFF} become "#x0AFF";
                     // a null array falls back to an empty byte array, producing just "#x".
