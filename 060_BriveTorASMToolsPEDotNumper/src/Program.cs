@@ -131,16 +131,16 @@ namespace BriveTor.ASM.Tools.PEDotNumper
         private static void DealWithCommandLine(string[] args)
         {
             IEnumerator _arg_enum = args.GetEnumerator();
-            Regex cmd_Analyse_Assembly = new Regex(@"[-/]? pedumper[-_]output :? (.*)", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
+            Regex cmd_PEDumper_Output = new Regex(@"[-/]? pedumper[-_]output :? (.*)", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
             Regex cmd_PEDotNumper_Output = new Regex(@"[-/]? pedotnumper[-_]output :? (.*)", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
-            Regex cmd_Analyse_Assembly_PEDumper = new Regex(@"[-/]? analyse[-_]assembly :? (.*)", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
+            Regex cmd_Analyse_Assembly = new Regex(@"[-/]? analyse[-_]assembly :? (.*)", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
             // Group 0 is the whole match, quotes included when they are balanced, so a quoted path
             // keeps its quotes; the group holding only the path is group 1.
             Regex parameter_surround = new Regex(@"(?<q>['""])? ([^'""]+) \k<q>?", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
             while (_arg_enum.MoveNext())
             {
                 string up_cmdline = ((string)_arg_enum.Current);
-                Match m_analyse_assembly = cmd_Analyse_Assembly_PEDumper.Match(up_cmdline);
+                Match m_analyse_assembly = cmd_Analyse_Assembly.Match(up_cmdline);
                 
                 if (m_analyse_assembly.Success)
                 {
@@ -166,12 +166,12 @@ namespace BriveTor.ASM.Tools.PEDotNumper
                     }
                 }
 
-                Match m_avtp_output = cmd_Analyse_Assembly.Match(up_cmdline);
-                if (m_avtp_output.Success)
+                Match m_pedumper_output = cmd_PEDumper_Output.Match(up_cmdline);
+                if (m_pedumper_output.Success)
                 {
-                    if (m_avtp_output.Groups.Count == 2 && m_avtp_output.Groups[1].Length > 0)
+                    if (m_pedumper_output.Groups.Count == 2 && m_pedumper_output.Groups[1].Length > 0)
                     {
-                        up_cmdline = m_avtp_output.Groups[1].Value;
+                        up_cmdline = m_pedumper_output.Groups[1].Value;
                     }
                     else
                     {
@@ -809,11 +809,11 @@ namespace BriveTor.ASM.Tools.PEDotNumper
                         return ins.Previous.Operand.ToString();
                     }
                 }
-                int[] str_ldarg = { (int)Code.Ldloc_0, (int)Code.Ldloc_1, (int)Code.Ldloc_2, (int)Code.Ldloc_3, (int)Code.Ldloc_S, (int)Code.Ldloca_S, (int)Code.Ldloca, (int)Code.Ldloc };
-                int[] str_code = { (int)Code.Stloc, (int)Code.Stloc_0, (int)Code.Stloc_1, (int)Code.Stloc_2, (int)Code.Stloc_3, (int)Code.Stloc_S };
+                int[] ldloc_codes = { (int)Code.Ldloc_0, (int)Code.Ldloc_1, (int)Code.Ldloc_2, (int)Code.Ldloc_3, (int)Code.Ldloc_S, (int)Code.Ldloca_S, (int)Code.Ldloca, (int)Code.Ldloc };
+                int[] stloc_codes = { (int)Code.Stloc, (int)Code.Stloc_0, (int)Code.Stloc_1, (int)Code.Stloc_2, (int)Code.Stloc_3, (int)Code.Stloc_S };
                 if (ins.Previous != null)
                 {
-                    if (Array.IndexOf(str_ldarg, (int)ins.Previous.OpCode.Code) > -1)
+                    if (Array.IndexOf(ldloc_codes, (int)ins.Previous.OpCode.Code) > -1)
                     {
                         if (ins.Previous.Previous != null)
                         {
@@ -823,7 +823,7 @@ namespace BriveTor.ASM.Tools.PEDotNumper
                                 // an ldstr stored then reloaded is matched.
                                 if (ins.Previous.Previous.Previous.Operand is string)
                                 {
-                                    if (Array.IndexOf(str_code, (int)ins.Previous.Previous.OpCode.Code) > -1)
+                                    if (Array.IndexOf(stloc_codes, (int)ins.Previous.Previous.OpCode.Code) > -1)
                                     {
                                         return ins.Previous.Previous.Previous.Operand.ToString();
                                     }
@@ -926,11 +926,11 @@ namespace BriveTor.ASM.Tools.PEDotNumper
                 
                 try
                 {
-                    string[] args = fullname.Split(new string[] { "::" }, StringSplitOptions.None);
-                    if (args != null && args.Length == 2)
+                    string[] signature_parts = fullname.Split(new string[] { "::" }, StringSplitOptions.None);
+                    if (signature_parts != null && signature_parts.Length == 2)
                     {
-                        user_param = args[0];
-                        user_method = args[1];
+                        user_param = signature_parts[0];
+                        user_method = signature_parts[1];
                     }
                     // user_source is the last space-separated token before "::", which is the
                     // declaring type after the return type.
@@ -1052,8 +1052,8 @@ namespace BriveTor.ASM.Tools.PEDotNumper
             xml_writer.WriteStartElement("DotNet");
             xml_writer.WriteAttributeString("from_gac", assinfo.FromGAC ? "1" : "0");
             xml_writer.WriteStartElement("Assembly");
-            byte[] mydata = assinfo.SerialiseAssemblyInfo();
-            xml_writer.WriteBase64(mydata, 0, mydata.Length);
+            byte[] serialised_assembly_info = assinfo.SerialiseAssemblyInfo();
+            xml_writer.WriteBase64(serialised_assembly_info, 0, serialised_assembly_info.Length);
             xml_writer.WriteEndElement();
 
             // Looks for "<assembly>.config" next to the assembly, as in "app.exe.config".
