@@ -898,12 +898,10 @@ namespace BriveTor.ASM.Tools.PEDotNumper
         {
             if (methodname.Contains("<") && methodname.Contains(">"))
             {
-                string stripped_name = "";
-
                 int open_marker = methodname.IndexOf("<");
                 int close_marker = methodname.IndexOf(">");
 
-                return stripped_name + methodname.Substring(0, open_marker) + methodname.Substring(close_marker + 1);
+                return methodname.Substring(0, open_marker) + methodname.Substring(close_marker + 1);
             }
             return methodname;
         }
@@ -1081,11 +1079,9 @@ namespace BriveTor.ASM.Tools.PEDotNumper
         /// </summary>
         private static string XmlEscape(string unescaped)
         {
-            string escapedresult = unescaped;
-            
             XmlDocument doc = new XmlDocument();
             var node = doc.CreateElement("root");
-            node.InnerText = escapedresult;
+            node.InnerText = unescaped;
             return node.InnerXml;
             
         }
