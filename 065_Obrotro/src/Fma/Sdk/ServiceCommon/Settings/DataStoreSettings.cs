@@ -53,18 +53,18 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
             var split = str.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var keyValPair in split)
             {
-                var split2 = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                var pairParts = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
                 // Pairs must have exactly one '='; a url whose query contains '=' is dropped and
                 // then fails below.
-                if (split2.Length == 2)
+                if (pairParts.Length == 2)
                 {
-                    if (split2[0].Equals("control_plane_id", StringComparison.OrdinalIgnoreCase))
+                    if (pairParts[0].Equals("control_plane_id", StringComparison.OrdinalIgnoreCase))
                     {
-                        controlPlaneId = split2[1];
+                        controlPlaneId = pairParts[1];
                     }
-                    else if (split2[0].Equals("url", StringComparison.OrdinalIgnoreCase))
+                    else if (pairParts[0].Equals("url", StringComparison.OrdinalIgnoreCase))
                     {
-                        url = split2[1];
+                        url = pairParts[1];
                     }
                 }
             }

@@ -76,29 +76,29 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
             var split = str.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var keyValPair in split)
             {
-                var split2 = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-                if (split2.Length == 2)
+                var pairParts = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                if (pairParts.Length == 2)
                 {
-                    if (split2[0].Equals("store", StringComparison.OrdinalIgnoreCase))
+                    if (pairParts[0].Equals("store", StringComparison.OrdinalIgnoreCase))
                     {
-                        store = split2[1];
+                        store = pairParts[1];
                     }
-                    else if (split2[0].Equals("ttl", StringComparison.OrdinalIgnoreCase))
+                    else if (pairParts[0].Equals("ttl", StringComparison.OrdinalIgnoreCase))
                     {
                         // A non-numeric ttl throws FormatException; values are not range-checked,
                         // so zero or negative TTLs pass through.
-                        ttl = int.Parse(split2[1], CultureInfo.InvariantCulture);
+                        ttl = int.Parse(pairParts[1], CultureInfo.InvariantCulture);
                     }
-                    else if (split2[0].Equals("enabled", StringComparison.OrdinalIgnoreCase))
+                    else if (pairParts[0].Equals("enabled", StringComparison.OrdinalIgnoreCase))
                     {
                         // bool.Parse accepts only "true" or "false" in any case; "1" or "yes"
                         // throws.
-                        enabled = bool.Parse(split2[1]);
+                        enabled = bool.Parse(pairParts[1]);
                     }
-                    else if (split2[0].Equals("url", StringComparison.OrdinalIgnoreCase) ||
-                             split2[0].Equals("uri", StringComparison.OrdinalIgnoreCase))
+                    else if (pairParts[0].Equals("url", StringComparison.OrdinalIgnoreCase) ||
+                             pairParts[0].Equals("uri", StringComparison.OrdinalIgnoreCase))
                     {
-                        uri = new Uri(split2[1]);
+                        uri = new Uri(pairParts[1]);
                     }
                 }
             }

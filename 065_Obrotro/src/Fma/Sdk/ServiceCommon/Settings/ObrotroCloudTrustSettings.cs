@@ -96,17 +96,17 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
             {
                 // Split without RemoveEmptyEntries keeps empty pieces so that '=' padding in the
                 // key can be rebuilt below.
-                var split2 = keyValPair.Split('=');
-                if (split2[0].Equals("svckey", StringComparison.OrdinalIgnoreCase))
+                var pairParts = keyValPair.Split('=');
+                if (pairParts[0].Equals("svckey", StringComparison.OrdinalIgnoreCase))
                 {
                     // The key value may contain '='. Each empty piece after the first stands for
                     // one '='; for example "svckey=ab==" splits to ["svckey","ab","",""] and
                     // rebuilds "ab==". An '=' between two non-empty parts is lost, so "a=b"
                     // becomes "ab".
-                    sbServiceJwt.Append(split2[1]);
-                    for (var i = 2; i < split2.Length; i++)
+                    sbServiceJwt.Append(pairParts[1]);
+                    for (var i = 2; i < pairParts.Length; i++)
                     {
-                        sbServiceJwt.Append(split2[i].Length == 0 ? "=" : split2[i]);
+                        sbServiceJwt.Append(pairParts[i].Length == 0 ? "=" : pairParts[i]);
                     }
 
                     continue;
@@ -115,28 +115,28 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
                 // svcname and routing_template take only the piece after the first '=', so any
                 // later '=' and text after it are dropped; a pair with no '=' throws
                 // IndexOutOfRangeException.
-                if (split2[0].Equals("svcname", StringComparison.OrdinalIgnoreCase))
+                if (pairParts[0].Equals("svcname", StringComparison.OrdinalIgnoreCase))
                 {
-                    serviceName = split2[1];
+                    serviceName = pairParts[1];
                     continue;
                 }
 
                 // instance and customer are honoured only with exactly one '='; an empty value
                 // becomes null, and the constructor turns a null customer into an empty string.
-                if (split2[0].Equals("instance", StringComparison.OrdinalIgnoreCase) && split2.Length == 2)
+                if (pairParts[0].Equals("instance", StringComparison.OrdinalIgnoreCase) && pairParts.Length == 2)
                 {
-                    instanceId = !string.IsNullOrEmpty(split2[1]) ? split2[1] : null;
+                    instanceId = !string.IsNullOrEmpty(pairParts[1]) ? pairParts[1] : null;
                     continue;
                 }
 
-                if (split2[0].Equals("customer", StringComparison.OrdinalIgnoreCase) && split2.Length == 2)
+                if (pairParts[0].Equals("customer", StringComparison.OrdinalIgnoreCase) && pairParts.Length == 2)
                 {
-                    customerId = !string.IsNullOrEmpty(split2[1]) ? split2[1] : null;
+                    customerId = !string.IsNullOrEmpty(pairParts[1]) ? pairParts[1] : null;
                     continue;
                 }
-                if (split2[0].Equals("routing_template", StringComparison.OrdinalIgnoreCase))
+                if (pairParts[0].Equals("routing_template", StringComparison.OrdinalIgnoreCase))
                 {
-                    routingTemplate = split2[1];
+                    routingTemplate = pairParts[1];
                     continue;
                 }
             }

@@ -25,12 +25,12 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
             foreach (var keyValPair in split)
             {
                 // A pair with no '=' gives a one-element array, and a pair like "backend=" also
-                // collapses to one element, so split2[1] throws IndexOutOfRangeException for
+                // collapses to one element, so pairParts[1] throws IndexOutOfRangeException for
                 // "backend" with no value.
-                var split2 = keyValPair.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-                if (split2[0].Equals("backend", StringComparison.OrdinalIgnoreCase))
+                var pairParts = keyValPair.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                if (pairParts[0].Equals("backend", StringComparison.OrdinalIgnoreCase))
                 {
-                    connectionString = split2[1].ToUpperInvariant();
+                    connectionString = pairParts[1].ToUpperInvariant();
                     break;
                 }
             }

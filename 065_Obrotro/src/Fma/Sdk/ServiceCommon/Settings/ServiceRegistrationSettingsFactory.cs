@@ -24,10 +24,10 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
             var split = str.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var keyValPair in split)
             {
-                var split2 = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-                if (split2[0].Equals("backend", StringComparison.OrdinalIgnoreCase))
+                var pairParts = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                if (pairParts[0].Equals("backend", StringComparison.OrdinalIgnoreCase))
                 {
-                    connectionString = split2[1].ToUpperInvariant();
+                    connectionString = pairParts[1].ToUpperInvariant();
                     break;
                 }
             }

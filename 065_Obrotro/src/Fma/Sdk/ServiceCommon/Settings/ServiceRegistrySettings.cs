@@ -88,36 +88,36 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
             var urlSplits = default(string[]);
             foreach (var keyValPair in split)
             {
-                var split2 = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-                if (split2.Length == 2)
+                var pairParts = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                if (pairParts.Length == 2)
                 {
-                    if (split2[0].Equals("store", StringComparison.OrdinalIgnoreCase))
+                    if (pairParts[0].Equals("store", StringComparison.OrdinalIgnoreCase))
                     {
-                        store = split2[1];
+                        store = pairParts[1];
                     }
-                    else if (split2[0].Equals("ttl", StringComparison.OrdinalIgnoreCase))
+                    else if (pairParts[0].Equals("ttl", StringComparison.OrdinalIgnoreCase))
                     {
-                        ttl = int.Parse(split2[1], CultureInfo.InvariantCulture);
+                        ttl = int.Parse(pairParts[1], CultureInfo.InvariantCulture);
                     }
-                    else if (split2[0].Equals("enabled", StringComparison.OrdinalIgnoreCase))
+                    else if (pairParts[0].Equals("enabled", StringComparison.OrdinalIgnoreCase))
                     {
-                        enabled = bool.Parse(split2[1]);
+                        enabled = bool.Parse(pairParts[1]);
                     }
-                    else if (split2[0].Equals("anonymous", StringComparison.OrdinalIgnoreCase))
+                    else if (pairParts[0].Equals("anonymous", StringComparison.OrdinalIgnoreCase))
                     {
-                        anonymous = bool.Parse(split2[1]);
-                    }else if (split2[0].Equals("urls", StringComparison.OrdinalIgnoreCase) ||
-                             split2[0].Equals("uris", StringComparison.OrdinalIgnoreCase))
+                        anonymous = bool.Parse(pairParts[1]);
+                    }else if (pairParts[0].Equals("urls", StringComparison.OrdinalIgnoreCase) ||
+                             pairParts[0].Equals("uris", StringComparison.OrdinalIgnoreCase))
                     {
                         // "urls" takes a ';'-separated list and yields one settings object per
                         // entry, all sharing the same store, ttl and flags. The last url-type key
                         // seen wins.
-                        urlSplits = split2[1].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                        urlSplits = pairParts[1].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     }
-                    else if (split2[0].Equals("url", StringComparison.OrdinalIgnoreCase) ||
-                             split2[0].Equals("uri", StringComparison.OrdinalIgnoreCase))
+                    else if (pairParts[0].Equals("url", StringComparison.OrdinalIgnoreCase) ||
+                             pairParts[0].Equals("uri", StringComparison.OrdinalIgnoreCase))
                     {
-                        urlSplits = new[] { split2[1] };
+                        urlSplits = new[] { pairParts[1] };
                     }
                 }
             }

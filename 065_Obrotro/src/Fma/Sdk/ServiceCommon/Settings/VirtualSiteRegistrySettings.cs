@@ -56,21 +56,21 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
             var split = str.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var keyValPair in split)
             {
-                var split2 = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                var pairParts = keyValPair.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
                 // Pairs with no value or with extra '=' characters are ignored, so a URL
                 // containing '=' in its query is silently dropped.
-                if (split2.Length == 2)
+                if (pairParts.Length == 2)
                 {
-                    if (split2[0].Equals("url", StringComparison.OrdinalIgnoreCase) ||
-                        split2[0].Equals("uri", StringComparison.OrdinalIgnoreCase))
+                    if (pairParts[0].Equals("url", StringComparison.OrdinalIgnoreCase) ||
+                        pairParts[0].Equals("uri", StringComparison.OrdinalIgnoreCase))
                     {
                         // "url" and "uri" are synonyms; the last one seen wins. An invalid value
                         // throws UriFormatException.
-                        url = new Uri(split2[1]);
+                        url = new Uri(pairParts[1]);
                     }
-                    else if (split2[0].Equals("svc_pool_id", StringComparison.OrdinalIgnoreCase))
+                    else if (pairParts[0].Equals("svc_pool_id", StringComparison.OrdinalIgnoreCase))
                     {
-                        servicePoolId = split2[1];
+                        servicePoolId = pairParts[1];
                     }
                 }
             }
