@@ -244,11 +244,11 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.VirtualSiteProvider
                         if (Guid.TryParse(mvRegSubKeyName, out var virtualSiteId))
                         {
                             var virtualSiteDescriptor = _virtualSites.Find(vsd => vsd.VirtualSiteId.Equals(virtualSiteId));
-                            // bChanged actually holds notChanged: a false value means this site
-                            // differs from the cached one.
-                            var descriptor = ReadVirtualSiteDescriptorFromKey(mvRegKey, virtualSiteId, virtualSiteDescriptor, out var bChanged);
+                            // A false siteNotChanged means this site differs from the cached
+                            // one.
+                            var descriptor = ReadVirtualSiteDescriptorFromKey(mvRegKey, virtualSiteId, virtualSiteDescriptor, out var siteNotChanged);
                             mvVirtualSites.Add(descriptor);
-                            if (!bChanged)
+                            if (!siteNotChanged)
                             {
                                 notChanged = false;
                             }
