@@ -182,10 +182,10 @@ namespace Obrotro.Fma.Sdk.Registry
             {
                 // read type T as object
                 // convert object type to T
-                object d = registry.ReadValue(name, RegistryAccessCacheSetting.Automatic, defaultValue);
+                object value = registry.ReadValue(name, RegistryAccessCacheSetting.Automatic, defaultValue);
                 // The cast is unboxing, so a value stored as a different kind (e.g. a QWORD read
                 // as int) throws and the default is returned.
-                return (T)d;
+                return (T)value;
             }
             catch (Exception ex)
             {
