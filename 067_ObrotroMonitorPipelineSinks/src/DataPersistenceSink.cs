@@ -42,11 +42,11 @@ namespace Obrotro.Monitor.Pipeline.Sinks
             _dataQueue = new List<IDataContainer>();
             _newDataEvent = new ManualResetEvent(false);
             _exitEvent = new ManualResetEvent(false);
-            var eSdkVirtualSiteId = VirtualSiteManager.Initialized ? MonitorVirtualSiteContextBase.MonitorVirtualSiteId : Guid.Empty;
+            var virtualSiteId = VirtualSiteManager.Initialized ? MonitorVirtualSiteContextBase.MonitorVirtualSiteId : Guid.Empty;
             // The site id is read here on the creating thread and captured, because the worker
             // thread cannot see the caller's context; Guid.Empty when no virtual site manager is
             // initialized.
-            _dataProcessingThread = new Thread(() => ProcessDataWorker(eSdkVirtualSiteId));
+            _dataProcessingThread = new Thread(() => ProcessDataWorker(virtualSiteId));
             _dataProcessingThread.Start();
         }
 
@@ -86,16 +86,16 @@ namespace Obrotro.Monitor.Pipeline.Sinks
         /// </summary>
         private void ProcessDataWorker(Guid virtualSiteId)
         {
-            var fRunning = true;
-            var fWaitHandles = new WaitHandle[2] { _newDataEvent, _exitEvent};
+            var running = true;
+            var waitHandles = new WaitHandle[2] { _newDataEvent, _exitEvent};
             List<IDataContainer> toProcess = null;
 
-            while (fRunning)
+            while (running)
             {
                 int index;
                 try
                 {
-                    index = WaitHandle.WaitAny(fWaitHandles);
+                    index = WaitHandle.WaitAny(waitHandles);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -105,9 +105,9 @@ namespace Obrotro.Monitor.Pipeline.Sinks
 
                 // The exit event wins over pending data when both are signalled, so items still
                 // queued at disposal are not persisted.
-                if (fWaitHandles[index] == _exitEvent)
+                if (waitHandles[index] == _exitEvent)
                 {
-                    fRunning = false;
+                    running = false;
                     continue;
                 }
 
@@ -140,25 +140,25 @@ namespace Obrotro.Monitor.Pipeline.Sinks
                         {
                             // Dispose can close the event between the wait and the reset; the
                             // worker stops without processing the batch it just took.
-                            fRunning = false;
+                            running = false;
                         }
                     }
                 }
 
-                if (fRunning && toProcess != null)
+                if (running && toProcess != null)
                 {
                     StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Process payloads = {0}", toProcess.Count);
-                    foreach (var processor in toProcess)
+                    foreach (var container in toProcess)
                     {
                         try
                         {
-                            ProcessPayload(processor);
+                            ProcessPayload(container);
                         }
                         catch (Exception e)
                         {
                             // One failing item is reported and logged but does not stop the rest
                             // of the batch or the worker thread.
-                            TypeResolver<IMonitorEvents>.Instance.RaiseDataPersistenceError(processor.ProviderName, processor.PipelineName, e.ToString());
+                            TypeResolver<IMonitorEvents>.Instance.RaiseDataPersistenceError(container.ProviderName, container.PipelineName, e.ToString());
                             StaticLogHelper<InfrastructureLogSourceFactory>.TraceErr("High level exception caught while attempting to sink results. {0}", e.ToString());
                         }
                     }
