@@ -68,7 +68,7 @@ namespace Obrotro.Monitor.Service
                         return ReturnRecord.CreateRecord(ReturnCode.UnknownObject);
                     }
 
-                    var stored = ((IConfigurationDataLogic)this.logic).SetServiceConfigurationData(new List<OperationDetailInfoBase>(), setting.Key, setting.Value, out _);
+                    var stored = this.logic.SetServiceConfigurationData(new List<OperationDetailInfoBase>(), setting.Key, setting.Value, out _);
                     if (!stored.IsSuccess)
                     {
                         return stored;

@@ -138,7 +138,7 @@ namespace Obrotro.Monitor.Pipeline.Providers
                 else
                 {
                     var timeSpan =
-                        TimeSpan.FromMinutes((double) MonitorSystemConfiguration.GetInstance().HotfixRetrySpanMinutes);
+                        TimeSpan.FromMinutes(MonitorSystemConfiguration.GetInstance().HotfixRetrySpanMinutes);
                     MonitorScheduler.Instance.Schedule(this.GetControllerInfoInt, --retriesLeft, timeSpan);
                 }
             }

@@ -220,10 +220,10 @@ namespace Obrotro.Monitor.Pipeline.Providers
             // compares it only to UninitializedToken.
             if (this._permanentSheduleToken == -1)
                 StaticLogHelper<InfrastructureLogSourceFactory>.TraceErr("FullPoll failed to schedule at {0}",
-                    (object) safeTime.ToString((IFormatProvider) CultureInfo.InvariantCulture));
+                    (object) safeTime.ToString(CultureInfo.InvariantCulture));
             else
                 StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("FullPoll scheduled to run at {0}",
-                    (object) safeTime.ToString((IFormatProvider) CultureInfo.InvariantCulture));
+                    (object) safeTime.ToString(CultureInfo.InvariantCulture));
         }
     }
 }

@@ -528,7 +528,7 @@ namespace Obrotro.Monitor.InterService
             List<string> userSids = new List<string>();
             WindowsIdentity userIdentity = GetWindowsIdentity();
 
-            if (userIdentity.User != (SecurityIdentifier)null)
+            if (userIdentity.User != null)
                 userSids.Add(userIdentity.User.ToString());
 
             if (userIdentity.Groups != null)

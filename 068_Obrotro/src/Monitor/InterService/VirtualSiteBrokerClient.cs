@@ -114,7 +114,7 @@ namespace Obrotro.Monitor.InterService
                 // Any exception means the broker is unreachable. A query that returns no objects
                 // still counts as connected. This call goes through the poll throttle, so it may
                 // sleep first.
-                GetBrokerObjects("HypervisorConnection", (string[])null, "HypHypervisorConnectionUid", properties);
+                GetBrokerObjects("HypervisorConnection", null, "HypHypervisorConnectionUid", properties);
             }
             catch (Exception e)
             {

@@ -321,7 +321,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon
       if (VirtualSiteContexts.TryGetValue(vsd.VirtualSiteId, out vsc) && vsc != null)
       {
         Log.TraceMsg("Virtual site {0} already created", vsd.VirtualSiteId);
-        return (bReturnExisting == false) ? (VirtualSiteContext)(null)  : vsc; //return null since SF now calls OpenListener multiple times
+        return (bReturnExisting == false) ? null  : vsc; //return null since SF now calls OpenListener multiple times
       }
 
       // create the inter-service manager
