@@ -60,8 +60,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon
         {
             // The pre-existing service instances from configuration go straight to the discovery
             // object.
-            IServiceDiscovery retVal = new CcServiceDiscovery(ism,configInterServiceInstance);                    
-            return retVal;
+            return new CcServiceDiscovery(ism,configInterServiceInstance);
         }        
     }
 }

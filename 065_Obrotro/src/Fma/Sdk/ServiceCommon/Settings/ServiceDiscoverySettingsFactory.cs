@@ -72,8 +72,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
                     {
                         // A non-empty string found here is returned even when Parse gives nothing,
                         // so the fallback key is not tried in that case.
-                        var settings = Parse(connectionString);
-                        return settings;
+                        return Parse(connectionString);
                     }
                 }
             }
@@ -86,8 +85,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
                     var connectionString = (string)fallbackKey.GetValue("ConnectionString");
                     if (!string.IsNullOrEmpty(connectionString))
                     {
-                        var settings = Parse(connectionString);
-                        return settings;
+                        return Parse(connectionString);
                     }
                 }
             }

@@ -74,8 +74,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
                     var connectionString = (string)key.GetValue("ConnectionString");
                     if (!string.IsNullOrEmpty(connectionString))
                     {
-                        var settings = Parse(connectionString);
-                        return settings;
+                        return Parse(connectionString);
                     }
                 }
             }
