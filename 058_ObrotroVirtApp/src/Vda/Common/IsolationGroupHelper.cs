@@ -647,7 +647,7 @@ namespace Obrotro.VirtApp.Vda.Common
 
                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Connection Group Id is {0}, Connection Group Version Id is {1}", groupId, newConnectionVersionId));
 
-                var retval = string.Format(CultureInfo.InvariantCulture, "<?xml version=\"1.0\" encoding=\"UTF-8\"?> <appv:AppConnectionGroup xmlns=\"http://schemas.microsoft.com/appv/2014/virtualapplicationconnectiongroup\" xmlns:appv=\"http://schemas.microsoft.com/appv/2014/virtualapplicationconnectiongroup\" AppConnectionGroupId=\"{0}\" VersionId=\"{1}\" Priority=\"{4}\" DisplayName=\"{3}\"> <appv:Packages>{2}</appv:Packages></appv:AppConnectionGroup>", groupId, newConnectionVersionId, data, displayName, priority.ToString(CultureInfo.CurrentCulture));
+                var connectionGroupXml = string.Format(CultureInfo.InvariantCulture, "<?xml version=\"1.0\" encoding=\"UTF-8\"?> <appv:AppConnectionGroup xmlns=\"http://schemas.microsoft.com/appv/2014/virtualapplicationconnectiongroup\" xmlns:appv=\"http://schemas.microsoft.com/appv/2014/virtualapplicationconnectiongroup\" AppConnectionGroupId=\"{0}\" VersionId=\"{1}\" Priority=\"{4}\" DisplayName=\"{3}\"> <appv:Packages>{2}</appv:Packages></appv:AppConnectionGroup>", groupId, newConnectionVersionId, data, displayName, priority.ToString(CultureInfo.CurrentCulture));
 
                 // GetTempFileName creates an empty file with a unique name. It is deleted and
                 // created again so the XML is written fresh.
@@ -661,7 +661,7 @@ namespace Obrotro.VirtApp.Vda.Common
                 {
                     // UTF8Encoding(true) leaves the BOM out of GetBytes, so the file holds the XML
                     // text alone.
-                    byte[] xmlData = new UTF8Encoding(true).GetBytes(retval);
+                    byte[] xmlData = new UTF8Encoding(true).GetBytes(connectionGroupXml);
                     fs.Write(xmlData, 0, xmlData.Length);
                 }
 
