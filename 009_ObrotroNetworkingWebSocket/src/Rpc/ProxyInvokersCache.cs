@@ -39,9 +39,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
         /// </summary>
         public Func<object> GetOrCreateProxyInvokers(RpcClient owner, Type contractType, string serviceId, bool requireDlrCompatible, out Dictionary<string, Func<RpcConnection, TimeSpan, object[], object>> invokers)
         {
-            ProxyInvokersCache.CacheEntry orCreate = this.GetOrCreate(owner, contractType, serviceId, requireDlrCompatible);
-            invokers = orCreate.Invokers;
-            return orCreate.TransparentProxyFactory;
+            ProxyInvokersCache.CacheEntry cacheEntry = this.GetOrCreate(owner, contractType, serviceId, requireDlrCompatible);
+            invokers = cacheEntry.Invokers;
+            return cacheEntry.TransparentProxyFactory;
         }
 
         /// <summary>
@@ -67,38 +67,38 @@ namespace Obrotro.Networking.WebSocket.Rpc
             ProxyInvokersCache.CacheEntry[] cacheEntries = this.m_cacheEntries;
             // Slots can be null after dead clients are cleared, so each one is checked before
             // matching.
-            for (int num = cacheEntries.Length - 1; num >= 0; num--)
+            for (int i = cacheEntries.Length - 1; i >= 0; i--)
             {
-                ProxyInvokersCache.CacheEntry cacheEntry2 = cacheEntries[num];
-                if (cacheEntry2 != null && ProxyInvokersCache.CacheEntry.IsMatch(cacheEntry2, owner, serviceId))
+                ProxyInvokersCache.CacheEntry cacheEntry = cacheEntries[i];
+                if (cacheEntry != null && ProxyInvokersCache.CacheEntry.IsMatch(cacheEntry, owner, serviceId))
                 {
-                    return cacheEntry2;
+                    return cacheEntry;
                 }
             }
             lock (this)
             {
-                ProxyInvokersCache.CacheEntry cacheEntry3 = null;
-                bool flag = false;
-                for (int num2 = this.m_cacheEntries.Length - 1; num2 >= 0; num2--)
+                ProxyInvokersCache.CacheEntry entry = null;
+                bool hasClearedDeadEntries = false;
+                for (int i = this.m_cacheEntries.Length - 1; i >= 0; i--)
                 {
-                    ProxyInvokersCache.CacheEntry cacheEntry4 = this.m_cacheEntries[num2];
-                    if (cacheEntry4 != null)
+                    ProxyInvokersCache.CacheEntry cacheEntry = this.m_cacheEntries[i];
+                    if (cacheEntry != null)
                     {
-                        if (ProxyInvokersCache.CacheEntry.IsMatch(cacheEntry4, owner, serviceId))
+                        if (ProxyInvokersCache.CacheEntry.IsMatch(cacheEntry, owner, serviceId))
                         {
-                            cacheEntry3 = cacheEntry4;
+                            entry = cacheEntry;
                             break;
                         }
                         // Entries whose client was collected are cleared in place; compaction is
                         // deferred so this call does not pay for copying the array.
-                        if (!cacheEntry4.RpcClient.IsAlive)
+                        if (!cacheEntry.RpcClient.IsAlive)
                         {
-                            this.m_cacheEntries[num2] = null;
-                            flag = true;
+                            this.m_cacheEntries[i] = null;
+                            hasClearedDeadEntries = true;
                         }
                     }
                 }
-                if (cacheEntry3 == null)
+                if (entry == null)
                 {
                     // Building compiles every operation and the proxy class, and may throw;
                     // nothing is added to the cache when it does.
@@ -109,30 +109,30 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     {
                         throw builder.Entry.DlrExceptions;
                     }
-                    cacheEntry3 = builder.Entry;
-                    int num3 = this.m_cacheEntries.Length;
+                    entry = builder.Entry;
+                    int count = this.m_cacheEntries.Length;
                     // Array.Resize allocates a new array, so readers holding the old snapshot are
                     // unaffected; the entry is stored into the new slot after the resize.
-                    Array.Resize<ProxyInvokersCache.CacheEntry>(ref this.m_cacheEntries, num3 + 1);
-                    Interlocked.Exchange<ProxyInvokersCache.CacheEntry>(ref this.m_cacheEntries[num3], cacheEntry3);
+                    Array.Resize<ProxyInvokersCache.CacheEntry>(ref this.m_cacheEntries, count + 1);
+                    Interlocked.Exchange<ProxyInvokersCache.CacheEntry>(ref this.m_cacheEntries[count], entry);
                 }
-                if (flag) {
+                if (hasClearedDeadEntries) {
                     // Compaction runs later on the pool and takes the same lock, so it never races
                     // the resize above; it drops every null slot at once.
                     ThreadPool.UnsafeQueueUserWorkItem(delegate(object state)
                     {
                         lock (this)
                         {
-                            ProxyInvokersCache.CacheEntry[] array = this.m_cacheEntries.Where(delegate(ProxyInvokersCache.CacheEntry pi)
+                            ProxyInvokersCache.CacheEntry[] compactedEntries = this.m_cacheEntries.Where(delegate(ProxyInvokersCache.CacheEntry pi)
                             {
                                 return pi != null;
                             }).ToArray<ProxyInvokersCache.CacheEntry>();
-                            Interlocked.Exchange<ProxyInvokersCache.CacheEntry[]>(ref this.m_cacheEntries, array);
+                            Interlocked.Exchange<ProxyInvokersCache.CacheEntry[]>(ref this.m_cacheEntries, compactedEntries);
                         }
                     }, null);
                 }
 
-                return cacheEntry3;
+                return entry;
             }//lock (this)
         }
 
@@ -200,9 +200,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
             public void Build()
             {
-                foreach (MethodInfo current in KnownTypesHelper.GetContractOperations(this.m_contractType))
+                foreach (MethodInfo contractMethodInfo in KnownTypesHelper.GetContractOperations(this.m_contractType))
                 {
-                    this.BuildInvoker(current);
+                    this.BuildInvoker(contractMethodInfo);
                 }
                 // The proxy class name includes a name-based GUID of service id and
                 // assembly-qualified contract name, so the same pair always gives the same class
@@ -220,22 +220,22 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 bool isOneWay;
                 bool isAsyncPair;
                 string operationContractName = MethodKeyHelper.GetOperationContractName(contractMethodInfo, this.m_isSvcUtilGeneratedInterface, out isOneWay, out isAsyncPair);
-                bool flag = OperationIdKeyHelper.IsAsync(contractMethodInfo);
+                bool isAsync = OperationIdKeyHelper.IsAsync(contractMethodInfo);
                 Type returnType;
                 string operationName;
                 MethodInfo methodInfo;
                 MethodInfo asyncMethodInfo;
-                string text;
+                string asyncOperationName;
                 if (isOneWay)
                 {
                     // A task-returning method is rejected here too, since one-way calls produce no
                     // reply to complete it.
-                    if (flag || !(contractMethodInfo.ReturnType == typeof(void)))
+                    if (isAsync || !(contractMethodInfo.ReturnType == typeof(void)))
                     {
                         throw new InvalidOperationException("OneWay operations must return void.");
                     }
                     operationName = contractMethodInfo.Name;
-                    text = null;
+                    asyncOperationName = null;
                     methodInfo = Constants.SendOneWayMethodInfo;
                     asyncMethodInfo = null;
                 }
@@ -276,14 +276,14 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     }
                     // Parameter types without the trailing callback and state, e.g. BeginGet(int,
                     // AsyncCallback, object) gives [int], used to find the sync twin Get(int).
-                    Type[] array = new Type[parameters.Length - 2];
-                    for (int i = array.Length - 1; i >= 0; i--)
+                    Type[] parameterTypes = new Type[parameters.Length - 2];
+                    for (int i = parameterTypes.Length - 1; i >= 0; i--)
                     {
-                        array[i] = parameters[i].ParameterType;
+                        parameterTypes[i] = parameters[i].ParameterType;
                     }
                     // Drops the 5-character "Begin" prefix that was checked above.
-                    string text2 = contractMethodInfo.Name.Substring(5);
-                    MethodInfo baseBeginMethodInfo = contractMethodInfo.DeclaringType.GetMethod(text2, BindingFlags.Instance | BindingFlags.Public, null, array, null);
+                    string syncMethodName = contractMethodInfo.Name.Substring(5);
+                    MethodInfo baseBeginMethodInfo = contractMethodInfo.DeclaringType.GetMethod(syncMethodName, BindingFlags.Instance | BindingFlags.Public, null, parameterTypes, null);
                     if (baseBeginMethodInfo == null)
                     {
                         // The twin may live on an inherited interface, since GetMethod on an
@@ -292,7 +292,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         for (int j = 0; j < interfaces.Length; j++)
                         {
                             Type type = interfaces[j];
-                            baseBeginMethodInfo = type.GetMethod(text2, BindingFlags.Instance | BindingFlags.Public, null, array, null);
+                            baseBeginMethodInfo = type.GetMethod(syncMethodName, BindingFlags.Instance | BindingFlags.Public, null, parameterTypes, null);
                             if (baseBeginMethodInfo != null)
                             {
                                 break;
@@ -305,7 +305,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         {
                             contractMethodInfo.DeclaringType.FullName,
                             contractMethodInfo.Name,
-                            text2
+                            syncMethodName
                         }));
                     }
                     // Void operations are sent with object as the generic result type, since a
@@ -314,44 +314,44 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     // The operation name comes from the sync twin so both forms call the same
                     // remote operation.
                     operationContractName = MethodKeyHelper.GetOperationContractName(baseBeginMethodInfo, this.m_isSvcUtilGeneratedInterface, out isOneWay, out isAsyncPair);
-                    string text3 = "End" + text2;
-                    MethodInfo method = contractMethodInfo.DeclaringType.GetMethod(text3, BindingFlags.Instance | BindingFlags.Public, null, new Type[]
+                    string endMethodName = "End" + syncMethodName;
+                    MethodInfo endMethodInfo = contractMethodInfo.DeclaringType.GetMethod(endMethodName, BindingFlags.Instance | BindingFlags.Public, null, new Type[]
                     {
                         typeof(IAsyncResult)
                     }, null);
-                    if (method == null)
+                    if (endMethodInfo == null)
                     {
                         throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, "Method \"{0}.{1}\" does not have a matching methhod \"{2}\" as expected.", new object[]
                         {
                             contractMethodInfo.DeclaringType.FullName,
                             contractMethodInfo.Name,
-                            text3
+                            endMethodName
                         }));
                     }
                     // The End method must return exactly what the sync twin returns, so the
                     // unwrapped task result can be handed back as is.
-                    if (baseBeginMethodInfo.ReturnType != method.ReturnType)
+                    if (baseBeginMethodInfo.ReturnType != endMethodInfo.ReturnType)
                     {
                         throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, "Method \"{0}.{1}\" does not have the expected return type \"{2}\".", new object[]
                         {
-                            method.DeclaringType.FullName,
-                            method.Name,
+                            endMethodInfo.DeclaringType.FullName,
+                            endMethodInfo.Name,
                             baseBeginMethodInfo.ReturnType
                         }));
                     }
-                    string methodKey = MethodKeyHelper.GetMethodKey(contractMethodInfo);
-                    Func<RpcConnection, TimeSpan, object[], object> value = ProxyInvokersCache.Builder.CompileMethodInvoker(Constants.BeginSendMethodInfo.MakeGenericMethod(new Type[]
+                    string beginMethodKey = MethodKeyHelper.GetMethodKey(contractMethodInfo);
+                    Func<RpcConnection, TimeSpan, object[], object> beginInvoker = ProxyInvokersCache.Builder.CompileMethodInvoker(Constants.BeginSendMethodInfo.MakeGenericMethod(new Type[]
                     {
                         returnType
                     }), this.m_serviceId, operationContractName, false);
-                    this.m_invokers.Add(methodKey, value);
-                    string methodKey2 = MethodKeyHelper.GetMethodKey(method);
-                    Func<RpcConnection, TimeSpan, object[], object> value2 = ProxyInvokersCache.Builder.CompileEndMethodInvoker(method, this.m_serviceId, operationContractName, returnType);
-                    this.m_invokers.Add(methodKey2, value2);
+                    this.m_invokers.Add(beginMethodKey, beginInvoker);
+                    string endMethodKey = MethodKeyHelper.GetMethodKey(endMethodInfo);
+                    Func<RpcConnection, TimeSpan, object[], object> endInvoker = ProxyInvokersCache.Builder.CompileEndMethodInvoker(endMethodInfo, this.m_serviceId, operationContractName, returnType);
+                    this.m_invokers.Add(endMethodKey, endInvoker);
                     return;
                     
                 }
-                else if (flag)
+                else if (isAsync)
                 {
                     // Task<T> gives T; a plain Task carries no result and is sent as object.
                     Type[] genericTypeArguments = contractMethodInfo.ReturnType.GenericTypeArguments;
@@ -363,9 +363,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     {
                         returnType = typeof(object);
                     }
-                    text = contractMethodInfo.Name;
+                    asyncOperationName = contractMethodInfo.Name;
                     // Removes the 5-character "Async" suffix, e.g. "GetAsync" gives "Get".
-                    operationName = text.Substring(0, text.Length - 5);
+                    operationName = asyncOperationName.Substring(0, asyncOperationName.Length - 5);
                     asyncMethodInfo = Constants.SendAsyncMethodInfo.MakeGenericMethod(new Type[]
                     {
                         returnType
@@ -388,7 +388,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     operationName = contractMethodInfo.Name;
                     // Sync methods also get an "Async" DLR name, so a dynamic caller can use
                     // either form.
-                    text = operationName + "Async";
+                    asyncOperationName = operationName + "Async";
                     asyncMethodInfo = Constants.SendAsyncMethodInfo.MakeGenericMethod(new Type[]
                     {
                         returnType
@@ -399,9 +399,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     });
                 }
                 
-                Func<RpcConnection, TimeSpan, object[], object> value5 = null;
-                Func<RpcConnection, TimeSpan, object[], object> value6 = null;
-                string operationIdKeyDlr = OperationIdKeyHelper.GetOperationIdKeyDlr(flag, operationContractName, contractMethodInfo);
+                Func<RpcConnection, TimeSpan, object[], object> invoker = null;
+                Func<RpcConnection, TimeSpan, object[], object> asyncInvoker = null;
+                string operationIdKeyDlr = OperationIdKeyHelper.GetOperationIdKeyDlr(isAsync, operationContractName, contractMethodInfo);
                 // DLR checks only mark the contract incompatible and collect errors; the normal
                 // table below still throws on the same duplicate.
                 if (!this.m_operationIdHashDlr.Add(operationIdKeyDlr))
@@ -418,11 +418,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     string methodKeyDlr = MethodKeyHelper.GetMethodKeyDlr(contractMethodInfo.Name, contractMethodInfo);
                     if (!this.m_methodKeyHashDlr.Add(methodKeyDlr))
                     {
-                        string message2 = string.Format(CultureInfo.CurrentCulture, MainResources.WebSocketDynamicProxyFactory_Exception_OverloadWithSameNumberOfParametersNotSupportedByDynamicProxy, new object[]
+                        string message = string.Format(CultureInfo.CurrentCulture, MainResources.WebSocketDynamicProxyFactory_Exception_OverloadWithSameNumberOfParametersNotSupportedByDynamicProxy, new object[]
                         {
                             methodKeyDlr
                         });
-                        this.m_dlrExceptions.Add(new InvalidOperationException(message2));
+                        this.m_dlrExceptions.Add(new InvalidOperationException(message));
                         this.m_isDlrCompatible = false;
                     }
                     methodKeyDlr = MethodKeyHelper.GetMethodKeyDlr(operationName, contractMethodInfo);
@@ -432,19 +432,19 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     if (operationContractName == operationName || !this.m_invokersDlr.ContainsKey(methodKeyDlr))
                     {
                         Func<RpcConnection, TimeSpan, object[], object> func;
-                        value5 = func = ProxyInvokersCache.Builder.CompileMethodInvoker(methodInfo, this.m_serviceId, operationContractName, isOneWay);
+                        invoker = func = ProxyInvokersCache.Builder.CompileMethodInvoker(methodInfo, this.m_serviceId, operationContractName, isOneWay);
                         this.m_invokersDlr[methodKeyDlr] = func;
                     }
-                    methodKeyDlr = MethodKeyHelper.GetMethodKeyDlr(text, contractMethodInfo);
+                    methodKeyDlr = MethodKeyHelper.GetMethodKeyDlr(asyncOperationName, contractMethodInfo);
                     // One-way methods have no async form, and asyncMethodInfo is null for them.
-                    if (!isOneWay && (operationContractName == text || !this.m_invokersDlr.ContainsKey(methodKeyDlr)))
+                    if (!isOneWay && (operationContractName == asyncOperationName || !this.m_invokersDlr.ContainsKey(methodKeyDlr)))
                     {
                         Func<RpcConnection, TimeSpan, object[], object> func2;
-                        value6 = func2 = ProxyInvokersCache.Builder.CompileMethodInvoker(asyncMethodInfo, this.m_serviceId, operationContractName, isOneWay);
+                        asyncInvoker = func2 = ProxyInvokersCache.Builder.CompileMethodInvoker(asyncMethodInfo, this.m_serviceId, operationContractName, isOneWay);
                         this.m_invokersDlr[methodKeyDlr] = func2;
                     }
                 }
-                string operationIdKey = OperationIdKeyHelper.GetOperationIdKey(flag, operationContractName, contractMethodInfo);
+                string operationIdKey = OperationIdKeyHelper.GetOperationIdKey(isAsync, operationContractName, contractMethodInfo);
                 if (!this.m_operationIdHash.Add(operationIdKey))
                 {
                     throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, MainResources.WebSocketDynamicProxyFactory_Exception_DuplicateOperationContractAttributeNameProperty, new object[]
@@ -452,17 +452,17 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         operationIdKey
                     }));
                 }
-                string methodKey3 = MethodKeyHelper.GetMethodKey(contractMethodInfo);
+                string methodKey = MethodKeyHelper.GetMethodKey(contractMethodInfo);
                 // Invokers compiled for the DLR table are reused here, so each stub is emitted at
                 // most once per method.
-                if (flag)
+                if (isAsync)
                 {
-                    value6 = (value6 ?? ProxyInvokersCache.Builder.CompileMethodInvoker(asyncMethodInfo, this.m_serviceId, operationContractName, isOneWay));
-                    this.m_invokers.Add(methodKey3, value6);
+                    asyncInvoker = (asyncInvoker ?? ProxyInvokersCache.Builder.CompileMethodInvoker(asyncMethodInfo, this.m_serviceId, operationContractName, isOneWay));
+                    this.m_invokers.Add(methodKey, asyncInvoker);
                     return;
                 }
-                value5 = (value5 ?? ProxyInvokersCache.Builder.CompileMethodInvoker(methodInfo, this.m_serviceId, operationContractName, isOneWay));
-                this.m_invokers.Add(methodKey3, value5);
+                invoker = (invoker ?? ProxyInvokersCache.Builder.CompileMethodInvoker(methodInfo, this.m_serviceId, operationContractName, isOneWay));
+                this.m_invokers.Add(methodKey, invoker);
             }
 
             /// <summary>
@@ -549,11 +549,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     serviceId,
                     operationId
                 });
-                Type typeFromHandle = typeof(Task<>).MakeGenericType(new Type[]
+                Type taskType = typeof(Task<>).MakeGenericType(new Type[]
                 {
                     returnType
                 });
-                MethodInfo getMethod = typeFromHandle.GetProperty("Result", BindingFlags.Instance | BindingFlags.Public).GetGetMethod();
+                MethodInfo getMethod = taskType.GetProperty("Result", BindingFlags.Instance | BindingFlags.Public).GetGetMethod();
                 DynamicMethod dynamicMethod = new DynamicMethod(name, typeof(object), new Type[]
                 {
                     typeof(RpcConnection),
@@ -568,7 +568,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     iLGenerator.Emit(OpCodes.Ldarg_2);
                     iLGenerator.Emit(OpCodes.Ldc_I4_0);
                     iLGenerator.Emit(OpCodes.Ldelem_Ref);
-                    iLGenerator.Emit(OpCodes.Castclass, typeFromHandle);
+                    iLGenerator.Emit(OpCodes.Castclass, taskType);
                     iLGenerator.EmitCall(OpCodes.Call, getMethod, null);
                     if (getMethod.ReturnType.IsValueType)
                     {
