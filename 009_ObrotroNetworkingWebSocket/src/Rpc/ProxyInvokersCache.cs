@@ -431,17 +431,15 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     // named operation wins.
                     if (operationContractName == operationName || !this.m_invokersDlr.ContainsKey(methodKeyDlr))
                     {
-                        Func<RpcConnection, TimeSpan, object[], object> func;
-                        invoker = func = ProxyInvokersCache.Builder.CompileMethodInvoker(methodInfo, this.m_serviceId, operationContractName, isOneWay);
-                        this.m_invokersDlr[methodKeyDlr] = func;
+                        invoker = ProxyInvokersCache.Builder.CompileMethodInvoker(methodInfo, this.m_serviceId, operationContractName, isOneWay);
+                        this.m_invokersDlr[methodKeyDlr] = invoker;
                     }
                     methodKeyDlr = MethodKeyHelper.GetMethodKeyDlr(asyncOperationName, contractMethodInfo);
                     // One-way methods have no async form, and asyncMethodInfo is null for them.
                     if (!isOneWay && (operationContractName == asyncOperationName || !this.m_invokersDlr.ContainsKey(methodKeyDlr)))
                     {
-                        Func<RpcConnection, TimeSpan, object[], object> func2;
-                        asyncInvoker = func2 = ProxyInvokersCache.Builder.CompileMethodInvoker(asyncMethodInfo, this.m_serviceId, operationContractName, isOneWay);
-                        this.m_invokersDlr[methodKeyDlr] = func2;
+                        asyncInvoker = ProxyInvokersCache.Builder.CompileMethodInvoker(asyncMethodInfo, this.m_serviceId, operationContractName, isOneWay);
+                        this.m_invokersDlr[methodKeyDlr] = asyncInvoker;
                     }
                 }
                 string operationIdKey = OperationIdKeyHelper.GetOperationIdKey(isAsync, operationContractName, contractMethodInfo);
