@@ -2780,29 +2780,29 @@ namespace Obrotro.Networking.WebSocket.Hub
 
          lock (s_instances)
          {
-            T local;
+            T instance;
             WeakReference weakReference;
             // An existing live instance gets one more reference, and the caller owes a Dispose for
             // it.
             if (s_instances.TryGetValue(instanceKey, out weakReference) && weakReference.IsAlive)
             {
-               local = (T)weakReference.Target;
-               local.AddRef();
+               instance = (T)weakReference.Target;
+               instance.AddRef();
             }
             else
             {
-               local = newInstance();
+               instance = newInstance();
                // Dispose removes the entry by a key built from GetType(), so an instance of any
                // type other than T would leave its key behind.
-               if (local.GetType() != typeof(T))
+               if (instance.GetType() != typeof(T))
                {
                   throw new InvalidOperationException("Plymorphism not allowed. Instance must be of exactly the same type as typeof(T).");
                }
                // Registered weakly, so the registry alone does not keep the instance alive.
-               s_instances.Add(instanceKey, new WeakReference(local, trackResurrection: true));
+               s_instances.Add(instanceKey, new WeakReference(instance, trackResurrection: true));
             }
 
-            return local;
+            return instance;
          }
       }
 

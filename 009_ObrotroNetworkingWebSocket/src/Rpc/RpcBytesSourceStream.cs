@@ -15,14 +15,14 @@ namespace Obrotro.Networking.WebSocket.Rpc
         /// </summary>
         public bool TrySetResult(object result = null)
         {
-            bool flag = this.m_connection.TryRemoveSourceStream(this.m_id) != null;
-            return (flag==false) ? false : this.m_tcs.TrySetResult(result);
+            bool removed = this.m_connection.TryRemoveSourceStream(this.m_id) != null;
+            return (removed==false) ? false : this.m_tcs.TrySetResult(result);
         }
 
         public bool TrySetCanceled()
         {
-            bool flag = this.m_connection.TryRemoveSourceStream(this.m_id) != null;
-            return (flag == false) ? false : this.m_tcs.TrySetCanceled();
+            bool removed = this.m_connection.TryRemoveSourceStream(this.m_id) != null;
+            return (removed == false) ? false : this.m_tcs.TrySetCanceled();
         }
 
         /// <summary>
@@ -31,8 +31,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
         /// </summary>
         public bool TrySetException(params Exception[] exceptions)
         {
-            bool flag = this.m_connection.TryRemoveSourceStream(this.m_id) != null;
-            return (flag == false) ? false : this.m_tcs.TrySetException(exceptions);
+            bool removed = this.m_connection.TryRemoveSourceStream(this.m_id) != null;
+            return (removed == false) ? false : this.m_tcs.TrySetException(exceptions);
         }
     }
 }

@@ -1497,15 +1497,15 @@ namespace Obrotro.Networking.WebSocket.Rpc
         {
             // The services are returned sorted by ordinal ServiceId, and each one's m_serviceIndex
             // is its position in that order.
-            var array = rpcServices.ToArray();
+            var services = rpcServices.ToArray();
 
-            Array.Sort(array, (left, right) => String.Compare(left.ServiceId, right.ServiceId, StringComparison.Ordinal));
+            Array.Sort(services, (left, right) => String.Compare(left.ServiceId, right.ServiceId, StringComparison.Ordinal));
 
-            var dictionary = new Dictionary<string, RpcService>(StringComparer.Ordinal);
+            var targetOwnersById = new Dictionary<string, RpcService>(StringComparer.Ordinal);
 
-            for (int i = array.Length - 1; i >= 0; i--)
+            for (int i = services.Length - 1; i >= 0; i--)
             {
-                var rpcService = array[i];
+                var rpcService = services[i];
 
                 rpcService.m_serviceIndex = i;
 
@@ -1514,19 +1514,19 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 // services with the same id make Dictionary.Add throw ArgumentException.
                 if (rpcService.m_shareTargetFrom == null)
                 {
-                    dictionary.Add(rpcService.ServiceId, rpcService);
+                    targetOwnersById.Add(rpcService.ServiceId, rpcService);
                 }
             }
 
-            for (int i = array.Length - 1; i >= 0; i--)
+            for (int i = services.Length - 1; i >= 0; i--)
             {
-                var rpcService = array[i];
+                var rpcService = services[i];
 
                 if (rpcService.m_shareTargetFrom != null)
                 {
                     RpcService keyRpcService;
 
-                    if (!dictionary.TryGetValue(rpcService.m_shareTargetFrom, out keyRpcService))
+                    if (!targetOwnersById.TryGetValue(rpcService.m_shareTargetFrom, out keyRpcService))
                     {
                         throw new InvalidOperationException(string.Format(
                             System.Globalization.CultureInfo.CurrentCulture,
@@ -1550,7 +1550,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 }
             }
 
-            return array;
+            return services;
         }
         #endregion
 
