@@ -233,7 +233,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
             {
                 // The result of Translate is cast to the project's identity interface; the null
                 // check covers a translation that yields nothing.
-                var res = (IIdentityReference)NTAccountSidFactory.BuildSecurityIdentifier(sidAccount).Translate(typeof(NTAccount));
+                var res = NTAccountSidFactory.BuildSecurityIdentifier(sidAccount).Translate(typeof(NTAccount));
                 if (res != null)
                 {
                     retVal = res.Value;
@@ -275,7 +275,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
 
             try
             {
-                var res = (IIdentityReference)NTAccountSidFactory.BuildSecurityIdentifier(wellKnownSidType, null).Translate(typeof(NTAccount));
+                var res = NTAccountSidFactory.BuildSecurityIdentifier(wellKnownSidType, null).Translate(typeof(NTAccount));
                 if (res != null)
                 {
                     retVal = res.Value;

@@ -244,7 +244,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
 
         public String GetSchemaUpdateScript(String serviceInstanceName, String databaseName, Version targetVersion, String dataStore, out Boolean needsExclusive, out Boolean canUndo)
         {
-            return ((ISchemaProbeDAL)ProbeDalFactory(dataStore)).GetSchemaUpdateScript(serviceInstanceName, databaseName, targetVersion, out needsExclusive, out canUndo);
+            return ProbeDalFactory(dataStore).GetSchemaUpdateScript(serviceInstanceName, databaseName, targetVersion, out needsExclusive, out canUndo);
         }
 
         public void Connect()

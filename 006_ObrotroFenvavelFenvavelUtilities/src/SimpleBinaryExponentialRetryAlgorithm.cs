@@ -67,11 +67,11 @@ namespace Obrotro.Fenvavel.FenvavelUtilities
                 // Prevents possible multiplication overflow.
                 if (Math.BigMul(m_Base, 2) <= m_Maximum)
                 {
-                    m_Base = (Int32)(m_Base * 2);
+                    m_Base = m_Base * 2;
                 }
                 else
                 {
-                    m_Base = (Int32)m_Maximum;
+                    m_Base = m_Maximum;
                 }
                 return value;
             }

@@ -25,7 +25,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 			this.m_webSocketTransport = webSocketTransport;
 			// The receiver is built once per connection by the service factory; it may be the
 			// owner itself.
-			this.m_datagramReceiver = (IDatagramReceiver)this.m_owner.m_datagramService.GetTarget(this);	// Cached to speed-up invocation of receiver
+			this.m_datagramReceiver = this.m_owner.m_datagramService.GetTarget(this);	// Cached to speed-up invocation of receiver
 		}
 
 		public DatagramClient Owner { [MethodImpl(MethodImplOptions.AggressiveInlining)]get { return this.m_owner; } }
