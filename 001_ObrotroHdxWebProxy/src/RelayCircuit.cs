@@ -133,8 +133,7 @@ namespace Obrotro.HdxWebProxy
 
         protected virtual Int32 endReceiveImpl(IAsyncResult ar)
         {
-            var byteCount = m_dataSource.GetStream().EndRead(ar);
-            return byteCount;
+            return m_dataSource.GetStream().EndRead(ar);
         }
 
         protected virtual IAsyncResult beginTransmitImpl(DataBuffer buf, AsyncCallback callback)

@@ -14,8 +14,7 @@ namespace Obrotro.DeliveryAgentTests
         {           
             // This overload tests nothing and always returns a default Fail response with no
             // messages.
-            PingVdaTestResponse response = new PingVdaTestResponse();
-            return response;
+            return new PingVdaTestResponse();
         }
 
         /// <summary>

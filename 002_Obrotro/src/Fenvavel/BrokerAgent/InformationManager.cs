@@ -1309,8 +1309,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     // addresses come out as "a, b, c".
                     if (m_AnycastIpAddressList.Count > 0)
                     {
-                        string ipAddressList = m_AnycastIpAddressList.Select(addr => addr.Address.ToString()).Aggregate((current, addr) => current + ", " + addr);
-                        return ipAddressList;
+                        return m_AnycastIpAddressList.Select(addr => addr.Address.ToString()).Aggregate((current, addr) => current + ", " + addr);
                     }
 
                     return string.Empty;
@@ -1326,8 +1325,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 {
                     if (m_MulticastIpAddressList.Count > 0)
                     {
-                        string ipAddressList = m_MulticastIpAddressList.Select(addr => addr.Address.ToString()).Aggregate((current, addr) => current + ", " + addr);
-                        return ipAddressList;
+                        return m_MulticastIpAddressList.Select(addr => addr.Address.ToString()).Aggregate((current, addr) => current + ", " + addr);
                     }
 
                     return string.Empty;
@@ -1343,8 +1341,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 {
                     if (m_UnicastIpAddressList.Count > 0)
                     {
-                        string ipAddressList = m_UnicastIpAddressList.Select(addr => addr.Address.ToString()).Aggregate((current, addr) => current + ", " + addr);
-                        return ipAddressList;
+                        return m_UnicastIpAddressList.Select(addr => addr.Address.ToString()).Aggregate((current, addr) => current + ", " + addr);
                     }
 
                     return string.Empty;
