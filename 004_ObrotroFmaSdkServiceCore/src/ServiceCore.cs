@@ -291,7 +291,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                 this.log.TraceMsg("Starting SetDBConnection");
 
                 // First verify database connection
-                var result = this.CheckedCall3(
+                var testResult = this.CheckedCall3(
                     "TestDBConnection",
                     () =>
                         {
@@ -303,13 +303,13 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                         },
                     ServiceStatus.ServiceStatusTestingDB,
                     null);
-                var retRecord = result.Item1;
-                status = result.Item2;
-                errorData = result.Item3;
+                var retRecord = testResult.Item1;
+                status = testResult.Item2;
+                errorData = testResult.Item3;
 
                 if (!retRecord.Matches(ReturnCode.DatabaseVersionCheckFailed))
                 {
-                    var result2 = this.CheckedCall3(
+                    var setResult = this.CheckedCall3(
                         "SetDBConnection",
                         () =>
                             {
@@ -322,14 +322,14 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                         ServiceStatus.ServiceStatusTestingDB,
                         null);
 
-                    retRecord = result2.Item1;
-                    status = result2.Item2;
-                    errorData = result2.Item3;
+                    retRecord = setResult.Item1;
+                    status = setResult.Item2;
+                    errorData = setResult.Item3;
 
                     // *** We need to know status and version checked here *****
                     if (retRecord.IsSuccess)
                     {
-                        var result3 = this.CheckedCall3(
+                        var statusResult = this.CheckedCall3(
                             "GetDataStoreStatus",
                             () =>
                                 {
@@ -341,9 +341,9 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                             ServiceStatus.ServiceStatusTestingDB,
                             null);
 
-                        retRecord = result3.Item1;
-                        status = result3.Item2;
-                        errorData = result3.Item3;
+                        retRecord = statusResult.Item1;
+                        status = statusResult.Item2;
+                        errorData = statusResult.Item3;
                     }
                 }
 
