@@ -232,12 +232,12 @@ namespace Obrotro.Fenvavel.FenvavelUtilities
         private static Trace.SeverityLevel GetLogLevelFromConfig(string configPrefix)
         {
             Trace.SeverityLevel result = Obrotro.Diagnostics.Trace.SeverityLevel.Verbose;
-            int temp;
+            int configuredLevel;
             // Reads the "<prefix>Level" setting, for example LogToConsoleLevel. A missing or
             // non-numeric value keeps Verbose. A number is cast without a range check.
-            if (Int32.TryParse(ConfigurationManager.AppSettings[configPrefix + "Level"], NumberStyles.Integer, CultureInfo.CurrentCulture, out temp))
+            if (Int32.TryParse(ConfigurationManager.AppSettings[configPrefix + "Level"], NumberStyles.Integer, CultureInfo.CurrentCulture, out configuredLevel))
             {
-                result = ((Trace.SeverityLevel)temp);
+                result = ((Trace.SeverityLevel)configuredLevel);
             }
             return result;
         }
