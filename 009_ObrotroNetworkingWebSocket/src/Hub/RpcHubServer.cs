@@ -664,25 +664,25 @@ namespace Obrotro.Networking.WebSocket.Hub
                 // On a plain hub the value is always false, whatever the client sends.
                 bool isGatewayClient = m_interGateway != null && "True".Equals(wsHeaders[GatewayClientHeaderKey], StringComparison.OrdinalIgnoreCase);
 
-                int tmp_connectSequence_i;
+                int connectSequence;
                 // A missing or unparsable sequence header leaves the value at 0, because TryParse
                 // sets its out value to 0 on failure.
-                int.TryParse(wsHeaders[ConnectSequenceHeaderKey], out tmp_connectSequence_i);
+                int.TryParse(wsHeaders[ConnectSequenceHeaderKey], out connectSequence);
 
-                DateTime tmp_connectTime_r;
-                string tmp_connectTime_s = wsHeaders[ConnectTimeHeaderKey];
-                DateTimeOffset tmp_connectTimeOffset_r;
+                DateTime connectTime;
+                string connectTimeHeader = wsHeaders[ConnectTimeHeaderKey];
+                DateTimeOffset connectTimeOffset;
 
                 // The connect time is read as an RFC 1123 string (the "R" format), for example
                 // "Sun, 06 Nov 1994 08:49:37 GMT". Any other value falls back to the server's
                 // current UTC time.
-                if (DateTimeOffset.TryParseExact(tmp_connectTime_s, "R", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out tmp_connectTimeOffset_r))
+                if (DateTimeOffset.TryParseExact(connectTimeHeader, "R", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out connectTimeOffset))
                 {
-                    tmp_connectTime_r = tmp_connectTimeOffset_r.UtcDateTime;
+                    connectTime = connectTimeOffset.UtcDateTime;
                 }
                 else
                 {
-                    tmp_connectTime_r = DateTime.UtcNow;
+                    connectTime = DateTime.UtcNow;
                 }
 
                 var rpcHubAcceptConnectionEventArgs = new RpcHubServerAcceptConnectionEventArgs(
@@ -690,8 +690,8 @@ namespace Obrotro.Networking.WebSocket.Hub
                     hostId,
                     eventArgs.Context.Request.Url,
                     isGatewayClient,
-                    tmp_connectSequence_i,
-                    tmp_connectTime_r
+                    connectSequence,
+                    connectTime
                 );
 
                 await OnServerAcceptConnectionAsync(rpcHubAcceptConnectionEventArgs).ConfigureAwait(false);
@@ -833,16 +833,16 @@ namespace Obrotro.Networking.WebSocket.Hub
                         }
                     }
 
-                    var tmp_eventArgs = new RpcHubServerConnectedEventArgs(
+                    var connectedEventArgs = new RpcHubServerConnectedEventArgs(
                         rpcHubConnection,
                         acceptEventArgs,
                         connectionsRevision,
                         replacesConnectionId
                     );
 
-                    eventArgs.AcceptTag = tmp_eventArgs;
+                    eventArgs.AcceptTag = connectedEventArgs;
 
-                    await OnServerConnectingAsync(tmp_eventArgs).ConfigureAwait(false);
+                    await OnServerConnectingAsync(connectedEventArgs).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
