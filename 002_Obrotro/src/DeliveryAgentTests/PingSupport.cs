@@ -97,7 +97,7 @@ namespace Obrotro.DeliveryAgentTests
                 {
                     // 11001 is the Winsock "host not found" code, so it gets its own not-found
                     // message. Every other socket error is reported as a general DNS error.
-                    if (((SocketException) e).ErrorCode == 11001)
+                    if (((SocketException) e).ErrorCode == (int)SocketError.HostNotFound)
                     {
                         errorMessage = String.Format(CultureInfo.CurrentCulture, Strings.TestAddressErrorAddressNotFound, address);
                     }
@@ -150,7 +150,7 @@ namespace Obrotro.DeliveryAgentTests
                 Log.TraceErr(e.ToString());
                 errorMessage = String.Format(CultureInfo.CurrentCulture, Strings.TestAddressErrorUnableToOpenConnection, host);
                 //If the server is there but the service is not running, Windows sends an RST packet and .Net throws "No connection could be made because the target machine actively refused it"  "socketException
-                if (e.ErrorCode == 10060)
+                if (e.ErrorCode == (int)SocketError.TimedOut)
                 {
                     Log.TraceMsg("Connection timed out");
                     return TestAddressResult.Timeout;
