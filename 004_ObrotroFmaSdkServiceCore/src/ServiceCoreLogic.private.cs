@@ -232,7 +232,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                                     }
                                     catch (COMException ce)
                                     {
-                                        if (ce.ErrorCode != -2147016646)
+                                        if ((uint)ce.ErrorCode != ServerNotOperationalComErrorCode)
                                         {
                                             throw;
                                         }
