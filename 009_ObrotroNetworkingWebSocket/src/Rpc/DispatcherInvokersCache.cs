@@ -254,11 +254,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
 		private CacheEntry GetOrCreate(RpcClient owner, Type contractType, Type targetType, string serviceId)
 		{
 			// This version can read without taking the lock since its snapshot won't change.
-			var build = m_cacheEntries;
-			// Iterate across the build, most recently inserted entries are at the end.
-			for (var i = build.Length - 1; 0 <= i; --i)
+			var snapshot = m_cacheEntries;
+			// Iterate across the snapshot, most recently inserted entries are at the end.
+			for (var i = snapshot.Length - 1; 0 <= i; --i)
 			{
-				var cacheEntry = build[i];
+				var cacheEntry = snapshot[i];
 				if (cacheEntry != null && CacheEntry.IsMatch(cacheEntry, owner, serviceId))
 				{
 					return cacheEntry;
@@ -269,7 +269,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 			{
 				// Check again in case another thread has inserted with the lock held.
 				CacheEntry result = null;
-				var found = false;
+				var pruned = false;
 				for (var i = m_cacheEntries.Length - 1; 0 <= i; --i)
 				{
 					var cacheEntry = m_cacheEntries[i];
@@ -286,7 +286,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 						{
 							// Prune this entry before continuing.
 							m_cacheEntries[i] = null;
-							found = true;
+							pruned = true;
 						}
 					}
 				}
@@ -294,7 +294,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 				{
 					result = new Builder(owner, contractType, targetType, serviceId).Entry;
 
-					// Add the entry to the build, inserting a new larger build as necessary.
+					// Add the entry to the array, inserting a new larger array as necessary.
 					var length = m_cacheEntries.Length;
 					// Array.Resize swaps in a new array, so lock-free readers still holding the
 					// old snapshot just miss the new entry and fall through to the lock.
@@ -303,7 +303,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 				}
 
 				// Compact the array in the background once expired entries have been pruned.
-				if (found)
+				if (pruned)
 				{
 					// Compaction takes the same lock, so it runs only after this call has released
 					// it and cannot lose an insert.
