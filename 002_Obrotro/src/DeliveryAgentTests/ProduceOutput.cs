@@ -230,10 +230,10 @@ namespace Obrotro.DeliveryAgentTests
                         // out of line.
                         foreach (var rf in msiVerificationResult.ListOfVdaMsiVersionNumbers)
                         {
-                            var comp1 = rf.Component.Length;
+                            var length = rf.Component.Length;
                             // For example, a 30-character component gets 13 spaces added to reach
                             // 43.
-                            var count = 43 - comp1;
+                            var count = 43 - length;
 
                             if (count > 0)//Setting the component string to its desired format
                             {
@@ -246,9 +246,9 @@ namespace Obrotro.DeliveryAgentTests
                             }
 
                             var status = rf.InstallStatus.ToString();
-                            comp1 = status.Length;
+                            length = status.Length;
                             // For example, a 9-character status gets 5 spaces added to reach 14.
-                            count = 14 - comp1;
+                            count = 14 - length;
 
                             if (count > 0)//Setting the status string to its desired format
                             {
