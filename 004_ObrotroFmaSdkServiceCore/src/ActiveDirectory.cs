@@ -770,18 +770,18 @@ namespace Obrotro.Fma.Sdk.ServiceCore
                     var result = (CrackNameResult)Marshal.PtrToStructure(resultPointer, typeof(CrackNameResult));
 
                     IntPtr itemArrayPointer = result.ItemArrayPointer;
-                    var names1 = new List<CrackedName>();
+                    var crackedNames = new List<CrackedName>();
                     for (int i = 0; i < result.ItemCount; i++)
                     {
                         var item = (CrackedName)Marshal.PtrToStructure(itemArrayPointer, typeof(CrackedName));
 
-                        names1.Add(item);
+                        crackedNames.Add(item);
                         // The item array is walked by adding each struct's marshaled size to the
                         // pointer.
                         itemArrayPointer = (IntPtr)((long)itemArrayPointer + Marshal.SizeOf(item));
                     }
 
-                    return names1;
+                    return crackedNames;
                 }
                 finally
                 {
