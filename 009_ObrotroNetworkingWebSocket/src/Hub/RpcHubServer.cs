@@ -639,15 +639,15 @@ namespace Obrotro.Networking.WebSocket.Hub
                 }
 
                 RpcHubConnection existingRpcHubConnection;
-                DateTime replaced_t;
+                DateTime replacedAt;
 
                 // A host whose previous connection was replaced less than
                 // MinConnectionReplacedInterval ago is turned away. This stops two clients that
                 // share a HostId from evicting each other in a tight loop. The optional delay
                 // before rejecting slows down how fast such a client can retry.
                 if (m_connectionsByHostId.TryGetValue(hostId, out existingRpcHubConnection)
-                        && existingRpcHubConnection.TryGetReplacedAt(out replaced_t)
-                        && (DateTime.UtcNow - replaced_t) < m_options.MinConnectionReplacedInterval)
+                        && existingRpcHubConnection.TryGetReplacedAt(out replacedAt)
+                        && (DateTime.UtcNow - replacedAt) < m_options.MinConnectionReplacedInterval)
                 {
                     #region Reject connection, that was just replaced, immediately
                     if (m_options.ConnectionReplaceRejectDelay > TimeSpan.Zero)
@@ -700,7 +700,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 // then rejected through the IsAccepted check in InternalRpcServer.
                 if (rpcHubAcceptConnectionEventArgs.IsAccepted)
                 {
-                    var data_s = new RpcHubAcceptData()
+                    var acceptData = new RpcHubAcceptData()
                     {
                         Version = "1.0",
                         HostId = HostId,
@@ -709,7 +709,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         AppData = rpcHubAcceptConnectionEventArgs.AcceptData
                     };
 
-                    eventArgs.Accept(data_s);
+                    eventArgs.Accept(acceptData);
                 }
 
                 // The hub accept arguments travel to the connecting stage through AcceptTag.
@@ -1003,9 +1003,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                 Log.Hub.TraceEntry(m_tcms, "RpcHubServer.Dispose");
 
                 #region Dispose Server
-                RpcServer rpcServer_ = m_rpcServer;
+                RpcServer rpcServer = m_rpcServer;
 
-                if (rpcServer_ == null)
+                if (rpcServer == null)
                 {
                     return;
                 }
@@ -1013,16 +1013,16 @@ namespace Obrotro.Networking.WebSocket.Hub
                 // The swap ensures that only one caller disposes the server, even when Dispose
                 // runs concurrently. Every other caller returns early and skips the inter-gateway
                 // disposal as well.
-                rpcServer_ = Interlocked.Exchange(ref m_rpcServer, null);
+                rpcServer = Interlocked.Exchange(ref m_rpcServer, null);
 
-                if (rpcServer_ == null)
+                if (rpcServer == null)
                 {
                     return;
                 }
 
                 try
                 {
-                    rpcServer_.Dispose();
+                    rpcServer.Dispose();
                 }
                 catch (Exception ex)
                 {
