@@ -88,7 +88,6 @@ namespace Obrotro.UPM.Wmi
                     catch (COMException cex)
                     {
                         Cdf.Trace.TraceMsg("ReInitialise: attempt {0} :threw COM exception:\n{1}, {2}", i, cex.ErrorCode, cex);
-                        uint errorCode = (uint)cex.ErrorCode;
                         System.Threading.Thread.Sleep(1000);
                     }
                     catch (System.UnauthorizedAccessException uaex)
