@@ -505,7 +505,7 @@ namespace Obrotro.MetaInstaller.Vda
                         // not the InvalidPort error. The range check below allows 0 through 65535.
                         int portNum = Int32.Parse(port, CultureInfo.InvariantCulture);
 
-                        if (portNum < 0 || portNum > 65535)
+                        if (portNum < System.Net.IPEndPoint.MinPort || portNum > System.Net.IPEndPoint.MaxPort)
                         {
                             throw new MetaInstallerException(CoreResources.CmdLineInvalidPort, "InvalidPort");
                         }
