@@ -10,8 +10,8 @@ namespace Obrotro.HdxWebProxy
 
         public override void onEnter()
         {
-            byte[] socksPrimingText = prepareConnectRequest(m_context.m_requestRoute);
-            m_context.m_tcpClient.GetStream().Write(socksPrimingText, 0, socksPrimingText.Length);
+            byte[] connectRequest = prepareConnectRequest(m_context.m_requestRoute);
+            m_context.m_tcpClient.GetStream().Write(connectRequest, 0, connectRequest.Length);
 
             // For a socks proxy there is no header. AsyncPduReader supports packet based reads.
             // The connect response has to do its own packet assembly, and it does not have to worry about 
@@ -75,13 +75,13 @@ namespace Obrotro.HdxWebProxy
 
 
             // most significant, least significant bytes
-            var tmpByteArray = BitConverter.GetBytes((UInt16)requestRoute.finalHostPort);
+            var portBytes = BitConverter.GetBytes((UInt16)requestRoute.finalHostPort);
             if (BitConverter.IsLittleEndian)
                 // so, port is always network byte order
-                Array.Reverse(tmpByteArray);
+                Array.Reverse(portBytes);
 
             // field 6: server bound port: (Reply VN is 0x05)
-            tmpByteArray.CopyTo(connectRequest, portOffset);
+            portBytes.CopyTo(connectRequest, portOffset);
 
             return connectRequest;
         }
