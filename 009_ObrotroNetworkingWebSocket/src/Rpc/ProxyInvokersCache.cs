@@ -480,9 +480,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         targetType.FullName
                     }));
                 }
-                ILGenerator iLGenerator = dynamicMethod.GetILGenerator();
-                iLGenerator.Emit(OpCodes.Newobj, constructor);
-                iLGenerator.Emit(OpCodes.Ret);
+                ILGenerator ilGenerator = dynamicMethod.GetILGenerator();
+                ilGenerator.Emit(OpCodes.Newobj, constructor);
+                ilGenerator.Emit(OpCodes.Ret);
                 if (dynamicMethod.CreateDelegate(typeof(Func<object>)) is Func<object> func)
                 {
                     return func;
@@ -507,27 +507,27 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     typeof(TimeSpan),
                     typeof(object[])
                 }, typeof(RpcConnection), true);
-                ILGenerator iLGenerator = dynamicMethod.GetILGenerator();
-                iLGenerator.Emit(OpCodes.Ldarg_0);
+                ILGenerator ilGenerator = dynamicMethod.GetILGenerator();
+                ilGenerator.Emit(OpCodes.Ldarg_0);
                 if (!isOneWay)
                 {
-                    iLGenerator.Emit(OpCodes.Ldarg_1);
+                    ilGenerator.Emit(OpCodes.Ldarg_1);
                 }
-                iLGenerator.Emit(OpCodes.Ldstr, serviceId);
-                iLGenerator.Emit(OpCodes.Ldstr, operationId);
-                iLGenerator.Emit(OpCodes.Ldarg_2);
-                iLGenerator.EmitCall(OpCodes.Callvirt, sendMethodInfo, null);
+                ilGenerator.Emit(OpCodes.Ldstr, serviceId);
+                ilGenerator.Emit(OpCodes.Ldstr, operationId);
+                ilGenerator.Emit(OpCodes.Ldarg_2);
+                ilGenerator.EmitCall(OpCodes.Callvirt, sendMethodInfo, null);
                 // Every stub returns object, so a void result becomes null and value types are
                 // boxed.
                 if (sendMethodInfo.ReturnType == typeof(void))
                 {
-                    iLGenerator.Emit(OpCodes.Ldnull);
+                    ilGenerator.Emit(OpCodes.Ldnull);
                 }
                 else if (sendMethodInfo.ReturnType.IsValueType)
                 {
-                    iLGenerator.Emit(OpCodes.Box, sendMethodInfo.ReturnType);
+                    ilGenerator.Emit(OpCodes.Box, sendMethodInfo.ReturnType);
                 }
-                iLGenerator.Emit(OpCodes.Ret);
+                ilGenerator.Emit(OpCodes.Ret);
                 if (dynamicMethod.CreateDelegate(typeof(Func<RpcConnection, TimeSpan, object[], object>)) is Func<RpcConnection, TimeSpan, object[], object> func)
                 {
                     return func;
@@ -558,26 +558,26 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     typeof(TimeSpan),
                     typeof(object[])
                 });
-                ILGenerator iLGenerator = dynamicMethod.GetILGenerator();
+                ILGenerator ilGenerator = dynamicMethod.GetILGenerator();
                 // returnType is never void here because void was already mapped to object; the
                 // null branch only covers direct callers.
                 if (returnType != typeof(void))
                 {
-                    iLGenerator.Emit(OpCodes.Ldarg_2);
-                    iLGenerator.Emit(OpCodes.Ldc_I4_0);
-                    iLGenerator.Emit(OpCodes.Ldelem_Ref);
-                    iLGenerator.Emit(OpCodes.Castclass, taskType);
-                    iLGenerator.EmitCall(OpCodes.Call, getMethod, null);
+                    ilGenerator.Emit(OpCodes.Ldarg_2);
+                    ilGenerator.Emit(OpCodes.Ldc_I4_0);
+                    ilGenerator.Emit(OpCodes.Ldelem_Ref);
+                    ilGenerator.Emit(OpCodes.Castclass, taskType);
+                    ilGenerator.EmitCall(OpCodes.Call, getMethod, null);
                     if (getMethod.ReturnType.IsValueType)
                     {
-                        iLGenerator.Emit(OpCodes.Box, getMethod.ReturnType);
+                        ilGenerator.Emit(OpCodes.Box, getMethod.ReturnType);
                     }
                 }
                 else
                 {
-                    iLGenerator.Emit(OpCodes.Ldnull);
+                    ilGenerator.Emit(OpCodes.Ldnull);
                 }
-                iLGenerator.Emit(OpCodes.Ret);
+                ilGenerator.Emit(OpCodes.Ret);
                 if (dynamicMethod.CreateDelegate(typeof(Func<RpcConnection, TimeSpan, object[], object>)) is Func<RpcConnection, TimeSpan, object[], object> func)
                 {
                     return func;
