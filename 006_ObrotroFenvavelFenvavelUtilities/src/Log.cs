@@ -218,13 +218,13 @@ namespace Obrotro.Fenvavel.FenvavelUtilities
                 {
                     // Copy, change, then swap in the new array, so readers iterating the old array
                     // are unaffected.
-                    var l = m_TraceSinks.ToList();
+                    var sinks = m_TraceSinks.ToList();
                     // On the first set m_FixedLogSink is null. List.Remove then finds nothing and
                     // returns false.
-                    l.Remove(m_FixedLogSink);
+                    sinks.Remove(m_FixedLogSink);
                     m_FixedLogSink = new UnitTestLogSink{Sink = value};
-                    l.Add(m_FixedLogSink);
-                    m_TraceSinks = l.ToArray();
+                    sinks.Add(m_FixedLogSink);
+                    m_TraceSinks = sinks.ToArray();
                 }
             }
         }
