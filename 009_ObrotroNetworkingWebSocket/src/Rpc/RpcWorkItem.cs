@@ -125,8 +125,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             Reply = reply;
             // The reply result must be castable to TResult; a mismatch throws after Connection has
             // already been cleared.
-            var t = (TResult)reply.Result;
-            Tcs.SetResult(t);
+            Tcs.SetResult((TResult)reply.Result);
             return true;
         }
         public override bool TrySetCanceled()
@@ -165,8 +164,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             if (Interlocked.CompareExchange(ref Connection, null, Connection) == null)
                 return false;
             Reply = reply;
-            var t = (TResult)reply.Result;
-            Tcs.SetResult(t);
+            Tcs.SetResult((TResult)reply.Result);
             m_callback.Invoke(Tcs.Task);
             return true;
         }
