@@ -372,8 +372,7 @@ namespace Obrotro.Fma.Sdk.ServiceCore
         [WrapException]
         public string GetComputerNetBIOSDomainName()
         {
-            var result = ComputerName.EvaluateMachineNetBiosDomain();
-            return result.Value;
+            return ComputerName.EvaluateMachineNetBiosDomain().Value;
         }
 
         /// <summary>
