@@ -80,8 +80,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
         {
             // Owning the method by the target type with visibility checks skipped allows
             // non-public constructors.
-            DynamicMethod continueWithFactoryMethod = new DynamicMethod(targetType.FullName + ".CreateInstance", typeof(IRpcBytesReceiver),  new Type[] { typeof(RpcConnection), typeof(object), typeof(object) }, targetType, true);
-            ILGenerator iLGenerator = continueWithFactoryMethod.GetILGenerator();
+            DynamicMethod dynamicMethod = new DynamicMethod(targetType.FullName + ".CreateInstance", typeof(IRpcBytesReceiver),  new Type[] { typeof(RpcConnection), typeof(object), typeof(object) }, targetType, true);
+            ILGenerator ilGenerator = dynamicMethod.GetILGenerator();
             ConstructorInfo constructor = targetType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[]
             {
                 typeof(RpcConnection),
@@ -91,9 +91,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
     
                 if (constructor != null)
                 {
-                    iLGenerator.Emit(OpCodes.Ldarg_0);
-                    iLGenerator.Emit(OpCodes.Ldarg_1);
-                    iLGenerator.Emit(OpCodes.Ldarg_2);
+                    ilGenerator.Emit(OpCodes.Ldarg_0);
+                    ilGenerator.Emit(OpCodes.Ldarg_1);
+                    ilGenerator.Emit(OpCodes.Ldarg_2);
                 }
                 else
                 {
@@ -103,7 +103,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     }, null);
                     if (constructor != null)
                     {
-                        iLGenerator.Emit(OpCodes.Ldarg_0);
+                        ilGenerator.Emit(OpCodes.Ldarg_0);
                     }
                     else
                     {
@@ -118,9 +118,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         }
                     }
                 }
-                iLGenerator.Emit(OpCodes.Newobj, constructor);
-                iLGenerator.Emit(OpCodes.Ret);
-                Delegate @delegate = continueWithFactoryMethod.CreateDelegate(typeof(Func<RpcConnection, object, object, IRpcBytesReceiver>));
+                ilGenerator.Emit(OpCodes.Newobj, constructor);
+                ilGenerator.Emit(OpCodes.Ret);
+                Delegate @delegate = dynamicMethod.CreateDelegate(typeof(Func<RpcConnection, object, object, IRpcBytesReceiver>));
                 Func<RpcConnection, object, object, IRpcBytesReceiver> result;
                 if (@delegate != null)
                 {
