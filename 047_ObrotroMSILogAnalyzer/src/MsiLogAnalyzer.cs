@@ -255,49 +255,49 @@ namespace Obrotro.MSILogAnalyzer
             // The last "LangId=" in the log decides the override culture. The value runs from just
             // after the 7 characters of "LangId=" up to the next comma, so "LangId=1031," yields
             // "1031". A log without "LangId=", or without a comma after it, yields an empty value.
-            int lastossamp = fullContent.LastIndexOf("LangId=");
-            int comma = lastossamp < 0 ? -1 : fullContent.IndexOf(',', lastossamp);
-            string langid = comma < 0 ? "" : fullContent.Substring(lastossamp + 7, comma - lastossamp - 7);
-            int lid;
-            CultureInfo AF = CultureInfo.CreateSpecificCulture("en");
+            int langIdIndex = fullContent.LastIndexOf("LangId=");
+            int comma = langIdIndex < 0 ? -1 : fullContent.IndexOf(',', langIdIndex);
+            string langid = comma < 0 ? "" : fullContent.Substring(langIdIndex + 7, comma - langIdIndex - 7);
+            int languageId;
+            CultureInfo logCulture = CultureInfo.CreateSpecificCulture("en");
             // A missing or non-numeric LangId keeps the English default set above.
-            if (!String.IsNullOrEmpty(langid) && Int32.TryParse(langid, out lid))
-                switch(lid)
+            if (!String.IsNullOrEmpty(langid) && Int32.TryParse(langid, out languageId))
+                switch(languageId)
                 {
                     case 1041: 
-                        AF = CultureInfo.CreateSpecificCulture("ja");
+                        logCulture = CultureInfo.CreateSpecificCulture("ja");
                         break;
                     case 1031:
-                        AF = CultureInfo.CreateSpecificCulture("de");
+                        logCulture = CultureInfo.CreateSpecificCulture("de");
                         break;
                     case 1033:
-                        AF = CultureInfo.CreateSpecificCulture("en");
+                        logCulture = CultureInfo.CreateSpecificCulture("en");
                         break;
                     case 1034:
-                        AF = CultureInfo.CreateSpecificCulture("es");
+                        logCulture = CultureInfo.CreateSpecificCulture("es");
                         break;
                     case 1046:
-                        AF = CultureInfo.CreateSpecificCulture("pt");
+                        logCulture = CultureInfo.CreateSpecificCulture("pt");
                         break;
                     case 2070:
-                        AF = CultureInfo.CreateSpecificCulture("pt");
+                        logCulture = CultureInfo.CreateSpecificCulture("pt");
                         break;
                     case 1036:
-                        AF = CultureInfo.CreateSpecificCulture("fr");
+                        logCulture = CultureInfo.CreateSpecificCulture("fr");
                         break;
                     case 9:
-                        AF = CultureInfo.CreateSpecificCulture("zh-cn");
+                        logCulture = CultureInfo.CreateSpecificCulture("zh-cn");
                         break;
                     default:
-                        AF = CultureInfo.CreateSpecificCulture("en");
+                        logCulture = CultureInfo.CreateSpecificCulture("en");
                         break;
                 }
             // Only these four tokens are reloaded in the LangId culture. Every other token keeps
             // the culture chosen by SwitchLanguage.
-            LocalTokens.returnValue = ResourceMgr.GetString("MSIReturnValue_text", AF);
-            LocalTokens.error2 = ResourceMgr.GetString("MSIError2_text", AF);
-            LocalTokens.msierrortoken = ResourceMgr.GetString("MSIError_text", AF);
-            LocalTokens.product = ResourceMgr.GetString("MSIProduct_text", AF);
+            LocalTokens.returnValue = ResourceMgr.GetString("MSIReturnValue_text", logCulture);
+            LocalTokens.error2 = ResourceMgr.GetString("MSIError2_text", logCulture);
+            LocalTokens.msierrortoken = ResourceMgr.GetString("MSIError_text", logCulture);
+            LocalTokens.product = ResourceMgr.GetString("MSIProduct_text", logCulture);
         }
         /// <summary>
         /// Any mode other than 1 or 2 is treated as Install.
@@ -457,23 +457,23 @@ namespace Obrotro.MSILogAnalyzer
                         {
 
                             // The product name sits between the first ':' after the name token and
-                            // prodstoptoken1, and +2 skips ": ". For example, if as1 is ": Foo,
-                            // ..." with the stop token at index 5, then aaa = 0 and Substring(2,
+                            // prodstoptoken1, and +2 skips ": ". For example, if afterToken is ": Foo,
+                            // ..." with the stop token at index 5, then colonIndex = 0 and Substring(2,
                             // 3) gives "Foo". Both the colon and the stop token must be present,
                             // or Substring throws.
                             int pstart = readline.IndexOf(LocalTokens.productName, StringComparison.CurrentCulture);
-                            string as1 = readline.Substring(pstart + LocalTokens.productName.Length);
-                            int aaa = as1.IndexOf(":", StringComparison.CurrentCulture);
-                            int bbb = as1.IndexOf(LocalTokens.prodstoptoken1, StringComparison.CurrentCulture);
-                            MsiInfoInstance.ProductName = as1.Substring(aaa + 2, bbb - aaa - 2).Trim();
+                            string afterToken = readline.Substring(pstart + LocalTokens.productName.Length);
+                            int colonIndex = afterToken.IndexOf(":", StringComparison.CurrentCulture);
+                            int stopIndex = afterToken.IndexOf(LocalTokens.prodstoptoken1, StringComparison.CurrentCulture);
+                            MsiInfoInstance.ProductName = afterToken.Substring(colonIndex + 2, stopIndex - colonIndex - 2).Trim();
 
                             // The version is searched for in what follows the name token, so a
                             // version label placed before the name on the line is not used.
-                            int pstart1 = as1.IndexOf(LocalTokens.productVersion, StringComparison.CurrentCulture);
-                            as1 = as1.Substring(pstart1 + LocalTokens.productVersion.Length);
-                            aaa = as1.IndexOf(":", StringComparison.CurrentCulture);
-                            bbb = as1.IndexOf(LocalTokens.prodstoptoken1, StringComparison.CurrentCulture);
-                            MsiInfoInstance.ProductVersion = as1.Substring(aaa + 2, bbb - aaa - 2);
+                            int pstart1 = afterToken.IndexOf(LocalTokens.productVersion, StringComparison.CurrentCulture);
+                            afterToken = afterToken.Substring(pstart1 + LocalTokens.productVersion.Length);
+                            colonIndex = afterToken.IndexOf(":", StringComparison.CurrentCulture);
+                            stopIndex = afterToken.IndexOf(LocalTokens.prodstoptoken1, StringComparison.CurrentCulture);
+                            MsiInfoInstance.ProductVersion = afterToken.Substring(colonIndex + 2, stopIndex - colonIndex - 2);
                         }
                         if (readline.Contains(LocalTokens.msicustomactionscheduletoken))
                         {
@@ -689,14 +689,14 @@ namespace Obrotro.MSILogAnalyzer
                             if (!isMsiActionFailed && !readline.Contains(LocalTokens.msiservertoken) && !readline.Contains(LocalTokens.returnValue))
                             {
                                 MsiErrorInfoInstance.UnknownMessages.Add(readline);
-                                string t1 = LocalTokens.msicustomactiontoken + " " + lastKnownActionName;
-                                string t2 = " " + LocalTokens.msireturnedactualerrorcodetoken + " ";
-                                if (readline.Contains(t1) && readline.Contains(t2) && readline.Contains(LocalTokens.msinote2token))
+                                string customActionText = LocalTokens.msicustomactiontoken + " " + lastKnownActionName;
+                                string returnedCodeText = " " + LocalTokens.msireturnedactualerrorcodetoken + " ";
+                                if (readline.Contains(customActionText) && readline.Contains(returnedCodeText) && readline.Contains(LocalTokens.msinote2token))
                                 {
                                     // A custom action's returned 1603 does not overwrite a code
                                     // already found. Any other code always replaces it.
-                                    if (Util.FindToken(readline, t2, LocalTokens.msinote2token) != "1603" || String.IsNullOrEmpty(MsiErrorInfoInstance.ErrorCode))
-                                        MsiErrorInfoInstance.ErrorCode = Util.FindToken(readline, t2, LocalTokens.msinote2token);
+                                    if (Util.FindToken(readline, returnedCodeText, LocalTokens.msinote2token) != "1603" || String.IsNullOrEmpty(MsiErrorInfoInstance.ErrorCode))
+                                        MsiErrorInfoInstance.ErrorCode = Util.FindToken(readline, returnedCodeText, LocalTokens.msinote2token);
                                     continue;
                                 }
                                 else if ((readline.ToUpper(CultureInfo.CurrentCulture)).Contains(LocalTokens.msierrortoken) || ((readline.ToUpper(CultureInfo.CurrentCulture)).Contains("ERROR") && Util.FindErrorCode(readline) != "1603"))
@@ -806,18 +806,18 @@ namespace Obrotro.MSILogAnalyzer
                         if (readline.Contains(LocalTokens.productName) && readline.Contains(LocalTokens.productVersion))
                         {
                             int pstart = readline.IndexOf(LocalTokens.productName, StringComparison.CurrentCulture);
-                            string as1 = readline.Substring(pstart + LocalTokens.productName.Length);
-                            int aaa = as1.IndexOf(":", StringComparison.CurrentCulture);
-                            int bbb = as1.IndexOf(LocalTokens.prodstoptoken1, StringComparison.CurrentCulture);
-                            MsiInfoInstance.ProductName = as1.Substring(aaa + 2, bbb - aaa - 2).Trim();
+                            string afterToken = readline.Substring(pstart + LocalTokens.productName.Length);
+                            int colonIndex = afterToken.IndexOf(":", StringComparison.CurrentCulture);
+                            int stopIndex = afterToken.IndexOf(LocalTokens.prodstoptoken1, StringComparison.CurrentCulture);
+                            MsiInfoInstance.ProductName = afterToken.Substring(colonIndex + 2, stopIndex - colonIndex - 2).Trim();
 
-                            int pstart1 = as1.IndexOf(LocalTokens.productVersion, StringComparison.CurrentCulture);
+                            int pstart1 = afterToken.IndexOf(LocalTokens.productVersion, StringComparison.CurrentCulture);
                             // Searching again from the version token keeps an extra ':' earlier in
                             // the line from being used as the separator.
-                            as1 = as1.Substring(pstart1 + LocalTokens.productVersion.Length);//patch for an extra ':' for bad format log files
-                            aaa = as1.IndexOf(":", StringComparison.CurrentCulture);
-                            bbb = as1.IndexOf(LocalTokens.prodstoptoken1, StringComparison.CurrentCulture);
-                            MsiInfoInstance.ProductVersion = as1.Substring(aaa + 2, bbb - aaa - 2);
+                            afterToken = afterToken.Substring(pstart1 + LocalTokens.productVersion.Length);//patch for an extra ':' for bad format log files
+                            colonIndex = afterToken.IndexOf(":", StringComparison.CurrentCulture);
+                            stopIndex = afterToken.IndexOf(LocalTokens.prodstoptoken1, StringComparison.CurrentCulture);
+                            MsiInfoInstance.ProductVersion = afterToken.Substring(colonIndex + 2, stopIndex - colonIndex - 2);
                         }
                         if (readline.Contains(LocalTokens.msipackageextractedtoken + " "))
                         {
