@@ -9,28 +9,28 @@
 //	Version:   6.2
 //
 //	Changelog:                  [REFERENCES]:
-//	Date 			   Defect No.		Description
-//	14-May-2010        320909           Shortcuts of AppV applications does not work in Dual Admin mode
-//	14-May-2010        327580           (PS:)-may appear first in the AppV applications in explorer.
-//	18-May-2010        320364           Running the Launcher UI as an invisible process
-//	04-Aug-2010        341040           AppVLauncher using an incorrect function for converting virtual paths to actual paths.
-//  05-Aug-2010        339970           Work around for VendingDevice issue
-//  09-Aug-2010        342405           App does not get sync'ed in the second attempt.
-//  27-Sep-2010        nonIssue         TA-fixing resolveLink in shortcuts
-//  25-Oct-2010        364534           Exception while publishing the applications
-//  04-Jan-2011        381484           PZlauncher crashes or publishing fails with junction/symbolic package root
-//  28-Jan-2011        nonIssue         Improve launching logging
-//  04-Feb-2011        397276           Need to remove a packages dynamic publish when a launch fails for Turntables.
-//  16-Feb-2011        394331           Pz.VirtAppLauncher is launching 3 copies of Admin Console 
-//  16-Feb-2011        398281           Pz.VirtAppLauncher is launching company portal 3 times
-//  10-Aug-2011        511653           Leaked Handle
-//  07-Nov-2011        603277           Handle Leak
-//  24-Nov-2011        596036           Obrotro centric logging,- Need to have VDA's process names in AppVClient.dll -> VirtAppSerializer.psm1  
-//  01-Feb-2012        735018           Need a generic mechanism to release locks on AppV packages
-//  09-Mar-2012        761502           pzLauncher will crash if account is a domain admin
-//  20-Nov-2012        915650           If the certificate is invalid then app launch will hang
-//  23-Nov-2012        #915986          App-V apps will not launch when started by user with SeImpersonatePrivilege
-//  16-Dec-2016        #798768          Cerificate errors, publiser validation and trusted publisher
+//	Date 			   Description
+//	14-May-2010        Shortcuts of AppV applications does not work in Dual Admin mode
+//	14-May-2010        (PS:)-may appear first in the AppV applications in explorer.
+//	18-May-2010        Running the Launcher UI as an invisible process
+//	04-Aug-2010        AppVLauncher using an incorrect function for converting virtual paths to actual paths.
+//  05-Aug-2010        Work around for VendingDevice issue
+//  09-Aug-2010        App does not get sync'ed in the second attempt.
+//  27-Sep-2010        TA-fixing resolveLink in shortcuts
+//  25-Oct-2010        Exception while publishing the applications
+//  04-Jan-2011        PZlauncher crashes or publishing fails with junction/symbolic package root
+//  28-Jan-2011        Improve launching logging
+//  04-Feb-2011        Need to remove a packages dynamic publish when a launch fails for Turntables.
+//  16-Feb-2011        Pz.VirtAppLauncher is launching 3 copies of Admin Console 
+//  16-Feb-2011        Pz.VirtAppLauncher is launching company portal 3 times
+//  10-Aug-2011        Leaked Handle
+//  07-Nov-2011        Handle Leak
+//  24-Nov-2011        Obrotro centric logging,- Need to have VDA's process names in AppVClient.dll -> VirtAppSerializer.psm1  
+//  01-Feb-2012        Need a generic mechanism to release locks on AppV packages
+//  09-Mar-2012        pzLauncher will crash if account is a domain admin
+//  20-Nov-2012        If the certificate is invalid then app launch will hang
+//  23-Nov-2012        App-V apps will not launch when started by user with SeImpersonatePrivilege
+//  16-Dec-2016        Cerificate errors, publiser validation and trusted publisher
 //+=====================================================================
 
 #endregion
@@ -240,7 +240,6 @@ namespace Obrotro.VirtApp.Vda.Launcher
                             // Now disable all older versions of connection groups for every IG which we are dealing with.
                             // We will attempt to publish the latest matching version provided comes before them (i.e. previous versions might still be running and could be left in an unstable state).
                             // Hence it's imperative to disable the packages of old versions
-                            // Jira TUFC-726
                             if (!TryDisableAllOlderVersionsOfConnectionGroups(ExistingConnectionGroupsOnVda, out _previousConnectionGroupVersions))
                             {
                                 Logger.LogMessage("Some previous versions of existing isolation groups could not be disabled. They will have priority over any new versions until they are successfully disabled (not being used for example).");
@@ -299,7 +298,6 @@ namespace Obrotro.VirtApp.Vda.Launcher
                             if (!_mIsAppVClientAboveSp1)
                             {
                                 Logger.LogMessage("App-V Client installed is earlier than SP2.Serializing AppV application launches.");
-                                // Jira TUFC-2268 
                                 // We want to allow everybody to wait on this event for synchronization issues
                                 var eventWaitHandleSecurity = new EventWaitHandleSecurity();
                                 // The WELLKNOWN SID for Everyone (https://msdn.microsoft.com/en-us/library/windows/desktop/aa379649(v=vs.85).aspx)
@@ -556,7 +554,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                 commandBuilder.Append(" -URL ");
                 commandBuilder.Append(QuotePowerShellLiteral(launchingDetails.PublishingServerAddress));
 
-                // Jira LC-2097.sl - Add some SP2 specific UI switches to suppress the SyncAppv UI
+                // Add some SP2 specific UI switches to suppress the SyncAppv UI
                 if (_mIsAppVClientAboveSp1)
                 {
                     Logger.LogMessage("Adding SP2 specific UI switch to disable App-V Sync UI");
@@ -1513,7 +1511,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                                 ref assumedVersionId, RunScript))
                         {
                             // It is knownt that the package is already published to this machine. We can confidently state that the above Get-AppvClientPackages will return 1
-                            // so we can skip Sync-AppPublishingServer - bug 202894
+                            // so we can skip Sync-AppPublishingServer
                             launchingDetails.ApplicationWrapper.VersionGuid = assumedVersionId;
                             Logger.LogMessage("No sync required");
                         }
@@ -1553,7 +1551,6 @@ namespace Obrotro.VirtApp.Vda.Launcher
                         //  this is always the app id 
                         launchingDetails.ApplicationWrapper.ApplicationId = strHash[0];
 
-                        // TUFC-2129
                         // Even though the command line is prepared in passing, we use a cache- based value if it has already been calculated. (Given we need it in two places - when we publish a IG on the fly)
                         if (string.IsNullOrEmpty(launchingDetails.ApplicationWrapper.CmdLineParameters))
                         {
@@ -1662,7 +1659,6 @@ namespace Obrotro.VirtApp.Vda.Launcher
 
             try
             {
-                // Jira TUFC-1613
                 // Because the 'VersionID GUID' in the policy could be stale, we need to allow for finding a package by 
                 // 'newest' OR 'specified' versions every time.
 
@@ -1672,7 +1668,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                         ExistingConnectionGroupsOnVda = IsolationGroupHelper.GetExistingConnectionGroupsOnMachine();
                     }
 
-                    // TUFC-2129 Optimisation - 
+                    // Optimisation - 
                    var membersOfConnectionGroups = (from grp in ExistingConnectionGroupsOnVda
                                                    where grp.RawPolicyString.Contains(launchingDetails.ApplicationWrapper.Identifier)
                                                    select grp).ToList();
@@ -1705,7 +1701,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
 
                             var appVApplication = SingleAdminHelper.MakeAppVApplication(retArray);
 
-                            // Bug 394331 Pz.VirtAppLauncher is launching 3 copies of Admin Console 
+                            // Fix for Pz.VirtAppLauncher launching 3 copies of Admin Console
                             // Set of Package IG to this applications.
                             if (retArray[0].Equals(launchingDetails.ApplicationWrapper.Identifier, StringComparison.CurrentCultureIgnoreCase))
                             {
@@ -1725,18 +1721,18 @@ namespace Obrotro.VirtApp.Vda.Launcher
                                 ref assumedVersionId, RunScript))
                             {
                                 // It is knownt that the package is already published to this machine. We can confidently state that the above Get-AppvClientPackages will return 1
-                                // so we can skip Sync-AppPublishingServer - bug 202894
+                                // so we can skip Sync-AppPublishingServer
                                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Package ({0}) already published (IDs {1}:{2}). skipping.", appVApplication.ApplicationName, appVApplication.PackageGuid, appVApplication.VersionGuid));
                                 launchingDetails.ApplicationWrapper.VersionGuid = assumedVersionId;
                             }
                             else
                             {
-                                // Jira 2237: This can now fail
+                                // This can now fail
                                 //
                                 if (!TryEnsurePublishPackage(worker, package))
                                 {
                                     // If the package could not be synced, the whole Isolation Group is invalid
-                                    // Jira TUFC-752 Ensure that we fall back to the next version or the 'previous version of the IG' (who knows how many builds ago - it doesnt matter)
+                                    // Ensure that we fall back to the next version or the 'previous version of the IG' (who knows how many builds ago - it doesnt matter)
                                     launchingDetails.SyncCompleted = false;
 
                                     Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Failed to publish app v package, '{0}' in isolation group",  appVApplication.SourcePath));
@@ -1996,7 +1992,6 @@ namespace Obrotro.VirtApp.Vda.Launcher
             // The IN-TARGET flag is really incorrectly named: "InRootDir" would be more accurate way to describe what this method
             // does, because we are passed the AppId and return true if that application is in the Package Root, and false if it is not
             // subsequent logic that backs this value in the Launchingdetails object depends on the flag being accurate
-            // see BUG 189848 for info
 
             var sb = new StringBuilder();
             string programdata;
@@ -2120,7 +2115,6 @@ namespace Obrotro.VirtApp.Vda.Launcher
                         // Set the shortcut member variable
                         launchingDetails.Shortcut = s;
                         
-                        // Hotfix: TUFC-137
                         launchingDetails.ApplicationWrapper.ApplicationId = launchingDetails.Shortcut.ApplicationId;
                         launchingDetails.ApplicationWrapper.IsInTarget = IsInTarget(launchingDetails);
                         Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Found match in manifest file shortcuts: {0}", applicationName));
@@ -2619,7 +2613,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
             {
                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Attempting to disable old version of connection group (Name= {0}, Id={1}, VersionId={2})...", oldIsolationGroup.Name, oldIsolationGroup.GroupId, oldIsolationGroup.VersionId));
 
-                // ... make sure no orphaned processes keep the packages in use - TUFC-1653 & TUFC-726
+                // ... make sure no orphaned processes keep the packages in use
                 foreach (var package in oldIsolationGroup.Packages)
                 {
                     // Processes still running from an old package keep it in use and can stop the
@@ -2642,11 +2636,10 @@ namespace Obrotro.VirtApp.Vda.Launcher
         {
             try
             {
-                // Bug 394331 Pz.VirtAppLauncher is launching 3 copies of Admin Console 
-                // Bug 398281 Pz.VirtAppLauncher is launching company portal 3 times
+                // Fix for Pz.VirtAppLauncher launching 3 copies of Admin Console
+                // Fix for Pz.VirtAppLauncher launching company portal 3 times
                 if (ExistingConnectionGroupsOnVda.Exists(ecg => ecg.GroupId.Equals(isolationGroup.GroupId, StringComparison.CurrentCultureIgnoreCase)))
                 {
-                    // TUFC-2013
                     // Re-enabling the same connection groups might conflict with points in the launch where the package is being checked or published on-the-fly.
                     string userVersion = isolationGroup.GetMetaValue("InUseByCurrentUser");
                     bool inUseByCurrentUser = userVersion != null && userVersion.Equals(bool.TrueString, StringComparison.CurrentCultureIgnoreCase);
