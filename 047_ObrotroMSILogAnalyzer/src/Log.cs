@@ -66,7 +66,7 @@ namespace Obrotro.MSILogAnalyzer
                 // partial, and every later read retries.
                 if (!_logPathCreated)
                 {
-                    string prodDirName = @"Obrotro\RalveVan Installer\"; // Fix IS-21877 - add obrotro root folder
+                    string prodDirName = @"Obrotro\RalveVan Installer\"; // add obrotro root folder
 
                     // Prefer to log to same folder as msi comps that called us.
                     if (!String.IsNullOrEmpty(UrerLogPath))

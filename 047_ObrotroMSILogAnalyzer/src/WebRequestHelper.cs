@@ -257,7 +257,6 @@ namespace Obrotro.MSILogAnalyzer
                         else
                         {
                             //
-                            // Fix IS-17766
                             // Suppose it is a false alarm raised in IIS - e.g. http 400  due to header issues, 
                             // a transient code and the webservice has succeeded, return 200 OK and body of of the responce,
                             // Actual external message
