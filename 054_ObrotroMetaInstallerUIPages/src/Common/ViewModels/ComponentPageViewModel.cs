@@ -218,7 +218,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 // warning.
                 if (CanChangeInstallPath)
                 {
-                    // CTXIU-5041: add checks for Users folder
+                    // add checks for Users folder
                     if (!value.ToUpper(CultureInfo.InvariantCulture).Contains(_usersDirectory.ToUpper(CultureInfo.InvariantCulture)))
                     {
                         if (ReadOnlyFolder(value))

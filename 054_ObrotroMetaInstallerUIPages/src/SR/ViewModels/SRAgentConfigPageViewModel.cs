@@ -22,9 +22,6 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
     /// <summary>
     /// SRAgentConfigPageViewModel
     /// </summary>
-    /// <remarks>
-    /// SASC#89. Detailed Description.
-    /// </remarks>
     public class SRAgentConfigPageViewModel : BasePageViewModel
     {
         #region Fields
@@ -371,9 +368,6 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
         /// <param name="completedHandler">
         ///     Event handler for testing completed
         /// </param>
-        /// <remarks>
-        ///     SASC#92. Detailed Description.
-        /// </remarks>
         private void TestAddress(AddressViewModel addressViewModel, RunWorkerCompletedEventHandler completedHandler)
         {
             lock (this._testSRServerAddresslock)
@@ -407,9 +401,6 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
         /// <param name="e">
         /// The eventArgs
         /// </param>
-        /// <remarks>
-        /// SASC#93. Detailed Description.
-        /// </remarks>
         private void TestAddress(object sender, DoWorkEventArgs e)
         {
             AddressViewModel addressVm = this.CurrentSRServerAddress;
@@ -513,9 +504,6 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
         /// <returns>
         /// True if the address is not empty, false otherwise
         /// </returns>
-        /// <remarks>
-        /// SASC#43. Detailed Description.
-        /// </remarks>
         public static bool ValidateNotEmpty(string address)
         {
             if (address == null)

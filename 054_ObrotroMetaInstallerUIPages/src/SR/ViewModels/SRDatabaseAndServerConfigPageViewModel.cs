@@ -26,9 +26,6 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
     /// <summary>
     ///     SRDatabaseAndServerConfigPageViewModel
     /// </summary>
-    /// <remarks>
-    /// SASC#44. Detailed Description.
-    /// </remarks>
     public class SRDatabaseAndServerConfigPageViewModel : BasePageViewModel
     {
         #region Fields
@@ -363,9 +360,6 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
         /// <param name="completedHandler">
         /// Event handler for testing completed
         /// </param>
-        /// <remarks>
-        /// SASC#45. Detailed Description.
-        /// </remarks>
         private void TestDatabase(AddressViewModel addressViewModel, RunWorkerCompletedEventHandler completedHandler)
         {
             lock (this._testDatabaselock)
@@ -408,9 +402,6 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
         /// <param name="e">
         /// The eventArgs
         /// </param>
-        /// <remarks>
-        /// SASC#46. Detailed Description.
-        /// </remarks>
         private void TestDatabase(object sender, DoWorkEventArgs e)
         {
             AddressViewModel addressVm = this.CurrentSRInstanceName;
@@ -479,9 +470,6 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
         /// <returns>
         /// True if the address is not empty, false otherwise
         /// </returns>
-        /// <remarks>
-        /// SASC#43. Detailed Description.
-        /// </remarks>
         public static bool ValidateNotEmpty(string address)
         {
             if (address == null)
