@@ -1564,7 +1564,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                 retArray.Insert(0, strHash[0]);
                 retArray.Add(strHash[1]);
 
-                retArray.AddRange((IEnumerable<string>)strNoHashArguments);
+                retArray.AddRange(strNoHashArguments);
             }
             catch (Exception ex)
             {
