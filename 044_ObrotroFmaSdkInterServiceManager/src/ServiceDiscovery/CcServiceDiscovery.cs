@@ -86,13 +86,13 @@ namespace Obrotro.Fma.Sdk.InterServiceManager.ServiceDiscovery
       try
       {
         // virtualSiteId is not forwarded, and null is sent in its place.
-        var rval = _ccsClient.RegisteredCallAndRetry(proxy => proxy.GetRegisteredServiceConnections(null, serviceType, binding, interfaceType, version));
+        var registeredInstances = _ccsClient.RegisteredCallAndRetry(proxy => proxy.GetRegisteredServiceConnections(null, serviceType, binding, interfaceType, version));
         if (log != null)
         {
-          log.TraceMsg("CcServiceDiscovery.GetServiceInstances: returned {0} ServiceInstance objects from CCS", rval.Length);
+          log.TraceMsg("CcServiceDiscovery.GetServiceInstances: returned {0} ServiceInstance objects from CCS", registeredInstances.Length);
         }
 
-        return rval;
+        return registeredInstances;
       }
       catch (Exception ex)
       {
