@@ -527,8 +527,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
 
             if (launchingDetails.ApplicationWrapper.IsInTarget)
             {
-                string temp = ConvertToWindowsPath(launchingDetails.ApplicationWrapper.ApplicationId, launchingDetails.ApplicationWrapper.IsInTarget);
-                launchingDetails.ApplicationWrapper.RelativeExecutablePath = temp;
+                launchingDetails.ApplicationWrapper.RelativeExecutablePath = ConvertToWindowsPath(launchingDetails.ApplicationWrapper.ApplicationId, launchingDetails.ApplicationWrapper.IsInTarget);
             }
             }
             finally
@@ -1025,8 +1024,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                     else
                     {
                         // Going through DirectoryInfo turns the directory into an absolute path.
-                        var temp = new DirectoryInfo(launchingDetails.ApplicationWrapper.WorkingDirectory);
-                        launchingDetails.ApplicationWrapper.WorkingDirectory = temp.FullName;
+                        launchingDetails.ApplicationWrapper.WorkingDirectory = new DirectoryInfo(launchingDetails.ApplicationWrapper.WorkingDirectory).FullName;
                     }
 
                     // Shortcuts start through Start-Process. Everything else starts inside the
