@@ -561,8 +561,7 @@ namespace Obrotro.AppDiskPlugin
 
                 FileInfo info = new FileInfo(GetTaskFilePath(request));
                 // The length is sent as the eight bytes of a long in the machine's byte order.
-                var temp = BitConverter.GetBytes(info.Length);
-                return new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.SUCCESS, "Success", temp);
+                return new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.SUCCESS, "Success", BitConverter.GetBytes(info.Length));
             }
             catch (Exception ex)
             {
@@ -580,8 +579,7 @@ namespace Obrotro.AppDiskPlugin
                 var items = installedApps.Select(item =>
                     item.Name + "$$$" + item.Publisher + "$$$" + item.Version + "$$$" + item.Size).ToList();
 
-                byte[] temp = ListToByteArray(items);
-                return new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.SUCCESS, "Success", temp);
+                return new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.SUCCESS, "Success", ListToByteArray(items));
             }
             catch (Exception ex)
             {
@@ -668,10 +666,10 @@ namespace Obrotro.AppDiskPlugin
             try
             {
                 var response = Encoding.UTF8.GetBytes(_overallSnapshotStatus);
-                var temp = new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.SUCCESS, "Success", response);
+                var successResponse = new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.SUCCESS, "Success", response);
                 // The byte array prints as its type name here; the status text follows it.
                 PluginLogFile.Log("GetOSSnapshotStatus: " + response + " status is: " + _overallSnapshotStatus);
-                return temp;
+                return successResponse;
             }
             catch (Exception ex)
             {
@@ -737,8 +735,7 @@ namespace Obrotro.AppDiskPlugin
                 }
 
                 FileInfo info = new FileInfo(appDiskMetadata);
-                var temp = BitConverter.GetBytes(info.Length);
-                return new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.SUCCESS, "Success", temp);
+                return new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.SUCCESS, "Success", BitConverter.GetBytes(info.Length));
             }
             catch (Exception ex)
             {
