@@ -124,9 +124,9 @@ namespace Obrotro.MSILogAnalyzer
             dataBundle.MsiName = MsiLogAnalyzer.MsiInfoInstance.ProductMsi;
             dataBundle.MsiProductName = MsiLogAnalyzer.MsiInfoInstance.ProductName;
             dataBundle.MsiVersion = MsiLogAnalyzer.MsiInfoInstance.ProductVersion;
-            int temp;
+            int parsedReturnCode;
             // A return code that can't be parsed as an integer is recorded as -1.
-            if (Int32.TryParse(MsiLogAnalyzer.MsiInfoInstance.MainEngineReturnCode, NumberStyles.Integer, CultureInfo.CurrentCulture, out temp))
+            if (Int32.TryParse(MsiLogAnalyzer.MsiInfoInstance.MainEngineReturnCode, NumberStyles.Integer, CultureInfo.CurrentCulture, out parsedReturnCode))
             {
                 dataBundle.MsiMainEngineReturnCode = Int32.Parse(MsiLogAnalyzer.MsiInfoInstance.MainEngineReturnCode, CultureInfo.CurrentCulture);
             }
