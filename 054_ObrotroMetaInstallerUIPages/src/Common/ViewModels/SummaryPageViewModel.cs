@@ -672,7 +672,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         /// </summary>
         public override void BackgroundThread()
         {
-            ReadOnlyObservableCollection<ComponentViewModel> blah = Prerequisites;
+            ReadOnlyObservableCollection<ComponentViewModel> prerequisites = Prerequisites;
         }
 
         /// <summary>
