@@ -490,17 +490,17 @@ namespace Obrotro.VirtApp.Vda.Launcher
                 {
                     // All arguments after the first are joined and wrapped in one pair of quotes.
                     // For example, ["x","a","b"] gives "\"a b\"".
-                    string str1 = "\"";
+                    string quotedParameters = "\"";
                     for (int i = 1; i < args.Count; i++)
                     {
-                        str1 += args[i] + " ";
+                        quotedParameters += args[i] + " ";
                     }
 
                     // Remove the extra spaces at the end of the line.
-                    str1 = str1.Substring(0, str1.Length - 1);
-                    str1 += "\"";
+                    quotedParameters = quotedParameters.Substring(0, quotedParameters.Length - 1);
+                    quotedParameters += "\"";
 
-                    launchingDetails.ApplicationWrapper.CmdLineParameters = str1;
+                    launchingDetails.ApplicationWrapper.CmdLineParameters = quotedParameters;
                 }
 
                 arrCmdLine = ConvertToArrayCmdLine(worker, launchingDetails, args[0]);
