@@ -177,10 +177,10 @@ namespace Obrotro.Fma.Sdk.InterServiceManager
         {
           // A failure on one instance is logged and skipped, so the loop still reaches the
           // remaining peers.
-          TResult rval = this.CallOperation(operation, serviceInstance);
-          if (untilCondition(rval))
+          TResult result = this.CallOperation(operation, serviceInstance);
+          if (untilCondition(result))
           {
-            return rval;
+            return result;
           }
         }
         catch (Exception ex)
