@@ -402,7 +402,7 @@ namespace Obrotro.MSILogAnalyzer
                     // For these two trigger sources, the install type comes from the server
                     // command line: REMOVE means Remove, and anything else means Install. This
                     // overrides the mode passed in.
-                    if ((int)triggerSource == (int)TriggerSource.CarisUploader || triggerSource == Obrotro.MSILogAnalyzer.TriggerSource.SmartCheck)
+                    if (triggerSource == TriggerSource.CarisUploader || triggerSource == Obrotro.MSILogAnalyzer.TriggerSource.SmartCheck)
                     {
                         if (readline.Contains(LocalTokens.msiservertoken) && readline.Contains("Command Line:"))
                         {
