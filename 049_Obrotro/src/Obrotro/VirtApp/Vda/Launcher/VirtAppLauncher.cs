@@ -1040,14 +1040,14 @@ namespace Obrotro.VirtApp.Vda.Launcher
                 }
                 catch (Exception ex)
                 {
-                    var m = new Dictionary<string, object>
+                    var failureData = new Dictionary<string, object>
                                 {
                                     {"FullExecutablePath", launchingDetails.ApplicationWrapper.FullExecutablePath}, 
                                     {"CmdLineParameters", launchingDetails.ApplicationWrapper.CmdLineParameters}, 
                                     {"PackageGuid", launchingDetails.ApplicationWrapper.PackageGuid}
                                 };
 
-                    Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Exception caught while calling startAppvVirtualProcessScript. {0} , Target site {1}", ex.Message, ex.TargetSite), true, m);
+                    Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Exception caught while calling startAppvVirtualProcessScript. {0} , Target site {1}", ex.Message, ex.TargetSite), true, failureData);
                     throw;
                 }
                 // Cancel if needed
