@@ -81,16 +81,16 @@ namespace Obrotro.WmiProxyPlugin
             List<WmiProxySelectReply> replyList = null;
             if(wmiObjectEnumerator!=null)
             {
-                WmiObject obj = wmiObjectEnumerator.Next();
+                WmiObject wmiObject = wmiObjectEnumerator.Next();
                 replyList = new List<WmiProxySelectReply>(wmiObjectEnumerator.Count);
 
-                while (obj != null)
+                while (wmiObject != null)
                 {
                     WmiProxySelectReply reply = new WmiProxySelectReply();
-                    reply.Result = obj.Properties;
-                    reply.InstancePath = obj.Path;
+                    reply.Result = wmiObject.Properties;
+                    reply.InstancePath = wmiObject.Path;
                     replyList.Add(reply);
-                    obj = wmiObjectEnumerator.Next();
+                    wmiObject = wmiObjectEnumerator.Next();
                 }
             }
             return replyList;

@@ -38,11 +38,11 @@ namespace Obrotro.WmiProxyPlugin
                 searcher.Options.Timeout = timeout;
                 ManagementObjectCollection moc = searcher.Get();
                 bool isFound = false;
-                foreach (ManagementObject obj in moc)
+                foreach (ManagementObject instance in moc)
                 {
-                    if (obj.Path.Path.Equals(callPayload.InstancePath))
+                    if (instance.Path.Path.Equals(callPayload.InstancePath))
                     {
-                        managementObject = obj;
+                        managementObject = instance;
                         isFound = true;
                     }
                 }
