@@ -97,7 +97,7 @@ namespace Obrotro.WmiProxyPlugin
                 WmiCommandMappings.Initialize();
                 CommandQueue.RegisterProcessSynchronousMessageDelegate(WmiProxy.OnMessageReceived);
                 cdfTrace.TraceMsg1("Plugin Started.");
-                terminatePluginEvent.WaitOne(-1);
+                terminatePluginEvent.WaitOne(Timeout.Infinite);
             }
             catch (Exception exp) 
             {
