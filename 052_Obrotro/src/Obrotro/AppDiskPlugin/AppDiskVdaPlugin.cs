@@ -345,10 +345,10 @@ namespace Obrotro.AppDiskPlugin
                 }
                 else
                 {
-                    var files0Length = files.Where(x => x.Length == 0).Select(x => x.FullName).ToArray();
-                    if (files0Length.Any())
+                    var emptyFiles = files.Where(x => x.Length == 0).Select(x => x.FullName).ToArray();
+                    if (emptyFiles.Any())
                     {
-                        response.ErrorMessage += string.Join(Environment.NewLine, files0Length);
+                        response.ErrorMessage += string.Join(Environment.NewLine, emptyFiles);
                     }
                 }
 
