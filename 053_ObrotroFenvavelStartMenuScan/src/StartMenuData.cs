@@ -32,27 +32,23 @@ namespace Obrotro.Fenvavel.StartMenuScan
 
         public static StartMenuData Diff(StartMenuData before, StartMenuData after)
         {
-            StartMenuData data = new StartMenuData()
+            return new StartMenuData()
             {
                 Items = after.Items.Except(before.Items).ToArray()
             };
-
-            return data;
         }
 
         public static StartMenuData GetStartMenuDataFromSystem()
         {
             var shortcuts = ShortcutEnumerator.Execute().ToList();
 
-            StartMenuData data = new StartMenuData()
+            return new StartMenuData()
             {
                 Items = shortcuts.Select(x => {
                     Shortcut shortcut = new Shortcut(x.ShortcutPath);
                     return new StartMenuDataShortcut(x,shortcut);
                 }).ToArray()
             };
-
-            return data;
         }
 
         public string ToXML()
