@@ -1275,10 +1275,10 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         protected virtual void DetectPreinstalledObrotroUserCredentialFeatures()
         {
             this.UserCredentialInstallationTitle = PageStrings.InstallationOptions_Button_UserCredential_Title;
-            UserCredentialComponentGroup roootCredentialComponentGroup = new UserCredentialComponentGroup(_userCredentialManager);
+            UserCredentialComponentGroup userCredentialComponentGroup = new UserCredentialComponentGroup(_userCredentialManager);
             // Unlike Print Server, the User Credential row is not disabled by an incompatible
             // controller or by XenApp.
-            this.UserCredentialInstallationEnabled = roootCredentialComponentGroup.CanInstallOnThisMachine();
+            this.UserCredentialInstallationEnabled = userCredentialComponentGroup.CanInstallOnThisMachine();
 
             if (UserCredentialInstallationEnabled)
             {
