@@ -348,7 +348,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
         /// </summary>
         private void RefreshComponentState()
         {
-            var canIinstall = ComponentGroup.CanInstallOnThisMachine();
+            var canInstall = ComponentGroup.CanInstallOnThisMachine();
             var installState = ComponentGroup.InstallationStatus(false);
             Description = GetDescriptionText(ComponentGroup, installState);
             Enabled = true;
@@ -369,7 +369,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                             break;
                         case InstallMode.Install:
                         case InstallMode.AddComponents:
-                                IsSelected = canIinstall &&
+                                IsSelected = canInstall &&
                                          !(installState == InstallState.Installed);
                             break;
                         case InstallMode.Reconfigure:
@@ -413,7 +413,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                         break;
                     case InstallMode.Install:
                     case InstallMode.AddComponents:
-                        IsSelected = canIinstall &&
+                        IsSelected = canInstall &&
                                      !(InstallState.Installed == installState);
                         break;
                     case InstallMode.Reconfigure:
@@ -432,7 +432,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 Enabled =
                     (InstallationEnvironment.InstallationMode == InstallMode.Remove &&
                      InstallState.Installed == installState ||
-                     (InstallationEnvironment.InstallationMode == InstallMode.Install && canIinstall &&
+                     (InstallationEnvironment.InstallationMode == InstallMode.Install && canInstall &&
                       InstallState.NotInstalled == installState || this.ComponentGroup is PluginComponentGroup)) &&
                     !(this.ComponentGroup is XdsComponentGroup ||
                       this.ComponentGroup is RdsComponentGroup ||
