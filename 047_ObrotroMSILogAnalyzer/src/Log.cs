@@ -445,15 +445,15 @@ namespace Obrotro.MSILogAnalyzer
                 // Skipping 3 frames (this method, Trace, and a public wrapper) aims at the caller.
                 // Overloads that call through two wrappers report the inner wrapper instead.
                 var trace = new StackTrace(3, true);
-                var s = trace.GetFrame(0);
-                if (!String.IsNullOrEmpty(s.GetFileName()))
+                var frame = trace.GetFrame(0);
+                if (!String.IsNullOrEmpty(frame.GetFileName()))
                 {
                     // The file name is padded to 30 characters and the line number to 5, so the
                     // messages line up in columns.
-                    sb.AppendFormat(CultureInfo.InvariantCulture, "{0, -30} ", Path.GetFileName(s.GetFileName()));
-                    if (s.GetFileLineNumber() > 0)
+                    sb.AppendFormat(CultureInfo.InvariantCulture, "{0, -30} ", Path.GetFileName(frame.GetFileName()));
+                    if (frame.GetFileLineNumber() > 0)
                     {
-                        sb.AppendFormat(CultureInfo.InvariantCulture, "L{0, -5} ", s.GetFileLineNumber());
+                        sb.AppendFormat(CultureInfo.InvariantCulture, "L{0, -5} ", frame.GetFileLineNumber());
                     }
                 }
             }
