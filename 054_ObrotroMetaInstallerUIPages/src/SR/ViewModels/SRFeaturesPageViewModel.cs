@@ -89,17 +89,17 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
         {
             // Initial selections come from the saved user preferences, so a resumed or repeated
             // run keeps earlier choices.
-            var selectByDefault = InstallationEnvironment.UserPrefs.InstallSRPolicyConsole;
-            var selectedByDefault1 = InstallationEnvironment.UserPrefs.InstallSRServer;
-            var selectedByDefault2 = InstallationEnvironment.UserPrefs.InstallSRLogging;
-            var selectedByDefault3 = InstallationEnvironment.UserPrefs.InstallSRDatabase;
+            var selectPolicyConsoleByDefault = InstallationEnvironment.UserPrefs.InstallSRPolicyConsole;
+            var selectServerByDefault = InstallationEnvironment.UserPrefs.InstallSRServer;
+            var selectLoggingByDefault = InstallationEnvironment.UserPrefs.InstallSRLogging;
+            var selectDatabaseByDefault = InstallationEnvironment.UserPrefs.InstallSRDatabase;
 
             var options = new List<OptionViewModel>();
 
             _srServerPolicyConsoleOption = new OptionViewModel(() => dataModel.InstallSRServerPolicyConsole,
                                                            PageStrings.SRFeaturePage_InstallServerPolicyConsole,
                                                            PageStrings.SRFeaturePage_InstallServerPolicyConsole_Description,
-                                                           dataModel, selectByDefault)
+                                                           dataModel, selectPolicyConsoleByDefault)
                                          {
                                              FirewallName = PageStrings.SRFeaturePage_InstallServerPolicyConsole_SummaryName,
                                          };
@@ -108,7 +108,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
             _srServerServerOption = new OptionViewModel(() => dataModel.InstallSRServerServer,
                                                       PageStrings.SRFeaturePage_InstallServerServer,
                                                       PageStrings.SRFeaturePage_InstallServerServer_Description, dataModel,
-                                                      selectedByDefault1)
+                                                      selectServerByDefault)
                                     {
                                         FirewallName = PageStrings.SRFeaturePage_InstallServerServer_SummaryName,
                                     };
@@ -119,7 +119,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
             _srServerLoggingOption = new OptionViewModel(() => dataModel.InstallSRServerLogging,
                                                        PageStrings.SRFeaturePage_InstallServerLogging,
                                                        PageStrings.SRFeaturePage_InstallServerLogging_Description, dataModel,
-                                                       selectedByDefault2)
+                                                       selectLoggingByDefault)
                                      {
                                          FirewallName = PageStrings.SRFeaturePage_InstallServerLogging_SummaryName,
                                      };
@@ -128,7 +128,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
             _srServerDatabaseOption = new OptionViewModel(() => dataModel.InstallSRServerDatabase,
                                                        PageStrings.SRFeaturePage_InstallServerDatabase,
                                                        PageStrings.SRFeaturePage_InstallServerDatabase_Description, dataModel,
-                                                       selectedByDefault3)
+                                                       selectDatabaseByDefault)
                                      {
                                          FirewallName = PageStrings.SRFeaturePage_InstallServerDatabase_SummaryName,
                                      };

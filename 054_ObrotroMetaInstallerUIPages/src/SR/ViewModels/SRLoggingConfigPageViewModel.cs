@@ -225,21 +225,21 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
 
         private static IEnumerable<OptionViewModel> CreateListOfOptions(SRDataModel dataModel)
         {
-            var selectByDefault = InstallationEnvironment.UserPrefs.EnableSRLogging;
-            var selectedByDefault1 = InstallationEnvironment.UserPrefs.EnableForcedSRLogging;
+            var selectLoggingByDefault = InstallationEnvironment.UserPrefs.EnableSRLogging;
+            var selectForcedLoggingByDefault = InstallationEnvironment.UserPrefs.EnableForcedSRLogging;
 
             var options = new List<OptionViewModel>();
 
         _srLoggingEnabledOption = new OptionViewModel(() => dataModel.EnableSRLogging,
                                                       PageStrings.SRLoggingConfigPage_Checkbox_EnableLogging,
                                                       PageStrings.SRLoggingConfigPage_Checkbox_EnableLogging_Description,
-                                                      dataModel, selectByDefault);
+                                                      dataModel, selectLoggingByDefault);
             options.Add(_srLoggingEnabledOption);
             
         _srForcedLoggingEnabledOption = new OptionViewModel(() => dataModel.EnableForcedSRLogging,
                                                       PageStrings.SRLoggingConfigPage_Checkbox_EnableForcedLogging,
                                                       PageStrings.SRLoggingConfigPage_Checkbox_EnableForcedLogging_Description,
-                                                      dataModel, selectedByDefault1);
+                                                      dataModel, selectForcedLoggingByDefault);
             options.Add(_srForcedLoggingEnabledOption);
             return options;
         }
