@@ -1699,13 +1699,13 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 vdaProductComponent.InstalledProductVersion == ProductVersion.JasperTP2;
             // Three separate checks mark the installed VDA as incompatible: a Jasper TP version, a
             // Janus TP1 version, or a VDA older than version 5.
-            bool isIncompatibleVda2 = vdaProductComponent.InstalledProductVersion == ProductVersion.JanusTP1;
-            bool isIncompatibleVda3 = IcaWS.IsVdaOlderThanVersion5;
+            bool isJanusTP1Installed = vdaProductComponent.InstalledProductVersion == ProductVersion.JanusTP1;
+            bool isVdaOlderThanVersion5 = IcaWS.IsVdaOlderThanVersion5;
             FileInfo info = new FileInfo(Assembly.GetExecutingAssembly().Location);
             // The VDA setup executable must sit beside this assembly, just like the server setup.
             var isVdaPresent = File.Exists(Path.Combine(info.Directory.FullName, RalveVanVdaSetup));
 
-            if (isIncompatibleVdaInstalled || isIncompatibleVda3 || isIncompatibleVda2)
+            if (isIncompatibleVdaInstalled || isVdaOlderThanVersion5 || isJanusTP1Installed)
             {
                 Log.TraceMsg("An incompatible version of Virtual Delivery Agent is installed.");
             }
@@ -1734,7 +1734,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 
             // An incompatible VDA disables the row only when it would otherwise have been enabled.
             // On every other path the reason falls through to the else-if chain below.
-            if ((isIncompatibleVdaInstalled || isIncompatibleVda3 || isIncompatibleVda2) && VdaInstallationEnabled)
+            if ((isIncompatibleVdaInstalled || isVdaOlderThanVersion5 || isJanusTP1Installed) && VdaInstallationEnabled)
             {
                 VdaInstallationEnabled = false;
                 VdaInstallationDescription = PageStrings.InstallationOptions_Button_VDA_Description_IncompatibleVdaInstalled;
@@ -1820,7 +1820,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
 
             // Incompatible vdas installed or XenApp Installed or 7.17/7.11
             if ((_serverJasperTp1OrTp2Installed || _xenAppInstalled || _preRhoneMetaInstallerFound
-                || isIncompatibleVdaInstalled || isIncompatibleVda2) &&
+                || isIncompatibleVdaInstalled || isJanusTP1Installed) &&
                 VdaForServerInstallationEnabled)
             {
                 VdaForServerInstallationEnabled = false;
