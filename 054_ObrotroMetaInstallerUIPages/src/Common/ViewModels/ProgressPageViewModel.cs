@@ -62,12 +62,12 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
             // they are taken down.
             if (InstallationEnvironment.InstallationMode == InstallMode.Remove)
             {
-                var temp = new ObservableCollection<ComponentGroupViewModel>();
+                var reversedGroups = new ObservableCollection<ComponentGroupViewModel>();
                 foreach (var group in this.BaseDataModel.ComponentGroups.Reverse())
                 {
-                    temp.Add(group);
+                    reversedGroups.Add(group);
                 }
-                this.ComponentGroups = new ReadOnlyObservableCollection<ComponentGroupViewModel>(temp);
+                this.ComponentGroups = new ReadOnlyObservableCollection<ComponentGroupViewModel>(reversedGroups);
             }
             else
             {
