@@ -574,17 +574,17 @@ namespace Obrotro.MetaInstaller.UI.Pages.SR.ViewModels
         private static bool ValidateServerAddress(string address)
         {
             // Throws on a null address; PageValidate passes SRServerName straight in.
-            var address1 = address.ToUpperInvariant();
-            var ipAddress = Environment.MachineName.ToUpperInvariant();
+            var upperAddress = address.ToUpperInvariant();
+            var machineName = Environment.MachineName.ToUpperInvariant();
 
             // Local names are ".", "LOCALHOST" or this machine's name, compared
             // case-insensitively; "srv01" passes only if it is the local machine name.
-            bool isIP = address1.Equals(".") || address1.Equals("LOCALHOST") || address1.Equals(ipAddress);
+            bool isLocal = upperAddress.Equals(".") || upperAddress.Equals("LOCALHOST") || upperAddress.Equals(machineName);
             // Otherwise exactly one backslash is needed, as in "HOST\INST"; "HOST" alone and
             // "A\B\C" both fail.
-            bool isInstanceName = address1.Contains(@"\") && address1.IndexOf(@"\", StringComparison.CurrentCultureIgnoreCase) == address1.LastIndexOf(@"\", StringComparison.CurrentCultureIgnoreCase);
+            bool isInstanceName = upperAddress.Contains(@"\") && upperAddress.IndexOf(@"\", StringComparison.CurrentCultureIgnoreCase) == upperAddress.LastIndexOf(@"\", StringComparison.CurrentCultureIgnoreCase);
 
-            return isIP || isInstanceName;
+            return isLocal || isInstanceName;
         }
 
         /// <summary>
