@@ -174,8 +174,8 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.Views
             // thread.
             base.Dispatcher.Invoke(() =>
             {
-                var c = ((System.Windows.DependencyObject)container).FindVisualChild<ObrotroGroupBox>();
-                if (c != null)
+                var groupBox = ((System.Windows.DependencyObject)container).FindVisualChild<ObrotroGroupBox>();
+                if (groupBox != null)
                 {
                     string name = String.Empty;
                     if (sender is ComponentViewModel)
@@ -194,15 +194,15 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.Views
                         // state and the overall progress, for example " A done B installing 40% ".
                         var groupAutomationName = String.Format(CultureInfo.CurrentCulture, " {0} {1} {2} ",
                         vm.LastFinishedAutomationName, name, vm.Progress);
-                        c.GroupAutomationName = ScreenReaderTextConverter.GetCleanText(groupAutomationName);
+                        groupBox.GroupAutomationName = ScreenReaderTextConverter.GetCleanText(groupAutomationName);
                     }
                     else
                     {
-                        c.GroupAutomationName = ScreenReaderTextConverter.GetCleanText(name);
+                        groupBox.GroupAutomationName = ScreenReaderTextConverter.GetCleanText(name);
                     }
 
                     // Focusing the group box makes the screen reader read the new automation name.
-                    c.Focus();
+                    groupBox.Focus();
                 }
             });
         }
