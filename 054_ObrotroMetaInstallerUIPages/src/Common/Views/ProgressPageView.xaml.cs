@@ -174,7 +174,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.Views
             // thread.
             base.Dispatcher.Invoke(() =>
             {
-                var groupBox = ((System.Windows.DependencyObject)container).FindVisualChild<ObrotroGroupBox>();
+                var groupBox = container.FindVisualChild<ObrotroGroupBox>();
                 if (groupBox != null)
                 {
                     string name = String.Empty;
