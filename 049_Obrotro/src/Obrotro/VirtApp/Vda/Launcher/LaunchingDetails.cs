@@ -91,8 +91,8 @@ namespace Obrotro.VirtApp.Vda.Launcher
                         {
                             // The stream stays open only while the manifest is parsed. The mapping
                             // is fully built before the using block ends.
-                            PkgManifest xDoc = new PkgManifest(fs);
-                            _applicationIdMappings = xDoc.GetApplications();
+                            PkgManifest manifest = new PkgManifest(fs);
+                            _applicationIdMappings = manifest.GetApplications();
                             foreach (var strAppIds in _applicationIdMappings)
                             {
                                 Logger.LogMessage($"{strAppIds.Key} added to the list of appIds");
