@@ -163,7 +163,7 @@ namespace Obrotro.MSILogAnalyzer
             {
                 if (baseSourceModule == null)
                 {
-                    bool useUserLogDir = false;
+                    bool overwriteLogFile = false;
 
                     if ("1" == ConfigurationManager.AppSettings["LogToConsole"])
                     {
@@ -178,11 +178,10 @@ namespace Obrotro.MSILogAnalyzer
                     // CDF settings  - not implemented
                     var logToCdf = "1" == ConfigurationManager.AppSettings["LogToCDF"];
 
-                    // Despite the name, this flag makes FileLogSink truncate the log file instead
-                    // of appending to it.
+                    // This flag makes FileLogSink truncate the log file instead of appending to it.
                     if ("1" == ConfigurationManager.AppSettings["OverwriteLogFile"])
                     {
-                        useUserLogDir = true;
+                        overwriteLogFile = true;
                     }
 
                     // A LogFileName setting overrides the default file under DefaultLogPath.
@@ -191,11 +190,11 @@ namespace Obrotro.MSILogAnalyzer
 
                     if (!String.IsNullOrEmpty(logFileName))
                     {
-                        sinks.Add(new FileLogSink(logFileName, useUserLogDir));
+                        sinks.Add(new FileLogSink(logFileName, overwriteLogFile));
                     }
                     else
                     {
-                        sinks.Add(new FileLogSink(useUserLogDir));
+                        sinks.Add(new FileLogSink(overwriteLogFile));
                     }
 
 
