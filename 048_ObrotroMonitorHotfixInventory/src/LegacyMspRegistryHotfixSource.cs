@@ -111,24 +111,24 @@ namespace Obrotro.Monitor.HotfixInventory
                                         // populate the hotfix information
                                         
                                         TraceMsg("  Getting target component name");
-                                        string currentlyAttemptedNonNativePathNameProperty = null, this32bitRegistryPath = null;
+                                        string legacyTargetComponentName = null, wow64TargetComponentName = null;
 
                                         // The 32-bit view is always queried; the 64-bit view is
                                         // only queried on a 64-bit OS.
-                                        currentlyAttemptedNonNativePathNameProperty = GetPatchedComponentNameFromPatchGuid(guid, RegistryView.Registry32);
+                                        legacyTargetComponentName = GetPatchedComponentNameFromPatchGuid(guid, RegistryView.Registry32);
 
                                         // Dump that info as 286 - we don't care about 64bit View-conflated hotfixes if we're running
                                         // on 2.86 as only 32bit hotfixes were supported.  Moreover, if we actually encountered such a thing - there's no way we can disambiguate.
 
                                         if (Environment.Is64BitOperatingSystem)
                                         {
-                                            this32bitRegistryPath = GetPatchedComponentNameFromPatchGuid(guid, RegistryView.Registry64);
+                                            wow64TargetComponentName = GetPatchedComponentNameFromPatchGuid(guid, RegistryView.Registry64);
                                         }
 
                                         // If we're on a 32 bit machine this will be null, so it'll be the value from the 32bit view.  If we are
                                         // running on a 64 bit machine, this will be the *64bit target for a 64-bit patch.
 
-                                        record.HotfixTargetComponent = this32bitRegistryPath ?? currentlyAttemptedNonNativePathNameProperty;
+                                        record.HotfixTargetComponent = wow64TargetComponentName ?? legacyTargetComponentName;
 
                                         // No file name - read it from the component itself later.
                                         record.HotfixFileFormat = HOTFIX_FILE_TYPE_MSP;
@@ -145,9 +145,9 @@ namespace Obrotro.Monitor.HotfixInventory
                                         // found something 64 bit, the 32 bit path will be null and the !32 bit path will be picked.  Should this ever
                                         // flake out, the 32 bit path will be used but the code will fail later anyhow - better to try, at least, though.
                                       
-                                        string currentlyAttemptedNonNativePatchPatchVersion=null, this32BitViewRegistryPath=null;
+                                        string legacyTargetComponentVersion=null, wow64TargetComponentVersion=null;
 
-                                        currentlyAttemptedNonNativePatchPatchVersion = GetPatchedComponentVersionFromPatchGuid(guid, RegistryView.Registry32);
+                                        legacyTargetComponentVersion = GetPatchedComponentVersionFromPatchGuid(guid, RegistryView.Registry32);
 
                                         // save some throughput if we're on a 32bit machine - no need for this lookup as we know the registry patch version
                                         // was propagated to a 32bit key.  We know for a fact that any hotfix installed on a 32bit machine MUST have 32bit binaries,
@@ -157,11 +157,11 @@ namespace Obrotro.Monitor.HotfixInventory
 
                                         if (Environment.Is64BitOperatingSystem)
                                         {
-                                            this32BitViewRegistryPath = GetPatchedComponentVersionFromPatchGuid(guid, RegistryView.Registry64);
+                                            wow64TargetComponentVersion = GetPatchedComponentVersionFromPatchGuid(guid, RegistryView.Registry64);
                                         }
 
                                         // Again, either one is non-null since the value must have gone to at least one of the two
-                                        record.HotfixTargetComponentVersion = this32BitViewRegistryPath ?? currentlyAttemptedNonNativePatchPatchVersion;
+                                        record.HotfixTargetComponentVersion = wow64TargetComponentVersion ?? legacyTargetComponentVersion;
 
                                         TraceMsg("      = '{0}'", record.HotfixTargetComponentVersion);
 
