@@ -91,15 +91,15 @@ namespace Obrotro.Monitor.HotfixInventory
                                         TraceMsg("      = '{0}'", hotfixInfo.HotfixTargetComponent);
                                                     
                                         TraceMsg("  Getting target component version");
-                                        string legacyTargetComponenVersion = null;
+                                        string legacyTargetComponentVersion = null;
                                         string wow64TargetComponentVersion = null;
 
-                                        legacyTargetComponenVersion = GetPatchedComponentVersionFromPatchGuid(productGuid, RegistryView.Registry32);
+                                        legacyTargetComponentVersion = GetPatchedComponentVersionFromPatchGuid(productGuid, RegistryView.Registry32);
                                         if (Environment.Is64BitOperatingSystem)
                                         {
                                             wow64TargetComponentVersion = GetPatchedComponentVersionFromPatchGuid(productGuid, RegistryView.Registry64);
                                         }
-                                        hotfixInfo.HotfixTargetComponentVersion = wow64TargetComponentVersion ?? legacyTargetComponenVersion;
+                                        hotfixInfo.HotfixTargetComponentVersion = wow64TargetComponentVersion ?? legacyTargetComponentVersion;
 
                                         TraceMsg("      = '{0}'", hotfixInfo.HotfixTargetComponentVersion);
 

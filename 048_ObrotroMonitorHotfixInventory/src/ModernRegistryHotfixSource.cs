@@ -135,16 +135,16 @@ namespace Obrotro.Monitor.HotfixInventory
                                                 TraceMsg("    HotfixTargetComponentName  = '{0}' addHotfixInfo {1} ", hotfixInfo.HotfixTargetComponent, addHotfixInfo);
 
                                                 TraceMsg("  Getting target component version");
-                                                string legacyTargetComponenVersion = null;
+                                                string legacyTargetComponentVersion = null;
                                                 string wow64TargetComponentVersion = null;
 
-                                                legacyTargetComponenVersion = GetPatchedComponentVersionFromPatchGuid(productGuid, RegistryView.Registry32);
+                                                legacyTargetComponentVersion = GetPatchedComponentVersionFromPatchGuid(productGuid, RegistryView.Registry32);
                                                 if (Environment.Is64BitOperatingSystem)
                                                 {
                                                     wow64TargetComponentVersion = GetPatchedComponentVersionFromPatchGuid(productGuid, RegistryView.Registry64);
                                                 }
 
-                                                hotfixInfo.HotfixTargetComponentVersion = wow64TargetComponentVersion ?? legacyTargetComponenVersion;
+                                                hotfixInfo.HotfixTargetComponentVersion = wow64TargetComponentVersion ?? legacyTargetComponentVersion;
 
                                                 TraceMsg("      = '{0}'", hotfixInfo.HotfixTargetComponentVersion);
                                             }
@@ -174,16 +174,16 @@ namespace Obrotro.Monitor.HotfixInventory
                                                 TraceMsg("      = '{0}'", hotfixInfo.HotfixTargetComponent);
 
                                                 TraceMsg("  Getting target component version");
-                                                string legacyTargetComponenVersion = null;
+                                                string legacyTargetComponentVersion = null;
                                                 string wow64TargetComponentVersion = null;
 
-                                                legacyTargetComponenVersion = GetPatchedComponentVersionFromMspHotfixNameAndGuid(hotfixInfo.HotfixName, hotfixInfo.HotfixPackageGuid, RegistryView.Registry32);
+                                                legacyTargetComponentVersion = GetPatchedComponentVersionFromMspHotfixNameAndGuid(hotfixInfo.HotfixName, hotfixInfo.HotfixPackageGuid, RegistryView.Registry32);
                                                 if (Environment.Is64BitOperatingSystem)
                                                 {
                                                     wow64TargetComponentVersion = GetPatchedComponentVersionFromMspHotfixNameAndGuid(hotfixInfo.HotfixName, hotfixInfo.HotfixPackageGuid, RegistryView.Registry64);
                                                 }
 
-                                                hotfixInfo.HotfixTargetComponentVersion = wow64TargetComponentVersion ?? legacyTargetComponenVersion;
+                                                hotfixInfo.HotfixTargetComponentVersion = wow64TargetComponentVersion ?? legacyTargetComponentVersion;
 
                                                 TraceMsg("      = '{0}'", hotfixInfo.HotfixTargetComponentVersion);
                                             }
