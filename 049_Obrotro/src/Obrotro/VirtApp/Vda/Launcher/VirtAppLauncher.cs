@@ -1451,7 +1451,7 @@ namespace Obrotro.VirtApp.Vda.Launcher
                 string strNoHash = cmdLine.Substring((hashLength * 2));
 
                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Unhashed Parameter : {0}", strNoHash));
-                Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Hashed Parameter Count: {0}", 2));
+                Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Hashed Parameter Count: {0}", (int)LauncherParamPosition.HashedParamCount));
 
                 // Slot 0 holds the application id hash and slot 1 holds the publishing server
                 // hash. This matches the order in scriptHashIdentifiers.
