@@ -961,8 +961,8 @@ namespace Obrotro.Monitor.Repository
                     int limit = 0;
                     // Sets limit to the batch size. With 25000 machines, limit is 10000 and the
                     // result is 3, so batches start at offsets 0, 10000 and 20000.
-                    int numazareTasks = GetNumberofTaskRequired(ref limit);
-                    if(numazareTasks == 1)
+                    int taskCount = GetNumberofTaskRequired(ref limit);
+                    if(taskCount == 1)
                     {
                         using (var context = DatabaseContext.DatabaseContextCreator(_virtualSiteContext))
                         {
@@ -977,7 +977,7 @@ namespace Obrotro.Monitor.Repository
                     }
                     else
                     {
-                        var tasks = new Task<bool>[numazareTasks];
+                        var tasks = new Task<bool>[taskCount];
 
                         for (int itr=0; itr < tasks.Length; itr++)
                         {
@@ -1069,8 +1069,8 @@ namespace Obrotro.Monitor.Repository
                 {
                     int offset = 0;
                     int limit = 0;
-                    int numazareTasks = GetNumberofTaskRequired(ref limit);
-                    if(numazareTasks == 1)
+                    int taskCount = GetNumberofTaskRequired(ref limit);
+                    if(taskCount == 1)
                     {
                         using (var context = DatabaseContext.DatabaseContextCreator(_virtualSiteContext))
                         {
@@ -1083,7 +1083,7 @@ namespace Obrotro.Monitor.Repository
                     }
                     else
                     {
-                        var tasks = new Task<bool>[numazareTasks];
+                        var tasks = new Task<bool>[taskCount];
 
                         for (int itr=0; itr < tasks.Length; itr++)
                         {
@@ -1160,8 +1160,8 @@ namespace Obrotro.Monitor.Repository
                 {
                     int offset = 0;
                     int limit = 0;
-                    int numazareTasks = GetNumberofTaskRequired(ref limit);
-                    if(numazareTasks == 1)
+                    int taskCount = GetNumberofTaskRequired(ref limit);
+                    if(taskCount == 1)
                     {
                         using (var context = DatabaseContext.DatabaseContextCreator(_virtualSiteContext))
                         {
@@ -1174,7 +1174,7 @@ namespace Obrotro.Monitor.Repository
                     }
                     else
                     {
-                        var tasks = new Task<bool>[numazareTasks];
+                        var tasks = new Task<bool>[taskCount];
 
                         for (int itr=0; itr < tasks.Length; itr++)
                         {
@@ -1251,8 +1251,8 @@ namespace Obrotro.Monitor.Repository
                 {
                     int offset = 0;
                     int limit = 0;
-                    int numazareTasks = GetNumberofTaskRequired(ref limit);
-                    if(numazareTasks == 1)
+                    int taskCount = GetNumberofTaskRequired(ref limit);
+                    if(taskCount == 1)
                     {
                         using (var context = DatabaseContext.DatabaseContextCreator(_virtualSiteContext))
                         {
@@ -1265,7 +1265,7 @@ namespace Obrotro.Monitor.Repository
                     }
                     else
                     {
-                        var tasks = new Task<bool>[numazareTasks];
+                        var tasks = new Task<bool>[taskCount];
 
                         for (int itr=0; itr < tasks.Length; itr++)
                         {
