@@ -34,7 +34,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             Session session = EventUploadHelper.FindOrCreateSession(context, payload.SessionKey, null, eventTime);
 
             //We found an application instance for a session that we do not have full information on.  At this point we must flag this session for full refresh.
-            //We can do this by setting the session's LifeCycleState to heiarchy discovery.  This is the same flow as the move from a broker to a new one (MONX-12145)
+            //We can do this by setting the session's LifeCycleState to heiarchy discovery.  This is the same flow as the move from a broker to a new one
             if (session.MachineId == null || session.UserId == null)
             {
                 // Flagging the session rather than failing lets the event be recorded now while

@@ -537,7 +537,6 @@ namespace Obrotro.Monitor.Repository.Helpers
                     dbMachine.FunctionalLevel = machine.FunctionalLevel;
                 }
 
-                // Fix for MCS-13768 
                 // Older builds never populated registration state history, so some machine records are still without it.
                 if (!dbMachine.RegistrationStateChangeDate.HasValue)
                 {                    
@@ -546,7 +545,6 @@ namespace Obrotro.Monitor.Repository.Helpers
                     dbMachine.RegistrationStateChangeDate = DateTime.UtcNow;
                 }
 
-                // Fix for MCS-13799 
                 // Older builds never populated power state history, so some machine records are still without it.
                 if (!dbMachine.PowerStateChangeDate.HasValue)
                 {
@@ -1287,7 +1285,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     }
 
                     // if disconnect code / date not reported earlier by CAS, and the session is disconnected, then marking it here against the session
-                    // Known issue - MCS-15075: VDAs 2006+ stop sending the disconnect index once the con has closed, so no connection history is seen by the monitor
+                    // Known issue: VDAs 2006+ stop sending the disconnect index once the con has closed, so no connection history is seen by the monitor
                     // Marking that on the current session
                     dbCurrentConnection.DisconnectCode = 0;
                     // The code is set to 0 to mark it as imputed. The date is the time of
