@@ -6,7 +6,7 @@ using Obrotro.Monitor.Repository.DataModel;
 namespace Obrotro.Monitor.Repository
 {
     /// <summary>
-    /// The read model that the later queries of this repository read (written from them): one MonitorContext over
+    /// The read model that the minutely, period and filtered trend queries of this repository read: one MonitorContext over
     /// this repository's database, which they name MonitorContext, ObjectContext and dbContext.
     /// </summary>
     public partial class SessionRepository

@@ -10,7 +10,7 @@ namespace Obrotro.Monitor.Repository
 {
     /// <summary>
     /// The summary helpers that the desktop usage, session summary and logon breakdown queries of this repository
-    /// call (written from those callers).
+    /// call.
     /// </summary>
     public partial class SessionRepository
     {

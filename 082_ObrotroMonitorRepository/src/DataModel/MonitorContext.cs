@@ -5,7 +5,7 @@ using Obrotro.Monitor.Logic;
 namespace Obrotro.Monitor.Repository.DataModel
 {
     /// <summary>
-    /// The Monitor database's read model that the later queries of the session repository read (their
+    /// The Monitor database's read model that the minutely, period and filtered trend queries of the session repository read (their
     /// MonitorContext, ObjectContext and dbContext): minute and hour summaries, sessions with their logons,
     /// connections, metrics, failure counts and cloud jobs. It reads the database of the repository's context and,
     /// like it, never creates the schema.

@@ -283,7 +283,7 @@ namespace Obrotro.Monitor.Repository.V1
         /// </summary>
         public DbSet<Hypervisor> Hypervisors { get; set; }
 
-        // The summary sets that the later queries of the V1 session repository read (written from them).
+        // The summary sets that the summary trend queries of the V1 session repository read.
         public DbSet<DesktopGroupSession> DesktopGroupSessions { get; set; }
 
         public DbSet<DesktopGroupConnection> DesktopGroupConnections { get; set; }

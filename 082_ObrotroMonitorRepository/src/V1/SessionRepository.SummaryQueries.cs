@@ -7,7 +7,7 @@ using Obrotro.Monitor.Repository.Entity.V1;
 namespace Obrotro.Monitor.Repository.V1
 {
     /// <summary>
-    /// The summary rows that the trend queries of this repository read (written from them): the rows of the period
+    /// The summary rows that the trend queries of this repository read: the rows of the period
     /// (an open end leaves that side unbounded) and, when given, of one desktop group.
     /// </summary>
     public partial class SessionRepository

@@ -6,7 +6,7 @@ using Obrotro.Monitor.Repository.LongLivedDataContext;
 namespace Obrotro.Monitor.Repository.V2
 {
     /// <summary>
-    /// The V2 schema with the long-lived summary data that the V2 session repository's later queries read (sessions
+    /// The V2 schema with the long-lived summary data that the V2 session repository's filter, period and summary-level trend queries read (sessions
     /// with their users, machines and applications, application and session counts, logon summaries, failure
     /// trends). Like the V2 context it never creates the schema.
     /// </summary>

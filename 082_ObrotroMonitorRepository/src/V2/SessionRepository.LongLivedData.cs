@@ -7,7 +7,7 @@ using LogOnDurationDetailsBreakdown = Obrotro.Monitor.Repository.SessionReposito
 namespace Obrotro.Monitor.Repository.V2
 {
     /// <summary>
-    /// The data that the later queries of this repository read (written from them): the long-lived data context
+    /// The data that the filter, period and summary-level trend queries of this repository read: the long-lived data context
     /// over this repository's database, and the rows of a period that the dashboard queries group.
     /// </summary>
     public partial class SessionRepository
