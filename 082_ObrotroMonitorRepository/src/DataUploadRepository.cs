@@ -96,7 +96,7 @@ namespace Obrotro.Monitor.Repository
 
                     // Try to refresh the entries.  
                     //
-                    foreach (DbEntityEntry entry in ((DbUpdateException)dbe).Entries)
+                    foreach (DbEntityEntry entry in dbe.Entries)
                     {
                         // ClientWins reloads the stored values but keeps this context's pending
                         // changes, so the following SaveChanges tries them again.
@@ -107,7 +107,7 @@ namespace Obrotro.Monitor.Repository
                 {
                     string exceptionStr = string.Format(CultureInfo.InvariantCulture, "Database save failed with error.  Exception: {0}", dbe.ToString());
 
-                    foreach (DbEntityEntry entry in ((DbUpdateException)dbe).Entries)
+                    foreach (DbEntityEntry entry in dbe.Entries)
                     {
                         // Marking each failed entry Unchanged drops its pending change, so the
                         // following SaveChanges does not submit it again.

@@ -168,7 +168,7 @@ namespace Obrotro.Monitor.Repository
 
             // Sorting happens before paging so offset and count select a stable page; the lambda
             // forms of Skip and Take send offset and count to the database as parameters.
-            var utilizationResult = joinedResult.OrderBy(sortStr).Skip(() => offset).Take(() => count) as IQueryable<ResourceUtilizationData>;
+            var utilizationResult = joinedResult.OrderBy(sortStr).Skip(() => offset).Take(() => count);
 
             // The page is materialized here so alerts are looked up only for the machines on this
             // page.

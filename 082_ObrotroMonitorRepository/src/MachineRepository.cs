@@ -95,7 +95,7 @@ namespace Obrotro.Monitor.Repository
 
             // Unknown (0) acts as "all types" here: every remaining code is kept. Any other value
             // keeps just that code, or leaves the list empty if it was Unknown or None.
-            var codesToQuery = codesToQueryDefault.Where(x => (int)x == (int)machineFailureType || machineFailureType == MachineFaultStateCode.Unknown).ToList();
+            var codesToQuery = codesToQueryDefault.Where(x => x == (int)machineFailureType || machineFailureType == MachineFaultStateCode.Unknown).ToList();
 
             // -1 means "no session filter"; each query matches every desktop group session mode
             // when it sees -1.

@@ -160,7 +160,7 @@ namespace Obrotro.Monitor.Repository
                     .Count();
 
                 // A count of zero is reported as null, not as 0.
-                applicationResult.DistinctUsers = distinctUsers > 0 ? distinctUsers : (int?) null;
+                applicationResult.DistinctUsers = distinctUsers > 0 ? distinctUsers : null;
                 applicationResult.ApplicationUsageCount = applicationTotalsCount;
                 return applicationResult;
             }

@@ -147,7 +147,7 @@ namespace Obrotro.Monitor.Repository
                 .Select(x => new { Date = new DateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, x.Date.Minute, 0), PeakConcurrentInstanceCount = x.Value })
                 .ToList()
                 .GroupBy(
-                    sessionCount => sessionCount.Date.AddTicks(-(sessionCount.Date.Subtract(intervalOffset).Ticks % ((long)intervalLength * TimeSpan.TicksPerMinute))))
+                    sessionCount => sessionCount.Date.AddTicks(-(sessionCount.Date.Subtract(intervalOffset).Ticks % (intervalLength * TimeSpan.TicksPerMinute))))
                 .Select(
                     sessionCountGroup => new TrendItem()
                     {

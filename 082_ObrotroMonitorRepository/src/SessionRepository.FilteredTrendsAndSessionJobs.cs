@@ -856,7 +856,7 @@ namespace Obrotro.Monitor.Repository
                     }
                     else
                     {
-                        errorMessage = Resources.ResourceManager.GetString(((Codes)Codes.ELogonUnknownNeedCheck).ToString());
+                        errorMessage = Resources.ResourceManager.GetString(Codes.ELogonUnknownNeedCheck.ToString());
                     }
 
                     // Entries are merged by message text, so different codes that share a message

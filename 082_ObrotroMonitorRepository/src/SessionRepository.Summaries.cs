@@ -112,7 +112,7 @@ namespace Obrotro.Monitor.Repository
                 TotalDesktopInstances = launches + startingInstances,
                 DesktopUsageDurationInHours = hours,
                 AverageDesktopUsageInHours = launches + startingInstances > 0 ? hours / (launches + startingInstances) : 0,
-                DistinctUsers = distinctUsers > 0 ? distinctUsers : (int?)null
+                DistinctUsers = distinctUsers > 0 ? distinctUsers : null
             };
         }
 
@@ -171,7 +171,7 @@ namespace Obrotro.Monitor.Repository
         {
             return new SessionSummary
             {
-                AverageSessionCount = (double)sessions.Sum(s => (int?)s.Duration ?? 0) / (numOfDays * 1440 * 60),
+                AverageSessionCount = sessions.Sum(s => (int?)s.Duration ?? 0) / (numOfDays * 1440 * 60),
                 DesktopGroup = new DesktopGroupDataTransfer { Id = desktopGroupId }
             };
         }

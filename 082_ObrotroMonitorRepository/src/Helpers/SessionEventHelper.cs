@@ -818,7 +818,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                         MachineName = machine.Name,
                         DeliveryGroupId = machine.DesktopGroupId.ToString(),
                         DeliveryGroupName = machine.DesktopGroup.Name,
-                        SessionSupport = (int)machine.DesktopGroup.SessionSupport,
+                        SessionSupport = machine.DesktopGroup.SessionSupport,
                         IsReconnect = connection.IsReconnect,
                         ClientName = connection.ClientName,
                         ClientAddress = connection.ClientAddress,
@@ -916,7 +916,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     {
                         DeliveryGroupId = machine.DesktopGroupId.ToString(),
                         DeliveryGroupName = machine.DesktopGroup.Name,
-                        SessionSupport = ((int)machine.DesktopGroup.SessionSupport),
+                        SessionSupport = machine.DesktopGroup.SessionSupport,
                         MachineId = machine.Id.ToString(),
                         MachineName = machine.Name,
                         UserId = session.User.Sid,

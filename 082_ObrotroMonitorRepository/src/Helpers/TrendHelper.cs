@@ -260,7 +260,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 counts => counts.Date,
                 (time, timeWithData) => new { time, timeWithData },
                 a => a.timeWithData.DefaultIfEmpty(),  //Guaranteed to always have one element in the collection, might be null
-                (a, timeJoined) => new TrendItem { Date = a.time, Value = (timeJoined != null ? timeJoined.Value : (nullForNoData ? (double?)null : 0)) })
+                (a, timeJoined) => new TrendItem { Date = a.time, Value = (timeJoined != null ? timeJoined.Value : (nullForNoData ? null : 0)) })
                 .AsQueryable();
         }
 
@@ -278,7 +278,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                 (a, timeJoined) => new LoadIndexTrendItem
                                       {
                                           Date = a.time,
-                                          EffectiveLoadIndex = timeJoined != null ? timeJoined.EffectiveLoadIndex : (nullForNoData ? (int?)null : 0),
+                                          EffectiveLoadIndex = timeJoined != null ? timeJoined.EffectiveLoadIndex : (nullForNoData ? null : 0),
                                           Breakdown = timeJoined != null ? timeJoined.Breakdown : new Collection<KeyValuePair>()
                                       })
                 .AsQueryable();
@@ -299,7 +299,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     (a, timeJoined) => new LogOnDurationTrendItem
                     {
                         Date = a.time,
-                        Duration = timeJoined != null ? timeJoined.Duration : (nullForNoData ? (double?)null : 0),
+                        Duration = timeJoined != null ? timeJoined.Duration : (nullForNoData ? null : 0),
                         Breakdown = timeJoined != null ? timeJoined.Breakdown : new Collection<LogOnStepItem>()
                     })
                     .AsQueryable();

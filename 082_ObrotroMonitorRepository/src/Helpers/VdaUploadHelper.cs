@@ -719,7 +719,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                             {
                                 MachineId = machineId,
                                 CollectedDate = diskMetric.Now,
-                                Iops = (long)diskMetric.DiskOperationsPerSecond,
+                                Iops = diskMetric.DiskOperationsPerSecond,
                                 Latency = Math.Round(diskMetric.AverageDiskSecsPerTransfer * 1000, 2)
                             });
 

@@ -58,7 +58,7 @@ namespace Obrotro.Monitor.Repository.V1
             VirtualSiteContext = null;
             // Tracing is read once per context. Changing the setting affects only contexts created
             // afterwards.
-            this._enableSqlTrace = ((MonitorConfiguration)MonitorSystemConfiguration.GetInstance()).DetailedSqlOutputEnabled;
+            this._enableSqlTrace = MonitorSystemConfiguration.GetInstance().DetailedSqlOutputEnabled;
             if (this._enableSqlTrace)
             {
                 this.Database.Log = this.LogSqlData;
@@ -78,7 +78,7 @@ namespace Obrotro.Monitor.Repository.V1
             createSql = !createSql;
             // Applies the per-site query timeout to every command, including the raw SQL run by
             // BulkDelete.
-            this.CommandTimeout = ((MonitorConfiguration)this.VirtualSiteContext.MonitorSystemConfiguration).MonitorQueryTimeoutSeconds;
+            this.CommandTimeout = this.VirtualSiteContext.MonitorSystemConfiguration.MonitorQueryTimeoutSeconds;
             
         }
 
@@ -92,13 +92,13 @@ namespace Obrotro.Monitor.Repository.V1
             this.VirtualSiteContext = virtualSiteContext;
             Database.SetInitializer<DatabaseContext>(null);
            
-            this._enableSqlTrace = ((MonitorConfiguration)this.VirtualSiteContext.MonitorSystemConfiguration).DetailedSqlOutputEnabled;
+            this._enableSqlTrace = this.VirtualSiteContext.MonitorSystemConfiguration.DetailedSqlOutputEnabled;
             if (this._enableSqlTrace)
             {
                 this.Database.Log = this.LogSqlData;
             }
 
-            this.CommandTimeout = ((MonitorConfiguration)this.VirtualSiteContext.MonitorSystemConfiguration).MonitorQueryTimeoutSeconds;            
+            this.CommandTimeout = this.VirtualSiteContext.MonitorSystemConfiguration.MonitorQueryTimeoutSeconds;            
         }
 
         /// <summary>

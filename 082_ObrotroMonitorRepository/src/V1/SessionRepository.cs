@@ -144,7 +144,7 @@ namespace Obrotro.Monitor.Repository.V1
             // Turned into ints so the Contains below compares with Catalog.SessionSupport as an
             // int inside the database query.
             var sessionSupportFilterInteger =
-               new Collection<int>(((IEnumerable<SessionSupportCode>)sessionSupportFilter).Cast<int>().ToList());
+               new Collection<int>(sessionSupportFilter.Cast<int>().ToList());
 
             // Uses the same date, granularity and hour window as the concurrent trend, so both
             // trends line up on the same buckets.

@@ -184,7 +184,7 @@ namespace Obrotro.Monitor.Repository.V2
                                           where (session.Machine.DesktopGroupId != null && desktopGroupFilter.Contains(session.Machine.DesktopGroupId.Value)) || desktopGroupFilter.Count == 0
                                           select session.UserId.Value).Distinct().Count();
                 // Zero distinct users is reported as null, not 0.
-                summary.DistinctUsers = (distinctUserCount > 0)?(int?)distinctUserCount: null;
+                summary.DistinctUsers = (distinctUserCount > 0)?distinctUserCount: null;
 
                 summary.ApplicationUsageCount = appCount;
                 return summary;

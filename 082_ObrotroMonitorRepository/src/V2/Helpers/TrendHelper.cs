@@ -171,7 +171,7 @@ namespace Obrotro.Monitor.Repository.V2.Helpers
                 select new TrendItem
                     {
                         Date = time,
-                        Value = timeJoined != null ? timeJoined.Value : (nullForNoData ? (double?)null : (double?)0)
+                        Value = timeJoined != null ? timeJoined.Value : (nullForNoData ? null : 0)
                     };
 
             return leftJoin.AsQueryable();
@@ -191,7 +191,7 @@ namespace Obrotro.Monitor.Repository.V2.Helpers
                 select new LoadIndexTrendItem
                 {
                     Date = time,
-                    EffectiveLoadIndex = timeJoined != null ? timeJoined.EffectiveLoadIndex : (nullForNoData ? (int?)null : (int?)0),
+                    EffectiveLoadIndex = timeJoined != null ? timeJoined.EffectiveLoadIndex : (nullForNoData ? null : 0),
                     Breakdown = timeJoined == null ? new Collection<KeyValuePair>() : timeJoined.Breakdown
                 };
 
@@ -212,7 +212,7 @@ namespace Obrotro.Monitor.Repository.V2.Helpers
                 select new LogOnDurationTrendItem
                 {
                     Date = time,
-                    Duration = timeJoined != null ? timeJoined.Duration : (nullForNoData ? (double?)null : (double?)0),
+                    Duration = timeJoined != null ? timeJoined.Duration : (nullForNoData ? null : 0),
                     Breakdown = timeJoined == null ? new Collection<LogOnStepItem>() : timeJoined.Breakdown
                 };
 
