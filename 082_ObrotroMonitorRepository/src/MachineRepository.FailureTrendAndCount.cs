@@ -101,7 +101,7 @@ namespace Obrotro.Monitor.Repository
             // The result is the sum of FailureCount over the matching rows.
             // DefaultIfEmpty(0) makes an empty match return 0 instead of failing on an empty
             // Sum.
-            var count = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.FailureLogSummaries)
+            return DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.FailureLogSummaries)
                 .Where(machineFailure => machineFailure.SummaryDate == countQueryDate)
                 .Where(machineFailure => machineFailure.FailureCategory == (int)FailureCategoryCode.MachineFailure)
                 .Where(machineFailure => machineFailure.Granularity == granularity)
@@ -109,7 +109,6 @@ namespace Obrotro.Monitor.Repository
                 .Where(machineFailure => machineFailure.FailureCode != (int)MachineFaultStateCode.None)
                 .Where(machineFailure => machineFailure.DesktopGroup.SessionSupport == sessSuport || sessSuport == -1)
                 .Select(machineFailure => machineFailure.FailureCount).DefaultIfEmpty(0).Sum();
-            return count;
         }
         
         /// <summary>

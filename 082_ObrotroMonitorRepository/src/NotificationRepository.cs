@@ -84,12 +84,10 @@ namespace Obrotro.Monitor.Repository
             // The sort string is parsed by System.Linq.Dynamic, so it must name real properties of
             // NotificationSummary. Sorting comes before Skip and Take so that paging is stable,
             // and ToList runs the query once before it is handed back as an in-memory queryable.
-            var result = NotificationSummaryQueryable(notificationSourceType, sourceId, notificationCategories, startDate,
+            return NotificationSummaryQueryable(notificationSourceType, sourceId, notificationCategories, startDate,
                 endDateParameter, states, alertPriorities, excludeSystemAlerts).OrderBy(sortFilter)
                 .Skip(() => offset).Take(() => limit).ToList()
                 .AsQueryable();
-
-            return result;
         }
 
         /// <summary>
@@ -116,10 +114,8 @@ namespace Obrotro.Monitor.Repository
             var endDateParameter = endDate ?? DateTime.UtcNow;
             ValidationHelper.ValidateStartEndDates(startDate, endDate);
 
-            var resultCount = NotificationSummaryQueryable(notificationSourceType, sourceId, notificationCategories, startDate, endDateParameter,
+            return NotificationSummaryQueryable(notificationSourceType, sourceId, notificationCategories, startDate, endDateParameter,
                 notificationStates.Cast<int>().ToList(), notificationPriorities.Cast<int>().ToList(), excludeSystemAlerts).Count();
-
-            return resultCount;
         }
 
         /// <summary>

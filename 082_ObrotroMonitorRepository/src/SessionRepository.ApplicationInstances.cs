@@ -348,8 +348,7 @@ namespace Obrotro.Monitor.Repository
             query = query.OrderBy(orderByClause).Skip(() => offset).Take(() => limit);
             // Runs the query once here. The caller gets an in-memory page, and further operators
             // on it do not reach the database.
-            var results = query.ToList().AsQueryable();
-            return results;
+            return query.ToList().AsQueryable();
         }
     }
 }

@@ -765,9 +765,7 @@ namespace Obrotro.Monitor.Repository
             var ds = MonitorContext.Database.SqlQuery<SpGetSessionsBreakdown>("EXEC [MonitorData].[GetSessionsBreakdown] @SessionId, @LatestOnly",
                 sid, latestOnly);
 
-            var results = ds.Select(Domain.ToLogOnDurationDetailsBreakdown).ToList();
-
-            return results;
+            return ds.Select(Domain.ToLogOnDurationDetailsBreakdown).ToList();
         }
 
 

@@ -56,8 +56,7 @@ namespace Obrotro.Monitor.Repository
                 result = result.Where(appFault => desktopGroupFilters.Contains(appFault.Machine.DesktopGroup.Id));
             }
 
-            var count = result.Select(appFaults => appFaults.Id).Count();
-            return count;
+            return result.Select(appFaults => appFaults.Id).Count();
         }
     }
 }

@@ -241,8 +241,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             var cloudConfigurationFetcher = UnityDependencies.Default.Resolve<ICloudConfigurationFetcher>();
             cloudConfigurationFetcher.VirtualSiteContext = virtualSiteContext;
             // Returns null when no customer id is configured.
-            string customerId = cloudConfigurationFetcher.GetStringValue(ServiceConfigurationType.CustomerId, null);
-            return customerId;
+            return cloudConfigurationFetcher.GetStringValue(ServiceConfigurationType.CustomerId, null);
         }
 
         /// <summary>

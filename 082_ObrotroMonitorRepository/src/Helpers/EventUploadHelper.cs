@@ -311,9 +311,8 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// <returns></returns>
         public static Machine FindMachine(DatabaseContext context, string machineSid)
         {
-            var machine = context.Machines.Local.FirstOrDefault(m => m.Sid == machineSid)
+            return context.Machines.Local.FirstOrDefault(m => m.Sid == machineSid)
                           ?? context.Machines.FirstOrDefault(m => m.Sid == machineSid);
-            return machine;
         }
 
         /// <summary>
@@ -324,9 +323,8 @@ namespace Obrotro.Monitor.Repository.Helpers
         /// <returns></returns>
         public static User FindUser(DatabaseContext context, string userSid)
         {
-            var user = context.Users.Local.FirstOrDefault(u => u.Sid == userSid)
+            return context.Users.Local.FirstOrDefault(u => u.Sid == userSid)
                           ?? context.Users.FirstOrDefault(u => u.Sid == userSid);
-            return user;
         }
 
         /// <summary>

@@ -354,7 +354,7 @@ namespace Obrotro.Monitor.Repository.V1
             // For count always find the latest date avaialble in the database
             var countQueryDate = TrendHelper.AdjustTimelineDate(summaryDate, granularity);
 
-            var count = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.FailureLogSummaries)
+            return DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.FailureLogSummaries)
                     .Where(machineFailure => machineFailure.SummaryDate == countQueryDate)
                     .Where(machineFailure => machineFailure.FailureCategory == (int)FailureCategory.FaultState)
                     .Where(machineFailure => machineFailure.Granularity == granularity)
@@ -362,7 +362,6 @@ namespace Obrotro.Monitor.Repository.V1
                     .Where(machineFailure => machineFailure.FailureCode != (int)MachineFaultStateCode.NotFaulted)
                     .Where(machineFailure => machineFailure.DesktopGroup.SessionSupport == sessSuport || sessSuport == -1)
                     .Select(machineFailure => machineFailure.FailureCount).DefaultIfEmpty(0).Sum();
-            return count;
         }
 
         /// <summary>

@@ -134,7 +134,7 @@ namespace Obrotro.Monitor.Repository.V2
             var queryEndDate = TrendHelper.GetQueryEndDate(endDate, granularity);
             var hourToQuery = TrendHelper.GetHourToQuery(startDate);
 
-            var count =
+            return
             (
                 from connectionFailure in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.FailureLogSummaries)
                 join connectionCateogry in DatabaseContext.ConnectionFailureCategories
@@ -147,8 +147,6 @@ namespace Obrotro.Monitor.Repository.V2
                     (connectionCateogry.Category == (int)failureCode || (int)failureCode == 0)
                 select connectionFailure.FailureCount
             ).DefaultIfEmpty<int>(0).Sum();
-
-            return count;
         }
 
         #endregion

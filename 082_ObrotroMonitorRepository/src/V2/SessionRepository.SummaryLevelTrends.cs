@@ -198,13 +198,11 @@ namespace Obrotro.Monitor.Repository.V2
             });
 
             // Sum the counts, and group by the plotting interval
-            var ticks = appInstancePeaksWithMinuteDetail
+            return appInstancePeaksWithMinuteDetail
                 .GroupBy(
                     x => x.Minute,
                     (key, group) => new { Minute = key, Count = group.GroupBy(x => Tuple.Create(x.ApplicationId, x.SessionKey), (idKey, idGroup) => new { SessionId = idKey, Value = idGroup.Count() }) })
                 .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = (double)x.Count.Select(g => g.Value).Concat(new[] { 0 }).Max() });
-
-            return ticks;
         }
 
         /// <summary>
@@ -1174,13 +1172,11 @@ namespace Obrotro.Monitor.Repository.V2
             });
 
             // Last aggregation step will transform stats with higher degrees of granularity into what we need to plot
-            var appInstanceTicks = appInstancePeaksWithMinuteDetail
+            return appInstancePeaksWithMinuteDetail
                 .GroupBy(
                     x => x.Minute,
                     (key, group) => new { Minute = key, Count = group.GroupBy(x => Tuple.Create(x.ApplicationId, x.SessionKey), (idKey, idGroup) => new { SessionId = idKey, Value = idGroup.Count() }) })
                 .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = (double)x.Count.Select(g => g.Value).Concat(new[] { 0 }).Sum() });
-
-            return appInstanceTicks;
         }
 
         /// <summary>
@@ -1215,13 +1211,11 @@ namespace Obrotro.Monitor.Repository.V2
             });
 
             // Last aggregation step will transform stats with higher degrees of granularity into what we need to plot
-            var appInstanceTicks = appInstancePeaksWithMinuteDetail
+            return appInstancePeaksWithMinuteDetail
                 .GroupBy(
                     x => x.Minute,
                     (key, group) => new { Minute = key, Count = group.GroupBy(x => x.ApplicationUid, (idKey, idGroup) => new { ApplicationUid = idKey, Value = idGroup.Where(s => s.State == 1).Sum(s => s.Duration) }) })
                 .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = (double)x.Count.Select(g => g.Value).Concat(new int?[] { 0 }).Sum() });
-
-            return appInstanceTicks;
         }
 
         /// <summary>
@@ -1253,13 +1247,11 @@ namespace Obrotro.Monitor.Repository.V2
             });
 
             // Last aggregation step will transform stats with higher degrees of granularity into what we need to plot
-            var appInstanceTicks = appInstancePeaksWithMinuteDetail
+            return appInstancePeaksWithMinuteDetail
                 .GroupBy(
                     x => x.Minute,
                     (key, group) => new { Minute = key, Count = group.GroupBy(x => x.ApplicationUid, (idKey, idGroup) => new { ApplicationUid = idKey, Value = idGroup.Count() }) })
                 .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = (double)x.Count.Select(g => g.Value).Concat(new[] { 0 }).Sum() });
-
-            return appInstanceTicks;
         }
 
         #region QueryModel

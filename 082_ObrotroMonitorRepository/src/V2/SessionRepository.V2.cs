@@ -208,9 +208,7 @@ namespace Obrotro.Monitor.Repository.V2
             // The failure trend uses the ComputeFailureLogSummaries task log, not the session
             // activity log, so its data limit follows failure summarisation. ToList runs
             // LoadTrendData and the grouping at this point.
-            var timelineGroupedFails = TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, failureTrendItems.ToList(), false, DatabaseContext.TaskLogs, DataManagementTask.ComputeFailureLogSummaries, DatabaseContext.VirtualSiteContext);
-
-            return timelineGroupedFails;
+            return TrendHelper.GroupByTimeline(startDate, endDate, intervalLength, failureTrendItems.ToList(), false, DatabaseContext.TaskLogs, DataManagementTask.ComputeFailureLogSummaries, DatabaseContext.VirtualSiteContext);
         }
 
         /// <summary>
