@@ -40,7 +40,7 @@ namespace Obrotro.Monitor.Repository
             int granularity = TrendHelper.GetGranularityForProcessUtilization(intervalLength);
             IQueryable<ProcessUtilizationQueryData> sqlQuery = null;
 
-            if (granularity == 5)
+            if (granularity == Granularity.GRANULARITY_FIVE_MINUTES)
             {
                 // Raw samples have one value each, so the same column serves as both average and
                 // peak.
@@ -56,7 +56,7 @@ namespace Obrotro.Monitor.Repository
                     MemoryUtilizationPeak = summary.PercentMemory,
                 });
             }
-            else if (granularity == 20)
+            else if (granularity == Granularity.GRANULARITY_TWENTY_MINUTES)
             {
                 sqlQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ProcessUtilizationMinuteSummary).Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate < queryEndDate)
                  .Select(summary => new ProcessUtilizationQueryData
@@ -70,7 +70,7 @@ namespace Obrotro.Monitor.Repository
                      MemoryUtilizationPeak = summary.PeakPercentMemory,
                  });
             }
-            else if (granularity == 120)
+            else if (granularity == Granularity.GRANULARITY_TWO_HOURS)
             {
                 sqlQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ProcessUtilizationHourSummary).Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate < queryEndDate)
                 .Select(summary => new ProcessUtilizationQueryData

@@ -50,7 +50,7 @@ namespace Obrotro.Monitor.Repository
             // pre-aggregated MachineMetricSummary. A raw row has a single Iops value, so it fills
             // both AvgIOPS and PeakIOPS. Both branches project to DiskUtilizationQueryTrendData so
             // the join and grouping below work on either source.
-            if (granularityToQuery == 60)
+            if (granularityToQuery == Granularity.GRANULARITY_HOUR)
             {
                 // The delegated admin filter is applied to the metric rows and to the machines
                 // separately, so both sides of the join stay within the administrator's scope.
@@ -179,7 +179,7 @@ namespace Obrotro.Monitor.Repository
             bool isDesktopGroupPresent = desktopGroupId.HasValue && Guid.Empty != desktopGroupId;
             // With daily granularity, only rows stamped at hour 0 are taken. A value of -1 turns
             // the hour check off.
-            int hourToQuery = granularity == 1440 ? 0 : -1;
+            int hourToQuery = granularity == Granularity.GRANULARITY_DAY ? 0 : -1;
             SessionSupportCode typeOfDesktopGroupToQuery;
 
             // Only machines in groups of the matching session type are counted. Rows from the

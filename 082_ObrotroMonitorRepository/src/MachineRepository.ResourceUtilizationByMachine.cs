@@ -60,7 +60,7 @@ namespace Obrotro.Monitor.Repository
             // Granularity 1 reads raw samples, where each sample is both its own average and its
             // own peak; coarser granularities read pre-aggregated summary rows of that
             // granularity.
-            if (granularity == 1)
+            if (granularity == Granularity.GRANULARITY_MINUTE)
             {
                 aggregatedUtilization = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ResourceUtilization)
                 .Where(summary => summary.CollectedDate >= queryStartDate && summary.CollectedDate < queryEndDate)

@@ -48,7 +48,7 @@ namespace Obrotro.Monitor.Repository
             // Granularity 1 reads the raw per-collection rows by CollectedDate, and every other
             // granularity reads the pre-aggregated summary table by SummaryDate with a matching
             // Granularity.
-            if (granularity == 1)
+            if (granularity == Granularity.GRANULARITY_MINUTE)
             {
                 var userAccessibleDesktopGroups = DelegatedAdminHelper.Filter(this._delegatedAdminUser, this.DatabaseContext.DesktopGroups);
                 query = userAccessibleDesktopGroups

@@ -73,7 +73,7 @@ namespace Obrotro.Monitor.Repository
             IQueryable<ResourceUtilizationQueryTrendData> resourceUtilizationQueryTrend = null;
             // One-minute granularity reads the raw samples. Any coarser granularity reads summary
             // rows of that granularity, so both branches produce the same projected shape.
-            if (granularity == 1)
+            if (granularity == Granularity.GRANULARITY_MINUTE)
             {
                 resourceUtilizationQueryTrend =
                    DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ResourceUtilization)

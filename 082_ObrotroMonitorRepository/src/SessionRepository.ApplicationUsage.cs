@@ -100,7 +100,7 @@ namespace Obrotro.Monitor.Repository
             // not once per row.
             var applicationActivityTrendQueryable =
                 DelegatedAdminHelper.Filter(this._delegatedAdminUser, this.DatabaseContext.ApplicationActivitySummaries)
-                    .Where(applicationSummary => (applicationSummary.SummaryDate < realEndDate) && (applicationSummary.SummaryDate >= realStartDate) && (applicationSummary.Granularity == realGranularity) && (applicationSummary.SummaryDate.Hour == hourToQuery || realGranularity < 1440) && (desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0))
+                    .Where(applicationSummary => (applicationSummary.SummaryDate < realEndDate) && (applicationSummary.SummaryDate >= realStartDate) && (applicationSummary.Granularity == realGranularity) && (applicationSummary.SummaryDate.Hour == hourToQuery || realGranularity < Granularity.GRANULARITY_DAY) && (desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0))
                     .GroupBy(applicationSummary => applicationSummary.ApplicationId)
                     .Select(
                         appGroup => appGroup.OrderBy(summary => summary.SummaryDate).FirstOrDefault());
@@ -117,7 +117,7 @@ namespace Obrotro.Monitor.Repository
             // is aggregated in a single query.
             var applicationActivityQueryable =
                 DelegatedAdminHelper.Filter(this._delegatedAdminUser, this.DatabaseContext.ApplicationActivitySummaries)
-                    .Where(applicationSummary => (applicationSummary.SummaryDate < realEndDate) && (applicationSummary.SummaryDate >= realStartDate) && (applicationSummary.Granularity == realGranularity) && (applicationSummary.SummaryDate.Hour == hourToQuery || realGranularity < 1440) && (desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0))
+                    .Where(applicationSummary => (applicationSummary.SummaryDate < realEndDate) && (applicationSummary.SummaryDate >= realStartDate) && (applicationSummary.Granularity == realGranularity) && (applicationSummary.SummaryDate.Hour == hourToQuery || realGranularity < Granularity.GRANULARITY_DAY) && (desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0))
                     .GroupBy(applicationSummary => 1)
                     .Select(
                         appGroup => new ApplicationUsageSummary
@@ -144,7 +144,7 @@ namespace Obrotro.Monitor.Repository
                 // groups is added together.
                 applicationResult.PeakConcurrentApplicationInstances =
                     DelegatedAdminHelper.Filter(this._delegatedAdminUser, this.DatabaseContext.ApplicationActivitySummaries)
-                    .Where(applicationSummary => (applicationSummary.SummaryDate < realEndDate) && (applicationSummary.SummaryDate >= realStartDate) && (applicationSummary.Granularity == realGranularity) && (applicationSummary.SummaryDate.Hour == hourToQuery || realGranularity < 1440) && (desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0))
+                    .Where(applicationSummary => (applicationSummary.SummaryDate < realEndDate) && (applicationSummary.SummaryDate >= realStartDate) && (applicationSummary.Granularity == realGranularity) && (applicationSummary.SummaryDate.Hour == hourToQuery || realGranularity < Granularity.GRANULARITY_DAY) && (desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0))
                     .GroupBy(applicationSummary => applicationSummary.SummaryDate).Select(
                         appGroup => appGroup.Sum(x => x.PeakConcurrentInstanceCount)).DefaultIfEmpty(0).Max();
 

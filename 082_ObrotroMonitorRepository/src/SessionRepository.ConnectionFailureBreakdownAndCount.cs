@@ -74,7 +74,7 @@ namespace Obrotro.Monitor.Repository
                         (connectionFailure, connectionCateogry) => new { connectionFailure, connectionCateogry })
                 .Where(h => h.connectionFailure.FailureCategory == 1)
                 .Where(h => h.connectionFailure.Granularity == granularity)
-                .Where(h => h.connectionFailure.SummaryDate.Hour == hourToQuery || granularity < 1440)
+                .Where(h => h.connectionFailure.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY)
                 .Where(h => h.connectionCateogry.Category == (int)connectionFailureType || connectionFailureType == ConnectionFailureType.AllFailures)
                 .Where(h => h.connectionCateogry.Category != (int)ConnectionFailureType.Success)
                 .Where(h => h.connectionFailure.SummaryDate >= startDate && h.connectionFailure.SummaryDate < endDate)

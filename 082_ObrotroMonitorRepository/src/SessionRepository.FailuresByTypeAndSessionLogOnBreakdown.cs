@@ -34,7 +34,7 @@ namespace Obrotro.Monitor.Repository
                      (connectionFailure, connectionCateogry) => new { connectionFailure, connectionCateogry })
                .Where(h => h.connectionFailure.FailureCategory == (int)ProtocolType.Hdx)
                .Where(h => h.connectionFailure.Granularity == queryGranularity)
-               .Where(h => h.connectionFailure.SummaryDate.Hour == hourToQuery || queryGranularity < 1440)
+               .Where(h => h.connectionFailure.SummaryDate.Hour == hourToQuery || queryGranularity < Granularity.GRANULARITY_DAY)
                .Where(h => h.connectionFailure.SummaryDate >= startDate &&
                            h.connectionFailure.SummaryDate < queryEndDate)
                .Where(h => h.connectionCateogry.Category != (int)ConnectionFailureType.Undefined)

@@ -115,7 +115,7 @@ namespace Obrotro.Monitor.Repository
             var summaryQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
                 .Where(sessionSummary => sessionSummary.TotalLogOnCount > 0)
-                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hour || granularity < 1440)
+                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hour || granularity < Granularity.GRANULARITY_DAY)
                 .Where(sessionSummary => sessionSummary.SummaryDate >= summaryQueryStartDate && sessionSummary.SummaryDate <= summaryQueryEndDate)
                 .GroupBy(sessionSummary => 1) // We use a group by clause to avoid SQL expression tree and query generation issues in EF.
                 .Select(g => new

@@ -54,7 +54,7 @@ namespace Obrotro.Monitor.Repository
             IQueryable<SessionActivitySummary> results = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate <= queryEndDate && summary.TotalLogOnCount > 0)
                 .Where(summary => summary.Granularity == granularity)
-                .Where(summary => summary.SummaryDate.Hour == hourToQuery || granularity < 1440)
+                .Where(summary => summary.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY)
                 .Where(summary => desktopGroups.Contains(summary.DesktopGroup.Id) || desktopGroups.Count == 0);
 
             // Load the fields of interest
@@ -123,12 +123,12 @@ namespace Obrotro.Monitor.Repository
 
                 // Group the connections into the same intervals as the summaries (hour or day, depending on granularity)
                 var intervalAverages = fastLogonConnections
-                    .GroupBy(x => granularity < 1440 ? DbFunctions.CreateDateTime(
+                    .GroupBy(x => granularity < Granularity.GRANULARITY_DAY ? DbFunctions.CreateDateTime(
                         x.Date.Year,
                         x.Date.Month,
                         x.Date.Day,
                         x.Date.Hour,
-                        granularity < 60 ? x.Date.Minute : 0,
+                        granularity < Granularity.GRANULARITY_HOUR ? x.Date.Minute : 0,
                         0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery))
                     .Select(intervalGroup => new
                     {

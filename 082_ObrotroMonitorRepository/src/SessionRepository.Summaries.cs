@@ -33,7 +33,7 @@ namespace Obrotro.Monitor.Repository
             var remotePC = IsRemotePCEnabled(desktopTypeFilter);
             return DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.DesktopOSDesktopSummaries)
                 .Where(s => s.SummaryDate >= queryStartDate && s.SummaryDate < queryEndDate && s.Granularity == granularity)
-                .Where(s => s.SummaryDate.Hour == hourToQuery || granularity < 1440)
+                .Where(s => s.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY)
                 .Where(s => desktopGroupsFilter.Contains(s.DesktopGroupId) || desktopGroupsFilter.Count == 0)
                 .Where(s => remotePC == null || (s.DesktopGroup.IsRemotePC ?? false) == remotePC.Value)
                 .Select(s => new DesktopSummaryRow
@@ -52,7 +52,7 @@ namespace Obrotro.Monitor.Repository
         {
             return DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ServerOSDesktopSummaries)
                 .Where(s => s.SummaryDate >= queryStartDate && s.SummaryDate < queryEndDate && s.Granularity == granularity)
-                .Where(s => s.SummaryDate.Hour == hourToQuery || granularity < 1440)
+                .Where(s => s.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY)
                 .Where(s => desktopGroupsFilter.Contains(s.DesktopGroupId) || desktopGroupsFilter.Count == 0)
                 .Select(s => new DesktopSummaryRow
                 {

@@ -141,7 +141,7 @@ namespace Obrotro.Monitor.Repository.V1
             var query = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
                 .Where(sessionSummary => sessionSummary.TotalLogOnCount > 0)
-                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || granularity < 1440)
+                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY)
                 .Where(sessionSummary => (sessionSummary.SummaryDate >= queryStartDate) && (sessionSummary.SummaryDate <= queryEndDate))
                 .GroupBy(sessionSummary => 1)
                 .Select(g => new

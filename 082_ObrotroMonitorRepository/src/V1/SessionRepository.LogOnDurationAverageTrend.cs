@@ -31,7 +31,7 @@ namespace Obrotro.Monitor.Repository.V1
                         .Where(summary => (summary.SummaryDate >= queryStartDate) && summary.SummaryDate <= queryEndDate)
                         .Where(summary => summary.TotalLogOnCount > 0)
                         .Where(summary => summary.Granularity == granularity)
-                        .Where(summary => summary.SummaryDate.Hour == hourToQuery || granularity < 1440)
+                        .Where(summary => summary.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY)
                         .Where(summary => desktopGroups.Contains(summary.DesktopGroup.Id) || desktopGroups.Count == 0);
 
             // Step columns start as null so the projection has the same shape as the joined
@@ -78,7 +78,7 @@ namespace Obrotro.Monitor.Repository.V1
                 // match SummaryDate in the join below: below 60 the key keeps the minute, below
                 // 1440 the hour, otherwise the start of the day counted from hourToQuery. For
                 // example 14:37 becomes 14:37:00, 14:00:00 or, with hourToQuery 0, 00:00:00.
-                var query2 = breakdown.GroupBy(x => granularity < 1440 ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < 60 ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery)).Select(
+                var query2 = breakdown.GroupBy(x => granularity < Granularity.GRANULARITY_DAY ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < Granularity.GRANULARITY_HOUR ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery)).Select(
                 intervalGroup => new
                 {
                     SummaryDate = intervalGroup.Key,

@@ -69,7 +69,7 @@ namespace Obrotro.Monitor.Repository.V1
                 DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                     .Where(dgs => dgs.SummaryDate >= queryStartDate && dgs.SummaryDate <= queryEndDate)
                     .Where(dgs => dgs.Granularity == granularity)
-                    .Where(dgs => (dgs.SummaryDate.Hour == hourToQuery) || (granularity < 1440))
+                    .Where(dgs => (dgs.SummaryDate.Hour == hourToQuery) || (granularity < Granularity.GRANULARITY_DAY))
                     .Where(dgs => sessionSupport.Contains(dgs.DesktopGroup.SessionSupport) || sessionSupport.Count == 0)
                     .Where(dgs => desktopGroupFilter.Contains(dgs.DesktopGroup.Id) || desktopGroupFilter.Count == 0);
 

@@ -218,7 +218,7 @@ namespace Obrotro.Monitor.Repository.V2
             // Truncates the date to the summary granularity. Below 1440 minutes the hour is kept,
             // and below 60 minutes the minute is kept too. For example, 10:37 at a 60 minute
             // granularity becomes 10:00.
-            var summaryDate = new DateTime(date.Year, date.Month, date.Day, granularity < 1440 ? date.Hour : 0, granularity < 60 ? date.Minute : 0, 0);
+            var summaryDate = new DateTime(date.Year, date.Month, date.Day, granularity < Granularity.GRANULARITY_DAY ? date.Hour : 0, granularity < Granularity.GRANULARITY_HOUR ? date.Minute : 0, 0);
 
             var failureCountsByGroup = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.FailureLogSummaries)
                 .Where(machineFailure => machineFailure.FailureCategory == (int)SummaryFailureCategory.Machine)

@@ -112,7 +112,7 @@ namespace Obrotro.Monitor.Repository.V2
                                 .Where(applicationSummary => applicationSummary.SummaryDate < queryEndDate)
                                 .Where(applicationSummary => applicationSummary.SummaryDate >= queryStartDate)
                                 .Where(applicationSummary => (applicationSummary.Granularity == granularity))
-                                .Where(applicationSummary => (applicationSummary.SummaryDate.Hour == hourToQuery || granularity < 1440))
+                                .Where(applicationSummary => (applicationSummary.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY))
                                 .Where(applicationSummary => desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0)
                                 .GroupBy(applicationSummary => applicationSummary.ApplicationId)
                                 .Select(appGroup => appGroup.OrderBy(summary => summary.SummaryDate).FirstOrDefault());
@@ -133,7 +133,7 @@ namespace Obrotro.Monitor.Repository.V2
                                 .Where(applicationSummary => applicationSummary.SummaryDate < queryEndDate)
                                 .Where(applicationSummary => applicationSummary.SummaryDate >= queryStartDate)
                                 .Where(applicationSummary => (applicationSummary.Granularity == granularity))
-                                .Where(applicationSummary => (applicationSummary.SummaryDate.Hour == hourToQuery || granularity < 1440))
+                                .Where(applicationSummary => (applicationSummary.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY))
                                 .Where(applicationSummary => desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0)
                                 .GroupBy(applicationSummary => 1)
                                 .Select(appGroup => 
@@ -164,7 +164,7 @@ namespace Obrotro.Monitor.Repository.V2
                                 .Where(applicationSummary => applicationSummary.SummaryDate < queryEndDate)
                                 .Where(applicationSummary => applicationSummary.SummaryDate >= queryStartDate)
                                 .Where(applicationSummary => (applicationSummary.Granularity == granularity))
-                                .Where(applicationSummary => (applicationSummary.SummaryDate.Hour == hourToQuery || granularity < 1440))
+                                .Where(applicationSummary => (applicationSummary.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY))
                                 .Where(applicationSummary => desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0)
                                 .GroupBy(applicationSummary => applicationSummary.SummaryDate)
                                 .Select(appGroup => appGroup.Sum(x => x.PeakConcurrentInstanceCount))

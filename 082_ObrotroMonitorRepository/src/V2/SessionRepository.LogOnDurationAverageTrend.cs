@@ -51,7 +51,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(summary => summary.SummaryDate >= queryStartDate && summary.SummaryDate <= queryEndDate)
                 .Where(summary => summary.TotalLogOnCount > 0)
                 .Where(summary => summary.Granularity == granularity)
-                .Where(summary => (summary.SummaryDate.Hour == hourToQuery || granularity < 1440))
+                .Where(summary => (summary.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY))
                 .Where(summary => desktopGroups.Contains(summary.DesktopGroup.Id) || desktopGroups.Count == 0);
 
             // The step fields are typed nulls so this projection has the same shape as the joined
@@ -108,7 +108,7 @@ namespace Obrotro.Monitor.Repository.V2
                 // at hourly granularity and 00:00 at daily granularity when hourToQuery is 0.
                 // These DbFunctions return a nullable DateTime, which is why the join casts
                 // SummaryDate to DateTime?.
-                var yVar = singleConnectionSummaries.GroupBy(x => granularity < 1440 ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < 60 ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery))
+                var yVar = singleConnectionSummaries.GroupBy(x => granularity < Granularity.GRANULARITY_DAY ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < Granularity.GRANULARITY_HOUR ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery))
                     .Select(intervalGroup => new
                     {
                         SummaryDate = intervalGroup.Key,

@@ -52,15 +52,15 @@ namespace Obrotro.Monitor.Repository.V1.Helpers
 
             if (intervalLength < 60)
             {
-                granularity = 1;
+                granularity = Granularity.GRANULARITY_MINUTE;
             }
             else if (intervalLength < 1440)
             {
-                granularity = 60;
+                granularity = Granularity.GRANULARITY_HOUR;
             }
             else
             {
-                granularity = 1440;
+                granularity = Granularity.GRANULARITY_DAY;
             }
 
             return granularity;
@@ -77,15 +77,15 @@ namespace Obrotro.Monitor.Repository.V1.Helpers
             // the retention limit falls to the coarser level.
             if (DateTime.UtcNow - date < new TimeSpan(minutedataRetentionDays, 0, 0, 0))
             {
-                return 1;
+                return Granularity.GRANULARITY_MINUTE;
             }
             
             if (DateTime.UtcNow - date < new TimeSpan(hourlyDataRetentionDays, 0, 0, 0))
             {
-                return 60;
+                return Granularity.GRANULARITY_HOUR;
             }
 
-            return 1440;
+            return Granularity.GRANULARITY_DAY;
         }
 
         public static int GetGranularity(DateTime startDate, DateTime endDate)
@@ -95,15 +95,15 @@ namespace Obrotro.Monitor.Repository.V1.Helpers
             // A negative span gives 1.
             if (timeSpan.TotalHours <= 2)
             {
-                granularity = 1;
+                granularity = Granularity.GRANULARITY_MINUTE;
             }
             else if (timeSpan.TotalHours <= 96)
             {
-                granularity = 60;
+                granularity = Granularity.GRANULARITY_HOUR;
             }
             else
             {
-                granularity = 1440;
+                granularity = Granularity.GRANULARITY_DAY;
             }
 
             return granularity;

@@ -71,13 +71,13 @@ namespace Obrotro.Monitor.Repository.V2.Helpers
             // daily data.
             if (intervalLength < 60) //1-hour interval
             {
-                return 1;
+                return Granularity.GRANULARITY_MINUTE;
             }
             if (intervalLength < 1440) //1-day interval
             {
-                return 60;
+                return Granularity.GRANULARITY_HOUR;
             }
-            return 1440; //else 7-day interval
+            return Granularity.GRANULARITY_DAY; //else 7-day interval
         }
 
         /// <summary>
@@ -95,13 +95,13 @@ namespace Obrotro.Monitor.Repository.V2.Helpers
             // next coarser level.
             if (now - date < new TimeSpan(minuteWindow, 0, 0, 0))
             {
-                return 1; // 1 minute within the minute retention window (min period)
+                return Granularity.GRANULARITY_MINUTE; // 1 minute within the minute retention window (min period)
             }
             if (now - date < new TimeSpan(hourWindow, 0, 0, 0))
             {
-                return 60; // 60 minutes within the hourly retention window (hour period)
+                return Granularity.GRANULARITY_HOUR; // 60 minutes within the hourly retention window (hour period)
             }
-            return 1440; // 1 day beyond the hourly retention window (day period)
+            return Granularity.GRANULARITY_DAY; // 1 day beyond the hourly retention window (day period)
         }
         #region New part for determining effective granularity for the given timespan
         /// <summary>
@@ -113,13 +113,13 @@ namespace Obrotro.Monitor.Repository.V2.Helpers
             var timeSpan = endDate - startDate;
             if (timeSpan.TotalHours <= 2)
             {
-                return 1; // 1 minute for spans up to 2 hours (min period)
+                return Granularity.GRANULARITY_MINUTE; // 1 minute for spans up to 2 hours (min period)
             }
             if (timeSpan.TotalHours <= 24 * 4)
             {
-                return 60; // 60 minutes for spans up to 4 days (hour period)
+                return Granularity.GRANULARITY_HOUR; // 60 minutes for spans up to 4 days (hour period)
             }
-            return 1440; // 1 day for longer spans (day period)
+            return Granularity.GRANULARITY_DAY; // 1 day for longer spans (day period)
         }
         #endregion
 
