@@ -179,7 +179,7 @@ namespace Obrotro.Monitor.Repository
             bool isDesktopGroupPresent = desktopGroupId.HasValue && Guid.Empty != desktopGroupId;
             // With daily granularity, only rows stamped at hour 0 are taken. A value of -1 turns
             // the hour check off.
-            int hourToQuery = granularity == Granularity.GRANULARITY_DAY ? 0 : -1;
+            int hourToQuery = granularity == Granularity.GRANULARITY_DAY ? 0 : (int)ETrendDetails.AllDay;
             SessionSupportCode typeOfDesktopGroupToQuery;
 
             // Only machines in groups of the matching session type are counted. Rows from the
@@ -202,7 +202,7 @@ namespace Obrotro.Monitor.Repository
             // Rows must match the chosen granularity exactly. Counts are summed across desktop
             // groups for each SummaryDate, so with no group filter, each point is the total for
             // all groups in scope.
-            List<MachineUsageTrend> trends = machineSummaryDbSet.Where(machineSummary => machineSummary.SummaryDate < queryEndDate && machineSummary.SummaryDate >= queryStartDate && machineSummary.Granularity == granularity && machineSummary.DesktopGroup.SessionSupport == (int)typeOfDesktopGroupToQuery && (machineSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)).GroupBy(machineSummary => machineSummary.SummaryDate).
+            List<MachineUsageTrend> trends = machineSummaryDbSet.Where(machineSummary => machineSummary.SummaryDate < queryEndDate && machineSummary.SummaryDate >= queryStartDate && machineSummary.Granularity == granularity && machineSummary.DesktopGroup.SessionSupport == (int)typeOfDesktopGroupToQuery && (machineSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)).GroupBy(machineSummary => machineSummary.SummaryDate).
                Select(summary => new MachineUsageTrend()
                {
                    Date = summary.Key,

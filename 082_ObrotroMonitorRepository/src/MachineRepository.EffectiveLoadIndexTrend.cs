@@ -135,7 +135,7 @@ namespace Obrotro.Monitor.Repository
                 var query = (from loadIndex in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.LoadIndexSummaries)
                              where
                                  loadIndex.SummaryDate >= queryStartDate && loadIndex.SummaryDate < queryEndDate &&
-                                 ((loadIndex.SummaryDate.Hour == hourToQuery) || (hourToQuery == -1))
+                                 ((loadIndex.SummaryDate.Hour == hourToQuery) || (hourToQuery == (int)ETrendDetails.AllDay))
                                  && (desktopGroups.Contains(loadIndex.Machine.DesktopGroup.Id) || desktopGroups.Count == 0) &&
                                  (machineSids.Contains(loadIndex.Machine.Sid) || machineSids.Count == 0) &&
                                  loadIndex.Machine.MachineRole == (int)MachineRole.Single_Session_Host &&

@@ -126,7 +126,7 @@ namespace Obrotro.Monitor.Repository
             return DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.FailureLogSummaries)
                 .Where(failureLog => failureLog.FailureCategory == (int)FailureCategoryCode.MachineFailure)
                 .Where(failureLog => failureLog.Granularity == granularity)
-                .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Where(failureLog => failureLog.SummaryDate < endDate && failureLog.SummaryDate >= startDate)//Avoid taking the hour after the end of the granularity
                 .Where(failureLog => machineFailureTypes.Contains(failureLog.FailureCode) || machineFailureTypes.Count == 0)
                 .Where(failureLog => sessionSupport.Contains(failureLog.DesktopGroup.SessionSupport) || sessionSupport.Count == 0)

@@ -99,7 +99,7 @@ namespace Obrotro.Monitor.Repository
                     where
                         (loadIndex.SummaryDate < queryEndDate && loadIndex.SummaryDate >= queryStartDate &&
                          loadIndex.Granularity == granularity &&
-                         (loadIndex.SummaryDate.Hour == hourToQuery || hourToQuery == -1))
+                         (loadIndex.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay))
                         && (desktopGroups.Contains(loadIndex.Machine.DesktopGroup.Id) || desktopGroups.Count == 0)
                         && (machineSids.Contains(loadIndex.Machine.Sid) || machineSids.Count == 0)
                         && (loadIndex.Machine.MachineRole == (int)MachineRole.VDI)

@@ -64,7 +64,7 @@ namespace Obrotro.Monitor.Repository
             bool isDesktopGroupId = desktopGroupId.HasValue && Guid.Empty != desktopGroupId;
             // With a granularity of 1440 only rows stamped at hour 0 are kept; -1 disables the
             // hour check for every other granularity.
-            int hourToQuery = granularity == Granularity.GRANULARITY_DAY ? 0 : -1;
+            int hourToQuery = granularity == Granularity.GRANULARITY_DAY ? 0 : (int)ETrendDetails.AllDay;
             SessionSupportCode typeOfDesktopGroupToQuery;
 
             // Multi-session requests match only MultipleConcurrent groups; otherwise only
@@ -94,7 +94,7 @@ namespace Obrotro.Monitor.Repository
                         machineSummary.SummaryDate >= queryStartDate &&
                         machineSummary.Granularity == granularity &&
                         machineSummary.DesktopGroup.SessionSupport == (int)typeOfDesktopGroupToQuery && 
-                        (machineSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1))
+                        (machineSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay))
                      .GroupBy(machineSummary => machineSummary.DesktopGroupId)
                      .Select(summary => new MachineUsageStats
                      {

@@ -266,7 +266,7 @@ namespace Obrotro.Monitor.Repository
                                             .Where(failureLog => failureLog.FailureCategory == (int)ErrorCategoryCode.MachineFault)
                                             .Where(failureLog => failureLog.Granularity == granularity)
                                             .Where(failureLog => failureLog.SummaryDate < endDate && failureLog.SummaryDate >= startDate)
-                                            .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                                            .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                                             .Where(failureLog => failureLog.DesktopGroup.SessionSupport == sessSuport || sessSuport == -1)
                                             .Where(failureLog => types.Contains(failureLog.FailureCode));
 

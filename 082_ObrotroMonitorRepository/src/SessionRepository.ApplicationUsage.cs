@@ -47,7 +47,7 @@ namespace Obrotro.Monitor.Repository
                             (applicationSummary.SummaryDate <= realEndDate) &&
                             (applicationSummary.SummaryDate >= realStartDate) &&
                             (applicationSummary.Granularity == realGranularity) &&
-                            (applicationSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1) &&
+                            (applicationSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay) &&
                             (desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) ||
                                 desktopGroupFilter.Count == 0))
                     .GroupBy(

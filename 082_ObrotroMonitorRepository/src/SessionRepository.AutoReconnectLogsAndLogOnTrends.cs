@@ -131,7 +131,7 @@ namespace Obrotro.Monitor.Repository
                 DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1);
+                                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay);
             // Grouping runs in memory after ToList. Each timestamp is floored to the start of its
             // interval, measured from intervalOffset. For example, with a 15-minute interval and
             // boundaries on the hour, 10:37 moves back by 7 minutes and lands in the 10:30 bucket.
@@ -195,7 +195,7 @@ namespace Obrotro.Monitor.Repository
                 DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                                 .Where(sessionSummary => sessionSummary.TotalLogOnCount > 0);
 
             // This uses the same interval flooring as the duration trend, so the count and

@@ -42,7 +42,7 @@ namespace Obrotro.Monitor.Repository
                     .Where(h => h.failureLog.FailureCategory == 1)
                  .Where(h => h.failureLog.Granularity == granularity)
                  .Where(h => h.failureLog.SummaryDate < endDate && h.failureLog.SummaryDate >= startDate)
-                 .Where(h => h.failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                 .Where(h => h.failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                  .Where(h => connectionFailureTypes.Contains(h.connectionCategory.Category) || connectionFailureTypes.Count == 0)
                  .Where(h => sessionSupport.Contains(h.failureLog.DesktopGroup.SessionSupport) || sessionSupport.Count == 0)
                  .Where(h => desktopGroups.Contains(h.failureLog.DesktopGroup.Id) || desktopGroups.Count == 0);

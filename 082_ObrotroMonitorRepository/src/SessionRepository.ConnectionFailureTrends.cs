@@ -105,7 +105,7 @@ namespace Obrotro.Monitor.Repository
                         x => x.connectionFailure.FailureCategory == (int)FailureCategory.Connection)
                         .Where(x => x.connectionFailure.Granularity == granularity)
                         .Where(x => x.connectionFailure.SummaryDate >= queryStartDate && x.connectionFailure.SummaryDate < queryEndDate)
-                        .Where(x => x.connectionFailure.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                        .Where(x => x.connectionFailure.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                         .Where(x => codesToQuery.Contains(x.connectionCategory.Category))
                         .GroupBy(x => x.connectionCategory.Category, x => x.connectionFailure)
                         .Select(connectionGroup => new
@@ -197,7 +197,7 @@ namespace Obrotro.Monitor.Repository
                         })
                 .Where(x => x.failureLog.FailureCategory == (int)FailureCategory.Connection)
                 .Where(x => x.failureLog.Granularity == granularity)
-                .Where(x => x.failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(x => x.failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Where(x => x.failureLog.SummaryDate < endDate && x.failureLog.SummaryDate >= startDate)
                 .Where(x => types.Contains(x.connectionCategory.Category))
                 .Select(x => new

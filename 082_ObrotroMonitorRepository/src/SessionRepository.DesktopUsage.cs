@@ -70,7 +70,7 @@ namespace Obrotro.Monitor.Repository
                                                                 select new { desktopOSSummary.DesktopGroupId, desktopOSSummary.SummaryDate, desktopOSSummary.PeakConcurrentInstanceCount, desktopGroup.IsRemotePC });
                 // -1 means the interval is not day-based. Otherwise only summaries at the hour
                 // taken from startDate are read, so each day is sampled at the same hour.
-                if (hourToQuery != -1)
+                if (hourToQuery != (int)ETrendDetails.AllDay)
                 {
                     peakConcurrentInstanceCountsForDesktopOS = peakConcurrentInstanceCountsForDesktopOS.Where(OSsummary => OSsummary.SummaryDate.Hour == hourToQuery);
                 }
@@ -112,7 +112,7 @@ namespace Obrotro.Monitor.Repository
                     serverOSSummary.PeakConcurrentInstanceCount,
                 });
 
-                if (hourToQuery != -1)
+                if (hourToQuery != (int)ETrendDetails.AllDay)
                 {
                     summaryDbType = summaryDbType.Where(OSsummary => OSsummary.SummaryDate.Hour == hourToQuery);
                 }

@@ -71,7 +71,7 @@ namespace Obrotro.Monitor.Repository
                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                 .Where(sessionSummary => sessionSummary.TotalLogOnCount > 0)
                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Where(sessionSummary => desktopGroups.Contains(sessionSummary.DesktopGroup.Id) || desktopGroups.Count == 0);
 
             // Seconds are dropped after the data is in memory, so every row sits on a whole minute

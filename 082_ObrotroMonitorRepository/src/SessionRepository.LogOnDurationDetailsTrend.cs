@@ -99,7 +99,7 @@ namespace Obrotro.Monitor.Repository
                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate
                     && sessionSummary.SummaryDate >= queryStartDate
                     && sessionSummary.Granularity == granularity
-                    && (sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                    && (sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                     && (desktopGroups.Contains((Guid)sessionSummary.DesktopGroup.Id) || desktopGroups.Count == 0));
 
             var logonDurationTrend = sessionSummaries.Select(sessionSummary => new

@@ -94,7 +94,7 @@ namespace Obrotro.Monitor.Repository
             var sessions = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .GroupBy(sessionSummary => sessionSummary.SummaryDate);
 
             // Counts are first summed across all summary rows sharing one timestamp, then each
@@ -154,7 +154,7 @@ namespace Obrotro.Monitor.Repository
             var sessions = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Where(
                     sessionSummary => desktopGroupFilter.Contains(sessionSummary.DesktopGroup.Id) ||
                                         desktopGroupFilter.Count == 0)

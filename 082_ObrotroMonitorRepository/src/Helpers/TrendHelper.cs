@@ -469,7 +469,7 @@ namespace Obrotro.Monitor.Repository.Helpers
         {
             if (intervalLength >= MonitorConstants.MinutesInOneDay)
                 return startDate.Hour;
-            return -1;
+            return (int)ETrendDetails.AllDay;
         }
 
         public static int GetHourToQuery(DateTime startDate)

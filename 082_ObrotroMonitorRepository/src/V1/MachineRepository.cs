@@ -259,7 +259,7 @@ namespace Obrotro.Monitor.Repository.V1
                     .Where(failureLog => failureLog.FailureCategory == (int)FailureCategory.FaultState)
                     .Where(failureLog => failureLog.Granularity == granularity)
                     .Where(failureLog => failureLog.SummaryDate < endDate && failureLog.SummaryDate >= startDate)
-                    .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                    .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                     .Where(failureLog => failureLog.DesktopGroup.SessionSupport == sessSuport || sessSuport == -1)
                     .Where(failureLog => types.Contains(failureLog.FailureCode));
 
@@ -375,7 +375,7 @@ namespace Obrotro.Monitor.Repository.V1
             return DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.FailureLogSummaries)
                     .Where(failureLog => failureLog.FailureCategory == (int)FailureCategory.FaultState)
                     .Where(failureLog => failureLog.Granularity == granularity)
-                    .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                    .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                     .Where(failureLog => failureLog.SummaryDate < endDate && failureLog.SummaryDate >= startDate)
                     .Where(failureLog => machineFailureTypes.Contains(failureLog.FailureCode) || machineFailureTypes.Count == 0)
                     .Where(failureLog => sessionSupport.Contains(failureLog.DesktopGroup.SessionSupport) || sessionSupport.Count == 0)
@@ -441,7 +441,7 @@ namespace Obrotro.Monitor.Repository.V1
                 var hourToQuery = TrendHelper.GetHourToQuery(startDate, intervalLength);
                   var r = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.LoadIndexSummaries)
                           .Where(loadIndex => loadIndex.SummaryDate >= queryStartDate && loadIndex.SummaryDate < queryEndDate)
-                          .Where(loadIndex => loadIndex.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                          .Where(loadIndex => loadIndex.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                           .Where(loadIndex => desktopGroups.Contains(loadIndex.Machine.DesktopGroup.Id) || desktopGroups.Count == 0)
                           .Where(loadIndex => machineSids.Contains(loadIndex.Machine.Sid) || machineSids.Count == 0)
                           .Where(loadIndex => loadIndex.Granularity == granularity)
@@ -518,7 +518,7 @@ namespace Obrotro.Monitor.Repository.V1
                 var loadIndex = from l in DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.LoadIndexSummaries)
                                 where l.SummaryDate < queryEndDate && l.SummaryDate >= queryStartDate
                                 where l.Granularity == granularity
-                                where l.SummaryDate.Hour == hourToQuery || hourToQuery == -1
+                                where l.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay
                                 where desktopGroups.Contains(l.Machine.DesktopGroup.Id) || desktopGroups.Count == 0
                                 where machineSids.Contains(l.Machine.Sid) || machineSids.Count == 0
                                 group l by l.SummaryDate into loadIndexGroup

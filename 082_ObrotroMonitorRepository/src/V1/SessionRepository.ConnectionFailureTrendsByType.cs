@@ -77,7 +77,7 @@ namespace Obrotro.Monitor.Repository.V1
                                 where connectionFailure.FailureCategory == 1 &&
                       connectionFailure.Granularity == granularity &&
                       (connectionFailure.SummaryDate >= queryStartDate && connectionFailure.SummaryDate < queryEndDate) &&
-                      (connectionFailure.SummaryDate.Hour == hourToQuery || hourToQuery == -1) &&
+                      (connectionFailure.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay) &&
                       //For the failures that are higher category
                       codesToQuery.Contains(connectionCategory.Category)
                 group connectionFailure by connectionCategory.Category
@@ -189,7 +189,7 @@ namespace Obrotro.Monitor.Repository.V1
                 join connectionCategory in DatabaseContext.ConnectionFailureCategories on failureLog.FailureCode equals connectionCategory.ConnectionFailureEnumValue
                                 where failureLog.FailureCategory == 1 &&
                       failureLog.Granularity == granularity &&
-                      (failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1) &&
+                      (failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay) &&
                       (failureLog.SummaryDate < endDate && failureLog.SummaryDate >= startDate) &&
                       //For the failures that are higher category
                       types.Contains(connectionCategory.Category)

@@ -61,7 +61,7 @@ namespace Obrotro.Monitor.Repository.V1
                 DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                     .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                     .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                    .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1);
+                    .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay);
 
             // The query is materialised with ToList before grouping, so bucketing runs in memory
             // rather than in the database. Each row moves back to the start of its bucket: with a
@@ -113,7 +113,7 @@ namespace Obrotro.Monitor.Repository.V1
                 DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                     .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                     .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                    .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                    .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                     .Where(sessionSummary => sessionSummary.TotalLogOnCount > 0);
 
             var wire = summaries.Select(

@@ -47,7 +47,7 @@ namespace Obrotro.Monitor.Repository.V1
             var q = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Where(sessionSummary => (desktopGroups.Contains(sessionSummary.DesktopGroup.Id) || desktopGroups.Count == 0));
 
             // The rows are fetched with ToList first, so the minute truncation and tick arithmetic

@@ -68,7 +68,7 @@ namespace Obrotro.Monitor.Repository.V1
                                                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate
                                                                        && sessionSummary.SummaryDate >= queryStartDate
                                                                        && sessionSummary.Granularity == granularity
-                                                                       && (sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1))
+                                                                       && (sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay))
                                                 .GroupBy(sessionSummary => sessionSummary.SummaryDate);
 
             // The sums per SummaryDate run in the database. ToList then brings them into memory so
@@ -152,7 +152,7 @@ namespace Obrotro.Monitor.Repository.V1
                                             .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate
                                                                      && sessionSummary.SummaryDate >= queryStartDate
                                                                      && sessionSummary.Granularity == granularity
-                                                                     && (sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                                                                     && (sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                                                                      && (desktopGroupFilter.Contains(sessionSummary.DesktopGroup.Id) || desktopGroupFilter.Count == 0)
                                                                      && (sessionSummary.DesktopGroup.Machines.Any(x => sessionSupportFilterInteger.Contains(x.Catalog.SessionSupport)) || sessionSupportFilter.Count ==0))  
                                             .GroupBy(sessionSummary => sessionSummary.SummaryDate);

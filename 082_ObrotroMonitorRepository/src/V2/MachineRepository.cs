@@ -270,7 +270,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(failureLog => failureLog.FailureCategory == (int)SummaryFailureCategory.Machine)
                 .Where(failureLog => failureLog.Granularity == granularity)
                 .Where(failureLog => failureLog.SummaryDate < endDate && failureLog.SummaryDate >= startDate)
-                .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Where(failureLog => failureLog.DesktopGroup.SessionSupport == sessSuport || sessSuport == -1)
                 .Where(failureLog => types.Contains(failureLog.FailureCode));
 
@@ -395,7 +395,7 @@ namespace Obrotro.Monitor.Repository.V2
             return DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.FailureLogSummaries)
                 .Where(failureLog => failureLog.FailureCategory == (int)SummaryFailureCategory.Machine)
                 .Where(failureLog => failureLog.Granularity == granularity)
-                .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(failureLog => failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Where(failureLog => failureLog.SummaryDate < endDate && failureLog.SummaryDate >= startDate)
                 .Where(failureLog => machineFailureTypes.Contains(failureLog.FailureCode) || machineFailureTypes.Count == 0)
                 .Where(failureLog => sessionSupport.Contains(failureLog.DesktopGroup.SessionSupport) || sessionSupport.Count == 0)
@@ -457,7 +457,7 @@ namespace Obrotro.Monitor.Repository.V2
 
                 var rawData = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.LoadIndexSummaries)
                     .Where(loadIndex => loadIndex.SummaryDate >= queryStartDate && loadIndex.SummaryDate < queryEndDate)
-                    .Where(loadIndex => loadIndex.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                    .Where(loadIndex => loadIndex.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                     .Where(loadIndex => desktopGroups.Contains(loadIndex.Machine.DesktopGroup.Id) || desktopGroups.Count == 0)
                     .Where(loadIndex => machineSids.Contains(loadIndex.Machine.Sid) || machineSids.Count == 0)
                     .Where(loadIndex => loadIndex.Machine.MachineRole == (int)VDAType.Desktop)
@@ -586,7 +586,7 @@ namespace Obrotro.Monitor.Repository.V2
 
                 metrics = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.LoadIndexSummaries)
                     .Where(loadIndex => loadIndex.SummaryDate >= queryStartDate && loadIndex.SummaryDate < queryEndDate)
-                    .Where(loadIndex => loadIndex.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                    .Where(loadIndex => loadIndex.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                     .Where(loadIndex => desktopGroups.Contains(loadIndex.Machine.DesktopGroup.Id) || desktopGroups.Count == 0)
                     .Where(loadIndex => machineSids.Contains(loadIndex.Machine.Sid) || machineSids.Count == 0)
                     .Where(loadIndex => loadIndex.Machine.MachineRole == (int)VDAType.Desktop)

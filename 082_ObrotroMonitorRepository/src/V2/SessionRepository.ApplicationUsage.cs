@@ -52,7 +52,7 @@ namespace Obrotro.Monitor.Repository.V2
             TimeSpan IntervalOffset = TrendHelper.GetIntervalOffset(startDate, intervalLength);
 
             //Get instance count for every minute bucket.
-            var perMinuteInstanceCount = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.ApplicationActivitySummaries).Where(applicationSummary => applicationSummary.SummaryDate <= queryEndDate).Where(applicationSummary => applicationSummary.SummaryDate >= queryStartDate).Where(applicationSummary => (applicationSummary.Granularity == granularity)).Where(applicationSummary => (applicationSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)).Where(applicationSummary => desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0).GroupBy(applicationSummary => applicationSummary.SummaryDate);
+            var perMinuteInstanceCount = DelegatedAdminHelper.Filter(_delegatedAdminUser, this.DatabaseContext.ApplicationActivitySummaries).Where(applicationSummary => applicationSummary.SummaryDate <= queryEndDate).Where(applicationSummary => applicationSummary.SummaryDate >= queryStartDate).Where(applicationSummary => (applicationSummary.Granularity == granularity)).Where(applicationSummary => (applicationSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)).Where(applicationSummary => desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0).GroupBy(applicationSummary => applicationSummary.SummaryDate);
 
             // Collapses each summary timestamp to whole minutes (seconds and ticks zeroed), then
             // floors it to the start of its interval measured from IntervalOffset. Example:
@@ -139,7 +139,7 @@ namespace Obrotro.Monitor.Repository.V2
                                 .Select(appGroup => 
                                                 new ApplicationUsageSummary 
                                                 {
-                                                    ApplicationUsageDurationInHours = appGroup.Sum(x => x.TotalUsageDuration)/3600, 
+                                                    ApplicationUsageDurationInHours = appGroup.Sum(x => x.TotalUsageDuration)/SECONDS_PER_HOUR, 
                                                     PeakConcurrentApplicationInstances = appGroup.Max(x => x.PeakConcurrentInstanceCount), 
                                                     TotalApplicationInstances = appGroup.Sum(x => x.TotalLaunchesCount) + startInsCount, // adding Sum of StartingInstanceCount
                                                     TotalApplicationLaunches = appGroup.Sum(x => x.TotalLaunchesCount)

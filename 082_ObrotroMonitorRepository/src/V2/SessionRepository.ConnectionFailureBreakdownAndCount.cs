@@ -36,7 +36,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(h => h.failureLog.FailureCategory == (int)ConnectionFailureTypes.ConnectionFailure &&
                     h.failureLog.Granularity == granularity &&
                     h.failureLog.SummaryDate < endDate && h.failureLog.SummaryDate >= startDate &&
-                    (h.failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == -1) &&
+                    (h.failureLog.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay) &&
                     (connectionFailureTypes.Contains(h.connectionCategory.Category) || connectionFailureTypes.Count == 0) &&
                     (sessionSupport.Contains(h.failureLog.DesktopGroup.SessionSupport) || sessionSupport.Count == 0) &&
                     (desktopGroups.Contains(h.failureLog.DesktopGroup.Id) || desktopGroups.Count == 0)

@@ -49,7 +49,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(h => h.connectionFailure.FailureCategory == (int)FailureCategory.Usage).Where(
                     h => h.connectionFailure.Granularity == granularity &&
                         h.connectionFailure.SummaryDate >= queryStartDate && h.connectionFailure.SummaryDate < queryEndDate
-                        && (h.connectionFailure.SummaryDate.Hour == hourToQuery || hourToQuery == -1) &&
+                        && (h.connectionFailure.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay) &&
                         connectionToQueryReturn.Contains(h.connectionCategory.Category)
                 ).Select(h => new { h.connectionFailure, h.connectionCategory.Category });
 
@@ -134,7 +134,7 @@ namespace Obrotro.Monitor.Repository.V2
                                     where failureLog.failureLog.FailureCategory == (int)FailureCategory.Usage
                                     where failureLog.failureLog.Granularity == granularity
                                     where failureLog.failureLog.SummaryDate.Hour == hourToQuery ||
-                                          hourToQuery == -1
+                                          hourToQuery == (int)ETrendDetails.AllDay
                                     where failureLog.failureLog.SummaryDate < endDate && failureLog.failureLog.SummaryDate >= startDate
                                     where types.Contains(failureLog.connectionCategory.Category)
                                     select failureLog)

@@ -75,7 +75,7 @@ namespace Obrotro.Monitor.Repository.V2
                                                     && sessionSummary.SummaryDate >= queryStartDate)
                                             .Where(sessionSummary => sessionSummary.TotalLogOnCount > 0)
                                             .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                                            .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                                            .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                                             .Where(sessionSummary => desktopGroups.Contains(sessionSummary.DesktopGroup.Id)
                                                                     || desktopGroups.Count == 0);
 

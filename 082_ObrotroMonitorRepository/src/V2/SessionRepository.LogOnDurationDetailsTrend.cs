@@ -49,7 +49,7 @@ namespace Obrotro.Monitor.Repository.V2
                     .Where(sessionSummary =>
                         sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                     .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                    .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                    .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                     //Desktop Group Filter
                     .Where(sessionSummary => desktopGroups.Contains(sessionSummary.DesktopGroup.Id) || desktopGroups.Count == 0);
 

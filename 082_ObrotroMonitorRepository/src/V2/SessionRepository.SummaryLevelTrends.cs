@@ -1058,7 +1058,7 @@ namespace Obrotro.Monitor.Repository.V2
                 },
                 HourOfDay = x.Key.CumulativeDays,
                 DayOfWeek = x.Key.WorkingDay ? 1 : 0,
-                UniqueUserCount = Math.Max(0, (int)Math.Round(uniqueUsersPerDayHour.Where(y => y.DesktopGroupUid == x.Key.DesktopGroupUid && y.Hour == x.Key.CumulativeDays && y.WorkingDay == x.Key.WorkingDay).Sum(y => (double)y.UniqueUserCount) / (hourToQuery == -1 ? 1 : x.Count()), 0, MidpointRounding.AwayFromZero))
+                UniqueUserCount = Math.Max(0, (int)Math.Round(uniqueUsersPerDayHour.Where(y => y.DesktopGroupUid == x.Key.DesktopGroupUid && y.Hour == x.Key.CumulativeDays && y.WorkingDay == x.Key.WorkingDay).Sum(y => (double)y.UniqueUserCount) / (hourToQuery == (int)ETrendDetails.AllDay ? 1 : x.Count()), 0, MidpointRounding.AwayFromZero))
             }));
 
             return avgUniqueUsersPerDay;

@@ -47,7 +47,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Filter(_delegatedAdminUser, DatabaseContext.ApplicationActivitySummaries)
                 .Where(applicationSummary => applicationSummary.SummaryDate < queryEndDate && applicationSummary.SummaryDate >= queryStartDate)
                 .Where(applicationSummary => applicationSummary.Granularity == granularity)
-                .Where(applicationSummary => applicationSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(applicationSummary => applicationSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Where(applicationSummary => applicationFilter.Contains(applicationSummary.ApplicationId) || applicationFilter.Count == 0)
                 .Where(applicationSummary => desktopGroupFilter.Contains(applicationSummary.DesktopGroupId) || desktopGroupFilter.Count == 0)
                 .GroupBy(applicationSummary =>

@@ -84,7 +84,7 @@ namespace Obrotro.Monitor.Repository.V2
             var logonDurationQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Select(sessionSummary => new { sessionSummary.SummaryDate, sessionSummary.TotalLogOnDuration, sessionSummary.TotalLogOnCount });
 
             // ToList ends the database query here; the bucketing below uses DateTime.AddTicks and
@@ -137,7 +137,7 @@ namespace Obrotro.Monitor.Repository.V2
             var logonCountQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                         .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                         .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                        .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                        .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                         .Where(sessionSummary => sessionSummary.TotalLogOnCount > 0)
                         .Select(sessionSummary => new { sessionSummary.SummaryDate, sessionSummary.TotalLogOnCount });
 

@@ -69,7 +69,7 @@ namespace Obrotro.Monitor.Repository.V2
             var sessionSummaries = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .GroupBy(sessionSummary => sessionSummary.SummaryDate);
 
             // The first ToList runs the grouped sum in the database. Truncating seconds and the
@@ -118,7 +118,7 @@ namespace Obrotro.Monitor.Repository.V2
             var sessionSummaries = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.SessionActivitySummaries)
                 .Where(sessionSummary => sessionSummary.SummaryDate < queryEndDate && sessionSummary.SummaryDate >= queryStartDate)
                 .Where(sessionSummary => sessionSummary.Granularity == granularity)
-                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == -1)
+                .Where(sessionSummary => sessionSummary.SummaryDate.Hour == hourToQuery || hourToQuery == (int)ETrendDetails.AllDay)
                 .Where(sessionSummary => desktopGroupFilter.Contains(sessionSummary.DesktopGroup.Id) || desktopGroupFilter.Count == 0)
                 .Where(sessionSummary => sessionSummary.DesktopGroup.Machines.Any(x => sessionSupportFilterInteger.Contains(x.Catalog.SessionSupport)) || sessionSupportFilter.Count == 0)
                 .GroupBy(sessionSummary => sessionSummary.SummaryDate);

@@ -211,7 +211,7 @@ namespace Obrotro.Monitor.Repository.V1.Helpers
             {
                 return startDate.Hour;
             }
-            return -1;
+            return (int)ETrendDetails.AllDay;
         }
 
         /// <summary>

@@ -227,7 +227,7 @@ namespace Obrotro.Monitor.Repository.V2.Helpers
             if (intervalLength >= 1440) //day interval
                 return startDate.Hour;
 
-            return -1;
+            return (int)ETrendDetails.AllDay;
         }
 
         public static int GetHourToQuery(DateTime startDate)
