@@ -200,7 +200,7 @@ namespace Obrotro.Monitor.Repository
         private void SendDbDataToCasEventHub(object state)
         {
             StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("SendDbDataToCasEventHub with state {0}", state);
-            bool flag = false;
+            bool retryFlag = false;
             int tryCount = state == null ? 0 : (int)state;
             try
             {
@@ -245,7 +245,7 @@ namespace Obrotro.Monitor.Repository
                 if (tryCount < _defaultRetryCount)
                 {
                     tryCount++;
-                    flag = true;
+                    retryFlag = true;
                     _schedulingTokensEventHub[DataManagementTask.SyncMonitorDataToCasEventHub] = MonitorScheduler.Instance.Schedule(SendDbDataToCasEventHub, tryCount, _defaultRetrySpan);
                 }
             }
@@ -253,7 +253,7 @@ namespace Obrotro.Monitor.Repository
             // The regular schedule is skipped when a retry was just booked, so only one pending
             // run exists per task. When retries are used up, the task falls back to its regular
             // schedule with a fresh retry count.
-            if (Running && !flag)
+            if (Running && !retryFlag)
             {
                 // The hourly event hub send is paced from the time this run ends, not from a fixed
                 // hour. A run ending at 10:07 with a 60-minute frequency is next due at 11:07.
@@ -268,7 +268,7 @@ namespace Obrotro.Monitor.Repository
         private void SyncSessionDataToCas(object state)
         {
             StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Entry SyncSessionDataToCas");
-            bool flag = false;
+            bool retryFlag = false;
             int tryCount = state == null ? 0 : (int)state;
             try
             {
@@ -298,12 +298,12 @@ namespace Obrotro.Monitor.Repository
                 if (tryCount < _defaultRetryCount)
                 {
                     tryCount++;
-                    flag = true;
+                    retryFlag = true;
                     _schedulingTokensEventHub[DataManagementTask.SyncSessionDataToCas] = MonitorScheduler.Instance.Schedule(SyncSessionDataToCas, tryCount, _defaultRetrySpanForSync);
                 }
             }
 
-            if (Running && !flag)
+            if (Running && !retryFlag)
             {
                 // The next run is anchored to today's start hour, not to when this run finished.
                 // With _defaultStartHour 2 and a 1440-minute frequency, a run at 14:30 schedules
@@ -320,7 +320,7 @@ namespace Obrotro.Monitor.Repository
         {
             StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Entry SyncMachineDataToCas");
             
-            bool flag = false;
+            bool retryFlag = false;
             int tryCount = state == null ? 0 : (int)state;
             try
             {
@@ -352,12 +352,12 @@ namespace Obrotro.Monitor.Repository
                 if (tryCount < _defaultRetryCount)
                 {
                     tryCount++;
-                    flag = true;
+                    retryFlag = true;
                     _schedulingTokensEventHub[DataManagementTask.SyncMachineDataToCas] = MonitorScheduler.Instance.Schedule(SyncMachineDataToCas, tryCount, _defaultRetrySpanForSync);
                 }
             }
 
-            if (Running && !flag)
+            if (Running && !retryFlag)
             {
                 var today = DateTime.Today.AddHours(_defaultStartHour);
                 DateTime activate = today + _defaultConsolidationTimeSpans[DataManagementTask.SyncMachineDataToCas];
@@ -371,7 +371,7 @@ namespace Obrotro.Monitor.Repository
         {
             StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Entry SyncApplicationDataToCas");
             
-            bool flag = false;
+            bool retryFlag = false;
             int tryCount = state == null ? 0 : (int)state;
             try
             {
@@ -403,12 +403,12 @@ namespace Obrotro.Monitor.Repository
                 if (tryCount < _defaultRetryCount)
                 {
                     tryCount++;
-                    flag = true;
+                    retryFlag = true;
                     _schedulingTokensEventHub[DataManagementTask.SyncApplicationDataToCas] = MonitorScheduler.Instance.Schedule(SyncApplicationDataToCas, tryCount, _defaultRetrySpanForSync);
                 }
             }
 
-            if (Running && !flag)
+            if (Running && !retryFlag)
             {
                 var today = DateTime.Today.AddHours(_defaultStartHour);
                 DateTime activate = today + _defaultConsolidationTimeSpans[DataManagementTask.SyncApplicationDataToCas];
@@ -422,7 +422,7 @@ namespace Obrotro.Monitor.Repository
         {
             StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Entry SyncHypervisorDataToCas");
             
-            bool flag = false;
+            bool retryFlag = false;
             int tryCount = state == null ? 0 : (int)state;
             try
             {
@@ -454,12 +454,12 @@ namespace Obrotro.Monitor.Repository
                 if (tryCount < _defaultRetryCount)
                 {
                     tryCount++;
-                    flag = true;
+                    retryFlag = true;
                     _schedulingTokensEventHub[DataManagementTask.SyncHypervisorDataToCas] = MonitorScheduler.Instance.Schedule(SyncHypervisorDataToCas, tryCount, _defaultRetrySpanForSync);
                 }
             }
 
-            if (Running && !flag)
+            if (Running && !retryFlag)
             {
                 var today = DateTime.Today.AddHours(_defaultStartHour);
                 DateTime activate = today + _defaultConsolidationTimeSpans[DataManagementTask.SyncHypervisorDataToCas];
@@ -473,7 +473,7 @@ namespace Obrotro.Monitor.Repository
         {
             StaticLogHelper<InfrastructureLogSourceFactory>.TraceMsg("Entry SyncCatalogDataToCas");
             
-            bool flag = false;
+            bool retryFlag = false;
             int tryCount = state == null ? 0 : (int)state;
             try
             {
@@ -505,12 +505,12 @@ namespace Obrotro.Monitor.Repository
                 if (tryCount < _defaultRetryCount)
                 {
                     tryCount++;
-                    flag = true;
+                    retryFlag = true;
                     _schedulingTokensEventHub[DataManagementTask.SyncCatalogDataToCas] = MonitorScheduler.Instance.Schedule(SyncCatalogDataToCas, tryCount, _defaultRetrySpanForSync);
                 }
             }
 
-            if (Running && !flag)
+            if (Running && !retryFlag)
             {
                 var today = DateTime.Today.AddHours(_defaultStartHour);
                 DateTime activate = today + _defaultConsolidationTimeSpans[DataManagementTask.SyncCatalogDataToCas];
