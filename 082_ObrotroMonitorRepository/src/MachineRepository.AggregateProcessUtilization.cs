@@ -142,10 +142,10 @@ namespace Obrotro.Monitor.Repository
                 MemoryUtilizationPeak = processGroup.Max(x => x.MemoryUtilizationPeak)
             });
 
-            var query1 = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Processes);
+            var visibleProcesses = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Processes);
             // Each aggregated row is matched to process records by key; a key with no visible
             // process record is dropped, and a key with several records yields one row per record.
-            var query = queryAggregate.Join(query1, process => process.ProcessKey, data => data.ProcessKey,
+            var query = queryAggregate.Join(visibleProcesses, process => process.ProcessKey, data => data.ProcessKey,
                 (process, data) => new ProcessUtilizationData
                 {
                     MachineId = data.MachineId,

@@ -57,27 +57,27 @@ namespace Obrotro.Monitor.Repository
 
             // Only links for this endpoint whose rule is still active are kept. Inactive rules
             // drop out before the join.
-            var query = DatabaseContext.ProbeRuleEndpoints
+            var endPointConfigQuery = DatabaseContext.ProbeRuleEndpoints
                                        .Where(e => e.EndPointId == endpointId)
                                        .Where(ru => ru.ProbeRule.LifecycleState == (int)LifecycleState.Active);
 
-            var query2 = DatabaseContext.ProbeRuleDesktop;
+            var desktopIdQuery = DatabaseContext.ProbeRuleDesktop;
 
             // Desktops are limited to those the delegated admin may see and those still active. A
             // rule linked to a hidden or retired desktop therefore yields no row for it.
-            var query3 = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ProbeDesktop).Where(a => a.LifecycleState == (int)LifecycleState.Active);
+            var desktopQuery = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ProbeDesktop).Where(a => a.LifecycleState == (int)LifecycleState.Active);
 
             // There is one result per rule-desktop pair, so an endpoint with two active rules on
             // the same desktop gets that desktop twice.
-            var query4 =
-                (from rule in query
-                 join ruleDesktop in query2 on rule.RuleId equals ruleDesktop.RuleId
+            var endpointConfig =
+                (from rule in endPointConfigQuery
+                 join ruleDesktop in desktopIdQuery on rule.RuleId equals ruleDesktop.RuleId
                  select new
                  {
                      rule,
                      ruleDesktop,
                  }
-                ).Join(query3, h => h.ruleDesktop.DesktopId, item => item.Id,
+                ).Join(desktopQuery, h => h.ruleDesktop.DesktopId, item => item.Id,
                     (h, item) => new EndpointDesktopConfig
                     {
                         RuleId = h.rule.RuleId,
@@ -91,7 +91,7 @@ namespace Obrotro.Monitor.Repository
 
             // ToList runs the join here, so the caller gets in-memory results, and later query
             // operators on the returned IQueryable run in memory, not in the database.
-            return query4.ToList().AsQueryable();
+            return endpointConfig.ToList().AsQueryable();
         }
 
         public string GetDeliveryGroupNameByUuid(Guid? deliveryGroupId)

@@ -78,7 +78,7 @@ namespace Obrotro.Monitor.Repository.V1
                 // match SummaryDate in the join below: below 60 the key keeps the minute, below
                 // 1440 the hour, otherwise the start of the day counted from hourToQuery. For
                 // example 14:37 becomes 14:37:00, 14:00:00 or, with hourToQuery 0, 00:00:00.
-                var query2 = breakdown.GroupBy(x => granularity < Granularity.GRANULARITY_DAY ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < Granularity.GRANULARITY_HOUR ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery)).Select(
+                var intervalAverages = breakdown.GroupBy(x => granularity < Granularity.GRANULARITY_DAY ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < Granularity.GRANULARITY_HOUR ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery)).Select(
                 intervalGroup => new
                 {
                     SummaryDate = intervalGroup.Key,
@@ -101,7 +101,7 @@ namespace Obrotro.Monitor.Repository.V1
                 // rather than summaries. Both sides are materialised first, so the join and
                 // everything after it run in memory.
                 query = query.ToList()
-                    .GroupJoin(query2.ToList(), x => (DateTime?)x.SummaryDate, y => y.SummaryDate, (x, yGroup) => new { x, yGroup })
+                    .GroupJoin(intervalAverages.ToList(), x => (DateTime?)x.SummaryDate, y => y.SummaryDate, (x, yGroup) => new { x, yGroup })
                         .SelectMany(a => a.yGroup.DefaultIfEmpty(),
                             (a, z) => new
                             {

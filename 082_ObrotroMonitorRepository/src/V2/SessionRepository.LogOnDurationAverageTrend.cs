@@ -108,7 +108,7 @@ namespace Obrotro.Monitor.Repository.V2
                 // at hourly granularity and 00:00 at daily granularity when hourToQuery is 0.
                 // These DbFunctions return a nullable DateTime, which is why the join casts
                 // SummaryDate to DateTime?.
-                var yVar = singleConnectionSummaries.GroupBy(x => granularity < Granularity.GRANULARITY_DAY ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < Granularity.GRANULARITY_HOUR ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery))
+                var intervalAverages = singleConnectionSummaries.GroupBy(x => granularity < Granularity.GRANULARITY_DAY ? DbFunctions.CreateDateTime(x.Date.Year, x.Date.Month, x.Date.Day, x.Date.Hour, granularity < Granularity.GRANULARITY_HOUR ? x.Date.Minute : 0, 0) : DbFunctions.AddHours(DbFunctions.TruncateTime(DbFunctions.AddHours(x.Date, -hourToQuery)), hourToQuery))
                     .Select(intervalGroup => new
                     {
                         SummaryDate = intervalGroup.Key,
@@ -131,7 +131,7 @@ namespace Obrotro.Monitor.Repository.V2
                 // gets null steps. Summary slots are never dropped, but connection slots with no
                 // summary row are discarded.
                 logOnDurationSummaries = (from x in logOnDurationSummaries.ToList()
-                                          join y in yVar.ToList() on (DateTime?)x.SummaryDate equals y.SummaryDate into yGroup
+                                          join y in intervalAverages.ToList() on (DateTime?)x.SummaryDate equals y.SummaryDate into yGroup
                                           from z in yGroup.DefaultIfEmpty()
                                           select new
                                           {
