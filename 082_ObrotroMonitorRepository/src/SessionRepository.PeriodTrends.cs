@@ -407,7 +407,7 @@ namespace Obrotro.Monitor.Repository
                 logOnDurationDetails = from lt in durationGroups.OrderBy(x => x.Time).Select(z => new LogOnDurationTrendItem
                                                                                                               {
                                                                                                                   Date = z.Time,
-                                                                                                                  Duration = double.IsNaN(Math.Truncate(z.Duration)) ? (double?)null : Math.Truncate(z.Duration),
+                                                                                                                  Duration = double.IsNaN(Math.Truncate(z.Duration)) ? null : Math.Truncate(z.Duration),
                                                                                                                   Breakdown = new Collection<LogOnStepItem>()
                                                                                                               })
                                        join sGroup in timedBreakdowns
@@ -506,7 +506,7 @@ namespace Obrotro.Monitor.Repository
                 logOnDurationDetails = from lt in durationGroups.OrderBy(x => x.Time).Select(z => new LogOnDurationTrendItem
                                                                                                                     {
                                                                                                                         Date = z.Time,
-                                                                                                                        Duration = double.IsNaN(Math.Truncate(z.Duration)) ? (double?)null : Math.Truncate(z.Duration),
+                                                                                                                        Duration = double.IsNaN(Math.Truncate(z.Duration)) ? null : Math.Truncate(z.Duration),
                                                                                                                         Breakdown = new Collection<LogOnStepItem>()
                                                                                                                     })
                                        join sGroup in timedBreakdowns
@@ -694,14 +694,14 @@ namespace Obrotro.Monitor.Repository
                                      SummaryDate = l.SummaryDate,
                                      TotalDuration = ys == null ? l.TotalDuration : ys.TotalDuration,
                                      TotalLogOnCount = ys == null ? l.TotalLogOnCount : ys.TotalLogOnCount,
-                                     BrokeringDuration = ys == null ? (double?)null : ys.BrokeringDuration,
-                                     VMStartDuration = ys == null ? (double?)null : ys.VMStartDuration,
-                                     HdxDuration = ys == null ? (double?)null : ys.HdxDuration,
-                                     AuthenticationDuration = ys == null ? (double?)null : ys.AuthenticationDuration,
-                                     GpoDuration = ys == null ? (double?)null : ys.GpoDuration,
-                                     LogOnScriptsDuration = ys == null ? (double?)null : ys.LogOnScriptsDuration,
-                                     ProfileLoadDuration = ys == null ? (double?)null : ys.ProfileLoadDuration,
-                                     InteractiveDuration = ys == null ? (double?)null : ys.InteractiveDuration
+                                     BrokeringDuration = ys == null ? null : ys.BrokeringDuration,
+                                     VMStartDuration = ys == null ? null : ys.VMStartDuration,
+                                     HdxDuration = ys == null ? null : ys.HdxDuration,
+                                     AuthenticationDuration = ys == null ? null : ys.AuthenticationDuration,
+                                     GpoDuration = ys == null ? null : ys.GpoDuration,
+                                     LogOnScriptsDuration = ys == null ? null : ys.LogOnScriptsDuration,
+                                     ProfileLoadDuration = ys == null ? null : ys.ProfileLoadDuration,
+                                     InteractiveDuration = ys == null ? null : ys.InteractiveDuration
                                  };
 
             // GroupByDate is the hour of day, 0 to 23, so readings from different dates at the
@@ -768,10 +768,10 @@ namespace Obrotro.Monitor.Repository
             var groupedDayOfWeekData = dayOfWeekJoined.SelectMany(a => a.dayOfWeekJoin.DefaultIfEmpty(), (a, dgs) => new GroupedLogOnDurationTrendItem
             {
                 GroupByDate = (int)a.h,
-                Value = dgs == null ? (double?)null : dgs.TotalLogOnCount,
+                Value = dgs == null ? null : dgs.TotalLogOnCount,
                 Breakdown = new ObservableCollection<LogOnStepItem>()
                                                                          {
-                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.EndUserDeviceToObrotro, Duration = dgs == null ? (double?)null : dgs.TotalDuration },
+                                                                             new LogOnStepItem() { LogOnStep = (int)LogOnStep.EndUserDeviceToObrotro, Duration = dgs == null ? null : dgs.TotalDuration },
                                                                              new LogOnStepItem() { LogOnStep = (int)LogOnStep.BrokerageInfrastructure, Duration = dgs == null ? 0 : dgs.BrokeringDuration },
                                                                              new LogOnStepItem() { LogOnStep = (int)LogOnStep.WindowsBoot, Duration = dgs == null ? 0 : dgs.VMStartDuration },
                                                                              new LogOnStepItem() { LogOnStep = (int)LogOnStep.HdxConnection, Duration = dgs == null ? 0 : dgs.HdxDuration },

@@ -108,14 +108,14 @@ namespace Obrotro.Monitor.Repository.V1
                                 a.x.SummaryDate,
                                 TotalDuration = z == null ? a.x.TotalDuration : z.TotalDuration,
                                 TotalLogOnCount = z == null ? a.x.TotalLogOnCount : z.TotalLogOnCount,
-                                BrokeringDuration = z == null ? (double?)null : z.BrokeringDuration,
-                                VMStartDuration = z == null ? (double?)null : z.VMStartDuration,
-                                HdxDuration = z == null ? (double?)null : z.HdxDuration,
-                                AuthenticationDuration = z == null ? (double?)null : z.AuthenticationDuration,
-                                GpoDuration = z == null ? (double?)null : z.GpoDuration,
-                                LogOnScriptsDuration = z == null ? (double?)null : z.LogOnScriptsDuration,
-                                ProfileLoadDuration = z == null ? (double?)null : z.ProfileLoadDuration,
-                                InteractiveDuration = z == null ? (double?)null : z.InteractiveDuration
+                                BrokeringDuration = z == null ? null : z.BrokeringDuration,
+                                VMStartDuration = z == null ? null : z.VMStartDuration,
+                                HdxDuration = z == null ? null : z.HdxDuration,
+                                AuthenticationDuration = z == null ? null : z.AuthenticationDuration,
+                                GpoDuration = z == null ? null : z.GpoDuration,
+                                LogOnScriptsDuration = z == null ? null : z.LogOnScriptsDuration,
+                                ProfileLoadDuration = z == null ? null : z.ProfileLoadDuration,
+                                InteractiveDuration = z == null ? null : z.InteractiveDuration
                             }).AsQueryable();
             }
             // Stays empty for any interval the switch does not handle; ValidateEnum above rejects
@@ -148,7 +148,7 @@ namespace Obrotro.Monitor.Repository.V1
                                 (a, hj) => new GroupedLogOnDurationTrendItem
                                 {
                                     GroupByDate = a.h,
-                                    Value = hj == null ? (int?)null : hj.Value,
+                                    Value = hj == null ? null : hj.Value,
                                     Breakdown = hj == null ? new Collection<LogOnStepItem>() : hj.Breakdown
                                 }).ToList();
                     break;
@@ -181,7 +181,7 @@ namespace Obrotro.Monitor.Repository.V1
                                 (a, dj) => new GroupedLogOnDurationTrendItem
                                 {
                                     GroupByDate = a.d,
-                                    Value = dj == null ? (int?)null : dj.Value,
+                                    Value = dj == null ? null : dj.Value,
                                     Breakdown = dj == null ? new Collection<LogOnStepItem>() : dj.Breakdown
                                 }).ToList();
                     break;
@@ -214,7 +214,7 @@ namespace Obrotro.Monitor.Repository.V1
                                 (a, mj) => new GroupedLogOnDurationTrendItem
                                 {
                                     GroupByDate = a.m,
-                                    Value = mj == null ? (int?)null : mj.Value,
+                                    Value = mj == null ? null : mj.Value,
                                     Breakdown = mj == null ? new Collection<LogOnStepItem>() : mj.Breakdown
                                 }).ToList();
                     break;
@@ -245,7 +245,7 @@ namespace Obrotro.Monitor.Repository.V1
                                 (a, yj) => new GroupedLogOnDurationTrendItem()
                                 {
                                     GroupByDate = a.y,
-                                    Value = yj == null ? (int?)null : yj.Value,
+                                    Value = yj == null ? null : yj.Value,
                                     Breakdown = yj == null ? new Collection<LogOnStepItem>() : yj.Breakdown
                                 }).ToList();
                     break;
