@@ -125,7 +125,7 @@ namespace Obrotro.Monitor.Repository
                                                     Time = durationGrouping.Key,
                                                     AvgLogonTime = (double)durationGrouping.Sum(u => u.TotalLogOnDuration) / durationGrouping.Sum(u => u.TotalLogOnCount)
                                                 })
-                                                .Select(r => new LogOnDurationTrendItem { Date = r.Time, Duration = double.IsNaN(Math.Truncate(r.AvgLogonTime)) ? (double?)null : Math.Truncate(r.AvgLogonTime), Breakdown = new Collection<LogOnStepItem>() });
+                                                .Select(r => new LogOnDurationTrendItem { Date = r.Time, Duration = double.IsNaN(Math.Truncate(r.AvgLogonTime)) ? null : Math.Truncate(r.AvgLogonTime), Breakdown = new Collection<LogOnStepItem>() });
 
             // This forces the summary pipeline to run here, while the breakdown task may still be
             // running in parallel.
@@ -148,14 +148,14 @@ namespace Obrotro.Monitor.Repository
                                                                         Breakdown = new Collection<LogOnStepItem>()
                                                                             {
                                                                                 new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Overall, Duration = a.lt.Duration },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Brokering, Duration = sg == null ? (double?)null : sg.Brokering },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.VmStart, Duration = sg == null ? (double?)null : sg.VmStart },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Hdx, Duration = sg == null ? (double?)null : sg.Hdx },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Authentication, Duration = sg == null ? (double?)null : sg.Authentication },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Gpo, Duration = sg == null ? (double?)null : sg.Gpo },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.LogonScripts, Duration = sg == null ? (double?)null : sg.LogonScripts },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.ProfileLoad, Duration = sg == null ? (double?)null : sg.ProfileLoad },
-                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Interactive, Duration = sg == null ? (double?)null : sg.Interactive },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Brokering, Duration = sg == null ? null : sg.Brokering },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.VmStart, Duration = sg == null ? null : sg.VmStart },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Hdx, Duration = sg == null ? null : sg.Hdx },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Authentication, Duration = sg == null ? null : sg.Authentication },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Gpo, Duration = sg == null ? null : sg.Gpo },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.LogonScripts, Duration = sg == null ? null : sg.LogonScripts },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.ProfileLoad, Duration = sg == null ? null : sg.ProfileLoad },
+                                                                                new LogOnStepItem {LogOnStep = (int)Obrotro.Monitor.Model.Enums.LogOnStep.Interactive, Duration = sg == null ? null : sg.Interactive },
                                                                             },
                                                                     }).ToList();
             }

@@ -72,7 +72,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Select(r => new LogOnDurationTrendItem
                 {
                     Date = r.Time,
-                    Duration = !Double.IsNaN(Math.Truncate(r.Duration)) ? (double?)Math.Truncate(r.Duration) : null,
+                    Duration = !Double.IsNaN(Math.Truncate(r.Duration)) ? Math.Truncate(r.Duration) : null,
                     Breakdown = new Collection<LogOnStepItem>()
                 });
             // Materialised once so the in-memory projection is not run again when no breakdown is
@@ -143,42 +143,42 @@ namespace Obrotro.Monitor.Repository.V2
                         new LogOnStepItem
                         {
                             LogOnStep = 1,
-                            Duration = sg == null ? (Double?) null : sg.Brokering
+                            Duration = sg == null ? null : sg.Brokering
                         },
                         new LogOnStepItem
                         {
                             LogOnStep = 2,
-                            Duration = sg == null ? (Double?) null : sg.VmStart
+                            Duration = sg == null ? null : sg.VmStart
                         },
                         new LogOnStepItem
                         {
                             LogOnStep = 3,
-                            Duration = sg == null ? (Double?) null : sg.Hdx
+                            Duration = sg == null ? null : sg.Hdx
                         },
                         new LogOnStepItem
                         {
                             LogOnStep = 4,
-                            Duration = sg == null ? (Double?) null : sg.Authentication
+                            Duration = sg == null ? null : sg.Authentication
                         },
                         new LogOnStepItem
                         {
                             LogOnStep = 5,
-                            Duration = sg == null ? (Double?) null : sg.Gpo
+                            Duration = sg == null ? null : sg.Gpo
                         },
                         new LogOnStepItem
                         {
                             LogOnStep = 6,
-                            Duration = sg == null ? (Double?) null : sg.LogonScripts
+                            Duration = sg == null ? null : sg.LogonScripts
                         },
                         new LogOnStepItem
                         {
                             LogOnStep = 7,
-                            Duration = sg == null ? (Double?) null : sg.ProfileLoad
+                            Duration = sg == null ? null : sg.ProfileLoad
                         },
                         new LogOnStepItem
                         {
                             LogOnStep = 8,
-                            Duration = sg == null ? (Double?) null : sg.Interactive
+                            Duration = sg == null ? null : sg.Interactive
                         }
                     }
                 }).ToList();

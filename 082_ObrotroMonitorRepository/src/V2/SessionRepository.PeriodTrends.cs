@@ -102,7 +102,7 @@ namespace Obrotro.Monitor.Repository.V2
                     r => new LogOnDurationTrendItem
                     {
                         Date = r.Time,
-                        Duration = !double.IsNaN(Math.Truncate(r.Duration)) ? Math.Truncate(r.Duration) : (double?)null,
+                        Duration = !double.IsNaN(Math.Truncate(r.Duration)) ? Math.Truncate(r.Duration) : null,
                         Breakdown = new Collection<LogOnStepItem>()
                     })
                 .ToList();
@@ -122,14 +122,14 @@ namespace Obrotro.Monitor.Repository.V2
                             Breakdown = new Collection<LogOnStepItem>
                             {
                                 new LogOnStepItem {LogOnStep = 0, Duration = lt.Duration},
-                                new LogOnStepItem {LogOnStep = 1, Duration = sg == null ? (double?)null : sg.Brokering},
-                                new LogOnStepItem {LogOnStep = 2, Duration = sg == null ? (double?)null : sg.VmStart},
-                                new LogOnStepItem {LogOnStep = 3, Duration = sg == null ? (double?)null : sg.Hdx},
-                                new LogOnStepItem {LogOnStep = 4, Duration = sg == null ? (double?)null : sg.Authentication},
-                                new LogOnStepItem {LogOnStep = 5, Duration = sg == null ? (double?)null : sg.Gpo},
-                                new LogOnStepItem {LogOnStep = 6, Duration = sg == null? (double?)null : sg.LogonScripts},
-                                new LogOnStepItem {LogOnStep = 7, Duration = sg == null? (double?)null : sg.ProfileLoad},
-                                new LogOnStepItem {LogOnStep = 8, Duration = sg == null? (double?)null : sg.Interactive}
+                                new LogOnStepItem {LogOnStep = 1, Duration = sg == null ? null : sg.Brokering},
+                                new LogOnStepItem {LogOnStep = 2, Duration = sg == null ? null : sg.VmStart},
+                                new LogOnStepItem {LogOnStep = 3, Duration = sg == null ? null : sg.Hdx},
+                                new LogOnStepItem {LogOnStep = 4, Duration = sg == null ? null : sg.Authentication},
+                                new LogOnStepItem {LogOnStep = 5, Duration = sg == null ? null : sg.Gpo},
+                                new LogOnStepItem {LogOnStep = 6, Duration = sg == null? null : sg.LogonScripts},
+                                new LogOnStepItem {LogOnStep = 7, Duration = sg == null? null : sg.ProfileLoad},
+                                new LogOnStepItem {LogOnStep = 8, Duration = sg == null? null : sg.Interactive}
                             }
                         });
             return logOnDurationGroupedByTime;
@@ -702,7 +702,7 @@ namespace Obrotro.Monitor.Repository.V2
                     r => new LogOnDurationTrendItem
                     {
                         Date = r.Time,
-                        Duration = !double.IsNaN(r.Duration) ? Math.Truncate(r.Duration) : (double?)null,
+                        Duration = !double.IsNaN(r.Duration) ? Math.Truncate(r.Duration) : null,
                         Breakdown = new Collection<LogOnStepItem>()
                     })
                 .ToList();
@@ -719,14 +719,14 @@ namespace Obrotro.Monitor.Repository.V2
                                                 Breakdown = new Collection<LogOnStepItem>
                                             {
                                                 new LogOnStepItem {LogOnStep = 0, Duration = lt.Duration},
-                                                new LogOnStepItem {LogOnStep = 1, Duration = sg == null ? (double?)null : sg.BrokeringDuration},
-                                                new LogOnStepItem {LogOnStep = 2, Duration = sg == null ? (double?)null : sg.VMStartDuration },
-                                                new LogOnStepItem {LogOnStep = 3, Duration = sg == null ? (double?)null : sg.HdxDuration},
-                                                new LogOnStepItem {LogOnStep = 4, Duration = sg == null ? (double?)null : sg.AuthenticationDuration},
-                                                new LogOnStepItem {LogOnStep = 5, Duration = sg == null ? (double?)null : sg.GpoDuration},
-                                                new LogOnStepItem {LogOnStep = 6, Duration = sg == null? (double?)null : sg.LogOnScriptsDuration},
-                                                new LogOnStepItem {LogOnStep = 7, Duration = sg == null? (double?)null : sg.ProfileLoadDuration},
-                                                new LogOnStepItem {LogOnStep = 8, Duration = sg == null? (double?)null : sg.InteractiveDuration}
+                                                new LogOnStepItem {LogOnStep = 1, Duration = sg == null ? null : sg.BrokeringDuration},
+                                                new LogOnStepItem {LogOnStep = 2, Duration = sg == null ? null : sg.VMStartDuration },
+                                                new LogOnStepItem {LogOnStep = 3, Duration = sg == null ? null : sg.HdxDuration},
+                                                new LogOnStepItem {LogOnStep = 4, Duration = sg == null ? null : sg.AuthenticationDuration},
+                                                new LogOnStepItem {LogOnStep = 5, Duration = sg == null ? null : sg.GpoDuration},
+                                                new LogOnStepItem {LogOnStep = 6, Duration = sg == null? null : sg.LogOnScriptsDuration},
+                                                new LogOnStepItem {LogOnStep = 7, Duration = sg == null? null : sg.ProfileLoadDuration},
+                                                new LogOnStepItem {LogOnStep = 8, Duration = sg == null? null : sg.InteractiveDuration}
                                             }
                                             });
             return logOnDurationGroupedByTime;
