@@ -161,7 +161,7 @@ namespace Obrotro.Monitor.Repository
                                                                                             u => u.LogOns))
                                                                                             ? durationGrouping.Sum(u => u.Duration) /
                                                                                         durationGrouping.Sum(u => u.LogOns)
-                                                                                            : (double?)null
+                                                                                            : null
                                                                                         });
 
             // nullForNoData is true here but false for the count trend, so an interval without

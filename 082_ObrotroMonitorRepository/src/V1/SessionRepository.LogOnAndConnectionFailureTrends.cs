@@ -87,7 +87,7 @@ namespace Obrotro.Monitor.Repository.V1
                             return new TrendItem
                                 {
                                     Date = durationGrouping.Key,
-                                    Value = double.IsNaN(averageDuration) ? (double?)null : averageDuration
+                                    Value = double.IsNaN(averageDuration) ? null : averageDuration
                                 };
                         }).ToList();
             // The true flag here and false in the count and failure trends are the only difference

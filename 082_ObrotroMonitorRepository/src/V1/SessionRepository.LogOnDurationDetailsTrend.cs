@@ -77,7 +77,7 @@ namespace Obrotro.Monitor.Repository.V1
                     Time = durationGrouping.Key,
                     Duration = durationGrouping.Sum(u => u.TotalLogOnDuration) / durationGrouping.Sum(u => u.TotalLogOnCount)
                 })
-            .Select(r => new LogOnDurationTrendItem { Date = r.Time, Duration = double.IsNaN(Math.Truncate(r.Duration)) ? (double?)null : Math.Truncate(r.Duration), Breakdown = new Collection<LogOnStepItem>() });
+            .Select(r => new LogOnDurationTrendItem { Date = r.Time, Duration = double.IsNaN(Math.Truncate(r.Duration)) ? null : Math.Truncate(r.Duration), Breakdown = new Collection<LogOnStepItem>() });
 
             // The query is materialised here so that the breakdown join and the timeline grouping
             // work on a fixed list.

@@ -133,7 +133,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Select((sum, index) => new LogOnStepItem
                 {
                     LogOnStep = index + 1,
-                    Duration = logOnCount > 0 && sum >= 0 ? sum / logOnCount : (double?)null
+                    Duration = logOnCount > 0 && sum >= 0 ? sum / logOnCount : null
                 })
                 .ToList();
         }
