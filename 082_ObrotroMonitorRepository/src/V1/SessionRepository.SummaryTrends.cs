@@ -367,7 +367,7 @@ namespace Obrotro.Monitor.Repository.V1
                 .Select(
                     countGroup => new
                     {
-                        NoOfPeakUsers = (int)countGroup.Sum(cg => cg.PeakUserCount),
+                        NoOfPeakUsers = countGroup.Sum(cg => cg.PeakUserCount),
                         countGroup.Key.Id,
                         countGroup,
                     })

@@ -647,7 +647,7 @@ namespace Obrotro.Monitor.Repository.V2
                             .Select(intervalGroup => new TrendItem
                             {
                                 Date = intervalGroup.Key,
-                                Value = intervalGroup.Sum(li => li.Count) == 0 ? (double?)null : intervalGroup.Sum(li => li.EffectiveLoadIndex)/intervalGroup.Sum(li=>li.Count)
+                                Value = intervalGroup.Sum(li => li.Count) == 0 ? null : intervalGroup.Sum(li => li.EffectiveLoadIndex)/intervalGroup.Sum(li=>li.Count)
                                  
                             }).ToList();
                         break;

@@ -202,7 +202,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .GroupBy(
                     x => x.Minute,
                     (key, group) => new { Minute = key, Count = group.GroupBy(x => Tuple.Create(x.ApplicationId, x.SessionKey), (idKey, idGroup) => new { SessionId = idKey, Value = idGroup.Count() }) })
-                .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = (double)x.Count.Select(g => g.Value).Concat(new[] { 0 }).Max() });
+                .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = x.Count.Select(g => g.Value).Concat(new[] { 0 }).Max() });
         }
 
         /// <summary>
@@ -1176,7 +1176,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .GroupBy(
                     x => x.Minute,
                     (key, group) => new { Minute = key, Count = group.GroupBy(x => Tuple.Create(x.ApplicationId, x.SessionKey), (idKey, idGroup) => new { SessionId = idKey, Value = idGroup.Count() }) })
-                .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = (double)x.Count.Select(g => g.Value).Concat(new[] { 0 }).Sum() });
+                .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = x.Count.Select(g => g.Value).Concat(new[] { 0 }).Sum() });
         }
 
         /// <summary>
@@ -1251,7 +1251,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .GroupBy(
                     x => x.Minute,
                     (key, group) => new { Minute = key, Count = group.GroupBy(x => x.ApplicationUid, (idKey, idGroup) => new { ApplicationUid = idKey, Value = idGroup.Count() }) })
-                .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = (double)x.Count.Select(g => g.Value).Concat(new[] { 0 }).Sum() });
+                .Select(x => new TrendItem { Date = x.Minute.Add(intervalOffset), Value = x.Count.Select(g => g.Value).Concat(new[] { 0 }).Sum() });
         }
 
         #region QueryModel
