@@ -120,12 +120,12 @@ namespace Obrotro.Monitor.Repository
                 // Each weekday 0 to 6 appears once. A weekday without rows gets a null value and
                 // an empty breakdown.
                 summariesByDate.AddRange((from d in Enumerable.Range(0, 7)
-                                          join dayJoin in basicSummariesByDate on (int)d equals dayJoin.GroupByDate into dayJoined
+                                          join dayJoin in basicSummariesByDate on d equals dayJoin.GroupByDate into dayJoined
                                           from dj in dayJoined.DefaultIfEmpty()
                                           select new GroupedLogOnDurationTrendItem
                                           {
-                                              GroupByDate = (int)d,
-                                              Value = dj == null ? (double?)null : dj.Value,
+                                              GroupByDate = d,
+                                              Value = dj == null ? null : dj.Value,
                                               Breakdown = dj == null ? new Collection<LogOnStepItem>() : dj.Breakdown
                                           }).ToList());
             }
@@ -309,13 +309,13 @@ namespace Obrotro.Monitor.Repository
                 // appears exactly once. A weekday missing from both sources still gets an entry,
                 // with a null value.
                 summariesByDate.AddRange((from d in Enumerable.Range(0, 7)
-                                          join dayJoin in basicSummariesByDateFromSessionMetricDetails on (int)d equals dayJoin.GroupByDate into dayJoined
+                                          join dayJoin in basicSummariesByDateFromSessionMetricDetails on d equals dayJoin.GroupByDate into dayJoined
                                           from dj in dayJoined.DefaultIfEmpty()
-                                          join optimizeJoin in basicSummariesByDateFromSessionMetricDetailsOptimized on (int)d equals optimizeJoin.GroupByDate into optimizeJoined
+                                          join optimizeJoin in basicSummariesByDateFromSessionMetricDetailsOptimized on d equals optimizeJoin.GroupByDate into optimizeJoined
                                           from oj in optimizeJoined.DefaultIfEmpty()
                                           select new GroupedLogOnDurationTrendItem
                                           {
-                                              GroupByDate = (int)d,
+                                              GroupByDate = d,
                                               Value = StandardDeviationConversion(new List<double?>() { StandardDeviationConversion(dj?.Value), StandardDeviationConversion(oj?.Value) }),
                                               Breakdown = new Collection<LogOnStepItem>()
                                               {
@@ -589,7 +589,7 @@ namespace Obrotro.Monitor.Repository
                                              select new PeakSessionCountTrendItem
                                              {
                                                  Date = dateGroup.Key,
-                                                 Value = dateGroup.Sum(g => (int)g.ConcurrentSessions)
+                                                 Value = dateGroup.Sum(g => g.ConcurrentSessions)
                                              }
                                              into selectedDate
                                              where (queryStartDate.ToUniversalTime() <= selectedDate.Date && selectedDate.Date <= queryEndDate.ToUniversalTime())
@@ -813,7 +813,7 @@ namespace Obrotro.Monitor.Repository
                     select new LogOnTrendItem
                     {
                         Date = d1,
-                        Value = dj == null ? (int?) null : dj.Value
+                        Value = dj == null ? null : dj.Value
                     }).ToList());
             }
 
@@ -840,7 +840,7 @@ namespace Obrotro.Monitor.Repository
 
             results.ForEach(eCount =>
             {
-                int? errorCode = eCount.Session.ErrorId == null ? (int?)null : Convert.ToInt32(eCount.Session.ErrorId);
+                int? errorCode = eCount.Session.ErrorId == null ? null : Convert.ToInt32(eCount.Session.ErrorId);
 
                 if (errorCode != null)
                 {
