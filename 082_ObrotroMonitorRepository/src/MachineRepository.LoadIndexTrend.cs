@@ -146,7 +146,7 @@ namespace Obrotro.Monitor.Repository
                                 Date = intervalGroup.Key,
                                 Value =
                                     intervalGroup.Sum(li => li.Count) != 0
-                                        ? (double?)(intervalGroup.Sum(li => li.SumCpu)/intervalGroup.Sum(li => li.Count))
+                                        ? (intervalGroup.Sum(li => li.SumCpu)/intervalGroup.Sum(li => li.Count))
                                         : null
                             }).ToList();
                         break;
@@ -156,7 +156,7 @@ namespace Obrotro.Monitor.Repository
                                 Date = intervalGroup.Key,
                                 Value =
                                     intervalGroup.Sum(li => li.Count) != 0
-                                        ? (double?)(intervalGroup.Sum(li => li.SumDisk)/intervalGroup.Sum(li => li.Count))
+                                        ? (intervalGroup.Sum(li => li.SumDisk)/intervalGroup.Sum(li => li.Count))
                                         : null
                             }).ToList();
                         break;
@@ -166,7 +166,7 @@ namespace Obrotro.Monitor.Repository
                                 Date = intervalGroup.Key,
                                 Value =
                                     intervalGroup.Sum(li => li.Count) != 0
-                                        ? (double?)(intervalGroup.Sum(li => li.SumLoadIndex)/intervalGroup.Sum(li => li.Count))
+                                        ? (intervalGroup.Sum(li => li.SumLoadIndex)/intervalGroup.Sum(li => li.Count))
                                         : null
                             }).ToList();
                         break;
@@ -176,7 +176,7 @@ namespace Obrotro.Monitor.Repository
                                 Date = intervalGroup.Key,
                                 Value =
                                     intervalGroup.Sum(li => li.Count) != 0
-                                        ? (double?)(intervalGroup.Sum(li => li.SumMemory)/intervalGroup.Sum(li => li.Count))
+                                        ? (intervalGroup.Sum(li => li.SumMemory)/intervalGroup.Sum(li => li.Count))
                                         : null
                             }).ToList();
                         break;
@@ -186,7 +186,7 @@ namespace Obrotro.Monitor.Repository
                                 Date = intervalGroup.Key,
                                 Value =
                                     intervalGroup.Sum(li => li.Count) != 0
-                                        ? (double?)(intervalGroup.Sum(li => li.SumNetwork)/intervalGroup.Sum(li => li.Count))
+                                        ? (intervalGroup.Sum(li => li.SumNetwork)/intervalGroup.Sum(li => li.Count))
                                         : null
                             }).ToList();
                         break;
@@ -196,7 +196,7 @@ namespace Obrotro.Monitor.Repository
                                 Date = intervalGroup.Key,
                                 Value =
                                     intervalGroup.Sum(li => li.Count) != 0
-                                        ? (double?)(intervalGroup.Sum(li => li.SumSessionCount)/intervalGroup.Sum(li => li.Count))
+                                        ? (intervalGroup.Sum(li => li.SumSessionCount)/intervalGroup.Sum(li => li.Count))
                                         : null
                             }).ToList();
                         break;

@@ -284,54 +284,54 @@ namespace Obrotro.Monitor.Repository
                        new GroupedLogOnDurationTrendItem
                        {
                            GroupByDate = (int)dGroup.Key,
-                           Value = (double?)dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount),
+                           Value = dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount),
                            Breakdown = new Collection<LogOnStepItem>
                              {
                                 new LogOnStepItem
                                 {
                                     // The step order here must match the other cases.
                                     LogOnStep = (int)LogOnSteps.Total,
-                                    Duration = (double?)dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount)
+                                    Duration = dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount)
                                 },
                                 new LogOnStepItem
                                 {
                                     LogOnStep = (int)LogOnSteps.Brokering,
-                                    Duration = (double?)dGroup.Average(x => x.BrokeringDuration)
+                                    Duration = dGroup.Average(x => x.BrokeringDuration)
                                 },
                                 new LogOnStepItem
                                 {
                                     LogOnStep = (int)LogOnSteps.VMStart,
-                                    Duration = (double?)dGroup.Average(x => x.VMStartDuration)
+                                    Duration = dGroup.Average(x => x.VMStartDuration)
                                 },
                                 new LogOnStepItem
                                 {
                                     LogOnStep = (int)LogOnSteps.HDX,
-                                    Duration = (double?)dGroup.Average(x => x.HdxDuration)
+                                    Duration = dGroup.Average(x => x.HdxDuration)
                                 },
                                 new LogOnStepItem
                                 {
                                     LogOnStep = (int)LogOnSteps.Authentication,
-                                    Duration = (double?)dGroup.Average(x => x.AuthenticationDuration)
+                                    Duration = dGroup.Average(x => x.AuthenticationDuration)
                                 },
                                 new LogOnStepItem
                                 {
                                     LogOnStep = (int)LogOnSteps.ProfileLoad,
-                                    Duration = (double?)dGroup.Average(x => x.ProfileLoadDuration)
+                                    Duration = dGroup.Average(x => x.ProfileLoadDuration)
                                 },
                                 new LogOnStepItem
                                 {
                                     LogOnStep = (int)LogOnSteps.GPO,
-                                    Duration = (double?)dGroup.Average(x => x.GpoDuration)
+                                    Duration = dGroup.Average(x => x.GpoDuration)
                                 },
                                 new LogOnStepItem
                                 {
                                     LogOnStep = (int)LogOnSteps.LogonScripts,
-                                    Duration = (double?)dGroup.Average(x => x.LogOnScriptsDuration)
+                                    Duration = dGroup.Average(x => x.LogOnScriptsDuration)
                                 },
                                 new LogOnStepItem
                                 {
                                     LogOnStep = (int)LogOnSteps.LogonTransition,
-                                    Duration = (double?)dGroup.Average(x => x.InteractiveDuration)
+                                    Duration = dGroup.Average(x => x.InteractiveDuration)
                                 }
                             }
                        }).ToList();
