@@ -946,7 +946,7 @@ namespace Obrotro.Monitor.Repository
                     into fGroup
                     select new ConnectionFailureTrendItem
                     {
-                        TotalFailureCount = (int)fGroup.Sum(x => x.Count),
+                        TotalFailureCount = fGroup.Sum(x => x.Count),
                         ConnectionFailureCode = (int)fGroup.Key.FailureCode,
                         TotalFailureDate = fGroup.Key.Hour,
                         PresentationCodes = (int)fGroup.Key.FailureCode,

@@ -697,7 +697,7 @@ namespace Obrotro.Monitor.Repository.V2
                                   select new TrendItem
                                   {
                                       Date = l.Date,
-                                      Value = (double)a.LogOnCount
+                                      Value = a.LogOnCount
                                   };
 
             return logonCountTrend;
