@@ -83,47 +83,47 @@ namespace Obrotro.Monitor.Repository.V2
                                     // Each DiffMilliseconds is null when either date is missing,
                                     // and Average skips those nulls, so a step with no timing data
                                     // at all comes back null.
-                                    LogOnStep = 0,
+                                    LogOnStep = (int)LogOnStep.Total,
                                     Duration = g.Average(conn => conn.Session.LogOnDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 1,
+                                    LogOnStep = (int)LogOnStep.Brokering,
                                     Duration = g.Average(sd => sd.BrokeringDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 2,
+                                    LogOnStep = (int)LogOnStep.VMStart,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.VMStartStartDate, sd.VMStartEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 3,
+                                    LogOnStep = (int)LogOnStep.Hdx,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.HdxStartDate, sd.HdxEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 4,
+                                    LogOnStep = (int)LogOnStep.Authentication,
                                     Duration = g.Average(sd => sd.AuthenticationDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 5,
+                                    LogOnStep = (int)LogOnStep.Gpos,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.GpoStartDate, sd.GpoEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 6,
+                                    LogOnStep = (int)LogOnStep.LogOnScripts,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.LogOnScriptsStartDate, sd.LogOnScriptsEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 7,
+                                    LogOnStep = (int)LogOnStep.ProfileLoad,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.ProfileLoadStartDate, sd.ProfileLoadEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 8,
+                                    LogOnStep = (int)LogOnStep.Interactive,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.InteractiveStartDate, sd.InteractiveEndDate))
                                 }
                             }
@@ -177,47 +177,47 @@ namespace Obrotro.Monitor.Repository.V2
                             {
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 0,
+                                    LogOnStep = (int)LogOnStep.Total,
                                     Duration = g.Average(conn => conn.Session.LogOnDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 1,
+                                    LogOnStep = (int)LogOnStep.Brokering,
                                     Duration = g.Average(sd => sd.BrokeringDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 2,
+                                    LogOnStep = (int)LogOnStep.VMStart,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.VMStartStartDate, sd.VMStartEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 3,
+                                    LogOnStep = (int)LogOnStep.Hdx,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.HdxStartDate, sd.HdxEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 4,
+                                    LogOnStep = (int)LogOnStep.Authentication,
                                     Duration = g.Average(sd => sd.AuthenticationDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 5,
+                                    LogOnStep = (int)LogOnStep.Gpos,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.GpoStartDate, sd.GpoEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 6,
+                                    LogOnStep = (int)LogOnStep.LogOnScripts,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.LogOnScriptsStartDate, sd.LogOnScriptsEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 7,
+                                    LogOnStep = (int)LogOnStep.ProfileLoad,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.ProfileLoadStartDate, sd.ProfileLoadEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 8,
+                                    LogOnStep = (int)LogOnStep.Interactive,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.InteractiveStartDate, sd.InteractiveEndDate))
                                 }
                             }
@@ -267,47 +267,47 @@ namespace Obrotro.Monitor.Repository.V2
                             {
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 0,
+                                    LogOnStep = (int)LogOnStep.Total,
                                     Duration = g.Average(conn => conn.Session.LogOnDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 1,
+                                    LogOnStep = (int)LogOnStep.Brokering,
                                     Duration = g.Average(sd => sd.BrokeringDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 2,
+                                    LogOnStep = (int)LogOnStep.VMStart,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.VMStartStartDate, sd.VMStartEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 3,
+                                    LogOnStep = (int)LogOnStep.Hdx,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.HdxStartDate, sd.HdxEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 4,
+                                    LogOnStep = (int)LogOnStep.Authentication,
                                     Duration = g.Average(sd => sd.AuthenticationDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 5,
+                                    LogOnStep = (int)LogOnStep.Gpos,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.GpoStartDate, sd.GpoEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 6,
+                                    LogOnStep = (int)LogOnStep.LogOnScripts,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.LogOnScriptsStartDate, sd.LogOnScriptsEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 7,
+                                    LogOnStep = (int)LogOnStep.ProfileLoad,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.ProfileLoadStartDate, sd.ProfileLoadEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 8,
+                                    LogOnStep = (int)LogOnStep.Interactive,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.InteractiveStartDate, sd.InteractiveEndDate))
                                 }
                             }
@@ -336,47 +336,47 @@ namespace Obrotro.Monitor.Repository.V2
                             {
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 0,
+                                    LogOnStep = (int)LogOnStep.Total,
                                     Duration = g.Average(conn => conn.Session.LogOnDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 1,
+                                    LogOnStep = (int)LogOnStep.Brokering,
                                     Duration = g.Average(sd => sd.BrokeringDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 2,
+                                    LogOnStep = (int)LogOnStep.VMStart,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.VMStartStartDate, sd.VMStartEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 3,
+                                    LogOnStep = (int)LogOnStep.Hdx,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.HdxStartDate, sd.HdxEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 4,
+                                    LogOnStep = (int)LogOnStep.Authentication,
                                     Duration = g.Average(sd => sd.AuthenticationDuration)
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 5,
+                                    LogOnStep = (int)LogOnStep.Gpos,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.GpoStartDate, sd.GpoEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 6,
+                                    LogOnStep = (int)LogOnStep.LogOnScripts,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.LogOnScriptsStartDate, sd.LogOnScriptsEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 7,
+                                    LogOnStep = (int)LogOnStep.ProfileLoad,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.ProfileLoadStartDate, sd.ProfileLoadEndDate))
                                 },
                                 new LogOnStepItem
                                 {
-                                    LogOnStep = 8,
+                                    LogOnStep = (int)LogOnStep.Interactive,
                                     Duration = g.Average(sd => DbFunctions.DiffMilliseconds(sd.InteractiveStartDate, sd.InteractiveEndDate))
                                 }
                             }

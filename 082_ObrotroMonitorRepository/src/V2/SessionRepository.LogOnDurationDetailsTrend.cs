@@ -137,47 +137,47 @@ namespace Obrotro.Monitor.Repository.V2
                             // Step 0 repeats the interval's overall average. Steps 1 to 8 follow
                             // the fixed order in which callers read the breakdown, so renumbering
                             // changes what each value means.
-                            LogOnStep = 0,
+                            LogOnStep = (int)LogOnStep.Total,
                             Duration = a.lt.Duration
                         },
                         new LogOnStepItem
                         {
-                            LogOnStep = 1,
+                            LogOnStep = (int)LogOnStep.Brokering,
                             Duration = sg == null ? null : sg.Brokering
                         },
                         new LogOnStepItem
                         {
-                            LogOnStep = 2,
+                            LogOnStep = (int)LogOnStep.VMStart,
                             Duration = sg == null ? null : sg.VmStart
                         },
                         new LogOnStepItem
                         {
-                            LogOnStep = 3,
+                            LogOnStep = (int)LogOnStep.Hdx,
                             Duration = sg == null ? null : sg.Hdx
                         },
                         new LogOnStepItem
                         {
-                            LogOnStep = 4,
+                            LogOnStep = (int)LogOnStep.Authentication,
                             Duration = sg == null ? null : sg.Authentication
                         },
                         new LogOnStepItem
                         {
-                            LogOnStep = 5,
+                            LogOnStep = (int)LogOnStep.Gpos,
                             Duration = sg == null ? null : sg.Gpo
                         },
                         new LogOnStepItem
                         {
-                            LogOnStep = 6,
+                            LogOnStep = (int)LogOnStep.LogOnScripts,
                             Duration = sg == null ? null : sg.LogonScripts
                         },
                         new LogOnStepItem
                         {
-                            LogOnStep = 7,
+                            LogOnStep = (int)LogOnStep.ProfileLoad,
                             Duration = sg == null ? null : sg.ProfileLoad
                         },
                         new LogOnStepItem
                         {
-                            LogOnStep = 8,
+                            LogOnStep = (int)LogOnStep.Interactive,
                             Duration = sg == null ? null : sg.Interactive
                         }
                     }

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Data.Common;
 using System.Linq;
 using Obrotro.Monitor.Common;
+using Obrotro.Monitor.Model.Enums;
 using Obrotro.Monitor.Model.V2;
 
 namespace Obrotro.Monitor.Repository.V2
@@ -121,15 +122,15 @@ namespace Obrotro.Monitor.Repository.V2
                             Duration = lt.Duration,
                             Breakdown = new Collection<LogOnStepItem>
                             {
-                                new LogOnStepItem {LogOnStep = 0, Duration = lt.Duration},
-                                new LogOnStepItem {LogOnStep = 1, Duration = sg == null ? null : sg.Brokering},
-                                new LogOnStepItem {LogOnStep = 2, Duration = sg == null ? null : sg.VmStart},
-                                new LogOnStepItem {LogOnStep = 3, Duration = sg == null ? null : sg.Hdx},
-                                new LogOnStepItem {LogOnStep = 4, Duration = sg == null ? null : sg.Authentication},
-                                new LogOnStepItem {LogOnStep = 5, Duration = sg == null ? null : sg.Gpo},
-                                new LogOnStepItem {LogOnStep = 6, Duration = sg == null? null : sg.LogonScripts},
-                                new LogOnStepItem {LogOnStep = 7, Duration = sg == null? null : sg.ProfileLoad},
-                                new LogOnStepItem {LogOnStep = 8, Duration = sg == null? null : sg.Interactive}
+                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Total, Duration = lt.Duration},
+                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Brokering, Duration = sg == null ? null : sg.Brokering},
+                                new LogOnStepItem {LogOnStep = (int)LogOnStep.VMStart, Duration = sg == null ? null : sg.VmStart},
+                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Hdx, Duration = sg == null ? null : sg.Hdx},
+                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Authentication, Duration = sg == null ? null : sg.Authentication},
+                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Gpos, Duration = sg == null ? null : sg.Gpo},
+                                new LogOnStepItem {LogOnStep = (int)LogOnStep.LogOnScripts, Duration = sg == null? null : sg.LogonScripts},
+                                new LogOnStepItem {LogOnStep = (int)LogOnStep.ProfileLoad, Duration = sg == null? null : sg.ProfileLoad},
+                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Interactive, Duration = sg == null? null : sg.Interactive}
                             }
                         });
             return logOnDurationGroupedByTime;
@@ -393,15 +394,15 @@ namespace Obrotro.Monitor.Repository.V2
                     Duration = d.Value,
                     Breakdown = new Collection<LogOnStepItem>
                                 {
-                                    new LogOnStepItem {LogOnStep = 0, Duration = d.Value},
-                                    new LogOnStepItem {LogOnStep = 1, Duration = d.BrokeringDuration},
-                                    new LogOnStepItem {LogOnStep = 2, Duration = d.VMStartDuration},
-                                    new LogOnStepItem {LogOnStep = 3, Duration = d.HdxDuration},
-                                    new LogOnStepItem {LogOnStep = 4, Duration = d.AuthenticationDuration},
-                                    new LogOnStepItem {LogOnStep = 5, Duration = d.GpoDuration},
-                                    new LogOnStepItem {LogOnStep = 6, Duration = d.LogOnScriptsDuration},
-                                    new LogOnStepItem {LogOnStep = 7, Duration = d.ProfileLoadDuration},
-                                    new LogOnStepItem {LogOnStep = 8, Duration = d.InteractiveDuration}
+                                    new LogOnStepItem {LogOnStep = (int)LogOnStep.Total, Duration = d.Value},
+                                    new LogOnStepItem {LogOnStep = (int)LogOnStep.Brokering, Duration = d.BrokeringDuration},
+                                    new LogOnStepItem {LogOnStep = (int)LogOnStep.VMStart, Duration = d.VMStartDuration},
+                                    new LogOnStepItem {LogOnStep = (int)LogOnStep.Hdx, Duration = d.HdxDuration},
+                                    new LogOnStepItem {LogOnStep = (int)LogOnStep.Authentication, Duration = d.AuthenticationDuration},
+                                    new LogOnStepItem {LogOnStep = (int)LogOnStep.Gpos, Duration = d.GpoDuration},
+                                    new LogOnStepItem {LogOnStep = (int)LogOnStep.LogOnScripts, Duration = d.LogOnScriptsDuration},
+                                    new LogOnStepItem {LogOnStep = (int)LogOnStep.ProfileLoad, Duration = d.ProfileLoadDuration},
+                                    new LogOnStepItem {LogOnStep = (int)LogOnStep.Interactive, Duration = d.InteractiveDuration}
                                 }
                 });
         }
@@ -718,15 +719,15 @@ namespace Obrotro.Monitor.Repository.V2
                                                 Duration = lt.Duration,
                                                 Breakdown = new Collection<LogOnStepItem>
                                             {
-                                                new LogOnStepItem {LogOnStep = 0, Duration = lt.Duration},
-                                                new LogOnStepItem {LogOnStep = 1, Duration = sg == null ? null : sg.BrokeringDuration},
-                                                new LogOnStepItem {LogOnStep = 2, Duration = sg == null ? null : sg.VMStartDuration },
-                                                new LogOnStepItem {LogOnStep = 3, Duration = sg == null ? null : sg.HdxDuration},
-                                                new LogOnStepItem {LogOnStep = 4, Duration = sg == null ? null : sg.AuthenticationDuration},
-                                                new LogOnStepItem {LogOnStep = 5, Duration = sg == null ? null : sg.GpoDuration},
-                                                new LogOnStepItem {LogOnStep = 6, Duration = sg == null? null : sg.LogOnScriptsDuration},
-                                                new LogOnStepItem {LogOnStep = 7, Duration = sg == null? null : sg.ProfileLoadDuration},
-                                                new LogOnStepItem {LogOnStep = 8, Duration = sg == null? null : sg.InteractiveDuration}
+                                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Total, Duration = lt.Duration},
+                                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Brokering, Duration = sg == null ? null : sg.BrokeringDuration},
+                                                new LogOnStepItem {LogOnStep = (int)LogOnStep.VMStart, Duration = sg == null ? null : sg.VMStartDuration },
+                                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Hdx, Duration = sg == null ? null : sg.HdxDuration},
+                                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Authentication, Duration = sg == null ? null : sg.AuthenticationDuration},
+                                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Gpos, Duration = sg == null ? null : sg.GpoDuration},
+                                                new LogOnStepItem {LogOnStep = (int)LogOnStep.LogOnScripts, Duration = sg == null? null : sg.LogOnScriptsDuration},
+                                                new LogOnStepItem {LogOnStep = (int)LogOnStep.ProfileLoad, Duration = sg == null? null : sg.ProfileLoadDuration},
+                                                new LogOnStepItem {LogOnStep = (int)LogOnStep.Interactive, Duration = sg == null? null : sg.InteractiveDuration}
                                             }
                                             });
             return logOnDurationGroupedByTime;
