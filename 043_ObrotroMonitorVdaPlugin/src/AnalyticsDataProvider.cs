@@ -218,9 +218,8 @@ namespace Obrotro.Monitor.VdaPlugin
                         using (StreamWriter sw = new StreamWriter(datapath))
                         {
                             List<object> PushIntervalResults = new List<object>();
-                            // Each item must be a JSON string: the cast to List<object> throws if
-                            // PushIntervalResult is another type, and a non-string element throws
-                            // on the foreach conversion. Both are caught below and logged only.
+                            // Each item must be a JSON string: a non-string element throws on the
+                            // foreach conversion, which is caught below and logged only.
                             foreach (string pushIntervalResult in vdawmipayload.PushIntervalResult)
                             {
                                 // The strings are parsed into JObjects so that the dump file holds

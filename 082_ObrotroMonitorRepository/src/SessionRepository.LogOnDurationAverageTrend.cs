@@ -272,8 +272,8 @@ namespace Obrotro.Monitor.Repository
                 // Value and an empty Breakdown, not zero.
                 break;
                 // The list is materialized before grouping, so DayOfWeek is read in memory from
-                // the DateTime. The casts to double? keep Value nullable, which the fill step
-                // needs.
+                // the DateTime. Value and Duration are double?, so an empty bucket can stay null,
+                // which the fill step needs.
                 case GroupByInterval.DayOfWeek:
                 {
                     // For the Day Of Week interval —
