@@ -1005,9 +1005,9 @@ namespace Obrotro.Dmc.Vda.Com
                 {
                     WTS_PROCESS_INFO proc_info = new WTS_PROCESS_INFO();
                     proc_info = (WTS_PROCESS_INFO)Marshal.PtrToStructure(processesPtr, typeof(WTS_PROCESS_INFO));
-                    // Despite its name, userName holds the process image name. It is stored in
+                    // The process image name is stored in
                     // ProcessName, and only PID 0 has its name replaced.
-                    string userName = Marshal.PtrToStringAuto(proc_info.pProcessName);
+                    string processName = Marshal.PtrToStringAuto(proc_info.pProcessName);
 
                     // http://support.microsoft.com/kb/305484
                     // http://support.microsoft.com/kb/243330
@@ -1033,7 +1033,7 @@ namespace Obrotro.Dmc.Vda.Com
                         if (!GetAccountFromSid(proc_info.pUserSid, ref account, ref domain, ref category))
                         {
                             // This is one source of intermittent errors for explorer.exe processes.
-                            Log.TraceErr("Unable to find the user name for Process:{0}", userName);
+                            Log.TraceErr("Unable to find the user name for Process:{0}", processName);
                         }
                     }
                     else
@@ -1047,10 +1047,10 @@ namespace Obrotro.Dmc.Vda.Com
                     processesPtr = new IntPtr(processesPtr.ToInt64() + Marshal.SizeOf(proc_info));
                     if (proc_info.ProcessID == 0)
                     {
-                        userName = "System Idle Process";
+                        processName = "System Idle Process";
                     }
 
-                    ProcessData procData = new ProcessData { ProcessId = proc_info.ProcessID, SessionId = proc_info.SessionID, ProcessName = userName, UserName = account };
+                    ProcessData procData = new ProcessData { ProcessId = proc_info.ProcessID, SessionId = proc_info.SessionID, ProcessName = processName, UserName = account };
                     runningProcesses.Add(procData);
                 }
 
