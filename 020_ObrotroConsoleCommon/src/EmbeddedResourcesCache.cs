@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Obrotro.Console.Common.IconConverter;
 
@@ -14,7 +15,7 @@ namespace Obrotro.Console.Common
         // thus the converted images will also be singletons.  We cache these images process-wide
         // so they will be created once and not be created again  :)
         private static readonly IDictionary<Enum, EmbeddedResourceInfo> CachedDefaultIcons = 
-            new Dictionary<Enum, EmbeddedResourceInfo>();
+            new ConcurrentDictionary<Enum, EmbeddedResourceInfo>();
 
         public static EmbeddedResourceInfo GetEmbeddedResource(Enum embeddedResourceId)
         {
