@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.ServiceModel;
+using System.Threading;
 using System.Threading.Tasks;
 using Obrotro.Networking.WebSocket.Example;
+using Obrotro.Networking.WebSocket.Rpc;
 using Xunit;
 
 namespace Obrotro.Networking.WebSocket.Tests
@@ -106,6 +109,61 @@ namespace Obrotro.Networking.WebSocket.Tests
             Assert.Equal(3, seconds.Length);
             Assert.True(seconds[1] - seconds[0] >= 0.9 && seconds[2] - seconds[1] >= 0.9, lines[1]);
             Assert.StartsWith("Reconnected to: hub, ", lines[2]);
+        }
+
+        [Fact]
+        public async Task AnOutstandingCallNamesItsConnection()
+        {
+            var gate = new ManualResetEventSlim();
+            var server = new RpcServer(new RpcOptions().AddServices(new RpcService<IWaiter, Waiter>(c => new Waiter(gate))));
+            var client = new RpcClient(new RpcOptions().AddProxies(new RpcProxy<IWaiter>()));
+            try
+            {
+                await server.StartServerAsync("http://127.0.0.1:50917/calls/");
+                var connection = await client.ConnectAsync(new Uri("ws://127.0.0.1:50917/calls/"));
+                var call = Task.Run(() => connection.GetProxy<IWaiter>().Wait());
+                OutstandingCall outstanding = null;
+                for (int i = 0; i < 600 && outstanding == null; i++)
+                {
+                    outstanding = connection.EnumerateCalls().FirstOrDefault();
+                    if (outstanding == null) { await Task.Delay(100); }
+                }
+
+                Assert.NotNull(outstanding);
+                Assert.Same(connection, outstanding.Connection);
+                gate.Set();
+                Assert.Equal("done", await call);
+            }
+            finally
+            {
+                gate.Set();
+                client.Dispose();
+                server.Dispose();
+            }
+        }
+    }
+
+    [ServiceContract]
+    public interface IWaiter
+    {
+        [OperationContract]
+        string Wait();
+    }
+
+    /// <summary>Answers once its gate is opened.</summary>
+    public class Waiter : IWaiter
+    {
+        private readonly ManualResetEventSlim m_gate;
+
+        public Waiter(ManualResetEventSlim gate)
+        {
+            m_gate = gate;
+        }
+
+        public string Wait()
+        {
+            m_gate.Wait(60000);
+            return "done";
         }
     }
 }

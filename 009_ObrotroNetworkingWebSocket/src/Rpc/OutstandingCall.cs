@@ -2,7 +2,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
 {
     /// <summary>
     /// Handle to a pending call. Its identifying properties are read from the result handler's
-    /// request on every access, and no copies are kept here.
+    /// request on every access; only the call's connection is kept here, as the handler had it
+    /// when the handle was made.
     /// </summary>
     public sealed class OutstandingCall
     {
@@ -11,6 +12,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
         internal OutstandingCall(ResultHandlerBase resultHandler)
         {
             this.m_resultHandler = resultHandler;
+            this.Connection = resultHandler.Connection;
         }
 
         public RpcConnection Connection
