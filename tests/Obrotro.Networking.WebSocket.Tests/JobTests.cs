@@ -141,6 +141,49 @@ namespace Obrotro.Networking.WebSocket.Tests
                 server.Dispose();
             }
         }
+
+        [Fact]
+        public async Task ClientsAcceptedAtTheSameTimeEachKeepTheSubProtocolTheyAgreed()
+        {
+            // The plain client's accept waits until the client with bytes has connected, so the two accepts overlap.
+            var plainAccepting = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var bytesConnected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var server = new RpcServer(new RpcOptions().AddServices(new RpcService<IGreeter, Greeter>(c => new Greeter("server", new Notes()))));
+            server.ServerAcceptConnectionAsync += async e =>
+            {
+                if (!e.Context.Request.Headers["Sec-WebSocket-Protocol"].Contains("RpcPlusBytes"))
+                {
+                    plainAccepting.TrySetResult(true);
+                    await bytesConnected.Task;
+                }
+            };
+            var plain = new RpcClient(new RpcOptions { BytesEnabled = false }.AddProxies(new RpcProxy<IGreeter>()));
+            var bytes = new RpcClient(new RpcOptions().AddProxies(new RpcProxy<IGreeter>()));
+            try
+            {
+                await server.StartServerAsync(2, "http://127.0.0.1:50918/modes/");
+                var plainConnecting = plain.ConnectAsync(new Uri("ws://127.0.0.1:50918/modes/"));
+                await plainAccepting.Task;
+                var bytesConnection = await bytes.ConnectAsync(new Uri("ws://127.0.0.1:50918/modes/"));
+                bytesConnected.TrySetResult(true);
+                var plainConnection = await plainConnecting;
+
+                var greets = Task.Run(() => new[]
+                {
+                    plainConnection.GetProxy<IGreeter>().Greet("plain"),
+                    bytesConnection.GetProxy<IGreeter>().Greet("bytes"),
+                });
+                Assert.Same(greets, await Task.WhenAny(greets, Task.Delay(TimeSpan.FromSeconds(30))));
+                Assert.Equal(new[] { "Hello plain from server", "Hello bytes from server" }, await greets);
+            }
+            finally
+            {
+                bytesConnected.TrySetResult(true);
+                plain.Dispose();
+                bytes.Dispose();
+                server.Dispose();
+            }
+        }
     }
 
     [ServiceContract]

@@ -2994,7 +2994,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         // RequestUri is the gateway ConnectionId as a relative URI.
                         var rpcVirtualTransport = new RpcVirtualTransport(gatewayRpcConnection);
                         rpcVirtualTransport.InitHeader(c.ConnectionId);
-                        var rpcConnection = new RpcConnection(rpcOwner, isClient, c.ConnectionId, rpcVirtualTransport, null, null);
+                        var rpcConnection = new RpcConnection(rpcOwner, isClient, c.ConnectionId, rpcVirtualTransport, null, null, rpcOwner.m_bytesEnabled);
                         RpcHubConnection rpcHubConnection = new RpcHubConnection(this, rpcConnection, c.HostId, new Uri(gatewayRpcConnection.ConnectionId, UriKind.Relative), null, c.ConnectSequence, c.ConnectTime);
                         // Tag is set before OnConnected so RpcHubClientTarget.Connected can read
                         // it.

@@ -797,7 +797,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     connectionId: connectionId,
                     webSocketTransport: transport,
                     acceptDataThatWillBeSentToClient: connectionAcceptedEventArgs.AcceptData,
-                    acceptTag: connectionAcceptedEventArgs.AcceptTag);
+                    acceptTag: connectionAcceptedEventArgs.AcceptTag,
+                    bytesEnabled: m_bytesEnabled);
 
                 // Routing is switched before SetConnection. New datagrams go straight to the
                 // connection, and any datagram already blocked in ConnectHandler is released to

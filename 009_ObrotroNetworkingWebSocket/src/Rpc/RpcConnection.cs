@@ -88,7 +88,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
             string connectionId,
             IRpcWebSocketTransport webSocketTransport,
             object acceptDataThatWillBeSentToClient,
-            object acceptTag)
+            object acceptTag,
+            bool bytesEnabled)
         {
             m_owner = rpcClient;
             m_isClient = isClient;
@@ -100,7 +101,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             // never treated as ACKs.
             m_maxPendingAcks = m_webSocketTransport.IsVirtual ? (short)-1 : m_owner.m_options.m_maxPendingAcks;
 
-            if (m_owner.m_bytesEnabled)
+            if (bytesEnabled)
             {
                 m_notifyAckedQueue = new ConcurrentQueue<SegmentedStream>();
                 m_sendWorkItem = new RpcPlusBytesSendTarget(this);

@@ -153,7 +153,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 webSocketTransport.InitGatewayHeader(connectionId);
 
                 // Now we need to create an RPC framework object to track the state of the connection.
-                var rpcConnection = new RpcConnection(this, false, connectionId, webSocketTransport, acceptConnectionEventArgs.AcceptData, acceptConnectionEventArgs.AcceptTag);
+                var rpcConnection = new RpcConnection(this, false, connectionId, webSocketTransport, acceptConnectionEventArgs.AcceptData, acceptConnectionEventArgs.AcceptTag, RpcPlusBytesSubProtocol == acceptConnectionEventArgs.SelectedSubProtocol);
 
                 // We want to send an ConnectReply through the transport before anything else
                 var sendStream = new SendStream();
