@@ -569,11 +569,16 @@ namespace Obrotro.Networking.WebSocket.Rpc {
 
                             try {
                                 using (Log.Rpc.TraceEntryExit(new TC(), "RpcFileStreamer.OnBeforeSendStreamsAsync - SourceStream=\"{0}\"", rpcStreamingTarget.Key)) {
-                                    string filePath = Path.Combine(properties.SourcePath, rpcStreamingTarget.Key);
+                                    string sourceRoot = Path.GetFullPath(properties.SourcePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                                    string filePath = Path.GetFullPath(Path.Combine(properties.SourcePath, rpcStreamingTarget.Key));
 
                                     Stream fileStream;
                                     
                                     try {
+                                        if (!filePath.StartsWith(sourceRoot, StringComparison.OrdinalIgnoreCase)) {
+                                            throw new InvalidOperationException("The target key resolves outside the source path: " + rpcStreamingTarget.Key);
+                                        }
+
                                         fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, 
                                             FileShare.ReadWrite, this.BufferSize, FileOptions.SequentialScan);
                                     }
