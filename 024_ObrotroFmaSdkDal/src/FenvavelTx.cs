@@ -455,8 +455,8 @@ namespace Obrotro.Fma.Sdk.Dal {
 
     public DbParameter AddInParam(DbCommand cmd, IDataParameter p) {
       // A non-string XML value must be enumerable, otherwise the cast throws. A string value is
-      // passed through unchanged.
-      if (p.DbType == System.Data.DbType.Xml && !(p.Value is string)) {
+      // passed through unchanged, and a DBNull value is sent as SQL NULL.
+      if (p.DbType == System.Data.DbType.Xml && !(p.Value is string) && !(p.Value is DBNull)) {
         // HACK: As a work-around to the Dell SQL issues, create the XML parameter explicitly using strong types
         return AddXmlInParam(cmd, p.ParameterName, (IEnumerable)p.Value);
       }

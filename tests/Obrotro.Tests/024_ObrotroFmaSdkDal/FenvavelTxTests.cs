@@ -1,6 +1,8 @@
 namespace Obrotro.Tests.Part024
 {
+    using System;
     using System.Collections.Generic;
+    using System.Data;
     using System.Data.SqlClient;
     using System.Net;
     using System.Net.Sockets;
@@ -43,6 +45,23 @@ namespace Obrotro.Tests.Part024
             Assert.IsType<SqlException>(ex.InnerException);
             Assert.Equal(DBErrorType.GeneralDatabaseError, provider.GetExceptionCategory(ex.InnerException));
             Assert.Equal(DALConnectivity.OK, Assert.Single(changes));
+        }
+
+        /// <summary>
+        /// An XML-typed parameter whose value is a database null is added as SQL NULL; the body opens no connection.
+        /// </summary>
+        [Fact]
+        public void XmlParameterWithDatabaseNullIsAddedAsNull()
+        {
+            var connection = new DALConnection(SqlClientFactory.Instance, "Data Source=127.0.0.1,1;Integrated Security=true", 0, 10, 20);
+            IFenvavelTxProvider provider = FenvavelTxProviderFactory.Create(connection, "chb.");
+            var command = new SqlCommand();
+
+            provider.Execute("SetItems", tx => tx.AddInParam(command, new SqlParameter("Items", DBNull.Value) { DbType = DbType.Xml }));
+
+            Assert.Equal(1, command.Parameters.Count);
+            Assert.Equal(DbType.Xml, command.Parameters[0].DbType);
+            Assert.Same(DBNull.Value, command.Parameters[0].Value);
         }
     }
 }
