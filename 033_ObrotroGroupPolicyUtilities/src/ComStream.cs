@@ -31,8 +31,12 @@ namespace Obrotro.GroupPolicy.Utilities
         {
             Log.Tracer.TraceEntry($"ComStream.cs-31 {cb}");
             // Reports the count actually read, which can be less than cb near the end of the
-            // stream.
-            Marshal.WriteInt32(pcbRead, _stream.Read(pv, 0, cb));
+            // stream, unless the caller passed no place for it.
+            var bytesRead = _stream.Read(pv, 0, cb);
+            if (pcbRead != IntPtr.Zero)
+            {
+                Marshal.WriteInt32(pcbRead, bytesRead);
+            }
         }
 
         public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition)

@@ -109,5 +109,14 @@ namespace Obrotro.Tests.Part033
                 Marshal.FreeHGlobal(count);
             }
         }
+
+        [Fact]
+        public void ComStreamTakesNoCountPointer()
+        {
+            var com = new ComStream(new MemoryStream(new byte[] { 1, 2, 3 }));
+            var read = new byte[2];
+            com.Read(read, 2, IntPtr.Zero);
+            Assert.Equal(new byte[] { 1, 2 }, read);
+        }
     }
 }
