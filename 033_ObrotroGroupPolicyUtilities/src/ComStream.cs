@@ -44,7 +44,11 @@ namespace Obrotro.GroupPolicy.Utilities
             Log.Tracer.TraceEntry($"ComStream.cs-37 {dlibMove} {dwOrigin}");
             // dwOrigin is cast straight to SeekOrigin, so the COM values 0, 1 and 2 map to Begin,
             // Current and End.
-            Marshal.WriteInt64(plibNewPosition, _stream.Seek(dlibMove, (SeekOrigin)dwOrigin));
+            var newPosition = _stream.Seek(dlibMove, (SeekOrigin)dwOrigin);
+            if (plibNewPosition != IntPtr.Zero)
+            {
+                Marshal.WriteInt64(plibNewPosition, newPosition);
+            }
         }
 
         public void CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)
@@ -53,7 +57,10 @@ namespace Obrotro.GroupPolicy.Utilities
             // must fit in an int.
             var buffer = new byte[cb];
             var numOfBytesRead = _stream.Read(buffer, 0, (int)cb);
-            Marshal.WriteInt32(pcbRead, numOfBytesRead);
+            if (pcbRead != IntPtr.Zero)
+            {
+                Marshal.WriteInt32(pcbRead, numOfBytesRead);
+            }
             // Passes only the bytes actually read, so a short read writes a short block to the
             // target.
             pstm.Write(buffer, numOfBytesRead, pcbWritten);
@@ -65,7 +72,10 @@ namespace Obrotro.GroupPolicy.Utilities
             // The written count is taken from the position change rather than from cb.
             var originalPosition = _stream.Position;
             _stream.Write(pv, 0, cb);
-            Marshal.WriteInt32(pcbWritten, (int)(_stream.Position - originalPosition));
+            if (pcbWritten != IntPtr.Zero)
+            {
+                Marshal.WriteInt32(pcbWritten, (int)(_stream.Position - originalPosition));
+            }
             Log.Tracer.TraceExit($"ComStream.cs-55 {cb}");
         }
 

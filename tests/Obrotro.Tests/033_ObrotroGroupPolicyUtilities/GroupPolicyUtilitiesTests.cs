@@ -113,7 +113,9 @@ namespace Obrotro.Tests.Part033
         [Fact]
         public void ComStreamTakesNoCountPointer()
         {
-            var com = new ComStream(new MemoryStream(new byte[] { 1, 2, 3 }));
+            var com = new ComStream(new MemoryStream());
+            com.Write(new byte[] { 1, 2, 3 }, 3, IntPtr.Zero);
+            com.Seek(0, 0, IntPtr.Zero);
             var read = new byte[2];
             com.Read(read, 2, IntPtr.Zero);
             Assert.Equal(new byte[] { 1, 2 }, read);
