@@ -124,7 +124,7 @@ namespace Obrotro.Monitor.Common
                         Callback = callback,
                         Interval = Math.Max(interval.TotalMilliseconds, 1),
                         AutoReset = false,  // only wait for the first elapsed event.
-                        Enabled = true
+                        Enabled = false
                     };
 
                     // Insert the token and timer pair into our dictionary so it can be disposed later.
