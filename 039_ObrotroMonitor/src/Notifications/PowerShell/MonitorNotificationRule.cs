@@ -150,6 +150,7 @@ namespace Obrotro.Monitor.Notifications.PowerShell
             // Converts after defaults are added, so the model receives both supplied and defaulted
             // parameters. Type strings are parsed here.
             model.NotificationRuleParameters = new List<NotificationRuleParameter>(monitorNotificationRule.NotificationRuleParameters != null ? monitorNotificationRule.NotificationRuleParameters.Select(MonitorNotificationRuleParameter.Copy) : new List<NotificationRuleParameter>());
+            model.NotificationRuleActions = new List<NotificationRuleAction>(monitorNotificationRule.NotificationRuleActions != null ? monitorNotificationRule.NotificationRuleActions.Select(MonitorNotificationRuleAction.Copy) : new List<NotificationRuleAction>());
 
             return model;
         }
