@@ -38,6 +38,19 @@ namespace Obrotro.Tests.Part058
             }
         }
 
+        /// <summary>An application whose TargetInPackage is not "true" or "false" is still listed, its target taken as outside the package.</summary>
+        [Fact]
+        public void ListsAnApplicationWhoseTargetInPackageIsADigit()
+        {
+            string manifest = File.ReadAllText(Data("AppxManifest.xml")).Replace("Origin=\"User\"", "Origin=\"User\" TargetInPackage=\"1\"");
+            using (var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(manifest)))
+            {
+                var application = new XmlParser(stream, AppVXmlType.AppVManifest).GetApplications2().Single();
+                Assert.Equal("Notes", application.Name);
+                Assert.False(application.TargetInPackage);
+            }
+        }
+
         /// <summary>An App-V path maps onto the local folder of its token, else under the package's root.</summary>
         [Fact]
         public void ConvertsAppVPaths()

@@ -1230,7 +1230,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                         Target = xElTarget == null ? string.Empty : xElTarget.Value,
                         TargetInPackage = (xAttrAppvIsInDefaultPackage == null)
                             ? true
-                            : bool.Parse(xAttrAppvIsInDefaultPackage.Value),
+                            : xAttrAppvIsInDefaultPackage.Value.Equals("true", StringComparison.OrdinalIgnoreCase),
                         IconPath = (xElIcon == null) ? string.Empty : xElIcon.Value
                     };
                     result.Add(application);
