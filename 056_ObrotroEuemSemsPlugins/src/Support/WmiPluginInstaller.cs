@@ -44,7 +44,7 @@ namespace Obrotro.Euem.Sems.Plugins.Support
         /// <summary>
         /// Creates SOFTWARE\Obrotro\Euem\Plugins\WmiPlugin under HKLM and records the full path of
         /// this assembly as AssemblyFile. Any exception, including one from base.Install, is
-        /// swallowed, so installation reports success even when the key was not written.
+        /// passed on, so installation fails when the key was not written.
         /// </summary>
         public override void Install(IDictionary stateSaver)
         {
@@ -59,6 +59,7 @@ namespace Obrotro.Euem.Sems.Plugins.Support
             }
             catch (Exception)
             {
+                throw;
             }
 
         }
