@@ -601,8 +601,11 @@ namespace Obrotro.MetaInstaller.Vda
                     GetNextArgumentAsComponents(InstallationEnvironment.UserPrefs.IncludeAdditionalComponentsList);
                     break;
 
+                // This setup configures no WinRM, so the switch is accepted and changes nothing.
+                case VdaCommandArguments.NoWinRM:
+                    break;
+
                 // Any switch with no case here stops setup with an unrecognised-argument error.
-                // NOWINRM is registered in OptionThrows but has no case, so it lands here.
                 default:
                     throw new MetaInstallerException(string.Format(CultureInfo.CurrentCulture,
                         CoreResources.CmdLineUnrecognisedArgument, argSwitch),

@@ -85,6 +85,7 @@ namespace Obrotro.Tests.Part008
         [Theory]
         [InlineData("/CONTROLLERS ddc1 /SITE_GUID {00000000-0000-0000-0000-000000000001}", "MetaInstallerException' was thrown.")]
         [InlineData("/PORTNUMBER 70000", "CmdLineInvalidPort")]
+        [InlineData("/NOWINRM /PORTNUMBER 70000", "CmdLineInvalidPort")] // NOWINRM is read, so the port is the error
         public void BadSwitch_PrintsTheErrorWithTheHelp_AndExitsWithTheBadCommandLineCode(string badSwitch, string error)
         {
             Assert.Equal(6, Run(Install + " " + badSwitch, out string output));
