@@ -389,10 +389,11 @@ namespace Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels
 
                 //At this stage the GUID is known but the site name is not. Update the site name before continuing.
                 //This will also update the preserved selection in the site GUID drop-down.
-                if (!CurrentActiveDirectoryAddress.Guid.Equals(Guid.Empty))
+                string siteName;
+                if (!CurrentActiveDirectoryAddress.Guid.Equals(Guid.Empty) && adresult.TryGetValue(CurrentActiveDirectoryAddress.Guid, out siteName))
                 {
-                    // Throws if the saved site guid is not among the returned sites.
-                    CurrentActiveDirectoryAddress.Name = adresult[CurrentActiveDirectoryAddress.Guid];
+                    // A saved site guid that is not among the returned sites keeps its name.
+                    CurrentActiveDirectoryAddress.Name = siteName;
                 }
 
                 if (adresult.Count > 0)
