@@ -8,6 +8,7 @@ namespace Obrotro.Tests.Part065
     using Obrotro.Fma.Sdk.DelegatedAdminInterfaces;
     using Obrotro.Fma.Sdk.InterServiceManager;
     using Obrotro.Fma.Sdk.ServiceCommon;
+    using Obrotro.Fma.Sdk.ServiceCommon.Settings;
     using Obrotro.Fma.Sdk.ServiceCommon.VirtualSite;
     using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Fma.Sdk.Utilities.Service;
@@ -135,6 +136,32 @@ namespace Obrotro.Tests.Part065
             finally
             {
                 File.Delete(exe + ".config");
+            }
+        }
+    }
+
+    public class ServiceSettingsTests
+    {
+        /// <summary>
+        /// The identity settings provider is set by its own variable, apart from the identity provider's. A fresh
+        /// instance, as the process-wide one keeps the first values it reads.
+        /// </summary>
+        [Fact]
+        public void IdentitySettingsProvider_ComesFromItsOwnVariable()
+        {
+            Environment.SetEnvironmentVariable("IDENTITY_PROVIDER", "Cws");
+            Environment.SetEnvironmentVariable("IDENTITY_SETTINGS_PROVIDER", "Registry");
+            try
+            {
+                var settings = (ServiceSettings)Activator.CreateInstance(typeof(ServiceSettings), true);
+
+                Assert.Equal("Cws", settings.IdentityProvider);
+                Assert.Equal("Registry", settings.IdentitySettingsProvider);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("IDENTITY_PROVIDER", null);
+                Environment.SetEnvironmentVariable("IDENTITY_SETTINGS_PROVIDER", null);
             }
         }
     }

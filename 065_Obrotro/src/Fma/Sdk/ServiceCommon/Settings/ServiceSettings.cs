@@ -382,16 +382,15 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.Settings
            this._identitySettingsProvider = "Cloud";
            this._identitySettingsProviderSet = true;
 
-           // Reads the same IdentityProvider key and IDENTITY_PROVIDER variable as
-           // IdentityProvider; only the default, "Cloud", differs. A configured value therefore
-           // sets both properties to the same string.
-           var identitySettingsProviderFromProps = ConfigurationManager.AppSettings["IdentityProvider"];
+           // Reads its own IdentitySettingsProvider key and IDENTITY_SETTINGS_PROVIDER variable,
+           // so it is configured apart from IdentityProvider. Empty strings are skipped.
+           var identitySettingsProviderFromProps = ConfigurationManager.AppSettings["IdentitySettingsProvider"];
           if (!String.IsNullOrEmpty(identitySettingsProviderFromProps))
           {
             this._identitySettingsProvider = identitySettingsProviderFromProps;
           }
 
-          var identitySettingsProviderFromEnv = Environment.GetEnvironmentVariable("IDENTITY_PROVIDER");
+          var identitySettingsProviderFromEnv = Environment.GetEnvironmentVariable("IDENTITY_SETTINGS_PROVIDER");
           if (!String.IsNullOrEmpty(identitySettingsProviderFromEnv))
           {
             this._identitySettingsProvider = identitySettingsProviderFromEnv;   
