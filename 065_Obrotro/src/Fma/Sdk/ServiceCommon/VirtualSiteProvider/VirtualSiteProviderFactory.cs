@@ -13,9 +13,9 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.VirtualSiteProvider
         }
 
         /// <summary>
-        /// The property is private, so handlers cannot read the site list from the arguments.
+        /// The site list that the provider holds after the change.
         /// </summary>
-        private IReadOnlyCollection<IVirtualSiteDescriptor> VirtualSites { get; }
+        public IReadOnlyCollection<IVirtualSiteDescriptor> VirtualSites { get; }
     }
 
     public static class VirtualSiteProviderFactory
