@@ -180,9 +180,9 @@ namespace Obrotro.MetaInstaller
 
                 // Look for the media on our current thread, particularly if we're responding to
                 // a thread marshalling from another thread
-                Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
-                // Dispatcher.CurrentDispatcher belongs to the calling thread, so this check passes
-                // for the calling thread and the dialog runs inline.
+                // The UI thread's dispatcher, kept at start-up of the full UI; without one (a quiet
+                // run) the calling thread's own, so the search runs inline.
+                Dispatcher dispatcher = Obrotro.Console.CommonControls.CommonControlsInitialization.Dispatcher ?? Dispatcher.CurrentDispatcher;
                 if (dispatcher.CheckAccess())
                 {
                     OleSafeThread(mediaType);
