@@ -233,14 +233,14 @@ namespace Obrotro.MetaInstaller
                     {
                         if (bEnabled)
                         {
-                            // The value written as fDenyTSConnection is 1 when bEnabled is true
-                            // and 0 when it is false.
-                            key.SetValue("fDenyTSConnection", 1);
+                            // fDenyTSConnection is a deny flag: 0 when bEnabled is true and 1
+                            // when it is false.
+                            key.SetValue("fDenyTSConnection", 0);
 
                         }
                         else
                         {
-                            key.SetValue("fDenyTSConnection", 0);
+                            key.SetValue("fDenyTSConnection", 1);
                         }
                         // Logged after either branch, including when disabling.
                         Log.TraceMsg("Remote Desktop successfully enabled.");
@@ -275,7 +275,8 @@ namespace Obrotro.MetaInstaller
             get
             {
                 RegistryKey key = null;
-                int isEnabled = 0;
+                // A missing key leaves the deny flag at 1, which reads as disabled.
+                int denyConnections = 1;
                 try
                 {
                     key = Registry.LocalMachine.OpenSubKey(TERMINAL_SERVER_KEY);
@@ -286,7 +287,7 @@ namespace Obrotro.MetaInstaller
                         {
                             // As with Remote Assistance, a missing or non-DWORD value throws
                             // rather than reading as disabled.
-                            isEnabled = (Int32)key.GetValue("fDenyTSConnection");
+                            denyConnections = (Int32)key.GetValue("fDenyTSConnection");
                         }
                         catch (Exception e)
                         {
@@ -307,8 +308,8 @@ namespace Obrotro.MetaInstaller
                         key.Close();
                     }
                 }
-                // The result is true when fDenyTSConnection equals 1.
-                return (isEnabled == 1);
+                // The result is true when the deny flag fDenyTSConnection equals 0.
+                return (denyConnections == 0);
             }
         }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml;
+using Microsoft.Win32;
 using Obrotro.MetaInstaller;
 using Xunit;
 
@@ -110,6 +111,35 @@ namespace Obrotro.Tests.Part081
             var doc = (XmlDocument)typeof(EnvTestHtmlReportHelper).GetMethod("CreateReportXml", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { results });
 
             Assert.Equal("Test_A", ((XmlElement)doc.SelectSingleNode("/TestResultData/Test"))?.GetAttribute("shortName"));
+        }
+    }
+
+    public class RemoteDesktopTests
+    {
+        private const string TerminalServerKey = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
+        private const string DenyFlag = "fDenyTSConnection";
+
+        [Fact]
+        public void ConfigureRemoteDesktop_EnableClearsTheDenyFlag_AndTheStateReadsItBack()
+        {
+            Registry.LocalMachine.CreateSubKey(TerminalServerKey).Dispose();
+            try
+            {
+                ConfigUtilities.ConfigureRemoteDesktop(true);
+                Assert.Equal(0, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + TerminalServerKey, DenyFlag, null));
+                Assert.True(ConfigUtilities.IsRemoteDesktopEnabled);
+
+                ConfigUtilities.ConfigureRemoteDesktop(false);
+                Assert.Equal(1, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + TerminalServerKey, DenyFlag, null));
+                Assert.False(ConfigUtilities.IsRemoteDesktopEnabled);
+            }
+            finally
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(TerminalServerKey, true))
+                {
+                    key.DeleteValue(DenyFlag, false);
+                }
+            }
         }
     }
 }
