@@ -233,14 +233,14 @@ namespace Obrotro.MetaInstaller
                     {
                         if (bEnabled)
                         {
-                            // fDenyTSConnection is a deny flag: 0 when bEnabled is true and 1
+                            // fDenyTSConnections is a deny flag: 0 when bEnabled is true and 1
                             // when it is false.
-                            key.SetValue("fDenyTSConnection", 0);
+                            key.SetValue("fDenyTSConnections", 0);
 
                         }
                         else
                         {
-                            key.SetValue("fDenyTSConnection", 1);
+                            key.SetValue("fDenyTSConnections", 1);
                         }
                         // Logged after either branch, including when disabling.
                         Log.TraceMsg("Remote Desktop successfully enabled.");
@@ -287,7 +287,7 @@ namespace Obrotro.MetaInstaller
                         {
                             // As with Remote Assistance, a missing or non-DWORD value throws
                             // rather than reading as disabled.
-                            denyConnections = (Int32)key.GetValue("fDenyTSConnection");
+                            denyConnections = (Int32)key.GetValue("fDenyTSConnections");
                         }
                         catch (Exception e)
                         {
@@ -308,7 +308,7 @@ namespace Obrotro.MetaInstaller
                         key.Close();
                     }
                 }
-                // The result is true when the deny flag fDenyTSConnection equals 0.
+                // The result is true when the deny flag fDenyTSConnections equals 0.
                 return (denyConnections == 0);
             }
         }

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Xml;
 using Microsoft.Win32;
 using Obrotro.MetaInstaller;
+using Obrotro.Tests.Accessors;
 using Xunit;
 
 namespace Obrotro.Tests.Part081
@@ -114,17 +115,19 @@ namespace Obrotro.Tests.Part081
         }
     }
 
+    [Collection("Registry")]
     public class RemoteDesktopTests
     {
         private const string TerminalServerKey = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
-        private const string DenyFlag = "fDenyTSConnection";
+        private const string DenyFlag = "fDenyTSConnections"; // the value that RdpComponents reads
 
         [Fact]
         public void ConfigureRemoteDesktop_EnableClearsTheDenyFlag_AndTheStateReadsItBack()
         {
-            Registry.LocalMachine.CreateSubKey(TerminalServerKey).Dispose();
-            try
+            using (new PolicyValues().Keep(TerminalServerKey))
             {
+                Registry.LocalMachine.CreateSubKey(TerminalServerKey).Dispose();
+
                 ConfigUtilities.ConfigureRemoteDesktop(true);
                 Assert.Equal(0, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + TerminalServerKey, DenyFlag, null));
                 Assert.True(ConfigUtilities.IsRemoteDesktopEnabled);
@@ -132,13 +135,6 @@ namespace Obrotro.Tests.Part081
                 ConfigUtilities.ConfigureRemoteDesktop(false);
                 Assert.Equal(1, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + TerminalServerKey, DenyFlag, null));
                 Assert.False(ConfigUtilities.IsRemoteDesktopEnabled);
-            }
-            finally
-            {
-                using (var key = Registry.LocalMachine.OpenSubKey(TerminalServerKey, true))
-                {
-                    key.DeleteValue(DenyFlag, false);
-                }
             }
         }
     }
