@@ -238,8 +238,10 @@ namespace Obrotro.Monitor.Repository.V1
 
             // Each source below sets only some SessionSummary fields and leaves the others at
             // zero. The union keeps every entry, and the grouping that follows sums them per
-            // desktop group to merge them into one row.
-            var unionSelection = connectedSummariesSelection.Union(desktopGroupSummaries).Union(uniqueUsers).Union(sessionSummariesSelection);
+            // desktop group to merge them into one row. The average and peak user counts come
+            // from the summary rows alone, under the connection-state filter: the connected-user
+            // figures would be summed onto them and count the users twice.
+            var unionSelection = desktopGroupSummaries.Union(uniqueUsers).Union(sessionSummariesSelection);
 
             var unionSelectionGrouped = from u in unionSelection
                                         group u by new { u.DesktopGroup.Id } into unionGrouped
