@@ -187,8 +187,10 @@ namespace Obrotro.Monitor.Repository
                 .GroupBy(sess => new { Id = ((Guid)sess.DesktopGroup.Id) })
                 .Select(sessGroup => GetTotalDurationSummary(sessGroup.Key.Id, sessGroup, numOfDays));
 
-            // Create a union of all sessions for each DG
-            var dgUnion = peakAverageSessionCounts.Union(concurrentSessionCounts).Union(uniqueUsers).Union(totalDurations)
+            // Create a union of all sessions for each DG. The average and peak user counts come
+            // from the concurrent session counts alone, under the connection state filter: the
+            // per-point user counts would be summed onto them and count the users twice.
+            var dgUnion = concurrentSessionCounts.Union(uniqueUsers).Union(totalDurations)
                 .GroupBy(u => new { Id = u.DesktopGroup.Id }).Select(unionGrouped => new
                 {
                     PeakUserCount = unionGrouped.Sum(x => x.PeakUserCount),
