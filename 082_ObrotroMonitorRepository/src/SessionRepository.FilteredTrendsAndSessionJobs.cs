@@ -228,11 +228,11 @@ namespace Obrotro.Monitor.Repository
                                                                                 }
                                                                         });
 
-                // This query has no upper date bound, so every optimized row from the threshold
-                // onward is included.
+                // Optimized rows are read from the threshold onward, but only within the queried
+                // range.
                 var basicSummariesByDateFromSessionMetricDetailsOptimized = (from s in MonitorContext.SessionMetricDetailOptimized
                                                                              let minute = s.CreatedDate
-                                                                             where s.CreatedDate >= sessionMetricDetailOptimizedThreshold &&
+                                                                             where s.CreatedDate >= sessionMetricDetailOptimizedThreshold && s.CreatedDate >= queryStartDate && s.CreatedDate < queryEndDate &&
                                                                              (s.TotalLogOnDuration.HasValue && s.TotalLogOnDuration.Value > 0) &&
                                                                              (s.TotalLogOnCount.HasValue && s.TotalLogOnCount.Value > 0)
                                                                              group new
