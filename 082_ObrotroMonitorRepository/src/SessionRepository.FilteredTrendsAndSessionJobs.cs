@@ -155,7 +155,7 @@ namespace Obrotro.Monitor.Repository
                 // offset. The optimized query below groups by its stored DayOfWeek column instead.
                 var basicSummariesByDateFromSessionMetricDetails = (from s in MonitorContext.SessionMetricDetail
                                                                     let minute = s.CreatedDate
-                                                                    where s.CreatedDate >= sessionMetricDetailThreshold && s.CreatedDate < sessionMetricDetailOptimizedThreshold &&
+                                                                    where s.CreatedDate >= sessionMetricDetailThreshold && s.CreatedDate < sessionMetricDetailOptimizedThreshold && s.CreatedDate < queryEndDate &&
                                                                     (s.TotalLogOnDuration.HasValue && s.TotalLogOnDuration.Value > 0) &&
                                                                      (s.TotalLogOnCount.HasValue && s.TotalLogOnCount.Value > 0)
                                                                     group new
