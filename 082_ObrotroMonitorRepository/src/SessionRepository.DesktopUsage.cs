@@ -190,13 +190,13 @@ namespace Obrotro.Monitor.Repository
             int hourToQuery = TrendHelper.GetHourToQuery(startDate, intervalLength);
             // Only one session support value can reach this point, because of the check above.
             // Multi-session handling does not take the desktop type filter, and machine filters
-            // are rejected before this point.
+            // are rejected before this point for single-session requests only.
             if (sessionSupportFilter.Contains((int)SessionSupport.SingleSession))
             {
                 return GetDeliveryGroupBasedUsageSummaryForDesktopOS(desktopGroupsFilter, desktopTypeFilter, queryStartDate, queryEndDate, granularity, hourToQuery);
             }
 
-            return GetDeliveryGroupBasedOrMachineBasedUsageSummaryForServerOS(desktopGroupsFilter, queryStartDate, queryEndDate, granularity, hourToQuery);
+            return GetDeliveryGroupBasedOrMachineBasedUsageSummaryForServerOS(desktopGroupsFilter, machineFilter, queryStartDate, queryEndDate, granularity, hourToQuery);
 
         }
 

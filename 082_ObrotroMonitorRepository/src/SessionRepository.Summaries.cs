@@ -48,12 +48,13 @@ namespace Obrotro.Monitor.Repository
                 });
         }
 
-        private IQueryable<DesktopSummaryRow> ServerOSSummaryRows(Collection<Guid> desktopGroupsFilter, DateTime queryStartDate, DateTime queryEndDate, int granularity, int hourToQuery)
+        private IQueryable<DesktopSummaryRow> ServerOSSummaryRows(Collection<Guid> desktopGroupsFilter, Collection<Guid> machineFilter, DateTime queryStartDate, DateTime queryEndDate, int granularity, int hourToQuery)
         {
             return DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.ServerOSDesktopSummaries)
                 .Where(s => s.SummaryDate >= queryStartDate && s.SummaryDate < queryEndDate && s.Granularity == granularity)
                 .Where(s => s.SummaryDate.Hour == hourToQuery || granularity < Granularity.GRANULARITY_DAY)
                 .Where(s => desktopGroupsFilter.Contains(s.DesktopGroupId) || desktopGroupsFilter.Count == 0)
+                .Where(s => machineFilter.Contains(s.MachineId) || machineFilter.Count == 0)
                 .Select(s => new DesktopSummaryRow
                 {
                     SummaryDate = s.SummaryDate,
@@ -68,12 +69,12 @@ namespace Obrotro.Monitor.Repository
 
         private DesktopUsageSummary GetDeliveryGroupBasedUsageSummaryForDesktopOS(Collection<Guid> desktopGroupsFilter, Collection<DesktopType> desktopTypeFilter, DateTime queryStartDate, DateTime queryEndDate, int granularity, int hourToQuery)
         {
-            return GetDesktopUsageSummary(DesktopOSSummaryRows(desktopGroupsFilter, desktopTypeFilter, queryStartDate, queryEndDate, granularity, hourToQuery), desktopGroupsFilter, queryStartDate, queryEndDate);
+            return GetDesktopUsageSummary(DesktopOSSummaryRows(desktopGroupsFilter, desktopTypeFilter, queryStartDate, queryEndDate, granularity, hourToQuery), desktopGroupsFilter, new Collection<Guid>(), queryStartDate, queryEndDate);
         }
 
-        private DesktopUsageSummary GetDeliveryGroupBasedOrMachineBasedUsageSummaryForServerOS(Collection<Guid> desktopGroupsFilter, DateTime queryStartDate, DateTime queryEndDate, int granularity, int hourToQuery)
+        private DesktopUsageSummary GetDeliveryGroupBasedOrMachineBasedUsageSummaryForServerOS(Collection<Guid> desktopGroupsFilter, Collection<Guid> machineFilter, DateTime queryStartDate, DateTime queryEndDate, int granularity, int hourToQuery)
         {
-            return GetDesktopUsageSummary(ServerOSSummaryRows(desktopGroupsFilter, queryStartDate, queryEndDate, granularity, hourToQuery), desktopGroupsFilter, queryStartDate, queryEndDate);
+            return GetDesktopUsageSummary(ServerOSSummaryRows(desktopGroupsFilter, machineFilter, queryStartDate, queryEndDate, granularity, hourToQuery), desktopGroupsFilter, machineFilter, queryStartDate, queryEndDate);
         }
 
         private IQueryable<DesktopUsage> GetDeliveryGroupBasedUsageForDesktopOS(DateTime queryStartDate, DateTime queryEndDate, Collection<Guid> desktopGroupsFilter, Collection<DesktopType> desktopTypeFilter, int granularity, int hourToQuery, string sortFilter, int offset, int count)
@@ -83,15 +84,16 @@ namespace Obrotro.Monitor.Repository
 
         private IQueryable<DesktopUsage> GetDeliveryGroupBasedUsageForServerOS(DateTime queryStartDate, DateTime queryEndDate, Collection<Guid> desktopGroupsFilter, int granularity, int hourToQuery, string sortFilter, int offset, int count)
         {
-            return GetDesktopUsage(ServerOSSummaryRows(desktopGroupsFilter, queryStartDate, queryEndDate, granularity, hourToQuery), sortFilter, offset, count);
+            return GetDesktopUsage(ServerOSSummaryRows(desktopGroupsFilter, new Collection<Guid>(), queryStartDate, queryEndDate, granularity, hourToQuery), sortFilter, offset, count);
         }
 
         /// <summary>
         /// Totals the rows as the application usage summary does: instances are the launches plus the instances
         /// already running in each group's first row, the peak is the highest sum of one summary time, and the
-        /// users are those of the sessions on the groups' machines that overlap the range.
+        /// users are those of the sessions on the groups' machines (only the filtered machines, when any are given) that
+        /// overlap the range.
         /// </summary>
-        private DesktopUsageSummary GetDesktopUsageSummary(IQueryable<DesktopSummaryRow> rows, Collection<Guid> desktopGroupsFilter, DateTime queryStartDate, DateTime queryEndDate)
+        private DesktopUsageSummary GetDesktopUsageSummary(IQueryable<DesktopSummaryRow> rows, Collection<Guid> desktopGroupsFilter, Collection<Guid> machineFilter, DateTime queryStartDate, DateTime queryEndDate)
         {
             var rowList = rows.ToList();
             var startingInstances = rowList.GroupBy(r => r.DesktopGroupId).Sum(g => g.OrderBy(r => r.SummaryDate).First().StartingInstanceCount);
@@ -100,6 +102,7 @@ namespace Obrotro.Monitor.Repository
             var distinctUsers = DelegatedAdminHelper.Filter(_delegatedAdminUser, DatabaseContext.Sessions)
                 .Where(s => s.StartDate < queryEndDate && (s.EndDate == null || s.EndDate > queryStartDate) && s.UserId != null)
                 .Where(s => s.Machine.DesktopGroupId != null && (desktopGroupsFilter.Contains(s.Machine.DesktopGroupId.Value) || desktopGroupsFilter.Count == 0))
+                .Where(s => machineFilter.Contains(s.MachineId.Value) || machineFilter.Count == 0)
                 .Select(s => s.UserId.Value)
                 .Distinct()
                 .Count();
