@@ -4,6 +4,7 @@ namespace Obrotro.Monitor.Repository
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Data;
+    using System.Data.Entity;
     using System.Data.SqlClient;
     using System.Linq;
     using Obrotro.Monitor.Common;
@@ -153,6 +154,10 @@ namespace Obrotro.Monitor.Repository
 
                 // These rows are grouped by weekday after shifting CreatedDate by the time zone
                 // offset. The optimized query below groups by its stored DayOfWeek column instead.
+                // The weekday is worked out in the database: whole days since a Sunday, modulo 7,
+                // give the DayOfWeek number (0 for Sunday).
+                DateTime sunday = new DateTime(1900, 1, 7);
+                int offsetMinutes = (int)offset.TotalMinutes;
                 var basicSummariesByDateFromSessionMetricDetails = (from s in MonitorContext.SessionMetricDetail
                                                                     let minute = s.CreatedDate
                                                                     where s.CreatedDate >= sessionMetricDetailThreshold && s.CreatedDate < sessionMetricDetailOptimizedThreshold && s.CreatedDate < queryEndDate &&
@@ -172,11 +177,11 @@ namespace Obrotro.Monitor.Repository
                                                                             LogOnScriptsDuration = (double?)s.TotalLogOnScriptsDuration / s.TotalLogOnCount,
                                                                             InteractiveDuration = (double?)s.TotalInteractiveDuration / s.TotalLogOnCount
                                                                         }
-                                                                        by new DateTimeConverter.OffsetDayOfWeek(s.CreatedDate, offset)
+                                                                        by DbFunctions.DiffDays(sunday, DbFunctions.AddMinutes(s.CreatedDate, offsetMinutes)) % 7
                                                                         into dGroup
                                                                         select new GroupedLogOnDurationTrendItem
                                                                         {
-                                                                            GroupByDate = (int)dGroup.Key.DayOfWeek,
+                                                                            GroupByDate = (int)dGroup.Key,
                                                                             Value = dGroup.Average(x => x.TotalDuration / x.TotalLogOnCount),
                                                                             Breakdown = new Collection<LogOnStepItem>
                                                                                 {
