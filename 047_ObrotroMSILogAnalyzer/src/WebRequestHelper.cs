@@ -24,21 +24,21 @@ namespace Obrotro.MSILogAnalyzer
         {
             errorMsg = string.Empty;
 
-            if (dataLength <= 0)
-            {
-                request.Method = "GET";
-            }
-            else
-            {
-                request.Method = "POST";
-                request.ContentLength = dataLength;
-                using (Stream requestStream = request.GetRequestStream())
-                {
-                    requestStream.Write(data, 0, dataLength);
-                }
-            }
             try
             {
+                if (dataLength <= 0)
+                {
+                    request.Method = "GET";
+                }
+                else
+                {
+                    request.Method = "POST";
+                    request.ContentLength = dataLength;
+                    using (Stream requestStream = request.GetRequestStream())
+                    {
+                        requestStream.Write(data, 0, dataLength);
+                    }
+                }
                 // Get the response
                 using (var response = request.GetResponse() as HttpWebResponse)
                 {

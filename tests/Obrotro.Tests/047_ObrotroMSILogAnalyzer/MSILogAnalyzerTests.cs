@@ -183,6 +183,22 @@ namespace Obrotro.Tests.Part047
         }
 
         [Fact]
+        public void PostToStreamWithNoServer_ReturnsMinusOneAndTheError()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + "/up");
+            string errorMsg;
+
+            int status = Obrotro.MSILogAnalyzer.WebRequestHelper.SendWebRequest(request, new byte[] { 1 }, 1, new MemoryStream(), out errorMsg);
+
+            Assert.Equal(-1, status);
+            Assert.NotEmpty(errorMsg);
+        }
+
+        [Fact]
         public void Help_ShowsTheSwitches()
         {
             Assert.Contains("-metainstallerlogfolder", Run(Closed, Closed, "-help"));
