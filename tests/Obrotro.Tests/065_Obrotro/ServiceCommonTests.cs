@@ -10,6 +10,7 @@ namespace Obrotro.Tests.Part065
     using Obrotro.Fma.Sdk.ServiceCommon;
     using Obrotro.Fma.Sdk.ServiceCommon.Settings;
     using Obrotro.Fma.Sdk.ServiceCommon.VirtualSite;
+    using Obrotro.Fma.Sdk.ServiceCommon.VirtualSiteProvider;
     using Obrotro.Fma.Sdk.Utilities.Logging;
     using Obrotro.Fma.Sdk.Utilities.Service;
     using Obrotro.Tests.Accessors;
@@ -73,6 +74,36 @@ namespace Obrotro.Tests.Part065
                 VirtualSiteManager.Closedown();
                 Registry.LocalMachine.DeleteSubKeyTree(Sites, false);
                 PolicyValues.Prune(Sites);
+            }
+        }
+    }
+
+    [Collection("Registry")]
+    public class HklmVirtualSiteProviderTests
+    {
+        private const string Config = @"SOFTWARE\Obrotro\Config";
+
+        /// <summary>A provider that started on the on-premises default takes up the site whose id is written later.</summary>
+        [Fact]
+        public void SwitchesFromTheOnPremDefaultToASiteWrittenLater()
+        {
+            using (var values = new PolicyValues().Keep(Config))
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(Config))
+                {
+                    key.DeleteValue("VirtualSiteId", false);
+                }
+
+                var provider = new HklmVirtualSiteProvider(null);
+                var changes = 0;
+                provider.VirtualSitesChanged += (sender, e) => changes++;
+                Assert.Equal(Guid.Empty, provider.VirtualSites().Single().VirtualSiteId);
+
+                var site = Guid.NewGuid();
+                values.Set(Config, "VirtualSiteId", site.ToString());
+
+                Assert.Equal(site, provider.VirtualSites().Single().VirtualSiteId);
+                Assert.Equal(1, changes);
             }
         }
     }

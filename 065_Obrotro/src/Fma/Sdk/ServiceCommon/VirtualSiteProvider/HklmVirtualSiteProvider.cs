@@ -153,9 +153,9 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.VirtualSiteProvider
                 }
             }
 
-            // This test runs on every path that reaches it, so a cached on-prem default is
-            // reported unchanged even when a new site descriptor was just built.
-            if (_virtualSites != null)
+            // A cached on-prem default is reported unchanged only while no site descriptor was
+            // built.
+            if (_virtualSites != null && virtualSiteDescriptor == _onPremVirtualSiteDescriptor)
             {
                 var existingDescriptor = _virtualSites.FirstOrDefault();
                 if (existingDescriptor != null)
