@@ -85,12 +85,13 @@ namespace AppDiskTestTool
                 dynamic pathOrVolumeGuid;
                 Guid guid;
                 // Folder names under the Volumes directory that parse as a GUID use the metadata
-                // path. Format "B" writes the braced form, e.g. "{0a1b...}". Any other name is
-                // treated as a drive letter.
+                // path, and the volume's files are read under that folder. Format "B" writes the
+                // braced form, e.g. "{0a1b...}". Any other name is treated as a drive letter.
                 if (Guid.TryParse(DriveLetter, out guid))
                 {
                     pathOrVolumeGuid = guid;
                     layerLocation = Path.Combine(appDiskDir, guid.ToString("B"), "MetaData\\Settings\\LayerDef\\");
+                    DriveLetter = Path.Combine(appDiskDir, guid.ToString("B"));
                 }
                 else
                 {

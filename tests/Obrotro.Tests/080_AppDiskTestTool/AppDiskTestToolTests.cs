@@ -87,6 +87,27 @@ namespace Obrotro.Tests.Part080
         }
 
         [Fact]
+        public void WithoutADriveOpensEachFileInTheVolumeFolder()
+        {
+            var volume = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro", "AppDisks", "Volumes", Guid.NewGuid().ToString("B"));
+            var made = new NewFolders(volume, volume + @"\Program Files\Demo\demo.txt");
+            var stdout = System.Console.Out;
+            var output = new StringWriter();
+            try
+            {
+                AppDiskSample.Lay("v1", Path.Combine(volume, "MetaData"), @"\Settings\LayerDef");
+                LayLayerDef(Path.Combine(volume, @"MetaData\Settings\LayerDef\"), "SNAPSHOT.DAT.txt");
+                File.WriteAllText(@"C:\Program Files\Demo\demo.txt", "hello\n");
+                File.WriteAllText(volume + @"\Program Files\Demo\demo.txt", "hello\n");
+                System.Console.SetOut(output);
+                Run();
+            }
+            finally { System.Console.SetOut(stdout); made.Dispose(); }
+            Assert.Contains("Layer Key: " + volume + @"\Program Files\Demo\demo.txt", output.ToString());
+            Assert.DoesNotContain("Could not find", output.ToString());
+        }
+
+        [Fact]
         public void HelpPrintsTheUsage()
         {
             var psi = new ProcessStartInfo("mono", "AppDiskTestTool.exe /?") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true };
