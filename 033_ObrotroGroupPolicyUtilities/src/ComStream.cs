@@ -53,10 +53,10 @@ namespace Obrotro.GroupPolicy.Utilities
 
         public void CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)
         {
-            // Allocates the whole requested count at once and copies it in a single read, so cb
-            // must fit in an int.
-            var buffer = new byte[cb];
-            var numOfBytesRead = _stream.Read(buffer, 0, (int)cb);
+            // Allocates no more than what is left in the stream and copies it in a single read;
+            // cb is unsigned in IStream, so a caller copying everything may pass its maximum.
+            var buffer = new byte[Math.Min((ulong)cb, (ulong)(_stream.Length - _stream.Position))];
+            var numOfBytesRead = _stream.Read(buffer, 0, buffer.Length);
             if (pcbRead != IntPtr.Zero)
             {
                 Marshal.WriteInt32(pcbRead, numOfBytesRead);

@@ -120,5 +120,15 @@ namespace Obrotro.Tests.Part033
             com.Read(read, 2, IntPtr.Zero);
             Assert.Equal(new byte[] { 1, 2 }, read);
         }
+
+        [Theory]
+        [InlineData(long.MaxValue)]
+        [InlineData(-1L)]
+        public void ComStreamCopiesTheWholeStreamForTheLargestCount(long cb)
+        {
+            var target = new MemoryStream();
+            new ComStream(new MemoryStream(new byte[] { 1, 2, 3 })).CopyTo(new ComStream(target), cb, IntPtr.Zero, IntPtr.Zero);
+            Assert.Equal(new byte[] { 1, 2, 3 }, target.ToArray());
+        }
     }
 }
