@@ -59,7 +59,13 @@ namespace Obrotro.GroupPolicy.Utilities
             var numOfBytesRead = _stream.Read(buffer, 0, buffer.Length);
             if (pcbRead != IntPtr.Zero)
             {
-                Marshal.WriteInt32(pcbRead, numOfBytesRead);
+                Marshal.WriteInt64(pcbRead, numOfBytesRead);
+            }
+            // Both counts are 64-bit here, where the target's Write fills only the low 32 bits of
+            // pcbWritten, so its high half is cleared first.
+            if (pcbWritten != IntPtr.Zero)
+            {
+                Marshal.WriteInt64(pcbWritten, 0);
             }
             // Passes only the bytes actually read, so a short read writes a short block to the
             // target.

@@ -130,5 +130,23 @@ namespace Obrotro.Tests.Part033
             new ComStream(new MemoryStream(new byte[] { 1, 2, 3 })).CopyTo(new ComStream(target), cb, IntPtr.Zero, IntPtr.Zero);
             Assert.Equal(new byte[] { 1, 2, 3 }, target.ToArray());
         }
+
+        [Fact]
+        public void ComStreamCopyReportsItsCountsInSixtyFourBits()
+        {
+            var counts = Marshal.AllocHGlobal(16);
+            try
+            {
+                Marshal.WriteInt64(counts, -1);
+                Marshal.WriteInt64(counts, 8, -1);
+                new ComStream(new MemoryStream(new byte[] { 1, 2, 3 })).CopyTo(new ComStream(new MemoryStream()), 3, counts, counts + 8);
+                Assert.Equal(3L, Marshal.ReadInt64(counts));
+                Assert.Equal(3L, Marshal.ReadInt64(counts, 8));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(counts);
+            }
+        }
     }
 }
