@@ -619,7 +619,7 @@ namespace AppDiskTestTool
             int hkey = 0;
             try
             {
-                uint lResult = RegOpenKeyEx(RegHive.HKEY_LOCAL_MACHINE, inKeyName, 0, ((int)RegSAM.QueryValue) | (int)in32or64key, out hkey);
+                uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, ((int)RegSAM.QueryValue) | (int)in32or64key, out hkey);
                 if (lResult != 0)
                 {
                     return null;
@@ -658,7 +658,7 @@ namespace AppDiskTestTool
             }
             try
             {
-                uint lResult = RegOpenKeyEx(RegHive.HKEY_LOCAL_MACHINE, inKeyName, 0, ((int)RegSAM.QueryValue) | (int)registryView, out hkey);
+                uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, ((int)RegSAM.QueryValue) | (int)registryView, out hkey);
                 if (lResult != 0)
                 {
                     throw new Exception(lResult.ToString());
