@@ -106,6 +106,30 @@ namespace Obrotro.Tests.Part065
                 Assert.Equal(1, changes);
             }
         }
+
+        /// <summary>A site whose optional values are absent from the registry stays unchanged from one refresh to the next.</summary>
+        [Fact]
+        public void KeepsASiteWithoutItsOptionalValuesUnchanged()
+        {
+            using (var values = new PolicyValues().Set(Config, "VirtualSiteId", Guid.NewGuid().ToString()))
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(Config))
+                {
+                    foreach (var name in new[] { "PrivateKey", "InstanceId", "ServiceName", "TenantId" })
+                    {
+                        key.DeleteValue(name, false);
+                    }
+                }
+
+                var provider = new HklmVirtualSiteProvider(null);
+                var changes = 0;
+                provider.VirtualSitesChanged += (sender, e) => changes++;
+                var site = provider.VirtualSites().Single();
+
+                Assert.Same(site, provider.VirtualSites().Single());
+                Assert.Equal(0, changes);
+            }
+        }
     }
 
     [Collection("Controller")]

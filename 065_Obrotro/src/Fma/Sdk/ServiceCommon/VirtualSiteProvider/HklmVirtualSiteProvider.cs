@@ -115,19 +115,18 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.VirtualSiteProvider
                                 connString = registry.GetString("ConnectionString", string.Empty);
                             }
 
-                            var serviceKey = regKey.GetValue("PrivateKey", null) as string;
-                            var serviceInstanceId = regKey.GetValue("InstanceId", null) as string;
-                            var serviceName = regKey.GetValue("ServiceName", null) as string;
-                            var customerName = regKey.GetValue("TenantId", null) as string;
+                            var serviceKey = regKey.GetValue("PrivateKey", string.Empty) as string;
+                            var serviceInstanceId = regKey.GetValue("InstanceId", string.Empty) as string;
+                            var serviceName = regKey.GetValue("ServiceName", string.Empty) as string;
+                            var customerName = regKey.GetValue("TenantId", string.Empty) as string;
                             
                             if (_virtualSites != null)
                             {
                                 var existingDescriptor = _virtualSites.FirstOrDefault();
                                 if (existingDescriptor != null)
                                 {
-                                    // Ordinal Equals is called on the stored values, so a stored
-                                    // null field throws a NullReferenceException rather than
-                                    // counting as a change.
+                                    // The descriptor stores an absent value as an empty string,
+                                    // so absent values are read as empty strings to compare.
                                     if (existingDescriptor.VirtualSiteId.Equals(virtualSiteId)
                                     && (existingDescriptor.CustomerName.Equals(customerName, StringComparison.Ordinal)
                                         && existingDescriptor.ServiceKey.Equals(serviceKey, StringComparison.Ordinal)
@@ -190,10 +189,10 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.VirtualSiteProvider
             // and the GetValue calls below would then throw.
             var virtualSiteRegKey = regKey.OpenSubKey(virtualSiteId.ToString());
             var connectionString = virtualSiteRegKey.GetValue(ConnectionStringValueName) as string;
-            var privateKey = virtualSiteRegKey.GetValue(PrivateKeyValueName) as string;
-            var serviceInstanceId = virtualSiteRegKey.GetValue(InstanceIdValueName) as string;
-            var serviceName = virtualSiteRegKey.GetValue(ServiceNameValueName) as string;
-            var customerName = virtualSiteRegKey.GetValue(CustomerName) as string;
+            var privateKey = virtualSiteRegKey.GetValue(PrivateKeyValueName, string.Empty) as string;
+            var serviceInstanceId = virtualSiteRegKey.GetValue(InstanceIdValueName, string.Empty) as string;
+            var serviceName = virtualSiteRegKey.GetValue(ServiceNameValueName, string.Empty) as string;
+            var customerName = virtualSiteRegKey.GetValue(CustomerName, string.Empty) as string;
 
             if (existingDescriptor != null)
             {
