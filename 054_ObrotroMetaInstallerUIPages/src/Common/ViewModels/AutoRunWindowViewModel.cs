@@ -1773,8 +1773,7 @@ namespace Obrotro.MetaInstaller.UI.Pages.Common.ViewModels
                 else if (InstallationEnvironment.OSVersion == OS.Windows7 ||
                          InstallationEnvironment.OSVersion == OS.Windows8 ||
                          (InstallationEnvironment.OSVersion == OS.Windows10
-                         && !CoreUtilities.IsSupportedWin10) ||
-                         InstallationEnvironment.OSVersion == OS.Windows10)
+                         && !CoreUtilities.IsSupportedWin10))
                 {
                     VdaInstallationEnabled = true;
                     VdaInstallationDescription =
