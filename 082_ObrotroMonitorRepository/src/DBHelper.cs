@@ -38,7 +38,7 @@ namespace Obrotro.Monitor.Repository
             }
         }
 
-        public MonitorVirtualSiteContextBase VirtualSiteContext { get; }
+        public MonitorVirtualSiteContextBase VirtualSiteContext { get; set; }
 
         /// <summary>
         /// Requires the map to be loaded first; an existing sid keeps its first id.
