@@ -73,7 +73,7 @@ namespace Obrotro.Monitor.Repository.PollDefinitions
         public string FaultState { get; set; }
 
         /// <summary>
-        /// Every machine converted here is given the Vdi role. Unknown registration becomes
+        /// Every machine converted here is given the Vda role. Unknown registration becomes
         /// Unregistered, and the other codes fall back to None or Unknown.
         /// </summary>
         public override EntityBase ConvertPollToModel()
@@ -85,7 +85,7 @@ namespace Obrotro.Monitor.Repository.PollDefinitions
                 LastDeregisteredCode = LastDeregistrationReason.ConvertEnum(Fma.Monitor.BrokerCodes.DeregistrationReasonCode.None),
                 LastDeregisteredDate = LastDeregistrationTime,
                 CurrentPowerState = PowerState.ConvertEnum(Fma.Monitor.BrokerCodes.PowerStateCode.Unknown),
-                MachineRole = (int)MachineRole.Vdi,
+                MachineRole = (int)MachineRole.Vda,
                 FaultState = FaultState.ConvertEnum(Fma.Monitor.BrokerCodes.MachineFaultStateCode.None)
             };
         }

@@ -3,12 +3,15 @@ namespace Obrotro.Tests.Part082
     using System;
     using System.Linq;
     using Obrotro.Monitor.Repository;
+    using Obrotro.Monitor.Model;
+    using Obrotro.Monitor.Model.Enums;
     using Obrotro.Monitor.Repository.Helpers;
+    using Obrotro.Monitor.Repository.PollDefinitions;
     using Xunit;
 
     /// <summary>
     /// The shapes that the Monitor's queries take and give: a search filter string, the timeline of a sub-hour
-    /// trend and the keys of the usage rows that the data service serves.
+    /// trend, the keys of the usage rows that the data service serves and the machine that a sync poll gives.
     /// </summary>
     public class QueryShapeTests
     {
@@ -34,6 +37,14 @@ namespace Obrotro.Tests.Part082
         {
             Assert.Equal(1000, Enumerable.Range(0, 1000).Select(i => new DesktopUsage().Id).Distinct().Count());
             Assert.Equal(1000, Enumerable.Range(0, 1000).Select(i => new MachineUsage().Id).Distinct().Count());
+        }
+
+        [Fact]
+        public void AMachineFromTheSyncPoll_HasTheRoleOfAPolledMachine()
+        {
+            var poll = new MachineSyncPoll { SID = "S-1-5-21-1", RegistrationState = "Registered", PowerState = "On", FaultState = "None" };
+
+            Assert.Equal((int)MachineRole.Vda, ((Machine)poll.ConvertPollToModel()).MachineRole);
         }
     }
 }
