@@ -1338,7 +1338,7 @@ namespace Obrotro.Monitor.Repository.Helpers
             IQueryable<Machine> evaluateMachine = _context.Machines
                 .Where(m => m.LifecycleState != deletedState)
                 .Where(m => m.LifecycleState != stubState)
-                .Where(m => m.MachineRole == (int)MachineRoleCode.VDA)
+                .Where(m => m.MachineRole == (int)MachineRoleCode.Vda)
                 .Where(m => m.CreatedDate < pollDate);
 
             // The following is a storm in a teacup. Entity Framework caches in code IQueryables with eager evaluation, and
@@ -1379,7 +1379,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                                       Sid = dbMachine.Sid,
                                       LifecycleState = deletedState,
                                       ModifiedDate = DateTime.UtcNow,
-                                      MachineRole = (int)MachineRoleCode.VDA,
+                                      MachineRole = (int)MachineRoleCode.Vda,
                                       FaultState = (int)MachineFaultStateCode.NoFault,
                                       FailureDate = null
                                   };
@@ -1443,7 +1443,7 @@ namespace Obrotro.Monitor.Repository.Helpers
                     {
                         Id = dbMachine.Id,
                         Sid = dbMachine.Sid,
-                        MachineRole = (int)MachineRoleCode.VDA
+                        MachineRole = (int)MachineRoleCode.Vda
                     };
 
                     // PowerStateChangeDate moves only when the power state really changes. The
