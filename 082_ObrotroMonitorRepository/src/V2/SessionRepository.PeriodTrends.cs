@@ -25,6 +25,9 @@ namespace Obrotro.Monitor.Repository.V2
                 {
                     AverageUserCount = countGroup.Average(c => c.UserCount),
                     PeakUserCount = countGroup.Max(c => c.UserCount),
+                    UniqueUserCount = 0,
+                    AverageSessionCount = 0,
+                    AverageHoursPerDay = 0,
                     DesktopGroup = new DesktopGroupDataTransfer
                     {
                         Id = countGroup.Key.Id
@@ -35,12 +38,17 @@ namespace Obrotro.Monitor.Repository.V2
                 .GroupBy(sess => new { sess.DesktopGroup.Id })
                 .Select(sessGroup => new SessionSummary
                 {
+                    AverageUserCount = 0,
+                    PeakUserCount = 0,
                     UniqueUserCount = sessGroup.Select(s => s.UserId).Distinct().Count(),
+                    AverageSessionCount = 0,
+                    AverageHoursPerDay = 0,
                     DesktopGroup = new DesktopGroupDataTransfer {Id = sessGroup.Key.Id}
                 });
-            // Each row from the two queries fills only some of the summary fields and leaves the
-            // rest at their defaults of zero. Summing each field per desktop group therefore
-            // merges the count row and the unique-user row into a single record.
+            // Each row from the two queries fills only some of the summary fields and sets the
+            // rest to zero (the database query takes the same fields, in the same order, from
+            // both). Summing each field per desktop group therefore merges the count row and the
+            // unique-user row into a single record.
             var desktopGroupSummaries = sessionCountSummary.Union(uniqueUserCounts)
                 .GroupBy(sess => new { sess.DesktopGroup.Id })
                 .Select(unionGrouped => new
