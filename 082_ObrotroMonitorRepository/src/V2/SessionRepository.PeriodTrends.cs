@@ -13,13 +13,15 @@ namespace Obrotro.Monitor.Repository.V2
     {
         /// <summary>
         /// Per-desktop-group summary of peak, average and unique user counts for the range. The
-        /// result covers every known group, not only groups with data.
+        /// counts are those of the groups that hold any of the given machines (of every group when
+        /// none are given), and the result covers every known group, not only groups with data.
         /// </summary>
         public IEnumerable<SessionSummary> GetSessionSummary(DateTime from, DateTime to, List<Guid> machineIds)
         {
             // The average and peak user counts are taken over the session-count rows of each
             // group.
             var sessionCountSummary = this.SessionCounts(from, to)
+                .Where(c => c.DesktopGroup.Machines.Any(m => machineIds.Contains(m.Id)) || machineIds.Count == 0)
                 .GroupBy(countGroup => new { countGroup.DesktopGroup.Id })
                 .Select(countGroup => new SessionSummary
                 {
@@ -35,6 +37,7 @@ namespace Obrotro.Monitor.Repository.V2
                 });
             // Each user is counted once per group, however many rows that user has.
             var uniqueUserCounts = this.UniqueUserCounts(from, to)
+                .Where(c => c.DesktopGroup.Machines.Any(m => machineIds.Contains(m.Id)) || machineIds.Count == 0)
                 .GroupBy(sess => new { sess.DesktopGroup.Id })
                 .Select(sessGroup => new SessionSummary
                 {
