@@ -195,8 +195,8 @@ namespace Obrotro.Monitor.Repository.V2
         /// </summary>
         public IEnumerable<TrendItem> GetApplicationInstanceStartRate(Filter filter, int interval)
         {
-            var start = filter.From;
-            var end = filter.To;
+            var start = filter.From.ToUniversalTime();
+            var end = filter.To.ToUniversalTime();
 
             using (var session = CreateSession())
             {
@@ -205,7 +205,7 @@ namespace Obrotro.Monitor.Repository.V2
                 var applicationInstanceIntervals = from ac in
                                                        (from a in session.ApplicationUsages
                                                         where a.ApplicationStartDate != null
-                                                        && a.ApplicationStartDate >= start.ToUniversalTime() && a.ApplicationStartDate <= end.ToUniversalTime()
+                                                        && a.ApplicationStartDate >= start && a.ApplicationStartDate <= end
                                                         select new
                                                         {
                                                             // Bucket key is the start date shifted by interval -
