@@ -189,9 +189,9 @@ namespace Obrotro.Monitor.Repository.V2
         }
 
         /// <summary>
-        /// Counts application instances per bucket, then spreads the counts across every interval
-        /// returned by GetIntervals. The filter bounds are converted to UTC before comparing with
-        /// ApplicationStartDate.
+        /// Counts application instances per bucket, then gives each interval returned by
+        /// GetIntervals the largest count that falls inside it. The filter bounds are converted
+        /// to UTC before comparing with ApplicationStartDate.
         /// </summary>
         public IEnumerable<TrendItem> GetApplicationInstanceStartRate(Filter filter, int interval)
         {
@@ -243,19 +243,22 @@ namespace Obrotro.Monitor.Repository.V2
                                                           // ApplicationStartDate. Distinct above stops an
                                                           // instance that falls in more than one bucket from
                                                           // being counted twice.
+                                                          Time = g.Key.ApplicationStartDate,
                                                           Count = g.Count(),
                                                       }).Select(x => new
                                                         {
+                                                          x.Time,
                                                           x.Count,
                                                       });
 
                 //get a range of filter with the given interval
                 var range = GetIntervals(filter, interval);
 
-                // This is a cross join: each interval from the range pairs with every count. The
-                // Max below therefore gives the same largest count to every interval.
+                // Each interval from the range pairs with the counts whose start date (UTC) falls
+                // inside it, so the Max below gives each interval its own largest count.
                 var summaryIntervals = (from t in range
                                         from appInstSummary in applicationInstanceSummary
+                                        where appInstSummary.Time >= t.ToUniversalTime() && appInstSummary.Time < t.AddMinutes(interval).ToUniversalTime()
                                         select new 
                                         {
                                             Minute = t,
