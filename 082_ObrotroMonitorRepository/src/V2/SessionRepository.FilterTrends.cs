@@ -310,8 +310,8 @@ namespace Obrotro.Monitor.Repository.V2
         /// </summary>
         public IEnumerable<TrendItem> GetApplicationsMinutesGranularity(Filter filter, int interval)
         {
-            DateTime start = filter.From;
-            DateTime end = filter.To;
+            DateTime start = filter.From.ToUniversalTime();
+            DateTime end = filter.To.ToUniversalTime();
 
             // Usages are materialized with ToList, but the grouping is returned lazily over the
             // in-memory list. This lets it be enumerated after the session is disposed.
@@ -329,7 +329,7 @@ namespace Obrotro.Monitor.Repository.V2
                                             from appInstance in session.ApplicationUsages
                                             where
                                                 appInstance.ApplicationStartDate != null &&
-                                                appInstance.ApplicationStartDate >= start.ToUniversalTime() && appInstance.ApplicationStartDate <= end.ToUniversalTime()
+                                                appInstance.ApplicationStartDate >= start && appInstance.ApplicationStartDate <= end
                                             select appInstance)
                     .Distinct().Select(x => x).ToList();
 
@@ -350,8 +350,8 @@ namespace Obrotro.Monitor.Repository.V2
         /// </summary>
         public IEnumerable<TrendItem> GetApplicationsHoursGranularity(Filter filter, int interval)
         {
-            var start = filter.From;
-            var end = filter.To;
+            var start = filter.From.ToUniversalTime();
+            var end = filter.To.ToUniversalTime();
 
             using (var session = CreateSession())
             {
@@ -367,7 +367,7 @@ namespace Obrotro.Monitor.Repository.V2
                                             from appInstance in session.ApplicationUsages
                                             where
                                                 appInstance.ApplicationStartDate != null &&
-                                                appInstance.ApplicationStartDate >= start.ToUniversalTime() && appInstance.ApplicationStartDate <= end.ToUniversalTime()
+                                                appInstance.ApplicationStartDate >= start && appInstance.ApplicationStartDate <= end
                                             select appInstance)
                     .Distinct().Select(x => x);
 
@@ -388,8 +388,8 @@ namespace Obrotro.Monitor.Repository.V2
         /// </summary>
         public IEnumerable<TrendItem> GetApplicationsDaysGranularity(Filter filter, int interval)
         {
-            var start = filter.From;
-            var end = filter.To;
+            var start = filter.From.ToUniversalTime();
+            var end = filter.To.ToUniversalTime();
 
             using (var session = CreateSession())
             {
@@ -404,7 +404,7 @@ namespace Obrotro.Monitor.Repository.V2
                                                   select new { Time= ApplicationUsage}).Distinct()
                                             from appInstance in session.ApplicationUsages
                                             where appInstance.ApplicationStartDate != null &&
-                                            appInstance.ApplicationStartDate >= start.ToUniversalTime() && appInstance.ApplicationStartDate <= end.ToUniversalTime()
+                                            appInstance.ApplicationStartDate >= start && appInstance.ApplicationStartDate <= end
                                             select appInstance)
                     .Distinct().Select(x => x);
 
