@@ -305,8 +305,9 @@ namespace Obrotro.Monitor.Repository.V2
     }
 
         /// <summary>
-        /// Returns one trend point per distinct ApplicationStartDate inside the UTC-converted
-        /// filter. The count is the number of usages sharing that exact timestamp.
+        /// Returns one trend point per interval bucket inside the UTC-converted filter, keyed as
+        /// the inner query keys them: the start date shifted by interval - 1 minutes and
+        /// truncated to midnight. The count is the number of usages in that bucket.
         /// </summary>
         public IEnumerable<TrendItem> GetApplicationsMinutesGranularity(Filter filter, int interval)
         {
@@ -335,7 +336,7 @@ namespace Obrotro.Monitor.Repository.V2
 
                 // Key.Value is safe here because the where clause rejects a null
                 // ApplicationStartDate.
-                return appInstanceIntervals.GroupBy(peakConcurrentApplicationInstances => peakConcurrentApplicationInstances.ApplicationStartDate)
+                return appInstanceIntervals.GroupBy(peakConcurrentApplicationInstances => peakConcurrentApplicationInstances.ApplicationStartDate?.AddMinutes(interval - 1).Date)
                     .Select(appInstanceCountGroup => new TrendItem
                     {
                         Date = appInstanceCountGroup.Key.Value,
@@ -373,7 +374,7 @@ namespace Obrotro.Monitor.Repository.V2
 
                 // ToList runs the query while the session is open. Without it, enumeration after
                 // disposal would fail.
-                return appInstanceIntervals.GroupBy(peakConcurrentApplicationInstances => peakConcurrentApplicationInstances.ApplicationStartDate)
+                return appInstanceIntervals.GroupBy(peakConcurrentApplicationInstances => DbFunctions.TruncateTime(DbFunctions.AddHours(peakConcurrentApplicationInstances.ApplicationStartDate, interval - 1)))
                     .Select(appInstanceCountGroup => new TrendItem
                     {
                         Date = appInstanceCountGroup.Key.Value,
@@ -408,7 +409,7 @@ namespace Obrotro.Monitor.Repository.V2
                                             select appInstance)
                     .Distinct().Select(x => x);
 
-                return appInstanceIntervals.GroupBy(peakConcurrentApplicationInstances => peakConcurrentApplicationInstances.ApplicationStartDate)
+                return appInstanceIntervals.GroupBy(peakConcurrentApplicationInstances => DbFunctions.TruncateTime(DbFunctions.AddDays(peakConcurrentApplicationInstances.ApplicationStartDate, interval - 1)))
                     .Select(appInstanceCountGroup => new TrendItem
                     {
                         Date = appInstanceCountGroup.Key.Value,
