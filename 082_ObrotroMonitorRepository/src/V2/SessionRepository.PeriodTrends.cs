@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.Common;
+using System.Data.Entity;
 using System.Linq;
 using Obrotro.Monitor.Common;
 using Obrotro.Monitor.Model.Enums;
@@ -99,7 +100,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(r => desktopGroupIds.Contains(r.DesktopGroup.Id))
                 .Select(x => new
                 {
-                    Minute = new DateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
+                    Minute = DbFunctions.CreateDateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
                     x.Duration,
                     x.LogOns
                 })
@@ -113,7 +114,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Select(
                     r => new LogOnDurationTrendItem
                     {
-                        Date = r.Time,
+                        Date = r.Time.Value,
                         Duration = !double.IsNaN(Math.Truncate(r.Duration)) ? Math.Truncate(r.Duration) : null,
                         Breakdown = new Collection<LogOnStepItem>()
                     })
@@ -156,11 +157,11 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(r => desktopGroupIds.Contains(r.DesktopGroup.Id))
                 .Select(x => new
                 {
-                    Minute = new DateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
+                    Minute = DbFunctions.CreateDateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
                     x.Duration,
                     x.LogOns
                 })
-                .GroupBy(u => u.Minute.Hour)
+                .GroupBy(u => u.Minute.Value.Hour)
                 .Select(r => new GroupedLogOnDurationTrendItem { GroupByDate = r.Key, Value = r.Sum(u => u.Duration) / r.Sum(u => u.LogOns) })
                 .ToList();
             // The result is padded to exactly 24 rows, hours 0 to 23. An hour without data gets a
@@ -249,7 +250,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(r => desktopGroupIds.Contains(r.DesktopGroup.Id))
                 .Select(x => new
                 {
-                    Minute = new DateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
+                    Minute = DbFunctions.CreateDateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
                     LogOnCount = x.LogOns
                 })
                 .GroupBy(u => u.Minute)
@@ -262,7 +263,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Select(
                     r => new TrendItem
                     {
-                        Date = r.Time,
+                        Date = r.Time.Value,
                         Value = r.Sessions,
                     })
                 .ToList();
@@ -277,10 +278,10 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(r => desktopGroupIds.Contains(r.DesktopGroup.Id))
                 .Select(x => new
                 {
-                    Minute = new DateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
+                    Minute = DbFunctions.CreateDateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
                     LogOnCount = x.LogOns
                 })
-                .GroupBy(u => u.Minute.Hour)
+                .GroupBy(u => u.Minute.Value.Hour)
                 .Select(r => new { Hour = r.Key, Value = r.Sum(u => u.LogOnCount) })
                 .ToList();
 
@@ -457,7 +458,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Where(r => desktopGroupIds.Contains(r.DesktopGroup.Id))
                 .Select(x => new
                 {
-                    Minute = new DateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
+                    Minute = DbFunctions.CreateDateTime(x.Minute.Year, x.Minute.Month, x.Minute.Day, x.Minute.Hour, x.Minute.Minute, 0),
                     Sessions = x.UserCount
                 })
                 .GroupBy(u => u.Minute)
@@ -470,7 +471,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .Select(
                     r => new TrendItem
                     {
-                        Date = r.Time,
+                        Date = r.Time.Value,
                         Value = r.Sessions,
                     })
                 .ToList();
