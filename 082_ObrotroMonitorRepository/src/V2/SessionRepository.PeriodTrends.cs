@@ -505,7 +505,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .GroupBy(u => new
                 {
                     u.Id,
-                    u.Minute.Date
+                    Date = DbFunctions.TruncateTime(u.Minute)
                 })
                 .Select(r => new
                 {
@@ -574,7 +574,7 @@ namespace Obrotro.Monitor.Repository.V2
 
             var durationGrouping = this.SessionCounts(from, to)
                 .Where(r => desktopGroupIds.Contains(r.DesktopGroup.Id))
-                .Select(r => new { r.DesktopGroup.Id, r.Minute.Date, r.Minute.Hour, r.UserCount })
+                .Select(r => new { r.DesktopGroup.Id, Date = DbFunctions.TruncateTime(r.Minute), r.Minute.Hour, r.UserCount })
                 .GroupBy(u => new
                 {
                     u.Id,
@@ -642,7 +642,7 @@ namespace Obrotro.Monitor.Repository.V2
            // selected, each slot below takes only the first matching group row.
            var durationGrouping = this.SessionCounts(from, to)
                 .Where(r => desktopGroupIds.Contains(r.DesktopGroup.Id))
-                .Select(r => new { r.DesktopGroup.Id, r.Minute.Date, r.Minute.Hour, r.UserCount })
+                .Select(r => new { r.DesktopGroup.Id, Date = DbFunctions.TruncateTime(r.Minute), r.Minute.Hour, r.UserCount })
                 .GroupBy(u => new
                 {
                     u.Id,
@@ -860,7 +860,7 @@ namespace Obrotro.Monitor.Repository.V2
                 .ToList();
             var durationGrouping = this.SessionCounts(from, to)
                 .Where(r => desktopGroupIds.Contains(r.DesktopGroup.Id))
-                .Select(r => new { r.DesktopGroup.Id, r.Minute.Date, r.Minute.Hour,r.UserCount })
+                .Select(r => new { r.DesktopGroup.Id, Date = DbFunctions.TruncateTime(r.Minute), r.Minute.Hour,r.UserCount })
                 .GroupBy(u => new
                 {
                     u.Id,
